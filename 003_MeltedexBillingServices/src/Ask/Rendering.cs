@@ -1,0 +1,1 @@
+namespace Meltedex.Billing.Services.Ask;

@@ -1,0 +1,14 @@
+/*
+ * Result of applying an incoming cloud record, where Applied, Unchanged and Deferred all count as
+ * success.
+ */
+namespace Meltedex.Billing.Services;
+
+public sealed record CloudInboundApplyResult(
+    CloudInboundApplyOutcome Outcome,
+    string? Code)
+{
+    public bool Success => Outcome is CloudInboundApplyOutcome.Applied
+        or CloudInboundApplyOutcome.Unchanged
+        or CloudInboundApplyOutcome.Deferred;
+}

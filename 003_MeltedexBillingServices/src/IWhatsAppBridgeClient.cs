@@ -1,0 +1,54 @@
+/*
+ * Records carry a connection status, a send request and a send result between the billing code and
+ * a chat connector, and the client class here answers every call without contacting anything. Each
+ * status call returns one shared Unavailable status with its error text, every send fails with
+ * that same text, and logout completes at once.
+ */
+using Meltedex.Billing.Core;
+
+namespace Meltedex.Billing.Services;
+
+public sealed record WhatsAppBridgeStatus(
+    WhatsAppConnectionState State,
+    string? ConnectedPhone = null,
+    string? QrDataUrl = null,
+    string? Error = null);
+
+public sealed record WhatsAppBridgeSendRequest(
+    string RecipientPhone,
+    string? MessageText,
+    string? AttachmentPath,
+    string ClientRequestId,
+    string? AttachmentFileName = null);
+
+/// <summary>
+/// IsTransient defaults to true, so a failure built without naming it counts as transient.
+/// </summary>
+public sealed record WhatsAppBridgeSendResult(
+    bool Success,
+    string? MessageId = null,
+    string? Error = null,
+    bool IsTransient = true);
+
+public sealed class UnavailableWhatsAppBridgeClient : IWhatsAppBridgeClient
+{
+    /// <summary>
+    /// Static, so every caller receives the same status instance.
+    /// </summary>
+    private static readonly WhatsAppBridgeStatus Status = new(
+        WhatsAppConnectionState.Unavailable,
+        Error: "The local WhatsApp connector is not running.");
+
+    public Task<WhatsAppBridgeStatus> ConnectAsync(CancellationToken cancellationToken = default) => Task.FromResult(Status);
+
+    public Task<WhatsAppBridgeStatus> GetStatusAsync(CancellationToken cancellationToken = default) => Task.FromResult(Status);
+
+    /// <summary>
+    /// Success is false, the error reuses the status text, and the failure is flagged transient
+    /// rather than permanent.
+    /// </summary>
+    public Task<WhatsAppBridgeSendResult> SendAsync(WhatsAppBridgeSendRequest request, CancellationToken cancellationToken = default) =>
+        Task.FromResult(new WhatsAppBridgeSendResult(false, null, Status.Error, true));
+
+    public Task LogoutAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
+}

@@ -1,0 +1,33 @@
+namespace Meltedex.Billing.Contracts;
+
+/// <summary>Wire v1 — one sold line, every monetary field computed by the selling billing app (decimal-safe text).</summary>
+public sealed record SalesInvoiceLineV1(
+    int LineNumber,
+    Guid ItemSyncId,
+    Guid UnitSyncId,
+    Guid? BatchSyncId,
+    string? BatchNumber,
+    DateOnly? BatchExpiry,
+    string HsnCode,
+    DecimalText Quantity,
+    DecimalText Rate,
+    int SalePriceTaxMode,
+    DecimalText DiscountPercent,
+    DecimalText DiscountAmount,
+    DecimalText AllocatedBillDiscount,
+    DecimalText DisplayQuantity,
+    string DisplayUnit,
+    DecimalText DisplayRate,
+    DecimalText DisplayMrp,
+    DecimalText BaseUnitsPerDisplayUnit,
+    DecimalText Taxable,
+    DecimalText CgstRate,
+    DecimalText SgstRate,
+    DecimalText IgstRate,
+    DecimalText CessRate,
+    DecimalText CgstAmount,
+    DecimalText SgstAmount,
+    DecimalText IgstAmount,
+    DecimalText CessAmount,
+    DecimalText CompositionTurnover,
+    DecimalText LineTotal);
