@@ -16,3 +16,11 @@ public static class ClockCheck
         return financialYearEnd is { } end && now.Date > end.Date ? ClockStatus.AfterFinancialYear : ClockStatus.Ok;
     }
 }
+
+/// Where the clock stands against the last activity and the financial year end.
+public enum ClockStatus
+{
+    Ok,
+    Behind,
+    AfterFinancialYear
+}

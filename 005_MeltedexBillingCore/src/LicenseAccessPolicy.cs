@@ -103,7 +103,7 @@ public static class LicenseAccessPolicy
         {
             // DaysRemaining is set to int.MaxValue, and because ExpiresOn is null, ShouldRemind
             // stays false for this status.
-            return new LicenseAccessStatus(LicenseAccessMode.Full, payload, null, int.MaxValue, null);
+            return new LicenseAccessStatus(LicenseAccessMode.Active, payload, null, int.MaxValue, null);
         }
 
         // Normalize the wall clock to UTC before converting to a date so the
@@ -146,7 +146,7 @@ public static class LicenseAccessPolicy
         if (todayUtc <= expiresOn.Value)
         {
             var daysLeft = expiresOn.Value.DayNumber - todayUtc.DayNumber;
-            return new LicenseAccessStatus(LicenseAccessMode.Full, payload, expiresOn, daysLeft, null);
+            return new LicenseAccessStatus(LicenseAccessMode.Active, payload, expiresOn, daysLeft, null);
         }
 
         // From the day after expiry onward, the payload stays attached and DaysRemaining is 0, so
@@ -174,7 +174,7 @@ public sealed record LicenseAccessStatus(
     LicenseAuthority Authority = LicenseAuthority.OfflineLicence)
 {
     /// <summary>
-    /// Both Full and ReadOnlyGrace can start; only Blocked cannot.
+    /// Both Active and ReadOnlyGrace can start; only Blocked cannot.
     /// </summary>
     public bool CanStart => Mode != LicenseAccessMode.Blocked;
 
@@ -184,7 +184,7 @@ public sealed record LicenseAccessStatus(
     /// True when access is governed by a cloud subscription rather than the
     /// offline grace / renewal-reminder contract.
     /// </summary>
-    public bool IsCloudSubscription => Authority == LicenseAuthority.CloudSubscription;
+    public bool IsCloudSubscription => Authority == LicenseAuthority.Cloud;
 
     /// <summary>
     /// True while the remaining window is inside the reminder period.
@@ -192,5 +192,23 @@ public sealed record LicenseAccessStatus(
     public bool ShouldRemind =>
         ExpiresOn is not null &&
         (Mode == LicenseAccessMode.ReadOnlyGrace ||
-         (Mode == LicenseAccessMode.Full && DaysRemaining <= LicenseAccessPolicy.ReminderDays));
+         (Mode == LicenseAccessMode.Active && DaysRemaining <= LicenseAccessPolicy.ReminderDays));
+}
+
+/// <summary>What an evaluated key allows: full use, read-only after expiry, nothing, or a
+/// provisional status while an activation is pending.</summary>
+public enum LicenseAccessMode
+{
+    Blocked,
+    Active,
+    ReadOnlyGrace,
+    New
+}
+
+/// <summary>Which authority the access status comes from.</summary>
+public enum LicenseAuthority
+{
+    OfflineLicence,
+    Cloud,
+    Missing
 }

@@ -203,3 +203,10 @@ public sealed class LicenseClockVault
     /// </summary>
     private sealed record Slot(bool Present, bool Locked, DateTime? Utc, string? Problem);
 }
+
+/// <summary>The newest usable anchor of the licence clock, and whether the vault was damaged or could
+/// not be opened; Detail says why.</summary>
+public sealed record LicenseClockReading(DateTime? LastSeenUtc, bool Damaged, bool Unavailable, string? Detail)
+{
+    public static LicenseClockReading Empty { get; } = new(null, Damaged: false, Unavailable: false, null);
+}

@@ -118,3 +118,17 @@ public static class LicenseIssuer
         return new LicenseIssue(key, audit);
     }
 }
+
+/// <summary>Signs the exact payload bytes with the key named by <see cref="KeyId"/>.</summary>
+public interface ILicensePayloadSigner
+{
+    string KeyId { get; }
+    byte[] Sign(byte[] payload);
+}
+
+/// <summary>A signer whose signature has to be awaited, such as a remote key service.</summary>
+public interface IAsyncLicensePayloadSigner
+{
+    string KeyId { get; }
+    Task<byte[]> SignAsync(byte[] payload, CancellationToken cancellationToken);
+}

@@ -28,7 +28,7 @@ public static class LicenseRuntime
     public static bool IsReadOnly => Current.IsReadOnly;
 
     /// <summary>True in full mode only — grace and blocked both refuse writes.</summary>
-    public static bool CanWrite => Current.Mode == LicenseAccessMode.Full;
+    public static bool CanWrite => Current.Mode == LicenseAccessMode.Active;
 
     public static event Action<LicenseAccessStatus>? Changed;
 

@@ -24,3 +24,10 @@ public sealed record LicenseValidation(
     /// <summary>Failed verification with a specific, user-facing-safe reason.</summary>
     public static LicenseValidation Invalid(string error) => new(false, error, null);
 }
+
+/// <summary>The key role that authenticated a licence: a paid licence key or a trial key.</summary>
+public enum LicenseSignerRole
+{
+    Licence,
+    Trial
+}

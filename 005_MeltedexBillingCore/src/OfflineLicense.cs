@@ -61,7 +61,7 @@ public static class OfflineLicense
         // Unlike LicenseAccessPolicy.Evaluate, this call passes no last trusted time to the
         // issue-date check.
         if (inspected.SignerRole == LicenseSignerRole.Trial &&
-            OfflineTrialTerms.IssuedInFuture(inspected.License!, utcNow))
+            OfflineTrialTerms.IssuedInFuture(inspected.License!, utcNow, null))
         {
             return LicenseValidation.Invalid(TrialIssuedInFutureMessage);
         }
