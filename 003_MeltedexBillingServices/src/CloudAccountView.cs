@@ -38,7 +38,7 @@ public sealed record CloudAccountView(
     public static CloudAccountView For(CloudAccountFacts facts)
     {
         // A null State is treated the same as NotConnected, and no further problems are listed.
-        if (facts.State is null or CloudConnectionState.NotConnected)
+        if (facts.State is null or CloudConnectionState.NotLinked)
             return new CloudAccountView(CloudAccountLead.NotConnected, System.Array.Empty<CloudAccountLead>(), new CloudAccountPill("Not connected", ""));
 
         if (facts.State == CloudConnectionState.SetupIncomplete)
@@ -49,7 +49,7 @@ public sealed record CloudAccountView(
             ? (when - facts.NowUtc).TotalDays
             : double.MaxValue;
 
-        var expiringSoon = facts.Access is CloudDesktopAccessState.Locked or CloudDesktopAccessState.Active
+        var expiringSoon = facts.Access is CloudDesktopAccessState.Expired or CloudDesktopAccessState.ReadOnly
                            || leaseDays <= LeaseWarnDays;
 
         // Only a backlog held up by a network or timeout error counts as offline, and never while
@@ -63,12 +63,12 @@ public sealed record CloudAccountView(
         var facts_ = new List<CloudAccountLead>();
         if (facts.StaffPasswordOwed) facts_.Add(CloudAccountLead.StaffPassword);
         if (facts.NeedsSignIn) facts_.Add(CloudAccountLead.SignIn);
-        if (facts.Onboarding is CloudOnboardingStage.Waiting or CloudOnboardingStage.SetUp or CloudOnboardingStage.NeedsAttention)
-            facts_.Add(CloudAccountLead.OpeningCopy);
+        if (facts.Onboarding is CloudOnboardingStage.Uploading or CloudOnboardingStage.NeedsAttention)
+            facts_.Add(CloudAccountLead.Opening);
         if (facts.Refused > 0) facts_.Add(CloudAccountLead.Refused);
         if (facts.InboundFailureCode is not null) facts_.Add(CloudAccountLead.ReceivingStopped);
         if (offline) facts_.Add(CloudAccountLead.Offline);
-        if (expiringSoon) facts_.Add(CloudAccountLead.AccessRunningOut);
+        if (expiringSoon) facts_.Add(CloudAccountLead.Access);
         if (facts.YearEndDue) facts_.Add(CloudAccountLead.YearEnd);
         // A backlog is shown as sending only when neither sign-in nor offline already accounts for
         // it.
@@ -88,11 +88,11 @@ public sealed record CloudAccountView(
         var pill = lead switch
         {
             CloudAccountLead.SignIn => new CloudAccountPill("Signed out", "bad"),
-            CloudAccountLead.OpeningCopy => facts.Onboarding == CloudOnboardingStage.NeedsAttention
+            CloudAccountLead.Opening => facts.Onboarding == CloudOnboardingStage.NeedsAttention
                 ? new CloudAccountPill("Action needed", "bad")
                 : new CloudAccountPill("Setting up", "warn"),
             CloudAccountLead.Offline => new CloudAccountPill("Offline", "warn"),
-            CloudAccountLead.AccessRunningOut => facts.Access is CloudDesktopAccessState.Locked or CloudDesktopAccessState.Active
+            CloudAccountLead.Access => facts.Access is CloudDesktopAccessState.Expired or CloudDesktopAccessState.ReadOnly
                                               || leaseDays <= LeaseUrgentDays
                 ? new CloudAccountPill("Action needed", "bad")
                 : new CloudAccountPill("Connect soon", "warn"),

@@ -444,7 +444,7 @@ public sealed class CloudActivationService
         {
             CloudApiFailure.Authentication =>
                 "Meltedex Cloud would not hand this PC the firm's books. Sign in again with the owner's mobile number.",
-            CloudApiFailure.Network or CloudApiFailure.TimedOut =>
+            CloudApiFailure.Network or CloudApiFailure.Timeout =>
                 "The connection to Meltedex Cloud dropped while the books were copying. Nothing was kept; " +
                 "check the internet and open Meltedex Billing again.",
             _ => "Meltedex Cloud could not send the firm's books just now. Nothing was kept; try again in a few minutes.",

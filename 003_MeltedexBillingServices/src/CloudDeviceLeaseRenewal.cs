@@ -153,7 +153,7 @@ public sealed class CloudDeviceLeaseRenewal
             // a lease ending in ten days with full access ending in two gives a window of two
             // days.
             if (plan is not null
-                && plan.State is not DesktopEntitlementState.NotLinked
+                && plan.State is not DesktopEntitlementState.None
                 && plan.Entitlement is { } locallyHeld
                 && locallyHeld.FullAccessUntilUtc.UtcDateTime < expiryUtc)
             {

@@ -157,7 +157,7 @@ public sealed class CloudDevicesClient
         _ => failure == CloudApiFailure.Authentication
             ? "Only the owner or an administrator can see and remove this firm's PCs and phones. "
                 + "If that is you, sign in to Meltedex Cloud again."
-            : failure is CloudApiFailure.Offline or CloudApiFailure.Timeout
+            : failure is CloudApiFailure.Network or CloudApiFailure.Timeout
                 ? "Could not reach Meltedex Cloud. Check the internet and try again."
                 : "Meltedex Cloud could not do that just now. Try again in a minute.",
     };

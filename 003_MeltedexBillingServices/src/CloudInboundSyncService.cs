@@ -135,7 +135,7 @@ public sealed class CloudInboundSyncService
                 // A cloud that no longer holds this PC's cursor is genuine
                 // divergence and is recorded.
                 var cursorAhead = pulled.ErrorCode == "cursor_ahead"
-                    || pulled.Failure is CloudApiFailure.NotFound or CloudApiFailure.Rejected;
+                    || pulled.Failure is CloudApiFailure.NotFound or CloudApiFailure.Refused;
                 if (cursorAhead)
                 {
                     // Recorded at the cursor's own sequence with an empty operation id, which

@@ -73,7 +73,7 @@ public sealed class CloudOnboardingService
             return new CloudOnboardingStatus(CloudOnboardingStage.Active, null, 0, 0, 0);
         var window = _cutover.Window();
         if (window is null)
-            return new CloudOnboardingStatus(CloudOnboardingStage.Ready, null, 0, 0, 0);
+            return new CloudOnboardingStatus(CloudOnboardingStage.NotStarted, null, 0, 0, 0);
         // The checkpoint's commands are loaded once and every count below is taken in memory from
         // this list.
         var all = Commands(db, window.SnapshotId).AsNoTracking().ToList();
@@ -90,7 +90,7 @@ public sealed class CloudOnboardingService
         // The stage depends only on the failed or rejected count, while Waiting counts Pending and
         // Sending commands separately.
         return new CloudOnboardingStatus(
-            needsAttention == 0 ? CloudOnboardingStage.ReadyToFinish : CloudOnboardingStage.WaitingForCloud,
+            needsAttention == 0 ? CloudOnboardingStage.Uploading : CloudOnboardingStage.NeedsAttention,
             window.SnapshotId,
             all.Count(x => x.Status is CloudSyncOutboxStatus.Pending or CloudSyncOutboxStatus.Sending),
             all.Count(x => x.Status == CloudSyncOutboxStatus.Applied),

@@ -241,7 +241,7 @@ public sealed class CloudSessionManager
                 }
             }
 
-            CloudApiResult<CloudTokenResponse> refreshed;
+            CloudRefreshResult refreshed;
             try
             {
                 // Marks this session as refreshing for StateOf; the finally clears the mark even

@@ -7,6 +7,6 @@ namespace Meltedex.Billing.Services;
 public static class CloudSignInNeed
 {
     public static bool Required(CloudAccountStatus? account, bool pausedForSignIn) =>
-        account is not (null or { State: CloudConnectionState.NotConfigured or CloudConnectionState.SetupIncomplete })
+        account is not (null or { State: CloudConnectionState.NotLinked or CloudConnectionState.SetupIncomplete })
         && (pausedForSignIn || account.State is CloudConnectionState.SessionExpired);
 }

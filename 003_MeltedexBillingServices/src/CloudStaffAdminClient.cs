@@ -310,7 +310,7 @@ public sealed partial class CloudStaffAdminClient : ICloudStaffAdminClient
         {
             CloudApiFailure.Authentication => "Only the owner or an administrator can manage staff. If that is you, sign in to Meltedex Cloud again.",
             CloudApiFailure.Throttled => "Too many tries just now. Wait a few minutes and try again.",
-            CloudApiFailure.Unreachable or CloudApiFailure.Timeout
+            CloudApiFailure.Network or CloudApiFailure.Timeout
                 => "Could not reach Meltedex Cloud. Check the internet and try again.",
             _ => "Meltedex Cloud could not do that just now. Try again in a minute."
         }

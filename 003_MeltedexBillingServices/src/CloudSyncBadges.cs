@@ -38,7 +38,7 @@ public static class CloudSyncBadges
     /// </summary>
     public static CloudSyncBadge? For(CloudAccountStatus? account, CloudSyncStatus sync, bool signInRequired, Func<DateTime, string>? localTime = null, bool updateChipShown = false)
     {
-        if (account is null || signInRequired || account.State is CloudConnectionState.LocalOnly or CloudConnectionState.SetupIncomplete) return null;
+        if (account is null || signInRequired || account.State is CloudConnectionState.NotLinked or CloudConnectionState.SetupIncomplete) return null;
 
         // The default formatter converts the UTC instant to the machine's local zone and formats
         // it with the current culture, giving text such as "05 Mar, 14:30". Callers may pass their

@@ -121,7 +121,7 @@ namespace Meltedex.Billing.Services
             "subscription_read_only" => "Your Meltedex Cloud plan is read-only, so the year cannot be closed until it is renewed.",
             _ when failure == CloudApiFailure.Authentication =>
                 "Only the owner or an administrator can close the financial year. If that is you, sign in to Meltedex Cloud again.",
-            _ when failure is CloudApiFailure.Unavailable or CloudApiFailure.ServerError =>
+            _ when failure is CloudApiFailure.Network or CloudApiFailure.Server =>
                 "Could not reach Meltedex Cloud. Check the internet and try again.",
             _ => "Meltedex Cloud could not do that just now. Try again in a minute.",
         };

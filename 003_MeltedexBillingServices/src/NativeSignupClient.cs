@@ -101,7 +101,7 @@ namespace Meltedex.Billing.Services
             retired.Dispose();
             _challenge = null;
             _session = null;
-            Step = NativeSignupStep.Phone;
+            Step = NativeSignupStep.MobileNumber;
         }
 
         public System.Threading.Tasks.Task<NativeSignupOutcome> SendCodeAsync(string phone, bool consent)
@@ -118,7 +118,7 @@ namespace Meltedex.Billing.Services
             // Resending to the same number on the Code step keeps the current challenge until a
             // new one arrives; anything else also drops any session and makes running requests
             // stale.
-            if (Step != NativeSignupStep.Code || trimmed != Phone)
+            if (Step != NativeSignupStep.ConfirmSms || trimmed != Phone)
             {
                 // A different number, or a request outside the code step,
                 // starts a fresh challenge.
@@ -140,7 +140,7 @@ namespace Meltedex.Billing.Services
                 Phone = trimmed;
                 // The delay is kept between 0 and 86400 seconds: 90000 becomes 86400 and -5
                 // becomes 0.
-                return Move(NativeSignupStep.Code, System.Math.Clamp(body.RetryAfterSeconds, 0, 86400));
+                return Move(NativeSignupStep.ConfirmSms, System.Math.Clamp(body.RetryAfterSeconds, 0, 86400));
             });
         }
 
@@ -202,7 +202,7 @@ namespace Meltedex.Billing.Services
                 return response.Success && response.Value?.Error == null
                     ? AfterStatus(response)
                     : (response.Value?.Error ?? response.ErrorCode) == "in_progress"
-                        ? Move(NativeSignupStep.SettingUp)
+                        ? Move(NativeSignupStep.SigningUp)
                         : AfterStatus(response);
             });
         }
@@ -271,7 +271,7 @@ namespace Meltedex.Billing.Services
                 {
                     _challenge = null;
                     _session = null;
-                    Step = NativeSignupStep.Phone;
+                    Step = NativeSignupStep.MobileNumber;
                 }
                 return Refusal(error);
             }
@@ -280,10 +280,10 @@ namespace Meltedex.Billing.Services
             // the "unavailable" refusal.
             var step = reply.Value!.State switch
             {
-                "Details" => NativeSignupStep.Details,
+                "Details" => NativeSignupStep.BusinessProfile,
                 "Ready" => NativeSignupStep.Ready,
                 "NeedsSupport" => NativeSignupStep.NeedsSupport,
-                "Recording" or "SettingUp" => NativeSignupStep.SettingUp,
+                "Recording" or "SettingUp" => NativeSignupStep.SigningUp,
                 _ => (NativeSignupStep?)null
             };
             if (step == null) return Refusal("unavailable");

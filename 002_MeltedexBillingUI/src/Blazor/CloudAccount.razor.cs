@@ -213,7 +213,7 @@ public partial class CloudAccount : IDisposable
         _devicesNotYours = false;
         // Only a linked, signed-in PC asks the cloud; otherwise the role stays null and the device
         // list is left as it was.
-        if (_status?.State != CloudConnectionState.Linked || NeedsSignIn) return;
+        if (_status?.State != CloudConnectionState.LinkedSessionReady || NeedsSignIn) return;
         // "Not yours" means the cloud positively said so. An indeterminate answer falls
         // through to the device load, so its error shows and the caller can retry.
         var access = await StaffAdmin.AccessAsync(CancellationToken.None);
@@ -925,7 +925,7 @@ public partial class CloudAccount : IDisposable
 
     /// <summary>True when this PC cannot sync until someone signs in.</summary>
     private bool NeedsSignIn => _sync.PausedForSignIn
-        || _status?.State is CloudConnectionState.SignInExpired or CloudConnectionState.Unavailable;
+        || _status?.State is CloudConnectionState.SessionExpired or CloudConnectionState.Unavailable;
 
     /// <summary>Whether a "Sign in again" action could work for the current state.</summary>
     private bool ShowSignInAgain => NeedsSignIn
@@ -965,7 +965,7 @@ public partial class CloudAccount : IDisposable
         if (first)
         {
             await _root.FocusAsync();
-            if (_status?.State == CloudConnectionState.Linked && !NeedsSignIn)
+            if (_status?.State == CloudConnectionState.LinkedSessionReady && !NeedsSignIn)
             {
                 await RefreshIdentityAsync();
                 // Needed because a change made in OnAfterRenderAsync does not trigger a render by
@@ -1240,7 +1240,7 @@ public partial class CloudAccount : IDisposable
     {
         CloudAccountLead.StaffPassword => new Verdict("bad", "Choose your own password first",
             "This PC signed in with the temporary password the owner gave. Nothing is sent until the step above is done."),
-        CloudAccountLead.Unreachable => new Verdict("warn", "Meltedex Cloud cannot be reached right now",
+        CloudAccountLead.Offline => new Verdict("warn", "Meltedex Cloud cannot be reached right now",
             $"{_sync.Outstanding} saved entries waiting to sync. " +
             (BillingAccess.CanBill ? "You can keep billing." : "Billing is read-only until access is verified."),
             "Check this PC's internet connection, then press Check now."),
@@ -1267,9 +1267,9 @@ public partial class CloudAccount : IDisposable
     {
         CloudAccountLead.SignIn => "sending is paused until this PC signs in.",
         CloudAccountLead.Opening => "the opening cloud copy is not finished - it continues once the item above is sorted.",
-        CloudAccountLead.NotAccepted => $"{_sync.Conflicted + _sync.Failed} entries were not accepted by Meltedex Cloud - see Synchronization below.",
-        CloudAccountLead.InboundStopped => "changes from other PCs and the phone are not arriving.",
-        CloudAccountLead.Unreachable => "Meltedex Cloud could not be reached on the last try.",
+        CloudAccountLead.Refused => $"{_sync.Conflicted + _sync.Failed} entries were not accepted by Meltedex Cloud - see Synchronization below.",
+        CloudAccountLead.ReceivingStopped => "changes from other PCs and the phone are not arriving.",
+        CloudAccountLead.Offline => "Meltedex Cloud could not be reached on the last try.",
         CloudAccountLead.Access => AccessVerdict.Headline + ".",
         CloudAccountLead.YearEnd => "closing the old financial year is due - it comes up here once the item above is sorted.",
         CloudAccountLead.Waiting => $"{_sync.Outstanding} waiting to send - they go by themselves.",
@@ -1382,11 +1382,11 @@ public partial class CloudAccount : IDisposable
     private static string AccessText(CloudDesktopAccess? access) =>
         access?.State switch
         {
-            CloudDesktopAccessState.FullUntil =>
+            CloudDesktopAccessState.Full =>
                 "Full access until " + DayOnly(access.FullAccessUntilUtc),
-            CloudDesktopAccessState.EndedOrPaused =>
+            CloudDesktopAccessState.ReadOnly =>
                 "Read-only - connect and check billing access",
-            CloudDesktopAccessState.OfflineTrialEnded =>
+            CloudDesktopAccessState.Expired =>
                 "Read-only - connect and check billing access",
             _ => "—"
         };

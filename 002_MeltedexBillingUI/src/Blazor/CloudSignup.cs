@@ -1233,7 +1233,7 @@ public class CloudSignup : ComponentBase, IDisposable
             case NativeSignupStep.SigningUp:
                 _ = PollAsync();
                 break;
-            case NativeSignupStep.Reconciling:
+            case NativeSignupStep.Ready:
                 var password = _password;
                 _password = _confirm = "";
                 Host.Completed(Client.Phone, password, _gstAnswer);

@@ -193,7 +193,7 @@ public partial class Login : ComponentBase
             {
                 // The workflow's Step decides whether Enter confirms or sends a code, matching the
                 // SMS form that the markup shows for that step.
-                if (SmsReset.Step == CloudPasswordResetStep.Code)
+                if (SmsReset.Step == CloudPasswordResetStep.ConfirmCode)
                 {
                     await ConfirmSms();
                 }

@@ -1077,8 +1077,8 @@ public class UserManagement : ComponentBase
             _cloudLinked = state != Meltedex.Billing.Services.CloudConnectionState.NotLinked;
             // Only these two states count as signed in. Any other linked state shows the sign-in
             // note instead of fetching.
-            _cloudReady = state is Meltedex.Billing.Services.CloudConnectionState.SignedInFresh
-                or Meltedex.Billing.Services.CloudConnectionState.SignedInNeedsPassword;
+            _cloudReady = state is Meltedex.Billing.Services.CloudConnectionState.LinkedSessionReady
+                or Meltedex.Billing.Services.CloudConnectionState.LinkedNotChecked;
         }
         catch (Exception ex) { UiErrorReporter.Report(ex, "Could not read the cloud account"); }
     }
