@@ -8,14 +8,7 @@ using Meltedex.Billing.Domain.Entities;
 using Microsoft.EntityFrameworkCore;
 using System.Text.Json;
 using ExcelDataReader;
-using BillInventorySecurity;
 using Meltedex.Billing.Core;
-using Meltedex.Billing.Core.Models.Catalog;
-using Meltedex.Billing.Core.Models.Imports;
-using Meltedex.Billing.Contracts.Catalog.Puc;
-using Meltedex.Billing.Contracts.Imports;
-using Meltedex.Billing.Services.Errors;
-using Meltedex.Billing.Services.Platform;
 
 namespace Meltedex.Billing.Services;
 

@@ -1,7 +1,6 @@
 using System.Linq;
 using Meltedex.Billing.Data;
 using Meltedex.Billing.Domain;
-using Meltedex.Billing.Services.Sync;
 
 namespace Meltedex.Billing.Services
 {
