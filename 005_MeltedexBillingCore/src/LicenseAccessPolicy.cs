@@ -3,9 +3,9 @@
  * through OfflineLicense.Inspect, then a trial issue-date check, expiry parsing, clock-rollback
  * detection and finally a calendar-date comparison. Failures before the rollback check give
  * Blocked with no payload, while a rollback gives Blocked but keeps the payload and expiry. A key
- * with no expiry is Full, an unexpired key is Full with its days left, and an expired key drops to
- * ReadOnlyGrace rather than Blocked. LicenseAccessStatus carries the result and derives its start,
- * read-only and reminder flags from the mode.
+ * with no expiry is Active, an unexpired key is Active with its days left, and an expired key drops
+ * to ReadOnlyGrace rather than Blocked. LicenseAccessStatus carries the result and derives its
+ * start, read-only and reminder flags from the mode.
  */
 namespace Meltedex.Billing.Core;
 
@@ -17,7 +17,7 @@ namespace Meltedex.Billing.Core;
 public static class LicenseAccessPolicy
 {
     /// <summary>
-    /// Full-mode statuses with this many days or fewer remaining set ShouldRemind; for example,
+    /// Active-mode statuses with this many days or fewer remaining set ShouldRemind; for example,
     /// DaysRemaining 15 reminds and 16 does not.
     /// </summary>
     public const int ReminderDays = 15;
@@ -142,7 +142,7 @@ public static class LicenseAccessPolicy
         var todayUtc = DateOnly.FromDateTime(nowUtc);
 
         // Example: an expiry ten days after today gives DaysRemaining 10; on the expiry day itself
-        // DaysRemaining is 0 and the mode is still Full.
+        // DaysRemaining is 0 and the mode is still Active.
         if (todayUtc <= expiresOn.Value)
         {
             var daysLeft = expiresOn.Value.DayNumber - todayUtc.DayNumber;

@@ -27,7 +27,7 @@ public static class LicenseRuntime
     /// </summary>
     public static bool IsReadOnly => Current.IsReadOnly;
 
-    /// <summary>True in full mode only — grace and blocked both refuse writes.</summary>
+    /// <summary>True in Active mode only — grace and blocked both refuse writes.</summary>
     public static bool CanWrite => Current.Mode == LicenseAccessMode.Active;
 
     public static event Action<LicenseAccessStatus>? Changed;
