@@ -11,13 +11,15 @@ using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Meltedex.Billing.Contracts;
+using Meltedex.Billing.Contracts.Json;
 using Meltedex.Billing.Core;
 
 namespace Meltedex.Billing.Services;
 
 public sealed class DesktopCloudAttachmentTransport : ICloudAttachmentUploads, ICloudAttachmentDownloads, IDisposable
 {
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+    /// <summary>The options the contracts travel with.</summary>
+    private static readonly JsonSerializerOptions Json = SyncJson.Options;
     private static readonly TimeSpan TransferTimeout = TimeSpan.FromMinutes(5);
 
     private readonly CloudFirmLinkService _links;
