@@ -152,8 +152,8 @@ public sealed partial class DocumentLocator
                     hits.AddRange(PurchaseHits(p, take, quality));
                     break;
 
-                // Every kind other than the two invoice kinds is searched as a purchase order.
-                default:
+                // Purchase orders are the third kind searched; other kinds have no numbered list here.
+                case DocumentKind.PurchaseOrder:
                     var o = Orders(db, filter);
                     o = exact
                         ? o.Where(i => i.OrderNumber == number)

@@ -21,7 +21,7 @@ public sealed class StandaloneOpeningPosting : ICloudOpeningPosting
         Item item,
         DateTime asOfDate,
         IReadOnlyList<(
-            StockTransaction Movement,
+            StockTransaction Transaction,
             ItemBatch? Batch
         )> lines) => Result.Ok();
 

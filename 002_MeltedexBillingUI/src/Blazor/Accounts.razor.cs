@@ -132,16 +132,16 @@ public class Accounts : ComponentBase
     /// the report permission, or the host handed over an initial ledger": a user without the
     /// permission still sees that one ledger's figures.
     /// </summary>
-    private bool ShowMoney => Session.Can("AccountsReports", PermissionAction.Select) || OneAccountOnly;
+    private bool ShowMoney => Session.Can("AccountsReports", PermissionAction.View) || OneAccountOnly;
     /// <summary>
     /// Edit and Add are separate permissions. SaveEdit checks whichever one matches the working
     /// copy's Id.
     /// </summary>
     private bool CanEdit => Session.Can("Ledgers", PermissionAction.Edit);
-    private bool CanCreate => Session.Can("Ledgers", PermissionAction.Add);
+    private bool CanCreate => Session.Can("Ledgers", PermissionAction.Create);
 
     /// <summary>Opened on one ledger and may not browse: nothing to navigate to.</summary>
-    private bool OneAccountOnly => Host?.InitialLedgerId != null && !Session.Can("AccountsReports", PermissionAction.Select);
+    private bool OneAccountOnly => Host?.InitialLedgerId != null && !Session.Can("AccountsReports", PermissionAction.View);
 
     /// <summary>
     /// Used to hide links, buttons and cards that lead to screens the user may not open.
@@ -1544,8 +1544,8 @@ public class Accounts : ComponentBase
         if (Host?.OpenRecordsWired != true || r.VoucherId == 0) return null;
         (string screen, DocumentTarget target)? go = Enum.TryParse<VoucherType>(r.VoucherType, out var t) ? t switch
         {
-            VoucherType.SalesInvoice => ("sales", new DocumentTarget(DocumentKind.Sales, r.VoucherId)),
-            VoucherType.PurchaseInvoice => ("purchases", new DocumentTarget(DocumentKind.Purchase, r.VoucherId)),
+            VoucherType.SalesInvoice => ("sales", new DocumentTarget(DocumentKind.SalesInvoice, r.VoucherId)),
+            VoucherType.PurchaseInvoice => ("purchases", new DocumentTarget(DocumentKind.PurchaseInvoice, r.VoucherId)),
             VoucherType.Receipt => ("vouchers", new DocumentTarget(DocumentKind.Receipt, r.VoucherId, r.Date)),
             VoucherType.Payment => ("vouchers", new DocumentTarget(DocumentKind.Payment, r.VoucherId, r.Date)),
             VoucherType.Journal => ("vouchers", new DocumentTarget(DocumentKind.Journal, r.VoucherId, r.Date)),

@@ -1148,7 +1148,7 @@ public class BulkItemEntry : ComponentBase, IAsyncDisposable
     public async Task SaveAll()
     {
         if (_saving) return;
-        if (!Session.Can("Items", PermissionAction.Add))
+        if (!Session.Can("Items", PermissionAction.Create))
         {
             _message = "You do not have permission to add items. · नया माल जोड़ने की अनुमति नहीं है।";
             _messageOk = false;

@@ -666,7 +666,7 @@ public class BulkPartyEntry : ComponentBase, IAsyncDisposable
     public async Task SaveAll()
     {
         if (_saving) return;
-        if (!Session.Can("Parties", PermissionAction.Add)) { _message = "You cannot add parties. · पार्टी जोड़ने की अनुमति नहीं है।"; _messageOk = false; return; }
+        if (!Session.Can("Parties", PermissionAction.Create)) { _message = "You cannot add parties. · पार्टी जोड़ने की अनुमति नहीं है।"; _messageOk = false; return; }
         ClearErrors();
         // Keeps each row's index in the full sheet, empty rows included, so row numbers in the
         // request and in server errors match what the user sees.

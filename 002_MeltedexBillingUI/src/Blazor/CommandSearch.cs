@@ -2268,7 +2268,7 @@ public class CommandSearch : ComponentBase
     /// </summary>
     private static string NavigationKeyOf(DocumentKind kind) => kind switch
     {
-        DocumentKind.Purchase => "purchases",
+        DocumentKind.PurchaseInvoice => "purchases",
         DocumentKind.PurchaseOrder => "purchaseorderlist",
         _ => "sales",
     };

@@ -1472,10 +1472,10 @@ public class DayBook : ComponentBase, IDisposable
         // for the host request. Money in and out, journals and returns also pass the entry's date.
         return e.Type switch
         {
-            VoucherType.Sales => ("sales", new DocumentTarget(DocumentKind.Sales, e.OpenId)),
-            VoucherType.Purchase => ("purchases", new DocumentTarget(DocumentKind.Purchase, e.OpenId)),
-            VoucherType.Receipt => ("vouchers", new DocumentTarget(DocumentKind.MoneyIn, e.OpenId, e.Date)),
-            VoucherType.Payment => ("vouchers", new DocumentTarget(DocumentKind.MoneyOut, e.OpenId, e.Date)),
+            VoucherType.Sales => ("sales", new DocumentTarget(DocumentKind.SalesInvoice, e.OpenId)),
+            VoucherType.Purchase => ("purchases", new DocumentTarget(DocumentKind.PurchaseInvoice, e.OpenId)),
+            VoucherType.Receipt => ("vouchers", new DocumentTarget(DocumentKind.Receipt, e.OpenId, e.Date)),
+            VoucherType.Payment => ("vouchers", new DocumentTarget(DocumentKind.Payment, e.OpenId, e.Date)),
             VoucherType.Journal => ("vouchers", new DocumentTarget(DocumentKind.Journal, e.OpenId, e.Date)),
             VoucherType.SalesReturn => ("returnlist", new DocumentTarget(DocumentKind.SalesReturn, e.OpenId, e.Date)),
             VoucherType.PurchaseReturn => ("purchasereturnlist", new DocumentTarget(DocumentKind.PurchaseReturn, e.OpenId, e.Date)),

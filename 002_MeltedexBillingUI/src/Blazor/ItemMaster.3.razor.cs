@@ -520,7 +520,7 @@ public partial class ItemMaster : ComponentBase, IDisposable
         {
             // Without permission the pick is ignored: the input stays hidden and the category
             // keeps its current value.
-            if (Session.Can("Items", PermissionAction.AddNew))
+            if (Session.Can("Items", PermissionAction.Create))
             {
                 _addingCategory = true;
                 _newCategory = "";
@@ -550,7 +550,7 @@ public partial class ItemMaster : ComponentBase, IDisposable
     /// </summary>
     private void AddCategory()
     {
-        if (!Session.Can("Items", PermissionAction.AddNew)) return;
+        if (!Session.Can("Items", PermissionAction.Create)) return;
 
         // Trims the name and collapses runs of spaces, so "  general   store " becomes "general
         // store".

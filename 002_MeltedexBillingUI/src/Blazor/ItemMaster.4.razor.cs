@@ -177,7 +177,7 @@ public partial class ItemMaster
     {
         // The permission check comes first; setting _expiryFix is what brings up the correction
         // for that row.
-        if (!Session.Can("BatchExpiry", PermissionAction.Write))
+        if (!Session.Can("BatchExpiry", PermissionAction.Edit))
         {
             _notify = "You cannot correct a batch expiry. Ask the administrator. · एक्सपायरी बदलने की अनुमति नहीं है।";
             return;
@@ -353,7 +353,7 @@ public partial class ItemMaster
     }
 
     // ---------------------------------------------------------------- save
-    private bool CanSave => _editing is not null && Session.Can("Items", _editing.Id == 0 ? PermissionAction.Create : PermissionAction.Write);
+    private bool CanSave => _editing is not null && Session.Can("Items", _editing.Id == 0 ? PermissionAction.Create : PermissionAction.Edit);
 
     // Category shown when none is picked; also used when the typed name is
     // left empty.

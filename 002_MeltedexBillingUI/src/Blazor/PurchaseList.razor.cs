@@ -301,7 +301,7 @@ public partial class PurchaseList : ComponentBase, IDisposable
 
     /// Return is offered only on a posted bill, and only to those allowed to add.
     private bool CanReturnSelected =>
-        Session.Can("PurchaseInvoice", PermissionAction.Add) &&
+        Session.Can("PurchaseInvoice", PermissionAction.Create) &&
         SelectedBill?.Status == InvoiceStatus.Active;
 
     private void ViewRow(int i)
@@ -335,7 +335,7 @@ public partial class PurchaseList : ComponentBase, IDisposable
                 Host.RequestCorrect(b.Id);
                 break;
             case "return":
-                if (!Session.Can("PurchaseInvoice", PermissionAction.Add)) { _statusMsg = "No permission to create a return"; return; }
+                if (!Session.Can("PurchaseInvoice", PermissionAction.Create)) { _statusMsg = "No permission to create a return"; return; }
                 if (b.Status != InvoiceStatus.Active) { _statusMsg = "Only a posted bill can be returned"; return; }
                 Host.RequestPurchaseReturn(b.Id);
                 break;
@@ -371,7 +371,7 @@ public partial class PurchaseList : ComponentBase, IDisposable
     private bool CanPaySelected => _cur >= 0 && _cur < _rows.Count
         && _rows[_cur].Status != InvoiceStatus.Cancelled
         && _outstanding.GetValueOrDefault(_rows[_cur].Id) > 0.005m
-        && Session.Can("Vouchers", PermissionAction.Add);
+        && Session.Can("Vouchers", PermissionAction.Create);
 
     private void OpenPay()
     {

@@ -488,7 +488,7 @@ public class PurchasePlan : ComponentBase
     {
         // Both actions are gated on the same purchase invoice insert permission; only the refusal
         // wording differs by action.
-        if (!Session.Can("PurchaseInvoice", PermissionAction.Insert))
+        if (!Session.Can("PurchaseInvoice", PermissionAction.Create))
         {
             _notify = action == PlanAction.Bill
                 ? "You cannot create purchase bills. Ask the administrator. · खरीद बनाने की अनुमति नहीं है।"

@@ -1146,7 +1146,7 @@ public class UserManagement : ComponentBase
     /// A new user needs the Create right and an existing one needs Update.
     /// </summary>
     private bool CanSave => _editing is not null
-        && Session.Can("Users", _editing.Id == 0 ? PermissionAction.Create : PermissionAction.Update);
+        && Session.Can("Users", _editing.Id == 0 ? PermissionAction.Create : PermissionAction.Edit);
 
     private void NewUser()
     {

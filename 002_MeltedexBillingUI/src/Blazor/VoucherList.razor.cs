@@ -86,7 +86,7 @@ public partial class VoucherList : ComponentBase
     /// Checked when the button renders, in AskCancel and again in RunCancel, so losing permission
     /// while the picker is open still blocks the cancel.
     /// </summary>
-    private bool CanCancel => Session.Can("Vouchers", PermissionAction.Cancel);
+    private bool CanCancel => Session.Can("Vouchers", PermissionAction.Delete);
 
     // Navigation in: if InitialRecordId is set and the voucher is on the page we just
     // loaded, put the selection on it and scroll it into view after rendering.

@@ -180,12 +180,12 @@ public partial class MainForm : Form
         _itemsNavBtn = itemsButton?.Button;   // kept for the shortcut hint + feature visibility
         AddSidebarItem(stock.Body, "bulkitems", "▦", "Bulk Item Entry · एक साथ माल जोड़ें", "Items", () => OpenBulkItemEntry(), PermissionAction.Create, stock);
         AddSidebarItem(stock.Body, "stockledger", "▣", "Stock Ledger · स्टॉक खाता", "Reports", () => OpenReports(ReportKind.StockLedger), PermissionAction.View, stock);
-        AddSidebarItem(stock.Body, "stockadjust", "⚖", "Stock Adjustment · स्टॉक सुधार", "Items", () => OpenStockAdjustment(), PermissionAction.Approve, stock);
-        AddSidebarItem(stock.Body, "stockcount", "▦", "Stock Entry & Count · स्टॉक एंट्री/गिनती", "Items", () => OpenStockCount(), PermissionAction.Approve, stock);
+        AddSidebarItem(stock.Body, "stockadjust", "⚖", "Stock Adjustment · स्टॉक सुधार", "Items", () => OpenStockAdjustment(), PermissionAction.Edit, stock);
+        AddSidebarItem(stock.Body, "stockcount", "▦", "Stock Entry & Count · स्टॉक एंट्री/गिनती", "Items", () => OpenStockCount(), PermissionAction.Edit, stock);
         // Production is offered only when MasterDataService reports that the firm is not a live
         // cloud firm.
         if (!Program.Services.GetRequiredService<MasterDataService>().IsLiveCloudFirm())
-            AddSidebarItem(stock.Body, "production", "⚙", "Production · उत्पादन", "Items", () => OpenProduction(), PermissionAction.Approve, stock);
+            AddSidebarItem(stock.Body, "production", "⚙", "Production · उत्पादन", "Items", () => OpenProduction(), PermissionAction.Edit, stock);
         // Expiry shows for pharmacies, and for any other business once AnyBatchTrackedItems
         // reports at least one batch-tracked item.
         if (_session.CurrentCompany?.BusinessType == BusinessType.Pharmacy || Program.Services.GetRequiredService<MasterDataService>().AnyBatchTrackedItems())
@@ -232,7 +232,7 @@ public partial class MainForm : Form
 
         var toolbox = AddSidebarGroup("toolbox", "🛠", "Tools · टूल्स");
         AddSidebarItem(toolbox.Body, "toolshub", "⚙", "Backup & Tools", "CompanySetup", () => OpenToolsHub(), PermissionAction.View, toolbox);
-        AddSidebarItem(toolbox.Body, "migration", "⇪", "Move from old software", "CompanySetup", () => OpenTallyMigration(), PermissionAction.Approve, toolbox);
+        AddSidebarItem(toolbox.Body, "migration", "⇪", "Move from old software", "CompanySetup", () => OpenTallyMigration(), PermissionAction.Edit, toolbox);
         AddSidebarItem(toolbox.Body, "plans", "₹", "Plans & Pricing", "CompanySetup", () => OpenPlans(), PermissionAction.View, toolbox);
         AddSidebarItem(toolbox.Body, "audit", "▤", "Audit Log · रिकॉर्ड", "Users", () => OpenAuditLog(), PermissionAction.View, toolbox);
 

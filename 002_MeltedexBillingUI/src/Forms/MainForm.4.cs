@@ -286,10 +286,10 @@ public partial class MainForm : Form
         {
             // Each case acts only when both the form type and the document kind match; any other
             // pairing leaves the screen at its default.
-            case SalesListBlazorForm sales when document.Kind == DocumentKind.Sales:
+            case SalesListBlazorForm sales when document.Kind == DocumentKind.SalesInvoice:
                 sales.StartAt(document.Id);
                 break;
-            case PurchaseListBlazorForm purchases when document.Kind == DocumentKind.Purchase:
+            case PurchaseListBlazorForm purchases when document.Kind == DocumentKind.PurchaseInvoice:
                 purchases.StartAt(document.Id);
                 break;
             case PurchaseOrderListBlazorForm orders when document.Kind == DocumentKind.PurchaseOrder:
@@ -310,7 +310,7 @@ public partial class MainForm : Form
                 break;
             // A sales document opened in the sales-return screen starts a return against that
             // bill, and Piece is passed through along with the id.
-            case SalesReturnBlazorForm returns when document.Kind == DocumentKind.Sales:
+            case SalesReturnBlazorForm returns when document.Kind == DocumentKind.SalesInvoice:
                 returns.StartFor(document.Id, document.Piece);
                 break;
         }

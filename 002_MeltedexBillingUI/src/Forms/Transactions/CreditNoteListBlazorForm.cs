@@ -113,7 +113,7 @@ public sealed class CreditNoteListBlazorForm : Form
     /// </summary>
     private void OnCancel(int id) => Ui(() =>
     {
-        if (!_session.Can("SalesInvoice", PermissionAction.Cancel))
+        if (!_session.Can("SalesInvoice", PermissionAction.Delete))
         {
             UiKit.Error("You do not have permission to cancel returns.\nवापसी रद्द करने की अनुमति नहीं है।");
             return;

@@ -109,7 +109,7 @@ public sealed class DebitNoteListBlazorForm : Form
     /// </summary>
     private void OnCancel(int id) => Ui(() =>
     {
-        if (!_session.Can("PurchaseInvoice", PermissionAction.Cancel))
+        if (!_session.Can("PurchaseInvoice", PermissionAction.Delete))
         {
             UiKit.Error("You do not have permission to cancel returns.\nवापसी रद्द करने की अनुमति नहीं है।");
             return;
