@@ -13,12 +13,9 @@ using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
 using Meltedex.Billing.Core;
-using Meltedex.Billing.Core.Interfaces;
-using Meltedex.Billing.Core.Models;
 using Meltedex.Billing.Data;
 using Meltedex.Billing.Domain;
 using Meltedex.Billing.Services;
-using Meltedex.Billing.Services.Pdf;
 
 namespace Meltedex.Billing.Services;
 

@@ -2,8 +2,9 @@
  * Builds read-only reports from the billing database: date-filtered ledger listings and
  * running-balance statements, a trial balance, stock positions, GSTR-1 JSON, a GSTR-2A model,
  * GSTR-3B totals, a composition-scheme turnover and levy summary, and a day book. Each method
- * opens its own short-lived context through DatabaseProvider and queries without change tracking,
- * so the service holds no state between calls and the methods can be called in any order.
+ * opens its own short-lived context from the service's context factory and queries without
+ * change tracking, so the service holds no state between calls and the methods can be called in
+ * any order.
  * Filtering and simple grouping run in the query, while most GST bucketing, netting and rounding
  * happen in memory on the loaded rows. Credit and debit notes are netted against invoices by
  * negating their amounts before summing.
@@ -31,7 +32,7 @@ public partial class ReportService
     /// </summary>
     public async Task<List<LedgerEntryResult>> GetLedgerAsync(int ledgerId, DateTime? from, DateTime? to)
     {
-        using var db = DatabaseProvider.CreateContext();
+        using var db = _factory.CreateDbContext();
         var q = db.LedgerTransactions.AsNoTracking().Where(t => t.LedgerId == ledgerId);
         if (from.HasValue) q = q.Where(t => t.TransactionDate >= from.Value.Date);
         if (to.HasValue) q = q.Where(t => t.TransactionDate <= to.Value.Date);
@@ -47,7 +48,7 @@ public partial class ReportService
     {
         // Filters the same way as GetLedgerAsync but loads only the four fields the statement
         // needs.
-        using var db = DatabaseProvider.CreateContext();
+        using var db = _factory.CreateDbContext();
         var q = db.LedgerTransactions.AsNoTracking().Where(t => t.LedgerId == ledgerId);
         if (from.HasValue) q = q.Where(t => t.TransactionDate >= from.Value.Date);
         if (to.HasValue) q = q.Where(t => t.TransactionDate <= to.Value.Date);
@@ -68,7 +69,7 @@ public partial class ReportService
     /// </summary>
     public async Task<List<TrialBalanceRow>> GetTrialBalanceAsync(DateTime? asOf)
     {
-        using var db = DatabaseProvider.CreateContext();
+        using var db = _factory.CreateDbContext();
         // Group is eager-loaded because its name is copied into each row.
         var ledgers = await db.Ledgers.AsNoTracking().Where(l => l.IsActive).Include(l => l.Group).ToListAsync();
         // The null check inside the predicate lets one query serve both the dated and the undated
@@ -102,7 +103,7 @@ public partial class ReportService
     /// </summary>
     public async Task<List<StockSummaryRow>> GetStockSummaryAsync(DateTime? asOf)
     {
-        using var db = DatabaseProvider.CreateContext();
+        using var db = _factory.CreateDbContext();
         var items = await db.Items.AsNoTracking().Where(i => i.IsActive).Include(i => i.Unit).ToListAsync();
         // Net movement per item is summed in the query as in minus out.
         var movements = await db.StockMovements.AsNoTracking().Where(m => !asOf.HasValue || m.MovementDate <= asOf.Value.Date).GroupBy(m => m.ItemId).ToDictionaryAsync(g => g.Key, g => g.Sum(m => m.QuantityIn - m.QuantityOut));
@@ -117,7 +118,7 @@ public partial class ReportService
     {
         // The month runs from the 1st to its last day. For February 2024, AddMonths and
         // AddDays(-1) give the 29th. Both ends are inclusive.
-        using var db = DatabaseProvider.CreateContext();
+        using var db = _factory.CreateDbContext();
         var start = new DateTime(year, month, 1);
         var end = start.AddMonths(1).AddDays(-1);
         // Party is loaded for the GSTIN test and Item for its HSN. Invoices and notes are loaded
@@ -215,7 +216,7 @@ public partial class ReportService
     {
         // Composition turnover and levy per category for an inclusive date range. Each credit note
         // is attributed to the category of the invoice it was raised against.
-        using var db = DatabaseProvider.CreateContext();
+        using var db = _factory.CreateDbContext();
         // Items are needed for the collected CGST and SGST totals.
         var invoices = await db.SalesInvoices.AsNoTracking().Where(x => x.InvoiceDate >= from && x.InvoiceDate <= to).Include(x => x.Items).ToListAsync();
         // Notes are filtered in memory to those linked to a sales invoice. Notes without a link
@@ -267,7 +268,7 @@ public partial class ReportService
     public async Task<List<GstSummaryRow>> GetHsnSummaryAsync()
     {
         // Has no date filter: every sales invoice and credit note in the database is included.
-        using var db = DatabaseProvider.CreateContext();
+        using var db = _factory.CreateDbContext();
         var invoices = await db.SalesInvoices.AsNoTracking().Include(i => i.Items).ThenInclude(l => l.Item).ToListAsync();
         var notes = await db.CreditNotes.AsNoTracking().Include(n => n.Items).ThenInclude(l => l.Item).ToListAsync();
         // Credit-note amounts are negated so that they net against invoice lines of the same HSN.
@@ -284,7 +285,7 @@ public partial class ReportService
     public async Task<Gstr2aMonth> GetGstr2aAsync(int year, int month, string financialYear)
     {
         // Built from the purchase register and debit notes of the month rather than from sales.
-        using var db = DatabaseProvider.CreateContext();
+        using var db = _factory.CreateDbContext();
         var start = new DateTime(year, month, 1);
         var end = start.AddMonths(1).AddDays(-1);
         var invoices = await db.PurchaseInvoices.AsNoTracking().Where(i => i.InvoiceDate >= start && i.InvoiceDate <= end)
@@ -359,7 +360,7 @@ public partial class ReportService
     public async Task<List<DayBookRow>> GetDayBookAsync(DateTime date)
     {
         // One summary row per voucher posted on the given day.
-        using var db = DatabaseProvider.CreateContext();
+        using var db = _factory.CreateDbContext();
         var d = date.Date;
         // Matches the stored TransactionDate exactly against the date part of the argument.
         var txns = await db.LedgerTransactions.AsNoTracking().Where(t => t.TransactionDate == d).ToListAsync();
@@ -417,7 +418,7 @@ public partial class ReportService
     {
         // The month's bounds are computed the same way as in GetGstr1Async, inclusive of the last
         // day.
-        using var db = DatabaseProvider.CreateContext();
+        using var db = _factory.CreateDbContext();
         var start = new DateTime(year, month, 1);
         var end = start.AddMonths(1).AddDays(-1);
 

@@ -61,13 +61,13 @@ public sealed class AskMeltedexStockWorkflow
     {
         // Blank questions, questions containing Devanagari text and questions with no item subject
         // return NotApplicable before the rights check. Only requests this workflow would handle
-        // can therefore report NotPermitted.
+        // can therefore report PermissionDenied.
         if (string.IsNullOrWhiteSpace(question) || AskMeltedexRouter.ContainsDevanagari(question))
             return new(StockGuideMatchStatus.NotApplicable);
         if (StockGuideItemMatcher.Subject(question).Length == 0)
             return new(StockGuideMatchStatus.NotApplicable);
         if (!_session.Can("Items", PermissionAction.Edit))
-            return new(StockGuideMatchStatus.NotPermitted, StockGuideItemMatcher.Subject(question));
+            return new(StockGuideMatchStatus.PermissionDenied, StockGuideItemMatcher.Subject(question));
 
         // Batch expiry is required only when the current company's business type is Export. A null
         // company gives false.
@@ -125,7 +125,7 @@ public static class StockGuidePlanner
         string? confirmedBatchKey,
         bool requireBatchExpiry)
     {
-        var mode = item.CanEnterOpeningStock ? StockEntryMode.OpeningStock : StockEntryMode.StockAdjustment;
+        var mode = item.CanEnterOpeningStock ? StockEntryMode.OpeningStock : StockEntryMode.PhysicalStockCount;
         // Untracked items and opening-stock entries need no existing batch. Only a stock
         // adjustment on a batch-tracked item goes on to batch matching.
         if (!item.TrackBatches || mode == StockEntryMode.OpeningStock)
@@ -178,7 +178,7 @@ public static class StockGuidePlanner
         bool requireBatchExpiry = false)
     {
         // Uses the same rule as ForItem, so the plan's mode matches the branch that was taken.
-        var mode = item.CanEnterOpeningStock ? StockEntryMode.OpeningStock : StockEntryMode.StockAdjustment;
+        var mode = item.CanEnterOpeningStock ? StockEntryMode.OpeningStock : StockEntryMode.PhysicalStockCount;
         // The expiry flag is set only for opening stock on a tracked item, the one case in which
         // new batch details are entered.
         return new(

@@ -1349,8 +1349,8 @@ public class Accounts : ComponentBase
             foldZero: false, foldAll: true, _ => null);
         // The books' own ledgers — capital, profit kept, tax, assets, we-owe, and the system
         // income/expense ledgers.
-        Settled("other", "Accounts_GroupOther", l => l.Kind is AccountKind.Equity or AccountKind.RetainedEarnings or AccountKind.Tax
-                                                                          or AccountKind.Asset or AccountKind.Liability
+        Settled("other", "Accounts_GroupOther", l => l.Kind is AccountKind.Capital or AccountKind.ProfitKept or AccountKind.Tax
+                                                                          or AccountKind.OtherAsset or AccountKind.OtherLiability
                                                    || (l.IsSystem && l.Kind is AccountKind.Income or AccountKind.Expense),
             foldZero: false, foldAll: true, _ => null);
         // A ledger whose kind matches none of these predicates appears in no group, and so cannot
@@ -1573,10 +1573,10 @@ public class Accounts : ComponentBase
         AccountKind.Income => "Income",
         AccountKind.Sales => "Sales",
         AccountKind.Purchases => "Purchases",
-        AccountKind.Equity => "Owner's capital",
-        AccountKind.RetainedEarnings => "Profit kept",
+        AccountKind.Capital => "Owner's capital",
+        AccountKind.ProfitKept => "Profit kept",
         AccountKind.Tax => "GST / tax",
-        AccountKind.Liability => "We owe",
+        AccountKind.OtherLiability => "We owe",
         _ => "Asset",
     };
 
@@ -1697,10 +1697,10 @@ public class Accounts : ComponentBase
     {
         AccountKind.Cash => ("In hand", "Below zero"),
         AccountKind.Bank => ("In the bank", "Overdrawn"),
-        AccountKind.Equity => ("Put in", "Taken out"),
-        AccountKind.RetainedEarnings => ("Profit", "Loss"),
-        AccountKind.Liability => ("We owe", "Owed to us"),
-        AccountKind.Asset => ("Owed to us / value", "We owe"),
+        AccountKind.Capital => ("Put in", "Taken out"),
+        AccountKind.ProfitKept => ("Profit", "Loss"),
+        AccountKind.OtherLiability => ("We owe", "Owed to us"),
+        AccountKind.OtherAsset => ("Owed to us / value", "We owe"),
         AccountKind.Tax => ("Collected", "Paid"),
         AccountKind.Expense or AccountKind.Purchases => ("Spent", "Reversed"),
         _ => ("Earned", "Reversed"),

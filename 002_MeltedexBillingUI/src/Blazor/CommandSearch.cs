@@ -893,7 +893,7 @@ public class CommandSearch : ComponentBase
             builder.CloseElement();
             builder.CloseElement();
         }
-        else if (guide.Status == StockGuideMatchStatus.NeedsItemSelection)
+        else if (guide.Status == StockGuideMatchStatus.ConfirmItem)
         {
             builder.OpenElement(244, "div");
             builder.AddAttribute(245, "class", "askanswerhead");
@@ -929,7 +929,7 @@ public class CommandSearch : ComponentBase
             }
             builder.CloseElement();
         }
-        else if (guide.Status == StockGuideMatchStatus.NeedsBatchSelection)
+        else if (guide.Status == StockGuideMatchStatus.ConfirmBatch)
         {
             builder.OpenElement(265, "div");
             builder.AddAttribute(266, "class", "askanswerhead");
@@ -1790,7 +1790,7 @@ public class CommandSearch : ComponentBase
             if (knowledge?.ActionId == "stock.update")
             {
                 var stockGuide = StockWorkflow.Plan(_naturalQuestion);
-                if (stockGuide.Status != StockGuideMatchStatus.NotStockUpdate)
+                if (stockGuide.Status != StockGuideMatchStatus.NotApplicable)
                 {
                     _routeSource = RouteSource.Rules;
                     _understood = AskMeltedexCapability.Guidance;
@@ -1852,7 +1852,7 @@ public class CommandSearch : ComponentBase
         // batch. A single hit, an answer or an error sends focus back to the box.
         var buttons = _ask is { Kind: "clarify", Choices.Count: > 0 }
             || _ask?.Cards?.Any(c => c.Status == AskStepStatus.NeedsSelection) == true
-            || _lookup?.Hits.Count > 1 || _stockGuide?.Status is StockGuideMatchStatus.NeedsItemSelection or StockGuideMatchStatus.NeedsBatchSelection;
+            || _lookup?.Hits.Count > 1 || _stockGuide?.Status is StockGuideMatchStatus.ConfirmItem or StockGuideMatchStatus.ConfirmBatch;
         if (buttons) _focusOptions = true;
         else _focusInput = true;
     }

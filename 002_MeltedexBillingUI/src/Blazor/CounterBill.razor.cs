@@ -2341,7 +2341,7 @@ public class CounterBill : ComponentBase, IAsyncDisposable
         var result = src.Select(l =>
         {
             var input = PackUnitService.ToInput(l.Item, l.Qty, l.Rate, 0, l.LooseMode);
-            input.PriceSource = l.Typed && l.Rate > 0 ? SaleRateSource.ManualOverride : SaleRateSource.Auto;
+            input.PriceSource = l.Typed && l.Rate > 0 ? SaleRateSource.Manual : SaleRateSource.AutomaticSuggestion;
             input.ClientLineId = _lines.IndexOf(l);
             if (IsSerialItem(l.Item)) input.Serials = l.Serials.Select(n => new SerialPieceInput(n)).ToList();
             return input;
@@ -2350,7 +2350,7 @@ public class CounterBill : ComponentBase, IAsyncDisposable
         if (IsPharma && _opdFee > 0.005m)
         {
             _opdItemId ??= Data.OpdFeeItemId();
-            result.Add(new InvoiceLineInput { ItemId = _opdItemId.Value, Quantity = 1m, Rate = _opdFee, PriceSource = SaleRateSource.ManualOverride });
+            result.Add(new InvoiceLineInput { ItemId = _opdItemId.Value, Quantity = 1m, Rate = _opdFee, PriceSource = SaleRateSource.Manual });
         }
         return result;
     }

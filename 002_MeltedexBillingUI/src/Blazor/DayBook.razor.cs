@@ -61,8 +61,8 @@ public class DayBook : ComponentBase, IDisposable
         (DayBookFilter.MoneyOut, "Money Out payments"),
         (DayBookFilter.Expenses, "Expenses"),
         (DayBookFilter.Returns, "Returns"),
-        (DayBookFilter.Journal, "Journals"),
-        (DayBookFilter.StockUpdates, "Stock-only entries")
+        (DayBookFilter.Journals, "Journals"),
+        (DayBookFilter.StockOnly, "Stock-only entries")
     ];
 
     /// <summary>

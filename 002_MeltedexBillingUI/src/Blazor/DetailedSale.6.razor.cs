@@ -40,7 +40,7 @@ public partial class DetailedSale
             // A rate the cashier typed or kept is a manual price; an untouched
             // or blank rate is filled from the item rate.
             inputLine.PriceSource = !l.KeepRate && (!l.Typed || l.Rate <= 0)
-                ? SaleRateSource.ItemDefault : SaleRateSource.Manual;
+                ? SaleRateSource.AutomaticSuggestion : SaleRateSource.Manual;
             // The id is the row's index in the full _lines list, not in src, so rows that Save
             // left out still count; if row 0 has no quantity, the first line sent carries id 1.
             inputLine.ClientLineId = _lines.IndexOf(l);

@@ -397,7 +397,7 @@ public partial class StockSummary : ComponentBase, IDisposable
             StockTurnover.Fast => ("Fast · तेज़", "b-ok"),
             StockTurnover.Medium => ("Medium · ठीक", "b-due"),
             StockTurnover.Slow => ("Slow · धीमा", "b-ed"),
-            StockTurnover.Dead => ("Zero · नहीं बिका", "b-zero"),
+            StockTurnover.Zero => ("Zero · नहीं बिका", "b-zero"),
             _ => ("—", "b-ok"),
         };
 

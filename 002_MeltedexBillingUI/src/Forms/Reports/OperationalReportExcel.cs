@@ -70,7 +70,7 @@ internal static class OperationalReportExcel
             ("Showing", filter switch
             {
                 DayBookFilter.Sales => "Sales", DayBookFilter.Purchases => "Purchases",
-                DayBookFilter.Receipts => "Money In receipts", DayBookFilter.Payments => "Money Out payments",
+                DayBookFilter.MoneyIn => "Money In receipts", DayBookFilter.MoneyOut => "Money Out payments",
                 DayBookFilter.Expenses => "Expenses", DayBookFilter.Returns => "Returns",
                 DayBookFilter.Journals => "Journals", DayBookFilter.StockOnly => "Stock-only entries",
                 _ => null

@@ -193,7 +193,7 @@ internal static class ReportCatalog
 
         new ReportEntry("daybook", "daybook", "money", "Reports_HintDayBook", ReportTime.Period,
             (from, to) => $"Day Book - {from:dd-MMM-yyyy} to {to:dd-MMM-yyyy}.xlsx",
-            (r, from, to) => OperationalReportExcel.WriteDayBook(r, Service<ReportService>(), from, to, DayBookFilter.Everything)),
+            (r, from, to) => OperationalReportExcel.WriteDayBook(r, Service<ReportService>(), from, to, DayBookFilter.All)),
 
         // One account over a date range - the statement a cash or bank account is asked for,
         // with the opening and running balance.

@@ -55,7 +55,7 @@ internal static class ReportSheets
         // passes null.
         string? showing = scope switch
         {
-            SalesListScope.OnCredit => "Credit bills",
+            SalesListScope.Credit => "Credit bills",
             SalesListScope.Returned => "Returned bills",
             SalesListScope.Cancelled => "Cancelled bills",
             _ => null

@@ -56,7 +56,7 @@ public sealed class StockCountBlazorForm : Form, IDirtyAware
 
     public void StartOpeningStock() => _bridge.StartStockEntry(StockEntryMode.OpeningStock);
 
-    public void StartPhysicalCount() => _bridge.StartStockEntry(StockEntryMode.PhysicalCount);
+    public void StartPhysicalCount() => _bridge.StartStockEntry(StockEntryMode.PhysicalStockCount);
 
     public void StartGuided(StockUpdateGuidePlan plan) => _bridge.StartStockGuide(plan);
 }
