@@ -43,7 +43,7 @@ internal static class CloudOpeningBalanceReplay
         // cloudUpload decides which record proves the firm: an Active cutover or a Linked firm
         // link, each with its own refusal reason.
         if (!ours) return CloudSettlementReplayOutcome.Refuse(
-            cloudUpload ? CloudPostingRefusal.ConvergenceWindowEnded : CloudPostingRefusal.CloudFirmNotLinked,
+            cloudUpload ? CloudPostingRefusal.CutoverNotActive : CloudPostingRefusal.FirmNotLinked,
             "These books are not active for the command's cloud firm.");
         // The ledger is found by SyncId; if it is absent, the refusal is MasterUnknown.
         var ledger = db.Ledgers.FirstOrDefault(x => x.SyncId == command.LedgerSyncId);

@@ -49,7 +49,7 @@ public static class CloudOpeningDocumentReplay
         {
             return CloudSettlementReplayOutcome.Refuse(
                 cloudUpload
-                    ? CloudPostingRefusal.NoSwitchedCutover
+                    ? CloudPostingRefusal.CutoverNotActive
                     : CloudPostingRefusal.FirmNotLinked,
                 "These books are not active for the opening document's cloud firm.");
         }

@@ -31,7 +31,7 @@ public partial class CreditNoteService
         if (db.CreditNotes.Any(x => x.CloudDocumentSyncId == command.NoteSyncId)) return CloudSalesReturnReplayOutcome.Refuse(CloudPostingRefusal.DocumentIdentityAlreadyUsed, "That Sales Return identity already belongs to another operation.");
         // The state values 2 and 1 are compared as raw integers, and the refusal code used depends
         // on the mode.
-        if (cloudUpload ? !db.CloudCutovers.AsNoTracking().Any(x => (int)x.State == 2 && x.CloudFirmId == command.CloudFirmId) : !db.CloudFirmLinks.AsNoTracking().Any(x => (int)x.LinkState == 1 && x.CloudFirmId == command.CloudFirmId)) return CloudSalesReturnReplayOutcome.Refuse(cloudUpload ? CloudPostingRefusal.FirmNotLinked : CloudPostingRefusal.NotCutOver, "These books are not active for the return's cloud firm.");
+        if (cloudUpload ? !db.CloudCutovers.AsNoTracking().Any(x => (int)x.State == 2 && x.CloudFirmId == command.CloudFirmId) : !db.CloudFirmLinks.AsNoTracking().Any(x => (int)x.LinkState == 1 && x.CloudFirmId == command.CloudFirmId)) return CloudSalesReturnReplayOutcome.Refuse(cloudUpload ? CloudPostingRefusal.CutoverNotActive : CloudPostingRefusal.FirmNotLinked, "These books are not active for the return's cloud firm.");
         var year = db.FinancialYears.FirstOrDefault(x => x.SyncId == command.FinancialYearSyncId); if (year is null) return CloudSalesReturnReplayOutcome.Refuse(CloudPostingRefusal.MasterUnknown, "The financial year has not arrived yet.");
         // NoteDate becomes midnight and is compared with the year's bounds inclusively, so a
         // return dated on EndDate is accepted.

@@ -52,13 +52,13 @@ public partial class CreditNoteService(IDbContextFactory<BillingDbContext> facto
         if (command.NoteSyncId == Guid.Empty || command.CloudFirmId == Guid.Empty
             || command.DeviceId == Guid.Empty || command.Reason?.Length > 200)
             return CloudSalesReturnReplayOutcome.Refuse(CloudPostingRefusal.Malformed, "The Sales Return cancellation is malformed.");
-        // The refusal code follows the same flag: NotCurrent for uploaded commands and WrongTenant
-        // for replicated ones.
+        // The refusal code follows the same flag: CutoverNotActive for uploaded commands and
+        // FirmNotLinked for replicated ones.
         if (cloudUpload
             ? !db.CloudCutovers.AsNoTracking().Any(x => x.State == CloudCutoverState.Active && x.CloudFirmId == command.CloudFirmId)
             : !db.CloudFirmLinks.AsNoTracking().Any(x => x.LinkState == CloudFirmLinkState.Archived && x.CloudFirmId == command.CloudFirmId))
         {
-            return CloudSalesReturnReplayOutcome.Refuse(cloudUpload ? CloudPostingRefusal.NotCurrent : CloudPostingRefusal.WrongTenant,
+            return CloudSalesReturnReplayOutcome.Refuse(cloudUpload ? CloudPostingRefusal.CutoverNotActive : CloudPostingRefusal.FirmNotLinked,
                 "These books are not active for that cloud firm.");
         }
         // Items are loaded eagerly because the reversal walks them, and the note is matched by its

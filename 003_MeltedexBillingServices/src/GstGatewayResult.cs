@@ -27,9 +27,9 @@ public sealed class UnconfiguredGstComplianceGateway : IGstComplianceGateway
     private static readonly IReadOnlySet<GstPortalOperation> None = new HashSet<GstPortalOperation>();
 
     public GstGatewayStatus GetStatus() => new(
-        Configured: false, ProviderName: "Not configured", Environment: GstPortalEnvironment.Sandbox,
+        IsConfigured: false, ProviderName: "Not configured", Environment: GstPortalEnvironment.Sandbox,
         SupportedOperations: None,
-        Error: "Choose and onboard a GSP or eligible direct GSTN API connection before enabling e-invoice or e-way bill submission.");
+        Message: "Choose and onboard a GSP or eligible direct GSTN API connection before enabling e-invoice or e-way bill submission.");
 
     /// <summary>
     /// The request and token are ignored. The returned task is already completed, so a caller

@@ -18,13 +18,13 @@ public interface IGstPortalGateway
     GstGatewayStatus GetStatus();
 
     Task<GstGatewayResult> SubmitInvoiceAsync(
-        Invoice invoice,
-        GstEconomicEnvironment economicEnvironment,
+        SalesInvoice invoice,
+        GstPortalEnvironment economicEnvironment,
         CancellationToken cancellationToken = default);
 
     Task<GstGatewayResult> SubmitEwayBillAsync(
-        Invoice invoice,
-        GstEconomicEnvironment economicEnvironment,
+        SalesInvoice invoice,
+        GstPortalEnvironment economicEnvironment,
         CancellationToken cancellationToken = default);
 }
 

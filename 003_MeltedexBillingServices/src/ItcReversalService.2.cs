@@ -541,7 +541,7 @@ public class ItcReversalService
                     && x.LinkState == CloudFirmLinkState.Active))
         {
             return CloudSettlementReplayOutcome.Refuse(
-                cloudUpload ? CloudPostingRefusal.BooksNotEstablished : CloudPostingRefusal.BooksUnlinked,
+                cloudUpload ? CloudPostingRefusal.CutoverNotActive : CloudPostingRefusal.FirmNotLinked,
                 "These books are not active for the GST confirmation's firm.");
         }
         var audit = new List<(int Id, string Voucher, decimal Tax)>();
@@ -899,7 +899,7 @@ public class ItcReversalService
             : !db.CloudFirmLinks.AsNoTracking().Any(x => x.CloudFirmId == command.CloudFirmId && x.LinkState == CloudFirmLinkState.Active))
         {
             return CloudSettlementReplayOutcome.Refuse(
-                cloudUpload ? CloudPostingRefusal.BooksNotEstablished : CloudPostingRefusal.BooksUnlinked,
+                cloudUpload ? CloudPostingRefusal.CutoverNotActive : CloudPostingRefusal.FirmNotLinked,
                 "These books are not active for the GST rejection's firm.");
         }
         var movement = db.StockTransactions.AsNoTracking().SingleOrDefault(x => x.CloudDocumentSyncId == command.AdjustmentSyncId);
@@ -1106,7 +1106,7 @@ public class ItcReversalService
                     && x.LinkState == CloudFirmLinkState.Active))
         {
             return CloudSettlementReplayOutcome.Refuse(
-                cloudUpload ? CloudPostingRefusal.BooksNotEstablished : CloudPostingRefusal.BooksUnlinked,
+                cloudUpload ? CloudPostingRefusal.CutoverNotActive : CloudPostingRefusal.FirmNotLinked,
                 "These books are not active for the GST correction's firm.");
         }
         // The date is taken at midnight, so the financial-year and period tests work on whole

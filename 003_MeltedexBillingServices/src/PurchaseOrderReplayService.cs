@@ -78,7 +78,7 @@ public sealed class PurchaseOrderReplayService
         if (!active)
         {
             return Refuse(
-                cloudUpload ? CloudPostingRefusal.BooksNotCutOver : CloudPostingRefusal.LinkInactive,
+                cloudUpload ? CloudPostingRefusal.CutoverNotActive : CloudPostingRefusal.FirmNotLinked,
                 "These books are not active for this cloud firm.");
         }
 

@@ -61,7 +61,7 @@ public sealed class SalesOrderReplayService
                 x.LinkState == CloudFirmLinkState.Linked && x.CloudFirmId == command.CloudFirmId);
         if (!linked)
             return Refuse(
-                cloudUpload ? CloudPostingRefusal.BooksNotCutOver : CloudPostingRefusal.BooksNotLinked,
+                cloudUpload ? CloudPostingRefusal.CutoverNotActive : CloudPostingRefusal.FirmNotLinked,
                 "These books are not active for this cloud firm.");
 
         var year = db.FinancialYears.FirstOrDefault(x => x.SyncId == command.FinancialYearSyncId);

@@ -96,8 +96,8 @@ public partial class StockService
         {
             return CloudSettlementReplayOutcome.Refuse(
                 cloudUpload
-                    ? CloudPostingRefusal.WrongCloudOwner
-                    : CloudPostingRefusal.WrongPeerOwner,
+                    ? CloudPostingRefusal.CutoverNotActive
+                    : CloudPostingRefusal.FirmNotLinked,
                 "These books are not active for the command's cloud firm.");
         }
 
@@ -248,8 +248,8 @@ public partial class StockService
         {
             return CloudSettlementReplayOutcome.Refuse(
                 cloudUpload
-                    ? CloudPostingRefusal.WrongCloudOwner
-                    : CloudPostingRefusal.WrongPeerOwner,
+                    ? CloudPostingRefusal.CutoverNotActive
+                    : CloudPostingRefusal.FirmNotLinked,
                 "These books are not active for the command's cloud firm.");
         }
 

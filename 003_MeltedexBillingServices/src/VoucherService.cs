@@ -105,8 +105,8 @@ public class VoucherService
         if (!firmIsActive)
             return CloudSettlementReplayOutcome.Refuse(
                 cloudUpload
-                    ? CloudPostingRefusal.FirmOrCutoverMismatch
-                    : CloudPostingRefusal.LinkNotProven,
+                    ? CloudPostingRefusal.CutoverNotActive
+                    : CloudPostingRefusal.FirmNotLinked,
                 "These books are not active for the command's cloud firm.");
 
         // Receipt and payment branches run the same steps against their own table; only the entity
@@ -227,8 +227,8 @@ public class VoucherService
         if (!firmIsActive)
             return CloudSettlementReplayOutcome.Refuse(
                 cloudUpload
-                    ? CloudPostingRefusal.FirmOrCutoverMismatch
-                    : CloudPostingRefusal.LinkNotProven,
+                    ? CloudPostingRefusal.CutoverNotActive
+                    : CloudPostingRefusal.FirmNotLinked,
                 "These books are not active for the command's cloud firm.");
         var year = db.FinancialYears.FirstOrDefault(x => x.SyncId == command.FinancialYearSyncId);
         if (year is null)
@@ -396,8 +396,8 @@ public class VoucherService
         if (!firmIsActive)
             return CloudSettlementReplayOutcome.Refuse(
                 cloudUpload
-                    ? CloudPostingRefusal.FirmOrCutoverMismatch
-                    : CloudPostingRefusal.LinkNotProven,
+                    ? CloudPostingRefusal.CutoverNotActive
+                    : CloudPostingRefusal.FirmNotLinked,
                 "These books are not active for the command's cloud firm.");
         var voucher = db.JournalVouchers.FirstOrDefault(
             x => x.CloudDocumentSyncId == command.VoucherSyncId);
@@ -469,8 +469,8 @@ public class VoucherService
         if (!firmIsActive)
             return CloudSettlementReplayOutcome.Refuse(
                 cloudUpload
-                    ? CloudPostingRefusal.FirmOrCutoverMismatch
-                    : CloudPostingRefusal.LinkNotProven,
+                    ? CloudPostingRefusal.CutoverNotActive
+                    : CloudPostingRefusal.FirmNotLinked,
                 "These books are not active for the command's cloud firm.");
         var year = db.FinancialYears.FirstOrDefault(x => x.SyncId == command.FinancialYearSyncId);
         if (year is null)
