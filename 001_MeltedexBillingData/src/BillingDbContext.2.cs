@@ -753,13 +753,13 @@ public partial class BillingDbContext : DbContext
         // Sentinel is -1 rather than the enum's zero value, so a zero status is still
         // written explicitly and only a value left at -1 takes the database default.
         b.Entity<ReceiptVoucher>().Property(x => x.Status)
-            .HasDefaultValue(InvoiceStatus.Finalized)
+            .HasDefaultValue(InvoiceStatus.Active)
             .HasSentinel((InvoiceStatus)(-1));
         b.Entity<PaymentVoucher>().Property(x => x.Status)
-            .HasDefaultValue(InvoiceStatus.Finalized)
+            .HasDefaultValue(InvoiceStatus.Active)
             .HasSentinel((InvoiceStatus)(-1));
         b.Entity<JournalVoucher>().Property(x => x.Status)
-            .HasDefaultValue(InvoiceStatus.Finalized)
+            .HasDefaultValue(InvoiceStatus.Active)
             .HasSentinel((InvoiceStatus)(-1));
 
         // Audit rows need an action and an entity name. The index on At supports reading the log

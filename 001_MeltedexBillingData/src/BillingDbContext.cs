@@ -356,7 +356,7 @@ public partial class BillingDbContext : DbContext
                  || entry.State == EntityState.Modified
                  || entry.State == EntityState.Deleted)
                 && entry.Entity is not CloudDeviceRegistration
-                && entry.Entity is not OfflineDocumentSeries
+                && entry.Entity is not Domain.OfflineDocumentSeries
                 && entry.Entity is not CloudFirmLink);
 
         if (!anySalesEntry) return;
