@@ -1,9 +1,9 @@
 /*
  * The kinds and states that every part names for a document: the voucher type a posting, stock
  * movement or number series belongs to, a bill's and an order's state, how it was paid, which
- * side a party stands on and which side an opening balance sits on. They live here, beside the
- * shared helpers, because those helpers and the wire layer label and check them too. The numbers
- * are stored in the books, so a member keeps its number once it is there.
+ * side a party stands on, which side an opening balance sits on, and why goods left on a challan.
+ * They live here, beside the shared helpers, because those helpers and the wire layer label and
+ * check them too. The numbers are stored in the books, so a member keeps its number once there.
  */
 namespace Meltedex.Billing.Core;
 
@@ -93,4 +93,12 @@ public enum BalanceType
 {
     Debit = 0,
     Credit = 1
+}
+
+/// <summary>Why goods left on a delivery challan.</summary>
+public enum DeliveryChallanReason
+{
+    JobWork = 0,
+    OnApproval = 1,
+    Other = 2
 }

@@ -1,7 +1,8 @@
 /*
- * The GST postures the books record and compare: a firm's scheme, whether a supply stays within
- * the state, whether a sale price already holds the tax, the state of an input-credit reversal,
- * and the outcome of matching a GSTR-2B statement against the purchase bills. Unregistered is 2;
+ * The GST postures the books record and compare: a firm's scheme and composition category, whether
+ * a supply stays within the state, whether a sale price already holds the tax, an input-credit
+ * reversal's state and how much credit was availed, and the outcome of matching a GSTR-2B
+ * statement against the purchase bills and how a difference was resolved. Unregistered is 2;
  * the migrations that blank the firm's GSTIN on such documents test for that number.
  */
 namespace Meltedex.Billing.Core;
@@ -69,4 +70,33 @@ public enum Gstr2bDifference
     TaxAmount = 16,
     TaxRateOrHead = 32,
     ItcAvailability = 64
+}
+
+/// <summary>
+/// The composition category on the firm's registration; None for a firm not under composition
+/// (the value existing firms took when the column came in).
+/// </summary>
+public enum CompositionCategory
+{
+    None = 0,
+    Trader = 1,
+    Manufacturer = 2,
+    RestaurantCaterer = 3,
+    ServiceProvider = 4
+}
+
+/// <summary>How much of the input credit on the goods was availed.</summary>
+public enum ItcAvailedStatus
+{
+    FullyAvailed = 0,
+    PartiallyAvailed = 1
+}
+
+/// <summary>How the user resolved a GSTR-2B difference.</summary>
+public enum Gstr2bResolution
+{
+    None = 0,
+    AskSupplierToAmend = 1,
+    AcceptedInGstr3b = 2,
+    ProvisionalBlock = 3
 }

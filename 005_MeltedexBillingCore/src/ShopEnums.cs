@@ -1,6 +1,7 @@
 /*
  * The shop-wide choices the helpers and screens label: the kind of business, how an item's pieces
- * are tracked, why stock was adjusted, and which document a WhatsApp message carries and how.
+ * are tracked and where each piece stands and has been, why stock was adjusted, and which document
+ * a WhatsApp message carries, how, and whether it got through.
  */
 namespace Meltedex.Billing.Core;
 
@@ -59,4 +60,41 @@ public enum WhatsAppAttachmentMode
     None = 0,
     Pdf = 1,
     Image = 2
+}
+
+/// <summary>Where one tracked piece stands.</summary>
+public enum SerialStatus
+{
+    InStock = 0,
+    Sold = 1,
+    ReturnedToSupplier = 2,
+    Removed = 3
+}
+
+/// <summary>One step in a tracked piece's story.</summary>
+public enum SerialMovementKind
+{
+    Opening = 0,
+    Purchase = 1,
+    Sold = 2,
+    SalesReturn = 3,
+    PurchaseReturn = 4,
+    SaleCancelled = 5,
+    PurchaseVoided = 6,
+    ReturnReversal = 7,
+    CancelledDocument = 8,
+    RecoveredFromShop = 9,
+    AdjustmentOut = 10,
+    TrackingOff = 11,
+    Association = 12
+}
+
+/// <summary>The delivery state of one queued WhatsApp message.</summary>
+public enum WhatsAppOutboxStatus
+{
+    Queued = 0,
+    Sending = 1,
+    Sent = 2,
+    Failed = 3,
+    SkippedNoConsent = 4
 }

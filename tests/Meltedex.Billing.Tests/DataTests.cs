@@ -158,7 +158,7 @@ public sealed class DataTests : IDisposable
         var gate = new ClosedGate();
         using (var db = Context(gate))
         {
-            db.Parties.Add(new Party { Name = "Sharma Traders" });
+            db.Parties.Add(new Party { Name = "Sharma Traders", LedgerId = CashLedger(db) });
             Assert.Throws<InvalidOperationException>(() => db.SaveChanges());
 
             // The cutover's own rows still go through, but not beside a business row.
@@ -194,11 +194,12 @@ public sealed class DataTests : IDisposable
 
         // A new master gets an identity; one that brings its own keeps it.
         var kept = Guid.NewGuid();
-        var party = new Party { Name = "Gupta Stores" };
-        db.Parties.AddRange(party, new Party { Name = "Verma Agencies", SyncId = kept });
+        var party = new Party { Name = "Gupta Stores", Ledger = new Ledger { Name = "Gupta Stores", LedgerGroupId = Debtors(db) } };
+        db.Parties.AddRange(party, new Party { Name = "Verma Agencies", SyncId = kept, Ledger = new Ledger { Name = "Verma Agencies", LedgerGroupId = Debtors(db) } });
         db.SaveChanges();
         Assert.NotEqual(Guid.Empty, party.SyncId);
-        Assert.Equal(party.SyncId, hook.SeenSyncIds.Single(id => id != kept));
+        Assert.Contains(party.SyncId, hook.SeenSyncIds);
+        Assert.DoesNotContain(Guid.Empty, hook.SeenSyncIds);
         Assert.Contains(db.Parties.AsNoTracking(), p => p.SyncId == kept);
 
         // A stored row's identity can't be changed by a save.
@@ -252,6 +253,10 @@ public sealed class DataTests : IDisposable
         }
         Assert.Equal(2, hook.Wakes);
     }
+
+    private static int CashLedger(BillingDbContext db) => db.Ledgers.Single(l => l.Name == DbSeeder.LedgerCash).Id;
+
+    private static int Debtors(BillingDbContext db) => db.LedgerGroups.Single(g => g.Name == "Sundry Debtors").Id;
 
     private static CloudSyncOutboxMessage Outbox() => new()
     {

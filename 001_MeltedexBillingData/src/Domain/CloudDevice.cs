@@ -45,6 +45,8 @@ public class OfflineDocumentSeries : TransactionalEntity
     public bool IsActive { get; set; }
     public DateTime CreatedAt { get; set; }
     public string? CreatedBy { get; set; }
+    public DateTime? ModifiedAt { get; set; }
+    public string? ModifiedBy { get; set; }
 
     /// <summary>The document number for a counter: prefix, counter zero-padded to PadWidth, suffix.</summary>
     public string Format(int number) => $"{Prefix}{number.ToString().PadLeft(PadWidth, '0')}{Suffix}";

@@ -72,7 +72,7 @@ public class CloudPullCursor : TransactionalEntity
     public int Id { get; set; }
     public Guid CloudFirmId { get; set; }
     public Guid DeviceId { get; set; }
-    public long? LastAppliedSequence { get; set; }
+    public long LastAppliedSequence { get; set; }
     public DateTime? LastAdvancedAtUtc { get; set; }
     public DateTime? LastPullAtUtc { get; set; }
     public bool LastPageHadMore { get; set; }

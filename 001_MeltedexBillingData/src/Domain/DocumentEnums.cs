@@ -1,7 +1,6 @@
 /*
- * Choices stored on documents and registers: what a sales order row is, why goods left on a
- * challan, where an ITC reversal's figures came from, how a GSTR-2B difference was resolved, a
- * refused mobile document number, and a WhatsApp message's delivery state.
+ * Choices stored on documents and registers: what a sales order row is, where an ITC reversal's
+ * figures came from, and the kind of a refused mobile document number.
  */
 namespace Meltedex.Billing.Domain;
 
@@ -13,20 +12,7 @@ public enum SalesOrderKind
     DeliveryChallan = 2
 }
 
-/// <summary>Why goods left on a delivery challan.</summary>
-public enum DeliveryChallanReason
-{
-    JobWork = 0,
-    OnApproval = 1,
-    Other = 2
-}
 
-/// <summary>How much of the input credit on the goods was availed.</summary>
-public enum ItcAvailedStatus
-{
-    FullyAvailed = 0,
-    PartiallyAvailed = 1
-}
 
 /// <summary>Where an ITC reversal allocation's figures came from.</summary>
 public enum ItcReversalSourceType
@@ -35,14 +21,6 @@ public enum ItcReversalSourceType
     Estimated = 1
 }
 
-/// <summary>How the user resolved a GSTR-2B difference.</summary>
-public enum Gstr2bResolution
-{
-    None = 0,
-    AskSupplierToAmend = 1,
-    AcceptedInGstr3b = 2,
-    ProvisionalBlock = 3
-}
 
 /// <summary>The kind of number exception a mobile device recorded.</summary>
 public enum MobileDocumentNumberExceptionType
@@ -50,12 +28,3 @@ public enum MobileDocumentNumberExceptionType
     Void = 0
 }
 
-/// <summary>The delivery state of one queued WhatsApp message.</summary>
-public enum WhatsAppOutboxStatus
-{
-    Queued = 0,
-    Sending = 1,
-    Sent = 2,
-    Failed = 3,
-    SkippedNoConsent = 4
-}

@@ -12,7 +12,7 @@ public class ExpenseEntry : TransactionalEntity
     public string ExpenseNumber { get; set; } = string.Empty;
     public DateTime ExpenseDate { get; set; }
     public int FinancialYearId { get; set; }
-    public int? ExpenseLedgerId { get; set; }
+    public int ExpenseLedgerId { get; set; }
     public Ledger? ExpenseLedger { get; set; }
     public int? PartyId { get; set; }
     public Party? Party { get; set; }

@@ -2,6 +2,8 @@
  * One tracked piece of an item (a serial number, or one or two IMEIs) and the story of its
  * movements through the documents.
  */
+using Meltedex.Billing.Core;
+
 namespace Meltedex.Billing.Domain;
 
 public class ItemSerial

@@ -73,7 +73,7 @@ public class AccountPaymentPart
     public ExpenseEntry? ExpenseEntry { get; set; }
     public int? ExpensePaymentId { get; set; }
     public ExpensePayment? ExpensePayment { get; set; }
-    public int? LedgerId { get; set; }
+    public int LedgerId { get; set; }
     public Ledger? Ledger { get; set; }
     public PaymentMode PaymentMode { get; set; }
     public decimal Amount { get; set; }

@@ -11,7 +11,7 @@ public class Party : TransactionalEntity, ISyncIdentified
     public int Id { get; set; }
     public string Name { get; set; } = string.Empty;
     public PartyType PartyType { get; set; }
-    public int? LedgerId { get; set; }
+    public int LedgerId { get; set; }
     public Ledger? Ledger { get; set; }
     public string? ContactPerson { get; set; }
     public string? Phone { get; set; }
@@ -23,7 +23,7 @@ public class Party : TransactionalEntity, ISyncIdentified
     public string? Gstin { get; set; }
     public string? Pan { get; set; }
     public decimal CreditLimit { get; set; }
-    public int? CreditDays { get; set; }
+    public int CreditDays { get; set; }
     public bool IsWholesale { get; set; }
     public decimal OpeningBalance { get; set; }
     public BalanceType OpeningBalanceType { get; set; }

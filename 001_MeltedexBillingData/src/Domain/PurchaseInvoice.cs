@@ -12,7 +12,7 @@ public class PurchaseInvoice : TransactionalEntity
     public string InvoiceNumber { get; set; } = string.Empty;
     public DateTime InvoiceDate { get; set; }
     public int FinancialYearId { get; set; }
-    public int? PartyId { get; set; }
+    public int PartyId { get; set; }
     public Party? Party { get; set; }
     public string? SupplierInvoiceNumber { get; set; }
     public DateTime? SupplierInvoiceDate { get; set; }

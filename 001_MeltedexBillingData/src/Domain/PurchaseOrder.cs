@@ -13,7 +13,7 @@ public class PurchaseOrder : TransactionalEntity
     public DateTime OrderDate { get; set; }
     public DateTime? ExpectedDate { get; set; }
     public int FinancialYearId { get; set; }
-    public int? PartyId { get; set; }
+    public int PartyId { get; set; }
     public Party? Party { get; set; }
     public OrderStatus Status { get; set; }
     /// <summary>The last purchase bill linked to the order.</summary>
@@ -54,7 +54,7 @@ public class PurchaseOrderReceipt
     public int Id { get; set; }
     public int PurchaseOrderId { get; set; }
     public PurchaseOrder? PurchaseOrder { get; set; }
-    public int? PurchaseInvoiceId { get; set; }
+    public int PurchaseInvoiceId { get; set; }
     public PurchaseInvoice? PurchaseInvoice { get; set; }
     public DateTime ReceivedOn { get; set; }
     public decimal Quantity { get; set; }

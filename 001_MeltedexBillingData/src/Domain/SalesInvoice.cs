@@ -12,7 +12,7 @@ public class SalesInvoice : TransactionalEntity
     public string InvoiceNumber { get; set; } = string.Empty;
     public DateTime InvoiceDate { get; set; }
     public int FinancialYearId { get; set; }
-    public int? PartyId { get; set; }
+    public int PartyId { get; set; }
     public Party? Party { get; set; }
     public string? CustomerPhone { get; set; }
     public string? BillingAddress { get; set; }
