@@ -7,7 +7,7 @@ namespace Meltedex.Billing.Domain;
 
 public class CloudSyncOutboxMessage : TransactionalEntity
 {
-    public long Id { get; set; }
+    public int Id { get; set; }
     /// <summary>Unique, so one operation is queued once.</summary>
     public Guid OperationId { get; set; }
     public Guid DeviceId { get; set; }

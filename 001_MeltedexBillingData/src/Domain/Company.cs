@@ -28,7 +28,7 @@ public class Company
     public long ProfileRevision { get; set; }
     public string? SecondaryLanguageCode { get; set; }
     public string? DefaultItemCategory { get; set; }
-    public decimal? DefaultOpdFee { get; set; }
+    public decimal DefaultOpdFee { get; set; }
     public string? InvoiceTerms { get; set; }
     public string? InvoiceTemplateJson { get; set; }
     public string? ItemEntryOptionsJson { get; set; }

@@ -12,7 +12,7 @@ public class CreditNote : TransactionalEntity
     public string NoteNumber { get; set; } = string.Empty;
     public DateTime NoteDate { get; set; }
     public int FinancialYearId { get; set; }
-    public int? PartyId { get; set; }
+    public int PartyId { get; set; }
     public Party? Party { get; set; }
     public int? AgainstSalesInvoiceId { get; set; }
     public string? PlaceOfSupplyStateCode { get; set; }

@@ -15,9 +15,9 @@ public class ReceiptVoucher : TransactionalEntity
     public int? PartyId { get; set; }
     public Party? Party { get; set; }
     /// <summary>The ledger the money is received against.</summary>
-    public int? AgainstLedgerId { get; set; }
+    public int AgainstLedgerId { get; set; }
     /// <summary>The headline bank or cash account; every part keeps its own.</summary>
-    public int? BankCashLedgerId { get; set; }
+    public int BankCashLedgerId { get; set; }
     public Ledger? BankCashLedger { get; set; }
     public decimal Amount { get; set; }
     public PaymentMode PaymentMode { get; set; }
@@ -41,9 +41,9 @@ public class PaymentVoucher : TransactionalEntity
     public int? PartyId { get; set; }
     public Party? Party { get; set; }
     /// <summary>The ledger the money is paid against.</summary>
-    public int? AgainstLedgerId { get; set; }
+    public int AgainstLedgerId { get; set; }
     /// <summary>The headline bank or cash account; every part keeps its own.</summary>
-    public int? BankCashLedgerId { get; set; }
+    public int BankCashLedgerId { get; set; }
     public Ledger? BankCashLedger { get; set; }
     public decimal Amount { get; set; }
     public PaymentMode PaymentMode { get; set; }

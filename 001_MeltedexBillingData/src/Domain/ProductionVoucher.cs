@@ -27,6 +27,6 @@ public class ProductionInput
     public int ItemId { get; set; }
     public Item? Item { get; set; }
     public decimal Quantity { get; set; }
-    public decimal? Rate { get; set; }
+    public decimal Rate { get; set; }
     public DateTime CreatedAt { get; set; }
 }

@@ -12,7 +12,7 @@ public class SalesOrder : TransactionalEntity
     public string OrderNumber { get; set; } = string.Empty;
     public DateTime OrderDate { get; set; }
     public int FinancialYearId { get; set; }
-    public int? PartyId { get; set; }
+    public int PartyId { get; set; }
     public Party? Party { get; set; }
     public OrderStatus Status { get; set; }
     public bool IsQuotation { get; set; }
