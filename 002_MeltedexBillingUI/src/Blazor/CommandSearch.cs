@@ -1210,7 +1210,7 @@ public class CommandSearch : ComponentBase
         // Each ambiguous mention gets its own list of candidates, and picking one reruns the plan
         // for this step with that record through PickRecord. When Total is larger than the
         // candidates listed, a note says there are more matches.
-        if (card.Status == AskStepStatus.NeedsSelection)
+        if (card.Status == AskStepStatus.NeedsChoice)
         {
             foreach (var resolution in card.Choices)
             {
@@ -1793,7 +1793,7 @@ public class CommandSearch : ComponentBase
                 if (stockGuide.Status != StockGuideMatchStatus.NotStockUpdate)
                 {
                     _routeSource = RouteSource.Rules;
-                    _understood = AskMeltedexCapability.Guidance;
+                    _understood = AskMeltedexCapability.HowTo;
                     _article = knowledge; _articleNavigationReplaced = true;
                     // Permission denied keeps the article but shows the denial instead of a guide.
                     // Each return inside the try still runs the finally block below.
@@ -1812,7 +1812,7 @@ public class CommandSearch : ComponentBase
             if (route.RejectedReason is not null) { _naturalCode = route.RejectedReason; return; }
             _understood = route.Capability;
             _understoodDetail = DescribeFilter(route.Document);
-            if (route.Capability == AskMeltedexCapability.Document && route.Document is { } filter)
+            if (route.Capability == AskMeltedexCapability.FindDocument && route.Document is { } filter)
             {
                 _lookup = Locator.Find(filter);
                 // A single hit is opened immediately; the list still renders with the "opening"
@@ -1820,14 +1820,14 @@ public class CommandSearch : ComponentBase
                 if (_lookup.IsSingle) OpenDocument(_lookup.Hits[0]);
                 return;
             }
-            if (route.Capability == AskMeltedexCapability.Guidance)
+            if (route.Capability == AskMeltedexCapability.HowTo)
             {
                 // Guidance uses the route's topic, not the raw question. If no guidance is found,
                 // a drawable answer from the flow is shown as a figure answer.
                 if (ShowGuidance(route.HowToTopic)) return;
                 if (HasSomethingToSay(answer))
                 {
-                    _understood = AskMeltedexCapability.Figure;
+                    _understood = AskMeltedexCapability.Report;
                     ShowAsk(answer);
                     return;
                 }
@@ -1837,7 +1837,7 @@ public class CommandSearch : ComponentBase
             if (HasSomethingToSay(answer)) { ShowAsk(answer); return; }
             // Here the raw question is the guidance topic, and a hit relabels the understood strip
             // as guidance.
-            if (ShowGuidance(_naturalQuestion)) { _understood = AskMeltedexCapability.Guidance; return; }
+            if (ShowGuidance(_naturalQuestion)) { _understood = AskMeltedexCapability.HowTo; return; }
             _naturalCode = "no_guide";
         }
         finally { _naturalBusy = false; AfterAnswer(); }
@@ -1851,7 +1851,7 @@ public class CommandSearch : ComponentBase
         // waiting for a record, more than one document hit, or a stock guide asking for an item or
         // batch. A single hit, an answer or an error sends focus back to the box.
         var buttons = _ask is { Kind: "clarify", Choices.Count: > 0 }
-            || _ask?.Cards?.Any(c => c.Status == AskStepStatus.NeedsSelection) == true
+            || _ask?.Cards?.Any(c => c.Status == AskStepStatus.NeedsChoice) == true
             || _lookup?.Hits.Count > 1 || _stockGuide?.Status is StockGuideMatchStatus.NeedsItemSelection or StockGuideMatchStatus.NeedsBatchSelection;
         if (buttons) _focusOptions = true;
         else _focusInput = true;
@@ -1874,7 +1874,7 @@ public class CommandSearch : ComponentBase
         // Showing a typed answer clears the grid answer and any status code, and labels the
         // request as a figure.
         _ask = asked; _scrollToAnswer = true;
-        _understood = AskMeltedexCapability.Figure; _understoodDetail = null;
+        _understood = AskMeltedexCapability.Report; _understoodDetail = null;
         _naturalCode = null; _answer = null;
         // Only a kind of "answer" replaces the carried plan and context and gets follow-ups, so a
         // clarification or confirmation keeps the earlier context for the next question.
@@ -1917,7 +1917,7 @@ public class CommandSearch : ComponentBase
         if (_ask is null) return;
         PushBack(_naturalQuestion, _ask);
         await RunPlan(_ask.Question,
-            new AskInterpretation(choice.Plan, RouteConfidence.Certain, Array.Empty<string>(), null, "rules"),
+            new AskInterpretation(choice.Plan, RouteConfidence.Confident, Array.Empty<string>(), null, "rules"),
             _ask.Context);
     }
 
@@ -2079,12 +2079,12 @@ public class CommandSearch : ComponentBase
     }
 
     /// <summary>
-    /// Any capability other than Figure and Document is labelled How to.
+    /// Any capability other than Report and FindDocument is labelled How to.
     /// </summary>
     private static string CapabilityName(AskMeltedexCapability capability) => capability switch
     {
-        AskMeltedexCapability.Figure => "Figures",
-        AskMeltedexCapability.Document => "Find a bill",
+        AskMeltedexCapability.Report => "Figures",
+        AskMeltedexCapability.FindDocument => "Find a bill",
         _ => "How to",
     };
 
@@ -2175,23 +2175,23 @@ public class CommandSearch : ComponentBase
     }
 
     /// <summary>
-    /// Any capability other than Figure and Document gets the how-to icon.
+    /// Any capability other than Report and FindDocument gets the how-to icon.
     /// </summary>
     private static string CapabilityIcon(AskMeltedexCapability capability) => capability switch
     {
-        AskMeltedexCapability.Figure => "📊",
-        AskMeltedexCapability.Document => "🧾",
+        AskMeltedexCapability.Report => "📊",
+        AskMeltedexCapability.FindDocument => "🧾",
         _ => "💡",
     };
 
     /// <summary>
-    /// The same fallback as CapabilityIcon: anything other than Figure and Document reads as
+    /// The same fallback as CapabilityIcon: anything other than Report and FindDocument reads as
     /// guidance.
     /// </summary>
     private string UnderstoodText(AskMeltedexCapability capability) => capability switch
     {
-        AskMeltedexCapability.Figure => L("AskMeltedex_UnderstoodFigure"),
-        AskMeltedexCapability.Document => L("AskMeltedex_UnderstoodDocument"),
+        AskMeltedexCapability.Report => L("AskMeltedex_UnderstoodFigure"),
+        AskMeltedexCapability.FindDocument => L("AskMeltedex_UnderstoodDocument"),
         _ => L("AskMeltedex_UnderstoodGuidance"),
     };
 

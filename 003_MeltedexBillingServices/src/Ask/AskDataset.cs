@@ -52,7 +52,7 @@ public abstract class AskDataset<TRow> : IAskDataset
     public virtual IReadOnlyList<string> TieBreak => [];
     public abstract string Headline { get; }
     public abstract string Grain { get; }
-    public virtual (string WhenCancelled, string ByDate)? CancelledSummary => null;
+    public virtual (string Count, string Value)? CancelledSummary => null;
 
     /// <summary>
     /// DateOf feeds the date, day, week, month and quarter keys and the accumulator's See call;

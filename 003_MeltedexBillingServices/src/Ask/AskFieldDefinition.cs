@@ -1,7 +1,7 @@
 namespace Meltedex.Billing.Services.Ask;
 
 /// <summary>
-/// A closed set of values an <see cref="AskFieldKind.Enum"/> filter accepts. The domain (live product lists,
+/// A closed set of values an <see cref="AskFieldKind.Choice"/> filter accepts. The domain (live product lists,
 /// party kinds) lives at the runtime seam; the validator stays pure and domain-free — it only enforces that
 /// a filter value is drawn from the set the caller supplies.
 /// </summary>

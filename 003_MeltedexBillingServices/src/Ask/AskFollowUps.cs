@@ -65,7 +65,7 @@ public static class AskFollowUps
             .ToDictionary(h => h.Key, h => h.Value, StringComparer.Ordinal);
         // Steps are read in order and write to shared keys, so when two answered steps both narrow
         // a party, the later one owns "ctx.party.1".
-        foreach (var step in run.Steps.Where(s => s.Status == AskStepStatus.Answered))
+        foreach (var step in run.Steps.Where(s => s.Status == AskStepStatus.Ok))
         {
             foreach (var f in step.Filters ?? [])
             {

@@ -58,7 +58,7 @@ public sealed class AskOrchestrator
         // interpreter to add.
         if (rules.Plan.Outcome == "guidance")
             return false;
-        // For example, a rules plan at Possible confidence returns true, and so does a confident
+        // For example, a rules plan at Statistical confidence returns true, and so does a confident
         // clarify with code which_report. A confident report returns false.
         return rules.Confidence != RouteConfidence.Confident
                || rules.Plan is { Outcome: "clarify", Clarify.Code: "which_report" or "which_ranking" };
@@ -115,7 +115,7 @@ public sealed class AskOrchestrator
             // to be confirmed before it runs.
             var unresolved = new List<string>();
             // Every qualifier the validator could not resolve is kept. Any at all drops confidence
-            // to Possible, which AskAsync turns into a confirm rather than a run.
+            // to Statistical, which AskAsync turns into a confirm rather than a run.
             foreach (var phrase in valid.UnresolvedQualifiers ?? Array.Empty<string>())
             {
                 unresolved.Add(phrase);
@@ -124,7 +124,7 @@ public sealed class AskOrchestrator
             // Source records which interpreter produced the plan, and AskAnswer.Source exposes it.
             return new AskInterpretation(
                 plan,
-                unresolved.Count == 0 ? RouteConfidence.Confident : RouteConfidence.Possible,
+                unresolved.Count == 0 ? RouteConfidence.Confident : RouteConfidence.Statistical,
                 unresolved,
                 null,
                 result.Source);

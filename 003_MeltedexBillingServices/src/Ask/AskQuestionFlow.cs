@@ -37,8 +37,8 @@ public sealed class AskQuestionFlow
             .ConfigureAwait(false);
 
         // Only the exact string "rules" counts as Rules; any other value, null included, is
-        // reported as AI.
-        var source = result.Source == "rules" ? LocalAi.RouteSource.Rules : LocalAi.RouteSource.AI;
+        // reported as Model.
+        var source = result.Source == "rules" ? LocalAi.RouteSource.Rules : LocalAi.RouteSource.Model;
 
         // A definite answer needs no route behind it.
         return result.IsDefinite

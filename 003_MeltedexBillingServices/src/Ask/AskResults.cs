@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Meltedex.Billing.Data.Column;
 
 namespace Meltedex.Billing.Services.Ask;
 

@@ -9,7 +9,6 @@
 using Microsoft.EntityFrameworkCore;
 using Meltedex.Billing.Data;
 using Meltedex.Billing.Domain;
-using Meltedex.Billing.Services.Reports;
 
 namespace Meltedex.Billing.Services.Ask;
 
