@@ -2726,10 +2726,10 @@ public partial class PurchaseEntry : ComponentBase, IDisposable
         builder.AddMarkupContent(1364, "\r\n                ");
         builder.OpenElement(1365, "div");
         builder.AddAttribute(1366, "class", "aiinboxactions");
-        // Queued and failed entries can only be retried; ready entries can be opened or retried;
-        // saved entries may offer a cloud link retry and source deletion. Other statuses show no
+        // Waiting and failed entries can only be retried; ready entries can be opened or retried;
+        // applied entries may offer a cloud link retry and source deletion. Other statuses show no
         // buttons.
-        if (entry.Status is PurchaseBillInboxStatus.Queued or PurchaseBillInboxStatus.Failed)
+        if (entry.Status is PurchaseBillInboxStatus.Waiting or PurchaseBillInboxStatus.Failed)
         {
             builder.OpenElement(1367, "button");
             // Retry and the saved-entry buttons are disabled while the inbox loads; the open
@@ -2753,7 +2753,7 @@ public partial class PurchaseEntry : ComponentBase, IDisposable
             builder.AddContent(1379, L("BI_Retry"));
             builder.CloseElement();
         }
-        else if (entry.Status == PurchaseBillInboxStatus.Saved)
+        else if (entry.Status == PurchaseBillInboxStatus.Applied)
         {
             // A saved entry with a cloud job that was not applied yet can retry the cloud link.
             if (entry.CloudJobId.HasValue && !entry.CloudApplied)

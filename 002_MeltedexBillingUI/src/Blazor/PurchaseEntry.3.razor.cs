@@ -464,8 +464,8 @@ public partial class PurchaseEntry
             PurchaseBillInboxStatus.Waiting => L("BI_StWaiting"),
             PurchaseBillInboxStatus.Reading => L("BI_StReading"),
             PurchaseBillInboxStatus.NeedsReview => L("BI_StNeedsReview"),
-            PurchaseBillInboxStatus.ReadyToImport => L("BI_StReady"),
-            PurchaseBillInboxStatus.Imported => L("BI_StApplied"),
+            PurchaseBillInboxStatus.Ready => L("BI_StReady"),
+            PurchaseBillInboxStatus.Applied => L("BI_StApplied"),
             PurchaseBillInboxStatus.Duplicate => L("BI_StDuplicate"),
             PurchaseBillInboxStatus.Failed => L("BI_StFailed"),
             _ => L("BI_StUnsupported")
@@ -477,8 +477,8 @@ public partial class PurchaseEntry
     private static string AiStatusClass(PurchaseBillInboxStatus status)
         => status switch
         {
-            PurchaseBillInboxStatus.NeedsReview or PurchaseBillInboxStatus.ReadyToImport => "review",
-            PurchaseBillInboxStatus.Imported => "done",
+            PurchaseBillInboxStatus.NeedsReview or PurchaseBillInboxStatus.Ready => "review",
+            PurchaseBillInboxStatus.Applied => "done",
             PurchaseBillInboxStatus.Failed or PurchaseBillInboxStatus.Unsupported => "failed",
             _ => "waiting"
         };
@@ -563,7 +563,7 @@ public partial class PurchaseEntry
                 PurchaseBillInboxStatus.NeedsReview, now, now, null, null, null, null, null, null, null,
                 IsSourceDeleted: false),
             new(Guid.NewGuid(), "supplier-invoice.pdf", "b.pdf", null, 181000, "b2",
-                PurchaseBillInboxStatus.Imported, now, now, null, null, "PB-2025-1", null,
+                PurchaseBillInboxStatus.Applied, now, now, null, null, "PB-2025-1", null,
                 null, Guid.NewGuid(), Guid.NewGuid(), IsSourceDeleted: false),
             new(Guid.NewGuid(), "reading-now.jpg", "c.jpg", null, 96000, "c3",
                 PurchaseBillInboxStatus.Reading, now, now, null, null, null, null, null, null, null,

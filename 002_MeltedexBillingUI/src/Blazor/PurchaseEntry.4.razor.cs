@@ -80,7 +80,7 @@ public partial class PurchaseEntry
         // Validation needs the active company's state code and the financial year's dates. Without
         // either, one red Document issue is returned and BillValidator is not called.
         var company=Session.CurrentCompany; var fy=Session.CurrentFinancialYear;
-        if(company is null||fy is null)return new PurchaseExtractionValidationResult(ExtractionReviewState.Invalid,[new("active_firm_required",ExtractionIssueSeverity.Red,"Document")]);
+        if(company is null||fy is null)return new PurchaseExtractionValidationResult(ExtractionReviewState.Invalid,[new("active_firm_required",ExtractionIssueSeverity.Error,"Document")]);
         return BillValidator.Validate(BuildReviewedBill(review),new(company.StateCode,fy.StartDate,fy.EndDate,company.BusinessType));
     }
 
@@ -151,14 +151,14 @@ public partial class PurchaseEntry
     /// InvoiceNumber issue does.
     /// </summary>
     IEnumerable<ExtractionValidationIssue> AiBlockingIssues(PurchaseExtractionValidationResult validation)=>
-        validation.Issues.Where(x=>x.Severity==ExtractionIssueSeverity.Red&&AiFieldEditable(AiLineOf(x.LineNumber),x.Field));
+        validation.Issues.Where(x=>x.Severity==ExtractionIssueSeverity.Error&&AiFieldEditable(AiLineOf(x.LineNumber),x.Field));
 
     /// <summary>
     /// Same rule as the blocking filter, limited to one 1-based line; it decides whether that line
     /// may be confirmed.
     /// </summary>
     bool AiLineHasEditableRed(PurchaseExtractionValidationResult validation,int lineNumber)=>
-        validation.Issues.Any(x=>x.LineNumber==lineNumber&&x.Severity==ExtractionIssueSeverity.Red&&AiFieldEditable(AiLineOf(lineNumber),x.Field));
+        validation.Issues.Any(x=>x.LineNumber==lineNumber&&x.Severity==ExtractionIssueSeverity.Error&&AiFieldEditable(AiLineOf(lineNumber),x.Field));
 
     /// <summary>
     /// Ready only when all of these hold: multiple invoices are not suspected, RequiredMatchCount

@@ -144,7 +144,7 @@ public partial class PurchaseEntry : ComponentBase, IDisposable
         try
         {
             // Mark the inbox entry as being imported before its source file is attached.
-            await BillInbox.SetStatusAsync(_aiReview.InboxId, PurchaseBillInboxStatus.Importing);
+            await BillInbox.SetStatusAsync(_aiReview.InboxId, PurchaseBillInboxStatus.Ready);
             // _draftAiInboxId records the source inbox entry only after its status update
             // succeeded.
             _draftAiInboxId = _aiReview.InboxId;

@@ -143,8 +143,8 @@ public sealed class ToolsActions
         // null. That is why the next line tests the result against the two GPU kinds again; a
         // plain non-null check would report GPU even when none is installed. When both kinds are
         // present, the one listed first in InstalledBackends wins.
-        var best = status.InstalledBackends.FirstOrDefault(x => x is LocalAiBackendKind.CudaNvidia or LocalAiBackendKind.VulkanPortable);
-        return best is LocalAiBackendKind.CudaNvidia or LocalAiBackendKind.VulkanPortable
+        var best = status.InstalledBackends.FirstOrDefault(x => x is LocalAiBackendKind.Cuda or LocalAiBackendKind.Vulkan);
+        return best is LocalAiBackendKind.Cuda or LocalAiBackendKind.Vulkan
             ? $"Installed · {best} + CPU fallback"
             : "Installed · CPU mode";
     }

@@ -14,9 +14,9 @@ public sealed record PurchaseExtractionValidationResult(
     IReadOnlyList<ExtractionValidationIssue> Issues)
 {
     /// <summary>
-    /// Only the Red state blocks draft use; every other review state still counts as usable.
+    /// Only the Invalid state blocks draft use; every other review state still counts as usable.
     /// </summary>
-    public bool CanUseAsDraft => State != ExtractionReviewState.Red;
+    public bool CanUseAsDraft => State != ExtractionReviewState.Invalid;
 }
 
 public sealed record PurchaseBillExtractionResult(
