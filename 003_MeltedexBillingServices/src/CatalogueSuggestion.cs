@@ -44,4 +44,8 @@ public sealed record CatalogueSuggestion(
     /// PackQuantity 1.50 with PackUnit kg gives "1.5 kg", and 0.12345 gives "0.123".
     /// </summary>
     public string PackDescription => $"{PackQuantity:0.###} {PackUnit}";
+
+    /// <summary>No suggestion: the value a form holds until the catalogue offers one.</summary>
+    public static CatalogueSuggestion None { get; } = new("", "", null, null, null, "", null, 0m, "", "", "", null, null,
+        null, false, false, false, null, null);
 }
