@@ -1,7 +1,7 @@
 /*
  * Records carry a connection status, a send request and a send result between the billing code and
  * a chat connector, and the client class here answers every call without contacting anything. Each
- * status call returns one shared Unavailable status with its error text, every send fails with
+ * status call returns one shared Disconnected status with its error text, every send fails with
  * that same text, and logout completes at once.
  */
 using Meltedex.Billing.Core;
@@ -36,7 +36,7 @@ public sealed class UnavailableWhatsAppBridgeClient : IWhatsAppBridgeClient
     /// Static, so every caller receives the same status instance.
     /// </summary>
     private static readonly WhatsAppBridgeStatus Status = new(
-        WhatsAppConnectionState.Unavailable,
+        WhatsAppConnectionState.Disconnected,
         Error: "The local WhatsApp connector is not running.");
 
     public Task<WhatsAppBridgeStatus> ConnectAsync(CancellationToken cancellationToken = default) => Task.FromResult(Status);

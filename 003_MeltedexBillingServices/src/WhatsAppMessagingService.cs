@@ -75,9 +75,9 @@ public sealed partial class WhatsAppMessagingService
         try
         {
             var settings = JsonSerializer.Deserialize<WhatsAppMessageSettings>(json, JsonOptions) ?? new WhatsAppMessageSettings();
-            // A stored AskEachTime is read back as Automatic, so callers never receive that mode
+            // A stored AskEachTime is read back as AutoAttachConfiguredPdf, so callers never receive that mode
             // from here.
-            if (settings.SendMode == WhatsAppSendMode.AskEachTime) settings.SendMode = WhatsAppSendMode.Automatic;
+            if (settings.SendMode == WhatsAppSendMode.AskEachTime) settings.SendMode = WhatsAppSendMode.AutoAttachConfiguredPdf;
             var defaults = WhatsAppMessageSettings.DefaultTemplates();
             // If the saved list repeats a document type, the first entry wins.
             var savedByType = settings.Templates
@@ -105,7 +105,7 @@ public sealed partial class WhatsAppMessagingService
     {
         // Reads and parses the settings from the database on every call.
         var settings = GetSettings();
-        return settings.SendMode == WhatsAppSendMode.Automatic
+        return settings.SendMode == WhatsAppSendMode.AutoAttachConfiguredPdf
                && settings.Templates.Any(x => x.DocumentType == documentType && x.Enabled);
     }
 
@@ -413,11 +413,11 @@ public sealed partial class WhatsAppMessagingService
     /// <summary>Disconnect the linked device.</summary>
     public async Task LogoutAsync(CancellationToken cancellationToken = default)
     {
-        // Logs out first, and only if that completes is the logout audited and an Offline status
+        // Logs out first, and only if that completes is the logout audited and a Disconnected status
         // with no details published, without asking the bridge again.
         await _bridge.LogoutAsync(cancellationToken);
         _audit.Log("Logout", "WhatsAppSession", null, null);
-        PublishStatus(new WhatsAppBridgeStatus(WhatsAppConnectionState.Offline, null, null, null));
+        PublishStatus(new WhatsAppBridgeStatus(WhatsAppConnectionState.Disconnected, null, null, null));
     }
 
     private void PublishStatus(WhatsAppBridgeStatus status)

@@ -41,7 +41,7 @@ public class WhatsAppSettings : ComponentBase, IDisposable
     /// Shared between the UI and the polling loop. It reads NotConnected until the first
     /// RefreshStatus completes.
     /// </summary>
-    private WhatsAppBridgeStatus _status = new(WhatsAppConnectionState.NotConnected);
+    private WhatsAppBridgeStatus _status = new(WhatsAppConnectionState.Disconnected);
     private ElementReference _root;
     /// <summary>
     /// _busy disables the connect button while ConnectAsync runs. _showQr both renders the dialog
@@ -628,7 +628,7 @@ public class WhatsAppSettings : ComponentBase, IDisposable
         if (!await JS.InvokeAsync<bool>("confirm", "Disconnect this PC from WhatsApp? · इस PC से WhatsApp हटाएँ?")) return;
         // The status is reset locally to NotConnected only after LogoutAsync succeeds. On failure
         // the old status stays, and the exception text is shown through Friendly.
-        try { await Messaging.LogoutAsync(); _status = new(WhatsAppConnectionState.NotConnected); _noticeError = false; _notice = "Disconnected · WhatsApp हट गया"; }
+        try { await Messaging.LogoutAsync(); _status = new(WhatsAppConnectionState.Disconnected); _noticeError = false; _notice = "Disconnected · WhatsApp हट गया"; }
         catch (Exception ex) { _noticeError = true; _notice = Friendly(ex.Message); }
     }
     /// <summary>

@@ -45,7 +45,7 @@ public sealed class TransactionMessageSender
         var template = settings.Templates.FirstOrDefault(x => x.DocumentType == documentType);
         // A send mode other than automatic, a missing template for this document type, or a
         // disabled template all give Skipped with an empty message, not a failure.
-        if (settings.SendMode != WhatsAppSendMode.AutomaticAfterSave || template is null || !template.Enabled) return TransactionMessageSender.Skipped();
+        if (settings.SendMode != WhatsAppSendMode.AutoAttachConfiguredPdf || template is null || !template.Enabled) return TransactionMessageSender.Skipped();
         if (_session.CurrentCompany is not { } company) return TransactionMessageSender.Failed("Company setup is not available.");
 
         PreparedMessage? prepared = null;
