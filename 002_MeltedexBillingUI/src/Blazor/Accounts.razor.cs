@@ -132,16 +132,16 @@ public class Accounts : ComponentBase
     /// the report permission, or the host handed over an initial ledger": a user without the
     /// permission still sees that one ledger's figures.
     /// </summary>
-    private bool ShowMoney => Session.Can("AccountsReports", PermissionAction.Select) || OneAccountOnly;
+    private bool ShowMoney => Session.Can("AccountsReports", PermissionAction.View) || OneAccountOnly;
     /// <summary>
     /// Edit and Add are separate permissions. SaveEdit checks whichever one matches the working
     /// copy's Id.
     /// </summary>
     private bool CanEdit => Session.Can("Ledgers", PermissionAction.Edit);
-    private bool CanCreate => Session.Can("Ledgers", PermissionAction.Add);
+    private bool CanCreate => Session.Can("Ledgers", PermissionAction.Create);
 
     /// <summary>Opened on one ledger and may not browse: nothing to navigate to.</summary>
-    private bool OneAccountOnly => Host?.InitialLedgerId != null && !Session.Can("AccountsReports", PermissionAction.Select);
+    private bool OneAccountOnly => Host?.InitialLedgerId != null && !Session.Can("AccountsReports", PermissionAction.View);
 
     /// <summary>
     /// Used to hide links, buttons and cards that lead to screens the user may not open.
@@ -1349,8 +1349,8 @@ public class Accounts : ComponentBase
             foldZero: false, foldAll: true, _ => null);
         // The books' own ledgers — capital, profit kept, tax, assets, we-owe, and the system
         // income/expense ledgers.
-        Settled("other", "Accounts_GroupOther", l => l.Kind is AccountKind.Equity or AccountKind.RetainedEarnings or AccountKind.Tax
-                                                                          or AccountKind.Asset or AccountKind.Liability
+        Settled("other", "Accounts_GroupOther", l => l.Kind is AccountKind.Capital or AccountKind.ProfitKept or AccountKind.Tax
+                                                                          or AccountKind.OtherAsset or AccountKind.OtherLiability
                                                    || (l.IsSystem && l.Kind is AccountKind.Income or AccountKind.Expense),
             foldZero: false, foldAll: true, _ => null);
         // A ledger whose kind matches none of these predicates appears in no group, and so cannot
@@ -1544,8 +1544,8 @@ public class Accounts : ComponentBase
         if (Host?.OpenRecordsWired != true || r.VoucherId == 0) return null;
         (string screen, DocumentTarget target)? go = Enum.TryParse<VoucherType>(r.VoucherType, out var t) ? t switch
         {
-            VoucherType.SalesInvoice => ("sales", new DocumentTarget(DocumentKind.Sales, r.VoucherId)),
-            VoucherType.PurchaseInvoice => ("purchases", new DocumentTarget(DocumentKind.Purchase, r.VoucherId)),
+            VoucherType.SalesInvoice => ("sales", new DocumentTarget(DocumentKind.SalesInvoice, r.VoucherId)),
+            VoucherType.PurchaseInvoice => ("purchases", new DocumentTarget(DocumentKind.PurchaseInvoice, r.VoucherId)),
             VoucherType.Receipt => ("vouchers", new DocumentTarget(DocumentKind.Receipt, r.VoucherId, r.Date)),
             VoucherType.Payment => ("vouchers", new DocumentTarget(DocumentKind.Payment, r.VoucherId, r.Date)),
             VoucherType.Journal => ("vouchers", new DocumentTarget(DocumentKind.Journal, r.VoucherId, r.Date)),
@@ -1573,10 +1573,10 @@ public class Accounts : ComponentBase
         AccountKind.Income => "Income",
         AccountKind.Sales => "Sales",
         AccountKind.Purchases => "Purchases",
-        AccountKind.Equity => "Owner's capital",
-        AccountKind.RetainedEarnings => "Profit kept",
+        AccountKind.Capital => "Owner's capital",
+        AccountKind.ProfitKept => "Profit kept",
         AccountKind.Tax => "GST / tax",
-        AccountKind.Liability => "We owe",
+        AccountKind.OtherLiability => "We owe",
         _ => "Asset",
     };
 
@@ -1697,10 +1697,10 @@ public class Accounts : ComponentBase
     {
         AccountKind.Cash => ("In hand", "Below zero"),
         AccountKind.Bank => ("In the bank", "Overdrawn"),
-        AccountKind.Equity => ("Put in", "Taken out"),
-        AccountKind.RetainedEarnings => ("Profit", "Loss"),
-        AccountKind.Liability => ("We owe", "Owed to us"),
-        AccountKind.Asset => ("Owed to us / value", "We owe"),
+        AccountKind.Capital => ("Put in", "Taken out"),
+        AccountKind.ProfitKept => ("Profit", "Loss"),
+        AccountKind.OtherLiability => ("We owe", "Owed to us"),
+        AccountKind.OtherAsset => ("Owed to us / value", "We owe"),
         AccountKind.Tax => ("Collected", "Paid"),
         AccountKind.Expense or AccountKind.Purchases => ("Spent", "Reversed"),
         _ => ("Earned", "Reversed"),

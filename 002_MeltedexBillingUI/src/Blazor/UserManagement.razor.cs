@@ -1077,8 +1077,8 @@ public class UserManagement : ComponentBase
             _cloudLinked = state != Meltedex.Billing.Services.CloudConnectionState.NotLinked;
             // Only these two states count as signed in. Any other linked state shows the sign-in
             // note instead of fetching.
-            _cloudReady = state is Meltedex.Billing.Services.CloudConnectionState.SignedInFresh
-                or Meltedex.Billing.Services.CloudConnectionState.SignedInNeedsPassword;
+            _cloudReady = state is Meltedex.Billing.Services.CloudConnectionState.LinkedSessionReady
+                or Meltedex.Billing.Services.CloudConnectionState.LinkedNotChecked;
         }
         catch (Exception ex) { UiErrorReporter.Report(ex, "Could not read the cloud account"); }
     }
@@ -1146,7 +1146,7 @@ public class UserManagement : ComponentBase
     /// A new user needs the Create right and an existing one needs Update.
     /// </summary>
     private bool CanSave => _editing is not null
-        && Session.Can("Users", _editing.Id == 0 ? PermissionAction.Create : PermissionAction.Update);
+        && Session.Can("Users", _editing.Id == 0 ? PermissionAction.Create : PermissionAction.Edit);
 
     private void NewUser()
     {
