@@ -522,7 +522,7 @@ public static class Program
             protection.Dispose();
             var updates = Services.GetRequiredService<DesktopUpdateService>();
             // A shutdown Windows itself announced must never block on an update dialog.
-            if (!shutdownByWindows && updates.State.Stage == DesktopUpdateStage.Downloaded)
+            if (!shutdownByWindows && updates.State.Stage == DesktopUpdateStage.Ready)
                 DesktopUpdateHandoff.Hand(updates.State, restartForUpdate);
             updates.Dispose();
         }

@@ -4,6 +4,7 @@
  * JSON file on every lookup, under the lock. A blank or unusable firm name, a missing or oversized
  * file, or a read or parse error all give an empty rule list, so Find returns no suggestions.
  * Decisions are filtered one by one, while mappings are offered all together or not at all.
+ * Remember writes a saved run's mappings and decisions back as the newest rule of its key.
  */
 using System.Text.Json;
 using Meltedex.Billing.Api.Import;
@@ -71,6 +72,38 @@ public sealed class FileOfflineImportRuleStore : IOfflineImportRuleStore
             : Array.Empty<ImportHeaderMapping>();
 
         return new OfflineImportSuggestions(mappings, decisions);
+    }
+
+    /// <summary>
+    /// Keeps the saved run's header mappings and token decisions under its exact key, newest
+    /// first, replacing an older rule of the same key; the file holds at most MaxRules rules. A
+    /// run with neither, or a firm name that cannot name a file, is not stored.
+    /// </summary>
+    public void Remember(ImportDryRunResult saved)
+    {
+        if (saved.AppliedHeaderMappings.Count == 0 && saved.AppliedTokenDecisions.Count == 0) return;
+        var name = _firmName();
+        if (string.IsNullOrWhiteSpace(name) || name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) return;
+        var headers = saved.Columns.Select(c => c.NormalizedHeader).ToArray();
+        var rule = new Rule(saved.Entity, saved.HeaderFingerprint, headers, saved.AppliedHeaderMappings,
+            saved.AppliedTokenDecisions, DateTime.UtcNow);
+        lock (_sync)
+        {
+            var rules = Read().Where(r => !(r.Entity == rule.Entity && r.HeaderFingerprint == rule.HeaderFingerprint
+                    && r.Headers.SequenceEqual(headers, StringComparer.Ordinal)))
+                .Prepend(rule).Take(MaxRules).ToList();
+            try
+            {
+                Directory.CreateDirectory(_folder);
+                var path = PathFor(name);
+                File.WriteAllText(path + ".tmp", JsonSerializer.Serialize(rules));
+                File.Move(path + ".tmp", path, overwrite: true);
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+            {
+                // Learning is optional: the import itself is already saved.
+            }
+        }
     }
 
     private string PathFor(string name) => Path.Combine(_folder, name + ".json");

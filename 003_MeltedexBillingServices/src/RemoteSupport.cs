@@ -2,7 +2,7 @@
  * Opens the installed remote-desktop tool, then tries to learn its connection ID by running it
  * again with --get-id. OpenAsync finds the executable at known Program Files paths and starts it
  * through IRemoteSupportProcess. It then probes on a schedule until it gets a plausible ID, runs
- * out of time, or is cancelled. The result is NotInstalled, Blocked, Failed, or Opened with or
+ * out of time, or is cancelled. The result is NotInstalled, AlreadyRunning, Failed, or Opened with or
  * without an ID.
  */
 using System.Diagnostics;
@@ -73,7 +73,7 @@ public sealed class AnyDeskSupportLauncher
     {
         string? installed = InstalledPath(fileExists);
         if (installed == null)
-            return new RemoteSupportResult(isAnyDeskRunning?.Invoke() == true ? RemoteSupportState.Blocked : RemoteSupportState.NotInstalled);
+            return new RemoteSupportResult(isAnyDeskRunning?.Invoke() == true ? RemoteSupportState.AlreadyRunning : RemoteSupportState.NotInstalled);
         try
         {
             // A cancelled token lands in the catch below, so cancellation before launch reports

@@ -5,7 +5,6 @@
  * and shared by every instance. Match depends on its order: the stock shortcut returns the first
  * entry, and ties between equal-length triggers keep the earlier tour.
  */
-using Meltedex.Billing.ViewModels;
 
 namespace Meltedex.Billing.Services;
 
@@ -123,13 +122,13 @@ public sealed class TourResolver
                     "Coach_ChangeStock_Expiry",
                     CoachCompletion.Change));
         }
-        // In ChangeQuantity mode any edit of the marked input completes the step; in other modes
+        // In StockCorrection mode any edit of the marked input completes the step; in other modes
         // it needs a positive number.
         steps.Add(new(
             CoachSurface.HtmlSelector,
             $"{lineClass} input[data-guide-target=\"true\"]",
             "Coach_ChangeStock_Enter",
-            plan.Mode == StockUpdateGuideMode.ChangeQuantity
+            plan.Mode == StockEntryMode.StockCorrection
                 ? CoachCompletion.TargetValueChange
                 : CoachCompletion.PositiveNumber));
         steps.Add(new(

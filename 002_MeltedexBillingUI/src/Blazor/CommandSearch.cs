@@ -2135,7 +2135,7 @@ public class CommandSearch : ComponentBase
             builder.CloseElement();
             builder.OpenElement(638, "span");
             builder.AddAttribute(639, "class", "askstepwhere");
-            builder.AddContent(640, showStep.Surface == CoachSurface.Menu ? "Menu" : "Screen");
+            builder.AddContent(640, showStep.Surface == CoachSurface.SidebarKey ? "Menu" : "Screen");
             builder.CloseElement();
             builder.OpenElement(642, "span");
             builder.AddAttribute(643, "class", "askstepwhat");

@@ -564,9 +564,9 @@ public class HelpSupport : ComponentBase, IAsyncDisposable
             // A new launcher is created for every attempt; the result replaces _remote, and its
             // State and Id decide what the remote section renders next.
             _remote = await new AnyDeskSupportLauncher().OpenAsync(_closing.Token);
-            // Only Unavailable sets a message; the other states are shown by the render tree from
+            // Only Failed sets a message; the other states are shown by the render tree from
             // _remote.
-            if (_remote.State == RemoteSupportState.Unavailable)
+            if (_remote.State == RemoteSupportState.Failed)
                 _message = "Could not open AnyDesk. Please open it from the Start menu.";
         }
         finally { _opening = false; }

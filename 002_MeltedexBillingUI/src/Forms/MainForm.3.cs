@@ -186,7 +186,7 @@ namespace Meltedex.Billing.UI.Forms
                 return;
             }
 
-            if (step.Surface == CoachSurface.Sidebar)
+            if (step.Surface == CoachSurface.SidebarKey)
             {
                 PushCoachToScreen(step);
                 HighlightSidebarForCoach(step.Target);
@@ -354,12 +354,12 @@ namespace Meltedex.Billing.UI.Forms
             // sent as the enum name.
             var model = new
             {
-                selector = step.Surface == CoachSurface.Control ? step.Target : null,
+                selector = step.Surface == CoachSurface.HtmlSelector ? step.Target : null,
                 text = UiLocalizer.Bilingual(step.InstructionKey, "Coach"),
                 guideTitle = UiLocalizer.Bilingual("Coach_GuideTitle", "Coach"),
                 tourTitle = _coach.Tour is null ? "" : UiLocalizer.Bilingual(_coach.Tour.TitleKey, "Coach"),
                 nowLabel = UiLocalizer.Bilingual("Coach_Now", "Coach"),
-                hint = UiLocalizer.Bilingual(step.Surface == CoachSurface.Sidebar ? "Coach_HintMenu" : "Coach_HintControl", "Coach"),
+                hint = UiLocalizer.Bilingual(step.Surface == CoachSurface.SidebarKey ? "Coach_HintMenu" : "Coach_HintControl", "Coach"),
                 stepNo = _coach.StepNumber,
                 stepCount = _coach.StepCount,
                 completion = step.Completion.ToString(),
@@ -386,8 +386,8 @@ namespace Meltedex.Billing.UI.Forms
         private void CoachScreenAction()
         {
             var step = _coach.Current;
-            if (step?.Surface == CoachSurface.Control)
-                _coach.Complete(CoachSurface.Control, step.Target);
+            if (step?.Surface == CoachSurface.HtmlSelector)
+                _coach.Complete(CoachSurface.HtmlSelector, step.Target);
         }
 
         private void CoachBack() => _coach.Back();
@@ -401,7 +401,7 @@ namespace Meltedex.Billing.UI.Forms
         /// </summary>
         private void SelectSidebarItem(SidebarNavItem item)
         {
-            _coach.Complete(CoachSurface.Sidebar, item.Key);
+            _coach.Complete(CoachSurface.SidebarKey, item.Key);
             _selectedNav = item.Button;
             SetScreenTitle(item.Label);
             if (item.Group != null && _sidebarPreference.Mode == SidebarDisplayMode.Expanded)
