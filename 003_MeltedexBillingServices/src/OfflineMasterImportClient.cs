@@ -10,7 +10,6 @@
 using System.Collections.Concurrent;
 using Microsoft.EntityFrameworkCore;
 using Meltedex.Billing.Api.Import;
-using Meltedex.Billing.Contracts.Cloud;
 using Meltedex.Billing.Core;
 using Meltedex.Billing.Data;
 

@@ -20,7 +20,6 @@ using PDFtoImage;
 using UglyToad.PdfPig;
 using Meltedex.Billing.Core;
 using Meltedex.Billing.Data;
-using Meltedex.Billing.Services.StockPosting;
 using SkiaSharp;
 
 namespace Meltedex.Billing.Services.LocalAi;

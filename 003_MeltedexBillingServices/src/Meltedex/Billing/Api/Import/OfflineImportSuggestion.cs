@@ -6,7 +6,6 @@
  * targets and length limits. The count caps in For match those in IsValid, so a built request
  * always passes the count checks.
  */
-using Meltedex.Billing.Services.Import;
 using System.Security.Cryptography;
 using System.Text;
 
