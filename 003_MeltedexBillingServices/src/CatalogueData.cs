@@ -5,7 +5,6 @@
  * those on the item form.
  */
 using Meltedex.Billing.Core;
-using Meltedex.Billing.Domain;
 
 namespace Meltedex.Billing.Services;
 

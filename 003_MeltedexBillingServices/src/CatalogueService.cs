@@ -8,7 +8,6 @@
  * offered as suggestions only; no GST rate or MRP is suggested, so the user always confirms tax.
  */
 using Meltedex.Billing.Core;
-using Meltedex.Billing.Domain;
 
 namespace Meltedex.Billing.Services;
 

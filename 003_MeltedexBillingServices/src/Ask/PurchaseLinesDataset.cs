@@ -5,6 +5,7 @@
  * supplier and bill.
  */
 using Microsoft.EntityFrameworkCore;
+using Meltedex.Billing.Core;
 using Meltedex.Billing.Data;
 using Meltedex.Billing.Domain;
 

@@ -5,6 +5,7 @@
  * item's current purchase rate.
  */
 using Microsoft.EntityFrameworkCore;
+using Meltedex.Billing.Core;
 using Meltedex.Billing.Data;
 using Meltedex.Billing.Domain;
 
@@ -45,7 +46,7 @@ public sealed class SalesLinesDataset : DocumentLinesDataset
                 Taxable = l.Taxable,
                 Tax = l.CgstAmount + l.SgstAmount + l.IgstAmount + l.CessAmount,
                 LineTotal = l.LineTotal,
-                CurrentPurchaseRate = l.Item.PurchaseRate ?? 0,
+                CurrentPurchaseRate = l.Item.PurchaseRate,
             });
 
     protected override IQueryable<DocumentLineRow> ReturnLines(BillingDbContext db, DateTime from, DateTime end) =>
@@ -74,7 +75,7 @@ public sealed class SalesLinesDataset : DocumentLinesDataset
                 Taxable = l.Taxable,
                 Tax = l.CgstAmount + l.SgstAmount + l.IgstAmount + l.CessAmount,
                 LineTotal = l.LineTotal,
-                CurrentPurchaseRate = l.Item.PurchaseRate ?? 0,
+                CurrentPurchaseRate = l.Item.PurchaseRate,
             });
 
     protected override async Task<long> Count(BillingDbContext db, DateTime from, DateTime end, CancellationToken ct) =>

@@ -4,6 +4,7 @@
  * flagged.
  */
 using Microsoft.EntityFrameworkCore;
+using Meltedex.Billing.Core;
 using Meltedex.Billing.Data;
 using Meltedex.Billing.Domain;
 
