@@ -30,21 +30,21 @@ public sealed class AskDalrovioService
     private static readonly AskDalrovioIntentDefinition[] Definitions =
     [
         new(AskDalrovioIntent.SalesSummary, "AskDalrovio_SalesSummary", "AskDalrovio_Subtitle",
-            PeriodBound: true, RecentRowsOnly: false, "sales"),
+            AcceptsDateRange: true, AcceptsLimit: false, "sales"),
         new(AskDalrovioIntent.PurchaseSummary, "AskDalrovio_PurchaseSummary", "AskDalrovio_Subtitle",
-            PeriodBound: true, RecentRowsOnly: false, "purchases"),
+            AcceptsDateRange: true, AcceptsLimit: false, "purchases"),
         new(AskDalrovioIntent.ExpenseSummary, "Nav_Expense", "AskDalrovio_Subtitle",
-            PeriodBound: true, RecentRowsOnly: false, "expenses"),
+            AcceptsDateRange: true, AcceptsLimit: false, "expenses"),
         new(AskDalrovioIntent.CustomerOutstanding, "Dashboard_ToCollect", "AskDalrovio_Subtitle",
-            PeriodBound: false, RecentRowsOnly: true, "outstanding"),
+            AcceptsDateRange: false, AcceptsLimit: true, "outstanding"),
         new(AskDalrovioIntent.SupplierOutstanding, "Dashboard_ToPay", "AskDalrovio_Subtitle",
-            PeriodBound: false, RecentRowsOnly: true, "outstanding"),
+            AcceptsDateRange: false, AcceptsLimit: true, "outstanding"),
         new(AskDalrovioIntent.LowStock, "Dashboard_LowStock", "AskDalrovio_Subtitle",
-            PeriodBound: false, RecentRowsOnly: true, "stock"),
+            AcceptsDateRange: false, AcceptsLimit: true, "stock"),
         new(AskDalrovioIntent.ExpiringBatches, "Nav_Expiry", "AskDalrovio_Subtitle",
-            PeriodBound: false, RecentRowsOnly: true, "expiry"),
+            AcceptsDateRange: false, AcceptsLimit: true, "expiry"),
         new(AskDalrovioIntent.GstSummary, "Nav_GstSummary", "AskDalrovio_Subtitle",
-            PeriodBound: true, RecentRowsOnly: false, "gstsummary"),
+            AcceptsDateRange: true, AcceptsLimit: false, "gstsummary"),
     ];
 
     /// <summary>
@@ -162,7 +162,7 @@ public sealed class AskDalrovioService
         // memory, and a second counts the rows. Both ends of the window are inclusive.
         var invoices = db.SalesInvoices
             .Where(i => i.FinancialYearId == fyId
-                        && i.Status == DocumentStatus.Active
+                        && i.Status == InvoiceStatus.Active
                         && i.InvoiceDate >= from && i.InvoiceDate <= to);
 
         // An empty window sums to zero, so gross, returns and net all come out as 0.
@@ -171,15 +171,15 @@ public sealed class AskDalrovioService
 
         // Credit notes are matched on active status and the same inclusive date window.
         var returns = db.CreditNotes
-            .Where(n => n.Status == DocumentStatus.Active
+            .Where(n => n.Status == InvoiceStatus.Active
                         && n.NoteDate >= from && n.NoteDate <= to)
             .Select(n => n.GrandTotal).ToList().Sum();
 
         // Net is computed from the unrounded gross and returns and is then rounded on its own. The
-        // end date is also carried in the PeriodStart slot of its fact.
+        // end date is carried in the Date of its own fact.
         return Answer(AskDalrovioIntent.SalesSummary,
-            new AskDalrovioFact("AskDalrovio_PeriodStart", PeriodStart: from),
-            new AskDalrovioFact("AskDalrovio_PeriodEnd", PeriodStart: to),
+            new AskDalrovioFact("AskDalrovio_PeriodStart", Date: from),
+            new AskDalrovioFact("AskDalrovio_PeriodEnd", Date: to),
             new AskDalrovioFact("AskDalrovio_BillCount", Count: count),
             new AskDalrovioFact("AskDalrovio_GrossSales", Amount: Rounding.Money(gross)),
             new AskDalrovioFact("AskDalrovio_SalesReturns", Amount: Rounding.Money(returns)),
@@ -199,20 +199,20 @@ public sealed class AskDalrovioService
         // window and the same pair of queries.
         var invoices = db.PurchaseInvoices
             .Where(i => i.FinancialYearId == fyId
-                        && i.Status == DocumentStatus.Active
+                        && i.Status == InvoiceStatus.Active
                         && i.InvoiceDate >= from && i.InvoiceDate <= to);
 
         var gross = invoices.Select(i => i.GrandTotal).ToList().Sum();
         var count = invoices.Count();
 
         var returns = db.DebitNotes
-            .Where(n => n.Status == DocumentStatus.Active
+            .Where(n => n.Status == InvoiceStatus.Active
                         && n.NoteDate >= from && n.NoteDate <= to)
             .Select(n => n.GrandTotal).ToList().Sum();
 
         return Answer(AskDalrovioIntent.PurchaseSummary,
-            new AskDalrovioFact("AskDalrovio_PeriodStart", PeriodStart: from),
-            new AskDalrovioFact("AskDalrovio_PeriodEnd", PeriodStart: to),
+            new AskDalrovioFact("AskDalrovio_PeriodStart", Date: from),
+            new AskDalrovioFact("AskDalrovio_PeriodEnd", Date: to),
             new AskDalrovioFact("AskDalrovio_BillCount", Count: count),
             new AskDalrovioFact("AskDalrovio_GrossPurchases", Amount: Rounding.Money(gross)),
             new AskDalrovioFact("AskDalrovio_PurchaseReturns", Amount: Rounding.Money(returns)),
@@ -232,15 +232,15 @@ public sealed class AskDalrovioService
         // count come from two separate queries.
         var expenses = db.ExpenseEntries
             .Where(e => e.FinancialYearId == fyId
-                        && e.Status == DocumentStatus.Active
+                        && e.Status == InvoiceStatus.Active
                         && e.ExpenseDate >= from && e.ExpenseDate <= to);
 
         var total = expenses.Select(e => e.TotalAmount).ToList().Sum();
         var count = expenses.Count();
 
         return Answer(AskDalrovioIntent.ExpenseSummary,
-            new AskDalrovioFact("AskDalrovio_PeriodStart", PeriodStart: from),
-            new AskDalrovioFact("AskDalrovio_PeriodEnd", PeriodStart: to),
+            new AskDalrovioFact("AskDalrovio_PeriodStart", Date: from),
+            new AskDalrovioFact("AskDalrovio_PeriodEnd", Date: to),
             new AskDalrovioFact("AskDalrovio_ExpenseCount", Count: count),
             new AskDalrovioFact("AskDalrovio_TotalExpenses", Amount: Rounding.Money(total)));
     }
@@ -264,13 +264,13 @@ public sealed class AskDalrovioService
                 Amount: Rounding.Money(all.Sum(r => r.Balance))),
         };
 
-        // Each listed row carries the party and bill number in Detail and its due date in the
-        // PeriodStart slot.
+        // Each listed row carries the party and bill number in its Text and its due date in its
+        // Date.
         facts.AddRange(shown.Select(r => new AskDalrovioFact(
             "AskDalrovio_OutstandingParty",
             Amount: Rounding.Money(r.Balance),
-            Detail: $"{r.Party} · {r.Number}",
-            PeriodStart: r.DueDate)));
+            Text: $"{r.Party} · {r.Number}",
+            Date: r.DueDate)));
 
         return Answer(customer ? AskDalrovioIntent.CustomerOutstanding : AskDalrovioIntent.SupplierOutstanding,
             [.. facts]);
@@ -281,7 +281,7 @@ public sealed class AskDalrovioService
         // Rows are sorted by quantity minus reorder level, smallest first, so the deepest
         // shortfall leads. For example, quantity 2 against level 10 (-8) comes before quantity 5
         // against level 6 (-1).
-        var rows = _stock.Summary(windowDays: 30)
+        var rows = _stock.Summary(lookbackDays: 30)
             .Where(r => r.BelowReorder)
             .OrderBy(r => r.Quantity - r.ReorderLevel)
             .Take(query.Limit)
@@ -297,7 +297,7 @@ public sealed class AskDalrovioService
         facts.AddRange(rows.Select(r => new AskDalrovioFact(
             "AskDalrovio_LowStockItem",
             Amount: r.Quantity,
-            Detail: $"{r.ItemName} · {r.Unit}")));
+            Text: $"{r.ItemName} · {r.Unit}")));
 
         return Answer(AskDalrovioIntent.LowStock, [.. facts]);
     }
@@ -315,7 +315,7 @@ public sealed class AskDalrovioService
         // from today qualifies.
         var upto = DateTime.Today.AddDays(query.Days);
 
-        // Include loads each batch's item so its name can go into Detail. Only batches with stock
+        // Include loads each batch's item so its name can go into the Text. Only batches with stock
         // on hand and a set expiry date qualify.
         var batches = db.ItemBatches.Include(b => b.Item)
             .Where(b => b.Quantity > 0
@@ -336,8 +336,8 @@ public sealed class AskDalrovioService
         facts.AddRange(batches.Select(b => new AskDalrovioFact(
             "AskDalrovio_ExpiringBatch",
             Amount: b.Quantity,
-            Detail: $"{b.Item?.ItemName} · {b.BatchNumber}",
-            PeriodStart: b.ExpiryDate)));
+            Text: $"{b.Item?.ItemName} · {b.BatchNumber}",
+            Date: b.ExpiryDate)));
 
         return Answer(AskDalrovioIntent.ExpiringBatches, [.. facts]);
     }
@@ -357,8 +357,8 @@ public sealed class AskDalrovioService
             var rows = _reports.CompositionSummary(from, to);
 
             return Answer(AskDalrovioIntent.GstSummary,
-                new AskDalrovioFact("AskDalrovio_PeriodStart", PeriodStart: from),
-                new AskDalrovioFact("AskDalrovio_PeriodEnd", PeriodStart: to),
+                new AskDalrovioFact("AskDalrovio_PeriodStart", Date: from),
+                new AskDalrovioFact("AskDalrovio_PeriodEnd", Date: to),
                 new AskDalrovioFact("AskDalrovio_OutwardTaxable", Amount: rows.Sum(x => x.NetTurnover)),
                 new AskDalrovioFact("AskDalrovio_GstPayable", Amount: rows.Sum(x => x.TotalLevy)));
         }
@@ -369,8 +369,8 @@ public sealed class AskDalrovioService
 
         return Answer(AskDalrovioIntent.GstSummary,
             [
-                new AskDalrovioFact("AskDalrovio_PeriodStart", PeriodStart: from),
-                new AskDalrovioFact("AskDalrovio_PeriodEnd", PeriodStart: to),
+                new AskDalrovioFact("AskDalrovio_PeriodStart", Date: from),
+                new AskDalrovioFact("AskDalrovio_PeriodEnd", Date: to),
                 new AskDalrovioFact("AskDalrovio_OutwardTaxable", Amount: result.OutwardTaxable),
                 new AskDalrovioFact("AskDalrovio_InwardTaxable", Amount: result.InwardTaxable),
                 new AskDalrovioFact("AskDalrovio_GstPayable", Amount: result.TotalPayable),

@@ -88,4 +88,6 @@ public enum RelativePeriod
     /// </summary>
     ThisFinancialYear,
     LastFinancialYear,
+    /// <summary>A period the words name that none of the values above can hold.</summary>
+    Custom,
 }

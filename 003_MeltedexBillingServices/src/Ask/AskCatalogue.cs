@@ -41,6 +41,11 @@ public static class AskCatalogue
     /// </summary>
     public const string DefaultMeasure = "default";
 
+    /// <summary>
+    /// The item card and the profit-and-loss datasets by name, for checks that single them out.
+    /// </summary>
+    public const string Items = "item", ProfitLoss = "profitLoss";
+
     // outcomes the grammar has a value for --------------------------------------------------------
 
     public static readonly IReadOnlySet<string> Outcomes = Set(

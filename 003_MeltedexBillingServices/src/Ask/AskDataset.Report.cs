@@ -34,7 +34,7 @@ public sealed class DayCloseDataset : AskDataset<DayCloseRow>
     public override IReadOnlyList<string> DefaultMeasures { get; } = ["salesByTender", "receipts", "payments", "expenses", "cashExpected"];
     public override string Headline => "salesByTender";
     // Cancelled documents are summarized by their bill count and sales total.
-    public override (string Count, string Sum)? CancelledSummary => ("billCount", "salesByTender");
+    public override (string Count, string Value)? CancelledSummary => ("billCount", "salesByTender");
 
     public DayCloseDataset()
     {
@@ -70,7 +70,7 @@ public sealed class DayCloseDataset : AskDataset<DayCloseRow>
     /// <summary>
     /// Labels come from the tender keys alone, with no database lookup.
     /// </summary>
-    protected override IReadOnlyDictionary<string, (string Name, IReadOnlyList<string> Values)> EntityLabels(
+    protected override IReadOnlyDictionary<string, (string Label, IReadOnlyList<string> Anchors)> EntityLabels(
             BillingDbContext db, string dimension, IReadOnlyCollection<string> keys) =>
         AskLabels.Choices(keys);   // tender keys at label time
 
@@ -91,7 +91,7 @@ public sealed class DayCloseDataset : AskDataset<DayCloseRow>
     {
         // The caller's grouping, filters and needs name dayClose measures and dimensions, so each
         // source gets empty ones and a fresh ordinal Needs set.
-        scan = scan with { GroupBy = [], Filters = [], Needs = new(StringComparer.Ordinal) };   // series are read unfiltered
+        scan = scan with { GroupBy = [], Filters = [], Needs = new HashSet<string>(StringComparer.Ordinal) };   // series are read unfiltered
         await foreach (var d in Sales.RowsOf(db, from, to, scan, ct))
         {
             if (d.IsReturn) continue;   // returns are left out

@@ -9,7 +9,6 @@
 using System.Globalization;
 using System.Text.Json;
 using Meltedex.Billing.Contracts;
-using Meltedex.Billing.Domain.Enums;
 
 namespace Meltedex.Billing.Services.Ask;
 

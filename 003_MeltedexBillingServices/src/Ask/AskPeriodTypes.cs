@@ -45,7 +45,7 @@ public sealed record AskResolvedPeriod(
 /// <summary>
 /// Either the period, or the code of the reason there isn't one.
 /// </summary>
-public sealed record AskPeriodResult(AskResolvedPeriod? Period, string? ErrorCode)
+public sealed record AskPeriodResult(AskResolvedPeriod? Period, string? ErrorCode = null)
 {
     /// <summary>
     /// Only the error code is set here, and it is not checked, so a null code yields a result with

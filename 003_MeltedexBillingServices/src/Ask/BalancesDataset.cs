@@ -63,7 +63,7 @@ public sealed class BalancesDataset : AskDataset<LedgerBalanceRow>
         => await db.LedgerTransactions.LongCountAsync(t => t.TransactionDate < DocumentRules.End(to), ct)
          + await db.Ledgers.LongCountAsync(ct);
 
-    protected override IReadOnlyDictionary<string, (string Name, IReadOnlyList<string> Path)> EntityLabels(
+    protected override IReadOnlyDictionary<string, (string Label, IReadOnlyList<string> Anchors)> EntityLabels(
         BillingDbContext db, string dimension, IReadOnlyCollection<string> keys)
     {
         if (dimension != "ledger") return AskLabels.AsIs(keys);

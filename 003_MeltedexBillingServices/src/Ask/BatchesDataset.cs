@@ -24,8 +24,8 @@ public sealed class BatchesDataset : AskDataset<BatchRow>
         Sum("quantity", r => r.Quantity);
         Attribute("expiry", r => r.Expiry is { } d ? Day(d) : null);
 
-        Dimension("item", r => Id(r.ItemId), AskEntityKind.Item, nonSurface: false, contested: false);
-        Dimension("batch", r => Id(r.BatchId), AskEntityKind.Batch, nonSurface: false, contested: false);
+        Dimension("item", r => Id(r.ItemId), AskEntityKind.Item);
+        Dimension("batch", r => Id(r.BatchId), AskEntityKind.Batch);
         // Lots with no expiry share the empty month key rather than being dropped.
         Dimension("expiryMonth", r => r.Expiry is { } d ? d.ToString("yyyy-MM", System.Globalization.CultureInfo.InvariantCulture) : "");
         // Comparing dates means a lot expiring on Today itself is not expired, and an undated lot
@@ -34,10 +34,8 @@ public sealed class BatchesDataset : AskDataset<BatchRow>
         // Counts whole days from Today for lots not yet expired, so expiry on Today gives 0 and
         // four days later gives 4; expired or undated lots get null.
         Dimension("expiringWithinDays", r =>
-            r.Expiry is { } d && d.Date >= r.Today ? Id((d.Date - r.Today).Days) : null,
-            nonSurface: false, contested: true);
-        Dimension("expiryBefore", r => r.Expiry is { } d ? Day(d) : null,
-            nonSurface: false, contested: false, countOnly: true);
+            r.Expiry is { } d && d.Date >= r.Today ? Id((d.Date - r.Today).Days) : null);
+        Dimension("expiryBefore", r => r.Expiry is { } d ? Day(d) : null, isDate: true);
     }
 
     public override string Name => "batches";
@@ -60,7 +58,7 @@ public sealed class BatchesDataset : AskDataset<BatchRow>
     protected override Task<long> CountRows(BillingDbContext db, DateTime from, DateTime to, CancellationToken ct)
         => db.ItemBatches.LongCountAsync(ct);
 
-    protected override IReadOnlyDictionary<string, (string Name, IReadOnlyList<string>? Units)> EntityLabels(
+    protected override IReadOnlyDictionary<string, (string Label, IReadOnlyList<string> Anchors)> EntityLabels(
         BillingDbContext db, string dimension, IReadOnlyCollection<string> keys)
         => dimension switch
         {

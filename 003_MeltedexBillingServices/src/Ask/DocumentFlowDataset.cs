@@ -124,7 +124,7 @@ public abstract class DocumentFlowDataset : AskDataset<DocumentRow>
             + await CountNotes(db, from, end, ct);
     }
 
-    protected override IReadOnlyDictionary<string, (string Heading, IReadOnlyList<string> Labels)> EntityLabels(
+    protected override IReadOnlyDictionary<string, (string Label, IReadOnlyList<string> Anchors)> EntityLabels(
         BillingDbContext db, string dimension, IReadOnlyCollection<string> keys)
     {
         // The party and document dimensions are resolved through lookups, creator and city keys

@@ -91,7 +91,7 @@ public abstract class DocumentLinesDataset : AskDataset<DocumentLineRow>
     /// </summary>
     protected override Task<long> CountRows(BillingDbContext db, DateTime from, DateTime to,
         CancellationToken ct) => Count(db, from, DocumentRules.End(to), ct);
-    protected override IReadOnlyDictionary<string, (string Label, IReadOnlyList<string> Tags)> EntityLabels(
+    protected override IReadOnlyDictionary<string, (string Label, IReadOnlyList<string> Anchors)> EntityLabels(
         BillingDbContext db, string dimension, IReadOnlyCollection<string> keys) =>
         dimension switch
         {

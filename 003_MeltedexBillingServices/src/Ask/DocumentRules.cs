@@ -5,7 +5,6 @@
 using System.Text.Json;
 using Meltedex.Billing.Core;
 using Meltedex.Billing.Data;
-using Meltedex.Billing.Domain.Entities;
 
 namespace Meltedex.Billing.Services.Ask;
 
@@ -34,8 +33,8 @@ internal static class DocumentRules
     {
         PaymentMode.Cash => "cash",
         PaymentMode.Cheque => "cheque",
-        PaymentMode.BankTransferNEFT => "neft",
-        PaymentMode.UPI => "upi",
+        PaymentMode.Bank => "neft",
+        PaymentMode.Upi => "upi",
         PaymentMode.Card => "card",
         PaymentMode.Other => "other",
         _ => null

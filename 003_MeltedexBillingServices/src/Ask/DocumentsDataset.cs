@@ -35,20 +35,20 @@ public sealed class DocumentsDataset : AskDataset<DocumentListRow>
         Attribute("documentType", r => TypeName(r.Kind));
         Attribute("documentDate", r => Day(r.Date));
         Attribute("partyName", r => r.PartyName);
-        Dimension("document", r => r.Key, resolve: false);
-        Dimension("kind", r => r.Kind, resolve: false);
+        Dimension("document", r => r.Key);
+        Dimension("kind", r => r.Kind);
         // The number key is the kind name, a colon and the id, so sales bill 42 gives sales:42,
         // while its document key is sb:42.
-        Dimension("number", r => r.Kind + ":" + r.Id.ToString(System.Globalization.CultureInfo.InvariantCulture), AskEntityKind.Document, resolve: false);
+        Dimension("number", r => r.Kind + ":" + r.Id.ToString(System.Globalization.CultureInfo.InvariantCulture), AskEntityKind.Document);
         // party and supplier both read PartyId and differ only in entity kind; EntityLabels labels
         // both through AskLabels.Parties.
-        Dimension("party", r => Id(r.PartyId), AskEntityKind.Party, resolve: false);
-        Dimension("supplier", r => Id(r.PartyId), AskEntityKind.Supplier, resolve: false);
-        Dimension("item", r => Id(r.ItemId), AskEntityKind.Item, resolve: false);
-        Dimension("paymentMode", r => r.Mode, resolve: false);
-        Dimension("expenseHead", r => Id(r.HeadId), AskEntityKind.ExpenseHead, resolve: false);
-        Dimension("challan", r => r.Challan, resolve: true);
-        Dimension("supplierBill", r => r.SupplierBill, resolve: true);
+        Dimension("party", r => Id(r.PartyId), AskEntityKind.Party);
+        Dimension("supplier", r => Id(r.PartyId), AskEntityKind.Supplier);
+        Dimension("item", r => Id(r.ItemId), AskEntityKind.Item);
+        Dimension("paymentMode", r => r.Mode);
+        Dimension("expenseHead", r => Id(r.HeadId), AskEntityKind.ExpenseHead);
+        Dimension("challan", r => r.Challan);
+        Dimension("supplierBill", r => r.SupplierBill);
     }
 
     public override string Name => "documents";
@@ -124,7 +124,7 @@ public sealed class DocumentsDataset : AskDataset<DocumentListRow>
 
     private static string ModeName(PaymentMode mode) => DocumentRules.Mode(mode);
 
-    protected override IReadOnlyDictionary<string, (string Text, IReadOnlyList<string> Tags)> EntityLabels(
+    protected override IReadOnlyDictionary<string, (string Label, IReadOnlyList<string> Anchors)> EntityLabels(
         BillingDbContext db, string dimension, IReadOnlyCollection<string> keys)
     {
         // Document keys are labelled with the document's own number. Party, supplier, item and
@@ -281,34 +281,34 @@ public sealed class DocumentsDataset : AskDataset<DocumentListRow>
         // Deleted bills are left out, but cancelled ones are kept and flagged. Mode comes from
         // DocumentRules.Tender, given the credit flag, the number of distinct modes among the
         // payment parts, the first part's mode (null when there are no parts) and the header mode.
-        streams[0] = Sources(wanted, "sales", db.SalesInvoices.Where(x => x.InvoiceDate >= from && x.InvoiceDate < end && x.Status != InvoiceStatus.Deleted)
+        streams[0] = Sources(wanted, "sales", db.SalesInvoices.Where(x => x.InvoiceDate >= from && x.InvoiceDate < end && x.Status != InvoiceStatus.Draft)
             .Select(x => new DocumentListRow { Kind = "sales", Key = "sb:" + x.Id, Id = x.Id, Date = x.InvoiceDate, PartyId = x.PartyId,
                 PartyName = x.Party.Name, Amount = x.GrandTotal, Cancelled = x.Status == InvoiceStatus.Cancelled,
                 Mode = DocumentRules.Tender(x.IsCredit, x.PaymentParts.Select(p => p.PaymentMode).Distinct().Count(),
                     x.PaymentParts.Select(p => (PaymentMode?)p.PaymentMode).FirstOrDefault(), x.PaymentMode) }));
         // Purchase bills also carry the challan and supplier bill numbers. These feed the challan
-        // and supplierBill dimensions, the only ones registered with resolve set to true.
-        streams[1] = Sources(wanted, "purchase", db.PurchaseInvoices.Where(x => x.InvoiceDate >= from && x.InvoiceDate < end && x.Status != InvoiceStatus.Deleted)
+        // and supplierBill dimensions, which a filter matches by the number as typed.
+        streams[1] = Sources(wanted, "purchase", db.PurchaseInvoices.Where(x => x.InvoiceDate >= from && x.InvoiceDate < end && x.Status != InvoiceStatus.Draft)
             .Select(x => new DocumentListRow { Kind = "purchase", Key = "pb:" + x.Id, Id = x.Id, Date = x.InvoiceDate, PartyId = x.PartyId,
                 PartyName = x.Party.Name, Amount = x.GrandTotal, Cancelled = x.Status == InvoiceStatus.Cancelled,
                 Mode = DocumentRules.Tender(x.IsCredit, x.PaymentParts.Select(p => p.PaymentMode).Distinct().Count(),
                     x.PaymentParts.Select(p => (PaymentMode?)p.PaymentMode).FirstOrDefault(), x.PaymentMode),
                 Challan = x.DeliveryChallanNumber, SupplierBill = x.SupplierInvoiceNumber }));
-        streams[2] = Sources(wanted, "salesReturn", db.CreditNotes.Where(x => x.NoteDate >= from && x.NoteDate < end && x.Status != InvoiceStatus.Deleted)
+        streams[2] = Sources(wanted, "salesReturn", db.CreditNotes.Where(x => x.NoteDate >= from && x.NoteDate < end && x.Status != InvoiceStatus.Draft)
             .Select(x => new DocumentListRow { Kind = "salesReturn", Key = "cn:" + x.Id, Id = x.Id, Date = x.NoteDate, PartyId = x.PartyId,
                 PartyName = x.Party.Name, Amount = x.GrandTotal, Cancelled = x.Status == InvoiceStatus.Cancelled }));
-        streams[3] = Sources(wanted, "purchaseReturn", db.DebitNotes.Where(x => x.NoteDate >= from && x.NoteDate < end && x.Status != InvoiceStatus.Deleted)
+        streams[3] = Sources(wanted, "purchaseReturn", db.DebitNotes.Where(x => x.NoteDate >= from && x.NoteDate < end && x.Status != InvoiceStatus.Draft)
             .Select(x => new DocumentListRow { Kind = "purchaseReturn", Key = "dn:" + x.Id, Id = x.Id, Date = x.NoteDate, PartyId = x.PartyId,
                 PartyName = x.Party.Name, Amount = x.GrandTotal, Cancelled = x.Status == InvoiceStatus.Cancelled }));
-        streams[4] = Sources(wanted, "receipt", db.ReceiptVouchers.Where(x => x.VoucherDate >= from && x.VoucherDate < end && x.Status != InvoiceStatus.Deleted)
+        streams[4] = Sources(wanted, "receipt", db.ReceiptVouchers.Where(x => x.VoucherDate >= from && x.VoucherDate < end && x.Status != InvoiceStatus.Draft)
             .Select(x => new DocumentListRow { Kind = "receipt", Key = "rv:" + x.Id, Id = x.Id, Date = x.VoucherDate, PartyId = x.PartyId,
                 PartyName = x.Party.Name, Amount = x.Amount, Cancelled = x.Status == InvoiceStatus.Cancelled, Mode = ModeName(x.PaymentMode) }));
-        streams[5] = Sources(wanted, "payment", db.PaymentVouchers.Where(x => x.VoucherDate >= from && x.VoucherDate < end && x.Status != InvoiceStatus.Deleted)
+        streams[5] = Sources(wanted, "payment", db.PaymentVouchers.Where(x => x.VoucherDate >= from && x.VoucherDate < end && x.Status != InvoiceStatus.Draft)
             .Select(x => new DocumentListRow { Kind = "payment", Key = "pv:" + x.Id, Id = x.Id, Date = x.VoucherDate, PartyId = x.PartyId,
                 PartyName = x.Party.Name, Amount = x.Amount, Cancelled = x.Status == InvoiceStatus.Cancelled, Mode = ModeName(x.PaymentMode) }));
         // An expense paid only in part is given the mode credit. A total of 1000 with 400 paid now
         // gives credit, while 1000 paid gives the name of its payment mode.
-        streams[6] = Sources(wanted, "expense", db.ExpenseEntries.Where(x => x.ExpenseDate >= from && x.ExpenseDate < end && x.Status != InvoiceStatus.Deleted)
+        streams[6] = Sources(wanted, "expense", db.ExpenseEntries.Where(x => x.ExpenseDate >= from && x.ExpenseDate < end && x.Status != InvoiceStatus.Draft)
             .Select(x => new DocumentListRow { Kind = "expense", Key = "e:" + x.Id, Id = x.Id, Date = x.ExpenseDate,
                 PartyId = x.PartyId, PartyName = x.Party.Name, Amount = x.TotalAmount,
                 Cancelled = x.Status == InvoiceStatus.Cancelled, HeadId = x.ExpenseLedgerId,
@@ -352,7 +352,7 @@ public sealed class DocumentsDataset : AskDataset<DocumentListRow>
             if (!wanted.Contains("journal")) yield break;
             // Each voucher's debit amounts are fetched as a list and summed in memory. Debits of
             // 500 and 250 give an amount of 750. Journal rows carry no party, mode or item.
-            var vouchers = db.JournalVouchers.AsNoTracking().Where(x => x.VoucherDate >= from && x.VoucherDate < end && x.Status != InvoiceStatus.Deleted)
+            var vouchers = db.JournalVouchers.AsNoTracking().Where(x => x.VoucherDate >= from && x.VoucherDate < end && x.Status != InvoiceStatus.Draft)
                 .Select(x => new { x.Id, x.VoucherDate, x.Status, Debits = x.Lines.Select(l => l.DebitAmount).ToList() })
                 .AsAsyncEnumerable().WithCancellation(ct);
             await foreach (var x in vouchers)

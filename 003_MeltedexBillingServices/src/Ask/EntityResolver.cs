@@ -270,6 +270,14 @@ public sealed partial class EntityResolver
     internal static IEnumerable<string> Forms(AskEntityCandidate c) => new[] { c.Name }.Concat(c.Aliases ?? Array.Empty<string>());
 
     /// <summary>
+    /// True when every word of <paramref name="part"/> stands in <paramref name="whole"/> as whole
+    /// words, in order: "sharma traders" is inside "sharma traders delhi", but "arma" is not inside
+    /// "sharma". Both sides are already normalised to single-spaced words.
+    /// </summary>
+    private static bool Contains(string whole, string part) =>
+        part.Length > 0 && (" " + whole + " ").Contains(" " + part + " ", StringComparison.Ordinal);
+
+    /// <summary>
     /// Joins the non-blank parts of a candidate's detail line, marking an inactive row.
     /// </summary>
     private static string? Detail(bool active, params string?[] parts)
@@ -311,7 +319,7 @@ public sealed partial class EntityResolver
                 // The type filter runs in the database; detail and aliases are built in memory
                 // after ToList.
                 return db.Parties.AsNoTracking()
-                    .Where(p => p.PartyType == PartyType.Walkin
+                    .Where(p => p.IsSystem
                         || (customers && p.PartyType == PartyType.Customer)
                         || (suppliers && p.PartyType == PartyType.Supplier))
                     .Select(p => new { p.Id, p.Name, p.City, p.Phone, p.IsActive })
@@ -379,7 +387,7 @@ public sealed partial class EntityResolver
                     .Select(c => new AskEntityCandidate(c.Id, c.Name)).ToList();
             case AskEntityKind.ExpenseHead:
                 // Expense heads are ledgers whose group nature is Expenses.
-                return db.Ledgers.AsNoTracking().Where(l => l.LedgerGroup.Nature == Nature.Expenses)
+                return db.Ledgers.AsNoTracking().Where(l => l.LedgerGroup.Nature == LedgerNature.Expense)
                     .Select(l => new { l.Id, l.Name, l.IsActive }).ToList()
                     .Select(l => new AskEntityCandidate(l.Id, l.Name, Detail(l.IsActive), Inactive: !l.IsActive)).ToList();
             case AskEntityKind.Account:

@@ -8,6 +8,7 @@
  */
 using Microsoft.EntityFrameworkCore;
 using Meltedex.Billing.Data;
+using Meltedex.Billing.Core;
 using Meltedex.Billing.Domain;
 
 namespace Meltedex.Billing.Services.Ask;
@@ -48,7 +49,7 @@ public sealed class ExpensesDataset : AskDataset<ExpenseRow>
     public override string Headline => "amount";
     public override IReadOnlyList<string> TieBreak => ["count"];
 
-    public override (string Count, string Amount)? CancelledSummary => ("count", "amount");
+    public override (string Count, string Value)? CancelledSummary => ("count", "amount");
 
     public override string Grain => "document";
 
@@ -62,14 +63,14 @@ public sealed class ExpensesDataset : AskDataset<ExpenseRow>
     static IQueryable<ExpenseRow> Entries(BillingDbContext db, DateTime from, DateTime end)
         => db.ExpenseEntries
             .Where(e => e.ExpenseDate >= from && e.ExpenseDate < end
-                     && e.Status != ExpenseEntryStatus.Draft)
+                     && e.Status != InvoiceStatus.Draft)
             .Select(e => new ExpenseRow
             {
                 Id = e.Id,
                 Date = e.ExpenseDate,
                 HeadId = e.ExpenseLedgerId,
                 PartyId = e.PartyId,
-                Cancelled = e.Status == ExpenseEntryStatus.Cancelled,
+                Cancelled = e.Status == InvoiceStatus.Cancelled,
                 Total = e.TotalAmount,
                 ClaimInputTax = e.ClaimInputTax,
                 Tax = e.CgstAmount + e.SgstAmount + e.IgstAmount,
@@ -83,7 +84,7 @@ public sealed class ExpensesDataset : AskDataset<ExpenseRow>
     protected override Task<long> CountRows(BillingDbContext db, DateTime from, DateTime to,
         CancellationToken ct) => Entries(db, from, DocumentRules.End(to)).LongCountAsync(ct);
 
-    protected override IReadOnlyDictionary<string, (string Label, IReadOnlyList<string> Detail)>
+    protected override IReadOnlyDictionary<string, (string Label, IReadOnlyList<string> Anchors)>
         EntityLabels(BillingDbContext db, string dimension, IReadOnlyCollection<string> keys)
         => dimension switch
         {
@@ -121,7 +122,7 @@ public sealed class ExpensesDataset : AskDataset<ExpenseRow>
             // window instead of a list held in memory.
             IQueryable<int> ids = Entries(db, from, end).Select(e => e.Id);
             var payments = db.ExpensePayments.AsNoTracking()
-                .Where(p => p.Status == PaymentStatus.Posted && ids.Contains(p.ExpenseEntryId))
+                .Where(p => p.Status == InvoiceStatus.Active && ids.Contains(p.ExpenseEntryId))
                 .Select(p => new { p.ExpenseEntryId, p.Amount });
 
             // Adds up several payments for one voucher, with GetValueOrDefault starting from 0.

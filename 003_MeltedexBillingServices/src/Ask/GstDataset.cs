@@ -65,7 +65,7 @@ public sealed class GstDataset : AskDataset<GstRow>
         Dimension("direction", r => r.Direction);
         Dimension("head", r => r.Head);
         // Blank HSNs become "-" in Expand, and reversal rows carry a null HSN.
-        Dimension("hsn", r => r.Hsn, allowBlank: true);
+        Dimension("hsn", r => r.Hsn);
         // Rates are keyed with at most two decimals in invariant culture, so 18m becomes "18" and
         // 2.5m becomes "2.5". Reversal rows have a null rate and so a null key.
         Dimension(
@@ -126,19 +126,19 @@ public sealed class GstDataset : AskDataset<GstRow>
         // End(to) is used as an exclusive upper bound, matching the filters in Rows.
         var end = DocumentRules.End(to);
         var lines = await db.SalesInvoiceItems.LongCountAsync(l
-                => l.SalesInvoice.Status == OperationalStatus.Done && l.SalesInvoice.InvoiceDate >= from && l.SalesInvoice.InvoiceDate < end, ct)
+                => l.SalesInvoice.Status == InvoiceStatus.Active && l.SalesInvoice.InvoiceDate >= from && l.SalesInvoice.InvoiceDate < end, ct)
             + await db.CreditNoteItems.LongCountAsync(l
-                => l.CreditNote.Status == OperationalStatus.Done && l.CreditNote.NoteDate >= from && l.CreditNote.NoteDate < end, ct)
+                => l.CreditNote.Status == InvoiceStatus.Active && l.CreditNote.NoteDate >= from && l.CreditNote.NoteDate < end, ct)
             + await db.PurchaseInvoiceItems.LongCountAsync(l
-                => l.PurchaseInvoice.Status == OperationalStatus.Done && l.PurchaseInvoice.IsInputTaxCreditEligible
+                => l.PurchaseInvoice.Status == InvoiceStatus.Active && l.PurchaseInvoice.IsInputTaxCreditEligible
                     && l.PurchaseInvoice.InvoiceDate >= from && l.PurchaseInvoice.InvoiceDate < end, ct)
             + await db.DebitNoteItems.LongCountAsync(l
-                => l.DebitNote.Status == OperationalStatus.Done && l.DebitNote.IsInputTaxCreditEligible
+                => l.DebitNote.Status == InvoiceStatus.Active && l.DebitNote.IsInputTaxCreditEligible
                     && l.DebitNote.NoteDate >= from && l.DebitNote.NoteDate < end, ct);
         // Reversals are counted across every return period, because Rows filters them by month
         // only after loading.
         var reversals = await db.ItcReversals.LongCountAsync(r
-            => (r.Status == ItcReversalStatus.Posted || r.Status == ItcReversalStatus.Filed) && r.ReturnPeriod != null, ct);
+            => (r.Status == ItcReversalStatus.Posted || r.Status == ItcReversalStatus.Reversed) && r.ReturnPeriod != null, ct);
         // Each line yields at most five rows and each reversal at most four, since zero heads are
         // skipped. The result is an upper bound: 10 lines and 3 reversals give 62.
         return lines * 5 + reversals * 4;
@@ -192,7 +192,7 @@ public sealed class GstDataset : AskDataset<GstRow>
 
         // Rate is the sum of the three component rates; for example, 9 + 9 + 0 gives 18.
         var outward = db.SalesInvoiceItems.AsNoTracking()
-            .Where(l => l.SalesInvoice.Status == OperationalStatus.Done && l.SalesInvoice.InvoiceDate >= from && l.SalesInvoice.InvoiceDate < end)
+            .Where(l => l.SalesInvoice.Status == InvoiceStatus.Active && l.SalesInvoice.InvoiceDate >= from && l.SalesInvoice.InvoiceDate < end)
             .Select(l => new Line(l.SalesInvoice.InvoiceDate, "sb:" + l.SalesInvoiceId, l.HsnCode, l.CgstRate + l.SgstRate + l.IgstRate, l.Taxable, l.CgstAmount, l.SgstAmount, l.IgstAmount, l.CessAmount))
             .AsAsyncEnumerable();
         await foreach (var line in outward.WithCancellation(ct))
@@ -201,7 +201,7 @@ public sealed class GstDataset : AskDataset<GstRow>
 
         // Credit notes reduce outward tax.
         var noteLines = db.CreditNoteItems.AsNoTracking()
-            .Where(l => l.CreditNote.Status == OperationalStatus.Done && l.CreditNote.NoteDate >= from && l.CreditNote.NoteDate < end)
+            .Where(l => l.CreditNote.Status == InvoiceStatus.Active && l.CreditNote.NoteDate >= from && l.CreditNote.NoteDate < end)
             .Select(l => new Line(l.CreditNote.NoteDate, "cn:" + l.CreditNoteId, l.HsnCode, l.CgstRate + l.SgstRate + l.IgstRate, l.Taxable, l.CgstAmount, l.SgstAmount, l.IgstAmount, l.CessAmount))
             .AsAsyncEnumerable();
         await foreach (var line in noteLines.WithCancellation(ct))
@@ -209,7 +209,7 @@ public sealed class GstDataset : AskDataset<GstRow>
                 yield return row;
 
         var purchaseLines = db.PurchaseInvoiceItems.AsNoTracking()
-            .Where(l => l.PurchaseInvoice.Status == OperationalStatus.Done && l.PurchaseInvoice.IsInputTaxCreditEligible && l.PurchaseInvoice.InvoiceDate >= from && l.PurchaseInvoice.InvoiceDate < end)
+            .Where(l => l.PurchaseInvoice.Status == InvoiceStatus.Active && l.PurchaseInvoice.IsInputTaxCreditEligible && l.PurchaseInvoice.InvoiceDate >= from && l.PurchaseInvoice.InvoiceDate < end)
             .Select(l => new Line(l.PurchaseInvoice.InvoiceDate, "pb:" + l.PurchaseInvoiceId, l.HsnCode, l.CgstRate + l.SgstRate + l.IgstRate, l.Taxable, l.CgstAmount, l.SgstAmount, l.IgstAmount, l.CessAmount))
             .AsAsyncEnumerable();
         await foreach (var line in purchaseLines.WithCancellation(ct))
@@ -218,7 +218,7 @@ public sealed class GstDataset : AskDataset<GstRow>
 
         // Debit notes reduce inward credit.
         var debitNoteLines = db.DebitNoteItems.AsNoTracking()
-            .Where(l => l.DebitNote.Status == OperationalStatus.Done && l.DebitNote.IsInputTaxCreditEligible && l.DebitNote.NoteDate >= from && l.DebitNote.NoteDate < end)
+            .Where(l => l.DebitNote.Status == InvoiceStatus.Active && l.DebitNote.IsInputTaxCreditEligible && l.DebitNote.NoteDate >= from && l.DebitNote.NoteDate < end)
             .Select(l => new Line(l.DebitNote.NoteDate, "dn:" + l.DebitNoteId, l.HsnCode, l.CgstRate + l.SgstRate + l.IgstRate, l.Taxable, l.CgstAmount, l.SgstAmount, l.IgstAmount, l.CessAmount))
             .AsAsyncEnumerable();
         await foreach (var line in debitNoteLines.WithCancellation(ct))
@@ -226,7 +226,7 @@ public sealed class GstDataset : AskDataset<GstRow>
                 yield return row;
 
         // Expenses carry no HSN and no cess, and use the entry's own GstRate.
-        var expenses = db.ExpenseEntries.AsNoTracking().Where(e => e.Status == OperationalStatus.Done && e.ClaimInputTax && e.ExpenseDate >= from && e.ExpenseDate < end)
+        var expenses = db.ExpenseEntries.AsNoTracking().Where(e => e.Status == InvoiceStatus.Active && e.ClaimInputTax && e.ExpenseDate >= from && e.ExpenseDate < end)
             .Select(e => new Line(e.ExpenseDate, "ex:" + e.Id, (string?)null, e.GstRate, e.TaxableAmount, e.CgstAmount, e.SgstAmount, e.IgstAmount, decimal.Zero))
             .AsAsyncEnumerable();
         await foreach (var line in expenses.WithCancellation(ct))
@@ -237,7 +237,7 @@ public sealed class GstDataset : AskDataset<GstRow>
         var fromMonth = from.ToString("yyyy-MM", CultureInfo.InvariantCulture);
         var toMonth = to.ToString("yyyy-MM", CultureInfo.InvariantCulture);
         var reversals = db.ItcReversals.AsNoTracking()
-            .Where(r => (r.Status == ItcReversalStatus.Posted || r.Status == ItcReversalStatus.Filed) && r.ReturnPeriod != null)
+            .Where(r => (r.Status == ItcReversalStatus.Posted || r.Status == ItcReversalStatus.Reversed) && r.ReturnPeriod != null)
             .Select(r => new { r.Id, r.ReturnPeriod, r.CgstAmount, r.SgstAmount, r.IgstAmount, r.CessAmount });
         await foreach (var reversal in Supporting(reversals, scan, ct))
         {

@@ -74,7 +74,7 @@ public sealed class ItemCardDataset : AskDataset<CardRow>
     /// The party and bill keys come from the provenance dictionaries of lastPurchase and lastSale;
     /// any other dimension is passed to AskLabels.AsIs.
     /// </summary>
-    protected override IReadOnlyDictionary<string, (string Label, IReadOnlyList<string> Missing)> EntityLabels(BillingDbContext db, string dimension, IReadOnlyCollection<string> keys) =>
+    protected override IReadOnlyDictionary<string, (string Label, IReadOnlyList<string> Anchors)> EntityLabels(BillingDbContext db, string dimension, IReadOnlyCollection<string> keys) =>
         dimension switch { "item" => AskLabels.Items(db, keys), "party" => AskLabels.Parties(db, keys), "bill" => AskLabels.Bills(db, keys), _ => AskLabels.AsIs(keys) };
 
     /// <summary>Rows for the items in the asked set, dated at its AsOf: one per item with its price list, GST rate and unit; one per item
@@ -103,7 +103,7 @@ public sealed class ItemCardDataset : AskDataset<CardRow>
         // provenance facts are read only when a measure needs them
         if (scan.Needs.Contains("lastPurchase"))
             await foreach (var l in Supporting(db.PurchaseInvoiceItems.AsNoTracking()
-                               .Where(l => l.PurchaseInvoice.Status == TransactionStatus.Active && l.PurchaseInvoice.InvoiceDate < end && (items == null || items.Contains(l.ItemId)))
+                               .Where(l => l.PurchaseInvoice.Status == InvoiceStatus.Active && l.PurchaseInvoice.InvoiceDate < end && (items == null || items.Contains(l.ItemId)))
                                .Select(l => new { l.Id, l.ItemId, l.Rate, l.PurchaseInvoice.InvoiceDate, l.PurchaseInvoiceId, l.PurchaseInvoice.PartyId }), scan, ct))
                 yield return new CardRow { Id = l.ItemId, Date = date, LastPurchase = new AskLatestFact(l.InvoiceDate.Date, l.Id, l.Rate,
                     new Dictionary<string, string> { ["party"] = Id(l.PartyId), ["bill"] = "pb:" + l.PurchaseInvoiceId }) };
@@ -111,7 +111,7 @@ public sealed class ItemCardDataset : AskDataset<CardRow>
         // bill with the same id apart as bill keys.
         if (scan.Needs.Contains("lastSale"))
             await foreach (var l in Supporting(db.SalesInvoiceItems.AsNoTracking()
-                               .Where(l => l.SalesInvoice.Status == TransactionStatus.Active && l.SalesInvoice.InvoiceDate < end && (items == null || items.Contains(l.ItemId)))
+                               .Where(l => l.SalesInvoice.Status == InvoiceStatus.Active && l.SalesInvoice.InvoiceDate < end && (items == null || items.Contains(l.ItemId)))
                                .Select(l => new { l.Id, l.ItemId, l.Rate, l.SalesInvoice.InvoiceDate, l.SalesInvoiceId, l.SalesInvoice.PartyId }), scan, ct))
                 yield return new CardRow { Id = l.ItemId, Date = date, LastSale = new AskLatestFact(l.InvoiceDate.Date, l.Id, l.Rate,
                     new Dictionary<string, string> { ["party"] = Id(l.PartyId), ["bill"] = "sb:" + l.SalesInvoiceId }) };

@@ -58,7 +58,7 @@ public abstract class MoneyFlowDataset : AskDataset<MoneyRow>
 
     public override IReadOnlyList<string> TieBreak => new[] { "count" };
 
-    public override (string Total, string Second)? CancelledSummary => ("count", "voucherAmount");
+    public override (string Count, string Value)? CancelledSummary => ("count", "voucherAmount");
 
     public override string Grain => "document";
 
@@ -82,7 +82,7 @@ public abstract class MoneyFlowDataset : AskDataset<MoneyRow>
     /// <summary>
     /// The mode dimension and any other falls through to plain choice labels.
     /// </summary>
-    protected override IReadOnlyDictionary<string, (string Name, IReadOnlyList<string> Units)> EntityLabels(
+    protected override IReadOnlyDictionary<string, (string Label, IReadOnlyList<string> Anchors)> EntityLabels(
         BillingDbContext db, string dimension, IReadOnlyCollection<string> keys)
         => dimension == _party ? AskLabels.Parties(db, keys)
             : dimension == "account" ? AskLabels.Ledgers(db, keys)

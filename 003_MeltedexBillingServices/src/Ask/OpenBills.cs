@@ -28,7 +28,7 @@ internal static class OpenBills
         // Exclusive upper bound at the next midnight, so every time on the scan day counts: an
         // AsOf of the 10th at 15:00 gives midnight starting the 11th.
         var end = scan.AsOf.Date.AddDays(1);
-        var billType = receivable ? VoucherType.SalesInvoice : VoucherType.PurchaseInvoice;
+        var billType = receivable ? VoucherType.SalesInvoice : VoucherType.Purchase;
 
         // Bills first, then their settlements.
         var billIds = receivable
@@ -50,18 +50,18 @@ internal static class OpenBills
         // row is excluded.
         var dated = receivable
             ? settlements.Where(s =>
-                (s.SettledByType == VoucherType.ReceiptVoucher
+                (s.SettledByType == VoucherType.Receipt
                     && db.ReceiptVouchers.Any(v => v.Id == s.SettledById && v.VoucherDate < end))
                 || (s.SettledByType == VoucherType.CreditNote
                     && db.CreditNotes.Any(n => n.Id == s.SettledById && n.NoteDate < end))
-                || (s.SettledByType != VoucherType.ReceiptVoucher
+                || (s.SettledByType != VoucherType.Receipt
                     && s.SettledByType != VoucherType.CreditNote))
             : settlements.Where(s =>
-                (s.SettledByType == VoucherType.PaymentVoucher
+                (s.SettledByType == VoucherType.Payment
                     && db.PaymentVouchers.Any(v => v.Id == s.SettledById && v.VoucherDate < end))
                 || (s.SettledByType == VoucherType.DebitNote
                     && db.DebitNotes.Any(n => n.Id == s.SettledById && n.NoteDate < end))
-                || (s.SettledByType != VoucherType.PaymentVoucher
+                || (s.SettledByType != VoucherType.Payment
                     && s.SettledByType != VoucherType.DebitNote));
         var amounts = dated.Select(s => new { s.InvoiceId, s.Amount });
         await foreach (var s in AskReads.Supporting(amounts, scan, ct))

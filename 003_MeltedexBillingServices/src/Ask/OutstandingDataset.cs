@@ -5,6 +5,7 @@
  * credit sales and purchase invoices. EntityLabels turns grouped keys into display labels.
  */
 using Microsoft.EntityFrameworkCore;
+using Meltedex.Billing.Core;
 using Meltedex.Billing.Domain;
 
 namespace Meltedex.Billing.Services.Ask;
@@ -38,7 +39,7 @@ public sealed class OutstandingDataset : AskDataset<OpenBill>
         Dimension("direction", r => r.Receivable ? "receivable" : "payable");
         Dimension("party", r => Id(r.PartyId), entity: AskEntityKind.Party);
         Dimension("document", r => r.Document);
-        Dimension("dueDate", r => Day(r.Due), time: true);
+        Dimension("dueDate", r => Day(r.Due), isDate: true);
         Dimension("overdue", r => r.Due < r.AsOf ? "true" : "false");
         Dimension("ageBucket", r =>
         {
@@ -64,9 +65,9 @@ public sealed class OutstandingDataset : AskDataset<OpenBill>
         // = 5 May 14:00 gives end 6 May 00:00.
         var end = to.Date.AddDays(1);
         long billed = await db.SalesInvoices.LongCountAsync(
-            i => i.Status == InvoiceStatus.Issued && i.IsCredit && i.InvoiceDate < end, ct);
+            i => i.Status == InvoiceStatus.Active && i.IsCredit && i.InvoiceDate < end, ct);
         long received = await db.PurchaseInvoices.LongCountAsync(
-            i => i.Status == InvoiceStatus.Issued && i.IsCredit && i.InvoiceDate < end, ct);
+            i => i.Status == InvoiceStatus.Active && i.IsCredit && i.InvoiceDate < end, ct);
         // The count ignores from, covering every issued credit invoice dated up to the end of the
         // to day.
         return billed + received;
@@ -76,7 +77,7 @@ public sealed class OutstandingDataset : AskDataset<OpenBill>
     /// Any direction key other than "receivable" is labelled "To pay"; the other dimensions pass
     /// through unchanged.
     /// </summary>
-    protected override IReadOnlyDictionary<string, (string Label, IReadOnlyList<string> Tags)> EntityLabels(
+    protected override IReadOnlyDictionary<string, (string Label, IReadOnlyList<string> Anchors)> EntityLabels(
         Data.BillingDbContext db, string dimension, IReadOnlyCollection<string> keys) => dimension switch
         {
             "party" => AskLabels.Parties(db, keys),

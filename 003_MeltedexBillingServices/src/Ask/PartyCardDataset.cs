@@ -53,9 +53,8 @@ public sealed class PartyCardDataset : AskDataset<CardRow>
                         ["balance", "netBalance", "direction"]);
         ComputedOnlyFor(["openBills", "overdueAmount"], ["openBills", "overdueAmount"]);
         ComputedOnlyFor(["lastBill"], ["lastBill"]);
-        // The party dimension is keyed by the party id, with timing, cube and place turned off.
-        Dimension("party", r => Id(r.Id), AskEntityKind.Party,
-            timing: false, cube: false, place: false);
+        // The party dimension is keyed by the party id.
+        Dimension("party", r => Id(r.Id), AskEntityKind.Party);
     }
 
     public override string Name => "party";
@@ -77,7 +76,7 @@ public sealed class PartyCardDataset : AskDataset<CardRow>
     protected override Task<long> CountRows(BillingDbContext db, DateTime from, DateTime to,
         CancellationToken ct) => db.Parties.LongCountAsync(ct);
 
-    protected override IReadOnlyDictionary<string, (string Label, IReadOnlyList<string> Aliases)>
+    protected override IReadOnlyDictionary<string, (string Label, IReadOnlyList<string> Anchors)>
         EntityLabels(BillingDbContext db, string dimension, IReadOnlyCollection<string> keys) =>
         dimension switch
         {
@@ -148,7 +147,7 @@ public sealed class PartyCardDataset : AskDataset<CardRow>
         {
             await foreach (var i in Supporting(
                 db.SalesInvoices.AsNoTracking()
-                    .Where(i => i.Status == InvoiceStatus.Final && i.InvoiceDate < end
+                    .Where(i => i.Status == InvoiceStatus.Active && i.InvoiceDate < end
                              && (parties == null || parties.Contains(i.PartyId)))
                     .Select(i => new { i.Id, i.PartyId, i.InvoiceDate, i.GrandTotal }),
                 scan, ct))
@@ -159,7 +158,7 @@ public sealed class PartyCardDataset : AskDataset<CardRow>
             // labels can tell the two apart even when the ids are the same.
             await foreach (var i in Supporting(
                 db.PurchaseInvoices.AsNoTracking()
-                    .Where(i => i.Status == InvoiceStatus.Final && i.InvoiceDate < end
+                    .Where(i => i.Status == InvoiceStatus.Active && i.InvoiceDate < end
                              && (parties == null || parties.Contains(i.PartyId)))
                     .Select(i => new { i.Id, i.PartyId, i.InvoiceDate, i.GrandTotal }),
                 scan, ct))

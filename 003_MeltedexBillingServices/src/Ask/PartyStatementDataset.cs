@@ -70,7 +70,7 @@ public sealed class PartyStatementDataset : AskDataset<StatementRow>
             t => t.Ledger.IsPartyLedger && t.TransactionDate < end, ct);
     }
 
-    protected override IReadOnlyDictionary<string, (string name, IReadOnlyList<string> path)>
+    protected override IReadOnlyDictionary<string, (string Label, IReadOnlyList<string> Anchors)>
         EntityLabels(BillingDbContext db, string dimension, IReadOnlyCollection<string> keys) => dimension switch
         {
             "party" => AskLabels.Parties(db, keys),

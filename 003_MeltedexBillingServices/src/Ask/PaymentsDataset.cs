@@ -9,6 +9,7 @@
 using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore;
 using Meltedex.Billing.Data;
+using Meltedex.Billing.Core;
 using Meltedex.Billing.Domain;
 
 namespace Meltedex.Billing.Services.Ask;
@@ -26,7 +27,7 @@ public sealed class PaymentsDataset : MoneyFlowDataset
   /// </summary>
   protected override IQueryable<MoneyRow> VoucherHeaders(BillingDbContext db, DateTime from, DateTime end)
     => db.PaymentVouchers
-      .Where(v => v.VoucherDate >= from && v.VoucherDate < end && (int)v.Status != (int)AccountingVoucherStatus.Draft
+      .Where(v => v.VoucherDate >= from && v.VoucherDate < end && (int)v.Status != (int)InvoiceStatus.Draft
                   && !db.AccountPaymentParts.Any(p => p.PaymentVoucherId == v.Id)) // multi-detail vouchers come from their parts, never double counted
       .Select(v => new MoneyRow
       {
@@ -37,7 +38,7 @@ public sealed class PaymentsDataset : MoneyFlowDataset
         Mode = v.PaymentMode,
         AccountId = v.BankCashLedgerId,
         Amount = v.Amount,
-        Cancelled = (int)v.Status == (int)AccountingVoucherStatus.Cancelled,
+        Cancelled = (int)v.Status == (int)InvoiceStatus.Cancelled,
       });
 
   /// <summary>
@@ -47,7 +48,7 @@ public sealed class PaymentsDataset : MoneyFlowDataset
   protected override IQueryable<MoneyRow> VoucherParts(BillingDbContext db, DateTime from, DateTime end)
     => db.AccountPaymentParts
       .Where(p => p.PaymentVoucherId != null && p.PaymentVoucher!.VoucherDate >= from && p.PaymentVoucher!.VoucherDate < end
-                  && (int)p.PaymentVoucher!.Status != (int)AccountingVoucherStatus.Draft)
+                  && (int)p.PaymentVoucher!.Status != (int)InvoiceStatus.Draft)
       .Select(p => new MoneyRow
       {
         IsVoucher = true,
@@ -57,7 +58,7 @@ public sealed class PaymentsDataset : MoneyFlowDataset
         Mode = p.PaymentMode,
         AccountId = p.LedgerId,
         Amount = p.Amount,
-        Cancelled = (int)p.PaymentVoucher!.Status == (int)AccountingVoucherStatus.Cancelled,
+        Cancelled = (int)p.PaymentVoucher!.Status == (int)InvoiceStatus.Cancelled,
       });
 
   /// <summary>
@@ -66,7 +67,7 @@ public sealed class PaymentsDataset : MoneyFlowDataset
   protected override IQueryable<MoneyRow> BillParts(BillingDbContext db, DateTime from, DateTime end)
     => db.InvoicePaymentParts
       .Where(p => p.PurchaseInvoiceId != null && p.PurchaseInvoice!.InvoiceDate >= from && p.PurchaseInvoice!.InvoiceDate < end
-                  && (int)p.PurchaseInvoice!.Status == (int)PurchaseInvoiceStatus.Posted && !p.PurchaseInvoice!.IsOpeningDocument)
+                  && (int)p.PurchaseInvoice!.Status == (int)InvoiceStatus.Active && !p.PurchaseInvoice!.IsOpeningDocument)
       .Select(p => new MoneyRow
       {
         DocumentId = p.PurchaseInvoiceId!.Value,
@@ -82,7 +83,7 @@ public sealed class PaymentsDataset : MoneyFlowDataset
   /// </summary>
   protected override IQueryable<MoneyRow> BillsWithoutParts(BillingDbContext db, DateTime from, DateTime end)
     => db.PurchaseInvoices
-      .Where(i => i.InvoiceDate >= from && i.InvoiceDate < end && (int)i.Status == (int)PurchaseInvoiceStatus.Posted
+      .Where(i => i.InvoiceDate >= from && i.InvoiceDate < end && (int)i.Status == (int)InvoiceStatus.Active
                   && !i.IsOpeningDocument && !i.PaymentParts.Any())
       .Select(i => new MoneyRow
       {
@@ -97,7 +98,7 @@ public sealed class PaymentsDataset : MoneyFlowDataset
   /// Runs one query per prefix and turns each result into (Id, number) pairs before merging them
   /// into one map. Bill lookups also pass OnBill.
   /// </summary>
-  protected override IReadOnlyDictionary<string, (string Number, IReadOnlyList<string> Hints)> Documents(
+  protected override IReadOnlyDictionary<string, (string Name, IReadOnlyList<string> Units)> Documents(
     BillingDbContext db, IReadOnlyCollection<string> keys)
     => AskLabels.Merge(
       AskLabels.Vouchers(keys, ids => db.PaymentVouchers.AsNoTracking().Where(v => ids.Contains(v.Id)).Select(v => new { v.Id, v.VoucherNumber }).ToList().Select(v => (v.Id, v.VoucherNumber)), "v:"),

@@ -43,7 +43,7 @@ public sealed class ProfitLossDataset : AskDataset<ProfitLossRow>
         Sum("grossProfit", r => r.Trading ? r.Contribution : 0m);
         Sum("netProfit", r => r.Contribution);
 
-        Dimension("group", r => r.Group, keyOnly: true);
+        Dimension("group", r => r.Group, keyIsName: true);
     }
 
     public override string Name => "profitLoss";
@@ -168,6 +168,6 @@ public sealed class ProfitLossDataset : AskDataset<ProfitLossRow>
     /// <summary>
     /// No lookup is needed, since every group key is already a display name.
     /// </summary>
-    protected override IReadOnlyDictionary<string, (string Label, IReadOnlyList<string> Secondary)> EntityLabels(BillingDbContext db, string dimension, IReadOnlyCollection<string> keys)
+    protected override IReadOnlyDictionary<string, (string Label, IReadOnlyList<string> Anchors)> EntityLabels(BillingDbContext db, string dimension, IReadOnlyCollection<string> keys)
         => AskLabels.AsIs(keys);   // the head-of-accounts name is the key
 }

@@ -26,7 +26,7 @@ public sealed class PurchaseReturnsDataset : ReturnsDataset
             {
                 NoteId = n.Id,
                 Date = n.NoteDate,
-                PartyId = n.PartyId ?? 0,
+                PartyId = n.PartyId,
                 Cancelled = n.Status == InvoiceStatus.Cancelled,
                 Taxable = n.TotalTaxable,
                 Tax = n.TotalCgst + n.TotalSgst + n.TotalIgst + n.TotalCess,
@@ -41,7 +41,7 @@ public sealed class PurchaseReturnsDataset : ReturnsDataset
             {
                 NoteId = l.DebitNote.Id,
                 Date = l.DebitNote.NoteDate,
-                PartyId = l.DebitNote.PartyId ?? 0,
+                PartyId = l.DebitNote.PartyId,
                 ItemId = l.ItemId,
                 Cancelled = l.DebitNote.Status == InvoiceStatus.Cancelled,
                 Taxable = l.Taxable,

@@ -43,7 +43,7 @@ public sealed class PurchasesDataset : DocumentFlowDataset
 
     public override string Name => "purchases";
 
-    protected override VoucherType Settles => VoucherType.PurchaseDebitNote;
+    protected override VoucherType Settles => VoucherType.DebitNote;
 
     /// <summary>
     /// Applies the same filter as Bills, so these ids match the invoice rows; drafts and opening
@@ -52,7 +52,7 @@ public sealed class PurchasesDataset : DocumentFlowDataset
     protected override IQueryable<int> BillIds(BillingDbContext db, DateTime from, DateTime end) =>
         db.PurchaseInvoices
             .Where(i => i.InvoiceDate >= from && i.InvoiceDate < end
-                        && i.Status != BillStatus.Draft && !i.IsOpeningDocument)
+                        && i.Status != InvoiceStatus.Draft && !i.IsOpeningDocument)
             .Select(i => i.Id);
 
     /// <summary>
@@ -63,11 +63,11 @@ public sealed class PurchasesDataset : DocumentFlowDataset
     protected override IQueryable<DocumentRow> Bills(BillingDbContext db, DateTime from, DateTime end) =>
         db.PurchaseInvoices
             .Where(i => i.InvoiceDate >= from && i.InvoiceDate < end
-                        && i.Status != BillStatus.Draft && !i.IsOpeningDocument)
+                        && i.Status != InvoiceStatus.Draft && !i.IsOpeningDocument)
             .Select(i => new DocumentRow
             {
                 DocumentId = i.Id, Date = i.InvoiceDate, PartyId = i.PartyId,
-                PartyCity = i.Party.City, Cancelled = i.Status == BillStatus.Cancelled,
+                PartyCity = i.Party.City, Cancelled = i.Status == InvoiceStatus.Cancelled,
                 IsCredit = i.IsCredit, Mode = i.PaymentMode,
                 PartMode = i.PaymentParts.Count == 1
                     ? i.PaymentParts.Select(p => p.PaymentMode).FirstOrDefault() : null,
@@ -86,7 +86,7 @@ public sealed class PurchasesDataset : DocumentFlowDataset
     protected override IQueryable<DocumentRow> Returns(BillingDbContext db, DateTime from, DateTime end) =>
         db.DebitNotes
             .Where(n => n.NoteDate >= from && n.NoteDate < end
-                        && n.Status == DebitNoteStatus.Approved)
+                        && n.Status == InvoiceStatus.Active)
             .Select(n => new DocumentRow
             {
                 IsReturn = true, DocumentId = n.Id,
@@ -122,7 +122,7 @@ public sealed class PurchasesDataset : DocumentFlowDataset
     /// <summary>
     /// Hands the label lookup for the requested keys to AskLabels.PurchaseDocuments.
     /// </summary>
-    protected override IReadOnlyDictionary<string, (string Name, IReadOnlyList<string> Numbers)> Documents(
+    protected override IReadOnlyDictionary<string, (string Heading, IReadOnlyList<string> Labels)> Documents(
         BillingDbContext db, IReadOnlyCollection<string> keys) =>
         AskLabels.PurchaseDocuments(db, keys);
 }

@@ -7,9 +7,8 @@
  */
 using Microsoft.EntityFrameworkCore;
 using Meltedex.Billing.Data;
+using Meltedex.Billing.Core;
 using Meltedex.Billing.Domain;
-using Meltedex.Billing.Domain.Accounts;
-using Meltedex.Billing.Domain.Sales;
 
 namespace Meltedex.Billing.Services.Ask;
 
@@ -30,13 +29,13 @@ public sealed class ReceiptsDataset : MoneyFlowDataset
         // Vouchers without any payment part count as a whole; vouchers with parts are counted per part in VoucherParts.
         db.ReceiptVouchers
             .Where(v => v.VoucherDate >= from && v.VoucherDate < end
-                        && v.Status != Domain.Accounts.LedgerEntryStatus.Draft
+                        && v.Status != InvoiceStatus.Draft
                         && !db.AccountPaymentParts.Any(p => p.ReceiptVoucherId == v.Id))
             .Select(v => new MoneyRow
             {
                 IsVoucher = true, DocumentId = v.Id, Date = v.VoucherDate, PartyId = v.PartyId,
                 Mode = v.PaymentMode, AccountId = v.BankCashLedgerId, Amount = v.Amount,
-                Cancelled = v.Status == Domain.Accounts.LedgerEntryStatus.Cancelled
+                Cancelled = v.Status == InvoiceStatus.Cancelled
             });
 
     /// <summary>
@@ -49,12 +48,12 @@ public sealed class ReceiptsDataset : MoneyFlowDataset
         db.AccountPaymentParts
             .Where(p => p.ReceiptVoucherId != null
                         && p.ReceiptVoucher!.VoucherDate >= from && p.ReceiptVoucher!.VoucherDate < end
-                        && p.ReceiptVoucher!.Status != Domain.Accounts.LedgerEntryStatus.Draft)
+                        && p.ReceiptVoucher!.Status != InvoiceStatus.Draft)
             .Select(p => new MoneyRow
             {
                 IsVoucher = true, DocumentId = p.ReceiptVoucherId!.Value, Date = p.ReceiptVoucher!.VoucherDate,
                 PartyId = p.ReceiptVoucher!.PartyId, Mode = p.PaymentMode, AccountId = p.LedgerId, Amount = p.Amount,
-                Cancelled = p.ReceiptVoucher!.Status == Domain.Accounts.LedgerEntryStatus.Cancelled
+                Cancelled = p.ReceiptVoucher!.Status == InvoiceStatus.Cancelled
             });
 
     /// <summary>
@@ -90,7 +89,7 @@ public sealed class ReceiptsDataset : MoneyFlowDataset
     /// OnBill passed only for invoices, and the two maps are merged. Each lookup loads the matching
     /// ids and numbers with ToList before building tuples in memory.
     /// </summary>
-    protected override IReadOnlyDictionary<string, (string? DocNo, IReadOnlyList<string>? Refs)> Documents(
+    protected override IReadOnlyDictionary<string, (string Name, IReadOnlyList<string> Units)> Documents(
         BillingDbContext db, IReadOnlyCollection<string> keys) =>
         AskLabels.Merge(
             AskLabels.Vouchers(keys, ids => db.ReceiptVouchers.AsNoTracking().Where(v => ids.Contains(v.Id))

@@ -47,7 +47,7 @@ public abstract class ReturnsDataset : AskDataset<ReturnRow>
     /// <summary>
     /// For documents, the keys are the "n:"-prefixed note ids built above.
     /// </summary>
-    protected override IReadOnlyDictionary<string, (string Label, IReadOnlyList<string> Refs)> EntityLabels(BillingDbContext db, string dimension, IReadOnlyCollection<string> keys) => dimension switch
+    protected override IReadOnlyDictionary<string, (string Label, IReadOnlyList<string> Anchors)> EntityLabels(BillingDbContext db, string dimension, IReadOnlyCollection<string> keys) => dimension switch
     {
         _ when dimension == _party => AskLabels.Parties(db, keys),
         "item" => AskLabels.Items(db, keys),

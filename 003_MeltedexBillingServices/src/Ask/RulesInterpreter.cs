@@ -456,7 +456,7 @@ public static partial class RulesInterpreter
         // a day count, and it is matched for equality.
         if (q.Amount is { } amt) f1.Add(new AskFilter("amount", "eq", amt.Text));
         if (q.Has("cancelled", "cancel")) f1.Add(V("status", "cancelled"));
-        if (q.ModeWord is { } mw) f1.Add(new AskFilter("paymentMode", "in", Mentions: [mw]));
+        if (q.ModeWord is { } mw) f1.Add(new AskFilter("paymentMode", "in", Values: [mw]));
         // With no filter at all there is nothing to look up, and the question goes on to the other
         // rules.
         if (f1.Count == 0) return null;
@@ -668,13 +668,13 @@ public static partial class RulesInterpreter
         // An item ranking asked about "their" supplier or stock gets a second step over the ranked items.
         if (single.GroupBy is [{ } only] && only == "item" && q.Has("their", "unka", "unki", "unke", "inka", "inki"))
         {
-            // The second step takes the ranked items through ResultOf "s1" and finds their last
+            // The second step takes the ranked items through FromStep "s1" and finds their last
             // purchase over all history, whatever period the ranking used.
             if (q.Has("last supplier", "supplier", "last purchase", "kisse kharida"))
                 return Done(Plan("report",
                     single,
                     new AskStep("s2", "purchaseLines", ["lastPurchase"], GroupBy: ["item"],
-                        Filters: [new AskFilter("item", "in", ResultOf: "s1")],
+                        Filters: [new AskFilter("item", "in", FromStep: "s1")],
                         Period: new AskPeriod("all_history"))), q.UseAll());
             // The stock step supplies quantity, so quantity is removed from the ranking step's
             // measures.
@@ -682,7 +682,7 @@ public static partial class RulesInterpreter
                 return Done(Plan("report",
                     single with { Measures = single.Measures.Where(m => m != "quantity").ToList() },
                     new AskStep("s2", "stock", ["quantity"], GroupBy: ["item"],
-                        Filters: [new AskFilter("item", "in", ResultOf: "s1")])), q.UseAll());
+                        Filters: [new AskFilter("item", "in", FromStep: "s1")])), q.UseAll());
         }
         // Sales by customer asked with what they owe adds their outstanding balance.
         if (single.Dataset == "sales" && single.GroupBy is [{ } dim] && dim == "party" &&
@@ -690,7 +690,7 @@ public static partial class RulesInterpreter
             return Done(Plan("report", single,
                 new AskStep("s2", "outstanding", ["balance"], GroupBy: ["party"],
                     Filters: [V("direction", "receivable"),
-                              new AskFilter("party", "in", ResultOf: "s1")],
+                              new AskFilter("party", "in", FromStep: "s1")],
                     Period: new AskPeriod("as_of_today"))), q.UseAll());
 
         return Done(Plan("report", single), q.UseAll());
@@ -861,7 +861,7 @@ public static partial class RulesInterpreter
         if (q.ReceiptWords)
         {
             var filters = new List<AskFilter>();
-            if (q.ModeWord is { } m) filters.Add(new AskFilter("mode", "in", Mentions: [m]));
+            if (q.ModeWord is { } m) filters.Add(new AskFilter("mode", "in", Values: [m]));
             if (q.Party is { } payer) filters.Add(Mention("party", payer));
             // A listing or a "when" question lists the receipts; otherwise they are summed.
             var aggregates = q.Has("receipts", "list", "show", "dikhao") ||
@@ -982,7 +982,7 @@ public static partial class RulesInterpreter
                 filters.Add(V("creditOrCash", "credit"));
             if (q.Has("cancelled", "cancel")) filters.Add(V("status", "cancelled"));
             if (q.ModeWord is { } mode && !filters.Any(f => f.Field == "creditOrCash"))
-                filters.Add(new AskFilter("paymentMode", "in", Mentions: [mode]));
+                filters.Add(new AskFilter("paymentMode", "in", Values: [mode]));
             if (q.Has("wholesale", "thok")) filters.Add(V("partyIsWholesale", true));
             if (q.User is { } creator) filters.Add(Mention("createdBy", creator));
             if (q.Parties.Count > 1)
@@ -1032,7 +1032,7 @@ public static partial class RulesInterpreter
                 Compare: compare is null ? null : new AskCompare(compare),
                 Sort: top ? new AskSort("netAmount", "desc") : null,
                 Limit: top ? (int)(q.NumberAfter("top") ?? 10) : null,
-                Format: q.Has("excel", "export", "xlsx") ? "xlsx" : q.Has("pdf") ? "pdf" : null);
+                Export: q.Has("excel", "export", "xlsx") ? "xlsx" : q.Has("pdf") ? "pdf" : null);
         }
 
         // No sales intent either, so Report returns null and Decide falls back to follow-ups and

@@ -33,12 +33,12 @@ public sealed class SalesDataset : DocumentFlowDataset
         // Split a slice between wholesale and other parties.
         Dimension("partyIsWholesale", r => DocumentRules.Flag(r.PartyWholesale));
         // The user who entered the document.
-        Dimension("createdBy", r => r.CreatedBy ?? "", AskEntityKind.User, phrasedLast: true);
+        Dimension("createdBy", r => r.CreatedBy ?? "", AskEntityKind.User);
     }
 
     public override string Name => "sales";
 
-    protected override VoucherType Settles => VoucherType.Sales;
+    protected override VoucherType Settles => VoucherType.SalesInvoice;
 
     /// <summary>
     /// Repeats the filter of Bills, so these ids match the rows Bills yields; changing one filter
@@ -47,7 +47,7 @@ public sealed class SalesDataset : DocumentFlowDataset
     protected override IQueryable<int> BillIds(BillingDbContext db, DateTime from, DateTime end) =>
         db.SalesInvoices
             .Where(i => i.InvoiceDate >= from && i.InvoiceDate < end
-                && i.Status != SalesInvoiceStatus.Draft && !i.IsOpeningDocument)
+                && i.Status != InvoiceStatus.Draft && !i.IsOpeningDocument)
             .Select(i => i.Id);
 
     /// <summary>
@@ -58,7 +58,7 @@ public sealed class SalesDataset : DocumentFlowDataset
     protected override IQueryable<DocumentRow> Bills(BillingDbContext db, DateTime from, DateTime end) =>
         db.SalesInvoices
             .Where(i => i.InvoiceDate >= from && i.InvoiceDate < end
-                && i.Status != SalesInvoiceStatus.Draft && !i.IsOpeningDocument)
+                && i.Status != InvoiceStatus.Draft && !i.IsOpeningDocument)
             .Select(i => new DocumentRow
             {
                 DocumentId = i.Id,
@@ -66,7 +66,7 @@ public sealed class SalesDataset : DocumentFlowDataset
                 PartyId = i.PartyId,
                 PartyCity = i.Party.City,
                 PartyWholesale = i.Party.IsWholesale,
-                Cancelled = i.Status == SalesInvoiceStatus.Cancelled,
+                Cancelled = i.Status == InvoiceStatus.Cancelled,
                 IsCredit = i.IsCredit,
                 Mode = i.PaymentMode,
                 PartModes = i.PaymentParts.Select(p => p.PaymentMode).Distinct().Count(),
@@ -87,7 +87,7 @@ public sealed class SalesDataset : DocumentFlowDataset
     /// </summary>
     protected override IQueryable<DocumentRow> Returns(BillingDbContext db, DateTime from, DateTime end) =>
         db.CreditNotes
-            .Where(n => n.NoteDate >= from && n.NoteDate < end && n.Status == CreditNoteStatus.Active)
+            .Where(n => n.NoteDate >= from && n.NoteDate < end && n.Status == InvoiceStatus.Active)
             .Select(n => new DocumentRow
             {
                 IsReturn = true,
@@ -119,6 +119,6 @@ public sealed class SalesDataset : DocumentFlowDataset
     protected override Task<long> CountNotes(BillingDbContext db, DateTime from, DateTime end, CancellationToken ct) =>
         db.CreditNotes.LongCountAsync(n => n.NoteDate >= from && n.NoteDate < end, ct);
 
-    protected override IReadOnlyDictionary<string, (string Label, IReadOnlyList<string> Lines)> Documents(
+    protected override IReadOnlyDictionary<string, (string Heading, IReadOnlyList<string> Labels)> Documents(
         BillingDbContext db, IReadOnlyCollection<string> keys) => AskLabels.SalesDocuments(db, keys);
 }

@@ -26,7 +26,7 @@ public sealed class SalesReturnsDataset : ReturnsDataset
             {
                 NoteId = n.Id,
                 Date = n.NoteDate,
-                PartyId = n.PartyId ?? 0,
+                PartyId = n.PartyId,
                 Cancelled = n.Status == InvoiceStatus.Cancelled,
                 Taxable = n.TotalTaxable,
                 Tax = n.TotalCgst + n.TotalSgst + n.TotalIgst + n.TotalCess,
@@ -41,7 +41,7 @@ public sealed class SalesReturnsDataset : ReturnsDataset
             {
                 NoteId = l.CreditNote.Id,
                 Date = l.CreditNote.NoteDate,
-                PartyId = l.CreditNote.PartyId ?? 0,
+                PartyId = l.CreditNote.PartyId,
                 ItemId = l.ItemId,
                 Cancelled = l.CreditNote.Status == InvoiceStatus.Cancelled,
                 Taxable = l.Taxable,

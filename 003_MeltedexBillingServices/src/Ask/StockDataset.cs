@@ -143,7 +143,7 @@ public sealed class StockDataset : AskDataset<StockItemRow>
     /// <summary>
     /// Rack keys are shown as stored; dimensions without an entity kind fall through to Choices.
     /// </summary>
-    protected override IReadOnlyDictionary<string, (string Name, IReadOnlyList<string> Properties)>
+    protected override IReadOnlyDictionary<string, (string Label, IReadOnlyList<string> Anchors)>
         EntityLabels(BillingDbContext db, string dimension, IReadOnlyCollection<string> keys) => dimension switch
     {
         "item"     => AskLabels.Items(db, keys),

@@ -54,7 +54,7 @@ public sealed class StockMovementsDataset : AskDataset<MovementRow>
         // stays two documents; an unreferenced opening groups per item as 0:item plus the id, and
         // any other unreferenced row stands alone under m: plus its id.
         Dimension("document", r =>
-            r.ReferenceId is { } document ? $"{(int)r.Type}:{document}" : r.Type == VoucherType.Opening ? $"0:item{r.ItemId}" : $"m:{r.Id}");
+            r.ReferenceId is { } document ? $"{(int)r.Type}:{document}" : r.Type == VoucherType.OpeningStock ? $"0:item{r.ItemId}" : $"m:{r.Id}");
     }
 
     // Each transaction row is its own grain.
@@ -73,7 +73,7 @@ public sealed class StockMovementsDataset : AskDataset<MovementRow>
         return db.StockTransactions.LongCountAsync(t => t.TransactionDate >= from && t.TransactionDate < end, ct);
     }
 
-    protected override IReadOnlyDictionary<string, (string Label, IReadOnlyList<string> Supporting)> EntityLabels(
+    protected override IReadOnlyDictionary<string, (string Label, IReadOnlyList<string> Anchors)> EntityLabels(
         BillingDbContext db, string dimension, IReadOnlyCollection<string> keys)
         => dimension switch
         {
@@ -98,12 +98,12 @@ public sealed class StockMovementsDataset : AskDataset<MovementRow>
     /// </summary>
     public static string TypeName(VoucherType type) => type switch
     {
-        VoucherType.Opening => "opening",
+        VoucherType.OpeningStock => "opening",
         VoucherType.Purchase => "purchase",
-        VoucherType.Sale => "sale",
-        VoucherType.SaleReturn => "salesReturn",
-        VoucherType.PurchaseReturn => "purchaseReturn",
-        VoucherType.StockCorrection => "adjustment",
+        VoucherType.SalesInvoice => "sale",
+        VoucherType.CreditNote => "salesReturn",
+        VoucherType.DebitNote => "purchaseReturn",
+        VoucherType.StockAdjustment => "adjustment",
         VoucherType.Production => "production",
         _ => "other"
     };
@@ -135,7 +135,7 @@ public sealed class StockMovementsDataset : AskDataset<MovementRow>
 
         // Items whose opening is already written as a type 0 transaction get no second opening row.
         await foreach (var itemId in Supporting(db.StockTransactions.AsNoTracking()
-            .Where(t => t.TransactionType == VoucherType.Opening
+            .Where(t => t.TransactionType == VoucherType.OpeningStock
                         && (items == null || items.Contains(t.ItemId)))
             .Select(t => t.ItemId), scan, ct))
         {
@@ -156,7 +156,7 @@ public sealed class StockMovementsDataset : AskDataset<MovementRow>
             // Out 0.
             yield return new MovementRow
             {
-                Id = -o.Id, ItemId = o.Id, Date = date, Type = VoucherType.Opening,
+                Id = -o.Id, ItemId = o.Id, Date = date, Type = VoucherType.OpeningStock,
                 In = Math.Max(o.OpeningStockQty, 0), Out = Math.Max(-o.OpeningStockQty, 0)
             };
         }

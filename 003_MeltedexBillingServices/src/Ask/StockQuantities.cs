@@ -33,7 +33,7 @@ namespace Meltedex.Billing.Services.Ask
                 pos[t.ItemId] = pos.GetValueOrDefault(t.ItemId) + t.QtyIn - t.QtyOut;
                 // This set is complete only after the whole pass, and the items loop relies on it
                 // to skip items whose opening is already counted.
-                if (t.TransactionType == VoucherType.StockOpening) recorded.Add(t.ItemId);
+                if (t.TransactionType == VoucherType.OpeningStock) recorded.Add(t.ItemId);
             }
             await foreach (var it in AskReads.Supporting(db.Items.AsNoTracking()
                 .Where(i => (items == null || items.Contains(i.Id)) &&
@@ -54,13 +54,13 @@ namespace Meltedex.Billing.Services.Ask
             var end = to.Date.AddDays(1);
             var net = new Dictionary<int, decimal>();
             await foreach (var l in AskReads.Supporting(db.SalesInvoiceItems.AsNoTracking()
-                .Where(l => l.SalesInvoice.Status == 1 && l.SalesInvoice.InvoiceDate >= from &&
+                .Where(l => l.SalesInvoice.Status == InvoiceStatus.Active && l.SalesInvoice.InvoiceDate >= from &&
                             l.SalesInvoice.InvoiceDate < end && (items == null || items.Contains(l.ItemId)))
                 .Select(l => new { l.ItemId, l.Quantity }), scan, ct))
                 net[l.ItemId] = net.GetValueOrDefault(l.ItemId) + l.Quantity;
             // Credit note quantities subtract, so an item with 0 sold and 3 returned ends at -3.
             await foreach (var l in AskReads.Supporting(db.CreditNoteItems.AsNoTracking()
-                .Where(l => l.CreditNote.Status == 1 && l.CreditNote.NoteDate >= from &&
+                .Where(l => l.CreditNote.Status == InvoiceStatus.Active && l.CreditNote.NoteDate >= from &&
                             l.CreditNote.NoteDate < end && (items == null || items.Contains(l.ItemId)))
                 .Select(l => new { l.ItemId, l.Quantity }), scan, ct))
                 net[l.ItemId] = net.GetValueOrDefault(l.ItemId) - l.Quantity;  // returns back in

@@ -10,6 +10,7 @@
 using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using Meltedex.Billing.Core;
 
 namespace Meltedex.Billing.Services.LocalAi
 {
@@ -93,7 +94,7 @@ namespace Meltedex.Billing.Services.LocalAi
             var fy = _session.CurrentFinancialYear;
             // Used twice: it tells the model whether ExpiringBatches is allowed, and it rejects
             // that intent afterwards if the model picks it anyway.
-            var pharma = _session.CurrentCompany.BusinessType == BusinessType.MedicalAndCosmetics;
+            var pharma = _session.CurrentCompany.BusinessType == BusinessType.Pharmacy;
             var today = DateTime.Today;
             // If today is 10 March, monthStart is 1 March, lastMonthEnd is the last day of
             // February and lastMonthStart is 1 February.
