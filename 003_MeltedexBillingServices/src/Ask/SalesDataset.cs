@@ -33,7 +33,7 @@ public sealed class SalesDataset : DocumentFlowDataset
         // Split a slice between wholesale and other parties.
         Dimension("partyIsWholesale", r => DocumentRules.Flag(r.PartyWholesale));
         // The user who entered the document.
-        Dimension("createdBy", r => r.CreatedBy ?? "", AskEntityKind.User);
+        Dimension("createdBy", r => r.CreatedBy ?? "", AskEntityKind.User, keyIsName: true);
     }
 
     public override string Name => "sales";
