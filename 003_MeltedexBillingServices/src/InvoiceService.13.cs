@@ -17,20 +17,6 @@ namespace Meltedex.Billing.Services;
 
 public partial class InvoiceService
 {
-    /// <summary>
-    /// Names the modifier of a cancelled receipt; with no current user the fixed label Cloud sync
-    /// is written instead.
-    /// </summary>
-    private readonly IExecutionContext _session;
-    /// <summary>
-    /// Release and Transfer audit entries are added through the same context that carries the move.
-    /// </summary>
-    private readonly AuditService _audit;
-    /// <summary>
-    /// Supplies the ModifiedAt stamp of a cancelled receipt.
-    /// </summary>
-    private readonly IBusinessClock _clock;
-
     /// <summary>Applies the receipt moves that come with a customer change on a sales bill:
     /// a released receipt loses its links to the bill and stays with its customer as an
     /// advance; a transferred receipt is reversed, cancelled and re-recorded through

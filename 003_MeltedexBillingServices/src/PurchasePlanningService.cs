@@ -26,29 +26,6 @@ namespace Meltedex.Billing.Services;
 // suggested quantity is arithmetic the buyer is expected to override.
 // =====================================================================
 
-/// <summary>
-/// One buy line on the planning board: an item that restocking math says
-/// should be bought, why, and from whom.
-/// </summary>
-public sealed record PurchaseSuggestion(
-    int ItemId,
-    string ItemName,
-    string Unit,
-    decimal Stock,
-    decimal ReorderLevel,
-    decimal AvgDailySold,
-    /// <summary>Days of cover the current stock has, at the recent pace. 999 when nothing sold in the window.</summary>
-    decimal DaysLeft,
-    /// <summary>Recommended order quantity (reorder covered, cover made up, whole unit). Never 0 — a row only exists when it needs buying.</summary>
-    decimal SuggestedQty,
-    /// <summary>Most recent supplier to bill this item — the natural place to buy it.</summary>
-    string Supplier,
-    /// <summary>That supplier's rate on their most recent bill (falls back to the item's catalogue rate).</summary>
-    decimal LastRate,
-    string PackName,
-    int UnitsPerPack,
-    int SupplierId);
-
 public class PurchasePlanningService
 {
     /// <summary>

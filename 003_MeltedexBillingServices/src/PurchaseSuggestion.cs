@@ -2,7 +2,7 @@
  * Formats one reorder-suggestion row for a grid: every text property and the displayed rate branch
  * on HasPack, showing packs when a pack is set and plain units otherwise.
  */
-using Meltedex.Billing.Domain.Entities;
+using Meltedex.Billing.Domain;
 
 namespace Meltedex.Billing.Services;
 
