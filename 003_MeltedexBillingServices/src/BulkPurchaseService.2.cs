@@ -163,7 +163,7 @@ public sealed class BulkPurchaseService {
                 // reported together.
                 if (row.Quantity <= 0) errors.Add(new(rowNo, nameof(row.Quantity), "Quantity must be more than zero. · मात्रा शून्य से अधिक रखें।"));
                 // Medical businesses buy whole packs only: 3 passes, 2.5 is rejected.
-                if (company.BusinessType == BusinessType.Medical && row.Quantity != decimal.Truncate(row.Quantity))
+                if (company.BusinessType == BusinessType.Pharmacy && row.Quantity != decimal.Truncate(row.Quantity))
                     errors.Add(new(rowNo, nameof(row.Quantity), "Write complete packs only. · केवल पूरे पैक लिखें।"));
                 if (row.Rate < 0) errors.Add(new(rowNo, nameof(row.Rate), "Rate cannot be negative. · भाव शून्य से कम नहीं हो सकता।"));
                 // Decimal-place limits are 3 for quantity, 4 for rate and MRP, and 2 for discount.
@@ -195,7 +195,7 @@ public sealed class BulkPurchaseService {
                 if (item?.TrackBatches == true && !item.IsService && string.IsNullOrWhiteSpace(row.ExpiryText))
                     errors.Add(new(rowNo, "Expiry", "Batch expiry is required for this item. · इस दवाई की एक्सपायरी जरूरी है।"));
                 // For medical businesses, batch-tracked goods must carry a positive printed MRP.
-                if (company.BusinessType == BusinessType.Medical && item?.TrackBatches == true && !item.IsService
+                if (company.BusinessType == BusinessType.Pharmacy && item?.TrackBatches == true && !item.IsService
                     && !(row.Mrp is { } mrp && mrp > 0))
                     errors.Add(new(rowNo, nameof(row.Mrp), "Printed MRP is required for this batch. · इस बैच की छपी MRP जरूरी है।"));
 
@@ -394,7 +394,7 @@ public sealed class BulkPurchaseService {
         // Post calls this method only when NewItem is set.
         var input = row.NewItem!;
         // Medical businesses cannot create items from this sheet.
-        if (company.BusinessType == BusinessType.Medical) {
+        if (company.BusinessType == BusinessType.Pharmacy) {
             errors.Add(new BulkPurchaseRowError(rowNo, nameof(row.ItemReference), "Create medicines in the guided Item Master, then select them here."));
             return null;
         }
@@ -473,7 +473,7 @@ public sealed class BulkPurchaseService {
             SaleRate = PackUnitService.RoundRate(input.SellingPrice / divisor),
             Mrp = PackUnitService.RoundRate((row.Mrp ?? 0m) / divisor),
             SalePriceTaxMode = SalePriceTaxMode.Inclusive,
-            SalePriceMethod = SalePriceMethod.Flat,
+            SalePriceMethod = SalePriceMethod.Fixed,
             Barcode = barcode, RackLocation = string.IsNullOrWhiteSpace(input.RackLocation) ? null : input.RackLocation.Trim(),
             ReorderLevel = input.ReorderLevel * divisor, OpeningStockQty = 0, OpeningStockValue = 0,
             CurrentStockQty = 0, TrackBatches = false, IsService = false, IsActive = true, CreatedAt = DateTime.Now,

@@ -47,7 +47,7 @@ public partial class CreditNoteService
             var device = series is null ? null : db.CloudDeviceRegistrations.AsNoTracking().FirstOrDefault(x => x.Id == series.CloudDeviceRegistrationId);
             if (series is null || device is null) return CloudSalesReturnReplayOutcome.Refuse(CloudPostingRefusal.DeviceUnknown, "The Sales Return numbering lease has not arrived yet.");
             if (device.DeviceId != command.DeviceId) return CloudSalesReturnReplayOutcome.Refuse(CloudPostingRefusal.NumberNotOwnedByDevice, "The Sales Return number belongs to another device.");
-            if (series.SeriesType != VoucherType.SalesReturn || series.FinancialYearId != year.Id) return CloudSalesReturnReplayOutcome.Refuse(CloudPostingRefusal.SeriesMismatch, "The number was not issued by a Sales Return series.");
+            if (series.SeriesType != VoucherType.CreditNote || series.FinancialYearId != year.Id) return CloudSalesReturnReplayOutcome.Refuse(CloudPostingRefusal.SeriesMismatch, "The number was not issued by a Sales Return series.");
             // ValidateShape checks the number against the lease's prefix, suffix and padding and
             // outputs the sequence number that RecordAccepted later receives.
             var numberRefusal = CloudPostingNumberPolicy.ValidateShape(command.NoteNumber, series.Prefix, series.Suffix, series.PadWidth, out expectedNumber);
@@ -56,13 +56,13 @@ public partial class CreditNoteService
         // Numbers must be unique within a financial year in both modes, not only among
         // lease-issued ones.
         if (db.CreditNotes.Any(x => x.FinancialYearId == year.Id && x.NoteNumber == command.NoteNumber)) return CloudSalesReturnReplayOutcome.Refuse(CloudPostingRefusal.NumberAlreadyUsed, "That Sales Return number is already used.");
-        if (MobileDocumentNumberVoids.IsVoid(db, VoucherType.SalesReturn, year.Id, command.NoteNumber)) return CloudSalesReturnReplayOutcome.Refuse(CloudPostingRefusal.NumberAlreadyUsed, "NUMBER_VOIDED: That number was recorded as unused and void, so no document may carry it.");
+        if (MobileDocumentNumberVoids.IsVoid(db, VoucherType.CreditNote, year.Id, command.NoteNumber)) return CloudSalesReturnReplayOutcome.Refuse(CloudPostingRefusal.NumberAlreadyUsed, "NUMBER_VOIDED: That number was recorded as unused and void, so no document may carry it.");
         var party = db.Parties.FirstOrDefault(x => x.SyncId == command.PartySyncId);
         var original = db.SalesInvoices.Include(x => x.Items).FirstOrDefault(x => x.CloudDocumentSyncId == command.OriginalInvoiceSyncId);
         if (party is null || original is null) return CloudSalesReturnReplayOutcome.Refuse(CloudPostingRefusal.MasterUnknown, "The customer or original bill has not arrived yet.");
         // The GSTIN pair is compared only when both sides have one, and the comparison ignores
         // case; every other header field must match exactly.
-        if (original.PartyId != party.Id || original.Status != InvoiceStatus.Posted || noteDate < original.InvoiceDate.Date || command.PlaceOfSupplyStateCode != original.PlaceOfSupplyStateCode || command.TaxType != (int)original.TaxType || command.GstScheme != (int)original.GstSchemeSnapshot || (command.FirmGstinSnapshot is not null && original.FirmGstinSnapshot is not null && !string.Equals(command.FirmGstinSnapshot, original.FirmGstinSnapshot, StringComparison.OrdinalIgnoreCase)) || command.CompositionCategory != (int)original.CompositionCategorySnapshot) return CloudSalesReturnReplayOutcome.Refuse(CloudPostingRefusal.Malformed, "The Sales Return does not match its original bill.");
+        if (original.PartyId != party.Id || original.Status != InvoiceStatus.Active || noteDate < original.InvoiceDate.Date || command.PlaceOfSupplyStateCode != original.PlaceOfSupplyStateCode || command.TaxType != (int)original.TaxType || command.GstScheme != (int)original.GstSchemeSnapshot || (command.FirmGstinSnapshot is not null && original.FirmGstinSnapshot is not null && !string.Equals(command.FirmGstinSnapshot, original.FirmGstinSnapshot, StringComparison.OrdinalIgnoreCase)) || command.CompositionCategory != (int)original.CompositionCategorySnapshot) return CloudSalesReturnReplayOutcome.Refuse(CloudPostingRefusal.Malformed, "The Sales Return does not match its original bill.");
         _settlements.LockPartyForSettlement(db, party.Id);
         var soldItems = original.Items.OrderBy(x => x.Id).ToList();
         // Only earlier notes against this bill with status value 1 and a link to an original line
@@ -105,7 +105,7 @@ public partial class CreditNoteService
             // Non-final returns take a proportional rounded share; the final one takes the whole
             // total less what earlier returns took, so rounding leftovers land there. Selling 3
             // units for 100 and returning them one at a time gives 33.33, 33.33, then 33.34.
-            decimal ShareOf(decimal total, decimal done) => Math2.RoundMoney(final ? total - done : sold.Quantity == 0 ? 0 : total * take / sold.Quantity);
+            decimal ShareOf(decimal total, decimal done) => Rounding.Money(final ? total - done : sold.Quantity == 0 ? 0 : total * take / sold.Quantity);
             // Each amount must equal its computed share exactly; any difference refuses the whole
             // note.
             if (wire.Taxable.Value != ShareOf(sold.Taxable, already.Taxable) || wire.CgstAmount.Value != ShareOf(sold.CgstAmount, already.Cgst) || wire.SgstAmount.Value != ShareOf(sold.SgstAmount, already.Sgst) || wire.IgstAmount.Value != ShareOf(sold.IgstAmount, already.Igst) || wire.CessAmount.Value != ShareOf(sold.CessAmount, already.Cess) || wire.CompositionTurnover.Value != ShareOf(sold.CompositionTurnover, already.Composition) || wire.AllocatedBillDiscount.Value != ShareOf(sold.AllocatedBillDiscount, already.Discount)) return Refuse("The returned values do not match the original sale.", CloudPostingRefusal.TotalsDisagree);
@@ -132,7 +132,7 @@ public partial class CreditNoteService
                 {
                     item.CurrentStockQty += line.Quantity;
                     if (line.BatchId is { } batch) _batches.RestoreInto(db, batch, line.Quantity);
-                    db.StockTransactions.Add(new StockTransaction { ItemId = item.Id, TransactionDate = note.NoteDate, TransactionType = VoucherType.SalesReturn, ReferenceId = note.Id, ReferenceNumber = note.NoteNumber, QtyIn = line.Quantity, Rate = line.Rate, ValueIn = line.Taxable, CreatedAt = DateTime.Now });
+                    db.StockTransactions.Add(new StockTransaction { ItemId = item.Id, TransactionDate = note.NoteDate, TransactionType = VoucherType.CreditNote, ReferenceId = note.Id, ReferenceNumber = note.NoteNumber, QtyIn = line.Quantity, Rate = line.Rate, ValueIn = line.Taxable, CreatedAt = DateTime.Now });
                 }
             }
             PostReturnLedger(db, note, party, (RefundMode)command.RefundMode);

@@ -79,7 +79,7 @@ public partial class CreditNoteService
         var poster = new LedgerPoster(db, VoucherType.CreditNote, note.Id, note.NoteNumber,
             note.NoteDate, note.FinancialYearId);
         poster.Debit(Ledger("Sales"), note.TotalTaxable, "Sales Return " + note.NoteNumber);
-        if (note.TaxType == TaxType.WithinState)
+        if (note.TaxType == TaxType.IntraState)
         {
             poster.Debit(Ledger("Output CGST"), note.TotalCgst, "Output CGST reversal");
             poster.Debit(Ledger("Output SGST"), note.TotalSgst, "Output SGST reversal");

@@ -61,10 +61,10 @@ public partial class CreditNoteService
         // The current period's scheme snapshot is the fallback for every field a linked bill does
         // not supply: scheme, category, GSTIN and the taxless flag.
         var historySource = GstSchemePeriodPolicy.ForDocument(company, req.NoteDate);
-        // The last argument only labels the line kind in messages; the Kiryana business type
-        // changes which line values NumericRules accepts.
+        // The last argument only labels the line kind in messages; a pharmacy takes
+        // whole quantities only.
         var lineError = NumericRules.ValidateInvoiceLines(
-            req.Lines, company.BusinessType == BusinessType.Kiryana, "item");
+            req.Lines, company.BusinessType == BusinessType.Pharmacy, "item");
         if (lineError != null) return Result<CreditNote>.Fail(lineError);
 
         // The note date must fall inside the chosen year and after the books lock date, judged
@@ -137,7 +137,7 @@ public partial class CreditNoteService
                 // are fetched first and grouped in memory.
                 done = db.CreditNoteItems.Where(ci =>
                         ci.CreditNote!.AgainstSalesInvoiceId == req.AgainstSalesInvoiceId &&
-                        ci.CreditNote.Status == DocStatus.Active)
+                        ci.CreditNote.Status == InvoiceStatus.Active)
                     .Select(ci => new { ci.ItemId, ci.Quantity }).ToList()
                     .GroupBy(ci => ci.ItemId)
                     .ToDictionary(g => g.Key, g => g.Sum(x => x.Quantity));
@@ -159,10 +159,10 @@ public partial class CreditNoteService
             // A linked return takes the scheme and composition category of the
             // original sale; a standalone one takes the current period's.
             var returnScheme = bill?.GstSchemeSnapshot ?? historySource.GstScheme;
-            // A non-composition return always records the Normal category. A composition one takes
+            // A non-composition return always records no category (None). A composition one takes
             // the bill's snapshot, or the current period's when there is no bill.
             var returnCategory = returnScheme != GstScheme.Composition
-                ? CompositionCategory.Normal
+                ? CompositionCategory.None
                 : (bill?.CompositionCategorySnapshot ?? historySource.CompositionCategory);
             var note = new CreditNote
             {
@@ -176,7 +176,7 @@ public partial class CreditNoteService
                 // The historical original wins. Without one, a trade-scheme
                 // return carries no GSTIN.
                 FirmGstinSnapshot = bill?.FirmGstinSnapshot ?? (
-                    returnScheme == GstScheme.TradeScheme
+                    returnScheme == GstScheme.Unregistered
                         ? "" : historySource.Gstin),
                 CompositionCategorySnapshot = returnCategory,
                 Narration = req.Narration,
@@ -269,7 +269,7 @@ public partial class CreditNoteService
                     // active returns of this item. Rows with no original line id are left out.
                     var returned = db.CreditNoteItems.Where(ci =>
                             ci.CreditNote!.AgainstSalesInvoiceId == bill.Id &&
-                            ci.CreditNote.Status == DocStatus.Active &&
+                            ci.CreditNote.Status == InvoiceStatus.Active &&
                             ci.ItemId == item.Id &&
                             ci.OriginalSalesInvoiceItemId != null)
                         .Select(ci => new

@@ -58,7 +58,7 @@ public partial class CreditNoteService
         // Only Posted notes count as already reversed, so drafts and cancelled notes leave the
         // remainder untouched. The sum runs in memory after ToList.
         var already = db.CreditNotes.AsNoTracking()
-            .Where(n => n.AgainstSalesInvoiceId == invoiceId && n.Status == VoucherStatus.Posted)
+            .Where(n => n.AgainstSalesInvoiceId == invoiceId && n.Status == InvoiceStatus.Active)
             .Select(n => n.BillDiscount).ToList().Sum();
         var share = ShareOfDiscount(bill, already, returnValue, returnsEverything);
         // The reversed discount never exceeds the value being returned. For example, with 10 still
@@ -81,7 +81,7 @@ public partial class CreditNoteService
         // ReturnLineRules.RemainingByLine matches the two sets.
         var credits = db.CreditNoteItems
             .Where(ci => ci.CreditNote.AgainstSalesInvoiceId == invoiceId
-                      && ci.CreditNote.Status == VoucherStatus.Posted)
+                      && ci.CreditNote.Status == InvoiceStatus.Active)
             .Select(ci => new { ci.OriginalSalesInvoiceItemId, ci.ItemId, ci.Quantity }).ToList();
         return ReturnLineRules.RemainingByLine(
             lines.Select(l => (l.Id, l.ItemId, l.Quantity)),
@@ -98,7 +98,7 @@ public partial class CreditNoteService
             .Select(l => new { l.ItemId, l.Quantity }).ToList()
             .GroupBy(l => l.ItemId).ToDictionary(g => g.Key, g => g.Sum(x => x.Quantity));
         var returned = db.CreditNoteItems
-            .Where(ci => ci.CreditNote.AgainstSalesInvoiceId == invoiceId && ci.CreditNote.Status == VoucherStatus.Posted)
+            .Where(ci => ci.CreditNote.AgainstSalesInvoiceId == invoiceId && ci.CreditNote.Status == InvoiceStatus.Active)
             .Select(ci => new { ci.ItemId, ci.Quantity }).ToList()
             .GroupBy(ci => ci.ItemId).ToDictionary(g => g.Key, g => g.Sum(x => x.Quantity));
         // Keys come only from the invoiced items, so a returned item that is not on the bill is
@@ -117,7 +117,7 @@ public partial class CreditNoteService
         // remarks/warranty show on the saved bill the way a tax bill's do
         // (2026-07-14).
         if (n != null)
-            SerialService.AttachPrinted(db, n.Items, SerialMovementKind.CreditNote,
+            SerialService.AttachPrinted(db, n.Items, SerialMovementKind.SalesReturn,
                 l => l.Id, l => l.Item, (l, pieces) => l.PendingSerials = pieces);
         return n;
     }

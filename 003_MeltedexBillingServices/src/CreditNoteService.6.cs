@@ -44,7 +44,7 @@ public partial class CreditNoteService
         using var db = _factory.CreateDbContext();
         // Grouping runs in memory after `ToList`; for example, returns of 40 and 60 against bill 7
         // give {7: 100}.
-        return db.CreditNotes.Where(n => n.Status == InvoiceStatus.Confirmed && n.AgainstSalesInvoiceId != null
+        return db.CreditNotes.Where(n => n.Status == InvoiceStatus.Active && n.AgainstSalesInvoiceId != null
                                           && ids.Contains(n.AgainstSalesInvoiceId.Value))
             .Select(n => new { InvoiceId = n.AgainstSalesInvoiceId!.Value, n.GrandTotal })
             .ToList()
@@ -59,7 +59,7 @@ public partial class CreditNoteService
         using var db = _factory.CreateDbContext();
         // Ordering by date and then id lists the notes oldest first in the reference text, with a
         // stable order for notes on the same day.
-        var returns = db.CreditNotes.Where(n => n.Status == InvoiceStatus.Confirmed && n.AgainstSalesInvoiceId == invoiceId)
+        var returns = db.CreditNotes.Where(n => n.Status == InvoiceStatus.Active && n.AgainstSalesInvoiceId == invoiceId)
             .OrderBy(n => n.NoteDate).ThenBy(n => n.Id)
             .Select(n => new { n.NoteNumber, n.NoteDate, n.GrandTotal })
             .ToList();
@@ -101,7 +101,7 @@ public partial class CreditNoteService
             var today = DateOnly.FromDateTime(DateTime.Today);
             // Reverse the return's serial movements before it leaves.
             var rv = _serials.Reverse(db, SerialMovementKind.SalesReturn, note.Items.Select(i => i.Id).ToList(),
-                SerialStatus.Returned, SerialStatus.Active, SerialMovementKind.ReturnReversal,
+                SerialStatus.InStock, SerialStatus.Sold, SerialMovementKind.ReturnReversal,
                 today.ToDateTime(TimeOnly.MinValue), note.Id, note.NoteNumber);
             if (!rv.Success) return rv;
             // This runs only after the serial reversal succeeded; a failure here returns before

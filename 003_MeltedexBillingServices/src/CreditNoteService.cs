@@ -56,7 +56,7 @@ public partial class CreditNoteService(IDbContextFactory<BillingDbContext> facto
         // FirmNotLinked for replicated ones.
         if (cloudUpload
             ? !db.CloudCutovers.AsNoTracking().Any(x => x.State == CloudCutoverState.Active && x.CloudFirmId == command.CloudFirmId)
-            : !db.CloudFirmLinks.AsNoTracking().Any(x => x.LinkState == CloudFirmLinkState.Archived && x.CloudFirmId == command.CloudFirmId))
+            : !db.CloudFirmLinks.AsNoTracking().Any(x => x.LinkState == CloudFirmLinkState.Linked && x.CloudFirmId == command.CloudFirmId))
         {
             return CloudSalesReturnReplayOutcome.Refuse(cloudUpload ? CloudPostingRefusal.CutoverNotActive : CloudPostingRefusal.FirmNotLinked,
                 "These books are not active for that cloud firm.");
@@ -109,7 +109,7 @@ public partial class CreditNoteService(IDbContextFactory<BillingDbContext> facto
             item.CurrentStockQty -= line.Quantity;
             db.StockTransactions.Add(new StockTransaction {
                 ItemId = item.Id, TransactionDate = cancelledOn,
-                TransactionType = VoucherType.SalesReturn, ReferenceId = note.Id,
+                TransactionType = VoucherType.CreditNote, ReferenceId = note.Id,
                 ReferenceNumber = note.NoteNumber + " (Cancelled)",
                 QtyOut = line.Quantity, Rate = line.Rate, ValueOut = line.Taxable, CreatedAt = DateTime.Now });
         }

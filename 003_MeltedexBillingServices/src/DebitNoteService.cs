@@ -87,8 +87,8 @@ public class DebitNoteService
         // The firm reads are AsNoTracking because nothing about the firm changes here. The refusal
         // code tells the two paths apart.
         if (cloudUpload
-            ? !db.CloudCutovers.AsNoTracking().Any(x => x.State == CutoverState.Active && x.CloudFirmId == command.CloudFirmId)
-            : !db.CloudFirmLinks.AsNoTracking().Any(x => x.LinkState == FirmLinkState.Active && x.CloudFirmId == command.CloudFirmId))
+            ? !db.CloudCutovers.AsNoTracking().Any(x => x.State == CloudCutoverState.Active && x.CloudFirmId == command.CloudFirmId)
+            : !db.CloudFirmLinks.AsNoTracking().Any(x => x.LinkState == CloudFirmLinkState.Linked && x.CloudFirmId == command.CloudFirmId))
             return Refuse(cloudUpload ? CloudPostingRefusal.FirmMismatch : CloudPostingRefusal.MasterUnknown,
                 "These books are not active for that cloud firm.");
 
@@ -248,9 +248,9 @@ public class DebitNoteService
 
         var firmLinked = cloudUpload
             ? db.CloudCutovers.AsNoTracking()
-                .Any(x => x.State == CutoverState.Active && x.CloudFirmId == command.CloudFirmId)
+                .Any(x => x.State == CloudCutoverState.Active && x.CloudFirmId == command.CloudFirmId)
             : db.CloudFirmLinks.AsNoTracking()
-                .Any(x => x.LinkState == FirmLinkState.Active && x.CloudFirmId == command.CloudFirmId);
+                .Any(x => x.LinkState == CloudFirmLinkState.Linked && x.CloudFirmId == command.CloudFirmId);
         if (!firmLinked)
             return Refuse(cloudUpload ? CloudPostingRefusal.FirmMismatch : CloudPostingRefusal.MasterUnknown,
                 "These books are not active for the return's cloud firm.");
@@ -305,7 +305,7 @@ public class DebitNoteService
         // The return must agree with its bill on supplier, Final status, a date not before the
         // bill, place of supply, tax type, scheme and input tax credit eligibility. The GSTINs are
         // compared case-insensitively, and only when both sides have one.
-        if (parent.PartyId != party.Id || parent.Status != InvoiceStatus.Final ||
+        if (parent.PartyId != party.Id || parent.Status != InvoiceStatus.Active ||
             noteDate < parent.InvoiceDate.Date ||
             command.PlaceOfSupplyStateCode != parent.PlaceOfSupplyStateCode ||
             command.TaxType != (int)parent.TaxType ||
@@ -324,7 +324,7 @@ public class DebitNoteService
         // notes are left out, so quantity freed by a cancellation can be returned again. Only this
         // bill's line ids are looked up later.
         var priorLines = db.DebitNoteItems
-            .Where(x => x.DebitNote.Status == InvoiceStatus.Final &&
+            .Where(x => x.DebitNote.Status == InvoiceStatus.Active &&
                         x.OriginalPurchaseInvoiceItemId != null)
             .Select(x => new
             {
@@ -637,10 +637,10 @@ public class DebitNoteService
         // The scheme and GSTIN in force on the note date. They are used only for a standalone note
         // or where the bill carries no snapshot.
         var posture = GstSchemePeriodPolicy.ForDocument(company, req.NoteDate);
-        // ServiceBased companies get the service flavour of line validation, and lines are
+        // A pharmacy takes whole quantities only, and lines are
         // labelled "item" in messages.
         var invalidLine = NumericRules.ValidateInvoiceLines(req.Lines,
-            company.BusinessType == BusinessType.ServiceBased, "item");
+            company.BusinessType == BusinessType.Pharmacy, "item");
         if (invalidLine != null) return Result<DebitNote>.Fail(invalidLine);
         // A Debit Note lowers supplier outstanding and reverses stock, so a locked period refuses it.
         var lockError = FyGuard.Check(year, req.NoteDate, company.BooksLockedUpto, _businessClock.Today);
@@ -673,7 +673,7 @@ public class DebitNoteService
                 int billId = req.AgainstPurchaseInvoiceId.Value;
                 original = db.PurchaseInvoices.Include(i => i.Items).FirstOrDefault(i => i.Id == billId);
                 if (original == null) return Result<DebitNote>.Fail("Original purchase bill not found.");
-                if (original.Status != InvoiceStatus.Final)
+                if (original.Status != InvoiceStatus.Active)
                     return Result<DebitNote>.Fail("A cancelled/corrected purchase cannot be returned.\nरद्द या सुधारी गई खरीद की वापसी नहीं बन सकती।");
                 if (original.PartyId != req.PartyId)
                     return Result<DebitNote>.Fail("The selected supplier does not belong to the original purchase.\nचुना सप्लायर मूल खरीद का सप्लायर नहीं है।");
@@ -684,7 +684,7 @@ public class DebitNoteService
                 boughtOn = original.Items.GroupBy(l => l.ItemId)
                     .ToDictionary(g => g.Key, g => (g.Sum(x => x.Quantity), g.First().Rate));
                 // Amounts already returned against this bill — so a second return can only be for what's left.
-                returnedByItem = db.DebitNoteItems.Where(di => di.DebitNote.AgainstPurchaseInvoiceId == billId && di.DebitNote.Status == InvoiceStatus.Final)
+                returnedByItem = db.DebitNoteItems.Where(di => di.DebitNote.AgainstPurchaseInvoiceId == billId && di.DebitNote.Status == InvoiceStatus.Active)
                     .Select(di => new { di.ItemId, di.Quantity })
                     .ToList().GroupBy(di => di.ItemId).ToDictionary(g => g.Key, g => g.Sum(di => di.Quantity));
                 // Per-line remaining quantities come from the bill lines and prior final returns.
@@ -693,7 +693,7 @@ public class DebitNoteService
                 var returnLedger = original.Items.Select(l => (l.Id, l.ItemId, l.Quantity)).ToList();
                 var priorReturns = db.DebitNoteItems
                     .Where(di => di.DebitNote.AgainstPurchaseInvoiceId == billId &&
-                                 di.DebitNote.Status == InvoiceStatus.Final)
+                                 di.DebitNote.Status == InvoiceStatus.Active)
                     .Select(di => new
                     {
                         di.OriginalPurchaseInvoiceItemId,
@@ -718,7 +718,7 @@ public class DebitNoteService
                 GstSchemeSnapshot = original?.GstSchemeSnapshot ?? posture.GstScheme,
                 FirmGstinSnapshot = original?.FirmGstinSnapshot ??
                     ((original?.GstSchemeSnapshot ?? posture.GstScheme) ==
-                     GstScheme.NoGstThenUnregistered ? "" : posture.Gstin),
+                     GstScheme.Unregistered ? "" : posture.Gstin),
                 IsInputTaxCreditEligible = original?.IsInputTaxCreditEligible ??
                     PurchaseTaxTreatment.IsInputTaxCreditEligible(posture.GstScheme),
                 Narration = req.Narration,
@@ -883,7 +883,7 @@ public class DebitNoteService
                         // Standalone lines are priced from the item's tax slab, tax exclusive, at
                         // the request's rate.
                         var t = _tax.ComputeLine(sliceQty, rate, 0, taxType, slab.CgstRate, slab.SgstRate,
-                            slab.IgstRate, slab.CessRate, SalePriceTaxMode.TaxExclusive);
+                            slab.IgstRate, slab.CessRate, SalePriceTaxMode.Exclusive);
                         taxable = t.Taxable; cgst = t.CgstAmount; sgst = t.SgstAmount; igst = t.IgstAmount;
                         cess = t.CessAmount; lineTotal = t.LineTotal;
                         cgstRate = t.CgstRate; sgstRate = t.SgstRate; igstRate = t.IgstRate; cessRate = t.CessRate;
@@ -945,7 +945,7 @@ public class DebitNoteService
             var partyName = party.Name;
             foreach (var row in note.Items.Where(r => r.PendingSerials?.Count > 0))
                 _serials.RecordOutward(db, row.PendingSerials!, SerialMovementKind.PurchaseReturn,
-                    SerialStatus.Returned, note.NoteDate, note.Id, row.Id, note.NoteNumber, partyName);
+                    SerialStatus.ReturnedToSupplier, note.NoteDate, note.Id, row.Id, note.NoteNumber, partyName);
 
             // Send the goods back.
             foreach (var line in note.Items)
@@ -1043,7 +1043,7 @@ public class DebitNoteService
             .Select(l => (l.Id, l.ItemId, l.Quantity));
         var returned = db.DebitNoteItems
             .Where(di => di.DebitNote.AgainstPurchaseInvoiceId == invoiceId &&
-                         di.DebitNote.Status == InvoiceStatus.Final)
+                         di.DebitNote.Status == InvoiceStatus.Active)
             .Select(di => new { di.OriginalPurchaseInvoiceItemId, di.ItemId, di.Quantity }).ToList()
             .Select(di => (di.OriginalPurchaseInvoiceItemId, di.ItemId, di.Quantity));
         return ReturnLineRules.RemainingByLine(bought, returned);
@@ -1059,7 +1059,7 @@ public class DebitNoteService
         var bought = db.PurchaseInvoiceItems.Where(l => l.PurchaseInvoiceId == invoiceId)
             .Select(l => new { l.ItemId, l.Quantity }).ToList()
             .GroupBy(l => l.ItemId).ToDictionary(g => g.Key, g => g.Sum(x => x.Quantity));
-        var returned = db.DebitNoteItems.Where(di => di.DebitNote.AgainstPurchaseInvoiceId == invoiceId && di.DebitNote.Status == InvoiceStatus.Final)
+        var returned = db.DebitNoteItems.Where(di => di.DebitNote.AgainstPurchaseInvoiceId == invoiceId && di.DebitNote.Status == InvoiceStatus.Active)
             .Select(di => new { di.ItemId, di.Quantity }).ToList()
             .GroupBy(di => di.ItemId).ToDictionary(g => g.Key, g => g.Sum(x => x.Quantity));
         return bought.ToDictionary(kv => kv.Key, kv => kv.Value - returned.GetValueOrDefault(kv.Key));
@@ -1129,7 +1129,7 @@ public class DebitNoteService
         using var db = _factory.CreateDbContext();
         // Only final notes count. Returns of 1180 and 500 against one bill give 1680 for that
         // bill.
-        return db.DebitNotes.Where(n => n.Status == InvoiceStatus.Final && n.AgainstPurchaseInvoiceId != null && ids.Contains(n.AgainstPurchaseInvoiceId!.Value))
+        return db.DebitNotes.Where(n => n.Status == InvoiceStatus.Active && n.AgainstPurchaseInvoiceId != null && ids.Contains(n.AgainstPurchaseInvoiceId!.Value))
             .Select(n => new { InvoiceId = n.AgainstPurchaseInvoiceId!.Value, n.GrandTotal }).ToList()
             .GroupBy(n => n.InvoiceId).ToDictionary(g => g.Key, g => g.Sum(n => n.GrandTotal));
     }
@@ -1168,7 +1168,7 @@ public class DebitNoteService
             // the cancellation before any stock or ledger change.
             var serialReturn = _serials.Reverse(db,
                 SerialMovementKind.PurchaseReturn, n.Items.Select(i => i.Id).ToList(),
-                SerialStatus.Returned, SerialStatus.InStock,
+                SerialStatus.ReturnedToSupplier, SerialStatus.InStock,
                 SerialMovementKind.CancelledDocument, returnedDate.ToDateTime(TimeOnly.MinValue),
                 n.Id, n.NoteNumber, null);
             if (!serialReturn.Success) return serialReturn;

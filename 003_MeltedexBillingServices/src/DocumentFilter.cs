@@ -88,4 +88,6 @@ public enum RelativePeriod
     /// </summary>
     ThisFinancialYear,
     LastFinancialYear,
+    /// <summary>The range the user gave, From to To.</summary>
+    Custom,
 }

@@ -209,7 +209,7 @@ public sealed partial class DocumentLocator
         // Only posted sales invoices are searched, and the party is loaded so its name can go on
         // the hit.
         var q = db.SalesInvoices.AsNoTracking().Include(i => i.Party)
-            .Where(i => i.Status == InvoiceStatus.Posted);
+            .Where(i => i.Status == InvoiceStatus.Active);
         // ResolvePeriod sets From and To together, so testing From alone decides whether the date
         // range applies; both bounds are inclusive.
         return filter.From is null ? q : q.Where(i => i.InvoiceDate >= filter.From && i.InvoiceDate <= filter.To);
@@ -218,7 +218,7 @@ public sealed partial class DocumentLocator
     private static IQueryable<PurchaseInvoice> Purchases(BillingDbContext db, DocumentFilter filter)
     {
         var q = db.PurchaseInvoices.AsNoTracking().Include(i => i.Party)
-            .Where(i => i.Status == InvoiceStatus.Posted);
+            .Where(i => i.Status == InvoiceStatus.Active);
         return filter.From is null ? q : q.Where(i => i.InvoiceDate >= filter.From && i.InvoiceDate <= filter.To);
     }
 

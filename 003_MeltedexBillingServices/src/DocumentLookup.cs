@@ -13,10 +13,14 @@ namespace Meltedex.Billing.Services;
 /// <summary>How well a hit matched the understood filter.</summary>
 public enum DocumentMatchQuality
 {
-    /// <summary>
-    /// Exact is the only member, so every DocumentHit can carry only this quality.
-    /// </summary>
+    /// <summary>The whole number matched.</summary>
     Exact,
+    /// <summary>The words matched only part of the number.</summary>
+    NumberPartial,
+    /// <summary>Found by its delivery challan number.</summary>
+    Challan,
+    /// <summary>Found by the supplier's own bill number.</summary>
+    SupplierBill,
 }
 
 /// <summary>One matching document, reported back to the conversation.</summary>

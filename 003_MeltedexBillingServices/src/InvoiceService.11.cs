@@ -69,7 +69,7 @@ public partial class InvoiceService
         // "Paid later" = settlements recorded against the invoice, summed per invoice.
         var later = db.InvoiceSettlements
             .AsNoTracking()
-            .Where(s => s.InvoiceType == VoucherType.Sales && ids.Contains(s.InvoiceId))
+            .Where(s => s.InvoiceType == VoucherType.SalesInvoice && ids.Contains(s.InvoiceId))
             .Select(s => new { s.InvoiceId, s.Amount })
             .ToList()
             .GroupBy(s => s.InvoiceId)
@@ -90,7 +90,7 @@ public partial class InvoiceService
             InvoiceNumber = i.InvoiceNumber,
             CreatedAt = i.CreatedAt,
             Party = i.Party,
-            PaidBy = i.PaymentMode != PaymentMode.None
+            PaidBy = i.PaymentMode != PaymentMode.Other
                 ? PaidByName(i.PaymentMode)
                 : modes.TryGetValue(i.Id, out var m) && m.Count > 0
                     ? (m.Count == 1 ? PaidByName(m[0]) : "Split")
@@ -111,7 +111,7 @@ public partial class InvoiceService
         var start = day.Date;
         var end = start.AddDays(1).AddTicks(-1);
         var rows = SalesQuery(db, start, end, null, SalesListScope.All)
-            .Where(i => i.Status == InvoiceStatus.Saved && i.ReplacedByInvoiceId == null)
+            .Where(i => i.Status == InvoiceStatus.Active && i.ReplacedByInvoiceId == null)
             .Select(i => i.GrandTotal)
             .ToList();
         // Summing an empty list gives zero, so a day with no saved bills returns (0, 0).
@@ -158,7 +158,7 @@ public partial class InvoiceService
         // The printed serials must be attached while db is still open, and only when the invoice
         // exists. The setter stores the pieces for each line in PendingSerials.
         if (header is not null)
-            SerialService.AttachPrinted(db, header.Items, SerialMovementKind.SalesInvoice,
+            SerialService.AttachPrinted(db, header.Items, SerialMovementKind.Sold,
                 l => l.Id, l => l.Item, (l, pieces) => l.PendingSerials = pieces);
         return header;
     }
@@ -172,7 +172,7 @@ public partial class InvoiceService
         text = (text ?? "").Trim();
         using var db = _factory.CreateDbContext();
         var query = db.SalesInvoices.Include(i => i.Party)
-            .Where(i => i.Status == InvoiceStatus.Saved);
+            .Where(i => i.Status == InvoiceStatus.Active);
         // Both sides are lowercased, so the match ignores case for the invoice number and the
         // customer name.
         if (text.Length > 0)

@@ -22,7 +22,7 @@ public partial class InvoiceService
         text = (text ?? "").Trim();
         using var db = _factory.CreateDbContext();
         var q = db.SalesInvoices.Include(i => i.Party)
-            .Where(i => i.Status == DocStatus.Active && i.InvoiceDate >= from && i.InvoiceDate <= to);
+            .Where(i => i.Status == InvoiceStatus.Active && i.InvoiceDate >= from && i.InvoiceDate <= to);
         if (text.Length > 0)
             q = q.Where(i =>
                 i.InvoiceNumber.ToLower().Contains(text.ToLower()) ||
@@ -41,7 +41,7 @@ public partial class InvoiceService
         if (number.Length == 0) return null;
         using var db = _factory.CreateDbContext();
         var q = db.SalesInvoices.Include(i => i.Party).Include(i => i.Items).ThenInclude(l => l.Item)
-            .Where(i => i.Status == DocStatus.Active);
+            .Where(i => i.Status == InvoiceStatus.Active);
         // Runs up to two queries: an exact match wins, and only if none exists is a substring
         // match tried, keeping the highest Id. For example, "42" with no exact hit picks whichever
         // of INV-142 or INV-420 has the larger Id. This step does no lowercasing, so its case
@@ -57,7 +57,7 @@ public partial class InvoiceService
         text = (text ?? "").Trim();
         using var db = _factory.CreateDbContext();
         var q = db.PurchaseInvoices.Include(i => i.Party)
-            .Where(i => i.Status == DocStatus.Active);
+            .Where(i => i.Status == InvoiceStatus.Active);
         // Also searches the supplier's own number and the delivery challan number, skipping rows
         // where those optional fields are unset.
         if (text.Length > 0)
@@ -76,7 +76,7 @@ public partial class InvoiceService
         text = (text ?? "").Trim();
         using var db = _factory.CreateDbContext();
         var q = db.PurchaseInvoices.Include(i => i.Party)
-            .Where(i => i.Status == DocStatus.Active && i.InvoiceDate >= from && i.InvoiceDate <= to);
+            .Where(i => i.Status == InvoiceStatus.Active && i.InvoiceDate >= from && i.InvoiceDate <= to);
         // Unlike SuggestPurchases, this does not search the delivery challan number.
         if (text.Length > 0)
             q = q.Where(i =>

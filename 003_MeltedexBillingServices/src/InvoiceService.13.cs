@@ -62,7 +62,7 @@ public partial class InvoiceService
             var receipt = byIdentity[move.ReceiptSyncId];
             // Only a posted receipt can be moved; a cancelled one is refused by its voucher
             // number.
-            if (receipt.Status != InvoiceStatus.Posted)
+            if (receipt.Status != InvoiceStatus.Active)
                 return CloudSalesReplayOutcome.Refuse(CloudPostingRefusal.DocumentIdentityAlreadyUsed,
                     $"{receipt.VoucherNumber} was already cancelled.");
             // A receipt may hold more than one settlement row against this bill; all of them move
@@ -92,7 +92,7 @@ public partial class InvoiceService
             // for this receipt that is not against this sale bill.
             if (db.InvoiceSettlements.Any(s => s.SettledByType == VoucherType.Receipt
                 && s.SettledById == receipt.Id
-                && !(s.InvoiceType == VoucherType.Sale && s.InvoiceId == original.Id)))
+                && !(s.InvoiceType == VoucherType.SalesInvoice && s.InvoiceId == original.Id)))
                 return CloudSalesReplayOutcome.Refuse(CloudPostingRefusal.SettlementExceedsDocument,
                     $"{receipt.VoucherNumber} also pays other bills, so it cannot move to the new customer.");
             // The receipt moves whole: any part of it held as an advance blocks the transfer.

@@ -62,8 +62,8 @@ public partial class InvoiceService
         else
         {
             // The cast to Guid? makes a missing link come back as null rather than Guid.Empty, and
-            // SingleOrDefault throws if more than one mobile link exists.
-            var cloudFirmId = db.CloudFirmLinks.AsNoTracking().Where(x => x.LinkState == CloudFirmLinkState.Mobile).Select(x => (Guid?)x.CloudFirmId).SingleOrDefault();
+            // SingleOrDefault throws if more than one Linked link exists.
+            var cloudFirmId = db.CloudFirmLinks.AsNoTracking().Where(x => x.LinkState == CloudFirmLinkState.Linked).Select(x => (Guid?)x.CloudFirmId).SingleOrDefault();
             if (cloudFirmId != command.CloudFirmId)
                 return CloudPurchaseReplayOutcome.Refuse(CloudPostingRefusal.FirmMismatch, "The replicated purchase names a different cloud firm.");
         }
@@ -92,7 +92,7 @@ public partial class InvoiceService
             var device = db.CloudDeviceRegistrations.AsNoTracking().FirstOrDefault(x => x.Id == series.CloudDeviceRegistrationId);
             if (device is null || device.DeviceId != command.DeviceId)
                 return CloudPurchaseReplayOutcome.Refuse(CloudPostingRefusal.NumberNotOwnedByDevice, "That purchase-number lease belongs to another installation.");
-            if (series.SeriesType != VoucherType.PurchaseInvoice || series.FinancialYearId != financialYear.Id)
+            if (series.SeriesType != VoucherType.Purchase || series.FinancialYearId != financialYear.Id)
                 return CloudPurchaseReplayOutcome.Refuse(CloudPostingRefusal.SeriesMismatch, "That lease is not a purchase-invoice series for this financial year.");
             var shape = CloudPostingNumberPolicy.ValidateShape(
                 command.InvoiceNumber, series.Prefix, series.Suffix, series.PadWidth, out number);
@@ -105,7 +105,7 @@ public partial class InvoiceService
             return CloudPurchaseReplayOutcome.Refuse(CloudPostingRefusal.NumberAlreadyUsed, "That purchase number already exists here.");
         // A voided number uses the same refusal kind as a taken number, and the NUMBER_VOIDED
         // prefix in the message is what tells the two apart.
-        if (MobileDocumentNumberVoids.IsVoid(db, VoucherType.PurchaseInvoice, financialYear.Id, command.InvoiceNumber))
+        if (MobileDocumentNumberVoids.IsVoid(db, VoucherType.Purchase, financialYear.Id, command.InvoiceNumber))
             return CloudPurchaseReplayOutcome.Refuse(CloudPostingRefusal.NumberAlreadyUsed, "NUMBER_VOIDED: That number was recorded as unused and void, so no document may carry it.");
 
         var party = db.Parties.FirstOrDefault(x => x.SyncId == command.PartySyncId);
@@ -321,8 +321,8 @@ public partial class InvoiceService
             var moved = ApplyReceiptMoves(db, original, replacementInvoice, receipts,
                 receiptMoves, correctionDate,
                 receiptCommand => admission == SalesReplayAdmission.CloudUpload
-                    ? _vouchers!.ReplaySettlementInCurrentTransaction(db, receiptCommand, VoucherType.SalesReceipt)
-                    : _vouchers!.ApplyReplicatedSettlementInCurrentTransaction(db, receiptCommand, VoucherType.SalesReceipt));
+                    ? _vouchers!.ReplaySettlementInCurrentTransaction(db, receiptCommand, VoucherType.Receipt)
+                    : _vouchers!.ApplyReplicatedSettlementInCurrentTransaction(db, receiptCommand, VoucherType.Receipt));
             if (moved.Refusal != CloudPostingRefusal.None) return moved;
         }
 

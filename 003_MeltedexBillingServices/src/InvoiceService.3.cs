@@ -168,9 +168,9 @@ public partial class InvoiceService
                 "That permanent invoice identity already belongs to another operation.");
         }
 
-        // A confirmed-opening admission needs a cutover whose opening has been transferred for the
+        // A cloud upload needs an Active cutover for the
         // same cloud firm. Any other admission needs the linked cloud firm to match.
-        var master = admission == SalesReplayAdmission.ConfirmedOpening
+        var master = admission == SalesReplayAdmission.CloudUpload
             ? OpeningPositionCheck(db, command)
             : ReplicationFirmCheck(db, command.CloudFirmId);
         if (master is not null) return master;
@@ -192,9 +192,9 @@ public partial class InvoiceService
 
         OfflineDocumentSeries? series = null;
         var accepted = 0;
-        // Only a confirmed-opening admission checks the numbering lease. Otherwise series stays
+        // Only a cloud upload checks the numbering lease. Otherwise series stays
         // null and accepted stays 0, so no series acceptance is recorded later.
-        if (admission == SalesReplayAdmission.ConfirmedOpening)
+        if (admission == SalesReplayAdmission.CloudUpload)
         {
             series = db.OfflineDocumentSeries.AsNoTracking().FirstOrDefault(x =>
                 x.AssignmentId == command.SeriesAssignmentId);
@@ -310,10 +310,10 @@ public partial class InvoiceService
     private static CloudSalesReplayOutcome? OpeningPositionCheck(BillingDbContext db,
         Meltedex.Billing.Contracts.SalesInvoiceCommandV1 command)
     {
-        // Any cutover in the OpeningTransferred state counts; a missing one means replays under
+        // Any Active cutover counts; a missing one means replays under
         // this admission are not yet allowed.
         var cutover = db.CloudCutovers.AsNoTracking().FirstOrDefault(x =>
-            x.State == CloudCutoverState.OpeningTransferred);
+            x.State == CloudCutoverState.Active);
         if (cutover is null)
         {
             return CloudSalesReplayOutcome.Refuse(CloudPostingRefusal.CutoverNotActive,

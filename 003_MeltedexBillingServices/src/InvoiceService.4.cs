@@ -67,7 +67,7 @@ public partial class InvoiceService
                     "Use a Sales Return instead.\n" +
                     "यह बिल शुरुआती हिसाब का है — इसके बजाय वापसी बनाएँ।");
             }
-            if (old.Status != InvoiceStatus.Posted)
+            if (old.Status != InvoiceStatus.Active)
             {
                 return Result<SalesInvoice>.Fail("Only a posted bill can be corrected.\nरद्द बिल सुधार नहीं सकते।");
             }
@@ -113,7 +113,7 @@ public partial class InvoiceService
             }
 
             // If a return has already been made against this bill, the books must not change underneath it.
-            if (db.CreditNotes.Any(n => n.AgainstSalesInvoiceId == oldId && n.Status == VoucherStatus.Posted))
+            if (db.CreditNotes.Any(n => n.AgainstSalesInvoiceId == oldId && n.Status == InvoiceStatus.Active))
             {
                 return Result<SalesInvoice>.Fail(
                     "This bill has a return against it — cancel that return first (Return List).\n" +
@@ -334,7 +334,7 @@ public partial class InvoiceService
         {
             // A decision is accepted only if some settlement of this bill is a receipt voucher
             // with that id. This catches receipts unlinked after the user answered.
-            if (settlements.All(s => s.SettledByType != VoucherType.ReceiptVoucher || s.SettledById != decision.ReceiptId))
+            if (settlements.All(s => s.SettledByType != VoucherType.Receipt || s.SettledById != decision.ReceiptId))
             {
                 return Result<System.Collections.Generic.List<Contracts.ReceiptMoveV1>>.Fail(
                     "A receipt in the answers is not linked to this bill any more. Check the receipts and save again.");
@@ -346,7 +346,7 @@ public partial class InvoiceService
             Guid receiptReference = receipt.CloudDocumentSyncId ?? LocalReceiptIdentity(receipt.Id);
             // A receipt that stays with the original is only released. It is not added to
             // transfers, so the callback never re-posts it.
-            if (decision.Kind == ReceiptMoveKind.StaysWithOriginal)
+            if (decision.Kind == ReceiptMoveKind.Keep)
             {
                 moves.Add(new Contracts.ReceiptMoveV1(receiptReference, "release"));
                 continue;
@@ -363,7 +363,7 @@ public partial class InvoiceService
                     Guid.Empty,
                     Guid.Empty,
                     Guid.Empty,
-                    (int)VoucherType.ReceiptVoucher,
+                    (int)VoucherType.Receipt,
                     "",
                     DateOnly.FromDateTime(receipt.VoucherDate),
                     Guid.Empty,

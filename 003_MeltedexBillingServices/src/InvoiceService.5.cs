@@ -23,9 +23,9 @@ public partial class InvoiceService
         var policy = GstSchemePeriodPolicy.ForDocument(company, req.InvoiceDate);
         // Any scheme other than Regular sets this flag, which is passed on to BuildSalePlan.
         var vendorB2bSale = policy.GstScheme != Meltedex.Billing.Core.GstScheme.Regular;
-        // The Sweets business type changes how line quantities are validated; the first error
+        // A pharmacy takes whole quantities only; the first error
         // found ends the sale.
-        var lineErr = NumericRules.ValidateInvoiceLines(req.Lines, company.BusinessType == BusinessType.Sweets, "item");
+        var lineErr = NumericRules.ValidateInvoiceLines(req.Lines, company.BusinessType == BusinessType.Pharmacy, "item");
         if (lineErr != null) return Result<SalesInvoice>.Fail(lineErr);
         // A zero bill discount is allowed, so only a negative or malformed amount fails here.
         var discErr = NumericRules.ValidateMoney(req.BillDiscount, "Bill discount", allowZero: true);
@@ -55,7 +55,7 @@ public partial class InvoiceService
         var supplyState = string.IsNullOrWhiteSpace(req.PlaceOfSupplyStateCode) ? party.StateCode : req.PlaceOfSupplyStateCode;
         if (string.IsNullOrWhiteSpace(supplyState)) supplyState = company.StateCode;
         var taxType = TaxRules.Determine(company.StateCode, supplyState);
-        if (policy.GstScheme == GstScheme.Composition && taxType == TaxType.Igst)
+        if (policy.GstScheme == GstScheme.Composition && taxType == TaxType.InterState)
             return Result<SalesInvoice>.Fail("A Composition firm cannot make an inter-state outward supply. Change the customer/place of supply or review the firm's GST scheme.");
 
         // The payment-account and template JSON are read from the stored company row without
@@ -74,7 +74,7 @@ public partial class InvoiceService
             FinancialYearId = fy.Id, PlaceOfSupplyStateCode = supplyState, TaxType = taxType,
             GstSchemeSnapshot = policy.GstScheme,
             FirmGstinSnapshot = policy.GstScheme == GstScheme.Unregistered ? "" : policy.Gstin,
-            CompositionCategorySnapshot = policy.GstScheme == GstScheme.Composition ? policy.CompositionCategory : CompositionCategory.Unspecified,
+            CompositionCategorySnapshot = policy.GstScheme == GstScheme.Composition ? policy.CompositionCategory : CompositionCategory.None,
             CustomerPhone = CleanSnapshot(req.CustomerPhone) ?? CleanSnapshot(party.Phone),
             BillingAddress = CleanSnapshot(req.BillingAddress) ?? CleanSnapshot(party.Address),
             ShippingAddress = CleanSnapshot(req.ShippingAddress) ?? CleanSnapshot(req.BillingAddress) ?? CleanSnapshot(party.Address),
@@ -213,7 +213,7 @@ public partial class InvoiceService
             invoice.CloudDocumentSyncId = salesReservation.InvoiceSyncId;
         }
         else
-            invoice.InvoiceNumber = _numbers.Next(db, fy.Id, VoucherType.Sales, "INV");
+            invoice.InvoiceNumber = _numbers.Next(db, fy.Id, VoucherType.SalesInvoice, "INV");
 
         db.SalesInvoices.Add(invoice);
         // This first save assigns the invoice and line ids that the serial, stock and ledger
@@ -222,7 +222,7 @@ public partial class InvoiceService
         // Only lines with prepared serials record movements, each tagged with the invoice, the
         // line, the number and the party name.
         foreach (var li in invoice.Items.Where(r => r.PendingSerials != null && r.PendingSerials.Count > 0))
-            _serials.RecordOutward(db, li.PendingSerials, SerialMovementKind.Sale, SerialStatus.Sold,
+            _serials.RecordOutward(db, li.PendingSerials, SerialMovementKind.Sold, SerialStatus.Sold,
                 invoice.InvoiceDate, invoice.Id, li.Id, invoice.InvoiceNumber, party.Name);
 
         // Stock and ledger postings run after the serials and are saved together.

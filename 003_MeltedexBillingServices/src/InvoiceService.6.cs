@@ -180,7 +180,7 @@ public partial class InvoiceService
         var taxType = TaxRules.Determine(company.StateCode, destinationState);
         // This runs after the tax type is known because only the state pair reveals an inter-state
         // supply.
-        if (taxTreatment.GstScheme == GstScheme.Composition && taxType == TaxType.Igst)
+        if (taxTreatment.GstScheme == GstScheme.Composition && taxType == TaxType.InterState)
             return SalePreview.Fail("A Composition firm cannot make an inter-state outward supply. Change the customer/place of supply or review the firm's GST scheme.");
 
         // Errors come back with the same wording the save path gives, so the preview fails exactly
@@ -275,7 +275,7 @@ public partial class InvoiceService
             db.StockTransactions.Add(new StockTransaction
             {
                 ItemId = item.Id, TransactionDate = inv.InvoiceDate,
-                TransactionType = VoucherType.Sales, ReferenceId = inv.Id, ReferenceNumber = inv.InvoiceNumber,
+                TransactionType = VoucherType.SalesInvoice, ReferenceId = inv.Id, ReferenceNumber = inv.InvoiceNumber,
                 QtyOut = line.Quantity, Rate = line.Rate, ValueOut = line.Taxable, CreatedAt = _clock.Now,
             });
         }
@@ -284,7 +284,7 @@ public partial class InvoiceService
     /// <summary>Ledger mirror of the invoice: payment and customer debited, output tax and sales credited, and any composition levy (debit expense, credit CGST/SGST payable). Same transaction as the stock.</summary>
     private void PostSalesLedger(BillingDbContext db, SalesInvoice inv, Party party)
     {
-        var l = new LedgerPoster(db, VoucherType.Sales, inv.Id, inv.InvoiceNumber, inv.InvoiceDate, inv.FinancialYearId);
+        var l = new LedgerPoster(db, VoucherType.SalesInvoice, inv.Id, inv.InvoiceNumber, inv.InvoiceDate, inv.FinancialYearId);
         // Payment now — each chosen method debits its own ledger (one part for a full cash/UPI/bank
         // sale, several for a split bill); the balance stays a debit on the customer.
         foreach (var part in EffectivePaymentParts(inv))
@@ -297,7 +297,7 @@ public partial class InvoiceService
         // below.
         l.Credit(LedgerId(db, "Sales"), inv.TotalTaxable, "Sales");
         // Intra-state bills credit CGST + SGST; inter-state bills credit IGST.
-        if (inv.TaxType == TaxType.Intrastate)
+        if (inv.TaxType == TaxType.IntraState)
         { l.Credit(LedgerId(db, "Output CGST"), inv.TotalCgst, "Output CGST"); l.Credit(LedgerId(db, "Output SGST"), inv.TotalSgst, "Output SGST"); }
         else
             l.Credit(LedgerId(db, "Output IGST"), inv.TotalIgst, "Output IGST");

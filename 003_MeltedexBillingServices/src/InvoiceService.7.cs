@@ -41,7 +41,7 @@ namespace Meltedex.Billing.Services
             if (original == null) return Result<PurchaseInvoice>.Fail("Original purchase bill not found.");
             bool cloudSave = _cloudPurchases.IsActive(db);
             if (cloudSave && original.IsOpeningDocument) return Result<PurchaseInvoice>.Fail("This purchase came from the opening position and cannot be corrected in the cloud.\nUse a Purchase Return instead.\nयह खरीद शुरुआती हिसाब की है — इसके बजाय खरीद वापसी बनाएँ।");
-            if (original.Status != InvoiceStatus.Posted) return Result<PurchaseInvoice>.Fail("Only a posted purchase can be corrected.\nरद्द खरीद बिल सुधार नहीं सकते।");
+            if (original.Status != InvoiceStatus.Active) return Result<PurchaseInvoice>.Fail("Only a posted purchase can be corrected.\nरद्द खरीद बिल सुधार नहीं सकते।");
             var locked = LockedMessage(original.InvoiceDate);
             if (locked != null) return Result<PurchaseInvoice>.Fail(locked);
             // Input GST taken in a filing-locked month is already in that month's credit ledger and
@@ -65,7 +65,7 @@ namespace Meltedex.Billing.Services
                 }
             }
             // Only posted debit notes block the correction; cancelled ones are ignored.
-            if (db.DebitNotes.Any(n => n.AgainstPurchaseInvoiceId == oldId && n.Status == InvoiceStatus.Posted))
+            if (db.DebitNotes.Any(n => n.AgainstPurchaseInvoiceId == oldId && n.Status == InvoiceStatus.Active))
                 return Result<PurchaseInvoice>.Fail("This purchase has a return against it — cancel that return first.\nपहले खरीद वापसी रद्द करें।");
 
             // Non-batch lines are summed per item and compared with current stock, with a
@@ -232,12 +232,12 @@ namespace Meltedex.Billing.Services
             // carried.
             inv.PaidNowAmount = inv.PaymentParts.Sum(p => p.Amount);
 
-            // One part gives its own mode, several give Mixed, and none falls back to the
+            // One part gives its own mode, several give Other, and none falls back to the
             // request's mode.
             inv.PaymentMode = inv.PaymentParts.Count == 1
                 ? inv.PaymentParts.Single().PaymentMode
                 : inv.PaymentParts.Count > 1
-                    ? PaymentMode.Mixed
+                    ? PaymentMode.Other
                     : req.PaymentMode;
 
             // More than half a paisa unpaid makes the bill credit; a total of 1,000 with 999.99

@@ -67,7 +67,7 @@ public partial class InvoiceService
             var suppNo = req.SupplierInvoiceNumber.Trim();
             var dup = db.PurchaseInvoices
                 .FirstOrDefault(i => i.Id != duplicateIgnoreId && i.PartyId == req.PartyId
-                                     && i.Status == InvoiceStatus.Final
+                                     && i.Status == InvoiceStatus.Active
                                      && i.SupplierInvoiceNumber == suppNo);
             if (dup is not null)
                 return Result<PurchaseInvoice>.Fail(
@@ -104,7 +104,7 @@ public partial class InvoiceService
             FirmGstinSnapshot = treatment.GstScheme == GstScheme.Unregistered
                 ? "" : treatment.Gstin,
             IsReverseCharge = req.IsReverseCharge,
-            Status = InvoiceStatus.Final,
+            Status = InvoiceStatus.Active,
             IsInputTaxCreditEligible =
                 itcEligibilityOverride
                 ?? PurchaseTaxTreatment.IsInputTaxCreditEligible(treatment.GstScheme),
@@ -299,7 +299,7 @@ public partial class InvoiceService
         // invoice and line ids, the number and the supplier name.
         foreach (var line in inv.Items.Where(r =>
                      r.PendingSerials is { Count: > 0 }))
-            _serials.RecordInward(db, line.PendingSerials!, SerialMovementKind.PurchaseInward,
+            _serials.RecordInward(db, line.PendingSerials!, SerialMovementKind.Purchase,
                 inv.InvoiceDate, inv.Id, line.Id, inv.InvoiceNumber,
                 previousPartyName);
         // Stock is posted before the ledger, and a single second save persists the serial, stock

@@ -84,7 +84,7 @@ namespace Meltedex.Billing.Services
         /// </summary>
         private static bool IsImmediatePaymentMode(PaymentMode mode)
             => mode == PaymentMode.Cash ||
-               mode == PaymentMode.UPI ||
+               mode == PaymentMode.Upi ||
                mode == PaymentMode.Card;
 
         /// <summary>
@@ -93,7 +93,7 @@ namespace Meltedex.Billing.Services
         private static string PaymentModeLabel(PaymentMode mode)
             => mode switch
             {
-                PaymentMode.UPI => "UPI received/paid",
+                PaymentMode.Upi => "UPI received/paid",
                 PaymentMode.Card => "Card received/paid",
                 _ => "Cash received/paid",
             };
@@ -220,7 +220,7 @@ namespace Meltedex.Billing.Services
 
                 // A bill under a POSTED return cannot be cancelled out from under it — the return's
                 // stock and ledger rows hang off this bill. Cancel the return first, then the bill.
-                if (db.CreditNotes.Any(n => n.AgainstSalesInvoiceId == id && n.Status == VoucherStatus.Posted))
+                if (db.CreditNotes.Any(n => n.AgainstSalesInvoiceId == id && n.Status == InvoiceStatus.Active))
                     return Result.Fail("This bill has a posted return. Cancel the return from Return List before cancelling the bill.\n" +
                         "इस बिल की वापसी बनी हुई है। बिल रद्द करने से पहले वापसी सूची से उसे रद्द करें।");
 
@@ -229,7 +229,7 @@ namespace Meltedex.Billing.Services
 
                 // On sales, stock is reversed by batch and then the batches are restocked by item
                 // quantity. The purchase path passes false for both flags.
-                ReverseStock(db, VoucherType.Sales, id, byBatchOnly: true, on: restoreOn);
+                ReverseStock(db, VoucherType.SalesInvoice, id, byBatchOnly: true, on: restoreOn);
                 // Each line's stock returns to its own batch.
                 _batches.MirrorCancel(db, inv.Items.Select(l => (l.BatchId, l.Quantity)),
                                       restockByItemQuantity: true);
@@ -242,7 +242,7 @@ namespace Meltedex.Billing.Services
 
                 // The ledger reversal carries the bill's number and financial year but uses
                 // today's date, like the stock and serial reversals.
-                ReverseLedger(db, VoucherType.Sales, id, inv.InvoiceNumber, inv.FinancialYearId, restoreOn);
+                ReverseLedger(db, VoucherType.SalesInvoice, id, inv.InvoiceNumber, inv.FinancialYearId, restoreOn);
 
                 // The status changes only after every reversal has succeeded, so a failed cancel
                 // leaves the bill in its earlier state.
@@ -298,7 +298,7 @@ namespace Meltedex.Billing.Services
                 if (lockedMessage != null) return Result.Fail(lockedMessage);
                 // A posted debit note against this purchase blocks the cancel, just as a posted
                 // credit note blocks a sales cancel.
-                if (db.DebitNotes.Any(n => n.AgainstPurchaseInvoiceId == id && n.Status == VoucherStatus.Posted))
+                if (db.DebitNotes.Any(n => n.AgainstPurchaseInvoiceId == id && n.Status == InvoiceStatus.Active))
                     return Result.Fail("This purchase has a posted return. Cancel the return before cancelling the purchase.\n" +
                         "इस खरीद की वापसी बनी हुई है। खरीद रद्द करने से पहले वापसी रद्द करें।");
 
@@ -388,7 +388,7 @@ namespace Meltedex.Billing.Services
 
             // Every serial received on these purchase lines must still be InStock. A serial that
             // was sold or moved makes the reversal fail here.
-            var serialReversal = SerialService.CanReverse(db, SerialMovementKind.PurchaseIn,
+            var serialReversal = SerialService.CanReverse(db, SerialMovementKind.Purchase,
                 invoice.Items.Select(x => x.Id).ToList(), SerialStatus.InStock);
             if (!serialReversal.Success) return serialReversal;
 
@@ -419,7 +419,7 @@ namespace Meltedex.Billing.Services
             var party = db.Parties.Where(p => p.Id == invoice.PartyId).Select(p => p.Name).FirstOrDefault();
             // Serials received on these lines move from InStock to Removed, with a PurchaseVoided
             // movement. The gate has already required them to be InStock.
-            return _serials.Reverse(db, SerialMovementKind.PurchaseIn, lineIds,
+            return _serials.Reverse(db, SerialMovementKind.Purchase, lineIds,
                 SerialStatus.InStock, SerialStatus.Removed, SerialMovementKind.PurchaseVoided, on,
                 invoice.Id, invoice.InvoiceNumber, party);
         }

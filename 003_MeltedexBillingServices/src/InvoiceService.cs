@@ -104,10 +104,10 @@ public partial class InvoiceService
         var cancelledOn = command.CancelledOn.ToDateTime(TimeOnly.MinValue);
         // Sales order: stock first, then batch quantities per item with isSales true, then the
         // ledger under the bill's own number and financial year.
-        ReverseStock(db, VoucherType.Sales, invoice.Id, isSales: true, date: cancelledOn);
+        ReverseStock(db, VoucherType.SalesInvoice, invoice.Id, isSales: true, date: cancelledOn);
         _batches.MirrorCancel(db, invoice.Items.Select(x => (x.BatchId, x.Quantity)), isSales: true);
         ReverseLedger(
-            db, VoucherType.Sales, invoice.Id, invoice.InvoiceNumber, invoice.FinancialYearId,
+            db, VoucherType.SalesInvoice, invoice.Id, invoice.InvoiceNumber, invoice.FinancialYearId,
             entryDate: cancelledOn);
 
         // Status, stamp and audit note are only tracked here, so they are stored by the same save
@@ -142,7 +142,7 @@ public partial class InvoiceService
     }
 
     /// <summary>
-    /// Returns null when the first cutover in state On, read without tracking, names the same cloud
+    /// Returns null when the first Active cutover, read without tracking, names the same cloud
     /// firm. It returns CutoverNotActive when there is none and FirmMismatch when the cutover names
     /// another firm.
     /// </summary>
@@ -150,7 +150,7 @@ public partial class InvoiceService
         BillingDbContext db, Guid cloudFirmId)
     {
         var cutover = db.CloudCutovers.AsNoTracking()
-            .FirstOrDefault(x => x.State == CloudCutoverState.On);
+            .FirstOrDefault(x => x.State == CloudCutoverState.Active);
         if (cutover is null)
             return CloudSalesReplayOutcome.Refuse(CloudPostingRefusal.CutoverNotActive,
                 "This firm's opening position has not been established yet.");
@@ -202,7 +202,7 @@ public partial class InvoiceService
         {
             var cutover = db.CloudCutovers
                 .AsNoTracking()
-                .FirstOrDefault(x => x.State == CloudCutoverState.On);
+                .FirstOrDefault(x => x.State == CloudCutoverState.Active);
             if (cutover is null)
                 return CloudPurchaseReplayOutcome.Refuse(
                     CloudPostingRefusal.CutoverNotActive,
@@ -214,12 +214,12 @@ public partial class InvoiceService
         }
         else
         {
-            // SingleOrDefault throws if more than one link is approved, so at most one approved
+            // SingleOrDefault throws if more than one link is Linked, so at most one Linked
             // link is expected.
             var link = db.CloudFirmLinks
                 .AsNoTracking()
-                .SingleOrDefault(x => x.LinkState == CloudFirmLinkState.Approved);
-            // With no approved link, link?.CloudFirmId is null and never equals the command's
+                .SingleOrDefault(x => x.LinkState == CloudFirmLinkState.Linked);
+            // With no Linked link, link?.CloudFirmId is null and never equals the command's
             // Guid, so the command is refused rather than accepted.
             if (link?.CloudFirmId != command.CloudFirmId)
                 return CloudPurchaseReplayOutcome.Refuse(

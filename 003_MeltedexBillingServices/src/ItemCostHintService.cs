@@ -52,7 +52,7 @@ public sealed class ItemCostHintService
         // All posted lines are fetched, not just the latest ones. Lines on invoices in any other
         // status never feed a hint.
         var rateLines = db.PurchaseInvoiceItems.AsNoTracking()
-            .Where(l => ids.Contains(l.ItemId) && l.PurchaseInvoice.Status == InvoiceStatus.Posted)
+            .Where(l => ids.Contains(l.ItemId) && l.PurchaseInvoice.Status == InvoiceStatus.Active)
             .Select(l => new { l.ItemId, l.BatchId, l.Rate, l.PurchaseInvoice.InvoiceDate, l.PurchaseInvoiceId, LineId = l.Id })
             .ToList();
 

@@ -41,7 +41,7 @@ public static class OrderFinancialProjection
             // Clamping at zero keeps a discount larger than the gross from producing a negative
             // amount.
             var postDiscountLineAmount = Rounding.Money(Math.Max(0m, gross - lineDiscount));
-            var itemPricesTaxInclusive = row.Item?.SalePriceTaxMode == SalePriceTaxMode.TaxInclusive;
+            var itemPricesTaxInclusive = row.Item?.SalePriceTaxMode == SalePriceTaxMode.Inclusive;
 
             // For an inclusive-priced item, back out the tax
             // from this post-discount final amount.
@@ -54,16 +54,16 @@ public static class OrderFinancialProjection
             var source = Rounding.Money(taxable * rate / 100m);
             var total = Rounding.Money(taxable + source);
 
-            // Only a Completed order counts the whole quantity as dispatched. Closed leaves
+            // Only a Converted order counts the whole quantity as dispatched. Cancelled leaves
             // nothing dispatched or pending, and every other status leaves the whole quantity
             // pending.
             decimal dispatched = 0m, pending;
-            if (order.Status == OrderStatus.Completed)
+            if (order.Status == OrderStatus.Converted)
             {
                 dispatched = row.Quantity;
                 pending = 0m;
             }
-            else if (order.Status == OrderStatus.Closed)
+            else if (order.Status == OrderStatus.Cancelled)
             {
                 dispatched = 0m; pending = 0m;
             }
@@ -162,9 +162,9 @@ public static class OrderFinancialProjection
             // Physical pending is what is still unreceived, floored at 0 when more than ordered
             // arrived (e.g. 12 received of 10 gives 0), and it is reported whatever the status.
             var receiptPendingPhysical = Math.Max(0m, row.Quantity - row.ReceivedQuantity);
-            // Completed or Closed orders report no pending quantity even while goods are still
+            // Converted or Cancelled orders report no pending quantity even while goods are still
             // physically outstanding.
-            var pending = order.Status == OrderStatus.Completed || order.Status == OrderStatus.Closed
+            var pending = order.Status == OrderStatus.Converted || order.Status == OrderStatus.Cancelled
                 ? 0m
                 : receiptPendingPhysical;
 

@@ -464,7 +464,7 @@ public class PurchaseOrderService
         // sync id or a revision below 1 cannot be received.
         if (_cloudOrders.IsActive(db) && (order.CloudDocumentSyncId is null || order.SyncRevision < 1))
             return Result<List<PurchaseOrderPendingLine>>.Fail("This purchase order predates cloud synchronization and cannot be received on this counter.");
-        if (order.Status is OrderStatus.Received or OrderStatus.Cancelled)
+        if (order.Status is OrderStatus.Converted or OrderStatus.Cancelled)
             return Result<List<PurchaseOrderPendingLine>>.Fail(
                 "This purchase order is already " + (order.Status == OrderStatus.Cancelled ? "cancelled" : "fully received") + ".");
 
@@ -624,7 +624,7 @@ public class PurchaseOrderService
         if (order is null) return Result.Fail("Purchase order not found.");
         // Only Pending and PartiallyReceived orders can be cancelled. The message names whichever
         // terminal state blocked the request.
-        if (order.Status is OrderStatus.Cancelled or OrderStatus.Received)
+        if (order.Status is OrderStatus.Cancelled or OrderStatus.Converted)
             return Result.Fail("Purchase order is already " + (order.Status == OrderStatus.Cancelled ? "cancelled" : "fully received") + ".");
 
         var cloudActive = _cloudOrders.IsActive(db);

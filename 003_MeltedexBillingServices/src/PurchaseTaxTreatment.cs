@@ -76,7 +76,7 @@ public static class PurchaseTaxTreatment
 
         // Example: an override of 18 gives 9, 9, 0 for CGST_SGST and 0, 0, 18 for any other tax
         // type.
-        return taxType == TaxType.CGST_SGST
+        return taxType == TaxType.IntraState
             ? (combinedGst / 2, combinedGst / 2, 0m, cess)
             : (0m, 0m, combinedGst, cess);
     }

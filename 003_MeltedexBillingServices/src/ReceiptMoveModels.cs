@@ -7,6 +7,8 @@ public enum ReceiptMoveKind
     Customer,
     /// <summary>A translator-payment receipt funding this bill.</summary>
     Translator,
+    /// <summary>The receipt stays with the original bill's customer; only its link to the bill is released.</summary>
+    Keep,
 }
 
 /// <summary>One row in the populating grid: a receipt for the party and what it holds now.</summary>

@@ -107,12 +107,12 @@ public class TaxCalculationService
             var amountAfterDisc = Rounding.Money(amount - discount);
             // CESS is charged on the same taxable base as GST, so it is added into the rate used
             // to back out the taxable value.
-            var totalTaxRate = (taxType == TaxType.Intrastate ? cgstRate + sgstRate : igstRate) + cessRate;
+            var totalTaxRate = (taxType == TaxType.IntraState ? cgstRate + sgstRate : igstRate) + cessRate;
             // With no tax rate at all, the whole discounted amount is taxable.
             taxable = totalTaxRate > 0 ? Rounding.Money(amountAfterDisc * 100m / (100m + totalTaxRate)) : amountAfterDisc;
             var totalTaxAmount = Rounding.Money(amountAfterDisc - taxable);
 
-            if (taxType == TaxType.Intrastate)
+            if (taxType == TaxType.IntraState)
             {
                 cgst = Rounding.Money(taxable * cgstRate / 100m);
                 sgst = Rounding.Money(taxable * sgstRate / 100m);
@@ -129,10 +129,10 @@ public class TaxCalculationService
             {
                 // The order of preference is the main GST component if it is non-zero, then CESS,
                 // then the main component regardless.
-                if (taxType == TaxType.Intrastate && cgst > 0) cgst = Rounding.Money(cgst + delta);
-                else if (taxType == TaxType.Interstate && igst > 0) igst = Rounding.Money(igst + delta);
+                if (taxType == TaxType.IntraState && cgst > 0) cgst = Rounding.Money(cgst + delta);
+                else if (taxType == TaxType.InterState && igst > 0) igst = Rounding.Money(igst + delta);
                 else if (cess > 0) cess = Rounding.Money(cess + delta);
-                else if (taxType == TaxType.Intrastate) cgst = Rounding.Money(cgst + delta);
+                else if (taxType == TaxType.IntraState) cgst = Rounding.Money(cgst + delta);
                 else igst = Rounding.Money(igst + delta);
             }
             // The line total is the price paid, not a sum of the parts. The delta step makes the
@@ -145,7 +145,7 @@ public class TaxCalculationService
             var discount = Rounding.Money(amount * discountPercent / 100m);
             taxable = Rounding.Money(amount - discount);
 
-            if (taxType == TaxType.Intrastate)
+            if (taxType == TaxType.IntraState)
             {
                 cgst = Rounding.Money(taxable * cgstRate / 100m);
                 sgst = Rounding.Money(taxable * sgstRate / 100m);
@@ -162,9 +162,9 @@ public class TaxCalculationService
 
         return new LineTax(
             Taxable: taxable,
-            CgstRate: taxType == TaxType.Intrastate ? cgstRate : 0m,
-            SgstRate: taxType == TaxType.Intrastate ? sgstRate : 0m,
-            IgstRate: taxType == TaxType.Interstate ? igstRate : 0m,
+            CgstRate: taxType == TaxType.IntraState ? cgstRate : 0m,
+            SgstRate: taxType == TaxType.IntraState ? sgstRate : 0m,
+            IgstRate: taxType == TaxType.InterState ? igstRate : 0m,
             CessRate: cessRate,
             CgstAmount: cgst,
             SgstAmount: sgst,

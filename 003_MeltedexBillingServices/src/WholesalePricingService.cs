@@ -32,7 +32,7 @@ public static class WholesalePricingService
     /// </summary>
     public static decimal RetailBaseRate(Item item, decimal? applicableMrp = null)
     {
-        if (item.SalePriceMethod == SalePriceMethod.Discount)
+        if (item.SalePriceMethod == SalePriceMethod.MrpDiscount)
         {
             // The pattern is false for null, zero or negative values, so any of these falls back
             // to the item's own MRP.
@@ -125,7 +125,7 @@ public static class WholesalePricingService
         bool chargeGst = true)
     {
         // Net rates and non-GST bills return the seller rate with rounding only.
-        if (!chargeGst || taxMode == SalePriceTaxMode.Net)
+        if (!chargeGst || taxMode == SalePriceTaxMode.Inclusive)
         {
             return Rounding.Money(sellerRate);
         }
