@@ -82,7 +82,7 @@ public sealed class BulkPartyService
                 .ToHashSet(StringComparer.Ordinal);
             var seenCustomerPhones = new HashSet<string>(StringComparer.Ordinal);
             var similarityNames = parties
-                .Select(p => new ProductSuggestion(p.Name, IsActive: true))
+                .Select(p => new ProductSuggestion(p.Name, IsSaved: true))
                 .ToList();
             var records = new List<(BulkPartyInput Input, Party Party)>();
 
@@ -199,7 +199,7 @@ public sealed class BulkPartyService
                 }));
                 // The accepted name joins the search list, so a later sheet row close to this one
                 // is also warned about.
-                similarityNames.Add(new ProductSuggestion(name, IsActive: true));
+                similarityNames.Add(new ProductSuggestion(name, IsSaved: true));
             }
 
             // Errors take priority: a sheet with both errors and warnings returns only the errors,

@@ -45,7 +45,7 @@ public static class CompositionTaxPolicy
         };
     }
 
-    public static (decimal total, decimal half, decimal remainder) Levy(decimal turnover, CompositionCategory category)
+    public static (decimal total, decimal Cgst, decimal Sgst) Levy(decimal turnover, CompositionCategory category)
     {
         // Negative turnover is clamped to zero; 1000 at rate 6 gives 60, split 30 and 30.
         var total = Rounding.Money(Math.Max(0m, turnover) * CombinedRate(category) / 100m);

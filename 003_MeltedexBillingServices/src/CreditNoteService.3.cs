@@ -17,23 +17,6 @@ namespace Meltedex.Billing.Services;
 
 public partial class CreditNoteService
 {
-    public CreditNoteService(IDbContextFactory<BillingDbContext> factory, TaxCalculationService tax,
-        NumberSeriesService numbers, IExecutionContext session, SettlementService settlements,
-        AuditService audit, BatchService batches, ICloudSalesPosting cloud, IBusinessClock businessClock)
-    {
-        _factory = factory;
-        _tax = tax;
-        _numbers = numbers;
-        _session = session;
-        _settlements = settlements;
-        _audit = audit;
-        // SerialService is built here from the same factory and clock rather than injected.
-        _serials = new SerialService(factory, businessClock);
-        _batches = batches;
-        _cloud = cloud;
-        _businessClock = businessClock;
-    }
-
     private CloudSalesReturnReplayOutcome AddReturnAllocations(BillingDbContext db, CreditNote note,
         Party party, IReadOnlyList<SalesReturnAllocationV1> allocations)
     {

@@ -483,8 +483,8 @@ public partial class CreditNoteService
             {
                 var levy = CompositionTaxPolicy.Levy(
                     note.CompositionTurnover, note.CompositionCategorySnapshot);
-                note.CompositionCgstAmount = levy.CgstAmount;
-                note.CompositionSgstAmount = levy.SgstAmount;
+                note.CompositionCgstAmount = levy.Cgst;
+                note.CompositionSgstAmount = levy.Sgst;
             }
             // The invoice total is taxable value plus taxes only. The composition levy is not
             // added; the returned round-off is the difference between the rounded grand total and

@@ -102,7 +102,7 @@ public partial class CreditNoteService
             // Reverse the return's serial movements before it leaves.
             var rv = _serials.Reverse(db, SerialMovementKind.SalesReturn, note.Items.Select(i => i.Id).ToList(),
                 SerialStatus.InStock, SerialStatus.Sold, SerialMovementKind.ReturnReversal,
-                today.ToDateTime(TimeOnly.MinValue), note.Id, note.NoteNumber);
+                today.ToDateTime(TimeOnly.MinValue), note.Id, note.NoteNumber, null);
             if (!rv.Success) return rv;
             // This runs only after the serial reversal succeeded; a failure here returns before
             // `SaveChanges`, so nothing is persisted.

@@ -97,8 +97,8 @@ public partial class CreditNoteService(IDbContextFactory<BillingDbContext> facto
         }
         var batchCheck = _batches.CanRemove(db, note.Items.Select(x => ((int?)x.BatchId, x.Quantity)));
         if (!batchCheck.Success) return batchCheck;
-        // Batches are mirrored with removeCostLayers false, so cost layers stay in place.
-        _batches.MirrorCancel(db, note.Items.Select(x => ((int?)x.BatchId, x.Quantity)), removeCostLayers: false);
+        // Batches are mirrored with addBack false: the returned goods leave their batches again.
+        _batches.MirrorCancel(db, note.Items.Select(x => ((int?)x.BatchId, x.Quantity)), addBack: false);
 
         foreach (var line in note.Items)
         {

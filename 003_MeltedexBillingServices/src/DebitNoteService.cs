@@ -142,7 +142,7 @@ public class DebitNoteService
     {
         // Stock, batch, and ledger reversal, dated on the given cancellation date so a
         // historical cloud note keeps the server's business date.
-        _batches.MirrorCancel(db, note.Items.Select(x => (x.BatchId, x.Quantity)), expenseStock: true);
+        _batches.MirrorCancel(db, note.Items.Select(x => (x.BatchId, x.Quantity)), addBack: true);
         foreach (var line in note.Items)
         {
             // First is used because the note line must point to an existing item.

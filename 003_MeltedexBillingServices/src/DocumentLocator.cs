@@ -11,6 +11,7 @@
 namespace Meltedex.Billing.Services;
 
 using Microsoft.EntityFrameworkCore;
+using Meltedex.Billing.Core;
 using Meltedex.Billing.Data;
 using Meltedex.Billing.Domain;
 

@@ -21,6 +21,8 @@ public enum DocumentMatchQuality
     Challan,
     /// <summary>Found by the supplier's own bill number.</summary>
     SupplierBill,
+    /// <summary>Found by the party, the amount or the period.</summary>
+    PartyAmountDate,
 }
 
 /// <summary>One matching document, reported back to the conversation.</summary>

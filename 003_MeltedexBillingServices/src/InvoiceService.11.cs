@@ -82,25 +82,23 @@ public partial class InvoiceService
 
         // PaidBy is chosen in this order: the invoice's own mode, then a single part mode, then
         // "Split" for several, then "Credit" or "Cash" from IsCredit. Paid adds later settlements
-        // to the paid-now amount, so 200 + 150 gives 350. ReplacedBy is filled only for cancelled
+        // to the paid-now amount, so 200 + 150 gives 350, and Due is what is left of the total. ReplacedBy is filled only for cancelled
         // bills.
-        return invoices.Select(i => new DayBillRow
-        {
-            Id = i.Id,
-            InvoiceNumber = i.InvoiceNumber,
-            CreatedAt = i.CreatedAt,
-            Party = i.Party,
-            PaidBy = i.PaymentMode != PaymentMode.Other
+        return invoices.Select(i => new DayBillRow(
+            Id: i.Id,
+            Number: i.InvoiceNumber,
+            CreatedAt: i.CreatedAt,
+            Party: i.Party,
+            PaidBy: i.PaymentMode != PaymentMode.Other
                 ? PaidByName(i.PaymentMode)
                 : modes.TryGetValue(i.Id, out var m) && m.Count > 0
                     ? (m.Count == 1 ? PaidByName(m[0]) : "Split")
                     : i.IsCredit ? "Credit" : "Cash",
-            Total = i.GrandTotal,
-            Paid = i.PaidNowAmount + (later.TryGetValue(i.Id, out var lt) ? lt : 0),
-            Status = i.Status,
-            ReplacedBy = i.ReplacedByInvoiceId.HasValue && replacements.TryGetValue(i.ReplacedByInvoiceId.Value, out var rn) ? rn : null,
-            IsCurrentlyCredit = i.IsCredit
-        }).ToList();
+            Total: i.GrandTotal,
+            Due: Math.Max(0m, i.GrandTotal - i.PaidNowAmount - (later.TryGetValue(i.Id, out var lt) ? lt : 0)),
+            Status: i.Status,
+            ReplacedBy: i.ReplacedByInvoiceId.HasValue && replacements.TryGetValue(i.ReplacedByInvoiceId.Value, out var rn) ? rn : null
+        )).ToList();
     }
 
     /// <summary>(bill count, grand total) for one day, counting only saved bills

@@ -7,6 +7,7 @@
  * invoice, loads each receipt, and attaches at most one caveat to it.
  */
 using Microsoft.EntityFrameworkCore;
+using Meltedex.Billing.Core;
 using Meltedex.Billing.Data;
 using Meltedex.Billing.Domain;
 

@@ -273,15 +273,15 @@ public partial class InvoiceService
         };
 
         // ----- cancel the original ---------------------------------------------
-        ReverseStock(db, VoucherType.SalesInvoice, original.Id, true, afterOn: correctionDate);
-        // Batch quantities are read from the stored items in packaging units and mirrored back,
-        // while the stock and ledger reversals are dated at the correction date through afterOn.
+        ReverseStock(db, VoucherType.SalesInvoice, original.Id, true, on: correctionDate);
+        // Batch quantities are read from the stored items and mirrored back, while the stock
+        // and ledger reversals are dated at the correction date through on.
         var batchEffects = db.SalesInvoiceItems.AsNoTracking()
             .Where(x => x.SalesInvoiceId == original.Id)
             .Select(x => new { x.BatchId, x.Quantity })
             .ToList();
-        _batches.MirrorCancel(db, batchEffects.Select(x => (x.BatchId, x.Quantity)), quantityIsPackagingUnits: true);
-        ReverseLedger(db, VoucherType.SalesInvoice, original.Id, original.InvoiceNumber, original.FinancialYearId, afterOn: correctionDate);
+        _batches.MirrorCancel(db, batchEffects.Select(x => (x.BatchId, x.Quantity)), addBack: true);
+        ReverseLedger(db, VoucherType.SalesInvoice, original.Id, original.InvoiceNumber, original.FinancialYearId, on: correctionDate);
 
         // The cancellation is saved before the replacement is posted, and nothing in this method
         // rolls it back when a later step refuses; only the open transaction can undo it.

@@ -93,11 +93,11 @@ public partial class InvoiceService
                 var packSnap = PackUnitService.Snapshot(item, line, mrp);
                 // Suggested rates are per piece and are scaled to the display unit, e.g. 12.50 per
                 // piece in a pack of 10 is shown as 125.00.
-                var displayRate = line.PriceSource == SaleRateSource.AutomaticSuggestion ? PackUnitService.RoundRate(pricingRate * packSnap.ConversionFactor) : packSnap.DisplayRate;
+                var displayRate = line.PriceSource == SaleRateSource.AutomaticSuggestion ? PackUnitService.RoundRate(pricingRate * packSnap.BaseUnitsPerDisplayUnit) : packSnap.DisplayRate;
                 // The display quantity is counted in packs, e.g. 30 pieces with a conversion
                 // factor of 10 is shown as 3.
-                pending.Add(new PendingSalesLine(item, qty, batchId, mode, pricingRate, line.DiscountPercent, computedTax, slab.Id, slab.Name, mrp, qty / packSnap.ConversionFactor,
-                    packSnap.DisplayUnit, displayRate, packSnap.DisplayMrp, packSnap.ConversionFactor, batchNo, batchExp, line.ClientLineId, line.Serials));
+                pending.Add(new PendingSalesLine(item, qty, batchId, mode, pricingRate, line.DiscountPercent, computedTax, slab.Id, slab.Name, mrp, qty / packSnap.BaseUnitsPerDisplayUnit,
+                    packSnap.DisplayUnit, displayRate, packSnap.DisplayMrp, packSnap.BaseUnitsPerDisplayUnit, batchNo, batchExp, line.ClientLineId, line.Serials));
             }
         }
 

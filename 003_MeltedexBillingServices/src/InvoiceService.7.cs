@@ -83,10 +83,10 @@ namespace Meltedex.Billing.Services
 
             // The reversals run before the status changes and are dated with the new invoice date,
             // so they land in the same month as the replacement.
-            _batches.MirrorCancel(db, original.Items.Select(l=>(l.BatchId,l.Quantity)), throughDate: false);
+            _batches.MirrorCancel(db, original.Items.Select(l=>(l.BatchId,l.Quantity)), addBack: false);
             var serialReverse = ReversePurchaseSerials(db, original, req.InvoiceDate);
             if (!serialReverse.Success) return Result<PurchaseInvoice>.Fail(serialReverse.Error!);
-            ReverseStock(db, VoucherType.Purchase, oldId, onlyBeforeOrAt: false, voucherOverride: req.InvoiceDate);
+            ReverseStock(db, VoucherType.Purchase, oldId, addBack: false, on: req.InvoiceDate);
             ReverseLedger(db, VoucherType.Purchase, oldId, original.InvoiceNumber, original.FinancialYearId, req.InvoiceDate);
             original.Status = InvoiceStatus.Cancelled;
             original.ModifiedAt = _clock.Now;
@@ -98,7 +98,7 @@ namespace Meltedex.Billing.Services
                 req.Narration = $"Corrected purchase · replaces {original.InvoiceNumber}";
             // When the request names no UPI account, the account kept on the original is reused.
             if (req.UpiLedgerId == null)
-                req.UpiLedgerId = BillMoneyAccounts.KeptUpiAccount(db, original: oldId);
+                req.UpiLedgerId = BillMoneyAccounts.KeptUpiAccount(db, purchaseInvoiceId: oldId);
             // The deferral exists only for cloud saves; the later deferral! relies on this pairing
             // with cloudSave.
             var deferral = cloudSave ? new CloudPurchaseCommandDeferral() : null;

@@ -227,12 +227,12 @@ namespace Meltedex.Billing.Services
                 // The reversal is dated today.
                 var restoreOn = _clock.Today;
 
-                // On sales, stock is reversed by batch and then the batches are restocked by item
-                // quantity. The purchase path passes false for both flags.
-                ReverseStock(db, VoucherType.SalesInvoice, id, byBatchOnly: true, on: restoreOn);
+                // On sales, stock is put back and then the batches are restocked. The purchase
+                // path passes addBack false to both.
+                ReverseStock(db, VoucherType.SalesInvoice, id, addBack: true, on: restoreOn);
                 // Each line's stock returns to its own batch.
                 _batches.MirrorCancel(db, inv.Items.Select(l => (l.BatchId, l.Quantity)),
-                                      restockByItemQuantity: true);
+                                      addBack: true);
 
                 // Tracked (IMEI) lines return to stock.
                 var serialReversal = ReverseSaleSerials(db, inv, restoreOn);
@@ -309,16 +309,16 @@ namespace Meltedex.Billing.Services
                 // serials and batches untouched.
                 if (!blocked.Success) return Result.Fail(blocked.Error!);
 
-                // Batches go out first, without restocking by item quantity, and then serials move
+                // Batches go out first (addBack false), and then serials move
                 // before stock and ledger.
                 _batches.MirrorCancel(db, inv.Items.Select(l => (l.BatchId, l.Quantity)),
-                                      restockByItemQuantity: false);
+                                      addBack: false);
 
                 var on = _clock.Today;
                 var serialReversal = ReversePurchaseSerials(db, inv, on);
                 if (!serialReversal.Success) return Result.Fail(serialReversal.Error!);
-                // Stock is reversed after the serials, with byBatchOnly false.
-                ReverseStock(db, VoucherType.Purchase, id, byBatchOnly: false, on: on);
+                // Stock is reversed after the serials, with addBack false.
+                ReverseStock(db, VoucherType.Purchase, id, addBack: false, on: on);
                 ReverseLedger(db, VoucherType.Purchase, id, inv.InvoiceNumber, inv.FinancialYearId, on);
 
                 inv.Status = InvoiceStatus.Cancelled;

@@ -102,13 +102,13 @@ public partial class InvoiceService
         // DateOnly becomes midnight, so a cancellation on the 5th yields reversal entries dated
         // the 5th at 00:00 whatever the time of receipt.
         var cancelledOn = command.CancelledOn.ToDateTime(TimeOnly.MinValue);
-        // Sales order: stock first, then batch quantities per item with isSales true, then the
+        // Sales order: stock first, then batch quantities per item with addBack true, then the
         // ledger under the bill's own number and financial year.
-        ReverseStock(db, VoucherType.SalesInvoice, invoice.Id, isSales: true, date: cancelledOn);
-        _batches.MirrorCancel(db, invoice.Items.Select(x => (x.BatchId, x.Quantity)), isSales: true);
+        ReverseStock(db, VoucherType.SalesInvoice, invoice.Id, addBack: true, on: cancelledOn);
+        _batches.MirrorCancel(db, invoice.Items.Select(x => (x.BatchId, x.Quantity)), addBack: true);
         ReverseLedger(
             db, VoucherType.SalesInvoice, invoice.Id, invoice.InvoiceNumber, invoice.FinancialYearId,
-            entryDate: cancelledOn);
+            on: cancelledOn);
 
         // Status, stamp and audit note are only tracked here, so they are stored by the same save
         // as the reversals.
@@ -261,18 +261,18 @@ public partial class InvoiceService
         }
 
         var cancelledOn = command.CancelledOn.ToDateTime(TimeOnly.MinValue);
-        // Unlike the sales path, batches are reversed before stock here, with isSales false.
+        // Unlike the sales path, batches are reversed before stock here, with addBack false.
         _batches.MirrorCancel(
-            db, invoice.Items.Select(x => (x.BatchId, x.Quantity)), isSales: false);
+            db, invoice.Items.Select(x => (x.BatchId, x.Quantity)), addBack: false);
         ReverseStock(
-            db, VoucherType.Purchase, invoice.Id, isSales: false, date: cancelledOn);
+            db, VoucherType.Purchase, invoice.Id, addBack: false, on: cancelledOn);
         ReverseLedger(
             db,
             VoucherType.Purchase,
             invoice.Id,
             invoice.InvoiceNumber,
             invoice.FinancialYearId,
-            entryDate: cancelledOn);
+            on: cancelledOn);
         invoice.Status = InvoiceStatus.Cancelled;
         invoice.ModifiedAt = _clock.Now;
         invoice.ModifiedBy = "Cloud sync";
@@ -402,12 +402,12 @@ public partial class InvoiceService
         }
 
         _batches.MirrorCancel(
-            db, original.Items.Select(x => (x.BatchId, x.Quantity)), isSales: false);
+            db, original.Items.Select(x => (x.BatchId, x.Quantity)), addBack: false);
         ReverseStock(
-            db, VoucherType.Purchase, original.Id, isSales: false, date: correctedDate);
+            db, VoucherType.Purchase, original.Id, addBack: false, on: correctedDate);
         ReverseLedger(
             db, VoucherType.Purchase, original.Id, original.InvoiceNumber,
-            original.FinancialYearId, entryDate: correctedDate);
+            original.FinancialYearId, on: correctedDate);
         // No audit line is written for the original itself; the correction's line below names both
         // bills.
         original.Status = InvoiceStatus.Cancelled;

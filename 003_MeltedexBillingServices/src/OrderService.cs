@@ -437,7 +437,7 @@ public class OrderService
             order.ModifiedAt = DateTime.Now; order.ModifiedBy = _session.CurrentUser?.Username;
             // Posts into this context and transaction. A failed result is returned as is, and the
             // transaction is disposed uncommitted, so the Converted status is not kept.
-            var posting = _invoices.PostSalesInvoiceInCurrentTransaction(db, request, walletPayment: false);
+            var posting = _invoices.PostSalesInvoiceInCurrentTransaction(db, request, admitDeviceReservedCloudUpload: false);
             if (!posting.Success) return posting;
             // The invoice id exists only after posting, so the link is set afterwards.
             order.ConvertedInvoiceId = posting.Value!.Id;

@@ -145,7 +145,7 @@ public static class PackUnitService
 
     /// <summary>Display snapshot saved on the detail row; stock remains on the loose quantity.</summary>
     public static (decimal DisplayQuantity, string DisplayUnit, decimal DisplayRate,
-        decimal DisplayMrp, decimal UnitsPerPack) Snapshot(
+        decimal DisplayMrp, decimal BaseUnitsPerDisplayUnit) Snapshot(
         Item item,
         InvoiceLineInput line,
         decimal resolvedBaseMrp)

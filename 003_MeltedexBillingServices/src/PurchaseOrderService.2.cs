@@ -299,7 +299,7 @@ public class PurchaseOrderService
         using var db = _factory.CreateDbContext();
         return db.PurchaseOrders
             .Include(o => o.Party).Include(o => o.Items).ThenInclude(i => i.Item)
-            .Where(o => o.Status is OrderStatus.Pending or OrderStatus.PartiallyReceived)
+            .Where(o => o.Status == OrderStatus.Pending || o.Status == OrderStatus.PartiallyReceived)
             .OrderBy(o => o.OrderDate).ThenBy(o => o.Id)
             .ToList();
     }
@@ -410,7 +410,7 @@ public class PurchaseOrderService
         using var db = _factory.CreateDbContext();
         var orderId = db.PurchaseOrderReceipts
             .Where(r => r.PurchaseInvoiceId == purchaseInvoiceId)
-            .Select(r => r.PurchaseOrderId)
+            .Select(r => (int?)r.PurchaseOrderId)
             .FirstOrDefault();
         // PurchaseOrderId is nullable here, and FirstOrDefault yields null when the bill has no
         // receipt, so both cases return null without a second query.
