@@ -29,9 +29,9 @@ public partial class CreditNoteService
         var shape = CloudSalesReturnCommand.Validate(command); if (!shape.Success) return CloudSalesReturnReplayOutcome.Refuse(CloudPostingRefusal.Malformed, shape.Error!);
         // Checked before anything else, so a replay of an already stored note is refused early.
         if (db.CreditNotes.Any(x => x.CloudDocumentSyncId == command.NoteSyncId)) return CloudSalesReturnReplayOutcome.Refuse(CloudPostingRefusal.DocumentIdentityAlreadyUsed, "That Sales Return identity already belongs to another operation.");
-        // The state values 2 and 1 are compared as raw integers, and the refusal code used depends
+        // An Active cutover or a Linked firm link is required, and the refusal code used depends
         // on the mode.
-        if (cloudUpload ? !db.CloudCutovers.AsNoTracking().Any(x => (int)x.State == 2 && x.CloudFirmId == command.CloudFirmId) : !db.CloudFirmLinks.AsNoTracking().Any(x => (int)x.LinkState == 1 && x.CloudFirmId == command.CloudFirmId)) return CloudSalesReturnReplayOutcome.Refuse(cloudUpload ? CloudPostingRefusal.CutoverNotActive : CloudPostingRefusal.FirmNotLinked, "These books are not active for the return's cloud firm.");
+        if (cloudUpload ? !db.CloudCutovers.AsNoTracking().Any(x => x.State == CloudCutoverState.Active && x.CloudFirmId == command.CloudFirmId) : !db.CloudFirmLinks.AsNoTracking().Any(x => x.LinkState == CloudFirmLinkState.Linked && x.CloudFirmId == command.CloudFirmId)) return CloudSalesReturnReplayOutcome.Refuse(cloudUpload ? CloudPostingRefusal.CutoverNotActive : CloudPostingRefusal.FirmNotLinked, "These books are not active for the return's cloud firm.");
         var year = db.FinancialYears.FirstOrDefault(x => x.SyncId == command.FinancialYearSyncId); if (year is null) return CloudSalesReturnReplayOutcome.Refuse(CloudPostingRefusal.MasterUnknown, "The financial year has not arrived yet.");
         // NoteDate becomes midnight and is compared with the year's bounds inclusively, so a
         // return dated on EndDate is accepted.
@@ -65,9 +65,9 @@ public partial class CreditNoteService
         if (original.PartyId != party.Id || original.Status != InvoiceStatus.Active || noteDate < original.InvoiceDate.Date || command.PlaceOfSupplyStateCode != original.PlaceOfSupplyStateCode || command.TaxType != (int)original.TaxType || command.GstScheme != (int)original.GstSchemeSnapshot || (command.FirmGstinSnapshot is not null && original.FirmGstinSnapshot is not null && !string.Equals(command.FirmGstinSnapshot, original.FirmGstinSnapshot, StringComparison.OrdinalIgnoreCase)) || command.CompositionCategory != (int)original.CompositionCategorySnapshot) return CloudSalesReturnReplayOutcome.Refuse(CloudPostingRefusal.Malformed, "The Sales Return does not match its original bill.");
         _settlements.LockPartyForSettlement(db, party.Id);
         var soldItems = original.Items.OrderBy(x => x.Id).ToList();
-        // Only earlier notes against this bill with status value 1 and a link to an original line
-        // count toward what has already been returned.
-        var priorRows = db.CreditNoteItems.Where(x => x.CreditNote.AgainstSalesInvoiceId == original.Id && (int)x.CreditNote.Status == 1 && x.OriginalSalesInvoiceItemId != null).Select(x => new { Original = x.OriginalSalesInvoiceItemId!.Value, x.Quantity, x.Taxable, x.CgstAmount, x.SgstAmount, x.IgstAmount, x.CessAmount, x.CompositionTurnover, x.AllocatedBillDiscount }).ToList();
+        // Only earlier Active notes against this bill with a link to an original line count toward
+        // what has already been returned.
+        var priorRows = db.CreditNoteItems.Where(x => x.CreditNote.AgainstSalesInvoiceId == original.Id && x.CreditNote.Status == InvoiceStatus.Active && x.OriginalSalesInvoiceItemId != null).Select(x => new { Original = x.OriginalSalesInvoiceItemId!.Value, x.Quantity, x.Taxable, x.CgstAmount, x.SgstAmount, x.IgstAmount, x.CessAmount, x.CompositionTurnover, x.AllocatedBillDiscount }).ToList();
         // Totals per original line; for example, two earlier returns of 2 and 3 units of the same
         // line give Quantity 5.
         var prior = priorRows.GroupBy(x => x.Original).ToDictionary(x => x.Key, x => new PriorReturn(x.Sum(y => y.Quantity), x.Sum(y => y.Taxable), x.Sum(y => y.CgstAmount), x.Sum(y => y.SgstAmount), x.Sum(y => y.IgstAmount), x.Sum(y => y.CessAmount), x.Sum(y => y.CompositionTurnover), x.Sum(y => y.AllocatedBillDiscount)));
