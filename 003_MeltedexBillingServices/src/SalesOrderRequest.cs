@@ -3,7 +3,6 @@
  * defaults to today, the party, an initially empty line list and challan details.
  */
 using Meltedex.Billing.Core;
-using Meltedex.Billing.Domain;
 
 namespace Meltedex.Billing.Services;
 
