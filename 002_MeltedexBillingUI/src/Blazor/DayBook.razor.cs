@@ -16,8 +16,6 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using Meltedex.Billing.Core;
 using Meltedex.Billing.Services;
-using Meltedex.Billing.UI.Blazor.Common;
-using Meltedex.Billing.UI.Blazor.Transactions;
 using Meltedex.Billing.UI.Common;
 
 namespace Meltedex.Billing.UI.Blazor;

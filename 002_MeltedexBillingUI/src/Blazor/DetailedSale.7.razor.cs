@@ -15,7 +15,6 @@ using Microsoft.JSInterop;
 using Meltedex.Billing.Core;
 using Meltedex.Billing.Domain;
 using Meltedex.Billing.Services;
-using Meltedex.Billing.UI.Blazor.Pos;
 using Meltedex.Billing.UI.Common;
 
 namespace Meltedex.Billing.UI.Blazor;

@@ -2,7 +2,7 @@
  * Builds and drives the shell's sidebar. BuildAdaptiveSidebar creates a left-docked panel that
  * holds a resize grip and a Blazor-hosted menu, registers every menu entry with its permission key
  * and action, and hides GST, production and expiry entries that don't fit the open company. The
- * display mode (Expanded, Collapsed or Hidden) lives in _sidebarPreference. SetSidebarMode writes
+ * display mode (Expanded, Compact or Hidden) lives in _sidebarPreference. SetSidebarMode writes
  * it, ApplySidebarMode repaints widths and buttons from it, and ScheduleActiveScreenReflow queues
  * one relayout of the open screen. Zen mode and full-window screens hide the rail for a while,
  * each keeping its own mode to return to, and pass persist false so the saved preference is not
@@ -17,7 +17,6 @@ using Meltedex.Billing.Services;
 using Meltedex.Billing.UI.Common;
 using Meltedex.Billing.UI.Forms.Common;
 using Meltedex.Billing.UI.Forms.Masters;
-using Meltedex.Billing.UI.Forms.Masters.Parties;
 using Meltedex.Billing.UI.Forms.Reports;
 using Meltedex.Billing.UI.Forms.Transactions;
 
@@ -83,7 +82,7 @@ public partial class MainForm : Form
         _sidebarSectionLabels.Clear();
 
         // The panel starts at the saved expanded width; ApplySidebarMode later sets it to 70 or 0
-        // for Collapsed or Hidden.
+        // for Compact or Hidden.
         var sidebar = new Panel
         {
             Dock = DockStyle.Left,
@@ -114,10 +113,10 @@ public partial class MainForm : Form
         _sidebarBrand.Margin = new Padding(0);
         _sidebarBrand.ForeColor = Color.White;
         _sidebarBrand.Font = new Font("Segoe UI Semibold", 12F);
-        // This click only flips between Expanded and Collapsed and never produces Hidden; Hidden
+        // This click only flips between Expanded and Compact and never produces Hidden; Hidden
         // comes from zen mode, full-window screens or the floating toggle.
         _sidebarBrand.Click += (_, _) => SetSidebarMode(_sidebarPreference.Mode == SidebarDisplayMode.Expanded
-            ? SidebarDisplayMode.Collapsed
+            ? SidebarDisplayMode.Compact
             : SidebarDisplayMode.Expanded);
         _sidebarTips.SetToolTip(_sidebarBrand, "Collapse to icons · केवल चिन्ह दिखाएँ");
         flow.Controls.Add(_sidebarBrand);
@@ -388,7 +387,7 @@ public partial class MainForm : Form
         {
             var mode = _sidebarPreference.Mode == SidebarDisplayMode.Hidden
                 ? SidebarDisplayMode.Expanded
-                : SidebarDisplayMode.Collapsed;
+                : SidebarDisplayMode.Compact;
             SetSidebarMode(mode, !_fullWindow && !_immersive);
         };
         return button;
@@ -423,7 +422,7 @@ public partial class MainForm : Form
         _immersive = on;
         if (on)
         {
-            // The current mode, including Collapsed, is captured before hiding so that leaving zen
+            // The current mode, including Compact, is captured before hiding so that leaving zen
             // mode restores exactly that mode.
             _immersivePrevMode = _sidebarPreference.Mode;
             if (_topbar != null) _topbar.Visible = false;
@@ -505,7 +504,7 @@ public partial class MainForm : Form
         else
         {
             _sidebar.Visible = true;
-            // Collapsed uses a fixed 70-pixel rail; only Expanded uses the width the user dragged.
+            // Compact uses a fixed 70-pixel rail; only Expanded uses the width the user dragged.
             _sidebar.Width = mode == SidebarDisplayMode.Expanded
                 ? _sidebarPreference.ExpandedWidth
                 : 70;
@@ -555,7 +554,7 @@ public partial class MainForm : Form
             group.Header.ChevronExpanded = group.Expanded;
             group.Header.Invalidate();
             // Group visibility is worked out again here. A body shows only when the rail is
-            // expanded, the group is open and the group has a visible item, so in Collapsed mode
+            // expanded, the group is open and the group has a visible item, so in Compact mode
             // every body is hidden.
             group.Container.Visible = group.Items.Any(ShouldShowFeatureItem);
             group.Body.Visible = expanded && group.Expanded && group.Container.Visible;
@@ -571,7 +570,7 @@ public partial class MainForm : Form
     }
 
     /// <summary>
-    /// A lighter version of ApplySidebarMode that only changes the width. In Collapsed or Hidden
+    /// A lighter version of ApplySidebarMode that only changes the width. In Compact or Hidden
     /// mode the stored width changes but the panel keeps its current size.
     /// </summary>
     private void ApplyExpandedSidebarWidth()

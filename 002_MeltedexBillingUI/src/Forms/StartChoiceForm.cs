@@ -18,7 +18,6 @@ using Meltedex.Billing.Data;
 using Meltedex.Billing.Services;
 using Meltedex.Billing.UI.Blazor;
 using Meltedex.Billing.UI.Common;
-using Meltedex.Billing.UI.Services;
 
 namespace Meltedex.Billing.UI.Forms;
 
