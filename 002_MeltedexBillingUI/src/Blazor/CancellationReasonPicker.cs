@@ -18,7 +18,7 @@ public class CancellationReasonPicker : ComponentBase
     /// Each entry is both the option value and its label, so the string that reaches OnConfirm is
     /// exactly the displayed text.
     /// </summary>
-    static readonly string[] Reasons = ["Entry mistake · गलती से बना", "Customer / supplier cancelled · ग्राहक / सप्लायर ने रद्द किया", "Duplicate · दो बार बना", "Payment mistake · भुगतान में गलती", "Rate / tax correction · भाव / टैक्स सुधार", "Other · अन्य"];
+    internal static readonly string[] Reasons = ["Entry mistake · गलती से बना", "Customer / supplier cancelled · ग्राहक / सप्लायर ने रद्द किया", "Duplicate · दो बार बना", "Payment mistake · भुगतान में गलती", "Rate / tax correction · भाव / टैक्स सुधार", "Other · अन्य"];
     [Parameter, EditorRequired] public string Title { get; set; } = "Cancel this entry?";
     [Parameter] public string? Effect { get; set; }
     [Parameter, EditorRequired] public EventCallback<string> OnConfirm { get; set; }
