@@ -5,6 +5,7 @@
  * thread-pool thread. Keys and toggles write back to the model, and Escape ends the screen through
  * Model.Finish. Dispose undoes the subscription and stops the timer.
  */
+using Microsoft.AspNetCore.Components;
 using Meltedex.Billing.UI.Forms;
 
 namespace Meltedex.Billing.UI.Blazor;
