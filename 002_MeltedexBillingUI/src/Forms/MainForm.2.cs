@@ -173,9 +173,9 @@ public partial class MainForm : Form
         AddSidebarItem(masters.Body, "outstanding", "₹", "Outstanding · बकाया", "Reports", () => OpenReports(ReportKind.OutstandingReceivables), PermissionAction.View, masters);
 
         var stock = AddSidebarGroup("stock", "▣", "Stock");
-        // The items caption follows the company's business type and falls back to Retailer when no
+        // The items caption follows the company's business type and falls back to Retail when no
         // company is open; the returned entry is treated as possibly null.
-        var itemsButton = AddSidebarItem(stock.Body, "items", "▣", Labels.ItemsShort(_session.CurrentCompany?.BusinessType ?? BusinessType.Retailer), "Items", () => OpenItemMaster(), PermissionAction.View, stock);
+        var itemsButton = AddSidebarItem(stock.Body, "items", "▣", Labels.ItemsShort(_session.CurrentCompany?.BusinessType ?? BusinessType.Retail), "Items", () => OpenItemMaster(), PermissionAction.View, stock);
         _itemsNavBtn = itemsButton?.Button;   // kept for the shortcut hint + feature visibility
         AddSidebarItem(stock.Body, "bulkitems", "▦", "Bulk Item Entry · एक साथ माल जोड़ें", "Items", () => OpenBulkItemEntry(), PermissionAction.Create, stock);
         AddSidebarItem(stock.Body, "stockledger", "▣", "Stock Ledger · स्टॉक खाता", "Reports", () => OpenReports(ReportKind.StockLedger), PermissionAction.View, stock);
