@@ -175,7 +175,7 @@ public class CounterBill : ComponentBase, IAsyncDisposable
     /// before selecting it. It is null when _partyId matches no loaded customer.
     /// </summary>
     private Party? SelectedParty => _parties.FirstOrDefault(p => p.Id == _partyId);
-    private bool Composition => Session.CurrentCompany is { GstScheme: CompanyGstScheme.Composition };
+    private bool Composition => Session.CurrentCompany is { GstScheme: GstScheme.Composition };
     private string _customerPhone = "";
     private bool WholeQuantity => Session.WholeQuantityOnly;
     private bool IsPharma => Session.IsPharma;

@@ -464,7 +464,7 @@ public class ExpiryReport : ComponentBase, IDisposable
         // Reuses the sales export request with both leading arguments left at their defaults,
         // passing the day window as invariant text and the "expiry-report" tag. The host performs
         // the actual export.
-        var request = new Common.SalesExportRequest(default, default, _days.ToString(CultureInfo.InvariantCulture), "expiry-report");
+        var request = new SalesExportRequest(default, default, _days.ToString(CultureInfo.InvariantCulture), "expiry-report");
         Host.RequestExport(request);
     }
      /// <summary>
