@@ -184,7 +184,7 @@ public sealed class CounterBillBlazorForm : Form, IDirtyAware
     /// </summary>
     private void OnTransactionMessage(WhatsAppDocumentType type, int id) => AfterWebCallback(async () =>
     {
-        var result = await _messageSender.SendAsync(type, id, onPreparing: () => UiKit.TransactionSendingToast(this));
+        var result = await _messageSender.SendAsync(type, id, onSending: () => UiKit.TransactionSendingToast(this));
         UiKit.TransactionToast(this, result);
     });
 

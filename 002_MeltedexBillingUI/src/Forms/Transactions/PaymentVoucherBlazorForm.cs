@@ -138,7 +138,7 @@ public sealed class PaymentVoucherBlazorForm : Form, IDirtyAware
             var result = await _messageSender.SendAsync(
                 type,
                 id,
-                onWaiting: () => UiKit.TransactionSendingToast(this));
+                onSending: () => UiKit.TransactionSendingToast(this));
 
             UiKit.TransactionToast(this, result);
         }));

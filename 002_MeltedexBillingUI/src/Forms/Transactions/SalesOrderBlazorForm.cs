@@ -64,7 +64,7 @@ public sealed class SalesOrderBlazorForm : Form, IDirtyAware
         var result = await _messageSender.SendAsync(
             type,
             id,
-            showSendingMessage: () => UiKit.TransactionSendingToast(this));
+            onSending: () => UiKit.TransactionSendingToast(this));
         UiKit.TransactionToast(this, result);
     });
 }

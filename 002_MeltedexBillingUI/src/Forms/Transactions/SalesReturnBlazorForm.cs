@@ -103,7 +103,7 @@ public sealed class SalesReturnBlazorForm : Form, IDirtyAware
         var result = await _messageSender.SendAsync(
             type,
             id,
-            showSendingMessage: () => UiKit.TransactionSendingToast(this));
+            onSending: () => UiKit.TransactionSendingToast(this));
         UiKit.TransactionToast(this, result);
     });
 }
