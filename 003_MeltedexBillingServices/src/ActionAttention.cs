@@ -11,7 +11,7 @@ namespace Meltedex.Billing.Services
     /// <summary>
     /// The three levels run from least to most severe; only Danger counts as urgent.
     /// </summary>
-    public enum ActionSeverity { Info, Warning, Danger }
+    public enum ActionSeverity { Info, Warn, Danger }
 
     /// <summary>
     /// MessageKey and MessageArgs are optional; ButtonLabel reads MessageKey only for rows whose
@@ -22,7 +22,7 @@ namespace Meltedex.Billing.Services
         string Text,
         string NavKey,
         string MessageKey = null,
-        object[] MessageArgs = null)
+        params object[] MessageArgs)
     {
         public string DismissBankAccountId { get; init; }
 

@@ -114,7 +114,7 @@ public sealed class BackupProtectionService : IDisposable
             var last = _maintenance.LastAutomaticBackup();
             // Compares local calendar dates: a last backup at 23:50 yesterday and a tick at 00:05
             // today triggers one; any backup earlier today does not.
-            if (last is null || last.Value.LocalTime.Date < utcNow.ToLocalTime().Date)
+            if (last is null || last.Value.LocalDateTime.Date < utcNow.ToLocalTime().Date)
             {
                 var auto = _maintenance.AutoBackup();
                 // The verified local file is safe immediately. Remote protection must

@@ -145,17 +145,17 @@ public class NotificationService
 
         // A licence with no expiry date leaves the date blank in the text instead of throwing.
         var date = status.ExpiresOn?.ToString("dd-MM-yyyy") ?? string.Empty;
-        // Grace means already expired and read-only, so Danger. LimitedWrite means still usable
-        // but ending, so Warn. Any other mode gives nothing, even inside the reminder window.
+        // ReadOnlyGrace means already expired and read-only, so Danger. Active (inside the reminder
+        // window) means still usable but ending, so Warn. Any other mode gives nothing.
         return status.Mode switch
         {
-            LicenseAccessMode.Grace => new ActionItem(
+            LicenseAccessMode.ReadOnlyGrace => new ActionItem(
                 ActionSeverity.Danger,
                 $"🔑 Licence expired on {date} — billing is read-only until it is renewed. Your books are safe · लाइसेंस {date} को खत्म हुआ",
                 "tools",
                 "Dashboard_ActionLicenceGrace",
                 date),
-            LicenseAccessMode.LimitedWrite => new ActionItem(
+            LicenseAccessMode.Active => new ActionItem(
                 ActionSeverity.Warn,
                 $"🔑 Licence ends on {date} — renew it to keep billing · लाइसेंस {date} को खत्म होगा",
                 "tools",

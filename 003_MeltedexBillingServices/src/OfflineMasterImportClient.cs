@@ -90,7 +90,7 @@ public sealed class OfflineMasterImportClient : IMasterImportClient
 
             // Parsing is CPU-bound, so it runs on the thread pool. Cancellation only stops it from
             // starting, not mid-parse.
-            var parsed = await Task.Run(() => ImportDryRunService.Run(file, name), ct);
+            var parsed = await Task.Run(() => ImportDryRunService.Run(file, name, entity: entity), ct);
             parsed = await WithAdvice(parsed, file, name, ct);
 
             // Picks the column every row must have. For example, an "outstanding" file needs a
@@ -241,7 +241,7 @@ public sealed class OfflineMasterImportClient : IMasterImportClient
             _reviews.TryRemove(save.SessionToken, out _);
             // Zeroes the stored file bytes once the session is removed from the map.
             Array.Clear(found.File);
-            return Result<CloudImportSaved>.Ok(new(saved.Value, parsed.SkippedRows));
+            return Result<CloudImportSaved>.Ok(new(saved.Value, parsed.SkippedRows, null));
         }
         catch (ImportFileException ex) { return Result<CloudImportSaved>.Fail(ex.Message); }
         finally { found.Gate.Release(); }
@@ -379,11 +379,10 @@ public sealed class OfflineMasterImportClient : IMasterImportClient
             var parties = db.Parties.AsNoTracking().Select(x => new { x.Name, x.PartyType }).ToList();
             foreach (var row in parsed.ParsedRows)
             {
-                // A sales bill needs a Customer or CustomerAndSupplier party, and any other type
-                // needs a Supplier or CustomerAndSupplier party. Names are compared
-                // case-insensitively.
+                // A sales bill needs a Customer or Both party, and any other type needs a Supplier
+                // or Both party. Names are compared case-insensitively.
                 var sales = Value(row, "opening.type") == "sales";
-                if (!parties.Any(x => x.Name.Equals(Value(row, "party.name"), StringComparison.OrdinalIgnoreCase) && (sales ? x.PartyType is Core.PartyType.Customer or Core.PartyType.CustomerAndSupplier : x.PartyType is Core.PartyType.Supplier or Core.PartyType.CustomerAndSupplier)))
+                if (!parties.Any(x => x.Name.Equals(Value(row, "party.name"), StringComparison.OrdinalIgnoreCase) && (sales ? x.PartyType is Core.PartyType.Customer or Core.PartyType.Both : x.PartyType is Core.PartyType.Supplier or Core.PartyType.Both)))
                     problems.Add(new(row.SourceRow, "party.name", "Match this bill to a customer or supplier."));
             }
         }

@@ -80,9 +80,9 @@ public class SampleDataService(IDbContextFactory<BillingDbContext> factory, Mast
 
         // The saved items and parties are read back because their Ids are only known after saving.
         // The limit of 2000 caps each list.
-        var items = master.Items(limit: 2000);
-        var customers = master.Parties(partyType: PartyType.Customer, limit: 2000);
-        var suppliers = master.Parties(partyType: PartyType.Supplier, limit: 2000);
+        var items = master.Items(take: 2000);
+        var customers = master.Parties(type: PartyType.Customer, take: 2000);
+        var suppliers = master.Parties(type: PartyType.Supplier, take: 2000);
         // These helpers take the first record whose name starts with the prefix, so every prefix
         // used below must match the intended record first.
         int Item(string name) => items.First(i => i.ItemName.StartsWith(name)).Id;

@@ -20,42 +20,42 @@ public sealed class WhatsAppMessageSettings
 
     /// <summary>
     /// Builds a new list on every call, with one entry for each of the eleven document types.
-    /// Reminder, PurchaseOrder and Estimate start disabled. Entries that give no attachment mode
-    /// fall back to TextOnly. The Reminder body has no document number because it is addressed by
+    /// Reminder, PurchaseOrder and Quotation start disabled. Entries that give no attachment mode
+    /// fall back to None. The Reminder body has no document number because it is addressed by
     /// customer and balance.
     /// </summary>
     public static List<WhatsAppTemplateSetting> DefaultTemplates() => new()
     {
-        new(WhatsAppDocumentType.Sale, true, "Thank you for shopping with {CompanyName}. Invoice {DocumentNumber}: {Total}. Paid: {Paid}; balance: {Balance}.\nधन्यवाद। आपका बिल संलग्न है।", WhatsAppAttachmentMode.Image),
-        new(WhatsAppDocumentType.Purchase, true, "{CompanyName}: purchase bill {DocumentNumber}: {Total}. Paid: {Paid}; balance: {Balance}.\nखरीद बिल की जानकारी संलग्न है।", WhatsAppAttachmentMode.Image),
-        new(WhatsAppDocumentType.SaleReturn, true, "{CompanyName}: sales return {DocumentNumber} for {Total}.\nबिक्री वापसी पर्ची संलग्न है।", WhatsAppAttachmentMode.Image),
+        new(WhatsAppDocumentType.SalesInvoice, true, "Thank you for shopping with {CompanyName}. Invoice {DocumentNumber}: {Total}. Paid: {Paid}; balance: {Balance}.\nधन्यवाद। आपका बिल संलग्न है।", WhatsAppAttachmentMode.Image),
+        new(WhatsAppDocumentType.PurchaseInvoice, true, "{CompanyName}: purchase bill {DocumentNumber}: {Total}. Paid: {Paid}; balance: {Balance}.\nखरीद बिल की जानकारी संलग्न है।", WhatsAppAttachmentMode.Image),
+        new(WhatsAppDocumentType.SalesReturn, true, "{CompanyName}: sales return {DocumentNumber} for {Total}.\nबिक्री वापसी पर्ची संलग्न है।", WhatsAppAttachmentMode.Image),
         new(WhatsAppDocumentType.PurchaseReturn, true, "{CompanyName}: purchase return {DocumentNumber} for {Total}.\nखरीद वापसी पर्ची संलग्न है।", WhatsAppAttachmentMode.Image),
-        new(WhatsAppDocumentType.Receipt, true, "{CompanyName} received {Paid}. Receipt {DocumentNumber}. Balance: {Balance}.\nभुगतान प्राप्त हुआ।", WhatsAppAttachmentMode.TextOnly),
-        new(WhatsAppDocumentType.Payment, true, "{CompanyName} paid {Paid}. Payment {DocumentNumber}.\nभुगतान की जानकारी।", WhatsAppAttachmentMode.TextOnly),
+        new(WhatsAppDocumentType.Receipt, true, "{CompanyName} received {Paid}. Receipt {DocumentNumber}. Balance: {Balance}.\nभुगतान प्राप्त हुआ।", WhatsAppAttachmentMode.None),
+        new(WhatsAppDocumentType.Payment, true, "{CompanyName} paid {Paid}. Payment {DocumentNumber}.\nभुगतान की जानकारी।", WhatsAppAttachmentMode.None),
         new(WhatsAppDocumentType.Reminder, false, "Hello {CustomerName}, {Balance} is pending with {CompanyName}. Please ignore if already paid.\nनमस्ते, आपका {Balance} बाकी है। भुगतान हो गया हो तो इस संदेश को अनदेखा करें।"),
         new(WhatsAppDocumentType.SalesOrder, true, "{CompanyName}: sales order {DocumentNumber} for {Total}.\nबिक्री ऑर्डर की जानकारी।"),
         new(WhatsAppDocumentType.PurchaseOrder, false, "{CompanyName}: purchase order {DocumentNumber}.\nखरीद ऑर्डर की जानकारी।"),
-        new(WhatsAppDocumentType.Estimate, false, "{CompanyName}: estimate {DocumentNumber} for {Total}.\nअनुमान की जानकारी।"),
+        new(WhatsAppDocumentType.Quotation, false, "{CompanyName}: estimate {DocumentNumber} for {Total}.\nअनुमान की जानकारी।"),
         new(WhatsAppDocumentType.DeliveryChallan, true, "{CompanyName}: delivery challan {DocumentNumber} for goods sent to you. This is not a bill.\nडिलीवरी चालान {DocumentNumber} — यह बिल नहीं है।", WhatsAppAttachmentMode.Image)
     };
 }
 
 /// <summary>
-/// AttachmentMode is optional and defaults to TextOnly, so a template sends text unless a mode is
+/// AttachmentMode is optional and defaults to None, so a template sends text unless a mode is
 /// given.
 /// </summary>
 public sealed record WhatsAppTemplateSetting(
     WhatsAppDocumentType DocumentType,
     bool Enabled,
     string Body,
-    WhatsAppAttachmentMode AttachmentMode = WhatsAppAttachmentMode.TextOnly);
+    WhatsAppAttachmentMode AttachmentMode = WhatsAppAttachmentMode.None);
 
 public sealed record WhatsAppTemplateValues(
     string CompanyName, string CustomerName, string DocumentType, string DocumentNumber,
     DateTime Date, decimal Total, decimal Paid, decimal Balance);
 
 /// <summary>
-/// AttachmentPath defaults to null, matching the TextOnly default. PartyId is nullable, so a
+/// AttachmentPath defaults to null, matching the None default. PartyId is nullable, so a
 /// request can name a phone number with no party.
 /// </summary>
 public sealed record WhatsAppQueueRequest(
@@ -66,7 +66,7 @@ public sealed record WhatsAppQueueRequest(
     int? PartyId,
     string RecipientPhone,
     string MessageText,
-    WhatsAppAttachmentMode AttachmentMode = WhatsAppAttachmentMode.TextOnly,
+    WhatsAppAttachmentMode AttachmentMode = WhatsAppAttachmentMode.None,
     string? AttachmentPath = null);
 
 /// <summary>

@@ -81,7 +81,7 @@ public sealed class ClientOnlineLookupService(
             // Barcodes reach Open Food Facts only for retail and wholesale shops, and codes
             // starting 978 or 979 are never sent there; every other barcode case returns an empty
             // result without going online.
-            if (businessType is not (Core.BusinessType.Retail or Core.BusinessType.Wholesale)
+            if (businessType is not Core.BusinessType.Retail
                 || query.StartsWith("978", StringComparison.Ordinal) || query.StartsWith("979", StringComparison.Ordinal))
             {
                 return new([], null, true);

@@ -194,7 +194,7 @@ public sealed class CloudPurchaseBillReader
             var attachment = await dbContext.DocumentAttachments.AsNoTracking()
                 .Where(x => x.EntityType == "PurchaseInvoice" && x.EntityId == purchaseId
                     && x.Sha256 == entry.Sha256 && x.SizeBytes == entry.SizeBytes
-                    && x.CloudState == CloudAttachmentState.Uploaded && x.CloudAttachmentId != null)
+                    && x.CloudState == CloudAttachmentState.Synced && x.CloudAttachmentId != null)
                 .OrderBy(x => x.Id).FirstOrDefaultAsync(ct);
             if (attachment is null)
             {

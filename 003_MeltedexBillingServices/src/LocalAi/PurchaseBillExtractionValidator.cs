@@ -447,7 +447,7 @@ public sealed partial class PurchaseBillExtractionValidator
         }
 
         // Only pharma businesses are warned, and only for rows that carry a batch.
-        if (context.BusinessType == BusinessType.Pharma && hasBatch && string.IsNullOrWhiteSpace(line.Mrp))
+        if (context.BusinessType == BusinessType.Pharmacy && hasBatch && string.IsNullOrWhiteSpace(line.Mrp))
         {
             Warning("pharma_batch_mrp_missing", nameof(ExtractedPurchaseLine.Mrp));
         }
