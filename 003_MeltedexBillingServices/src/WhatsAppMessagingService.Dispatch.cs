@@ -83,7 +83,7 @@ public sealed partial class WhatsAppMessagingService
 
         var fileName = string.IsNullOrWhiteSpace(message.AttachmentPath)
             ? null
-            : message.DocumentNumber + Path.GetExtension(message.AttachmentPath);
+            : FriendlyAttachmentFileName(message.AttachmentMode, message.DocumentNumber, message.AttachmentPath);
         WhatsAppBridgeSendResult result;
         try
         {
@@ -102,17 +102,16 @@ public sealed partial class WhatsAppMessagingService
         {
             message.Status = WhatsAppOutboxStatus.Sent;
             message.SentAt = DateTime.Now;
-            message.ProviderMessageId = result.MessageId;
+            message.ProviderMessageId = result.MessageId is null ? null : Limit(result.MessageId, 200);
             message.LastError = null;
             message.NextAttemptAt = null;
         }
         else
         {
             message.Status = WhatsAppOutboxStatus.Failed;
-            message.LastError = string.IsNullOrWhiteSpace(result.Error) ? "Message was not sent." : result.Error;
-            // 2, 4, 8 and 16 minutes after the first four attempts.
+            message.LastError = string.IsNullOrWhiteSpace(result.Error) ? "Message was not sent." : Limit(result.Error, 1000);
             message.NextAttemptAt = result.IsTransient && message.AttemptCount < MaxAttempts
-                ? DateTime.UtcNow.AddMinutes(Math.Pow(2, message.AttemptCount))
+                ? DateTime.UtcNow.Add(BackoffFor(message.AttemptCount))
                 : null;
         }
         await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
