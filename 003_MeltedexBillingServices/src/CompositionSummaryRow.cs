@@ -3,6 +3,7 @@
  * amounts, which default to zero.
  */
 using Meltedex.Billing.Core;
+using Meltedex.Billing.Domain;
 
 namespace Meltedex.Billing.Services;
 

@@ -2,6 +2,7 @@
  * One voucher of a day, summarised from its ledger lines: the accounts debited and credited and
  * the totals on each side.
  */
+using Meltedex.Billing.Core;
 using Meltedex.Billing.Domain;
 
 namespace Meltedex.Billing.Services;

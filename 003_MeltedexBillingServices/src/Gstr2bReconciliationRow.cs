@@ -1,6 +1,7 @@
 namespace Meltedex.Billing.Services;
 
 using Meltedex.Billing.Core;
+using Meltedex.Billing.Domain;
 
 /// <summary>
 /// A flat, view-ready reconciliation row — one per portal document or, for

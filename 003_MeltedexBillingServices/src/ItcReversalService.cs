@@ -4,6 +4,7 @@
  */
 using System;
 using Meltedex.Billing.Core;
+using Meltedex.Billing.Domain;
 
 namespace Meltedex.Billing.Services
 {

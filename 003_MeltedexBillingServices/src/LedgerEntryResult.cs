@@ -1,6 +1,7 @@
 /*
  * One line of a ledger listing: the date, the voucher it came from and its debit or credit.
  */
+using Meltedex.Billing.Core;
 using Meltedex.Billing.Domain;
 
 namespace Meltedex.Billing.Services;

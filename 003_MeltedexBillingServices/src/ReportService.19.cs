@@ -85,7 +85,7 @@ public partial class ReportService
         return (BillLinkKind.None, null);
     }
 
-    internal static (decimal, decimal, decimal, decimal, decimal) SumColumns(List<decimal[]> rows)
+    internal static (decimal taxable, decimal cgst, decimal sgst, decimal igst, decimal cess) SumColumns(List<decimal[]> rows)
     {
         // Each row needs at least five elements. An empty list gives five zeros.
         return (rows.Sum(x => x[0]), rows.Sum(x => x[1]), rows.Sum(x => x[2]), rows.Sum(x => x[3]), rows.Sum(x => x[4]));

@@ -3,8 +3,8 @@
  * tax heads come from issued sales less issued credit notes. Eligible input tax comes from
  * eligible purchases, less debit notes, plus claimed expenses. Each source is scoped by
  * GstFilingIdentity.Filter to the given identity or the session's company, then passed through
- * fpv. Approved or filed reversals for the covered return periods are deducted from the input
- * heads.
+ * SumColumns. Approved or filed reversals for the covered return periods are deducted from the
+ * input heads.
  */
 using System;
 using System.Collections.Generic;
@@ -26,13 +26,13 @@ public partial class ReportService
         using var db = _factory.CreateDbContext();
         // Opening documents are left out here and for purchases. Every source row is projected as
         // taxable, CGST, SGST, IGST and cess, in that order.
-        var sales = fpv(GstFilingIdentity.Filter(db.SalesInvoices.Where(i => !i.IsOpeningDocument), identity, _session.CurrentCompany).Where(i => i.Status == InvoiceStatus.Issued && i.InvoiceDate >= from && i.InvoiceDate <= to).Select(i => new[] { i.TotalTaxable, i.TotalCgst, i.TotalSgst, i.TotalIgst, i.TotalCess }).ToList());
-        var creditNotes = fpv(GstFilingIdentity.Filter(db.CreditNotes, identity, _session.CurrentCompany).Where(n => n.Status == InvoiceStatus.Issued && n.NoteDate >= from && n.NoteDate <= to).Select(n => new[] { n.TotalTaxable, n.TotalCgst, n.TotalSgst, n.TotalIgst, n.TotalCess }).ToList());
-        var purchases = fpv(GstFilingIdentity.Filter(db.PurchaseInvoices.Where(i => !i.IsOpeningDocument), identity, _session.CurrentCompany).Where(i => i.Status == InvoiceStatus.Issued && i.IsInputTaxCreditEligible && i.InvoiceDate >= from && i.InvoiceDate <= to).Select(i => new[] { i.TotalTaxable, i.TotalCgst, i.TotalSgst, i.TotalIgst, i.TotalCess }).ToList());
-        var debitNotes = fpv(GstFilingIdentity.Filter(db.DebitNotes, identity, _session.CurrentCompany).Where(n => n.Status == InvoiceStatus.Issued && n.IsInputTaxCreditEligible && n.NoteDate >= from && n.NoteDate <= to).Select(n => new[] { n.TotalTaxable, n.TotalCgst, n.TotalSgst, n.TotalIgst, n.TotalCess }).ToList());
+        var sales = SumColumns(GstFilingIdentity.Filter(db.SalesInvoices.Where(i => !i.IsOpeningDocument), identity, _session.CurrentCompany).Where(i => i.Status == InvoiceStatus.Issued && i.InvoiceDate >= from && i.InvoiceDate <= to).Select(i => new[] { i.TotalTaxable, i.TotalCgst, i.TotalSgst, i.TotalIgst, i.TotalCess }).ToList());
+        var creditNotes = SumColumns(GstFilingIdentity.Filter(db.CreditNotes, identity, _session.CurrentCompany).Where(n => n.Status == InvoiceStatus.Issued && n.NoteDate >= from && n.NoteDate <= to).Select(n => new[] { n.TotalTaxable, n.TotalCgst, n.TotalSgst, n.TotalIgst, n.TotalCess }).ToList());
+        var purchases = SumColumns(GstFilingIdentity.Filter(db.PurchaseInvoices.Where(i => !i.IsOpeningDocument), identity, _session.CurrentCompany).Where(i => i.Status == InvoiceStatus.Issued && i.IsInputTaxCreditEligible && i.InvoiceDate >= from && i.InvoiceDate <= to).Select(i => new[] { i.TotalTaxable, i.TotalCgst, i.TotalSgst, i.TotalIgst, i.TotalCess }).ToList());
+        var debitNotes = SumColumns(GstFilingIdentity.Filter(db.DebitNotes, identity, _session.CurrentCompany).Where(n => n.Status == InvoiceStatus.Issued && n.IsInputTaxCreditEligible && n.NoteDate >= from && n.NoteDate <= to).Select(n => new[] { n.TotalTaxable, n.TotalCgst, n.TotalSgst, n.TotalIgst, n.TotalCess }).ToList());
         // Expenses carry no cess, so a zero fills the fifth slot, and eligible cess below leaves
         // expenses out without changing the total.
-        var expenses = fpv(GstFilingIdentity.Filter(db.ExpenseEntries, identity, _session.CurrentCompany).Where(e => e.Status == InvoiceStatus.Issued && e.ClaimInputTax && e.ExpenseDate >= from && e.ExpenseDate <= to).Select(e => new[] { e.TaxableAmount, e.CgstAmount, e.SgstAmount, e.IgstAmount, 0m }).ToList());
+        var expenses = SumColumns(GstFilingIdentity.Filter(db.ExpenseEntries, identity, _session.CurrentCompany).Where(e => e.Status == InvoiceStatus.Issued && e.ClaimInputTax && e.ExpenseDate >= from && e.ExpenseDate <= to).Select(e => new[] { e.TaxableAmount, e.CgstAmount, e.SgstAmount, e.IgstAmount, 0m }).ToList());
         var firstPeriod = from.ToString("yyyy-MM");
         var lastPeriod = to.ToString("yyyy-MM");
         // The status and null checks run in the database, and the period range runs in memory. The

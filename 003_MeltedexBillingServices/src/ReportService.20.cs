@@ -1,6 +1,6 @@
 /*
- * Defines the private shapes ReportService uses to build day-book and ledger-card reports, plus
- * the public GSTR-3B result. Ledger posting rows of one voucher are grouped into an Event by
+ * Defines the private shapes ReportService uses to build day-book and ledger-card reports. Ledger
+ * posting rows of one voucher are grouped into an Event by
  * ForMoney, which sums their debits and credits on cash and bank ledgers into money in and out.
  * Stock movement rows become an Event through ForStock, always marked Posted and carrying no money
  * amounts. A Basis pairs a BasisKey (database, period, accounts, and the max id and count of
@@ -183,13 +183,5 @@ namespace Meltedex.Billing.Services
         /// A period's rows and events, with the cash balance just before the period.
         /// </summary>
         private sealed record Basis(BasisKey Key, List<Row> Rows, List<Event> Events, decimal CashBefore);
-
-        /// <summary>
-        /// GSTR-3B summary: outward and inward taxable values with their heads.
-        /// </summary>
-        public record Gstr3BResult(
-            decimal OutwardTaxable,
-            decimal InwardTaxable,
-            List<Gstr3BHead> Heads);
     }
 }

@@ -1,7 +1,7 @@
 /*
  * Declares the private record shapes that the report service uses: bill and refund rows for the
- * counter listings, stock movement rows for the stock engine, and lookups that give each document
- * its name and total and each item its name and unit. EntryFacts bundles the two lookups.
+ * counter listings, and lookups that give each document its name and total and each item its
+ * name and unit. EntryFacts bundles the two lookups.
  * Documents are keyed by the pair of voucher type and id, so the same id under different voucher
  * types stays separate.
  */
@@ -31,51 +31,6 @@ public partial class ReportService
     /// Amount and no paid, mode or cancellation fields.
     /// </summary>
     private sealed record CounterRefund(bool Sale, int Id, string Number, DateTime Date, decimal Amount);
-
-    /// <summary>
-    /// One stock movement as the stock engine consumes it.
-    /// </summary>
-    private sealed partial record StockRow
-    {
-        /// <summary>Units coming in, zero on an out-movement.</summary>
-        public decimal In { get; init; }
-
-        /// <summary>Units going out, zero on an in-movement.</summary>
-        public decimal Out { get; init; }
-
-        public decimal Rate { get; init; }
-
-        public decimal ValueIn { get; init; }
-
-        public decimal ValueOut { get; init; }
-
-        public DateTime CreatedAt { get; init; }
-
-        /// <summary>
-        /// Positional deconstruction yields the eleven values in this fixed order. Several
-        /// neighbours share a type, such as In and Out or ValueIn and ValueOut. Reordering these
-        /// parameters would silently swap values in any `var (...) = row` pattern rather than fail
-        /// to compile.
-        /// </summary>
-        public void Deconstruct(out int Id, out int ItemId, out VoucherType Type, out string? Reference,
-            out DateTime Date, out decimal In, out decimal Out, out decimal Rate, out decimal ValueIn,
-            out decimal ValueOut, out DateTime CreatedAt)
-        {
-            // Each out parameter has the same name as a property, so `this.` is needed to read the
-            // property rather than the unassigned parameter.
-            Id = this.Id;
-            ItemId = this.ItemId;
-            Type = this.Type;
-            Reference = this.Reference;
-            Date = this.Date;
-            In = this.In;
-            Out = this.Out;
-            Rate = this.Rate;
-            ValueIn = this.ValueIn;
-            ValueOut = this.ValueOut;
-            CreatedAt = this.CreatedAt;
-        }
-    }
 
     /// <summary>
     /// A document's own facts: its name and total.
