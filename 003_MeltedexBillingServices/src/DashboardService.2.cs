@@ -306,7 +306,7 @@ public class DashboardService
         }
         // Receipts credit the customer, so credit minus debit is positive for money in. A 600
         // receipt inside the range gives 600. Other voucher types in the range are ignored.
-        var receiptsCollected = txs.Where(r => r.TransactionDate >= from && r.VoucherType == VoucherType.CustomerReceipt)
+        var receiptsCollected = txs.Where(r => r.TransactionDate >= from && r.VoucherType == VoucherType.Receipt)
                                    .Sum(r => r.CreditAmount - r.DebitAmount);
         return new CollectionProgress(
             Rounding.Money(Math.Max(0m, receiptsCollected)),

@@ -15,5 +15,5 @@ public sealed record DayBookDetail(
     IReadOnlyList<DayBookDetailRow> Money,
     string StockLine,
     IReadOnlyList<DayBookDetailRow> History,
-    string NoMoney,
+    string? NoMoney = null,
     bool AccountsFirst = false);

@@ -12,7 +12,7 @@ namespace Meltedex.Billing.Services;
 public enum DayBookStatus
 {
     /// <summary>A normal entry that counts in the figures.</summary>
-    Active,
+    Posted,
 
     /// <summary>Edited in place. Kept as written, re-keyed from the sheets.</summary>
     Replaces,

@@ -7,6 +7,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Microsoft.EntityFrameworkCore;
 using Meltedex.Billing.Core;
 using Meltedex.Billing.Domain;
 
@@ -24,8 +25,24 @@ public sealed record GstFilingIdentity(GstScheme Scheme, string Gstin)
     public static IReadOnlyList<GstFilingIdentity> Choices(Company company) =>
         company.GstSchemePeriods.Select(p => new GstFilingIdentity(p.GstScheme, p.Gstin ?? company.Gstin ?? ""))
             .Append(new GstFilingIdentity(company.GstScheme, company.Gstin ?? ""))
-            .Where(x => x.Scheme != GstScheme.NoGst && !string.IsNullOrWhiteSpace(x.Gstin))
+            .Where(x => x.Scheme != GstScheme.Unregistered && !string.IsNullOrWhiteSpace(x.Gstin))
             .Distinct().OrderBy(x => x.Scheme).ThenBy(x => x.Gstin).ToList();
+
+    /// <summary>
+    /// The documents filed under <paramref name="selected"/>: those whose firm GSTIN snapshot is its
+    /// GSTIN (compared case-insensitively), and those saved with no snapshot, which count under the
+    /// company's own GSTIN as periods without one do. With no selection the firm's whole books
+    /// are kept. The filter runs in the database on each document kind's FirmGstinSnapshot.
+    /// </summary>
+    public static IQueryable<T> Filter<T>(IQueryable<T> documents, GstFilingIdentity? selected, Company? company)
+        where T : class
+    {
+        if (selected is null) return documents;
+        var gstin = selected.Gstin.Trim().ToUpperInvariant();
+        var companysOwn = string.Equals(company?.Gstin?.Trim(), gstin, StringComparison.OrdinalIgnoreCase);
+        return documents.Where(d => EF.Property<string>(d, "FirmGstinSnapshot").ToUpper() == gstin
+            || (companysOwn && EF.Property<string>(d, "FirmGstinSnapshot") == null));
+    }
 
     public static GstSchemePeriodPolicy.Treatment? Resolve(Company company, DateTime from, DateTime to,
         GstFilingIdentity? selected, out string? refusal)
@@ -54,8 +71,8 @@ public sealed record GstFilingIdentity(GstScheme Scheme, string Gstin)
         // When no period matches, composition falls back to the company's category only if the
         // selection is the company's own registration.
         var selectedCategory = selected.Scheme == GstScheme.Composition
-            ? category ?? (company.GstScheme == selected.Scheme && company.Gstin == selected.Gstin ? company.CompositionCategory : CompositionCategory.Unspecified)
-            : CompositionCategory.Unspecified;
+            ? category ?? (company.GstScheme == selected.Scheme && company.Gstin == selected.Gstin ? company.CompositionCategory : CompositionCategory.None)
+            : CompositionCategory.None;
         return new(selected.Scheme, selectedCategory, from.Date, selected.Gstin);
     }
 }

@@ -107,7 +107,7 @@ public class GstFilingService
             // identity, key equals legacyKey, so StartsWith(key) also matches postings made for
             // any GSTIN with the same dates. With an identity, a posting made under a different
             // GSTIN for the same dates does not match.
-            bool already = guard.JournalVouchers.Any(v => v.Status == VoucherStatus.Posted && v.Narration != null &&
+            bool already = guard.JournalVouchers.Any(v => v.Status == InvoiceStatus.Active && v.Narration != null &&
                 (v.Narration.StartsWith(key) || v.Narration == legacyKey || v.Narration.StartsWith(legacyKey + " ·")));
             if (already) return Result.Fail("This quarter's Composition accrual has already been reconciled.");
         }
@@ -186,16 +186,16 @@ public class GstFilingService
         // of these kinds up to the cut-off. The cut-off is compared as given, including any time
         // of day.
         using var db = _factory.CreateDbContext();
-        int sales = db.SalesInvoices.Count(i => i.Status == VoucherStatus.Posted && i.InvoiceDate <= to);
-        int purch = db.PurchaseInvoices.Count(i => i.Status == VoucherStatus.Posted && i.InvoiceDate <= to);
+        int sales = db.SalesInvoices.Count(i => i.Status == InvoiceStatus.Active && i.InvoiceDate <= to);
+        int purch = db.PurchaseInvoices.Count(i => i.Status == InvoiceStatus.Active && i.InvoiceDate <= to);
         // Credit notes and debit notes are added together into one count.
-        int notes = db.CreditNotes.Count(n => n.Status == VoucherStatus.Posted && n.NoteDate <= to)
-                  + db.DebitNotes.Count(n => n.Status == VoucherStatus.Posted && n.NoteDate <= to);
+        int notes = db.CreditNotes.Count(n => n.Status == InvoiceStatus.Active && n.NoteDate <= to)
+                  + db.DebitNotes.Count(n => n.Status == InvoiceStatus.Active && n.NoteDate <= to);
         // Receipt, payment and journal vouchers are added together into one count, including any
         // accrual journals posted by ReconcileCompositionAccrual.
-        int vch = db.ReceiptVouchers.Count(v => v.Status == VoucherStatus.Posted && v.VoucherDate <= to)
-                + db.PaymentVouchers.Count(v => v.Status == VoucherStatus.Posted && v.VoucherDate <= to)
-                + db.JournalVouchers.Count(v => v.Status == VoucherStatus.Posted && v.VoucherDate <= to);
+        int vch = db.ReceiptVouchers.Count(v => v.Status == InvoiceStatus.Active && v.VoucherDate <= to)
+                + db.PaymentVouchers.Count(v => v.Status == InvoiceStatus.Active && v.VoucherDate <= to)
+                + db.JournalVouchers.Count(v => v.Status == InvoiceStatus.Active && v.VoucherDate <= to);
         return (sales, purch, notes, vch);
     }
 
@@ -222,7 +222,7 @@ public class GstFilingService
             return checks;
         }
         // An unregistered period gets a single passing check, because no return is due for it.
-        if (selectedTreatment.Value.GstScheme == GstScheme.NotRegistered)
+        if (selectedTreatment.Value.GstScheme == GstScheme.Unregistered)
         {
             checks.Add(new GstCheck(true, "GST registration · पंजीकरण",
                 "Not GST-registered in this period — no GSTR-1, GSTR-3B, CMP-08 or GSTR-4 is filed for it."));
@@ -245,7 +245,7 @@ public class GstFilingService
         // Opening documents are left out both before and after the identity filter. Dates are
         // compared against the date parts of from and to, so both ends of the period are included.
         var sales = GstFilingIdentity.Filter(db.SalesInvoices.Where(i => !i.IsOpeningDocument), identity, company)
-            .Where(i => i.Status == VoucherStatus.Posted && !i.IsOpeningDocument && i.InvoiceDate >= from.Date && i.InvoiceDate <= to.Date)
+            .Where(i => i.Status == InvoiceStatus.Active && !i.IsOpeningDocument && i.InvoiceDate >= from.Date && i.InvoiceDate <= to.Date)
             .Include(i => i.Party).Include(i => i.Items).ThenInclude(l => l.Item)
             .ToList();
         // This check always passes and is informational. An empty period produces the reminder to
@@ -265,7 +265,7 @@ public class GstFilingService
         // The posted status and the date range are filtered in the database. AsEnumerable then
         // moves the HSN test into memory, because ValidHsn cannot be translated to SQL.
         var cnLines = db.CreditNoteItems.Include(l => l.CreditNote).Include(l => l.Item)
-            .Where(l => notes.Contains(l.CreditNoteId) && l.CreditNote.Status == VoucherStatus.Posted &&
+            .Where(l => notes.Contains(l.CreditNoteId) && l.CreditNote.Status == InvoiceStatus.Active &&
                         l.CreditNote.NoteDate >= from.Date && l.CreditNote.NoteDate <= to.Date)
             .AsEnumerable()
             .Where(l => !ValidHsn(l.HsnCode))
@@ -288,7 +288,7 @@ public class GstFilingService
 
         // Loaded with Party so the direction check below can use the notes' tax totals.
         var cns = GstFilingIdentity.Filter(db.CreditNotes, identity, company).Include(n => n.Party).Where(n =>
-            n.Status == VoucherStatus.Posted && n.NoteDate >= from.Date && n.NoteDate <= to.Date).ToList();
+            n.Status == InvoiceStatus.Active && n.NoteDate >= from.Date && n.NoteDate <= to.Date).ToList();
         checks.Add(new GstCheck(true, "Sales returns this month · वापसी",
             cns.Count > 0 ? $"{cns.Count} credit note(s), ₹{cns.Sum(n => n.GrandTotal):N2} — included in the JSON (CDNR for B2B, netted in B2CS for others).\nवापसी JSON में शामिल है।"
                           : "None."));
@@ -296,11 +296,11 @@ public class GstFilingService
         // Uses the same exclusions and inclusive date range as the sales query. Purchases and
         // debit notes are loaded for the supplier, direction and RCM checks.
         var purchases = GstFilingIdentity.Filter(db.PurchaseInvoices.Where(i => !i.IsOpeningDocument), identity, company)
-            .Where(i => i.Status == VoucherStatus.Posted && !i.IsOpeningDocument && i.InvoiceDate >= from.Date && i.InvoiceDate <= to.Date)
+            .Where(i => i.Status == InvoiceStatus.Active && !i.IsOpeningDocument && i.InvoiceDate >= from.Date && i.InvoiceDate <= to.Date)
             .Include(i => i.Party).Include(i => i.Items)
             .ToList();
         var dns = GstFilingIdentity.Filter(db.DebitNotes, identity, company).Include(n => n.Items).Where(n =>
-            n.Status == VoucherStatus.Posted && n.NoteDate >= from.Date && n.NoteDate <= to.Date).ToList();
+            n.Status == InvoiceStatus.Active && n.NoteDate >= from.Date && n.NoteDate <= to.Date).ToList();
 
         // A supplier fails when its GSTIN is badly shaped, or when the state code taken from the
         // GSTIN differs from the state stored on the party.
@@ -332,9 +332,9 @@ public class GstFilingService
             .Concat(dns
                 .Select(n => (Number: n.NoteNumber, n.TaxType, Cgst: n.TotalCgst, Sgst: n.TotalSgst, Igst: n.TotalIgst, Pos: n.PlaceOfSupplyStateCode)))
             .Where(x => !GstStateCodes.IsValidCode(x.Pos) || (
-                x.TaxType == TaxType.Intrastate
+                x.TaxType == TaxType.IntraState
                     ? Math.Abs(x.Igst) > 0.005m
-                    : x.TaxType == TaxType.Interstate && (Math.Abs(x.Cgst) > 0.005m || Math.Abs(x.Sgst) > 0.005m)))
+                    : x.TaxType == TaxType.InterState && (Math.Abs(x.Cgst) > 0.005m || Math.Abs(x.Sgst) > 0.005m)))
             .Select(x => x.Number).Distinct().ToList();
         checks.Add(new GstCheck(badDirection.Count == 0, "Interstate/intrastate tax heads · GST दिशा",
             badDirection.Count == 0 ? "Stored POS and CGST/SGST/IGST heads are internally consistent."
@@ -353,7 +353,7 @@ public class GstFilingService
         // There is no lower date bound, so pending reversals from earlier periods are counted too.
         // The GSTIN filter applies only when an identity is passed.
         int pendingReversals = db.ItcReversals.Count(r =>
-            r.Status == ItcStatus.Pending
+            r.Status == ItcReversalStatus.Pending
             && (identity == null || r.GstRegistration == identity.Gstin)
             && r.AdjustmentDate <= to.Date);
         checks.Add(new GstCheck(pendingReversals == 0, "Pending ITC reversals · ITC वापसी",
@@ -378,18 +378,18 @@ public class GstFilingService
             gstOk ? company.Gstin : "Missing or invalid — fix it in Company Setup."));
 
         // An Unknown category fails the check, because the CMP-08 working depends on the category.
-        bool category = company.CompositionCategory != CompositionCategory.Unknown;
+        bool category = company.CompositionCategory != CompositionCategory.None;
         checks.Add(new GstCheck(category, "Composition category · कम्पोज़िशन श्रेणी",
             category ? CompositionTaxPolicy.Label(company.CompositionCategory) + " — confirm against registration/CA."
                      : "No category selected. Company Setup must match the GST registration before preparing CMP-08."));
 
         // Loaded without tracking, since these documents are only read.
         var sales = GstFilingIdentity.Filter(db.SalesInvoices.Where(i => !i.IsOpeningDocument), identity, sourceCompany).AsNoTracking().Where(i =>
-            i.Status == VoucherStatus.Posted && !i.IsOpeningDocument &&
+            i.Status == InvoiceStatus.Active && !i.IsOpeningDocument &&
             i.InvoiceDate >= from.Date && i.InvoiceDate <= to.Date)
             .ToList();
         var notes = GstFilingIdentity.Filter(db.CreditNotes, identity, sourceCompany).AsNoTracking().Where(n =>
-            n.Status == VoucherStatus.Posted && n.NoteDate >= from.Date && n.NoteDate <= to.Date)
+            n.Status == InvoiceStatus.Active && n.NoteDate >= from.Date && n.NoteDate <= to.Date)
             .ToList();
         // A document posted under another scheme means the period spans a scheme change. At most
         // six numbers are gathered, from sales first and then notes.
@@ -401,8 +401,8 @@ public class GstFilingService
                 : "Documents under another scheme: " + string.Join(", ", otherScheme) + ". Split the period at the scheme change and have it reviewed."));
 
         // Any interstate sale or sales return fails this check; the first six numbers are listed.
-        var interstate = sales.Where(i => i.TaxType == TaxType.Interstate).Select(i => i.InvoiceNumber)
-            .Concat(notes.Where(n => n.TaxType == TaxType.Interstate).Select(n => n.NoteNumber)).Take(6).ToList();
+        var interstate = sales.Where(i => i.TaxType == TaxType.InterState).Select(i => i.InvoiceNumber)
+            .Concat(notes.Where(n => n.TaxType == TaxType.InterState).Select(n => n.NoteNumber)).Take(6).ToList();
         checks.Add(new GstCheck(interstate.Count == 0, "No interstate outward supply · अंतरराज्यीय बिक्री नहीं",
             interstate.Count == 0
                 ? "No interstate outward document was found."
@@ -411,7 +411,7 @@ public class GstFilingService
         // Take(6) runs in the database, so only the invoice numbers shown in the message are
         // loaded.
         var reverseCharge = GstFilingIdentity.Filter(db.PurchaseInvoices.Where(i => !i.IsOpeningDocument), identity, sourceCompany).AsNoTracking().Where(i =>
-            i.Status == VoucherStatus.Posted && !i.IsOpeningDocument && i.IsReverseCharge &&
+            i.Status == InvoiceStatus.Active && !i.IsOpeningDocument && i.IsReverseCharge &&
             i.InvoiceDate >= from.Date && i.InvoiceDate <= to.Date)
             .Select(i => i.InvoiceNumber).Take(6).ToList();
         checks.Add(new GstCheck(reverseCharge.Count == 0, "Reverse-charge purchases · RCM",

@@ -100,7 +100,7 @@ public Result<Gstr2bImportResult> ImportJson(string json, string sourceFileName,
     // range passed on runs from the first to the last day of that month, so a February in a leap
     // year ends on the 29th.
     var periodStart = DateTime.ParseExact(parsed.ReturnPeriod, "yyyy-MM", CultureInfo.InvariantCulture);
-    var filingIdentity = new GstFilingIdentity(GstScheme.RegularGst, parsed.RecipientGstin);
+    var filingIdentity = new GstFilingIdentity(GstScheme.Regular, parsed.RecipientGstin);
     var regularGst = GstFilingIdentity.Resolve(company, periodStart, periodStart.AddMonths(1).AddDays(-1), filingIdentity, out var regularGstError);
     if (regularGst is null) return Result<Gstr2bImportResult>.Fail(regularGstError);
     var periodGstin = regularGst.Value.Gstin;
@@ -110,7 +110,7 @@ public Result<Gstr2bImportResult> ImportJson(string json, string sourceFileName,
         return Result<Gstr2bImportResult>.Fail($"This file belongs to GSTIN {parsed.RecipientGstin}, not the firm's GSTIN {periodGstin} for this period.");
     // Checked after the GSTIN comparison, so a file for another firm reports the GSTIN mismatch
     // first.
-    if (regularGst.Value.GstScheme != GstScheme.RegularGst)
+    if (regularGst.Value.GstScheme != GstScheme.Regular)
         return Result<Gstr2bImportResult>.Fail("GSTR-2B reconciliation is available only for a period the firm was on Regular GST; in " + parsed.ReturnPeriod + " it was not.");
     // A file holding only unsupported sections is still imported so that its count is recorded.
     if (parsed.Documents.Count == 0 && parsed.UnsupportedCount == 0)
@@ -148,7 +148,7 @@ public Result<Gstr2bImportResult> ImportJson(string json, string sourceFileName,
     // filing identity and with a supplier GSTIN. It is not limited to the return month.
     var purchases = GstFilingIdentity.Filter(db.PurchaseInvoices, filingIdentity, company)
         .AsNoTracking().Include(x => x.Party)
-        .Where(x => x.Status == PurchaseInvoiceStatus.Active && x.ReplacedByPurchaseInvoiceId == null && x.Party != null && x.Party.Gstin != null)
+        .Where(x => x.Status == InvoiceStatus.Active && x.ReplacedByPurchaseInvoiceId == null && x.Party != null && x.Party.Gstin != null)
         .ToList();
     // Each document is scored against the whole pool independently, so two portal rows can link to
     // the same purchase.
@@ -199,9 +199,9 @@ public Gstr2bReconciliationReport Latest(string returnPeriod, string recipientGs
     // Book-only rows are ITC-eligible active purchases that no portal row points to and that are
     // dated in the month, using the supplier date and falling back to the purchase's own invoice
     // date. Unlike import matching, a supplier GSTIN is not required here.
-    var bookOnly = GstFilingIdentity.Filter(db.PurchaseInvoices, new GstFilingIdentity(GstScheme.RegularGst, import.RecipientGstin), company).AsNoTracking()
+    var bookOnly = GstFilingIdentity.Filter(db.PurchaseInvoices, new GstFilingIdentity(GstScheme.Regular, import.RecipientGstin), company).AsNoTracking()
         .Include(x => x.Party)
-        .Where(x => x.Status == PurchaseInvoiceStatus.Active && x.ReplacedByPurchaseInvoiceId == null && x.IsInputTaxCreditEligible
+        .Where(x => x.Status == InvoiceStatus.Active && x.ReplacedByPurchaseInvoiceId == null && x.IsInputTaxCreditEligible
             && ((x.SupplierInvoiceDate ?? x.InvoiceDate) >= from && (x.SupplierInvoiceDate ?? x.InvoiceDate) <= to)
             && !matchedIds.Contains(x.Id))
         .ToList();
@@ -235,8 +235,8 @@ public Result Resolve(int portalDocumentId, int? purchaseInvoiceId, Gstr2bResolu
     {
         // The purchase must be active, fall under the import's filing identity and have the same
         // supplier GSTIN, compared ignoring case.
-        var purchase = GstFilingIdentity.Filter(db.PurchaseInvoices, new GstFilingIdentity(GstScheme.RegularGst, document.Import.RecipientGstin), _session.CurrentCompany).Include(x => x.Party)
-            .FirstOrDefault(x => x.Id == purchaseInvoiceId && x.Status == PurchaseInvoiceStatus.Active);
+        var purchase = GstFilingIdentity.Filter(db.PurchaseInvoices, new GstFilingIdentity(GstScheme.Regular, document.Import.RecipientGstin), _session.CurrentCompany).Include(x => x.Party)
+            .FirstOrDefault(x => x.Id == purchaseInvoiceId && x.Status == InvoiceStatus.Active);
         if (purchase is null || purchase.Party?.Gstin is null || !string.Equals(purchase.Party.Gstin, document.SupplierGstin, StringComparison.OrdinalIgnoreCase))
             return Result.Fail("The selected purchase does not belong to the same supplier GSTIN.");
         document.PurchaseInvoiceId = purchase.Id;

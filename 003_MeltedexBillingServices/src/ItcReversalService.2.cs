@@ -176,7 +176,7 @@ public class ItcReversalService
             var eligibleLines = db.PurchaseInvoiceItems
                 .Include(l => l.PurchaseInvoice)
                 .Where(l => l.ItemId == item.Id
-                         && l.PurchaseInvoice.Status == PurchaseInvoiceStatus.Posted
+                         && l.PurchaseInvoice.Status == InvoiceStatus.Active
                          && l.PurchaseInvoice.IsInputTaxCreditEligible
                          && !l.PurchaseInvoice.IsReverseCharge
                          && (l.CgstAmount + l.SgstAmount + l.IgstAmount + l.CessAmount) > 0
@@ -319,7 +319,7 @@ public class ItcReversalService
         var purchaseLines = db.PurchaseInvoiceItems
             .Include(l => l.PurchaseInvoice)
             .Where(l => l.ItemId == item.Id
-                     && l.PurchaseInvoice.Status == PurchaseInvoiceStatus.Posted)
+                     && l.PurchaseInvoice.Status == InvoiceStatus.Active)
             .Select(l => new
             {
                 l.PurchaseInvoice.IsInputTaxCreditEligible,

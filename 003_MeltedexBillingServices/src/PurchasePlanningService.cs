@@ -77,7 +77,7 @@ public class PurchasePlanningService
         // Pace over the window: gross sold, minus what came back in
         // returns, per day in the window.
         var sold = db.SalesInvoiceItems
-            .Where(l => l.SalesInvoice.Status == DocumentStatus.Final
+            .Where(l => l.SalesInvoice.Status == InvoiceStatus.Active
                         && l.SalesInvoice.InvoiceDate >= since
                         && l.SalesInvoice.InvoiceDate <= today)
             .Select(l => new { l.ItemId, l.Quantity })
@@ -88,7 +88,7 @@ public class PurchasePlanningService
         // Returns are loaded and grouped separately, in memory after ToList, so the sold and
         // returned maps can be matched per item id in the loop below.
         var returned = db.CreditNoteItems
-            .Where(l => l.CreditNote.Status == DocumentStatus.Final
+            .Where(l => l.CreditNote.Status == InvoiceStatus.Active
                         && l.CreditNote.NoteDate >= since
                         && l.CreditNote.NoteDate <= today)
             .Select(l => new { l.ItemId, l.Quantity })
@@ -132,7 +132,7 @@ public class PurchasePlanningService
         // to the higher invoice id and then the higher line id, so the pick is deterministic.
         // Items never bought are absent from this map.
         var lastSupplier = db.PurchaseInvoiceItems
-            .Where(l => l.PurchaseInvoice.Status == DocumentStatus.Final
+            .Where(l => l.PurchaseInvoice.Status == InvoiceStatus.Active
                         && watchedIds.Contains(l.ItemId))
             .Select(l => new { l.ItemId, l.PurchaseInvoice.InvoiceDate, l.PurchaseInvoiceId, LineId = l.Id,
                                SupplierId = l.PurchaseInvoice.PartyId,

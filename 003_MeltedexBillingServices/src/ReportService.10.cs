@@ -90,12 +90,12 @@ public partial class ReportService
         DayBookFilter.All => true,
         DayBookFilter.StockOnly => e.StockOnly,
         _ when e.StockOnly => false,
-        DayBookFilter.Sales => e.Type == VoucherType.CreditSettlement,
-        DayBookFilter.Purchases => e.Type == VoucherType.DebitSettlement,
-        DayBookFilter.MoneyIn => e.Type == VoucherType.CustomerPayment,
-        DayBookFilter.MoneyOut => e.Type is VoucherType.SupplierPayment or VoucherType.ExpensePayment,
+        DayBookFilter.Sales => e.Type == VoucherType.SalesInvoice,
+        DayBookFilter.Purchases => e.Type == VoucherType.Purchase,
+        DayBookFilter.MoneyIn => e.Type == VoucherType.Receipt,
+        DayBookFilter.MoneyOut => e.Type is VoucherType.Payment or VoucherType.ExpensePayment,
         DayBookFilter.Expenses => e.Type == VoucherType.Expense,
-        DayBookFilter.Returns => e.Type is VoucherType.SaleReturn or VoucherType.PurchaseReturn,
+        DayBookFilter.Returns => e.Type is VoucherType.CreditNote or VoucherType.DebitNote,
         DayBookFilter.Journals => e.Type == VoucherType.Journal,
         _ => true,
     };
@@ -119,18 +119,14 @@ public partial class ReportService
             if (e.Amount == amount || e.MoneyIn == amount || e.MoneyOut == amount) return true;
         }
         // Every test is a case-insensitive substring match, first on the header fields, then on
-        // each line's caption and its cell's name, code, SKU and category. A cell field is skipped
-        // when the cell is null or the field is empty.
+        // each line's account and its narration. A narration is skipped when it is empty.
         return e.Number.Contains(q, StringComparison.OrdinalIgnoreCase)
             || e.Name.Contains(q, StringComparison.OrdinalIgnoreCase)
             || e.LinkNumber.Contains(q, StringComparison.OrdinalIgnoreCase)
             || e.Note.Contains(q, StringComparison.OrdinalIgnoreCase)
             || e.Lines.Any(l =>
-                l.Caption.Contains(q, StringComparison.OrdinalIgnoreCase)
-                || !string.IsNullOrEmpty(l.Cell?.Name) && l.Cell.Name.Contains(q, StringComparison.OrdinalIgnoreCase)
-                || !string.IsNullOrEmpty(l.Cell?.Code) && l.Cell.Code.Contains(q, StringComparison.OrdinalIgnoreCase)
-                || !string.IsNullOrEmpty(l.Cell?.Sku) && l.Cell.Sku.Contains(q, StringComparison.OrdinalIgnoreCase)
-                || !string.IsNullOrEmpty(l.Cell?.Category) && l.Cell.Category.Contains(q, StringComparison.OrdinalIgnoreCase));
+                l.Account.Contains(q, StringComparison.OrdinalIgnoreCase)
+                || !string.IsNullOrEmpty(l.Narration) && l.Narration.Contains(q, StringComparison.OrdinalIgnoreCase));
     }
 
     // ---- Row detail (the right panel on the Day Book) ----
@@ -149,14 +145,14 @@ public partial class ReportService
         // sections and rows and only the journal history filled in.
         var detail = entry.Type switch
         {
-            VoucherType.CreditSettlement => SaleDetail(db, entry, when),
-            VoucherType.DebitSettlement => PurchaseDetail(db, entry, when),
-            VoucherType.CustomerPayment or VoucherType.SupplierPayment => SettlementDetail(db, entry, when),
+            VoucherType.SalesInvoice => SaleDetail(db, entry, when),
+            VoucherType.Purchase => PurchaseDetail(db, entry, when),
+            VoucherType.Receipt or VoucherType.Payment => SettlementDetail(db, entry, when),
             VoucherType.Expense => ExpenseDetail(db, entry, when),
             VoucherType.ExpensePayment => ExpensePaymentDetail(db, entry, when),
-            VoucherType.SaleReturn or VoucherType.PurchaseReturn => ReturnDetail(db, entry, when),
-            VoucherType.Opening => StockDetail(db, entry, when),
-            VoucherType.Adjustment => StockDetail(db, entry, when),
+            VoucherType.CreditNote or VoucherType.DebitNote => ReturnDetail(db, entry, when),
+            VoucherType.OpeningStock => StockDetail(db, entry, when),
+            VoucherType.StockAdjustment => StockDetail(db, entry, when),
             VoucherType.Production => ProductionDetail(db, entry, when),
             _ => new DayBookDetail("Journal " + entry.Number, when, null, null,
                 Array.Empty<DayBookDetailSection>(), Array.Empty<DayBookDetailRow>(),
@@ -194,7 +190,7 @@ public partial class ReportService
         PaymentMode.Upi => "UPI",
         PaymentMode.Card => "Card",
         PaymentMode.Cheque => "Cheque",
-        PaymentMode.BankTransfer => "Bank transfer",
+        PaymentMode.Bank => "Bank transfer",
         PaymentMode.Other => "Other",
         _ => "Cash",
     };
@@ -225,7 +221,7 @@ public partial class ReportService
             rows.Add(new DayBookDetailRow("Round off", (roundOff < 0 ? "−" : "+") + Money(Math.Abs(roundOff))));
         // The total is shown exactly as passed in, not recomputed from the rows above it, and it
         // is always the last row.
-        rows.Add(new DayBookDetailRow("Bill total", Money(total), Bold: true));
+        rows.Add(new DayBookDetailRow("Bill total", Money(total), Strong: true));
         return rows;
     }
 }

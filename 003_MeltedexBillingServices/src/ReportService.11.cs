@@ -37,13 +37,13 @@ private static List<(string How, decimal Amount, DateTime Date)> AllocatedTo(
         {
             (string How, string No, DateTime Date)? voucher = s.By switch
             {
-                VoucherType.ReceiptVoucher => db.ReceiptVouchers.AsNoTracking()
+                VoucherType.Receipt => db.ReceiptVouchers.AsNoTracking()
                     .Where(v => v.Id == s.Id)
                     .Select(v => new { v.VoucherNumber, v.VoucherDate })
                     .AsEnumerable()
                     .Select(v => ("Money In", v.VoucherNumber, v.VoucherDate))
                     .Cast<(string How, string No, DateTime Date)?>().FirstOrDefault(),
-                VoucherType.PaymentVoucher => db.PaymentVouchers.AsNoTracking()
+                VoucherType.Payment => db.PaymentVouchers.AsNoTracking()
                     .Where(v => v.Id == s.Id)
                     .Select(v => new { v.VoucherNumber, v.VoucherDate })
                     .AsEnumerable()
@@ -122,7 +122,7 @@ private static List<(string How, decimal Amount, DateTime Date)> AllocatedTo(
         // zero as Due.
         if (!live)
         {
-            if (entry.Status is DayBookStatus.Cancellation or DayBookStatus.BillReplaced)
+            if (entry.Status is DayBookStatus.Cancellation or DayBookStatus.ReplacedLater)
             {
                 rows.Add(new($"{dueWord} at the end of {Short(day)}", Money(Math.Max(0m, dueThen)), true, "due"));
             }

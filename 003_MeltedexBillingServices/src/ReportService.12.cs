@@ -51,17 +51,17 @@ public partial class ReportService
         var items = inv.Items.OrderBy(l => l.Id).Select(l => new DayBookDetailItem(l.Item?.ItemName ?? "",
             (Qty(l.DisplayQuantity > 0 ? l.DisplayQuantity : l.Quantity) + " " + (l.DisplayUnit ?? l.Item?.PrimaryUnit?.Symbol)).TrimEnd(),
             Money(l.DisplayRate > 0 ? l.DisplayRate : l.Rate),
-            Rate(l.CgstRate + l.SgstRate + l.IgstRate) + (l.SalePriceTaxMode == SalePriceTaxMode.TaxInclusive && l.CgstRate + l.SgstRate + l.IgstRate > 0 ? " incl." : ""),
+            Rate(l.CgstRate + l.SgstRate + l.IgstRate) + (l.SalePriceTaxMode == SalePriceTaxMode.Inclusive && l.CgstRate + l.SgstRate + l.IgstRate > 0 ? " incl." : ""),
             Money(l.LineTotal)) { Discount = DiscountText(l.DiscountPercent, l.DiscountAmount, l.AllocatedBillDiscount) }).ToList();
         var counter = CounterParts(inv.PaymentParts.Select(p => (p.PaymentMode, p.Amount)), inv.PaymentMode, inv.PaidNowAmount);
-        var settlement = AllocatedTo(db, VoucherType.Sales, inv.Id);
+        var settlement = AllocatedTo(db, VoucherType.SalesInvoice, inv.Id);
         // Only an Active invoice counts as live; every other status is treated as no longer
         // standing.
         var live = inv.Status == InvoiceStatus.Active;
         // The dueNow returned here is the same value BillStanding receives, so the money rows and
         // the status text agree on what is owed.
         var (rows, dueNow) = BillMoney(entry, "Paid when billed", counter, settlement, inv.GrandTotal, inv.PaidNowAmount, live, "Due",
-            MovedToReplacements(db, VoucherType.Sales, inv.ReplacedByInvoiceId));
+            MovedToReplacements(db, VoucherType.SalesInvoice, inv.ReplacedByInvoiceId));
         var (standingText, standingTone) = BillStanding(entry, live, dueNow, "Due");
         // Totals show the bill discount as its own line — without it the bill
         // reads as over-charged (the lines fall short of the total silently).
@@ -74,9 +74,9 @@ public partial class ReportService
             standingText, standingTone,
             new[] { new DayBookDetailSection(null, items) },
             totals, rows,
-            stockChanges: "Stock out · " + string.Join(" · ",
+            StockLine: "Stock out · " + string.Join(" · ",
                 inv.Items.OrderBy(l => l.Id).Select(l => l.Item?.ItemName + " −" + Qty(l.DisplayQuantity > 0 ? l.DisplayQuantity : l.Quantity))),
-            history: CorrectionHistory(db, entry, inv.Status, inv.ReplacedByInvoiceId, inv.Id, counter, true));
+            History: CorrectionHistory(db, entry, inv.Status, inv.ReplacedByInvoiceId, inv.Id, counter, true));
     }
 
     /// <summary>
@@ -112,9 +112,9 @@ public partial class ReportService
             standingText, standingTone,
             new[] { new DayBookDetailSection(null, items) },
             BillTotals(inv.TotalTaxable, inv.TotalCgst, inv.TotalSgst, inv.TotalIgst, inv.TotalCess, inv.RoundOff, inv.GrandTotal), rows,
-            stockChanges: "Stock in · " + string.Join(" · ",
+            StockLine: "Stock in · " + string.Join(" · ",
                 inv.Items.OrderBy(l => l.Id).Select(l => l.Item?.ItemName + " +" + Qty(l.DisplayQuantity > 0 ? l.DisplayQuantity : l.Quantity))),
-            history: history);
+            History: history);
     }
 
     // What went across the counter, by method. Parts with no real amount are

@@ -19,7 +19,7 @@ public partial class ReportService
     InvoiceStatus status, int? replacedBy, int id, List<(PaymentMode mode, decimal amount)> counter, bool isSale)
   {
     var rows = new List<DayBookDetailRow>();
-    var type = isSale ? VoucherType.Sale : VoucherType.Purchase;
+    var type = isSale ? VoucherType.SalesInvoice : VoucherType.Purchase;
 
     // The older bill is the one whose replacement link points at this id; only its id, number and
     // date are read.
@@ -60,7 +60,7 @@ public partial class ReportService
         // Positive means more was taken here than was kept on the new bill; for example Cash 500
         // here and Cash 300 there gives a refund of 200, while Card 0 here and Card 100 there
         // gives 100 collected extra.
-        var moved = Money(counter.Where(c => c.mode == mode).Sum(c => c.amount)
+        var moved = Rounding.Money(counter.Where(c => c.mode == mode).Sum(c => c.amount)
           - next.Parts.Where(p => p.Item1 == mode).Sum(p => p.Item2));
         // The half-paisa margin keeps rounding leftovers from showing up as a refund or extra.
         if (moved > 0.005m)

@@ -68,7 +68,7 @@ namespace Meltedex.Billing.Services
                 status == InvoiceStatus.Cancelled ? "Cancelled" : null,
                 status == InvoiceStatus.Cancelled ? "muted" : null,
                 System.Array.Empty<DayBookDetailSection>(),
-                new[] { new DayBookDetailRow(receipt ? "Amount received" : "Amount paid", Money(amount), hero: true, accent: receipt ? "in" : "out") },
+                new[] { new DayBookDetailRow(receipt ? "Amount received" : "Amount paid", Money(amount), Strong: true, Tone: receipt ? "in" : "out") },
                 splitRows, null, notes, null);
         }
     }

@@ -34,7 +34,7 @@ public partial class ReportService
             totals.Add(new("Before GST", Money(e.TaxableAmount)));
             totals.Add(new("GST", Money(gst)));
         }
-        totals.Add(new("Total", Money(e.TotalAmount), Bold: true));
+        totals.Add(new("Total", Money(e.TotalAmount), Strong: true));
 
         // An empty result from CounterParts is read as the bill having been bought on credit.
         var parts = CounterParts(
@@ -45,7 +45,7 @@ public partial class ReportService
             new("Paid then", parts.Count == 0 ? "Nothing (on credit)" : Parts(parts)),
         };
         // Only posted later payments are listed and counted in the balance, oldest first.
-        var later = e.Payments.Where(p => p.Status == InvoiceStatus.Posted).OrderBy(p => p.PaymentDate).ToList();
+        var later = e.Payments.Where(p => p.Status == InvoiceStatus.Active).OrderBy(p => p.PaymentDate).ToList();
         paid.AddRange(later.Select(p => new DayBookDetailRow(
             "Paid later · " + p.PaymentNumber + " · " + Short(p.PaymentDate), Money(p.Amount))));
 
@@ -54,10 +54,10 @@ public partial class ReportService
         var balance = Rounding.Money(e.TotalAmount - e.PaidNowAmount - later.Sum(p => p.Amount));
         // Only posted bills get a balance row, and a cancelled bill's badge says Cancelled
         // whatever its balance.
-        if (e.Status == InvoiceStatus.Posted)
+        if (e.Status == InvoiceStatus.Active)
             paid.Add(balance > 0.005m
-                ? new DayBookDetailRow("Still to pay", Money(balance), Bold: true, Tone: "due")
-                : new DayBookDetailRow("Fully paid", "", Bold: true));
+                ? new DayBookDetailRow("Still to pay", Money(balance), Strong: true, Tone: "due")
+                : new DayBookDetailRow("Fully paid", "", Strong: true));
 
         var extras = new List<DayBookDetailRow>();
         if (!string.IsNullOrWhiteSpace(e.SupplierBillNumber))
@@ -101,7 +101,7 @@ public partial class ReportService
             p.Status == InvoiceStatus.Cancelled ? "Cancelled" : null,
             p.Status == InvoiceStatus.Cancelled ? "muted" : null,
             [],
-            [new("Amount paid", Money(p.Amount), Bold: true, Tone: "out")],
+            [new("Amount paid", Money(p.Amount), Strong: true, Tone: "out")],
             [new("Paid from " + p.PaidFromLedger?.Name, Money(p.Amount))],
             null,
             parts);

@@ -118,7 +118,7 @@ public partial class ReportService
             new[] { new DayBookDetailSection(null, itemsSection) },
             total, rows,
             (sales ? "Stock back in · " : "Stock out · ")
-            + string.Join(" · ", itemsSection.Select(i => i.Item)),
+            + string.Join(" · ", itemsSection.Select(i => i.Name)),
             facts);
     }
 }

@@ -73,7 +73,7 @@ namespace Meltedex.Billing.Services
                 rows.Add(new DayBookDetailRow("Its status",
                     reversal.Status == ItcReversalStatus.Pending ? "Recorded, not yet confirmed · confirm it in File GST"
                     : reversal.Status == ItcReversalStatus.Posted ? (reversal.PostedDate is DateTime posted ? "Confirmed " + Short(posted) : "Confirmed")
-                    : reversal.Status == ItcReversalStatus.Cancelled ? "Not reversed (rejected)"
+                    : reversal.Status == ItcReversalStatus.Rejected ? "Not reversed (rejected)"
                     : "Confirmed, then corrected",
                     false));
             }
@@ -191,7 +191,7 @@ namespace Meltedex.Billing.Services
             // --- Fold same-day counter money onto its bill --------------------------
             foreach (var bill in bills)
             {
-                var type = bill.Sale ? VoucherType.SalesInvoice : VoucherType.PurchaseInvoice;
+                var type = bill.Sale ? VoucherType.SalesInvoice : VoucherType.Purchase;
                 // A partly paid bill names the amount paid, so paying 400 on a 1000 bill reads "…
                 // paid at billing · modes". A fully paid bill just says "Paid".
                 string narration = bill.Paid < bill.Total
@@ -253,7 +253,7 @@ namespace Meltedex.Billing.Services
                 // the return.
                 Insert(rows, new LedgerStatementRow(
                     refund.Date,
-                    refund.Sale ? VoucherType.SalesReturn.ToString() : VoucherType.PurchaseReturn.ToString(),
+                    refund.Sale ? VoucherType.CreditNote.ToString() : VoucherType.DebitNote.ToString(),
                     refund.Number,
                     refund.Sale
                         ? $"Returned {ShortRupees(refund.Amount)} · refunded in cash"
@@ -308,6 +308,14 @@ namespace Meltedex.Billing.Services
         }
 
         // --- Statement helpers --------------------------------------------------
+
+        /// <summary>
+        /// A bill's line on the party's ledger with its counter money folded in: a sale debits its
+        /// total and credits what was paid at billing, a purchase the other way round. Its
+        /// cancellation line (posting false) takes the opposite sides, so the two net to nothing.
+        /// </summary>
+        private static (decimal Debit, decimal Credit) BillLine(CounterBill bill, bool posting) =>
+            bill.Sale == posting ? (bill.Total, bill.Paid) : (bill.Paid, bill.Total);
 
         private static bool Is(LedgerStatementRow row, VoucherType type, int id) =>
             row.VoucherId == id && row.VoucherType == type.ToString();

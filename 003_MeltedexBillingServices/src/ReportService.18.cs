@@ -33,14 +33,14 @@ public partial class ReportService
 
         // Only cancelled bills are looked up, keyed by voucher type and id so a sales and a
         // purchase invoice sharing an id stay apart.
-        var cancelAt = CancellationDates(db, sales.Where(s => s.Status == InvoiceStatus.Cancelled).Select(s => (VoucherType.Invoice, s.Id))
-            .Concat(purch.Where(p => p.Status == InvoiceStatus.Cancelled).Select(p => (VoucherType.PurchaseInvoice, p.Id))));
+        var cancelAt = CancellationDates(db, sales.Where(s => s.Status == InvoiceStatus.Cancelled).Select(s => (VoucherType.SalesInvoice, s.Id))
+            .Concat(purch.Where(p => p.Status == InvoiceStatus.Cancelled).Select(p => (VoucherType.Purchase, p.Id))));
         // A cancelled bill missing from cancelAt falls back to its invoice date, while a live bill
         // gets null.
         foreach (var s in sales)
-            bills.Add(new CounterBill(true, s.Id, s.InvoiceNumber, s.InvoiceDate, s.GrandTotal, s.PaidNowAmount, Modes(s.PaymentParts.Select(p => p.PaymentMode), s.PaymentMode), s.Status == InvoiceStatus.Cancelled ? cancelAt.GetValueOrDefault((VoucherType.Invoice, s.Id), s.InvoiceDate) : null));
+            bills.Add(new CounterBill(true, s.Id, s.InvoiceNumber, s.InvoiceDate, s.GrandTotal, s.PaidNowAmount, Modes(s.PaymentParts.Select(p => p.PaymentMode), s.PaymentMode), s.Status == InvoiceStatus.Cancelled ? cancelAt.GetValueOrDefault((VoucherType.SalesInvoice, s.Id), s.InvoiceDate) : null));
         foreach (var p in purch)
-            bills.Add(new CounterBill(false, p.Id, p.InvoiceNumber, p.InvoiceDate, p.GrandTotal, p.PaidNowAmount, Modes(p.PaymentParts.Select(x => x.PaymentMode), p.PaymentMode), p.Status == InvoiceStatus.Cancelled ? cancelAt.GetValueOrDefault((VoucherType.PurchaseInvoice, p.Id), p.InvoiceDate) : null));
+            bills.Add(new CounterBill(false, p.Id, p.InvoiceNumber, p.InvoiceDate, p.GrandTotal, p.PaidNowAmount, Modes(p.PaymentParts.Select(x => x.PaymentMode), p.PaymentMode), p.Status == InvoiceStatus.Cancelled ? cancelAt.GetValueOrDefault((VoucherType.Purchase, p.Id), p.InvoiceDate) : null));
 
         // Single throws if the party does not exist.
         var partyLedger = db.Parties.AsNoTracking().Where(p => p.Id == partyId).Select(p => p.LedgerId).Single();

@@ -30,7 +30,7 @@ public partial class ReportService
         var rows = db.LedgerTransactions.AsNoTracking()
             .Where(t => ids.Contains(t.VoucherId) && t.Narration != null
                 && t.Narration.StartsWith(CancellationNarration)
-                && (t.VoucherType == VoucherType.Sales || t.VoucherType == VoucherType.Purchase))
+                && (t.VoucherType == VoucherType.SalesInvoice || t.VoucherType == VoucherType.Purchase))
             .Select(t => new { t.VoucherType, t.VoucherId, t.TransactionDate })
             .ToList();
         // Exact (type, id) pairs are matched here, which drops postings that shared only the id.
@@ -54,7 +54,7 @@ public partial class ReportService
             PaymentMode.Upi => "UPI",
             PaymentMode.Card => "Card",
             PaymentMode.Cheque => "Cheque",
-            PaymentMode.BankTransfer => "Bank transfer",
+            PaymentMode.Bank => "Bank transfer",
             PaymentMode.Other => "Other",
             _ => "Cash"
         }));
@@ -145,7 +145,7 @@ public partial class ReportService
         // bills is already set, so the out value stays correct when this returns zero.
         if (ids.Count == 0) return 0m;
         Dictionary<int, decimal> totals;
-        if (type == VoucherType.Sales)
+        if (type == VoucherType.SalesInvoice)
         {
             totals = db.SalesInvoices.AsNoTracking()
                 .Where(x => ids.Contains(x.Id))

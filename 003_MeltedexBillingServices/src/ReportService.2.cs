@@ -26,20 +26,20 @@ public partial class ReportService
         using var db = _factory.CreateDbContext();
         // Opening documents are left out here and for purchases. Every source row is projected as
         // taxable, CGST, SGST, IGST and cess, in that order.
-        var sales = SumColumns(GstFilingIdentity.Filter(db.SalesInvoices.Where(i => !i.IsOpeningDocument), identity, _session.CurrentCompany).Where(i => i.Status == InvoiceStatus.Issued && i.InvoiceDate >= from && i.InvoiceDate <= to).Select(i => new[] { i.TotalTaxable, i.TotalCgst, i.TotalSgst, i.TotalIgst, i.TotalCess }).ToList());
-        var creditNotes = SumColumns(GstFilingIdentity.Filter(db.CreditNotes, identity, _session.CurrentCompany).Where(n => n.Status == InvoiceStatus.Issued && n.NoteDate >= from && n.NoteDate <= to).Select(n => new[] { n.TotalTaxable, n.TotalCgst, n.TotalSgst, n.TotalIgst, n.TotalCess }).ToList());
-        var purchases = SumColumns(GstFilingIdentity.Filter(db.PurchaseInvoices.Where(i => !i.IsOpeningDocument), identity, _session.CurrentCompany).Where(i => i.Status == InvoiceStatus.Issued && i.IsInputTaxCreditEligible && i.InvoiceDate >= from && i.InvoiceDate <= to).Select(i => new[] { i.TotalTaxable, i.TotalCgst, i.TotalSgst, i.TotalIgst, i.TotalCess }).ToList());
-        var debitNotes = SumColumns(GstFilingIdentity.Filter(db.DebitNotes, identity, _session.CurrentCompany).Where(n => n.Status == InvoiceStatus.Issued && n.IsInputTaxCreditEligible && n.NoteDate >= from && n.NoteDate <= to).Select(n => new[] { n.TotalTaxable, n.TotalCgst, n.TotalSgst, n.TotalIgst, n.TotalCess }).ToList());
+        var sales = SumColumns(GstFilingIdentity.Filter(db.SalesInvoices.Where(i => !i.IsOpeningDocument), identity, _session.CurrentCompany).Where(i => i.Status == InvoiceStatus.Active && i.InvoiceDate >= from && i.InvoiceDate <= to).Select(i => new[] { i.TotalTaxable, i.TotalCgst, i.TotalSgst, i.TotalIgst, i.TotalCess }).ToList());
+        var creditNotes = SumColumns(GstFilingIdentity.Filter(db.CreditNotes, identity, _session.CurrentCompany).Where(n => n.Status == InvoiceStatus.Active && n.NoteDate >= from && n.NoteDate <= to).Select(n => new[] { n.TotalTaxable, n.TotalCgst, n.TotalSgst, n.TotalIgst, n.TotalCess }).ToList());
+        var purchases = SumColumns(GstFilingIdentity.Filter(db.PurchaseInvoices.Where(i => !i.IsOpeningDocument), identity, _session.CurrentCompany).Where(i => i.Status == InvoiceStatus.Active && i.IsInputTaxCreditEligible && i.InvoiceDate >= from && i.InvoiceDate <= to).Select(i => new[] { i.TotalTaxable, i.TotalCgst, i.TotalSgst, i.TotalIgst, i.TotalCess }).ToList());
+        var debitNotes = SumColumns(GstFilingIdentity.Filter(db.DebitNotes, identity, _session.CurrentCompany).Where(n => n.Status == InvoiceStatus.Active && n.IsInputTaxCreditEligible && n.NoteDate >= from && n.NoteDate <= to).Select(n => new[] { n.TotalTaxable, n.TotalCgst, n.TotalSgst, n.TotalIgst, n.TotalCess }).ToList());
         // Expenses carry no cess, so a zero fills the fifth slot, and eligible cess below leaves
         // expenses out without changing the total.
-        var expenses = SumColumns(GstFilingIdentity.Filter(db.ExpenseEntries, identity, _session.CurrentCompany).Where(e => e.Status == InvoiceStatus.Issued && e.ClaimInputTax && e.ExpenseDate >= from && e.ExpenseDate <= to).Select(e => new[] { e.TaxableAmount, e.CgstAmount, e.SgstAmount, e.IgstAmount, 0m }).ToList());
+        var expenses = SumColumns(GstFilingIdentity.Filter(db.ExpenseEntries, identity, _session.CurrentCompany).Where(e => e.Status == InvoiceStatus.Active && e.ClaimInputTax && e.ExpenseDate >= from && e.ExpenseDate <= to).Select(e => new[] { e.TaxableAmount, e.CgstAmount, e.SgstAmount, e.IgstAmount, 0m }).ToList());
         var firstPeriod = from.ToString("yyyy-MM");
         var lastPeriod = to.ToString("yyyy-MM");
         // The status and null checks run in the database, and the period range runs in memory. The
         // ordinal compare orders "yyyy-MM" strings by time because year and month are fixed-width
         // and zero-padded. Whole months count, so a range ending mid-month still takes that
         // month's reversals. With no identity, no registration filter applies.
-        var reversals = db.ItcReversals.Where(r => (r.Status == ItcReversalStatus.Approved || r.Status == ItcReversalStatus.Filed) && r.ReturnPeriod != null && (identity == null || r.GstRegistration == identity.Gstin)).AsEnumerable().Where(r => string.CompareOrdinal(r.ReturnPeriod, firstPeriod) >= 0 && string.CompareOrdinal(r.ReturnPeriod, lastPeriod) <= 0).ToList();
+        var reversals = db.ItcReversals.Where(r => (r.Status == ItcReversalStatus.Posted || r.Status == ItcReversalStatus.Reversed) && r.ReturnPeriod != null && (identity == null || r.GstRegistration == identity.Gstin)).AsEnumerable().Where(r => string.CompareOrdinal(r.ReturnPeriod, firstPeriod) >= 0 && string.CompareOrdinal(r.ReturnPeriod, lastPeriod) <= 0).ToList();
         var outwardTaxable = sales.taxable - creditNotes.taxable;
         var cgst = sales.cgst - creditNotes.cgst;
         var sgst = sales.sgst - creditNotes.sgst;

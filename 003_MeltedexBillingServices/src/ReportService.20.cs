@@ -92,7 +92,7 @@ namespace Meltedex.Billing.Services
             /// <summary>
             /// Whether the event counts toward the day's money total.
             /// </summary>
-            public bool Counts => Status is not (DayBookStatus.Cancelled or DayBookStatus.Draft);
+            public bool Counts => Status is not (DayBookStatus.Cancelled or DayBookStatus.ReplacedBy);
 
             /// <summary>True when the event carries stock rows.</summary>
             public bool StockOnly => Stock.Count > 0;
@@ -133,7 +133,7 @@ namespace Meltedex.Billing.Services
             {
                 Type = rows[0].Type,
                 DocumentId = rows[0].Id,
-                Number = rows[0].Type == VoucherType.StockTake ? rows[0].Reference ?? "" : "",
+                Number = rows[0].Type == VoucherType.StockAdjustment ? rows[0].Reference ?? "" : "",
                 Date = rows[0].Date.Date,
                 OrderAt = rows.Min(r => r.CreatedAt),
                 Tie = rows[0].Id,

@@ -29,7 +29,7 @@ public partial class ReportService
         var billIds = settlements.Select(a => a.InvoiceId).Distinct().ToList();
 
         Dictionary<int, string> numbers;
-        if (invoiceType == VoucherType.Sales)
+        if (invoiceType == VoucherType.SalesInvoice)
         {
             numbers = db.SalesInvoices.AsNoTracking()
                 .Where(x => billIds.Contains(x.Id))

@@ -22,13 +22,13 @@ public partial class ReportService
         // documents; the credit note query has no such test.
         var invItems = db.SalesInvoiceItems.Include(l => l.SalesInvoice)
             .Where(l => l.SalesInvoice.InvoiceDate >= from && l.SalesInvoice.InvoiceDate <= to
-                && l.SalesInvoice.Status == DocumentStatus.Posted && !l.SalesInvoice.IsOpeningDocument)
+                && l.SalesInvoice.Status == InvoiceStatus.Active && !l.SalesInvoice.IsOpeningDocument)
             .Select(l => new { hsn = l.HsnCode ?? "-", l.Taxable, l.CgstAmount, l.SgstAmount, l.IgstAmount, l.CessAmount });
         // Every amount is negated so that summing nets credits against sales: invoice taxable 1000
         // and credit 200 under one HSN give 800.
         var cnItems = db.CreditNoteItems.Include(l => l.CreditNote)
             .Where(l => l.CreditNote.NoteDate >= from && l.CreditNote.NoteDate <= to
-                && l.CreditNote.Status == DocumentStatus.Posted)
+                && l.CreditNote.Status == InvoiceStatus.Active)
             .Select(l => new { hsn = l.HsnCode ?? "-", Taxable = -l.Taxable, CgstAmount = -l.CgstAmount, SgstAmount = -l.SgstAmount, IgstAmount = -l.IgstAmount, CessAmount = -l.CessAmount });
         // Both queries are loaded before they are joined, so grouping runs in memory, and rounding
         // applies to each group total rather than to each line.
@@ -45,15 +45,15 @@ public partial class ReportService
         using var db = _factory.CreateDbContext();
         var ids = _session.CurrentCompany;
         var invoices = GstFilingIdentity.Filter(db.SalesInvoices.AsNoTracking().Where(i => !i.IsOpeningDocument), identity, ids)
-            .Where(i => i.Status == DocumentStatus.Posted && !i.IsOpeningDocument
-                && i.GstSchemeSnapshot == GstScheme.CompositionDealer && i.InvoiceDate >= from.Date && i.InvoiceDate <= to.Date)
+            .Where(i => i.Status == InvoiceStatus.Active && !i.IsOpeningDocument
+                && i.GstSchemeSnapshot == GstScheme.Composition && i.InvoiceDate >= from.Date && i.InvoiceDate <= to.Date)
             .Select(i => new { Category = i.CompositionCategorySnapshot, Sales = i.CompositionTurnover, Returns = 0m,
                 Cgst = i.CompositionCgstAmount, Sgst = i.CompositionSgstAmount })
             .ToList();
         // Returns stay positive and are subtracted later as net = sales − returns, while the
         // credit note taxes are negated here and subtracted by summing.
         var notes = GstFilingIdentity.Filter(db.CreditNotes.AsNoTracking(), identity, ids)
-            .Where(n => n.Status == DocumentStatus.Posted && n.GstSchemeSnapshot == GstScheme.CompositionDealer
+            .Where(n => n.Status == InvoiceStatus.Active && n.GstSchemeSnapshot == GstScheme.Composition
                 && n.NoteDate >= from.Date && n.NoteDate <= to.Date)
             .Select(n => new { Category = n.CompositionCategorySnapshot, Sales = 0m, Returns = n.CompositionTurnover,
                 Cgst = -n.CompositionCgstAmount, Sgst = -n.CompositionSgstAmount })

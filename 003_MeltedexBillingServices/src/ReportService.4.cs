@@ -36,8 +36,8 @@ public partial class ReportService
 
         // Invoices must be posted and must not be opening documents, and the date test includes
         // both ends of the range. Sorting by Id keeps the output order stable from run to run.
-        var invs = GstFilingIdentity.Filter(ctx.SalesInvoices.Where(i => !i.IsOpeningDocument), identity, company).Include(i => i.Party).Include(i => i.Items).Where(i => i.Status == DocStatus.Posted && !i.IsOpeningDocument && i.InvoiceDate >= from && i.InvoiceDate <= to).OrderBy(i => i.Id).ToList();
-        var crns = GstFilingIdentity.Filter(ctx.CreditNotes, identity, company).Include(n => n.Party).Include(n => n.Items).Where(n => n.Status == DocStatus.Posted && n.NoteDate >= from && n.NoteDate <= to).OrderBy(n => n.Id).ToList();
+        var invs = GstFilingIdentity.Filter(ctx.SalesInvoices.Where(i => !i.IsOpeningDocument), identity, company).Include(i => i.Party).Include(i => i.Items).Where(i => i.Status == InvoiceStatus.Active && !i.IsOpeningDocument && i.InvoiceDate >= from && i.InvoiceDate <= to).OrderBy(i => i.Id).ToList();
+        var crns = GstFilingIdentity.Filter(ctx.CreditNotes, identity, company).Include(n => n.Party).Include(n => n.Items).Where(n => n.Status == InvoiceStatus.Active && n.NoteDate >= from && n.NoteDate <= to).OrderBy(n => n.Id).ToList();
         // A credit note can point to an invoice from outside the period, so these ids are gathered
         // from the notes themselves.
         var linkedInvoiceIds = crns.Where(n => n.AgainstSalesInvoiceId.HasValue).Select(n => n.AgainstSalesInvoiceId!.Value).Distinct().ToList();
@@ -48,19 +48,20 @@ public partial class ReportService
         // in-period copy first, and that copy is the one kept.
         var invoiceById = invs.Concat(linkedInvoices).GroupBy(i => i.Id).Select(g => g.First()).ToDictionary(i => i.Id);
 
-        bool intraState(SalesInvoice i) => company.State?.Code == i.PlaceOfSupplyStateCode;
+        bool intraState(SalesInvoice i) => company.StateCode == i.PlaceOfSupplyStateCode;
         // This applies the same test as the b2cl selection: no party GSTIN, interstate, and a
-        // grand total strictly above 100000. For example, an original invoice of 100000.00 fails
-        // the test and its notes go to b2cs, while 100000.01 passes and its notes go to cdnur. A
+        // grand total strictly above the threshold of the invoice's date (B2clThreshold). For
+        // example, an original invoice of 100000.00 dated in 2025 fails the test and its notes go
+        // to b2cs, while 100000.01 passes and its notes go to cdnur. A
         // note whose invoice is not in the dictionary fails the test.
-        bool againstB2cl(CreditNote n) => n.AgainstSalesInvoiceId.HasValue && invoiceById.TryGetValue(n.AgainstSalesInvoiceId.Value, out var oi) && string.IsNullOrWhiteSpace(oi.Party?.Gstin) && !intraState(oi) && oi.GrandTotal > 100000m;
+        bool againstB2cl(CreditNote n) => n.AgainstSalesInvoiceId.HasValue && invoiceById.TryGetValue(n.AgainstSalesInvoiceId.Value, out var oi) && string.IsNullOrWhiteSpace(oi.Party?.Gstin) && !intraState(oi) && oi.GrandTotal > B2clThreshold(oi.InvoiceDate);
 
         // b2b — invoices to a GSTIN-holding party (every invoice in the period)
         var b2b = invs.Where(i => !string.IsNullOrWhiteSpace(i.Party?.Gstin)).GroupBy(i => i.Party!.Gstin!).Select(g => new { ctin = g.Key, inv = g.Select(i => new { inum = i.InvoiceNumber, idt = i.InvoiceDate.ToString("dd-MM-yyyy"), val = i.GrandTotal, pos = i.PlaceOfSupplyStateCode, rchrg = "N", inv_typ = "R", itms = i.Items.GroupBy(TotalRate).Select((rg, ix) => new { num = ix + 1, itm_det = new { rt = rg.Key, txval = Rounding.Money(rg.Sum(l => l.Taxable)), iamt = Rounding.Money(rg.Sum(l => l.IgstAmount)), camt = Rounding.Money(rg.Sum(l => l.CgstAmount)), samt = Rounding.Money(rg.Sum(l => l.SgstAmount)), csamt = Rounding.Money(rg.Sum(l => l.CessAmount)) } }).ToList() }).ToList() }).ToList();
         // b2cl — interstate invoices to parties without a GSTIN above the legal threshold
-        var b2c = invs.Where(a => string.IsNullOrWhiteSpace(a.Party?.Gstin) && !intraState(a) && a.GrandTotal > 100000m).GroupBy(i => i.PlaceOfSupplyStateCode).Select(g => new { pos = g.Key, inv = g.Select(i => new { inum = i.InvoiceNumber, idt = i.InvoiceDate.ToString("dd-MM-yyyy"), val = i.GrandTotal, itms = i.Items.GroupBy(TotalRate).Select((rg, ix) => new { num = ix + 1, itm_det = new { rt = rg.Key, txval = Rounding.Money(rg.Sum(l => l.Taxable)), iamt = Rounding.Money(rg.Sum(l => l.IgstAmount)), csamt = Rounding.Money(rg.Sum(l => l.CessAmount)) } }).ToList() }).ToList() }).ToList();
+        var b2c = invs.Where(a => string.IsNullOrWhiteSpace(a.Party?.Gstin) && !intraState(a) && a.GrandTotal > B2clThreshold(a.InvoiceDate)).GroupBy(i => i.PlaceOfSupplyStateCode).Select(g => new { pos = g.Key, inv = g.Select(i => new { inum = i.InvoiceNumber, idt = i.InvoiceDate.ToString("dd-MM-yyyy"), val = i.GrandTotal, itms = i.Items.GroupBy(TotalRate).Select((rg, ix) => new { num = ix + 1, itm_det = new { rt = rg.Key, txval = Rounding.Money(rg.Sum(l => l.Taxable)), iamt = Rounding.Money(rg.Sum(l => l.IgstAmount)), csamt = Rounding.Money(rg.Sum(l => l.CessAmount)) } }).ToList() }).ToList() }).ToList();
         // b2cs — per state and rate: remaining sales lines to unregistered parties less their credit-note lines
-        var ops = invs.Where(a => string.IsNullOrWhiteSpace(a.Party?.Gstin) && (intraState(a) || a.GrandTotal <= 100000m)).SelectMany(i => i.Items.Select(l => new { Pos = i.PlaceOfSupplyStateCode, Rt = TotalRate(l), Tx = l.Taxable, Ia = l.IgstAmount, Ca = l.CgstAmount, Sa = l.SgstAmount, Cs = l.CessAmount })).Concat(crns.Where(a => IsUnregistered(a.Party?.Gstin) && !againstB2cl(a)).SelectMany(n => n.Items.Select(l => new { Pos = n.PlaceOfSupplyStateCode, Rt = TotalRate(l), Tx = -l.Taxable, Ia = -l.IgstAmount, Ca = -l.CgstAmount, Sa = -l.SgstAmount, Cs = -l.CessAmount }))).GroupBy(x => new { x.Pos, x.Rt }).Select(a => new { sply_ty = company.State?.Code == a.Key.Pos ? "INTRA" : "INTER", pos = a.Key.Pos, typ = "OE", rt = a.Key.Rt, txval = Rounding.Money(a.Sum(z => z.Tx)), iamt = Rounding.Money(a.Sum(z => z.Ia)), camt = Rounding.Money(a.Sum(z => z.Ca)), samt = Rounding.Money(a.Sum(z => z.Sa)), csamt = Rounding.Money(a.Sum(z => z.Cs)) }).ToList();
+        var ops = invs.Where(a => string.IsNullOrWhiteSpace(a.Party?.Gstin) && (intraState(a) || a.GrandTotal <= B2clThreshold(a.InvoiceDate))).SelectMany(i => i.Items.Select(l => new { Pos = i.PlaceOfSupplyStateCode, Rt = TotalRate(l), Tx = l.Taxable, Ia = l.IgstAmount, Ca = l.CgstAmount, Sa = l.SgstAmount, Cs = l.CessAmount })).Concat(crns.Where(a => IsUnregistered(a.Party?.Gstin) && !againstB2cl(a)).SelectMany(n => n.Items.Select(l => new { Pos = n.PlaceOfSupplyStateCode, Rt = TotalRate(l), Tx = -l.Taxable, Ia = -l.IgstAmount, Ca = -l.CgstAmount, Sa = -l.SgstAmount, Cs = -l.CessAmount }))).GroupBy(x => new { x.Pos, x.Rt }).Select(a => new { sply_ty = company.StateCode == a.Key.Pos ? "INTRA" : "INTER", pos = a.Key.Pos, typ = "OE", rt = a.Key.Rt, txval = Rounding.Money(a.Sum(z => z.Tx)), iamt = Rounding.Money(a.Sum(z => z.Ia)), camt = Rounding.Money(a.Sum(z => z.Ca)), samt = Rounding.Money(a.Sum(z => z.Sa)), csamt = Rounding.Money(a.Sum(z => z.Cs)) }).ToList();
         // cdnr
         var cdnr = crns.Where(n => !IsUnregistered(n.Party?.Gstin)).GroupBy(n => n.Party!.Gstin!).Select(g => new { ctin = g.Key, nt = g.Select(n => new { ntty = "C", nt_num = n.NoteNumber, nt_dt = n.NoteDate.ToString("dd-MM-yyyy"), pos = n.PlaceOfSupplyStateCode, rchrg = "N", val = n.GrandTotal, itms = n.Items.GroupBy(TotalRate).Select((rg, ix) => new { num = ix + 1, itm_det = new { rt = rg.Key, txval = Rounding.Money(rg.Sum(l => l.Taxable)), iamt = Rounding.Money(rg.Sum(l => l.IgstAmount)), camt = Rounding.Money(rg.Sum(l => l.CgstAmount)), samt = Rounding.Money(rg.Sum(l => l.SgstAmount)), csamt = Rounding.Money(rg.Sum(l => l.CessAmount)) } }).ToList() }).ToList() }).ToList();
         // cdnur — credit notes to an unregistered person against a B2CL invoice
@@ -72,22 +73,12 @@ public partial class ReportService
         var lineItemIds = invs.SelectMany(i => i.Items.Select(l => l.ItemId)).Concat(crns.SelectMany(n => n.Items.Select(l => l.ItemId))).Distinct().ToList();
         // Names are loaded only for items that appear on the collected lines.
         var itemNames = ctx.Items.Where(it => lineItemIds.Contains(it.Id)).Select(it => new { it.Id, it.ItemName }).ToList().ToDictionary(it => it.Id, it => it.ItemName);
-        // Credit-note amounts are negated, so each HSN group holds net values. An item missing
-        // from itemNames falls back to the line's own description.
-        var hsnLines = invs.SelectMany(i => i.Items.Select(l => new { b2b = !string.IsNullOrWhiteSpace(i.Party?.Gstin), hsn = l.HsnCode, desc = itemNames.GetValueOrDefault(l.ItemId) ?? l.Description, rt = TotalRate(l), unitId = l.UnitId, qty = l.Qty, txval = l.Taxable, iamt = l.IgstAmount, camt = l.CgstAmount, samt = l.SgstAmount, csamt = l.CessAmount })).Concat(crns.SelectMany(n => n.Items.Select(l => new { b2b = !IsUnregistered(n.Party?.Gstin), hsn = l.HsnCode, desc = itemNames.GetValueOrDefault(l.ItemId) ?? l.Description, rt = TotalRate(l), unitId = l.UnitId, qty = l.Qty, txval = -l.Taxable, iamt = -l.IgstAmount, camt = -l.CgstAmount, samt = -l.SgstAmount, csamt = -l.CessAmount }))).ToList();
-
-        // Rows are grouped by HSN code, rt value and unit, and each row takes its description from
-        // the first line in the group. For example, an invoice line with taxable 500 and a
-        // credit-note line with taxable 100 in the same group give a single row with txval 400.
-        // The num field is a 1-based counter in group order.
-        List<object> hsnRows(bool b2b) => hsnLines.Where(l => l.b2b == b2b).GroupBy(l => new { l.hsn, l.rt, l.unitId }).Select((g, ix) => (object)new Dictionary<string, object?> { ["num"] = ix + 1, ["hsn_sc"] = g.Key.hsn, ["desc"] = g.First().desc, ["uqc"] = unitSymbols.GetValueOrDefault(g.Key.unitId), ["qty"] = g.Sum(l => l.qty), ["rt"] = g.Key.rt, ["txval"] = Rounding.Money(g.Sum(l => l.txval)), ["iamt"] = Rounding.Money(g.Sum(l => l.iamt)), ["camt"] = Rounding.Money(g.Sum(l => l.camt)), ["samt"] = Rounding.Money(g.Sum(l => l.samt)), ["csamt"] = Rounding.Money(g.Sum(l => l.csamt)) }).ToList();
-        // Each HSN sub-list is added only when it has rows, so an empty sub-list is never written
-        // out.
-        var hsn = new Dictionary<string, List<object>>();
-        var hsnB2b = hsnRows(true);
-        if (hsnB2b.Count > 0) hsn["hsn_b2b"] = hsnB2b;
-        var hsnB2c = hsnRows(false);
-        if (hsnB2c.Count > 0) hsn["hsn_b2c"] = hsnB2c;
+        // Credit-note lines come in negated, so each HSN row holds net values. Each side's table
+        // is added only when it has rows, so an empty sub-list is never written out.
+        var hsnLines = invs.SelectMany(i => HsnLinesOf(i, unitSymbols)).Concat(crns.SelectMany(n => HsnLinesOf(n, unitSymbols))).ToList();
+        var hsn = new Dictionary<string, object>();
+        AddSection(hsn, "hsn_b2b", HsnSummary(hsnLines, itemNames, true));
+        AddSection(hsn, "hsn_b2c", HsnSummary(hsnLines, itemNames, false));
 
         // The fp field is the month and year of the end date in MMyyyy form. If the treatment has
         // no GSTIN, the field is written as an empty string.

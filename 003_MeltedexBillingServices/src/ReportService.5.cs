@@ -30,7 +30,7 @@ public partial class ReportService
         // Opening documents are excluded here, but the debit-note query below has no such filter.
         var invoiceLines = db.PurchaseInvoiceItems.Include(l => l.PurchaseInvoice)
             .Where(l => l.PurchaseInvoice.InvoiceDate >= from && l.PurchaseInvoice.InvoiceDate <= to
-                        && l.PurchaseInvoice.Status == RecordStatus.Active
+                        && l.PurchaseInvoice.Status == InvoiceStatus.Active
                         && !l.PurchaseInvoice.IsOpeningDocument
                         && l.PurchaseInvoice.IsInputTaxCreditEligible)
             .Select(l => new
@@ -43,7 +43,7 @@ public partial class ReportService
         // before they are netted against the invoice lines of the same HSN.
         var debitLines = db.DebitNoteItems.Include(l => l.DebitNote)
             .Where(l => l.DebitNote.NoteDate >= from && l.DebitNote.NoteDate <= to
-                        && l.DebitNote.Status == RecordStatus.Active
+                        && l.DebitNote.Status == InvoiceStatus.Active
                         && l.DebitNote.IsInputTaxCreditEligible)
             .Select(l => new
             {

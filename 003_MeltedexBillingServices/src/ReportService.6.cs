@@ -42,6 +42,7 @@ public partial class ReportService
         var cash = ledgers.Values.Where(l => l.Group == "Cash-in-Hand").Select(l => l.Id).ToHashSet();
         var bank = ledgers.Values.Where(partywallet).Select(l => l.Id).ToHashSet();
         bool partywallet(dynamic l) => l.IsBankCash || l.IsPartyLedger;
+        var infos = ledgers.Values.ToDictionary(l => l.Id, l => new LedgerInfo(l.Id, l.Name, l.IsBankCash, l.IsPartyLedger, l.Group, l.OpeningBalance, l.OpeningBalanceType));
 
         // Key the basis by what it reads: the database, the span, the ledger selection and the
         // newest row id and row count of both transaction tables. When any of these changes
@@ -116,5 +117,15 @@ public partial class ReportService
             Rounding.Money(matches.Where(e => e.Counts).Sum(e => e.MoneyIn)),
             Rounding.Money(matches.Where(e => e.Counts).Sum(e => e.MoneyOut)),
             Rounding.Money(opening), Rounding.Money(closing), Figures(db, matches));
+
+        // A ledger's part of the basis key: its id, and the group and flags that decide whether it
+        // is cash or bank.
+        string ledgerToken(dynamic l) => $"{l.Id}:{l.Group}:{l.IsBankCash}:{l.IsPartyLedger}";
+        bool inFilter(Event e) => Matches(e, filter);
+        // Book cash is the cash-in-hand ledgers: their openings, and their rows.
+        bool inOpening(dynamic l) => cash.Contains((int)l.Id);
+        bool inCashFlow(Row r) => cash.Contains(r.LedgerId);
+        DayBookEntry toEntry(Event e, EntryFacts known) => BuildDayBookEntry(e, known, infos, cash, bank);
+        DayBookEntry pageEntry(Event e) => toEntry(e, facts);
     }
 }

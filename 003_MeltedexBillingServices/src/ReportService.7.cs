@@ -62,20 +62,20 @@ public partial class ReportService
             DayBookStatus status;
             string? relatedLabel = null;
             DateTime? adjustedFrom = null;
-            // Reversed on the posting day: Posted, or Replaced for a replaced voucher. Reversed on
-            // a later day: Adjusted or ReplacedAdjusted, and adjustedFrom holds that reversal
+            // Reversed on the posting day: Cancelled, or ReplacedBy for a replaced voucher. Reversed
+            // on a later day: CancelledLater or ReplacedLater, and adjustedFrom holds that reversal
             // date.
             if (reversed.TryGetValue((vt, id), out var reverseDate))
             {
                 var same = reverseDate == txnDate;
                 if (kind == BillLinkKind.ReplacedBy)
                 {
-                    status = same ? DayBookStatus.Replaced : DayBookStatus.ReplacedAdjusted;
+                    status = same ? DayBookStatus.ReplacedBy : DayBookStatus.ReplacedLater;
                     relatedLabel = successor;
                 }
                 else
                 {
-                    status = same ? DayBookStatus.Posted : DayBookStatus.Adjusted;
+                    status = same ? DayBookStatus.Cancelled : DayBookStatus.CancelledLater;
                 }
                 if (!same)
                 {
@@ -127,16 +127,16 @@ public partial class ReportService
 
         var st = stockQ.Select(t => new StockRow(t.Id, t.ItemId, t.TransactionType, t.ReferenceNumber, t.TransactionDate,
             t.QtyIn, t.QtyOut, t.Rate, t.ValueIn, t.ValueOut, t.CreatedAt)).ToList();
-        // MaterialConsumption rows sharing a reference and day form one event. Rows with no
+        // Production rows sharing a reference and day form one event. Rows with no
         // reference on the same day are grouped together.
-        foreach (var g in st.Where(r => r.Type == VoucherType.MaterialConsumption)
+        foreach (var g in st.Where(r => r.Type == VoucherType.Production)
                      .GroupBy(r => (r.Reference ?? "", r.Date.Date)))
         {
             events.Add(Event.ForStock(g.OrderBy(r => r.Id).ToList()));
         }
 
         // All other stock-only rows give one event per row.
-        foreach (var r in st.Where(r => r.Type != VoucherType.MaterialConsumption))
+        foreach (var r in st.Where(r => r.Type != VoucherType.Production))
         {
             events.Add(Event.ForStock(new List<StockRow> { r }));
         }
@@ -162,7 +162,7 @@ public partial class ReportService
         // Only days with two or more stock-only opening events are collected. A lone opening event
         // never reaches byDay, so it passes through unchanged.
         var byDay = events
-            .Where(e => e.StockOnly && e.Type == VoucherType.Opening)
+            .Where(e => e.StockOnly && e.Type == VoucherType.OpeningStock)
             .GroupBy(e => e.Date)
             .Where(g => g.Count() >= 2)
             .ToDictionary(g => g.Key, g => g.ToList());
@@ -177,7 +177,7 @@ public partial class ReportService
         var summed = new HashSet<DateTime>();
         foreach (var e in events)
         {
-            if (e.StockOnly && e.Type == VoucherType.Opening && byDay.TryGetValue(e.Date, out var members))
+            if (e.StockOnly && e.Type == VoucherType.OpeningStock && byDay.TryGetValue(e.Date, out var members))
             {
                 // The day's rows merge into one event at the first of them.
                 if (!summed.Add(e.Date))
@@ -189,7 +189,7 @@ public partial class ReportService
                 // Its status is Posted, whatever the members' own statuses were.
                 result.Add(new Event
                 {
-                    Type = VoucherType.Opening,
+                    Type = VoucherType.OpeningStock,
                     DocumentId = 0,
                     Date = e.Date,
                     OrderAt = e.OrderAt,

@@ -35,12 +35,12 @@ public partial class ReportService
 
     private static DayBookFigures Figures(BillingDbContext db, IReadOnlyCollection<Event> matched)
     {
-        var sales       = Voucher(matched, VoucherType.Sales,    db, out var salesCount);
-        var purchases   = Voucher(matched, VoucherType.Purchase, db, out var purchasesCount);
+        var sales       = DocumentTotal(VoucherType.SalesInvoice, out var salesCount, matched, db);
+        var purchases   = DocumentTotal(VoucherType.Purchase, out var purchasesCount, matched, db);
         var counts      = matched.Where(e => e.Counts).ToList();
         // Sales events with Counts set to false are tallied here and are left out of the cash and
         // bank sums below.
-        var contraCount = matched.Count(e => e.Type == VoucherType.Sales && !e.Counts);
+        var contraCount = matched.Count(e => e.Type == VoucherType.SalesInvoice && !e.Counts);
         var cashIn      = Rounding.Money(counts.Sum(e => e.CashIn));
         var bankIn      = Rounding.Money(counts.Sum(e => e.BankIn));
         var cashOut     = Rounding.Money(counts.Sum(e => e.CashOut));

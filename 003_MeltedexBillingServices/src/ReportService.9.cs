@@ -53,11 +53,11 @@ public partial class ReportService
 
         var verdicts = new Dictionary<(VoucherType, int), DocumentFact>();
 
-        var ids = Ids(VoucherType.SalesInvoice);
+        var ids = DocumentIdsOf(documents, VoucherType.SalesInvoice, cancel);
         if (ids.Count > 0)
         {
             // Ids with no entry here read as zero settled through GetValueOrDefault.
-            var open = OpenOn(VoucherType.SalesInvoice, ids);
+            var open = SettledAmounts(db, VoucherType.SalesInvoice, ids);
             // Reading Party.Name inside Select lets EF Core fetch the party name in the same query
             // instead of loading whole entities. AsNoTracking suits this read-only use.
             var held = db.SalesInvoices.AsNoTracking().Where(x => ids.Contains(x.Id))
@@ -68,22 +68,22 @@ public partial class ReportService
                     BillNote(i.GrandTotal, i.PaidNowAmount, open.GetValueOrDefault(i.Id), "received"));
         }
 
-        ids = Ids(VoucherType.PurchaseInvoice);
+        ids = DocumentIdsOf(documents, VoucherType.Purchase, cancel);
         if (ids.Count > 0)
         {
-            var open = OpenOn(VoucherType.PurchaseInvoice, ids);
+            var open = SettledAmounts(db, VoucherType.Purchase, ids);
             var held = db.PurchaseInvoices.AsNoTracking().Where(x => ids.Contains(x.Id))
                 .Select(x => new { x.Id, Name = x.Party.Name, x.GrandTotal, x.PaidNowAmount })
                 .ToList();
             // Purchase bills use the word "paid" where sales bills use "received"; the note is
             // otherwise built the same way.
             foreach (var i in held)
-                verdicts[(VoucherType.PurchaseInvoice, i.Id)] = new DocumentFact(i.Name, i.GrandTotal, null,
+                verdicts[(VoucherType.Purchase, i.Id)] = new DocumentFact(i.Name, i.GrandTotal, null,
                     BillNote(i.GrandTotal, i.PaidNowAmount, open.GetValueOrDefault(i.Id), "paid"));
         }
 
         // Vouchers hold no balance position; read the bill they settled.
-        ids = Ids(VoucherType.Receipt);
+        ids = DocumentIdsOf(documents, VoucherType.Receipt, cancel);
         if (ids.Count > 0)
         {
             // A voucher without a party keeps a null name rather than failing on the missing
@@ -93,26 +93,26 @@ public partial class ReportService
                 .ToList();
             // Voucher amounts go in keyed by voucher id. A voucher that gets no note back is shown
             // with a null note.
-            var bills = BillsOfVouchers(VoucherType.Receipt, VoucherType.SalesInvoice, ids,
+            var bills = SettlementNotes(db, VoucherType.Receipt, VoucherType.SalesInvoice, ids,
                 settled.ToDictionary(x => x.Id, x => x.Amount));
             foreach (var i in settled)
                 verdicts[(VoucherType.Receipt, i.Id)] = new DocumentFact(i.Name, i.Amount, null,
                     bills.GetValueOrDefault(i.Id));
         }
-        ids = Ids(VoucherType.Payment);
+        ids = DocumentIdsOf(documents, VoucherType.Payment, cancel);
         if (ids.Count > 0)
         {
             var settled = db.PaymentVouchers.AsNoTracking().Where(x => ids.Contains(x.Id))
                 .Select(x => new { x.Id, Name = x.Party != null ? x.Party.Name : null, x.Amount })
                 .ToList();
-            var bills = BillsOfVouchers(VoucherType.Payment, VoucherType.PurchaseInvoice, ids,
+            var bills = SettlementNotes(db, VoucherType.Payment, VoucherType.Purchase, ids,
                 settled.ToDictionary(x => x.Id, x => x.Amount));
             foreach (var i in settled)
                 verdicts[(VoucherType.Payment, i.Id)] = new DocumentFact(i.Name, i.Amount, null,
                     bills.GetValueOrDefault(i.Id));
         }
 
-        ids = Ids(VoucherType.CreditNote);
+        ids = DocumentIdsOf(documents, VoucherType.CreditNote, cancel);
         if (ids.Count > 0)
         {
             var notes = db.CreditNotes.AsNoTracking().Where(x => ids.Contains(x.Id))
@@ -127,7 +127,7 @@ public partial class ReportService
                 verdicts[(VoucherType.CreditNote, i.Id)] = new DocumentFact(i.Name, i.GrandTotal, null,
                     i.Bill != null && numbers.TryGetValue(i.Bill.Value, out var n) ? $"against {n}" : null);
         }
-        ids = Ids(VoucherType.DebitNote);
+        ids = DocumentIdsOf(documents, VoucherType.DebitNote, cancel);
         if (ids.Count > 0)
         {
             var notes = db.DebitNotes.AsNoTracking().Where(x => ids.Contains(x.Id))
@@ -141,14 +141,14 @@ public partial class ReportService
                     i.Bill != null && numbers.TryGetValue(i.Bill.Value, out var n) ? $"against {n}" : null);
         }
 
-        ids = Ids(VoucherType.ExpenseEntry);
+        ids = DocumentIdsOf(documents, VoucherType.Expense, cancel);
         if (ids.Count > 0)
         {
             // Only active payments count toward the settled amount. The grouping and summing run
             // in memory after ToList. For example, active payments of 100 and 50 on one entry give
             // 150.
             var open = db.ExpensePayments.AsNoTracking()
-                .Where(p => ids.Contains(p.ExpenseEntryId) && p.Status == PaymentStatus.Active)
+                .Where(p => ids.Contains(p.ExpenseEntryId) && p.Status == InvoiceStatus.Active)
                 .Select(p => new { p.ExpenseEntryId, p.Amount })
                 .ToList()
                 .GroupBy(p => p.ExpenseEntryId)
@@ -161,10 +161,10 @@ public partial class ReportService
             // text. With a party, the ledger name moves to the front of the note, for example
             // "Rent · 200 paid · 300 due", so it stays visible.
             foreach (var i in held)
-                verdicts[(VoucherType.ExpenseEntry, i.Id)] = new DocumentFact(i.Party ?? i.Ledger, i.TotalAmount, null,
+                verdicts[(VoucherType.Expense, i.Id)] = new DocumentFact(i.Party ?? i.Ledger, i.TotalAmount, null,
                     i.Party == null ? BillNote(i.TotalAmount, i.PaidNowAmount, open.GetValueOrDefault(i.Id), "paid") : $"{i.Ledger} · {BillNote(i.TotalAmount, i.PaidNowAmount, open.GetValueOrDefault(i.Id), "paid")}");
         }
-        ids = Ids(VoucherType.ExpensePayment);
+        ids = DocumentIdsOf(documents, VoucherType.ExpensePayment, cancel);
         if (ids.Count > 0)
         {
             // Entry number, party and ledger names are all read through the ExpenseEntry

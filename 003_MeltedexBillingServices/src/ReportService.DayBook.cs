@@ -38,20 +38,20 @@ public partial class ReportService
         var members = e.Members;
         // A non-null Members list marks a group of opening-stock events. It becomes a parent with
         // no document, zero amounts and no lines, and each member becomes a child through
-        // StockEntry. Three members read "3 items", and an empty list still gives "0 items".
+        // StockOnlyEntry. Three members read "3 items", and an empty list still gives "0 items".
         if (members != null)
         {
             return new DayBookEntry(default, 0, "", e.Date, $"{members.Count} items", 0m, 0m, 0m, DayBookStatus.Posted, null, null, Array.Empty<DayBookLine>())
             {
                 StockOnly = true,
                 Note = "Opening stock",
-                Children = members.Select(m => StockEntry(m, known)).ToList(),
+                Children = members.Select(m => StockOnlyEntry(m, known)).ToList(),
             };
         }
 
         // Stock-only events return here, so the row handling below only runs for other events.
         if (e.StockOnly)
-            return StockEntry(e, known);
+            return StockOnlyEntry(e, known);
 
         var rows = e.Rows;
         // The first row supplies the document type, id and number for the whole entry.
@@ -89,12 +89,14 @@ public partial class ReportService
             e.LinkNumber,
             e.LinkDate,
             rows.Select(r => new DayBookLine(ledgers.TryGetValue(r.LedgerId, out var l) ? l.Name : "", r.Debit, r.Credit, r.Narration)).ToList());
-        // OpenId falls back to the document id when there is no fact.
-        entry.OpenId = fact?.OpenId ?? first.DocumentId;
-        // The document note is kept only when the status's integer value is 0 or 1; otherwise it
-        // is cleared.
-        entry.Note = (int)e.Status <= 1 ? fact?.Note : null;
-        return entry;
+        return entry with
+        {
+            // OpenId falls back to the document id when there is no fact.
+            OpenId = fact?.OpenId ?? first.DocumentId,
+            // The document note is kept only when the status's integer value is 0 or 1; otherwise
+            // it is cleared.
+            Note = (int)e.Status <= 1 ? fact?.Note : null,
+        };
     }
 
     // === Settlements ===

@@ -19,7 +19,7 @@ public partial class ReportService
     /// Resolves the replace/revert link for each of a page's printed documents in batched queries,
     /// three per voucher type, rather than one query per document.
     /// </summary>
-    private static Dictionary<(VoucherType, int), (BillLinkKind, string?)> BillLinks(
+    private static Dictionary<(VoucherType, int), (BillLinkKind Kind, string? Number)> BillLinks(
         BillingDbContext db, IEnumerable<(VoucherType Kind, int Id)> documents)
     {
         // Materialised once so the caller's sequence is enumerated a single time, although it is
@@ -29,7 +29,7 @@ public partial class ReportService
 
         // Duplicates are dropped before the Contains query; with no sales ids the whole sales
         // block, and its queries, is skipped.
-        var saleIds = list.Where(t => t.Kind == VoucherType.Sales).Select(t => t.Id).Distinct().ToList();
+        var saleIds = list.Where(t => t.Kind == VoucherType.SalesInvoice).Select(t => t.Id).Distinct().ToList();
         if (saleIds.Count > 0)
         {
             var sales = db.SalesInvoices.AsNoTracking().Where(i => saleIds.Contains(i.Id))
@@ -50,7 +50,7 @@ public partial class ReportService
             // Ids that are absent from the database get no link; GetValueOrDefault gives null when
             // the document replaces nothing.
             foreach (var s in sales)
-                links[(VoucherType.Sales, s.Id)] = BillLink(s.Status, s.ReplacedByInvoiceId, byNumber,
+                links[(VoucherType.SalesInvoice, s.Id)] = BillLink(s.Status, s.ReplacedByInvoiceId, byNumber,
                     replacedBy.GetValueOrDefault(s.Id));
         }
 

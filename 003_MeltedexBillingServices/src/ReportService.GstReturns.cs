@@ -25,10 +25,10 @@ public partial class ReportService
     /// </summary>
     static IEnumerable<HsnLine> HsnLinesOf(SalesInvoice i, Dictionary<int, string> unitSymbols) =>
         i.Items.Select(l => new HsnLine(
-            !NoGstin(i.Party?.Gstin),
+            !IsUnregistered(i.Party?.Gstin),
             l.HsnCode?.Trim() ?? "-",
-            unitSymbols.GetValueOrDefault(l.UnitId),
-            InvoiceLineRate(l),
+            l.UnitId is int unit ? unitSymbols.GetValueOrDefault(unit) : null,
+            TotalRate(l),
             l.ItemId, l.Quantity, l.Taxable, l.IgstAmount, l.CgstAmount, l.SgstAmount, l.CessAmount));
 
     /// <summary>
@@ -38,10 +38,10 @@ public partial class ReportService
     /// </summary>
     static IEnumerable<HsnLine> HsnLinesOf(CreditNote n, Dictionary<int, string> unitSymbols) =>
         n.Items.Select(l => new HsnLine(
-            !NoGstin(n.Party?.Gstin),
+            !IsUnregistered(n.Party?.Gstin),
             l.HsnCode?.Trim() ?? "-",
-            unitSymbols.GetValueOrDefault(l.UnitId),
-            CreditLineRate(l),
+            l.UnitId is int unit ? unitSymbols.GetValueOrDefault(unit) : null,
+            TotalRate(l),
             l.ItemId, -l.Quantity, -l.Taxable, -l.IgstAmount, -l.CgstAmount, -l.SgstAmount, -l.CessAmount));
 
     /// <summary>The HSN table of one side (B2B or B2C) in the GSTN upload shape: one row per HSN, unit and rate,
@@ -60,7 +60,7 @@ public partial class ReportService
                 // the item met first wins. Amounts are rounded once per row, after summing.
                 num = ix + 1,
                 hsn_sc = g.Key.Hsn,
-                user_desc = HsnDescription(itemNames.GetValueOrDefault(
+                user_desc = CleanName(itemNames.GetValueOrDefault(
                     g.GroupBy(l => l.ItemId).OrderByDescending(x => x.Sum(l => l.Tx)).First().Key)),
                 uqc = g.Key.Uqc,
                 qty = g.Key.Uqc == "NA" ? 0m : g.Sum(l => l.Qty),

@@ -35,7 +35,7 @@ public partial class ReportService
         balances.TryGetValue(sih?.Id ?? 0, out var bookedStock); // net Dr of SIH = current stock value booked
         // For example, a total stock value of 12,500 with a net debit of 10,000 booked on
         // Stock-in-Hand gives 2,500.
-        return (_stock.TotalStockValue() - bookedStock).Money();
+        return Rounding.Money(_stock.TotalStockValue() - bookedStock);
     }
 
     /// <summary>Net Dr−Cr balance of every ledger (opening applied with its own sign), as at a date.</summary>
@@ -65,9 +65,9 @@ public partial class ReportService
         foreach (var (id, raw) in bal)
         {
             // The zero test uses the same Money() value that the row shows.
-            if (raw.Money() == 0) continue; // zero Dr / zero Cr line is noise
+            if (Rounding.Money(raw) == 0) continue; // zero Dr / zero Cr line is noise
             var l = dict[id];
-            var b = raw.Money();
+            var b = Rounding.Money(raw);
             // A net of -300 becomes Debit 0 and Credit 300, so each row fills exactly one column.
             rows.Add(new TrialBalanceRow(l.Name, l.LedgerGroup?.Name ?? "", b > 0 ? b : 0, b < 0 ? -b : 0));
         }

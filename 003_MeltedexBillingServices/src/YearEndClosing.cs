@@ -115,7 +115,7 @@ internal static class YearEndClosing
         db.JournalVouchers.Add(voucher);
         // This save assigns voucher.Id, which the poster needs before any line is posted.
         db.SaveChanges();
-        var poster = new LedgerPoster(db, VoucherType.JournalVoucher, voucher.Id, number, date, year.Id);
+        var poster = new LedgerPoster(db, VoucherType.Journal, voucher.Id, number, date, year.Id);
         foreach (var line in lines)
         {
             // Both sides are called for every line; one of the two amounts is always zero.
