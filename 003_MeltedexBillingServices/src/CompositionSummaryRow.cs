@@ -3,7 +3,6 @@
  * amounts, which default to zero.
  */
 using Meltedex.Billing.Core;
-using Meltedex.Billing.Domain;
 
 namespace Meltedex.Billing.Services;
 

@@ -15,13 +15,13 @@ public sealed record Gstr2bReconciliationReport(
     IReadOnlyList<Gstr2bReconciliationRow> Rows)
 {
     /// <summary>
-    /// Claimed rows are counted here together with Matched ones, not in a separate total.
+    /// Confirmed rows are counted here together with exact ones, not in a separate total.
     /// </summary>
-    public int Exact => Rows.Count(x => x.Status is Gstr2bMatchStatus.Matched or Gstr2bMatchStatus.Claimed);
+    public int Exact => Rows.Count(x => x.Status is Gstr2bMatchStatus.Exact or Gstr2bMatchStatus.Confirmed);
     /// <summary>
-    /// Tax mismatches share one total with review-required rows.
+    /// One-difference matches share one total with ambiguous rows.
     /// </summary>
-    public int NeedsReview => Rows.Count(x => x.Status is Gstr2bMatchStatus.ReviewRequired or Gstr2bMatchStatus.TaxMismatch);
-    public int PortalOnly => Rows.Count(x => x.Status == Gstr2bMatchStatus.PresentInGstr2bNotInBooks);
-    public int BooksOnly => Rows.Count(x => x.Status == Gstr2bMatchStatus.PresentInBooksNotInGstr2b);
+    public int NeedsReview => Rows.Count(x => x.Status is Gstr2bMatchStatus.Ambiguous or Gstr2bMatchStatus.DirectoryMatch);
+    public int PortalOnly => Rows.Count(x => x.Status == Gstr2bMatchStatus.NoBookMatch);
+    public int BooksOnly => Rows.Count(x => x.Status == Gstr2bMatchStatus.BooksOnly);
 }

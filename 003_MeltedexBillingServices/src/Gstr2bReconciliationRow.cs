@@ -1,7 +1,6 @@
 namespace Meltedex.Billing.Services;
 
 using Meltedex.Billing.Core;
-using Meltedex.Billing.Domain;
 
 /// <summary>
 /// A flat, view-ready reconciliation row — one per portal document or, for

@@ -250,8 +250,8 @@ public Result Resolve(int portalDocumentId, int? purchaseInvoiceId, Gstr2bResolu
     // status from matching, so an Ambiguous row marked AskSupplierToAmend stays Ambiguous.
     document.MatchStatus = resolution switch
     {
-        Gstr2bResolution.AcceptedInGstr3b => Gstr2bMatchStatus.Accepted,
-        Gstr2bResolution.ProvisionalBlock => Gstr2bMatchStatus.ProvisionallyBlocked,
+        Gstr2bResolution.AcceptedInGstr3b => Gstr2bMatchStatus.Confirmed,
+        Gstr2bResolution.ProvisionalBlock => Gstr2bMatchStatus.Ignored,
         _ => document.MatchStatus,
     };
     db.SaveChanges();
@@ -402,7 +402,7 @@ private static Gstr2bReconciliationRow ToRow(Gstr2bDocument x)
 /// </summary>
 private static Gstr2bReconciliationRow BookOnlyRow(PurchaseInvoice p) => new(null, p.Id, Gstr2bDocumentKind.Invoice, p.Party?.Gstin ?? "", p.Party?.Name ?? "Unknown supplier",
     p.SupplierInvoiceNumber ?? p.InvoiceNumber, p.SupplierInvoiceDate ?? p.InvoiceDate, 0, p.TotalTaxable, 0, p.TotalCgst + p.TotalSgst + p.TotalIgst + p.TotalCess,
-    null, p.IsInputTaxCreditEligible, Gstr2bMatchStatus.BookOnly, 0, Gstr2bResolution.None, null);
+    null, p.IsInputTaxCreditEligible, Gstr2bMatchStatus.BooksOnly, 0, Gstr2bResolution.None, null);
 
 /// <summary>
 /// Header fields are looked up at the root, then under data, then under its basic_data, and the

@@ -339,9 +339,9 @@ public class ItcReversalService
         // and blocks the single-source flag.
         bool hasOtherSource = db.StockTransactions.Any(t =>
             t.ItemId == item.Id && t.QtyIn > 0
-            && t.TransactionType != StockTransactionType.Opening
-            && t.TransactionType != StockTransactionType.Purchase
-            && t.TransactionType != StockTransactionType.AdjustmentIn) || item.OpeningStockQty != 0
+            && t.TransactionType != VoucherType.OpeningStock
+            && t.TransactionType != VoucherType.Purchase
+            && t.TransactionType != VoucherType.StockAdjustment) || item.OpeningStockQty != 0
             || hasReverseCharge;
 
         // Example: one posted, credit-bearing line and no other inflow gives (false, true, true).
@@ -450,7 +450,7 @@ public class ItcReversalService
         // unlinked shop.
         if (ids.Count == 0)
             return Result<int>.Ok(0);
-        var link = db.CloudFirmLinks.AsNoTracking().SingleOrDefault(x => x.LinkState == CloudFirmLinkState.Active);
+        var link = db.CloudFirmLinks.AsNoTracking().SingleOrDefault(x => x.LinkState == CloudFirmLinkState.Linked);
         if (link == null) return Result<int>.Fail("This shop is not linked to Meltedex Cloud.");
         var deviceId = _identity.GetOrCreate().DeviceId;
         var entries = db.ItcReversals.AsNoTracking().Where(x => ids.Contains(x.Id)).ToList();
@@ -536,9 +536,9 @@ public class ItcReversalService
             return CloudSettlementReplayOutcome.Refuse(CloudPostingRefusal.Malformed, "The GST confirmation is invalid.");
         if (cloudUpload
                 ? !db.CloudCutovers.AsNoTracking().Any(x => x.CloudFirmId == command.CloudFirmId
-                    && x.State == CloudCutoverState.Completed)
+                    && x.State == CloudCutoverState.Active)
                 : !db.CloudFirmLinks.AsNoTracking().Any(x => x.CloudFirmId == command.CloudFirmId
-                    && x.LinkState == CloudFirmLinkState.Active))
+                    && x.LinkState == CloudFirmLinkState.Linked))
         {
             return CloudSettlementReplayOutcome.Refuse(
                 cloudUpload ? CloudPostingRefusal.CutoverNotActive : CloudPostingRefusal.FirmNotLinked,
@@ -852,7 +852,7 @@ public class ItcReversalService
             ? db.StockTransactions.AsNoTracking().SingleOrDefault(x => x.Id == movementId) : null;
         if (movement?.CloudDocumentSyncId is not Guid documentId)
             return Result.Fail("Finish syncing this stock correction before deciding its GST credit.");
-        var link = db.CloudFirmLinks.AsNoTracking().SingleOrDefault(x => x.LinkState == CloudFirmLinkState.Active);
+        var link = db.CloudFirmLinks.AsNoTracking().SingleOrDefault(x => x.LinkState == CloudFirmLinkState.Linked);
         if (link == null) return Result.Fail("This shop is not linked to Meltedex Cloud.");
         var snapshotOperation = CloudMasterBootstrapService.OperationIdFor(
             "itc-reversal.snapshot.v1", documentId, "");
@@ -895,8 +895,8 @@ public class ItcReversalService
             return CloudSettlementReplayOutcome.Refuse(CloudPostingRefusal.Malformed, "The GST rejection is invalid.");
         }
         if (cloudUpload
-            ? !db.CloudCutovers.AsNoTracking().Any(x => x.CloudFirmId == command.CloudFirmId && x.State == CloudCutoverState.Completed)
-            : !db.CloudFirmLinks.AsNoTracking().Any(x => x.CloudFirmId == command.CloudFirmId && x.LinkState == CloudFirmLinkState.Active))
+            ? !db.CloudCutovers.AsNoTracking().Any(x => x.CloudFirmId == command.CloudFirmId && x.State == CloudCutoverState.Active)
+            : !db.CloudFirmLinks.AsNoTracking().Any(x => x.CloudFirmId == command.CloudFirmId && x.LinkState == CloudFirmLinkState.Linked))
         {
             return CloudSettlementReplayOutcome.Refuse(
                 cloudUpload ? CloudPostingRefusal.CutoverNotActive : CloudPostingRefusal.FirmNotLinked,
@@ -1065,7 +1065,7 @@ public class ItcReversalService
             ? db.StockTransactions.AsNoTracking().SingleOrDefault(x => x.Id == movementId) : null;
         if (movement?.CloudDocumentSyncId is not Guid documentId)
             return Result.Fail("This GST reversal has no synced stock correction.");
-        var link = db.CloudFirmLinks.AsNoTracking().SingleOrDefault(x => x.LinkState == CloudFirmLinkState.Active);
+        var link = db.CloudFirmLinks.AsNoTracking().SingleOrDefault(x => x.LinkState == CloudFirmLinkState.Linked);
         if (link == null) return Result.Fail("This shop is not linked to Meltedex Cloud.");
         var deviceId = _identity.GetOrCreate().DeviceId;
         // The operation id depends only on the document, so every request to correct the same
@@ -1101,9 +1101,9 @@ public class ItcReversalService
         }
         if (cloudUpload
                 ? !db.CloudCutovers.AsNoTracking().Any(x => x.CloudFirmId == command.CloudFirmId
-                    && x.State == CloudCutoverState.Completed)
+                    && x.State == CloudCutoverState.Active)
                 : !db.CloudFirmLinks.AsNoTracking().Any(x => x.CloudFirmId == command.CloudFirmId
-                    && x.LinkState == CloudFirmLinkState.Active))
+                    && x.LinkState == CloudFirmLinkState.Linked))
         {
             return CloudSettlementReplayOutcome.Refuse(
                 cloudUpload ? CloudPostingRefusal.CutoverNotActive : CloudPostingRefusal.FirmNotLinked,

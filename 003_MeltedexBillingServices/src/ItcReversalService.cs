@@ -4,7 +4,6 @@
  */
 using System;
 using Meltedex.Billing.Core;
-using Meltedex.Billing.Domain;
 
 namespace Meltedex.Billing.Services
 {

@@ -52,10 +52,10 @@ public partial class ReportService
         var eligSgst = purchases.sgst - debitNotes.sgst + expenses.sgst;
         var eligIgst = purchases.igst - debitNotes.igst + expenses.igst;
         var eligCess = purchases.cess - debitNotes.cess;
-        eligCgst -= reversals.Sum(r => r.CgstReversed);
-        eligSgst -= reversals.Sum(r => r.SgstReversed);
-        eligIgst -= reversals.Sum(r => r.IgstReversed);
-        eligCess -= reversals.Sum(r => r.CessReversed);
+        eligCgst -= reversals.Sum(r => r.CgstAmount);
+        eligSgst -= reversals.Sum(r => r.SgstAmount);
+        eligIgst -= reversals.Sum(r => r.IgstAmount);
+        eligCess -= reversals.Sum(r => r.CessAmount);
         // Each figure is rounded once, after all netting, and the heads are always emitted as
         // CGST, SGST, IGST, Cess.
         return new Gstr3BResult(Rounding.Money(outwardTaxable), Rounding.Money(eligitaxable), new List<Gstr3BHead> { new Gstr3BHead("CGST", Rounding.Money(cgst), Rounding.Money(eligCgst)), new Gstr3BHead("SGST", Rounding.Money(sgst), Rounding.Money(eligSgst)), new Gstr3BHead("IGST", Rounding.Money(igst), Rounding.Money(eligIgst)), new Gstr3BHead("Cess", Rounding.Money(cess), Rounding.Money(eligCess)) });
