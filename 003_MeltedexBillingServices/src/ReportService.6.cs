@@ -37,12 +37,11 @@ public partial class ReportService
             { l.Id, l.Name, l.IsBankCash, l.IsPartyLedger, Group = l.LedgerGroup.Name,
               l.OpeningBalance, l.OpeningBalanceType })
             .ToList().ToDictionary(l => l.Id);
-        // cash holds only ledgers in the "Cash-in-Hand" group, while bank holds every ledger
-        // flagged IsBankCash or IsPartyLedger.
+        // cash holds only ledgers in the "Cash-in-Hand" group, while bank holds every other ledger
+        // flagged IsBankCash.
         var cash = ledgers.Values.Where(l => l.Group == "Cash-in-Hand").Select(l => l.Id).ToHashSet();
-        var bank = ledgers.Values.Where(partywallet).Select(l => l.Id).ToHashSet();
-        bool partywallet(dynamic l) => l.IsBankCash || l.IsPartyLedger;
         var infos = ledgers.Values.ToDictionary(l => l.Id, l => new LedgerInfo(l.Id, l.Name, l.IsBankCash, l.IsPartyLedger, l.Group, l.OpeningBalance, l.OpeningBalanceType));
+        var bank = infos.Values.Where(l => IsBankLedger(l, cash)).Select(l => l.Id).ToHashSet();
 
         // Key the basis by what it reads: the database, the span, the ledger selection and the
         // newest row id and row count of both transaction tables. When any of these changes
