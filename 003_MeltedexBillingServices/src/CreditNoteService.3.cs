@@ -17,23 +17,6 @@ namespace Meltedex.Billing.Services;
 
 public partial class CreditNoteService
 {
-    public CreditNoteService(IDbContextFactory<BillingDbContext> factory, TaxCalculationService tax,
-        NumberSeriesService numbers, IExecutionContext session, SettlementService settlements,
-        AuditService audit, BatchService batches, ICloudSalesPosting cloud, IBusinessClock businessClock)
-    {
-        _factory = factory;
-        _tax = tax;
-        _numbers = numbers;
-        _session = session;
-        _settlements = settlements;
-        _audit = audit;
-        // SerialService is built here from the same factory and clock rather than injected.
-        _serials = new SerialService(factory, businessClock);
-        _batches = batches;
-        _cloud = cloud;
-        _businessClock = businessClock;
-    }
-
     private CloudSalesReturnReplayOutcome AddReturnAllocations(BillingDbContext db, CreditNote note,
         Party party, IReadOnlyList<SalesReturnAllocationV1> allocations)
     {
@@ -79,7 +62,7 @@ public partial class CreditNoteService
         var poster = new LedgerPoster(db, VoucherType.CreditNote, note.Id, note.NoteNumber,
             note.NoteDate, note.FinancialYearId);
         poster.Debit(Ledger("Sales"), note.TotalTaxable, "Sales Return " + note.NoteNumber);
-        if (note.TaxType == TaxType.WithinState)
+        if (note.TaxType == TaxType.IntraState)
         {
             poster.Debit(Ledger("Output CGST"), note.TotalCgst, "Output CGST reversal");
             poster.Debit(Ledger("Output SGST"), note.TotalSgst, "Output SGST reversal");
