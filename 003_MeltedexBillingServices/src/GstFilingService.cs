@@ -78,7 +78,7 @@ public class GstFilingService
             return Result.Fail("Composition accrual reconciliation is available only for a period the firm was in Composition.");
         // Both amounts must pass the sign check and the decimal check together. For example,
         // 1050.005 is rejected, while 1050.00 and 0 are accepted.
-        if (confirmedCgst < 0m || confirmedSgst < 0m || confirmedCgst.HasMoreThan(2) || confirmedSgst.HasMoreThan(2))
+        if (confirmedCgst < 0m || confirmedSgst < 0m || NumericRules.HasMoreThan(confirmedCgst, 2) || NumericRules.HasMoreThan(confirmedSgst, 2))
             return Result.Fail("Confirmed CGST and SGST must be non-negative amounts with at most 2 decimals.");
         var calculated = CompositionWorking(from, to, identity);
         // A mismatch of more than half a paisa on either head needs a written reason. For example,
