@@ -4,7 +4,7 @@
  * with optional details set through init properties.
  */
 using Meltedex.Billing.Data;
-using Meltedex.Billing.Domain.Entities;
+using Meltedex.Billing.Domain;
 using Microsoft.EntityFrameworkCore;
 using System.Text.Json;
 using ExcelDataReader;

@@ -11,7 +11,7 @@ using System.Net.Http.Json;
 using Meltedex.Billing.Api.Import;
 using Meltedex.Billing.Core;
 using Meltedex.Billing.Data;
-using Meltedex.Billing.Domain.Import;
+using Meltedex.Billing.Domain;
 using Microsoft.EntityFrameworkCore;
 
 namespace Meltedex.Billing.Services;

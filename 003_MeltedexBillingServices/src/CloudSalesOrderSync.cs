@@ -58,6 +58,26 @@ public sealed partial class CloudSalesOrderSync : ICloudSalesOrderSync
 
     public bool IsActive(BillingDbContext db) => CloudFirmMode.IsLive(db);
 
+    /// <summary>
+    /// Draws the next order, quotation or challan number from this device's lease for the document
+    /// type, and derives the order sync id from the lease assignment and the number.
+    /// </summary>
+    public Result<CloudOrderNumberReservation> NextNumber(
+        BillingDbContext db, FinancialYear year, VoucherType documentType)
+    {
+        var device = CurrentDevice();
+        if (device == Guid.Empty)
+            return Result<CloudOrderNumberReservation>.Fail("This installation's device identity could not be read.");
+        var active = CloudSalesPosting.ActiveSeries(db, year, device, documentType);
+        if (!active.Success) return Result<CloudOrderNumberReservation>.Fail(active.Error);
+        var assignment = active.Value!;
+        var number = _series.Next(db, assignment.AssignmentId);
+        if (!number.Success) return Result<CloudOrderNumberReservation>.Fail(number.Error);
+        var syncId = CloudMasterBootstrapService.OperationIdFor(
+            "sales-order", assignment.AssignmentId, number.Value!);
+        return Result<CloudOrderNumberReservation>.Ok(new(number.Value!, syncId, assignment.AssignmentId, device));
+    }
+
     public Result EnqueueSnapshot(
         BillingDbContext db, SalesOrder order, FinancialYear year, long expectedRevision,
         CloudOrderNumberReservation? reservation = null)

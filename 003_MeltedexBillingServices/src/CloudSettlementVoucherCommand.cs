@@ -7,7 +7,7 @@ using Microsoft.EntityFrameworkCore;
 using Meltedex.Billing.Contracts;
 using Meltedex.Billing.Core;
 using Meltedex.Billing.Data;
-using Meltedex.Billing.Domain.Entities;
+using Meltedex.Billing.Domain;
 
 namespace Meltedex.Billing.Services;
 

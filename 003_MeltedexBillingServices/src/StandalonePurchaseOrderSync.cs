@@ -1,16 +1,13 @@
 /*
- * Supplies a number-reservation record and an ICloudPurchaseOrderSync that does no online work. It
- * reports itself inactive, refuses every number request, and reports success for snapshots without
- * doing anything with them.
+ * Supplies an ICloudPurchaseOrderSync that does no online work (its number-reservation record
+ * stands in CloudPurchaseOrderSync.cs). It reports itself inactive, refuses every number request,
+ * and reports success for snapshots without doing anything with them.
  */
 using Meltedex.Billing.Core;
 using Meltedex.Billing.Data;
 using Meltedex.Billing.Domain;
 
 namespace Meltedex.Billing.Services;
-
-public sealed record CloudPurchaseOrderNumberReservation(
-    string Number, Guid OrderSyncId, Guid SeriesAssignmentId, Guid DeviceId);
 
 /// <summary>Null implementation used when the installation is not linked to the cloud.</summary>
 public sealed class StandalonePurchaseOrderSync : ICloudPurchaseOrderSync
