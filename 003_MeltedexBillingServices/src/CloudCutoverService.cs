@@ -402,7 +402,7 @@ public sealed class CloudCutoverService
                 // Whether the opening stock was already posted as a stock
                 // transaction. If not, the item's own opening quantity and
                 // value are added on top of its movements.
-                OpeningApplied: g.Any(x => x.TransactionType == VoucherType.OpeningBalance)));
+                OpeningApplied: g.Any(x => x.TransactionType == VoucherType.OpeningStock)));
 
         var items = db.Items.AsNoTracking()
             .Select(x => new { x.Id, x.SyncId, x.ItemName, x.IsService, x.CurrentStockQty,
@@ -544,7 +544,7 @@ public sealed class CloudCutoverService
     {
         // Receivable is money owed BY the party, Payable money owed TO them.
         var sales = OutstandingByParty(db, VoucherType.SalesInvoice);
-        var purchases = OutstandingByParty(db, VoucherType.PurchaseInvoice);
+        var purchases = OutstandingByParty(db, VoucherType.Purchase);
 
         // Parties are sorted by local ID for a stable hash. A party with both sides at zero is
         // dropped.
@@ -601,7 +601,7 @@ public sealed class CloudCutoverService
 
         // Sales come first, then purchases. Leftover sales rows stay in the buffer, so one page
         // may mix the last sales bills with the first purchase bills.
-        foreach (var type in new[] { VoucherType.SalesInvoice, VoucherType.PurchaseInvoice })
+        foreach (var type in new[] { VoucherType.SalesInvoice, VoucherType.Purchase })
         {
             // Restarts at 0 for each type because sales and purchase IDs are separate sequences.
             var fromId = 0;
@@ -661,7 +661,7 @@ public sealed class CloudCutoverService
         // Only active documents travel; opening documents are left out.
         List<DocumentHead> heads;
         // Purchase heads carry no payment account JSON.
-        if (type == VoucherType.PurchaseInvoice)
+        if (type == VoucherType.Purchase)
         {
             heads = db.PurchaseInvoices.AsNoTracking()
                 .Where(x => x.Status == DocumentStatus.Active && x.Id > fromId && !x.IsOpeningDocument)
@@ -742,7 +742,7 @@ public sealed class CloudCutoverService
             .Where(x => x.Type == VoucherType.SalesInvoice)
             .ToDictionary(x => x.LocalId, x => x.SyncId);
         var purchases = identities
-            .Where(x => x.Type == VoucherType.PurchaseInvoice)
+            .Where(x => x.Type == VoucherType.Purchase)
             .ToDictionary(x => x.LocalId, x => x.SyncId);
         if (sales.Count > 0)
         {
@@ -856,7 +856,7 @@ public sealed class CloudCutoverService
             .GroupBy(x => x.InvoiceId)
             .ToDictionary(g => g.Key, g => g.Sum(x => x.Amount));
 
-        var documents = type == VoucherType.PurchaseInvoice
+        var documents = type == VoucherType.Purchase
             ? db.PurchaseInvoices.AsNoTracking()
                 .Where(x => x.Status == DocumentStatus.Active)
                 .Select(x => new { x.Id, x.PartyId, x.GrandTotal, x.PaidNowAmount })

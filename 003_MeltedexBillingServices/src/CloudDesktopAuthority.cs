@@ -232,6 +232,6 @@ public sealed class CloudDesktopAuthority
         // read-only deadline has passed it shows 0 days.
         return cloud.State == CloudDesktopAccessState.Full
             ? new LicenseAccessStatus(LicenseAccessMode.Active, licence.License, null, days, null, false, LicenseAuthority.Cloud)
-            : new LicenseAccessStatus(LicenseAccessMode.ReadOnly, licence.License, null, days, ReadOnlyMessage, false, LicenseAuthority.Cloud);
+            : new LicenseAccessStatus(LicenseAccessMode.ReadOnlyGrace, licence.License, null, days, ReadOnlyMessage, false, LicenseAuthority.Cloud);
     }
 }

@@ -101,8 +101,8 @@ namespace Meltedex.Billing.Services
             var cloudTypes = new HashSet<VoucherType>
             {
                 VoucherType.SalesInvoice, VoucherType.CreditNote, VoucherType.DebitNote,
-                VoucherType.Quote, VoucherType.PurchaseBill, VoucherType.PaymentVoucher,
-                VoucherType.ReceiptVoucher, VoucherType.JournalVoucher, VoucherType.TaxInvoice,
+                VoucherType.Quotation, VoucherType.Purchase, VoucherType.Payment,
+                VoucherType.Receipt, VoucherType.Journal, VoucherType.TaxInvoice,
                 VoucherType.BillOfSupply, VoucherType.RetailReceipt, VoucherType.ProformaInvoice
             };
             // The 1 to 32 limit counts every entry, including ones that are skipped later.

@@ -81,7 +81,7 @@ public sealed class CloudFirmLinkService
     /// the cloud path?", and the safe answer to either is no.
     /// </summary>
     public CloudFirmBinding? Current()
-        => ReadSafely(CloudFirmLinkState.Confirmed);
+        => ReadSafely(CloudFirmLinkState.Linked);
 
     /// <summary>
     /// Records that the linked firm offers Bill Account. It only ever switches the
@@ -91,7 +91,7 @@ public sealed class CloudFirmLinkService
     {
         using var db = _factory.CreateDbContext();
         var link = db.CloudFirmLinks
-            .SingleOrDefault(x => x.LinkState == CloudFirmLinkState.Confirmed);
+            .SingleOrDefault(x => x.LinkState == CloudFirmLinkState.Linked);
         // Returns without a write both when there is no confirmed link and when the flag is
         // already set, so a repeated call saves nothing.
         if (link is null || link.BillAccountChoiceEnabled)
@@ -268,14 +268,14 @@ public sealed class CloudFirmLinkService
             return Result<CloudFirmBinding>.Fail("The pending cloud firm does not match this setup.");
         }
         // Returns Ok without writing, so ActivatedAtUtc keeps the time of the first confirmation.
-        if (link.LinkState == CloudFirmLinkState.Confirmed)
+        if (link.LinkState == CloudFirmLinkState.Linked)
         {
             // Already confirmed -- this is a retry that has nothing left to do.
             return Result<CloudFirmBinding>.Ok(Read(db)!);
         }
         // The state, the activation time and the audit fields are saved in a single SaveChanges
         // call, so they change together.
-        link.LinkState = CloudFirmLinkState.Confirmed;
+        link.LinkState = CloudFirmLinkState.Linked;
         link.ActivatedAtUtc = _clock.UtcNow;
         link.ModifiedAt = _clock.UtcNow;
         link.ModifiedBy = _context.CurrentUser?.Username;
@@ -289,7 +289,7 @@ public sealed class CloudFirmLinkService
         using var db = _factory.CreateDbContext();
         // A Pending link is refused just like a missing one; contacts are recorded only for a
         // confirmed link.
-        var link = db.CloudFirmLinks.SingleOrDefault(x => x.LinkState == CloudFirmLinkState.Confirmed);
+        var link = db.CloudFirmLinks.SingleOrDefault(x => x.LinkState == CloudFirmLinkState.Linked);
         if (link is null || link.CloudFirmId != cloudFirmId)
         {
             return Result.Fail("This database is not linked to that cloud firm.");
@@ -386,7 +386,7 @@ public static class CloudFirmMode
         // null context is refused up front.
         ArgumentNullException.ThrowIfNull(db);
         var firmId = db.CloudFirmLinks.AsNoTracking()
-            .Where(x => x.LinkState == CloudFirmLinkState.Confirmed)
+            .Where(x => x.LinkState == CloudFirmLinkState.Linked)
             .Select(x => (Guid?)x.CloudFirmId)
             .FirstOrDefault();
         // Without a confirmed link, the database is never live, whatever the cutover tables hold.
@@ -397,8 +397,8 @@ public static class CloudFirmMode
         // The completed cutover command counts, and so does the ledger row.
         return db.CloudSyncOutboxMessages.AsNoTracking().Any(x =>
                 x.CommandType == "cutover.complete"
-                && x.Status == Domain.CloudSyncOutboxStatus.Completed)
+                && x.Status == Domain.CloudSyncOutboxStatus.Acknowledged)
             || db.CloudCutovers.AsNoTracking().Any(x =>
-                x.State == CloudCutoverState.Completed && x.CloudFirmId == firmId);
+                x.State == CloudCutoverState.Active && x.CloudFirmId == firmId);
     }
 }

@@ -61,9 +61,9 @@ public sealed class CloudInboundSyncService
         new Dictionary<string, VoucherType>(StringComparer.Ordinal)
         {
             ["sales-invoice.cancel.v1"] = VoucherType.SalesInvoice,
-            ["purchase-invoice.cancel.v1"] = VoucherType.PurchaseInvoice,
-            ["sales-return.cancel.v1"] = VoucherType.SalesReturn,
-            ["purchase-return.cancel.v1"] = VoucherType.PurchaseReturn,
+            ["purchase-invoice.cancel.v1"] = VoucherType.Purchase,
+            ["sales-return.cancel.v1"] = VoucherType.CreditNote,
+            ["purchase-return.cancel.v1"] = VoucherType.DebitNote,
             ["receipt-voucher.cancel.v1"] = VoucherType.Receipt,
             ["payment-voucher.cancel.v1"] = VoucherType.Payment,
             ["journal-voucher.cancel.v1"] = VoucherType.Journal,
@@ -740,13 +740,13 @@ public sealed class CloudInboundSyncService
         {
             // A row already completed or superseded keeps its status and times; the audit line
             // below is still added.
-            case CloudSyncOutboxStatus.Completed:
+            case CloudSyncOutboxStatus.Acknowledged:
             case CloudSyncOutboxStatus.Superseded:
                 break;
             default:
                 // Clearing the next attempt time stops further retries of this row, and the error
                 // code records why it completed.
-                own.Status = CloudSyncOutboxStatus.Completed;
+                own.Status = CloudSyncOutboxStatus.Acknowledged;
                 own.AcknowledgedAtUtc = _clock.UtcNow;
                 own.NextAttemptAtUtc = null;
                 own.LastErrorCode = "cancel.done-elsewhere";
@@ -802,9 +802,9 @@ public sealed class CloudInboundSyncService
         return Cancellations[item.CommandType] switch
         {
             VoucherType.SalesInvoice => await db.SalesInvoices.Where(x => x.CloudDocumentSyncId == id).Select(x => x.InvoiceNumber).FirstOrDefaultAsync(cancellationToken),
-            VoucherType.PurchaseInvoice => await db.PurchaseInvoices.Where(x => x.CloudDocumentSyncId == id).Select(x => x.InvoiceNumber).FirstOrDefaultAsync(cancellationToken),
-            VoucherType.SalesReturn => await db.CreditNotes.Where(x => x.CloudDocumentSyncId == id).Select(x => x.NoteNumber).FirstOrDefaultAsync(cancellationToken),
-            VoucherType.PurchaseReturn => await db.DebitNotes.Where(x => x.CloudDocumentSyncId == id).Select(x => x.NoteNumber).FirstOrDefaultAsync(cancellationToken),
+            VoucherType.Purchase => await db.PurchaseInvoices.Where(x => x.CloudDocumentSyncId == id).Select(x => x.InvoiceNumber).FirstOrDefaultAsync(cancellationToken),
+            VoucherType.CreditNote => await db.CreditNotes.Where(x => x.CloudDocumentSyncId == id).Select(x => x.NoteNumber).FirstOrDefaultAsync(cancellationToken),
+            VoucherType.DebitNote => await db.DebitNotes.Where(x => x.CloudDocumentSyncId == id).Select(x => x.NoteNumber).FirstOrDefaultAsync(cancellationToken),
             VoucherType.Receipt => await db.ReceiptVouchers.Where(x => x.CloudDocumentSyncId == id).Select(x => x.VoucherNumber).FirstOrDefaultAsync(cancellationToken),
             VoucherType.Payment => await db.PaymentVouchers.Where(x => x.CloudDocumentSyncId == id).Select(x => x.VoucherNumber).FirstOrDefaultAsync(cancellationToken),
             VoucherType.Journal => await db.JournalVouchers.Where(x => x.CloudDocumentSyncId == id).Select(x => x.VoucherNumber).FirstOrDefaultAsync(cancellationToken),

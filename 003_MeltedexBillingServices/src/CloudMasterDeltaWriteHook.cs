@@ -175,7 +175,7 @@ public sealed class CloudMasterDeltaWriteHook : IMasterDeltaWriteHook
                 AggregateId = command.AggregateId,
                 PayloadJson = command.NormalizedPayloadJson,
                 PayloadSha256 = command.PayloadSha256,
-                Status = CloudSyncOutboxStatus.Ready,
+                Status = CloudSyncOutboxStatus.Pending,
                 CreatedAt = _clock.UtcNow,
             });
         }
@@ -246,7 +246,7 @@ public sealed class CloudMasterDeltaWriteHook : IMasterDeltaWriteHook
             AggregateId = c.AggregateId,
             PayloadJson = c.NormalizedPayloadJson,
             PayloadSha256 = c.PayloadSha256,
-            Status = CloudSyncOutboxStatus.Ready,
+            Status = CloudSyncOutboxStatus.Pending,
             CreatedAt = _clock.UtcNow,
         });
     }

@@ -79,11 +79,11 @@ public sealed class CloudOnboardingService
         var all = Commands(db, window.SnapshotId).AsNoTracking().ToList();
         // Failed and Rejected both count; for example 3 Applied and 1 Rejected gives
         // WaitingForCloud with NeedsAttention 1.
-        var needsAttention = all.Count(x => x.Status is CloudSyncOutboxStatus.Failed or CloudSyncOutboxStatus.Rejected);
+        var needsAttention = all.Count(x => x.Status is CloudSyncOutboxStatus.Failed);
         // Takes the code from the most recent attempt that failed or was rejected and has a
         // non-blank code, or null if there is none.
         var error = all
-            .Where(x => x.Status is CloudSyncOutboxStatus.Failed or CloudSyncOutboxStatus.Rejected)
+            .Where(x => x.Status is CloudSyncOutboxStatus.Failed)
             .OrderByDescending(x => x.LastAttemptAtUtc)
             .Select(x => x.LastErrorCode)
             .FirstOrDefault(x => !string.IsNullOrWhiteSpace(x));
@@ -92,8 +92,8 @@ public sealed class CloudOnboardingService
         return new CloudOnboardingStatus(
             needsAttention == 0 ? CloudOnboardingStage.Uploading : CloudOnboardingStage.NeedsAttention,
             window.SnapshotId,
-            all.Count(x => x.Status is CloudSyncOutboxStatus.Pending or CloudSyncOutboxStatus.Sending),
-            all.Count(x => x.Status == CloudSyncOutboxStatus.Applied),
+            all.Count(x => x.Status is CloudSyncOutboxStatus.Pending or CloudSyncOutboxStatus.InFlight),
+            all.Count(x => x.Status == CloudSyncOutboxStatus.Acknowledged),
             needsAttention,
             error);
     }
@@ -133,7 +133,7 @@ public sealed class CloudOnboardingService
         var final = Commands(db, window.SnapshotId).AsNoTracking()
             .SingleOrDefault(x => x.CommandType == "cutover.complete");
         // A missing or not-yet-applied final command leaves the window open and still returns Ok.
-        return final?.Status == CloudSyncOutboxStatus.Applied ? _cutover.Finish(window.SnapshotId) : Result.Ok();
+        return final?.Status == CloudSyncOutboxStatus.Acknowledged ? _cutover.Finish(window.SnapshotId) : Result.Ok();
     }
 
     /// <summary>Stops the open checkpoint; if its final command was already applied, finishes it instead.</summary>
@@ -148,14 +148,14 @@ public sealed class CloudOnboardingService
         using var tx = db.Database.BeginTransaction();
         var commands = Commands(db, window.SnapshotId).ToList();
         var final = commands.SingleOrDefault(x => x.CommandType == "cutover.complete");
-        if (final?.Status == CloudSyncOutboxStatus.Applied)
+        if (final?.Status == CloudSyncOutboxStatus.Acknowledged)
         {
             // Nothing has been written yet; finishing takes priority over stopping once the cloud
             // has applied the final step.
             tx.Rollback();
             return _cutover.Finish(window.SnapshotId);
         }
-        if (commands.Any(x => x.Status == CloudSyncOutboxStatus.Sending))
+        if (commands.Any(x => x.Status == CloudSyncOutboxStatus.InFlight))
         {
             tx.Rollback();
             // Refuses without changing anything while any command is marked Sending.

@@ -41,10 +41,10 @@ public static class CloudOpeningDocumentReplay
         // Active firm link is enough, and the refusal reason tells the two cases apart.
         if (cloudUpload
                 ? !db.CloudCutovers.AsNoTracking().Any(x =>
-                    x.State == CutoverState.CloudSwitched &&
+                    x.State == CloudCutoverState.Active &&
                     x.CloudFirmId == command.CloudFirmId)
                 : !db.CloudFirmLinks.AsNoTracking().Any(x =>
-                    x.LinkState == CloudFirmLinkState.Active &&
+                    x.LinkState == CloudFirmLinkState.Linked &&
                     x.CloudFirmId == command.CloudFirmId))
         {
             return CloudSettlementReplayOutcome.Refuse(

@@ -102,7 +102,7 @@ public sealed class CloudPurchaseOrderSync : ICloudPurchaseOrderSync
             return Result.Fail("Cloud purchase-order sync must share the order transaction.");
         // Only a Bound link counts, and its CloudFirmId becomes the snapshot's firm id.
         var link = db.CloudFirmLinks.AsNoTracking().FirstOrDefault(x =>
-            x.LinkState == CloudFirmLinkState.Bound);
+            x.LinkState == CloudFirmLinkState.Linked);
         if (link == null)
             return Result.Fail("This firm is not linked to the cloud.");
         // The caller must already have raised SyncRevision by exactly one: with expectedRevision 4

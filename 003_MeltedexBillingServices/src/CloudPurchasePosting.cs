@@ -435,7 +435,7 @@ public sealed class CloudPurchasePosting : ICloudPurchasePosting
         {
             return CloudDocumentArrival.Accepted;
         }
-        if (outcome.Any(x => x.Status is CloudSyncOutboxStatus.Pending or CloudSyncOutboxStatus.Sent))
+        if (outcome.Any(x => x.Status is CloudSyncOutboxStatus.Pending or CloudSyncOutboxStatus.InFlight))
         {
             return CloudDocumentArrival.OnItsWay;
         }

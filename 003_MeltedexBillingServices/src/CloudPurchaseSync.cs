@@ -110,7 +110,7 @@ public sealed class CloudPurchaseSync : ICloudPurchaseSync
         if (db.Database.CurrentTransaction == null)
             return Result.Fail("Cloud purchase sync must share the invoice transaction.");
         var link = db.CloudFirmLinks.AsNoTracking().FirstOrDefault(x =>
-            x.LinkState == CloudFirmLinkState.Bound);
+            x.LinkState == CloudFirmLinkState.Linked);
         if (link == null)
             return Result.Fail("This firm is not linked to the cloud.");
         // The bill must hold exactly expectedRevision + 1: passing 2 requires SyncRevision 3. A

@@ -25,7 +25,7 @@ public static class CloudRestoreSafety
     {
         ArgumentNullException.ThrowIfNull(db);
 
-        var hasCloudLink = db.CloudFirmLinks.AsNoTracking().Any(x => x.LinkState == CloudFirmLinkState.CloudLinked);
+        var hasCloudLink = db.CloudFirmLinks.AsNoTracking().Any(x => x.LinkState == CloudFirmLinkState.Linked);
         if (!hasCloudLink)
         {
             return false;

@@ -89,7 +89,7 @@ public sealed partial class CloudSalesOrderSync : ICloudSalesOrderSync
         // together with the order.
         if (db.Database.CurrentTransaction is null)
             return Result.Fail("Cloud order sync must share the order transaction.");
-        var link = db.CloudFirmLinks.AsNoTracking().FirstOrDefault(x => x.LinkState == CloudLinkState.Linked);
+        var link = db.CloudFirmLinks.AsNoTracking().FirstOrDefault(x => x.LinkState == CloudFirmLinkState.Linked);
         if (link is null) return Result.Fail("This firm is not linked to the cloud.");
         // The order must already carry the next revision; a first upload with expected revision 0
         // needs SyncRevision 1.

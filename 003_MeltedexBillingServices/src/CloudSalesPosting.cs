@@ -52,7 +52,7 @@ public sealed class CloudSalesPosting : ICloudSalesPosting
         // numbering before any number is reserved.
         var device = CurrentDevice();
         if (!device.Success) return Result<CloudSalesNumberReservation>.Fail(device.Error);
-        var series = ActiveSeries(db, year, device.Value, VoucherType.Sales);
+        var series = ActiveSeries(db, year, device.Value, VoucherType.SalesInvoice);
         if (!series.Success)
             return Result<CloudSalesNumberReservation>.Fail(series.Error);
 
@@ -88,7 +88,7 @@ public sealed class CloudSalesPosting : ICloudSalesPosting
         // FirstOrDefault takes any one Linked link, and the cloud firm id it carries is written
         // into the command.
         var link = db.CloudFirmLinks.AsNoTracking()
-            .FirstOrDefault(x => x.LinkState == CloudLinkState.Linked);
+            .FirstOrDefault(x => x.LinkState == CloudFirmLinkState.Linked);
         if (link is null) return Result.Fail("This firm is not linked to the cloud.");
         // The bill must still carry the reserved number and sync id unchanged; if either differs,
         // for example because the bill was renumbered after reservation, nothing is queued.
@@ -105,7 +105,7 @@ public sealed class CloudSalesPosting : ICloudSalesPosting
         var series = db.OfflineDocumentSeries.AsNoTracking().FirstOrDefault(x =>
             x.AssignmentId == reservation.SeriesAssignmentId &&
             x.FinancialYearId == year.Id &&
-            x.SeriesType == VoucherType.Sales &&
+            x.SeriesType == VoucherType.SalesInvoice &&
             x.CloudDeviceRegistration.DeviceId == reservation.DeviceId);
         if (series is null)
             return Result.Fail("This installation has no active numbering lease.");
@@ -161,7 +161,7 @@ public sealed class CloudSalesPosting : ICloudSalesPosting
         if (_inbound?.IsActive == true) return Result.Ok();
 
         var link = db.CloudFirmLinks.AsNoTracking()
-            .FirstOrDefault(x => x.LinkState == CloudLinkState.Linked);
+            .FirstOrDefault(x => x.LinkState == CloudFirmLinkState.Linked);
         if (link is null) return Result.Fail("This firm is not linked to the cloud.");
 
         // A bill without a sync id, or with an empty one, never had a create command queued, so
@@ -273,7 +273,7 @@ public sealed class CloudSalesPosting : ICloudSalesPosting
         // SingleOrDefault throws if more than one link is Linked, whereas the sales bill paths
         // take the first such link.
         var link = db.CloudFirmLinks.AsNoTracking()
-            .SingleOrDefault(x => x.LinkState == CloudLinkState.Linked);
+            .SingleOrDefault(x => x.LinkState == CloudFirmLinkState.Linked);
         if (link is null) return Result.Fail("This firm is not linked to the cloud.");
         if (note.CloudDocumentSyncId != reservation.NoteSyncId ||
             note.NoteNumber != reservation.Number)
@@ -447,7 +447,7 @@ public sealed class CloudSalesPosting : ICloudSalesPosting
         // under a Linked firm gets a cancel command.
         if (_inbound?.IsActive == true) return Result.Ok();
         var link = db.CloudFirmLinks.AsNoTracking()
-            .SingleOrDefault(x => x.LinkState == CloudLinkState.Linked);
+            .SingleOrDefault(x => x.LinkState == CloudFirmLinkState.Linked);
         if (link is null) return Result.Fail("This firm is not linked to the cloud.");
         if (note.CloudDocumentSyncId is not { } noteSyncId || noteSyncId == Guid.Empty)
             return Result.Fail("This Sales Return has no cloud identity.");
@@ -519,7 +519,7 @@ public sealed class CloudSalesPosting : ICloudSalesPosting
         if (_inbound?.IsActive == true) return Result.Ok();
 
         var link = db.CloudFirmLinks.AsNoTracking()
-            .FirstOrDefault(x => x.LinkState == CloudLinkState.Linked);
+            .FirstOrDefault(x => x.LinkState == CloudFirmLinkState.Linked);
         if (link is null) return Result.Fail("This firm is not linked to the cloud.");
 
         // The original's sync id identifies which cloud bill is being replaced, so without it
@@ -558,7 +558,7 @@ public sealed class CloudSalesPosting : ICloudSalesPosting
         var series = db.OfflineDocumentSeries.AsNoTracking().FirstOrDefault(x =>
             x.AssignmentId == reservation.SeriesAssignmentId &&
             x.FinancialYearId == year.Id &&
-            x.SeriesType == VoucherType.Sales &&
+            x.SeriesType == VoucherType.SalesInvoice &&
             x.CloudDeviceRegistration.DeviceId == reservation.DeviceId);
         if (series is null)
             return Result.Fail("This installation has no active numbering lease.");
@@ -649,10 +649,10 @@ public sealed class CloudSalesPosting : ICloudSalesPosting
         // With no applied event and no outbox rows, a bill that has a sync id was never created
         // through this outbox, so it is read as opening history.
         if (streams.Count == 0) return CloudDocumentArrival.OpeningHistory;
-        if (streams.Any(x => x.Status == CloudSyncOutboxStatus.Succeeded))
+        if (streams.Any(x => x.Status == CloudSyncOutboxStatus.Acknowledged))
             return CloudDocumentArrival.Accepted;
         if (streams.Any(x => x.Status is CloudSyncOutboxStatus.Pending
-            or CloudSyncOutboxStatus.Uploading))
+            or CloudSyncOutboxStatus.InFlight))
             return CloudDocumentArrival.OnItsWay;
         // Takes the first non-blank error code among the remaining rows in query order; it stays
         // null when none of them has one.
@@ -770,7 +770,7 @@ public sealed class CloudSalesPosting : ICloudSalesPosting
         {
             // Sales appears as "sales" in the message, while other types such as CreditNote print
             // their enum name.
-            var documentName = seriesType == VoucherType.Sales ? "sales" : seriesType.ToString();
+            var documentName = seriesType == VoucherType.SalesInvoice ? "sales" : seriesType.ToString();
             return Result<OfflineDocumentSeries>.Fail(
                 $"This installation has more than one active {documentName} numbering lease. " +
                 "Connect to repair the assignment before posting.");

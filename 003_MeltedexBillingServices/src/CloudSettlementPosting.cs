@@ -66,7 +66,7 @@ public sealed class CloudSettlementPosting : ICloudSettlementPosting
         VoucherType type)
     {
         // Other voucher types are rejected before the device identity is read or any query runs.
-        if (type is not (VoucherType.PaymentVoucher or VoucherType.ReceiptVoucher or VoucherType.JournalVoucher))
+        if (type is not (VoucherType.Payment or VoucherType.Receipt or VoucherType.Journal))
             return Result<CloudSettlementNumberReservation>.Fail("That voucher type has no cloud lease.");
         var device = CurrentDevice();
         if (!device.Success)
@@ -97,8 +97,8 @@ public sealed class CloudSettlementPosting : ICloudSettlementPosting
         // journal voucher.
         var operation = type switch
         {
-            VoucherType.PaymentVoucher => "payment-voucher",
-            VoucherType.ReceiptVoucher => "receipt-voucher",
+            VoucherType.Payment => "payment-voucher",
+            VoucherType.Receipt => "receipt-voucher",
             _ => "journal-voucher"
         };
         // The voucher sync id is derived from the operation name, the lease assignment and the
@@ -124,7 +124,7 @@ public sealed class CloudSettlementPosting : ICloudSettlementPosting
         // the receipt operation name and sales invoices for allocations.
         return Enqueue(db, voucher.Id, voucher.CloudDocumentSyncId, voucher.VoucherNumber, voucher.VoucherDate,
             voucher.AgainstLedgerId, voucher.PartyId, voucher.Amount, voucher.PaymentMode, voucher.RefNumber,
-            voucher.Narration, voucher.PaymentParts, year, reservation, VoucherType.ReceiptVoucher);
+            voucher.Narration, voucher.PaymentParts, year, reservation, VoucherType.Receipt);
     }
 
     public Result EnqueuePayment(
@@ -137,7 +137,7 @@ public sealed class CloudSettlementPosting : ICloudSettlementPosting
         // purchase invoices for allocations.
         return Enqueue(db, voucher.Id, voucher.CloudDocumentSyncId, voucher.VoucherNumber, voucher.VoucherDate,
             voucher.AgainstLedgerId, voucher.PartyId, voucher.Amount, voucher.PaymentMode, voucher.RefNumber,
-            voucher.Narration, voucher.PaymentParts, year, reservation, VoucherType.PaymentVoucher);
+            voucher.Narration, voucher.PaymentParts, year, reservation, VoucherType.Payment);
     }
 
     public Result EnqueueJournal(
@@ -151,11 +151,11 @@ public sealed class CloudSettlementPosting : ICloudSettlementPosting
         if (_inbound?.IsActive == true) return Result.Ok();
         // SingleOrDefault expects at most one healthy link; with none, the method fails.
         var link = db.CloudFirmLinks.AsNoTracking()
-            .SingleOrDefault(x => x.LinkState == CloudFirmLinkState.LinkedHealthy);
+            .SingleOrDefault(x => x.LinkState == CloudFirmLinkState.Linked);
         if (link is null) return Result.Fail("This firm is not linked to the cloud.");
         // Rejects the enqueue if the voucher's number or sync id changed after the reservation was
         // made, or if the reservation was for another voucher type.
-        if (reservation.Type != VoucherType.JournalVoucher
+        if (reservation.Type != VoucherType.Journal
             || reservation.Number != voucher.VoucherNumber
             || voucher.CloudDocumentSyncId != reservation.VoucherSyncId)
         {
@@ -166,7 +166,7 @@ public sealed class CloudSettlementPosting : ICloudSettlementPosting
         if (db.OfflineDocumentSeries.AsNoTracking().FirstOrDefault(x =>
                 x.AssignmentId == reservation.SeriesAssignmentId
                 && x.FinancialYearId == year.Id
-                && x.SeriesType == VoucherType.JournalVoucher
+                && x.SeriesType == VoucherType.Journal
                 && x.CloudDeviceRegistration.DeviceId == reservation.DeviceId) is null)
         {
             return Result.Fail("This installation has no matching journal-number lease.");
@@ -244,25 +244,25 @@ public sealed class CloudSettlementPosting : ICloudSettlementPosting
         if (_inbound?.IsActive == true) return Result.Ok();
         // An unsupported type and an empty sync id fail with the same message, because neither can
         // name a cloud voucher.
-        if (type is not (VoucherType.PaymentVoucher or VoucherType.ReceiptVoucher or VoucherType.JournalVoucher)
+        if (type is not (VoucherType.Payment or VoucherType.Receipt or VoucherType.Journal)
             || voucherSyncId == Guid.Empty)
         {
             return Result.Fail("This voucher has no cloud identity.");
         }
         var link = db.CloudFirmLinks.AsNoTracking()
-            .SingleOrDefault(x => x.LinkState == CloudFirmLinkState.LinkedHealthy);
+            .SingleOrDefault(x => x.LinkState == CloudFirmLinkState.Linked);
         if (link is null) return Result.Fail("This firm is not linked to the cloud.");
         var device = CurrentDevice();
         if (!device.Success) return Result.Fail(device.Error);
         // Whitespace-only reasons become null, and other reasons are trimmed. A reason is rejected
         // only if it is still longer than 200 characters after trimming.
         var trimmedReason = string.IsNullOrWhiteSpace(reason) ? null : reason.Trim();
-        var reasonLimit = type == VoucherType.JournalVoucher ? 200 : 200;
+        var reasonLimit = type == VoucherType.Journal ? 200 : 200;
         if (trimmedReason?.Length > reasonLimit)
             return Result.Fail($"Shorten the cancellation reason to {reasonLimit} characters or fewer.");
         // Journals validate through CloudJournalVoucherCommand; receipts and payments build
         // SettlementVoucherCancelV1 below, with no separate validation step.
-        if (type == VoucherType.JournalVoucher)
+        if (type == VoucherType.Journal)
         {
             // A cancelled journal ships its own contract shape and the
             // journal-voucher.cancel.v1 operation.
@@ -300,8 +300,8 @@ public sealed class CloudSettlementPosting : ICloudSettlementPosting
             trimmedReason);
         // Any type that reaches here and is not a receipt is a payment, because journals returned
         // earlier.
-        var operation = type == VoucherType.ReceiptVoucher ? "receipt-voucher.cancel.v1" : "payment-voucher.cancel.v1";
-        var aggregate = type == VoucherType.ReceiptVoucher ? nameof(ReceiptVoucher) : nameof(PaymentVoucher);
+        var operation = type == VoucherType.Receipt ? "receipt-voucher.cancel.v1" : "payment-voucher.cancel.v1";
+        var aggregate = type == VoucherType.Receipt ? nameof(ReceiptVoucher) : nameof(PaymentVoucher);
         var operationId = CloudMasterBootstrapService.OperationIdFor(
             operation,
             voucherSyncId,
@@ -328,11 +328,11 @@ public sealed class CloudSettlementPosting : ICloudSettlementPosting
         CloudSettlementNumberReservation reservation)
     {
         var link = db.CloudFirmLinks.AsNoTracking()
-            .SingleOrDefault(x => x.LinkState == CloudFirmLinkState.LinkedHealthy);
+            .SingleOrDefault(x => x.LinkState == CloudFirmLinkState.Linked);
         if (link is null) return Result<SettlementVoucherCommandV1>.Fail("This firm is not linked to the cloud.");
         return BuildCommand(db, link.CloudFirmId, voucher.Id, voucher.CloudDocumentSyncId, voucher.VoucherNumber,
             voucher.VoucherDate, voucher.AgainstLedgerId, voucher.PartyId, voucher.Amount, voucher.PaymentMode,
-            voucher.RefNumber, voucher.Narration, voucher.PaymentParts, year, reservation, VoucherType.ReceiptVoucher);
+            voucher.RefNumber, voucher.Narration, voucher.PaymentParts, year, reservation, VoucherType.Receipt);
     }
 
     /// <summary>
@@ -360,7 +360,7 @@ public sealed class CloudSettlementPosting : ICloudSettlementPosting
         // code; those rows are evidence, never re-announcements.
         if (_inbound?.IsActive == true) return Result.Ok();
         var link = db.CloudFirmLinks.AsNoTracking()
-            .SingleOrDefault(x => x.LinkState == CloudFirmLinkState.LinkedHealthy);
+            .SingleOrDefault(x => x.LinkState == CloudFirmLinkState.Linked);
         if (link is null) return Result.Fail("This firm is not linked to the cloud.");
         var built = BuildCommand(db, link.CloudFirmId, voucherId, voucherSyncId, voucherNumber, voucherDate,
             againstLedgerId, partyId, amount, paymentMode, reference, narration, parts, year, reservation, type);
@@ -368,8 +368,8 @@ public sealed class CloudSettlementPosting : ICloudSettlementPosting
         // one return type.
         if (!built.Success) return Result.Fail(built.Error);
         var command = built.Value;
-        var operation = type == VoucherType.ReceiptVoucher ? "receipt-voucher.create.v1" : "payment-voucher.create.v1";
-        var aggregate = type == VoucherType.ReceiptVoucher ? nameof(ReceiptVoucher) : nameof(PaymentVoucher);
+        var operation = type == VoucherType.Receipt ? "receipt-voucher.create.v1" : "payment-voucher.create.v1";
+        var aggregate = type == VoucherType.Receipt ? nameof(ReceiptVoucher) : nameof(PaymentVoucher);
         var operationId = CloudMasterBootstrapService.OperationIdFor(operation, command.VoucherSyncId, command.VoucherNumber);
         var enqueued = _outbox.EnqueueInCurrentTransaction(db, new CloudSyncCommand(
             operationId,
@@ -458,7 +458,7 @@ public sealed class CloudSettlementPosting : ICloudSettlementPosting
         var invoiceIds = settlements.Select(x => x.InvoiceId).Distinct().ToList();
         // Receipts settle sales invoices and payments settle purchase invoices. A null cloud id
         // maps to Guid.Empty so the next check catches it.
-        var documents = type == VoucherType.ReceiptVoucher
+        var documents = type == VoucherType.Receipt
             ? db.SalesInvoices.AsNoTracking().Where(x => invoiceIds.Contains(x.Id)).ToDictionary(x => x.Id, x => x.CloudDocumentSyncId ?? Guid.Empty)
             : db.PurchaseInvoices.AsNoTracking().Where(x => invoiceIds.Contains(x.Id)).ToDictionary(x => x.Id, x => x.CloudDocumentSyncId ?? Guid.Empty);
         if (documents.Count != invoiceIds.Count || documents.Values.Any(x => x == Guid.Empty))

@@ -51,7 +51,7 @@ public sealed class CloudStockCountPosting : ICloudStockCountPosting
         // SingleOrDefault throws if more than one link row is in the Linked state. Zero rows means
         // "not linked".
         var link = db.CloudFirmLinks.AsNoTracking()
-            .SingleOrDefault(x => x.LinkState == CloudLinkState.Linked);
+            .SingleOrDefault(x => x.LinkState == CloudFirmLinkState.Linked);
         if (link is null) return Result.Fail("This firm is not linked to the cloud.");
 
         Guid deviceId;

@@ -59,7 +59,7 @@ public sealed class CloudStockPosting : ICloudStockPosting
 
         // SingleOrDefault throws if several links are in the Linked state.
         var link = db.CloudFirmLinks.AsNoTracking()
-            .SingleOrDefault(x => x.LinkState == CloudLinkState.Linked);
+            .SingleOrDefault(x => x.LinkState == CloudFirmLinkState.Linked);
         if (link is null) return Result.Fail("This firm is not linked to the cloud.");
         // Both aggregates must already carry their cloud names when a
         // correction is recorded in an operational firm — the bootstrap

@@ -49,7 +49,7 @@ public sealed class CloudSyncProblemService
         var conditions = db.CloudSyncOutboxMessages.AsNoTracking()
             .Where(x =>
                 x.Status == CloudSyncOutboxStatus.Conflict ||
-                x.Status == CloudSyncOutboxStatus.Rejected);
+                x.Status == CloudSyncOutboxStatus.Failed);
         // This counts all matching commands, not just the fetched ones, so the total can be larger
         // than the outbound list.
         var pending = await conditions.CountAsync(cancellationToken);
@@ -87,7 +87,7 @@ public sealed class CloudSyncProblemService
         // SingleOrDefaultAsync returns Guid.Empty when no link is active, and throws
         // InvalidOperationException when more than one is.
         var link = await db.CloudFirmLinks.AsNoTracking()
-            .Where(x => x.LinkState == CloudFirmLinkState.Active)
+            .Where(x => x.LinkState == CloudFirmLinkState.Linked)
             .Select(x => x.CloudFirmId)
             .SingleOrDefaultAsync(cancellationToken);
         // Because && short-circuits, the device identity is consulted only after an active link

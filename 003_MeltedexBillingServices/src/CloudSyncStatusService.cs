@@ -110,15 +110,15 @@ public sealed class CloudSyncStatusService
             // first send, and anything higher is a retry. For example, a Pending row with
             // AttemptCount 2 counts under retrying, not pending.
             pending = await ctx.CloudSyncOutboxMessages
-                .CountAsync(x => x.Status == OutboxStatus.Pending && x.AttemptCount == 0, cancellationToken);
+                .CountAsync(x => x.Status == CloudSyncOutboxStatus.Pending && x.AttemptCount == 0, cancellationToken);
             retrying = await ctx.CloudSyncOutboxMessages
-                .CountAsync(x => x.Status == OutboxStatus.Pending && x.AttemptCount > 0, cancellationToken);
+                .CountAsync(x => x.Status == CloudSyncOutboxStatus.Pending && x.AttemptCount > 0, cancellationToken);
             inFlight = await ctx.CloudSyncOutboxMessages
-                .CountAsync(x => x.Status == OutboxStatus.InFlight, cancellationToken);
+                .CountAsync(x => x.Status == CloudSyncOutboxStatus.InFlight, cancellationToken);
             conflicted = await ctx.CloudSyncOutboxMessages
-                .CountAsync(x => x.Status == OutboxStatus.Conflicted, cancellationToken);
+                .CountAsync(x => x.Status == CloudSyncOutboxStatus.Conflict, cancellationToken);
             failed = await ctx.CloudSyncOutboxMessages
-                .CountAsync(x => x.Status == OutboxStatus.Failed, cancellationToken);
+                .CountAsync(x => x.Status == CloudSyncOutboxStatus.Failed, cancellationToken);
 
             // Uses the newest acknowledgment time across the outbox as the last successful
             // contact; it is null if no row has ever been acknowledged.

@@ -35,7 +35,7 @@ namespace Meltedex.Billing.Services
         {
             // Only existence is tested, so no entities are tracked. Any one committed cutover is
             // enough, whatever other cutover rows exist.
-            if (db.CloudCutovers.AsNoTracking().Any(x => x.State == CloudCutoverState.Committed)) return true;
+            if (db.CloudCutovers.AsNoTracking().Any(x => x.State == CloudCutoverState.Active)) return true;
             return CloudFirmMode.IsLive(db);
         }
 

@@ -72,9 +72,9 @@ public sealed class PurchaseOrderReplayService
         // while an inbound copy needs an enabled firm link, and each gets its own refusal code.
         var active = cloudUpload
             ? db.CloudCutovers.AsNoTracking().Any(x =>
-                x.State == CloudCutoverState.Completed && x.CloudFirmId == command.CloudFirmId)
+                x.State == CloudCutoverState.Active && x.CloudFirmId == command.CloudFirmId)
             : db.CloudFirmLinks.AsNoTracking().Any(x =>
-                x.LinkState == FirmLinkState.Enabled && x.CloudFirmId == command.CloudFirmId);
+                x.LinkState == CloudFirmLinkState.Linked && x.CloudFirmId == command.CloudFirmId);
         if (!active)
         {
             return Refuse(

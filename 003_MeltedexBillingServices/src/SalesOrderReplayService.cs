@@ -121,7 +121,7 @@ public sealed class SalesOrderReplayService
                     "That order-number lease belongs to another installation.");
             var expectedSeries = command.IsDeliveryChallan
                 ? VoucherType.DeliveryChallan
-                : command.IsQuotation ? VoucherType.Quotation : VoucherType.SalesOrder;
+                : command.IsQuotation ? VoucherType.Quotation : VoucherType.Order;
             if (series.SeriesType != expectedSeries || series.FinancialYearId != year.Id)
                 return Refuse(CloudPostingRefusal.SeriesMismatch,
                     "That lease is for a different document type or financial year.");
@@ -141,7 +141,7 @@ public sealed class SalesOrderReplayService
 
         var numberType = command.IsDeliveryChallan
             ? VoucherType.DeliveryChallan
-            : command.IsQuotation ? VoucherType.Quotation : VoucherType.SalesOrder;
+            : command.IsQuotation ? VoucherType.Quotation : VoucherType.Order;
         // A number recorded as void for this document type and year can never be used, even by an
         // order that already holds it.
         if (MobileDocumentNumberVoids.IsVoid(db, numberType, year.Id, command.OrderNumber))

@@ -559,7 +559,7 @@ public sealed class SubscriptionPlanService
         {
             if (!current.IsCloudLinked && current.IsActive)
                 return new PlanActionInfo(PlanActionKind.CurrentPlan, "Current Plan", "वर्तमान प्लान", false, true);
-            if (current.IsReadOnlyGrace || current.Mode == LicenseAccessMode.Locked)
+            if (current.IsReadOnlyGrace || current.Mode == LicenseAccessMode.Blocked)
                 return new PlanActionInfo(PlanActionKind.RenewLicense, "Renew Licence", "लाइसेंस चालू करें", true, false);
             return new PlanActionInfo(
                 comingSoon ? PlanActionKind.ComingSoon : PlanActionKind.ContactSupport,

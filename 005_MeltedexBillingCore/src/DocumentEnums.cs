@@ -42,7 +42,12 @@ public enum VoucherType
     InterUnitTransfer = 24,
     DepreciationVoucher = 25,
     WriteOffVoucher = 26,
-    AssetDisposalVoucher = 27
+    AssetDisposalVoucher = 27,
+    /// <summary>Sales document series a cloud lease may carry beside the sales bill's own.</summary>
+    TaxInvoice = 28,
+    BillOfSupply = 29,
+    RetailReceipt = 30,
+    ProformaInvoice = 31
 }
 
 /// <summary>
