@@ -193,7 +193,7 @@ public sealed class CloudDeviceLeaseRenewal
                 deviceId,
                 api,
                 cancellationToken,
-                establish: subscriptionCheckDue);
+                forceRefresh: subscriptionCheckDue);
             // The next session check is scheduled before the token is tested, so a SignInRequired
             // result also waits fifteen minutes unless forced.
             _nextSubscriptionCheckUtc = now.AddMinutes(15);
@@ -223,7 +223,7 @@ public sealed class CloudDeviceLeaseRenewal
                     Environment.MachineName,
                     credential,
                     "Desktop",
-                    HasNcCloudSync: true,
+                    AcceptsFollowingYear: true,
                     MachineKey: CloudMachineKey.For(binding.CloudFirmId),
                     Capabilities: DeviceCapabilities.ThisBuild),
                 cancellationToken);

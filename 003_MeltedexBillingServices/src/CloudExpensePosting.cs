@@ -125,7 +125,7 @@ public sealed class CloudExpensePosting : ICloudExpensePosting
         // value at 23:30 stays on its own day; amounts go as DecimalText and enums as their int
         // values.
         var command = new ExpenseCreateCommandV1(syncId, link.CloudFirmId, deviceId,
-            DocumentAssignmentId: docAssignment,
+            SeriesAssignmentId: docAssignment,
             ExpenseNumber: entry.ExpenseNumber,
             ExpenseDate: DateOnly.FromDateTime(entry.ExpenseDate),
             FinancialYearSyncId: year.SyncId,
@@ -144,11 +144,11 @@ public sealed class CloudExpensePosting : ICloudExpensePosting
             TotalAmount: new DecimalText(entry.TotalAmount),
             PaidNowAmount: new DecimalText(entry.PaidNowAmount),
             PaidFromLedgerSyncId: paidFromSync,
-            PaymentModeValue: (int)entry.PaymentMode,
+            PaymentMode: (int)entry.PaymentMode,
             Narration: entry.Narration,
             PaymentParts: parts,
-            FirmGstin: entry.FirmGstinSnapshot,
-            GstSchemeValue: (int)entry.GstSchemeSnapshot);
+            FirmGstinSnapshot: entry.FirmGstinSnapshot,
+            GstSchemeSnapshot: (int)entry.GstSchemeSnapshot);
 
         // syncId is already known to be non-empty here, so each fallback yields syncId itself; "N"
         // formatting gives 32 hex digits without hyphens, the same key used for the message below.
@@ -223,16 +223,16 @@ public sealed class CloudExpensePosting : ICloudExpensePosting
         // Named arguments pair each value with its command field; the date again keeps only its
         // stored date part.
         var command = new ExpensePaymentCommandV1(
-            Id: syncId,
-            ExpenseEntrySyncId: expenseSync,
+            PaymentSyncId: syncId,
+            ExpenseSyncId: expenseSync,
             CloudFirmId: link.CloudFirmId,
-            SourceDeviceId: deviceId,
-            DocumentAssignmentId: docAssignment,
+            DeviceId: deviceId,
+            SeriesAssignmentId: docAssignment,
             PaymentNumber: payment.PaymentNumber,
             PaymentDate: DateOnly.FromDateTime(payment.PaymentDate),
             Amount: new DecimalText(payment.Amount),
             PaidFromLedgerSyncId: paidFromLedger.SyncId,
-            PaymentModeValue: (int)payment.PaymentMode,
+            PaymentMode: (int)payment.PaymentMode,
             Narration: payment.Narration,
             PaymentParts: parts);
         // The command name and entity type differ from the create path, so a payment never shares

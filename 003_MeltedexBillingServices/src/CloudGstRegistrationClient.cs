@@ -78,10 +78,10 @@ public sealed class CloudGstRegistrationClient
         await using var transaction =
             await db.Database.BeginTransactionAsync(cancellationToken);
 
-        // Only Synced and Rejected count as finished. Returning here disposes the transaction
+        // Only Acknowledged and Failed count as finished. Returning here disposes the transaction
         // without committing it.
         if (await db.CloudSyncOutboxMessages.AnyAsync(
-            x => x.Status != CloudSyncStatus.Synced && x.Status != CloudSyncStatus.Rejected,
+            x => x.Status != CloudSyncOutboxStatus.Acknowledged && x.Status != CloudSyncOutboxStatus.Failed,
             cancellationToken))
         {
             return Result.Fail("Finish syncing this PC's pending entries before changing GST "
@@ -100,7 +100,7 @@ public sealed class CloudGstRegistrationClient
             proof.DeviceCredential,
             new FirmGstChangeRequest(edit.ProfileRevision, (int)edit.GstScheme,
                 (int)edit.CompositionCategory,
-                DateOnly.FromDateTime(clock.Today), edit.Gstin, GstRegistrationAcknowledged: true),
+                DateOnly.FromDateTime(clock.Today), edit.Gstin, LocalWritesPausedAndSynced: true),
             cancellationToken);
         // Runs whether or not the cloud call succeeded.
         signal.QueueChanged();

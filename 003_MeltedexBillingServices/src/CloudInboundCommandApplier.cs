@@ -331,7 +331,7 @@ public sealed class CloudInboundCommandApplier
             Sha256 = payload.Sha256.ToUpperInvariant(),
             Note = string.IsNullOrWhiteSpace(payload.Note) ? null : payload.Note.Trim(),
             CloudAttachmentId = payload.AttachmentId,
-            CloudState = CloudAttachmentState.Present,
+            CloudState = CloudAttachmentState.CloudOnly,
             CreatedAt = _clock.Now,
         });
         return Applied();
@@ -936,7 +936,7 @@ public sealed class CloudInboundCommandApplier
             .SingleOrDefault(x => x.StockAdjustmentId == movement.Id);
         // Only an unverified reversal can be replaced; a confirmed or rejected one returns
         // conflict instead of being overwritten.
-        if (row is not null && row.Status != ItcReversalStatus.Unverified)
+        if (row is not null && row.Status != ItcReversalStatus.Pending)
             return Conflict("inbound.itc-reversal-already-decided");
         if (row is null)
         {
@@ -1049,9 +1049,9 @@ public sealed class CloudInboundCommandApplier
             return Reject("inbound.opening-balance-invalid");
         if (!EnvelopeNames(item, "OpeningBalance", command.ChangeSyncId, command.DeviceId))
             return Reject("inbound.opening-balance-envelope-invalid");
-        // No service is needed; saveChanges: false leaves saving to the caller, as the module
-        // transaction requires.
-        return Replay(CloudOpeningBalanceReplay.Apply(db, command, saveChanges: false).Refusal, "opening-balance");
+        // No service is needed; cloudUpload: false proves the firm by its link, and the save stays
+        // inside the module transaction.
+        return Replay(CloudOpeningBalanceReplay.Apply(db, command, cloudUpload: false).Refusal, "opening-balance");
     }
 
     private static CloudInboundApplyResult OpeningDocument(
@@ -1063,7 +1063,7 @@ public sealed class CloudInboundCommandApplier
             return Reject("inbound.opening-document-envelope-invalid");
         // Opening documents follow the same static path as opening balances, with their own replay
         // class.
-        return Replay(CloudOpeningDocumentReplay.Apply(db, command, saveChanges: false).Refusal, "opening-document");
+        return Replay(CloudOpeningDocumentReplay.Apply(db, command, cloudUpload: false).Refusal, "opening-document");
     }
 
     private CloudInboundApplyResult Expense(BillingDbContext db, SyncChangeEventResponse item)

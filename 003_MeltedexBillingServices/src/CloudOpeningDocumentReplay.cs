@@ -37,7 +37,7 @@ public static class CloudOpeningDocumentReplay
                 CloudPostingRefusal.Malformed, validation.Error);
         }
 
-        // With cloudUpload set the firm needs a cutover in the CloudSwitched state; otherwise an
+        // With cloudUpload set the firm needs a cutover in the Active state; otherwise an
         // Active firm link is enough, and the refusal reason tells the two cases apart.
         if (cloudUpload
                 ? !db.CloudCutovers.AsNoTracking().Any(x =>

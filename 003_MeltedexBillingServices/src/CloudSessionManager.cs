@@ -190,7 +190,7 @@ public sealed class CloudSessionManager
             // The session counts as replaced when the store can no longer be read, or when the
             // session it now returns is not the very instance read before the refresh request.
             var current = _store.Read(origin, cloudFirmId, deviceId);
-            return current.State == CloudSessionState.Unreadable
+            return current.State == CloudSessionState.Damaged
                 || !ReferenceEquals(current.Session, lookup.Session);
         }
 

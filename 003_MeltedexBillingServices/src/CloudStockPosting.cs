@@ -97,7 +97,7 @@ public sealed class CloudStockPosting : ICloudStockPosting
             GstReversalReasonCode: (int)reversalReason,
             TreatedAsScheduleISupply: treatedAsScheduleISupply,
             GstSchemeCode: company is null ? null : (int)company.GstScheme,
-            CompanyGstin: company?.Gstin);
+            GstinSnapshot: company?.Gstin);
         var validation = CloudStockAdjustmentCommand.Validate(command);
         if (!validation.Success) return validation;
 

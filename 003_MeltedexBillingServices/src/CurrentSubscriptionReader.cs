@@ -87,7 +87,7 @@ public sealed class CurrentSubscriptionReader
             selected.Device,
             client.Value,
             cancellationToken,
-            forceReauthentication: true);
+            forceRefresh: true);
     }
 
     private sealed record Identity(string Origin, Guid Firm, Guid Device, string Account, int Company);

@@ -114,6 +114,11 @@ public sealed class CloudTokenResponse
 
     public IReadOnlyList<string>? Products { get; init; }
 
+    /// <summary>
+    /// The family the rotated refresh token belongs to; null when the reply omits the field.
+    /// </summary>
+    public string? SessionFamilyId { get; init; }
+
     public override string ToString()
     {
         return nameof(CloudTokenResponse);
