@@ -88,12 +88,12 @@ public static class CloudInvoiceDocument
 
     /// <summary>
     /// The heading follows the GST scheme snapshotted on the bill: Composition gives "BILL OF
-    /// SUPPLY", Exempt gives "INVOICE", and every other scheme gives "TAX INVOICE".
+    /// SUPPLY", Unregistered gives "INVOICE", and every other scheme gives "TAX INVOICE".
     /// </summary>
     internal static string Title(GstScheme scheme) => scheme switch
     {
         GstScheme.Composition => "BILL OF SUPPLY",
-        GstScheme.Exempt => "INVOICE",
+        GstScheme.Unregistered => "INVOICE",
         _ => "TAX INVOICE",
     };
 
@@ -154,10 +154,10 @@ public static class CloudInvoiceDocument
                         c.Item().Text("GSTIN: " + firmGstin).Bold();
 
                     // PAN too — derived, shown only when the GSTIN it derives from is there.
-                    var pan = invoice.GstSchemeSnapshot == GstScheme.Exempt
+                    var pan = invoice.GstSchemeSnapshot == GstScheme.Unregistered
                         ? null
                         : Gstin.FillMissingPan(null, invoice.FirmGstinSnapshot);
-                    // PAN is never printed for an Exempt bill, because pan is set to null for that
+                    // PAN is never printed for an Unregistered bill, because pan is set to null for that
                     // scheme before this check.
                     if (!string.IsNullOrWhiteSpace(pan)) c.Item().Text("PAN: " + pan);
 
@@ -359,10 +359,10 @@ public static class CloudInvoiceDocument
             // offered only on an issued bill.
             var payment = PaymentDisplay.From(company.InvoiceTemplateJson)
                 .WithAccount(PaymentAccounts.ForBill(invoice.PaymentAccountJson, company.InvoiceTemplateJson));
-            // The QR is only built for an Issued bill when the template allows it. The link for
+            // The QR is only built for an Active bill when the template allows it. The link for
             // the exact amount due is tried first. When that returns null, a plain shop link is
             // used instead.
-            var link = invoice.Status == InvoiceStatus.Issued && payment.ShowQr
+            var link = invoice.Status == InvoiceStatus.Active && payment.ShowQr
                 ? UpiPaymentLink.ForAmount(payment.UpiId, company.Name, amountDue) ??
                   UpiPaymentLink.ForShop(payment.UpiId, company.Name)
                 : null;
@@ -484,10 +484,10 @@ public static class CloudInvoiceDocument
     /// </summary>
     internal static string PaymentModeText(PaymentMode mode) => mode switch
     {
-        PaymentMode.UPI => "UPI",
+        PaymentMode.Upi => "UPI",
         PaymentMode.Card => "Card",
         PaymentMode.Cheque => "Cheque",
-        PaymentMode.BankTransfer => "Bank transfer",
+        PaymentMode.Bank => "Bank transfer",
         _ => "Cash",
     };
 

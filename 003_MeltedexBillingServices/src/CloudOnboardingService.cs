@@ -111,7 +111,7 @@ public sealed class CloudOnboardingService
         {
             if (CloudWriteSafety.IsOperationalCloudFirm(db))
                 return Result<CloudCutoverPlan>.Fail("The cloud opening checkpoint is already active.");
-            if (db.Items.Any(i => i.SerialTracking != SerialTrackingMode.None))
+            if (db.Items.Any(i => i.SerialTracking != SerialTracking.None))
                 return Result<CloudCutoverPlan>.Fail("This shop counts some items by serial number or IMEI, which does not sync to Meltedex Cloud yet.");
         }
         if (_cutover.Window() is not null)

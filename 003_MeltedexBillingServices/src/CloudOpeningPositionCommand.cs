@@ -117,6 +117,50 @@ public static class CloudOpeningPositionCommand
         return Result.Ok();
     }
 
+    public static Result ValidateStock(OpeningStockCommandV1 command)
+    {
+        if (command is null)
+        {
+            return Result.Fail("opening-stock: the command is empty.");
+        }
+
+        if (
+            command.OpeningSyncId == Guid.Empty ||
+            command.CloudFirmId == Guid.Empty ||
+            command.DeviceId == Guid.Empty ||
+            command.ItemSyncId == Guid.Empty ||
+            command.AsOfDate == default
+        )
+        {
+            return Result.Fail("opening-stock: an identity or date is missing.");
+        }
+
+        // At least one line, each with its own movement identity, so no movement is sent twice.
+        if (
+            command.Lines is not { Count: > 0 } ||
+            command.Lines.Any(x => x is null || x.MovementSyncId == Guid.Empty || x.BatchSyncId == Guid.Empty) ||
+            command.Lines.Select(x => x.MovementSyncId).Distinct().Count() != command.Lines.Count
+        )
+        {
+            return Result.Fail("opening-stock: a line identity is missing or repeated.");
+        }
+
+        // Quantities and rates follow the stock adjustment's limits of 3 and 4 decimals; a value
+        // or MRP is money with 2.
+        if (
+            command.Lines.Any(x =>
+                x.Quantity.Value <= 0m || NumericRules.HasMoreThan(x.Quantity.Value, 3) ||
+                x.Rate is { } rate && (rate.Value < 0m || NumericRules.HasMoreThan(rate.Value, 4)) ||
+                x.Value is { } value && !ValidAmount(value.Value) ||
+                x.BatchMrp is { } mrp && !ValidAmount(mrp.Value))
+        )
+        {
+            return Result.Fail("opening-stock: a quantity or amount is invalid.");
+        }
+
+        return Result.Ok();
+    }
+
     public static Result ValidateBalance(OpeningBalanceCommandV1 command)
     {
         if (command is null)

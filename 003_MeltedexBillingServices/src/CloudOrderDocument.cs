@@ -36,7 +36,7 @@ public static class CloudPurchaseOrderDocument
         ArgumentNullException.ThrowIfNull(order);
         ArgumentNullException.ThrowIfNull(company);
 
-        var isCompleted = order.Status == OrderStatus.Completed;
+        var isCompleted = order.Status == OrderStatus.Converted;
         var isCancelled = order.Status == OrderStatus.Cancelled;
 
         return Document.Create(container =>

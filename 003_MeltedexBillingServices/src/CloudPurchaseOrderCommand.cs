@@ -87,14 +87,14 @@ public static class CloudPurchaseOrderCommand
         var receiptsPresent = command.Lines.Any(x => x.ReceivedQuantity.Value > 0);
         // A line counts as fully received within 0.0005 of its quantity, so 9.9996 of 10 passes.
         var fullyReceived = command.Lines.All(x => x.ReceivedQuantity.Value >= x.Quantity.Value - 0.0005m);
-        // Pending allows no receipts, Closed needs some lines received but not all, and Open needs
-        // every line fully received. ConvertedPurchaseInvoiceSyncId must be null without receipts
+        // Pending allows no receipts, PartiallyReceived needs some lines received but not all, and
+        // Converted needs every line fully received. ConvertedPurchaseInvoiceSyncId must be null without receipts
         // and otherwise equal the last receipt's invoice. Receipt quantities must sum exactly to
         // the lines' received quantities.
         var validState = !(
             (state == OrderStatus.Pending && receiptsPresent) ||
-            (state == OrderStatus.Closed && (!receiptsPresent || fullyReceived)) ||
-            (state == OrderStatus.Open && !fullyReceived) ||
+            (state == OrderStatus.PartiallyReceived && (!receiptsPresent || fullyReceived)) ||
+            (state == OrderStatus.Converted && !fullyReceived) ||
             (command.Receipts.Count == 0 && command.ConvertedPurchaseInvoiceSyncId is not null) ||
             (command.Receipts.Count > 0 && command.ConvertedPurchaseInvoiceSyncId != command.Receipts[^1].PurchaseInvoiceSyncId) ||
             command.ConvertedPurchaseInvoiceSyncId == Guid.Empty ||

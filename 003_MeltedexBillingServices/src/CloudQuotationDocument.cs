@@ -29,10 +29,10 @@ public static class CloudQuotationDocument
         ArgumentNullException.ThrowIfNull(order);
         ArgumentNullException.ThrowIfNull(company);
 
-        // A quote counts as expired only while it is a draft quotation with a validity date
+        // A quote counts as expired only while it is a pending quotation with a validity date
         // earlier than today's local date. A ValidUntil equal to today is still valid.
-        bool isExpired = order.IsQuotation && order.Status == OrderStatus.Draft && order.ValidUntil.HasValue && order.ValidUntil.Value < DateTime.Today;
-        bool isConverted = order.Status == OrderStatus.Confirmed;
+        bool isExpired = order.IsQuotation && order.Status == OrderStatus.Pending && order.ValidUntil.HasValue && order.ValidUntil.Value < DateTime.Today;
+        bool isConverted = order.Status == OrderStatus.Converted;
         bool isCancelled = order.Status == OrderStatus.Cancelled;
 
         // A single page definition is enough here. QuestPDF flows the content across as many pages

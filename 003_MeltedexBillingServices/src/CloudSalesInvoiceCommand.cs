@@ -459,7 +459,7 @@ public static class CloudSalesInvoiceCommand
                 return Result.Fail("sales-invoice: the payment mode disagrees with its payment part.");
             }
         }
-        else if (command.Payments.Count > 1 && command.PaymentMode != (int)PaymentMode.Split)
+        else if (command.Payments.Count > 1 && command.PaymentMode != (int)PaymentMode.Other)
         {
             return Result.Fail("sales-invoice: a split payment must use the combined payment mode.");
         }
@@ -626,7 +626,7 @@ public static class CloudSalesInvoiceCommand
                 line.SgstRate.Value,
                 line.IgstRate.Value,
                 line.CessRate.Value,
-                SalePriceTaxMode.ExcludingTax);
+                SalePriceTaxMode.Exclusive);
             if (Differs(line_.Taxable, line.Taxable)
                 || Differs(line_.CgstAmount, line.CgstAmount)
                 || Differs(line_.SgstAmount, line.SgstAmount)

@@ -65,10 +65,10 @@ public static class CloudSalesOrderCommand
             || !command.IsDeliveryChallan && command.VehicleNumber is not null)
             return Result.Fail("sales-order: the document kind or state is invalid.");
         var status = (OrderStatus)command.Status;
-        // Active is never accepted. Completed requires a converted bill id, and every other status
-        // forbids one; Guid.Empty is refused as a bill id.
-        if (status == OrderStatus.Active
-            || (status == OrderStatus.Completed) != (command.ConvertedInvoiceSyncId is not null)
+        // PartiallyReceived, a purchase-order state, is never accepted. Converted requires a
+        // converted bill id, and every other status forbids one; Guid.Empty is refused as a bill id.
+        if (status == OrderStatus.PartiallyReceived
+            || (status == OrderStatus.Converted) != (command.ConvertedInvoiceSyncId is not null)
             || command.ConvertedInvoiceSyncId == Guid.Empty)
             return Result.Fail("sales-order: the completion state does not match its bill.");
         // Expected revision 0 marks a document's first upload, which must carry a series

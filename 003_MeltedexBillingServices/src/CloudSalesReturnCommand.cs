@@ -9,6 +9,7 @@ using System.Text;
 using System.Text.Json;
 using Meltedex.Billing.Contracts;
 using Meltedex.Billing.Core;
+using Meltedex.Billing.Domain;
 
 namespace Meltedex.Billing.Services;
 
@@ -64,8 +65,8 @@ public static class CloudSalesReturnCommand
         // out-of-range number read from JSON.
         if (string.IsNullOrWhiteSpace(command.NoteNumber) || command.NoteNumber.Length > 16
             || command.Narration?.Length > 500 || command.PlaceOfSupplyStateCode.Length != 2
-            || !Enum.IsDefined(command.RefundMode) || !Enum.IsDefined(command.TaxType)
-            || !Enum.IsDefined(command.GstScheme) || !Enum.IsDefined(command.CompositionCategory))
+            || !Enum.IsDefined((RefundMode)command.RefundMode) || !Enum.IsDefined((TaxType)command.TaxType)
+            || !Enum.IsDefined((GstScheme)command.GstScheme) || !Enum.IsDefined((CompositionCategory)command.CompositionCategory))
             return Result.Fail("The sales return header is malformed.");
 
         // A return needs between 1 and 200 lines, so an empty return fails here.
@@ -87,7 +88,7 @@ public static class CloudSalesReturnCommand
         // count as equal.
         bool Equal(decimal claimed, decimal actual) => Rounding.Money(claimed) == Rounding.Money(actual);
         // A cash refund must carry no allocations at all.
-        if (command.RefundMode == RefundMode.Cash && command.Allocations.Count != 0)
+        if (command.RefundMode == (int)RefundMode.Cash && command.Allocations.Count != 0)
             return Result.Fail("A cash refund cannot settle an invoice.");
 
         for (int i = 0; i < command.Lines.Count; i++)
@@ -98,7 +99,7 @@ public static class CloudSalesReturnCommand
             // + 9 + 9 with total 118 passes, and total 119 fails.
             if (line.LineNumber != i + 1 || line.OriginalInvoiceLineNumber < 1 || line.ItemSyncId == Guid.Empty
                 || line.UnitSyncId == Guid.Empty || line.Quantity.Value <= 0 || line.Rate.Value < 0
-                || !Enum.IsDefined(line.SalePriceTaxMode) || line.DisplayUnit?.Length > 30
+                || !Enum.IsDefined((SalePriceTaxMode)line.SalePriceTaxMode) || line.DisplayUnit?.Length > 30
                 || line.HsnCode?.Length > 10 || line.BatchNumber?.Length > 50
                 || new[] { line.Taxable.Value, line.CgstAmount.Value, line.SgstAmount.Value,
                            line.IgstAmount.Value, line.CessAmount.Value, line.LineTotal.Value,

@@ -267,6 +267,37 @@ public sealed partial class CloudStaffAdminClient : ICloudStaffAdminClient
     }
 
     /// <summary>
+    /// Reads the user id ("sub") and role ("role") the session's bearer token carries in its
+    /// middle, base64url-encoded JSON part. A token that is not three parts, or whose claims are
+    /// missing or unreadable, gives null. Nothing is verified here; the server checks the token
+    /// on every call.
+    /// </summary>
+    static CloudStaffAdminAccess? ReadAccess(string accessToken)
+    {
+        var parts = (accessToken ?? string.Empty).Split('.');
+        if (parts.Length != 3) return null;
+        try
+        {
+            var payload = parts[1].Replace('-', '+').Replace('_', '/');
+            payload = payload.PadRight(payload.Length + (4 - payload.Length % 4) % 4, '=');
+            using var claims = System.Text.Json.JsonDocument.Parse(Convert.FromBase64String(payload));
+            if (claims.RootElement.ValueKind != System.Text.Json.JsonValueKind.Object
+                || !claims.RootElement.TryGetProperty("sub", out var sub)
+                || sub.ValueKind != System.Text.Json.JsonValueKind.String
+                || !Guid.TryParse(sub.GetString(), out var userId)
+                || !claims.RootElement.TryGetProperty("role", out var role)
+                || role.ValueKind != System.Text.Json.JsonValueKind.String
+                || string.IsNullOrWhiteSpace(role.GetString()))
+                return null;
+            return new CloudStaffAdminAccess(userId, role.GetString()!);
+        }
+        catch (Exception ex) when (ex is FormatException or System.Text.Json.JsonException)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>
     /// Success returns the done text. A pending-reconciliation code returns stillFinishing as
     /// success only when it is given; otherwise the code falls through to Explain.
     /// </summary>

@@ -117,14 +117,14 @@ namespace Meltedex.Billing.Services
         }
 
         /// <summary>
-        /// The category is non-Regular exactly when the scheme is Composition. For example,
-        /// Composition with Regular fails, and so does a non-Composition scheme with any
-        /// non-Regular category.
+        /// The category is other than None exactly when the scheme is Composition. For example,
+        /// Composition with None fails, and so does a non-Composition scheme with any other
+        /// category.
         /// </summary>
         private static bool ValidTreatment(int scheme, int category) =>
             Enum.IsDefined(typeof(GstScheme), scheme)
             && Enum.IsDefined(typeof(CompositionCategory), category)
-            && (scheme == (int)GstScheme.Composition) == (category != (int)CompositionCategory.Regular);
+            && (scheme == (int)GstScheme.Composition) == (category != (int)CompositionCategory.None);
 
         public static void Apply(Company company, FirmGstHistoryV1 history) {
             // Validation runs before anything is changed, so a rejected history leaves the company

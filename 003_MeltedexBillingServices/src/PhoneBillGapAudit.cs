@@ -8,6 +8,7 @@
  * no-tracking and nothing is written.
  */
 using Microsoft.EntityFrameworkCore;
+using Meltedex.Billing.Core;
 using Meltedex.Billing.Data;
 using Meltedex.Billing.Domain;
 
@@ -60,7 +61,7 @@ public static class PhoneBillGapAudit
         // The device filter runs after the first ToList, so every sales-invoice series row is
         // loaded and the set lookup happens in memory, not in SQL.
         var series = db.OfflineDocumentSeries.AsNoTracking()
-            .Where(x => x.SeriesType == OfflineDocumentType.SalesInvoice)
+            .Where(x => x.SeriesType == VoucherType.SalesInvoice)
             .Select(x => new
             {
                 x.AssignmentId,
@@ -99,7 +100,7 @@ public static class PhoneBillGapAudit
             // including its zero padding.
             var recorded = db.MobileDocumentNumberExceptions.AsNoTracking()
                 .Where(x => x.DeviceId == first.DeviceId
-                            && x.DocumentType == OfflineDocumentType.SalesInvoice
+                            && x.DocumentType == VoucherType.SalesInvoice
                             && x.FinancialYearId == first.FinancialYearId)
                 .Select(x => x.DocumentNumber)
                 .ToList()

@@ -8,7 +8,9 @@ public enum CatalogSource
     /// <summary>Fetched from the server.</summary>
     Server,
     /// <summary>Loaded from the local cache.</summary>
-    Cache
+    Cache,
+    /// <summary>The catalogue shipped inside the program, used when neither of the others is at hand.</summary>
+    ShippingFallback
 }
 
 /// <summary>A catalog together with where it came from and when it was retrieved.</summary>

@@ -139,8 +139,8 @@ internal static class PurchaseOrderReceiptPosting
         // otherwise it stays partially received.
         po.Status = po.Items.All(i => i.ReceivedQuantity >= i.Quantity - QuantityTolerance)
             ? OrderStatus.Converted
-            : OrderStatus.Partial;
-        // The bill is linked even when the order stays Partial, so a later bill replaces an
+            : OrderStatus.PartiallyReceived;
+        // The bill is linked even when the order stays PartiallyReceived, so a later bill replaces an
         // earlier link.
         if (purchaseInvoiceId > 0)
             po.ConvertedPurchaseInvoiceId = purchaseInvoiceId;

@@ -230,7 +230,7 @@ public sealed class SubscriptionPlanService
                 var capturedAt = fileInfo.Exists ? (DateTimeOffset)fileInfo.LastWriteTimeUtc : DateTimeOffset.UtcNow;
                 _inMemorySnapshot = new CatalogSnapshot(
                     cached,
-                    CatalogSource.DiskCache,
+                    CatalogSource.Cache,
                     capturedAt);
                 return _inMemorySnapshot;
             }
