@@ -282,17 +282,17 @@ public sealed class CloudCutoverService
             var begin = new CutoverBeginPayload(
                 SnapshotId: plan.SnapshotId,
                 CloudFirmId: binding.CloudFirmId,
-                SourceDeviceId: deviceId,
+                DeviceId: deviceId,
                 AsOfUtc: new DateTimeOffset(plan.AsOfUtc, TimeSpan.Zero),
-                SourceDatabasePath: SourceDatabaseId(db),
-                SchemaVersion: 2,
+                SourceDatabaseId: SourceDatabaseId(db),
+                SnapshotVersion: 2,
                 FinancialYearSyncId: _context.CurrentFinancialYear!.SyncId,
                 GstScheme: gstScheme,
-                ExpectedStockRows: stock.Count,
-                ExpectedBatchRows: batches.Count,
-                ExpectedLedgerRows: ledger.Count,
-                ExpectedPartyRows: parties.Count,
-                ExpectedDocumentRows: plan.OpenDocumentCount,
+                ItemCount: stock.Count,
+                BatchCount: batches.Count,
+                LedgerCount: ledger.Count,
+                PartyCount: parties.Count,
+                OpenDocumentCount: plan.OpenDocumentCount,
                 ContentHash: plan.ContentHash);
             // Begin and Complete both use page 0; the command type, which is part of the operation
             // id, keeps them apart.
@@ -531,9 +531,9 @@ public sealed class CloudCutoverService
             // The positive side of a signed balance is its natural side.
             rows.Add(new CutoverLedgerRow(
                 PartySyncId: partySyncId,
-                LedgerName: partySyncId is null && l.IsSystem ? l.Name : null,
-                BusinessLedgerName: partySyncId is null && !l.IsSystem ? l.Name : null,
-                BusinessLedgerGroup: partySyncId is null && !l.IsSystem ? l.GroupName : null,
+                SystemLedgerName: partySyncId is null && l.IsSystem ? l.Name : null,
+                UserLedgerName: partySyncId is null && !l.IsSystem ? l.Name : null,
+                UserLedgerGroupName: partySyncId is null && !l.IsSystem ? l.GroupName : null,
                 Debit: new DecimalText(balance > 0 ? balance : 0m),
                 Credit: new DecimalText(balance < 0 ? -balance : 0m)));
         }
@@ -664,7 +664,7 @@ public sealed class CloudCutoverService
         if (type == VoucherType.Purchase)
         {
             heads = db.PurchaseInvoices.AsNoTracking()
-                .Where(x => x.Status == DocumentStatus.Active && x.Id > fromId && !x.IsOpeningDocument)
+                .Where(x => x.Status == InvoiceStatus.Active && x.Id > fromId && !x.IsOpeningDocument)
                 .OrderBy(x => x.Id)
                 .Take(take + 1)
                 .Select(x => new DocumentHead(x.Id, x.InvoiceNumber, x.InvoiceDate, x.PartyId,
@@ -674,7 +674,7 @@ public sealed class CloudCutoverService
         else
         {
             heads = db.SalesInvoices.AsNoTracking()
-                .Where(x => x.Status == DocumentStatus.Active && x.Id > fromId && !x.IsOpeningDocument)
+                .Where(x => x.Status == InvoiceStatus.Active && x.Id > fromId && !x.IsOpeningDocument)
                 .OrderBy(x => x.Id)
                 .Take(take + 1)
                 .Select(x => new DocumentHead(x.Id, x.InvoiceNumber, x.InvoiceDate, x.PartyId,
@@ -726,8 +726,8 @@ public sealed class CloudCutoverService
                 new DecimalText(balance), windowOpen,
                 Lines: DocumentLines(db, type, head.Id),
                 // Carried so a compliance snapshot is reproduced rather than fixed at zero.
-                GstScheme: (int)head.GstScheme,
-                Gstin: head.Gstin,
+                GstSchemeSnapshot: (int)head.GstScheme,
+                FirmGstinSnapshot: head.Gstin,
                 PaymentAccountJson: head.PaymentAccountJson), new LocalDocumentIdentity(type, head.Id, identity)));
         }
         return (rows, lastId, more, skipped);
@@ -858,13 +858,13 @@ public sealed class CloudCutoverService
 
         var documents = type == VoucherType.Purchase
             ? db.PurchaseInvoices.AsNoTracking()
-                .Where(x => x.Status == DocumentStatus.Active)
+                .Where(x => x.Status == InvoiceStatus.Active)
                 .Select(x => new { x.Id, x.PartyId, x.GrandTotal, x.PaidNowAmount })
                 .ToList()
                 .Select(x => (x.Id, x.PartyId, x.GrandTotal, x.PaidNowAmount))
                 .ToList()
             : db.SalesInvoices.AsNoTracking()
-                .Where(x => x.Status == DocumentStatus.Active)
+                .Where(x => x.Status == InvoiceStatus.Active)
                 .Select(x => new { x.Id, x.PartyId, x.GrandTotal, x.PaidNowAmount })
                 .ToList()
                 .Select(x => (x.Id, x.PartyId, x.GrandTotal, x.PaidNowAmount))
@@ -927,11 +927,11 @@ public sealed class CloudCutoverService
         // so re-queuing identical content yields the same id.
         var operationId = CloudMasterBootstrapService.OperationIdFor(
             commandType, snapshotId, $"page:{pageNumber}|{json}");
-        // SourceId is the snapshot id as 32 hex digits without hyphens, then a colon and the page
-        // number.
+        // AggregateId is the snapshot id as 32 hex digits without hyphens, then a colon and the
+        // page number.
         _outbox.EnqueueInCurrentTransaction(db, new CloudSyncCommand(
-            operationId, deviceId, commandType, SyncTypeName: "CloudCutover",
-            SourceId: $"{snapshotId:N}:{pageNumber}", Payload: json));
+            operationId, deviceId, commandType, AggregateType: "CloudCutover",
+            AggregateId: $"{snapshotId:N}:{pageNumber}", PayloadJson: json));
     }
 
     private static string SourceDatabaseId(BillingDbContext db)

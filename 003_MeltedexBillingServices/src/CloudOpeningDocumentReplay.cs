@@ -150,7 +150,7 @@ public static class CloudOpeningDocumentReplay
 
                 return new CloudSettlementReplayOutcome(
                     CloudPostingRefusal.None,
-                    Id: existing.Id);
+                    VoucherId: existing.Id);
             }
 
             // Bill numbers are unique per financial year among sales bills; this runs after the
@@ -177,11 +177,11 @@ public static class CloudOpeningDocumentReplay
                 FinancialYearId = year.Id,
                 CreditDays = creditDays,
                 IsCredit = true,
-                Status = InvoiceStatus.Due,
+                Status = InvoiceStatus.Active,
                 GrandTotal = command.OutstandingAmount.Value,
                 PaidNowAmount = 0,
                 PlaceOfSupplyStateCode = party.StateCode,
-                TaxType = TaxType.None,
+                TaxType = TaxType.IntraState,
                 GstSchemeSnapshot = GstScheme.Unregistered,
                 FirmGstinSnapshot = string.Empty,
                 CreatedAt = DateTime.UtcNow
@@ -218,7 +218,7 @@ public static class CloudOpeningDocumentReplay
 
                 return new CloudSettlementReplayOutcome(
                     CloudPostingRefusal.None,
-                    Id: existing.Id);
+                    VoucherId: existing.Id);
             }
 
             if (db.PurchaseInvoices.Any(x =>
@@ -244,11 +244,11 @@ public static class CloudOpeningDocumentReplay
                 FinancialYearId = year.Id,
                 CreditDays = creditDays,
                 IsCredit = true,
-                Status = InvoiceStatus.Due,
+                Status = InvoiceStatus.Active,
                 GrandTotal = command.OutstandingAmount.Value,
                 PaidNowAmount = 0,
                 PlaceOfSupplyStateCode = party.StateCode,
-                TaxType = TaxType.None,
+                TaxType = TaxType.IntraState,
                 GstSchemeSnapshot = GstScheme.Unregistered,
                 FirmGstinSnapshot = string.Empty,
                 CreatedAt = DateTime.UtcNow
@@ -263,7 +263,7 @@ public static class CloudOpeningDocumentReplay
             db.SaveChanges();
             return new CloudSettlementReplayOutcome(
                 CloudPostingRefusal.None,
-                Id: isSales
+                VoucherId: isSales
                     ? db.SalesInvoices.Local.Single(x =>
                         x.CloudDocumentSyncId == command.DocumentSyncId).Id
                     : db.PurchaseInvoices.Local.Single(x =>

@@ -194,7 +194,7 @@ public sealed class CloudPurchaseOrderSync : ICloudPurchaseOrderSync
         var queued = _outbox.EnqueueInCurrentTransaction(db, new CloudSyncCommand(
             operationId,
             snapshot.DeviceId,
-            CloudPurchaseOrderCommand.OperationName,
+            PurchaseOrderCommandTypes.SnapshotV1,
             "PurchaseOrder",
             orderSync.ToString("N"),
             CloudPurchaseOrderCommand.Serialize(snapshot)));
