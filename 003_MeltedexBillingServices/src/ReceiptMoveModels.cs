@@ -7,6 +7,10 @@ public enum ReceiptMoveKind
     Customer,
     /// <summary>A translator-payment receipt funding this bill.</summary>
     Translator,
+    /// <summary>The operator's answer: the receipt stays with the original bill and is only released.</summary>
+    Keep,
+    /// <summary>The operator's answer: the receipt moves to the customer chosen on the corrected bill.</summary>
+    ReassignToSelectedCustomer,
 }
 
 /// <summary>One row in the populating grid: a receipt for the party and what it holds now.</summary>
