@@ -13,10 +13,16 @@ namespace Meltedex.Billing.Services;
 /// <summary>How well a hit matched the understood filter.</summary>
 public enum DocumentMatchQuality
 {
-    /// <summary>
-    /// Exact is the only member, so every DocumentHit can carry only this quality.
-    /// </summary>
+    /// <summary>The whole number matched.</summary>
     Exact,
+    /// <summary>The words matched only part of the number.</summary>
+    NumberPartial,
+    /// <summary>Found by its delivery challan number.</summary>
+    Challan,
+    /// <summary>Found by the supplier's own bill number.</summary>
+    SupplierBill,
+    /// <summary>Found by the party, the amount or the period.</summary>
+    PartyAmountDate,
 }
 
 /// <summary>One matching document, reported back to the conversation.</summary>

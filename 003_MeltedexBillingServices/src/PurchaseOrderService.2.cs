@@ -299,7 +299,7 @@ public class PurchaseOrderService
         using var db = _factory.CreateDbContext();
         return db.PurchaseOrders
             .Include(o => o.Party).Include(o => o.Items).ThenInclude(i => i.Item)
-            .Where(o => o.Status is OrderStatus.Pending or OrderStatus.PartiallyReceived)
+            .Where(o => o.Status == OrderStatus.Pending || o.Status == OrderStatus.PartiallyReceived)
             .OrderBy(o => o.OrderDate).ThenBy(o => o.Id)
             .ToList();
     }
@@ -410,7 +410,7 @@ public class PurchaseOrderService
         using var db = _factory.CreateDbContext();
         var orderId = db.PurchaseOrderReceipts
             .Where(r => r.PurchaseInvoiceId == purchaseInvoiceId)
-            .Select(r => r.PurchaseOrderId)
+            .Select(r => (int?)r.PurchaseOrderId)
             .FirstOrDefault();
         // PurchaseOrderId is nullable here, and FirstOrDefault yields null when the bill has no
         // receipt, so both cases return null without a second query.
@@ -464,7 +464,7 @@ public class PurchaseOrderService
         // sync id or a revision below 1 cannot be received.
         if (_cloudOrders.IsActive(db) && (order.CloudDocumentSyncId is null || order.SyncRevision < 1))
             return Result<List<PurchaseOrderPendingLine>>.Fail("This purchase order predates cloud synchronization and cannot be received on this counter.");
-        if (order.Status is OrderStatus.Received or OrderStatus.Cancelled)
+        if (order.Status is OrderStatus.Converted or OrderStatus.Cancelled)
             return Result<List<PurchaseOrderPendingLine>>.Fail(
                 "This purchase order is already " + (order.Status == OrderStatus.Cancelled ? "cancelled" : "fully received") + ".");
 
@@ -624,7 +624,7 @@ public class PurchaseOrderService
         if (order is null) return Result.Fail("Purchase order not found.");
         // Only Pending and PartiallyReceived orders can be cancelled. The message names whichever
         // terminal state blocked the request.
-        if (order.Status is OrderStatus.Cancelled or OrderStatus.Received)
+        if (order.Status is OrderStatus.Cancelled or OrderStatus.Converted)
             return Result.Fail("Purchase order is already " + (order.Status == OrderStatus.Cancelled ? "cancelled" : "fully received") + ".");
 
         var cloudActive = _cloudOrders.IsActive(db);

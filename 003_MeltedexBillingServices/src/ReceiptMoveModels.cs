@@ -7,7 +7,7 @@ public enum ReceiptMoveKind
     Customer,
     /// <summary>A translator-payment receipt funding this bill.</summary>
     Translator,
-    /// <summary>The operator's answer: the receipt stays with the original bill and is only released.</summary>
+    /// <summary>The receipt stays with the original bill's customer; only its link to the bill is released.</summary>
     Keep,
     /// <summary>The operator's answer: the receipt moves to the customer chosen on the corrected bill.</summary>
     ReassignToSelectedCustomer,
