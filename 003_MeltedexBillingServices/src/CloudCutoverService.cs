@@ -282,17 +282,17 @@ public sealed class CloudCutoverService
             var begin = new CutoverBeginPayload(
                 SnapshotId: plan.SnapshotId,
                 CloudFirmId: binding.CloudFirmId,
-                SourceDeviceId: deviceId,
+                DeviceId: deviceId,
                 AsOfUtc: new DateTimeOffset(plan.AsOfUtc, TimeSpan.Zero),
-                SourceDatabasePath: SourceDatabaseId(db),
-                SchemaVersion: 2,
+                SourceDatabaseId: SourceDatabaseId(db),
+                SnapshotVersion: 2,
                 FinancialYearSyncId: _context.CurrentFinancialYear!.SyncId,
                 GstScheme: gstScheme,
-                ExpectedStockRows: stock.Count,
-                ExpectedBatchRows: batches.Count,
-                ExpectedLedgerRows: ledger.Count,
-                ExpectedPartyRows: parties.Count,
-                ExpectedDocumentRows: plan.OpenDocumentCount,
+                ItemCount: stock.Count,
+                BatchCount: batches.Count,
+                LedgerCount: ledger.Count,
+                PartyCount: parties.Count,
+                OpenDocumentCount: plan.OpenDocumentCount,
                 ContentHash: plan.ContentHash);
             // Begin and Complete both use page 0; the command type, which is part of the operation
             // id, keeps them apart.
@@ -402,7 +402,7 @@ public sealed class CloudCutoverService
                 // Whether the opening stock was already posted as a stock
                 // transaction. If not, the item's own opening quantity and
                 // value are added on top of its movements.
-                OpeningApplied: g.Any(x => x.TransactionType == VoucherType.OpeningBalance)));
+                OpeningApplied: g.Any(x => x.TransactionType == VoucherType.OpeningStock)));
 
         var items = db.Items.AsNoTracking()
             .Select(x => new { x.Id, x.SyncId, x.ItemName, x.IsService, x.CurrentStockQty,
@@ -531,9 +531,9 @@ public sealed class CloudCutoverService
             // The positive side of a signed balance is its natural side.
             rows.Add(new CutoverLedgerRow(
                 PartySyncId: partySyncId,
-                LedgerName: partySyncId is null && l.IsSystem ? l.Name : null,
-                BusinessLedgerName: partySyncId is null && !l.IsSystem ? l.Name : null,
-                BusinessLedgerGroup: partySyncId is null && !l.IsSystem ? l.GroupName : null,
+                SystemLedgerName: partySyncId is null && l.IsSystem ? l.Name : null,
+                UserLedgerName: partySyncId is null && !l.IsSystem ? l.Name : null,
+                UserLedgerGroupName: partySyncId is null && !l.IsSystem ? l.GroupName : null,
                 Debit: new DecimalText(balance > 0 ? balance : 0m),
                 Credit: new DecimalText(balance < 0 ? -balance : 0m)));
         }
@@ -544,7 +544,7 @@ public sealed class CloudCutoverService
     {
         // Receivable is money owed BY the party, Payable money owed TO them.
         var sales = OutstandingByParty(db, VoucherType.SalesInvoice);
-        var purchases = OutstandingByParty(db, VoucherType.PurchaseInvoice);
+        var purchases = OutstandingByParty(db, VoucherType.Purchase);
 
         // Parties are sorted by local ID for a stable hash. A party with both sides at zero is
         // dropped.
@@ -601,7 +601,7 @@ public sealed class CloudCutoverService
 
         // Sales come first, then purchases. Leftover sales rows stay in the buffer, so one page
         // may mix the last sales bills with the first purchase bills.
-        foreach (var type in new[] { VoucherType.SalesInvoice, VoucherType.PurchaseInvoice })
+        foreach (var type in new[] { VoucherType.SalesInvoice, VoucherType.Purchase })
         {
             // Restarts at 0 for each type because sales and purchase IDs are separate sequences.
             var fromId = 0;
@@ -661,10 +661,10 @@ public sealed class CloudCutoverService
         // Only active documents travel; opening documents are left out.
         List<DocumentHead> heads;
         // Purchase heads carry no payment account JSON.
-        if (type == VoucherType.PurchaseInvoice)
+        if (type == VoucherType.Purchase)
         {
             heads = db.PurchaseInvoices.AsNoTracking()
-                .Where(x => x.Status == DocumentStatus.Active && x.Id > fromId && !x.IsOpeningDocument)
+                .Where(x => x.Status == InvoiceStatus.Active && x.Id > fromId && !x.IsOpeningDocument)
                 .OrderBy(x => x.Id)
                 .Take(take + 1)
                 .Select(x => new DocumentHead(x.Id, x.InvoiceNumber, x.InvoiceDate, x.PartyId,
@@ -674,7 +674,7 @@ public sealed class CloudCutoverService
         else
         {
             heads = db.SalesInvoices.AsNoTracking()
-                .Where(x => x.Status == DocumentStatus.Active && x.Id > fromId && !x.IsOpeningDocument)
+                .Where(x => x.Status == InvoiceStatus.Active && x.Id > fromId && !x.IsOpeningDocument)
                 .OrderBy(x => x.Id)
                 .Take(take + 1)
                 .Select(x => new DocumentHead(x.Id, x.InvoiceNumber, x.InvoiceDate, x.PartyId,
@@ -726,8 +726,8 @@ public sealed class CloudCutoverService
                 new DecimalText(balance), windowOpen,
                 Lines: DocumentLines(db, type, head.Id),
                 // Carried so a compliance snapshot is reproduced rather than fixed at zero.
-                GstScheme: (int)head.GstScheme,
-                Gstin: head.Gstin,
+                GstSchemeSnapshot: (int)head.GstScheme,
+                FirmGstinSnapshot: head.Gstin,
                 PaymentAccountJson: head.PaymentAccountJson), new LocalDocumentIdentity(type, head.Id, identity)));
         }
         return (rows, lastId, more, skipped);
@@ -742,7 +742,7 @@ public sealed class CloudCutoverService
             .Where(x => x.Type == VoucherType.SalesInvoice)
             .ToDictionary(x => x.LocalId, x => x.SyncId);
         var purchases = identities
-            .Where(x => x.Type == VoucherType.PurchaseInvoice)
+            .Where(x => x.Type == VoucherType.Purchase)
             .ToDictionary(x => x.LocalId, x => x.SyncId);
         if (sales.Count > 0)
         {
@@ -856,15 +856,15 @@ public sealed class CloudCutoverService
             .GroupBy(x => x.InvoiceId)
             .ToDictionary(g => g.Key, g => g.Sum(x => x.Amount));
 
-        var documents = type == VoucherType.PurchaseInvoice
+        var documents = type == VoucherType.Purchase
             ? db.PurchaseInvoices.AsNoTracking()
-                .Where(x => x.Status == DocumentStatus.Active)
+                .Where(x => x.Status == InvoiceStatus.Active)
                 .Select(x => new { x.Id, x.PartyId, x.GrandTotal, x.PaidNowAmount })
                 .ToList()
                 .Select(x => (x.Id, x.PartyId, x.GrandTotal, x.PaidNowAmount))
                 .ToList()
             : db.SalesInvoices.AsNoTracking()
-                .Where(x => x.Status == DocumentStatus.Active)
+                .Where(x => x.Status == InvoiceStatus.Active)
                 .Select(x => new { x.Id, x.PartyId, x.GrandTotal, x.PaidNowAmount })
                 .ToList()
                 .Select(x => (x.Id, x.PartyId, x.GrandTotal, x.PaidNowAmount))
@@ -927,11 +927,11 @@ public sealed class CloudCutoverService
         // so re-queuing identical content yields the same id.
         var operationId = CloudMasterBootstrapService.OperationIdFor(
             commandType, snapshotId, $"page:{pageNumber}|{json}");
-        // SourceId is the snapshot id as 32 hex digits without hyphens, then a colon and the page
-        // number.
+        // AggregateId is the snapshot id as 32 hex digits without hyphens, then a colon and the
+        // page number.
         _outbox.EnqueueInCurrentTransaction(db, new CloudSyncCommand(
-            operationId, deviceId, commandType, SyncTypeName: "CloudCutover",
-            SourceId: $"{snapshotId:N}:{pageNumber}", Payload: json));
+            operationId, deviceId, commandType, AggregateType: "CloudCutover",
+            AggregateId: $"{snapshotId:N}:{pageNumber}", PayloadJson: json));
     }
 
     private static string SourceDatabaseId(BillingDbContext db)
