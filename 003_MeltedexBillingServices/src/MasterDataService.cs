@@ -12,7 +12,7 @@ using Meltedex.Billing.Domain;
 
 namespace Meltedex.Billing.Services;
 
-public class MasterDataService
+public partial class MasterDataService
 {
     private readonly IDbContextFactory<BillingDbContext> _factory;
     private readonly AuditService _audit;
