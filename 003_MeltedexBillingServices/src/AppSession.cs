@@ -30,7 +30,7 @@ public class AppSession : IExecutionContext
     /// <summary>
     /// False when no company is selected.
     /// </summary>
-    public bool IsPharma => CurrentCompany?.BusinessType == BusinessType.Pharma;
+    public bool IsPharma => CurrentCompany?.BusinessType == BusinessType.Pharmacy;
 
     /// <summary>
     /// Quantities are whole units only when the active company is Pharma.

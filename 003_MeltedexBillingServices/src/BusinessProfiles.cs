@@ -89,9 +89,9 @@ public static class BusinessProfiles
         return OrderUnits(units.Where(u => allowed.Contains(symbol(u))), t, symbol);
     }
 
-    /// <summary>Default sale-price taxability for the shop: <b>MRP_INCLUSIVE</b> for every business type.</summary>
+    /// <summary>Default sale-price taxability for the shop: <b>Inclusive</b> (the MRP holds the tax) for every business type.</summary>
     public static SalePriceTaxMode DefaultSalePriceTaxMode(BusinessType t) =>
-        SalePriceTaxMode.MrpInclusive;
+        SalePriceTaxMode.Inclusive;
 
     /// <summary>Orders a unit list for the dropdown (does NOT exclude anything — only
     /// changes ORDER, so all standard units stay selectable). No order defined →

@@ -113,7 +113,7 @@ public class CompanyService
             if (planAhead)
                 FinancialYearRollover.PrepareFollowing(db, companyId, _clock.Today, _clock.Now);
 
-            var applied = FinancialYearRollover.Apply(db, companyId, _clock.Today);
+            var applied = FinancialYearRollover.ApplyAsync(db, companyId, _clock.Today).GetAwaiter().GetResult();
             if (applied is null) break;
             rolled = applied;
         }
@@ -380,7 +380,7 @@ public class CompanyService
                     IsBankCash = true,
                     IsActive = true,
                     OpeningBalance = choice?.OpeningBalance ?? 0,
-                    OpeningBalanceType = BalanceType.Dr
+                    OpeningBalanceType = BalanceType.Debit
                 };
                 db.Ledgers.Add(ledger);
                 // The SyncId is set through the tracked entry right after Add. That way the
@@ -435,7 +435,7 @@ public class CompanyService
             foreach (var ledger in createdLedgers.Where(l => l.OpeningBalance != 0))
             {
                 var opening = _cloudOpening.EnqueueOpeningBalance(
-                    db, ledger, 0, BalanceType.Dr);
+                    db, ledger, 0, BalanceType.Debit);
                 if (!opening.Success)
                     return Result<IReadOnlyList<PaymentAccount>>.Fail(opening.Error);
             }
@@ -1007,7 +1007,7 @@ public class CompanyService
         if (company.GstScheme != GstScheme.Unregistered && string.IsNullOrWhiteSpace(company.Gstin))
             return Result.Fail("GSTIN is required for a Regular or Composition registered firm.");
         if (company.GstScheme == GstScheme.Composition &&
-            company.CompositionCategory == CompositionCategory.NotSelected)
+            company.CompositionCategory == CompositionCategory.None)
             return Result.Fail("Choose the Composition category shown on the firm's GST registration.");
         if (company.GstSchemeEffectiveFrom == null)
             return Result.Fail("Enter the date from which this GST scheme applies.");
@@ -1022,7 +1022,7 @@ public class CompanyService
         // category for any scheme other than Composition.
         if (company.GstScheme == GstScheme.Unregistered) company.Gstin = null;
         if (company.GstScheme != GstScheme.Composition)
-            company.CompositionCategory = CompositionCategory.NotSelected;
+            company.CompositionCategory = CompositionCategory.None;
     }
 
     /// <summary>

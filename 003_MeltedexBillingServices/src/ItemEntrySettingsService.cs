@@ -207,7 +207,7 @@ public sealed class ItemEntrySettingsService
         // For non-General types, catalog categories are appended only when the text before their
         // '·' matches no profile category. For example, with profile "Snacks · A" and catalog
         // "Snacks · B" and "Drinks", only "Drinks" is added.
-        if (businessType != BusinessType.General)
+        if (businessType != BusinessType.Retail)
         {
             // Keep legacy categories visible without exposing inactive all-business categories.
             var profileNames = categories
@@ -373,10 +373,10 @@ public sealed class ItemEntrySettingsService
     static string[] DefaultPacks(BusinessType businessType) => businessType switch
     {
         BusinessType.Pharmacy => ["Strip", "Bottle", "Box", "Vial", "Tube", "Sachet"],
-        BusinessType.Grocery => ["Packet", "Bag", "Box", "Bottle", "Jar", "Carton", "Sack"],
+        BusinessType.Kirana => ["Packet", "Bag", "Box", "Bottle", "Jar", "Carton", "Sack"],
         BusinessType.Stationery => ["Pack", "Box", "Bundle", "Ream", "Dozen", "Carton"],
         BusinessType.Hardware => ["Box", "Packet", "Bundle", "Coil", "Roll", "Bag", "Carton"],
-        BusinessType.Clothing => ["Pack", "Bundle", "Dozen", "Set", "Box", "Carton"],
+        BusinessType.Garment => ["Pack", "Bundle", "Dozen", "Set", "Box", "Carton"],
         BusinessType.Electronics => ["Box", "Pack", "Set", "Pair", "Carton"],
         _ => ["Pack", "Box", "Carton", "Case", "Bundle", "Dozen", "Bag", "Bottle"]
     };

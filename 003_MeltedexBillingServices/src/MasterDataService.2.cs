@@ -27,7 +27,7 @@ public partial class MasterDataService
         // A single character is filtered in the database as a prefix of name, code or barcode,
         // ordered by name, and skips ranking; aliases are not checked in this path.
         if (text.Length == 1)
-            return ItemsQuery(db, activeOnly: activeOnly)
+            return ItemsQuery(db, null, activeOnly: activeOnly)
                 .Where(i => i.ItemName.StartsWith(text) || i.ItemCode.StartsWith(text)
                     || (i.Barcode != null && i.Barcode.StartsWith(text)))
                 .OrderBy(i => i.ItemName)
@@ -36,7 +36,7 @@ public partial class MasterDataService
 
         // Loads every item (only active ones when activeOnly) ordered by name, so each later
         // first-match and prefix pass favours alphabetical order.
-        var items = ItemsQuery(db, activeOnly: activeOnly)
+        var items = ItemsQuery(db, null, activeOnly: activeOnly)
             .OrderBy(i => i.ItemName)
             .AsNoTracking()
             .Select(i => new ItemKey(i.Id, i.ItemName, i.ItemCode, i.Barcode, i.SearchAlias, i.RackLocation))
@@ -67,7 +67,7 @@ public partial class MasterDataService
         // Only the first take ids survive; with take 8 and 12 candidates, the last four are
         // dropped.
         var ids = result.Take(take).Select(k => k.Id).ToList();
-        var full = ItemsQuery(db, activeOnly: activeOnly).Where(i => ids.Contains(i.Id)).ToList();
+        var full = ItemsQuery(db, null, activeOnly: activeOnly).Where(i => ids.Contains(i.Id)).ToList();
         // The database returns rows in its own order, so mapping over ids restores the ranking,
         // and OfType drops any id that no longer loads.
         return ids.Select(id => full.FirstOrDefault(i => i.Id == id)).OfType<Item>().ToList();

@@ -385,7 +385,7 @@ public partial class MasterDataService
                 {
                     ItemId = p.Item.Id,
                     TransactionDate = openingDate.HasValue ? openingDate.Value.Date : DateTime.Today,
-                    TransactionType = VoucherType.StockOpening,
+                    TransactionType = VoucherType.OpeningStock,
                     ReferenceNumber = "OPENING",
                     QtyIn = p.Item.OpeningStockQty,
                     ValueIn = p.Item.OpeningStockValue,
@@ -445,8 +445,8 @@ public partial class MasterDataService
             // The summary lists at most 15 names; with 20 items it ends with "…(+5 more)".
             if (prepared.Count > 15)
                 names += $", …(+{prepared.Count - 15} more)";
-            _audit.Log("Create", "Item", entityId: $"{prepared.Count} items",
-                details: $"Bulk item entry: {prepared.Count} item(s): {names}");
+            _audit.Log("Create", "Item", reference: $"{prepared.Count} items",
+                detail: $"Bulk item entry: {prepared.Count} item(s): {names}");
             return new BulkItemSaveOutcome { SavedCount = prepared.Count };
         }
         catch (Exception ex)

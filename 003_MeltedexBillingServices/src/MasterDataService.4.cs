@@ -104,7 +104,7 @@ public partial class MasterDataService
             && db.CloudFirmLinks.Any(x => (int)x.LinkState == 1))
             return Result.Fail("This item already has stock. On a shop linked to Meltedex Cloud, its tracking cannot be changed.");
         if (db.StockTransactions.Any(x => x.ItemId == itemId
-            && x.TransactionType != VoucherType.StockOpening))
+            && x.TransactionType != VoucherType.OpeningStock))
             return Result.Fail("This item has already been used in a bill or stock entry. Its tracking cannot be changed.");
         // Opening and association movements are allowed; any other kind refuses.
         if (db.ItemSerialMovements.Any(x => x.ItemSerial.ItemId == itemId

@@ -145,7 +145,7 @@ public partial class MasterDataService
         // refused even if their modes differ.
         if (item.WholesalePriceTiers.GroupBy(t => t.MinQuantity).Any(g => g.Count() > 1))
             return Result.Fail("The same wholesale quantity is entered twice.\nएक ही थोक मात्रा दो बार भरी है।");
-        if (item.WholesalePriceTiers.Any(t => t.Mode == WholesaleTierMode.Percent && t.Value > 100))
+        if (item.WholesalePriceTiers.Any(t => t.Mode == WholesaleTierMode.Percentage && t.Value > 100))
             return Result.Fail("Wholesale discount cannot be more than 100%.\nथोक छूट 100% से अधिक नहीं हो सकती।");
 
         // One context serves every remaining check and write, so the transaction opened below
@@ -157,10 +157,10 @@ public partial class MasterDataService
             // The target is derived from the requested flags, and batch tracking wins over any
             // serial setting. The caller's conversion request must name exactly this target for
             // this saved item.
-            var currentTarget = item.TrackBatches ? TrackingTarget.Batch
-                : item.SerialTracking == SerialTracking.Imei ? TrackingTarget.Imei
-                : item.SerialTracking == SerialTracking.SerialNumber ? TrackingTarget.SerialNumber
-                : TrackingTarget.None;
+            var currentTarget = item.TrackBatches ? ItemTrackingTarget.Batch
+                : item.SerialTracking == SerialTracking.Imei ? ItemTrackingTarget.Imei
+                : item.SerialTracking == SerialTracking.Serial ? ItemTrackingTarget.Serial
+                : ItemTrackingTarget.None;
             if (item.Id == 0 || trackingConversion.ItemId != item.Id || trackingConversion.Target != currentTarget)
                 return Result.Fail("Tracking choice changed. Reload the item and try again.");
             // Conversion is blocked only by a link row in the Linked state.
@@ -329,7 +329,7 @@ public partial class MasterDataService
                 {
                     ItemId = item.Id,
                     TransactionDate = item.OpeningStockDate ?? DateTime.Today,
-                    TransactionType = VoucherType.Opening,
+                    TransactionType = VoucherType.OpeningStock,
                     ReferenceNumber = "OPENING",
                     QtyIn = item.OpeningStockQty,
                     ValueIn = item.OpeningStockValue,

@@ -50,7 +50,7 @@ public partial class MasterDataService
         // scanned bill quietly overwrite the rate here would make the customer
         // pay the MRP pro-rata while the invoice still says "WHS" — and it
         // silently undid any change made in Item Master.
-        if (item.SalePriceMethod == SalePriceMethod.FromMrp)
+        if (item.SalePriceMethod == SalePriceMethod.MrpDiscount)
             return Result.Fail("This selling price is derived from MRP. Change the MRP discount in Item Master instead.");
 
         // Find returns null when TaxSlabId matches no slab, and in that case the MRP comparison
@@ -419,7 +419,7 @@ public partial class MasterDataService
             if (openingGuardRequired)
             {
                 var opening = _cloudOpening.EnqueueOpeningBalance(
-                    db, ledger, 0m, BalanceType.Dr);
+                    db, ledger, 0m, BalanceType.Debit);
                 if (!opening.Success) return opening;
                 db.SaveChanges();
                 // Commit comes only after the queued entry is saved, so all three writes succeed

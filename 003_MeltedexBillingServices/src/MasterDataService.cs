@@ -141,11 +141,11 @@ public partial class MasterDataService
         // offered again.
         var savedSet = savedNames.ToHashSet(StringComparer.OrdinalIgnoreCase);
 
-        // Saved first (marked Saved=true), then any starter name this company hasn't saved yet
-        // (marked Saved=false).
+        // Saved first (marked IsSaved=true), then any starter name this company hasn't saved yet
+        // (marked IsSaved=false).
         var all = savedNames
-            .Select(n => new ProductSuggestion(n, Saved: true))
-            .Concat(ProductNameCatalog.StarterNames(businessType).Where(n => !savedSet.Contains(n)).Select(n => new ProductSuggestion(n, Saved: false)))
+            .Select(n => new ProductSuggestion(n, IsSaved: true))
+            .Concat(ProductNameCatalog.StarterNames(businessType).Where(n => !savedSet.Contains(n)).Select(n => new ProductSuggestion(n, IsSaved: false)))
             .ToList();
         // Duplicates within the saved names are kept; only starter names are filtered against
         // them.
@@ -228,7 +228,7 @@ public partial class MasterDataService
             // WholesaleRate are not checked, but both are zeroed whenever a reset runs.
             if (item.ItemName != "OPD / Consultation Fee" || item.TaxSlabId != exemptSlab
                 || !item.IsService || !item.IsActive || item.TrackBatches
-                || item.SalePriceMethod != SalePriceMethod.ManualMrp
+                || item.SalePriceMethod != SalePriceMethod.Fixed
                 || item.PurchaseRate != 0 || item.SaleRate != 0 || item.Mrp != 0)
             {
                 item.ItemName = "OPD / Consultation Fee";
@@ -236,7 +236,7 @@ public partial class MasterDataService
                 item.IsService = true;
                 item.IsActive = true;
                 item.TrackBatches = false;
-                item.SalePriceMethod = SalePriceMethod.ManualMrp;
+                item.SalePriceMethod = SalePriceMethod.Fixed;
                 item.MrpDiscountPercent = 0;
                 item.PurchaseRate = item.SaleRate = item.Mrp = item.WholesaleRate = 0;
                 item.ModifiedAt = DateTime.Now;
