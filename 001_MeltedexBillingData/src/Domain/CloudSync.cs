@@ -7,7 +7,7 @@ namespace Meltedex.Billing.Domain;
 
 public class CloudSyncOutboxMessage : TransactionalEntity
 {
-    public long Id { get; set; }
+    public int Id { get; set; }
     /// <summary>Unique, so one operation is queued once.</summary>
     public Guid OperationId { get; set; }
     public Guid DeviceId { get; set; }
@@ -72,7 +72,7 @@ public class CloudPullCursor : TransactionalEntity
     public int Id { get; set; }
     public Guid CloudFirmId { get; set; }
     public Guid DeviceId { get; set; }
-    public long? LastAppliedSequence { get; set; }
+    public long LastAppliedSequence { get; set; }
     public DateTime? LastAdvancedAtUtc { get; set; }
     public DateTime? LastPullAtUtc { get; set; }
     public bool LastPageHadMore { get; set; }
