@@ -4,13 +4,15 @@
  * normalizes the string and creates the folder. If the existing file still starts with the
  * plaintext SQLite header, it rebuilds the file as a keyed copy through ExportEncryptedSnapshot
  * and checks that the result opens with the key. Every export checks the source's integrity,
- * attaches a keyed target, copies into it, carries user_version over and validates the result, and
- * it deletes the target on any failure. Pools are cleared before files are swapped.
+ * attaches a keyed target, copies schema and rows into it, carries user_version over and
+ * validates the result, and it deletes the target on any failure. Pools are cleared before files
+ * are swapped.
  */
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
 
 namespace Meltedex.Billing.Services;
@@ -300,10 +302,10 @@ public sealed class BillingDatabase
             {
                 using (var export = source.CreateCommand())
                 {
-                    // sqlcipher_export copies the main database's schema and data into the
-                    // attached keyed database.
-                    export.CommandText = "SELECT sqlcipher_export('iftiexport');";
-                    export.ExecuteScalar();
+                    // Copies the main database's schema and data into the attached keyed
+                    // database, as SQLCipher's sqlcipher_export does; the served engine (SQLite3
+                    // Multiple Ciphers) has no such function.
+                    ExportInto(source, "iftiexport");
                     // sourceVersion is an int from Convert.ToInt32, so only digits are
                     // interpolated into the SQL.
                     export.CommandText = $"PRAGMA iftiexport.user_version = {sourceVersion};";
@@ -328,6 +330,44 @@ public sealed class BillingDatabase
             if (File.Exists(destinationPath)) File.Delete(destinationPath);
             throw;
         }
+    }
+
+    /// <summary>
+    /// Creates every table of main in the attached schema and copies its rows, then the indexes,
+    /// views and triggers (after the rows, so no trigger fires on the copy) and the AUTOINCREMENT
+    /// counters. Foreign keys are off meanwhile, since tables are copied in schema order.
+    /// </summary>
+    private static void ExportInto(SqliteConnection source, string schema)
+    {
+        var objects = new List<(string Type, string Name, string Sql)>();
+        using (var read = source.CreateCommand())
+        {
+            read.CommandText = "SELECT type, name, sql FROM main.sqlite_master WHERE sql IS NOT NULL AND name NOT LIKE 'sqlite_%' " +
+                "ORDER BY CASE type WHEN 'table' THEN 0 WHEN 'index' THEN 1 WHEN 'view' THEN 2 ELSE 3 END;";
+            using var rows = read.ExecuteReader();
+            while (rows.Read()) objects.Add((rows.GetString(0), rows.GetString(1), rows.GetString(2)));
+        }
+        using var copy = source.CreateCommand();
+        copy.CommandText = "PRAGMA foreign_keys = OFF;";
+        copy.ExecuteNonQuery();
+        foreach (var (type, name, sql) in objects)
+        {
+            copy.CommandText = Regex.Replace(sql, @"^\s*CREATE\s+((?:UNIQUE\s+)?(?:TABLE|INDEX|VIEW|TRIGGER)\s+(?:IF\s+NOT\s+EXISTS\s+)?)",
+                "CREATE $1" + schema + ".", RegexOptions.IgnoreCase);
+            copy.ExecuteNonQuery();
+            if (type != "table") continue;
+            var quoted = "\"" + name.Replace("\"", "\"\"") + "\"";
+            copy.CommandText = $"INSERT INTO {schema}.{quoted} SELECT * FROM main.{quoted};";
+            copy.ExecuteNonQuery();
+        }
+        copy.CommandText = "SELECT count(*) FROM main.sqlite_master WHERE name = 'sqlite_sequence';";
+        if (Convert.ToInt64(copy.ExecuteScalar()) > 0)
+        {
+            copy.CommandText = $"DELETE FROM {schema}.sqlite_sequence; INSERT INTO {schema}.sqlite_sequence SELECT * FROM main.sqlite_sequence;";
+            copy.ExecuteNonQuery();
+        }
+        copy.CommandText = "PRAGMA foreign_keys = ON;";
+        copy.ExecuteNonQuery();
     }
 
     public static void ValidateEncryptedDatabase(string filePath, string? password)

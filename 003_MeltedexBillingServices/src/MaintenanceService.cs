@@ -1,6 +1,6 @@
 /*
  * Backs up and restores the open firm's database file. Every backup is a full copy taken through
- * SQLite's online backup on the live file, keyed with the firm's own database key, checked with
+ * SQLite's VACUUM INTO on the live file, keyed with the firm's own database key, checked with
  * integrity_check and only then moved to its final name, so a half-written backup never carries a
  * backup's name. Names tell the kinds apart and carry the firm: Shop_Auto_<stamp>.bak for the
  * daily and startup backups, Shop_Checkpoint_ for the rolling recovery points, Shop_Backup_ for a
@@ -404,20 +404,30 @@ public sealed class MaintenanceService
     }
 
     /// <summary>
-    /// SQLite's online backup copies every page, user_version included, into a new file keyed with
-    /// targetPassword. The copy is left in rollback-journal mode so it stands as one file.
+    /// VACUUM INTO writes every table, index and user_version of the source, as one consistent
+    /// read, into a new single file in rollback-journal mode. The key goes with the target's URI,
+    /// so a plaintext or differently keyed source comes out keyed with targetPassword (SQLite's
+    /// online backup refuses to copy between a plaintext and a keyed file).
     /// </summary>
     private static void Copy(string sourceConnectionString, string targetPath, string targetPassword)
     {
         if (File.Exists(targetPath)) File.Delete(targetPath);
         using var source = new SqliteConnection(sourceConnectionString);
-        using var target = new SqliteConnection(BillingDatabase.BuildForBackup(targetPath, targetPassword));
         source.Open();
-        target.Open();
-        source.BackupDatabase(target);
-        using var journal = target.CreateCommand();
-        journal.CommandText = "PRAGMA journal_mode=DELETE;";
-        journal.ExecuteNonQuery();
+        using var vacuum = source.CreateCommand();
+        vacuum.CommandText = "VACUUM main INTO $target;";
+        vacuum.Parameters.AddWithValue("$target", KeyedUri(targetPath, targetPassword));
+        vacuum.ExecuteNonQuery();
+    }
+
+    /// <summary>
+    /// A SQLite URI for the file with its key; characters the URI reserves are escaped, and a
+    /// Windows drive path becomes file:///C:/....
+    /// </summary>
+    private static string KeyedUri(string path, string key)
+    {
+        var file = Path.GetFullPath(path).Replace('\\', '/').Replace("%", "%25").Replace("?", "%3F").Replace("#", "%23");
+        return "file:" + (file.StartsWith('/') ? "" : "///") + file + "?key=" + Uri.EscapeDataString(key);
     }
 
     private static string SourceConnection(string path, bool plain, string password) => plain
