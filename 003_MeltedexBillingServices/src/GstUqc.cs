@@ -1,40 +1,38 @@
 /*
- * The unit quantity code (UQC) the GST portal takes in the HSN summary of GSTR-1, from the unit
- * symbol an item is sold in. Services (HSN chapter 99) carry no quantity and report "NA"; a unit
- * the portal has no code for reports "OTH".
+ * The unit quantity code (UQC) a GST return's HSN summary carries for a line: NA for services
+ * (SAC codes, HSN chapter 99), the unit's own symbol when it already is a GSTN code, the code
+ * for a shop's usual short form, and OTH for anything else.
  */
 namespace Meltedex.Billing.Services;
 
 public static class GstUqc
 {
-    private static readonly Dictionary<string, string> BySymbol = new(StringComparer.OrdinalIgnoreCase)
+    /// <summary>The codes the GSTN accepts in an HSN summary row.</summary>
+    private static readonly HashSet<string> Codes = new(StringComparer.OrdinalIgnoreCase)
     {
-        ["PCS"] = "PCS", ["PC"] = "PCS", ["PIECE"] = "PCS", ["PIECES"] = "PCS",
-        ["NOS"] = "NOS", ["NO"] = "NOS", ["NUMBERS"] = "NOS",
-        ["KG"] = "KGS", ["KGS"] = "KGS", ["KILOGRAM"] = "KGS", ["KILOGRAMS"] = "KGS",
-        ["GM"] = "GMS", ["GMS"] = "GMS", ["G"] = "GMS", ["GRAM"] = "GMS", ["GRAMS"] = "GMS",
-        ["MG"] = "OTH",
-        ["QTL"] = "QTL", ["TON"] = "TON", ["TONNE"] = "TON", ["MT"] = "MTS",
-        ["LTR"] = "LTR", ["L"] = "LTR", ["LITRE"] = "LTR", ["LITRES"] = "LTR",
-        ["ML"] = "MLT", ["MLT"] = "MLT", ["KL"] = "KLR", ["KLR"] = "KLR",
-        ["MTR"] = "MTR", ["M"] = "MTR", ["METRE"] = "MTR", ["METRES"] = "MTR",
-        ["CM"] = "CMS", ["CMS"] = "CMS", ["KM"] = "KME", ["YDS"] = "YDS", ["YARD"] = "YDS",
-        ["SQM"] = "SQM", ["SQF"] = "SQF", ["SQFT"] = "SQF", ["SQY"] = "SQY", ["CBM"] = "CBM", ["CCM"] = "CCM",
-        ["BOX"] = "BOX", ["BTL"] = "BTL", ["BOTTLE"] = "BTL", ["PKT"] = "PAC", ["PACK"] = "PAC", ["PAC"] = "PAC",
-        ["DZN"] = "DOZ", ["DOZ"] = "DOZ", ["DOZEN"] = "DOZ",
-        ["TAB"] = "TBS", ["TABS"] = "TBS", ["TBS"] = "TBS", ["CAP"] = "NOS",
-        ["BAG"] = "BAG", ["BAL"] = "BAL", ["BDL"] = "BDL", ["BUNDLE"] = "BDL", ["BKL"] = "BKL",
-        ["BOU"] = "BOU", ["BUN"] = "BUN", ["CAN"] = "CAN", ["CTN"] = "CTN", ["CARTON"] = "CTN",
-        ["DRM"] = "DRM", ["DRUM"] = "DRM", ["GGK"] = "GGK", ["GRS"] = "GRS", ["GROSS"] = "GRS", ["GYD"] = "GYD",
-        ["PRS"] = "PRS", ["PAIR"] = "PRS", ["ROL"] = "ROL", ["ROLL"] = "ROL", ["SET"] = "SET",
-        ["TGM"] = "TGM", ["THD"] = "THD", ["TUB"] = "TUB", ["UGS"] = "UGS", ["UNT"] = "UNT", ["UNIT"] = "UNT",
+        "BAG", "BAL", "BDL", "BKL", "BOU", "BOX", "BTL", "BUN", "CAN", "CBM", "CCM", "CMS", "CTN",
+        "DOZ", "DRM", "GGK", "GMS", "GRS", "GYD", "KGS", "KLR", "KME", "LTR", "MLT", "MTR", "MTS",
+        "NOS", "OTH", "PAC", "PCS", "PRS", "QTL", "ROL", "SET", "SQF", "SQM", "SQY", "TBS", "TGM",
+        "THD", "TON", "TUB", "UGS", "UNT", "YDS",
     };
 
-    /// <summary>The UQC for a unit symbol and HSN: "NA" for a service, "OTH" for a unit with no code.</summary>
-    public static string For(string? unitSymbol, string? hsn)
+    /// <summary>Short forms the shop's units use, with the code each stands for.</summary>
+    private static readonly Dictionary<string, string> ShortForms = new(StringComparer.OrdinalIgnoreCase)
     {
-        if ((hsn?.Trim() ?? "").StartsWith("99", StringComparison.Ordinal)) return "NA";
-        var symbol = unitSymbol?.Trim().TrimEnd('.') ?? "";
-        return BySymbol.TryGetValue(symbol, out var uqc) ? uqc : "OTH";
+        ["KG"] = "KGS", ["GM"] = "GMS", ["GRM"] = "GMS", ["L"] = "LTR", ["ML"] = "MLT", ["M"] = "MTR",
+        ["CM"] = "CMS", ["DZN"] = "DOZ", ["PKT"] = "PAC", ["PAIR"] = "PRS", ["ROLL"] = "ROL",
+    };
+
+    /// <summary>
+    /// The code for a line with unit symbol <paramref name="unit"/> and HSN/SAC
+    /// <paramref name="hsn"/>. For example "KG" on HSN 1006 gives KGS, any unit on SAC 998314
+    /// gives NA, and an unknown or missing unit on goods gives OTH.
+    /// </summary>
+    public static string For(string? unit, string hsn)
+    {
+        if (hsn.Trim().StartsWith("99", StringComparison.Ordinal)) return "NA";
+        var symbol = unit?.Trim() ?? "";
+        if (Codes.Contains(symbol)) return symbol.ToUpperInvariant();
+        return ShortForms.TryGetValue(symbol, out var code) ? code : "OTH";
     }
 }

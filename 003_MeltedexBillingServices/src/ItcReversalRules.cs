@@ -1,9 +1,7 @@
 /*
- * Which stock removals take back input tax credit, and the words the ITC reversal register shows.
- * Section 17(5)(h) of the CGST Act blocks credit on goods lost, stolen, destroyed, written off or
- * given away as gifts or free samples, so such a removal reverses the credit its purchase carried.
- * A gift billed as a taxable supply (Schedule I) pays output tax instead and keeps its credit; a
- * correction of a wrong entry or a removal of no stated kind moves no goods out of the business.
+ * Which stock removals take back the GST credit claimed on the goods (CGST Act section 17(5):
+ * goods lost, stolen, destroyed, written off or given away as free samples), and the labels the
+ * reversal register shows for a reason, a status and an availed state.
  */
 using Meltedex.Billing.Core;
 
@@ -11,22 +9,22 @@ namespace Meltedex.Billing.Services;
 
 public static class ItcReversalRules
 {
-    /// <summary>True when a stock removal for this reason reverses the credit taken on the goods.</summary>
-    public static bool RequiresReversal(StockAdjustmentReason reason, bool treatedAsScheduleISupply = false) => reason switch
+    /// <summary>
+    /// A removal by breakage, expiry, theft or write-off always needs a reversal. A sample or gift
+    /// needs one unless it is billed as a taxable supply under Schedule I, where GST is paid on
+    /// the supply instead. A count, a correction or any other reason needs none.
+    /// </summary>
+    public static bool RequiresReversal(StockAdjustmentReason reason, bool treatedAsScheduleISupply) => reason switch
     {
-        // A shortage found on counting is goods lost.
-        StockAdjustmentReason.PhysicalCount => true,
-        StockAdjustmentReason.Breakage => true,
-        StockAdjustmentReason.Expiry => true,
-        StockAdjustmentReason.Theft => true,
-        StockAdjustmentReason.WriteOff => true,
+        StockAdjustmentReason.Breakage or StockAdjustmentReason.Expiry
+            or StockAdjustmentReason.Theft or StockAdjustmentReason.WriteOff => true,
         StockAdjustmentReason.SampleOrGift => !treatedAsScheduleISupply,
         _ => false
     };
 
     public static string Label(StockAdjustmentReason reason) => reason switch
     {
-        StockAdjustmentReason.PhysicalCount => "Shortage on count",
+        StockAdjustmentReason.PhysicalCount => "Physical count",
         StockAdjustmentReason.Breakage => "Breakage / damage",
         StockAdjustmentReason.Expiry => "Expired",
         StockAdjustmentReason.Theft => "Theft / loss",
@@ -38,17 +36,17 @@ public static class ItcReversalRules
 
     public static string Label(ItcReversalStatus status) => status switch
     {
-        ItcReversalStatus.Pending => "Awaiting review",
-        ItcReversalStatus.Posted => "Reversed in return",
-        ItcReversalStatus.Rejected => "Not reversed",
-        ItcReversalStatus.Reversed => "Undone",
+        ItcReversalStatus.Pending => "Pending",
+        ItcReversalStatus.Posted => "Posted",
+        ItcReversalStatus.Rejected => "Rejected",
+        ItcReversalStatus.Reversed => "Reversed",
         _ => status.ToString()
     };
 
     public static string Label(ItcAvailedStatus status) => status switch
     {
-        ItcAvailedStatus.FullyAvailed => "Credit taken",
-        ItcAvailedStatus.PartiallyAvailed => "Credit partly taken",
+        ItcAvailedStatus.FullyAvailed => "Fully availed",
+        ItcAvailedStatus.PartiallyAvailed => "Partially availed",
         _ => status.ToString()
     };
 }
