@@ -88,6 +88,6 @@ public enum RelativePeriod
     /// </summary>
     ThisFinancialYear,
     LastFinancialYear,
-    /// <summary>A period the words name that none of the values above can hold.</summary>
+    /// <summary>The range the user gave, From to To.</summary>
     Custom,
 }

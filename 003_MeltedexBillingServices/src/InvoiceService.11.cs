@@ -69,7 +69,7 @@ public partial class InvoiceService
         // "Paid later" = settlements recorded against the invoice, summed per invoice.
         var later = db.InvoiceSettlements
             .AsNoTracking()
-            .Where(s => s.InvoiceType == VoucherType.Sales && ids.Contains(s.InvoiceId))
+            .Where(s => s.InvoiceType == VoucherType.SalesInvoice && ids.Contains(s.InvoiceId))
             .Select(s => new { s.InvoiceId, s.Amount })
             .ToList()
             .GroupBy(s => s.InvoiceId)
@@ -82,25 +82,23 @@ public partial class InvoiceService
 
         // PaidBy is chosen in this order: the invoice's own mode, then a single part mode, then
         // "Split" for several, then "Credit" or "Cash" from IsCredit. Paid adds later settlements
-        // to the paid-now amount, so 200 + 150 gives 350. ReplacedBy is filled only for cancelled
+        // to the paid-now amount, so 200 + 150 gives 350, and Due is what is left of the total. ReplacedBy is filled only for cancelled
         // bills.
-        return invoices.Select(i => new DayBillRow
-        {
-            Id = i.Id,
-            InvoiceNumber = i.InvoiceNumber,
-            CreatedAt = i.CreatedAt,
-            Party = i.Party,
-            PaidBy = i.PaymentMode != PaymentMode.None
+        return invoices.Select(i => new DayBillRow(
+            Id: i.Id,
+            Number: i.InvoiceNumber,
+            CreatedAt: i.CreatedAt,
+            Party: i.Party,
+            PaidBy: i.PaymentMode != PaymentMode.Other
                 ? PaidByName(i.PaymentMode)
                 : modes.TryGetValue(i.Id, out var m) && m.Count > 0
                     ? (m.Count == 1 ? PaidByName(m[0]) : "Split")
                     : i.IsCredit ? "Credit" : "Cash",
-            Total = i.GrandTotal,
-            Paid = i.PaidNowAmount + (later.TryGetValue(i.Id, out var lt) ? lt : 0),
-            Status = i.Status,
-            ReplacedBy = i.ReplacedByInvoiceId.HasValue && replacements.TryGetValue(i.ReplacedByInvoiceId.Value, out var rn) ? rn : null,
-            IsCurrentlyCredit = i.IsCredit
-        }).ToList();
+            Total: i.GrandTotal,
+            Due: Math.Max(0m, i.GrandTotal - i.PaidNowAmount - (later.TryGetValue(i.Id, out var lt) ? lt : 0)),
+            Status: i.Status,
+            ReplacedBy: i.ReplacedByInvoiceId.HasValue && replacements.TryGetValue(i.ReplacedByInvoiceId.Value, out var rn) ? rn : null
+        )).ToList();
     }
 
     /// <summary>(bill count, grand total) for one day, counting only saved bills
@@ -111,7 +109,7 @@ public partial class InvoiceService
         var start = day.Date;
         var end = start.AddDays(1).AddTicks(-1);
         var rows = SalesQuery(db, start, end, null, SalesListScope.All)
-            .Where(i => i.Status == InvoiceStatus.Saved && i.ReplacedByInvoiceId == null)
+            .Where(i => i.Status == InvoiceStatus.Active && i.ReplacedByInvoiceId == null)
             .Select(i => i.GrandTotal)
             .ToList();
         // Summing an empty list gives zero, so a day with no saved bills returns (0, 0).
@@ -158,7 +156,7 @@ public partial class InvoiceService
         // The printed serials must be attached while db is still open, and only when the invoice
         // exists. The setter stores the pieces for each line in PendingSerials.
         if (header is not null)
-            SerialService.AttachPrinted(db, header.Items, SerialMovementKind.SalesInvoice,
+            SerialService.AttachPrinted(db, header.Items, SerialMovementKind.Sold,
                 l => l.Id, l => l.Item, (l, pieces) => l.PendingSerials = pieces);
         return header;
     }
@@ -172,7 +170,7 @@ public partial class InvoiceService
         text = (text ?? "").Trim();
         using var db = _factory.CreateDbContext();
         var query = db.SalesInvoices.Include(i => i.Party)
-            .Where(i => i.Status == InvoiceStatus.Saved);
+            .Where(i => i.Status == InvoiceStatus.Active);
         // Both sides are lowercased, so the match ignores case for the invoice number and the
         // customer name.
         if (text.Length > 0)

@@ -8,6 +8,7 @@
  * calls share no state.
  */
 using Microsoft.EntityFrameworkCore;
+using Meltedex.Billing.Core;
 using Meltedex.Billing.Data;
 using Meltedex.Billing.Domain;
 
@@ -25,29 +26,6 @@ namespace Meltedex.Billing.Services;
 // Strictly read-only: nothing here touches stock, posts, or mutates. The
 // suggested quantity is arithmetic the buyer is expected to override.
 // =====================================================================
-
-/// <summary>
-/// One buy line on the planning board: an item that restocking math says
-/// should be bought, why, and from whom.
-/// </summary>
-public sealed record PurchaseSuggestion(
-    int ItemId,
-    string ItemName,
-    string Unit,
-    decimal Stock,
-    decimal ReorderLevel,
-    decimal AvgDailySold,
-    /// <summary>Days of cover the current stock has, at the recent pace. 999 when nothing sold in the window.</summary>
-    decimal DaysLeft,
-    /// <summary>Recommended order quantity (reorder covered, cover made up, whole unit). Never 0 — a row only exists when it needs buying.</summary>
-    decimal SuggestedQty,
-    /// <summary>Most recent supplier to bill this item — the natural place to buy it.</summary>
-    string Supplier,
-    /// <summary>That supplier's rate on their most recent bill (falls back to the item's catalogue rate).</summary>
-    decimal LastRate,
-    string PackName,
-    int UnitsPerPack,
-    int SupplierId);
 
 public class PurchasePlanningService
 {
@@ -77,7 +55,7 @@ public class PurchasePlanningService
         // Pace over the window: gross sold, minus what came back in
         // returns, per day in the window.
         var sold = db.SalesInvoiceItems
-            .Where(l => l.SalesInvoice.Status == DocumentStatus.Final
+            .Where(l => l.SalesInvoice.Status == InvoiceStatus.Active
                         && l.SalesInvoice.InvoiceDate >= since
                         && l.SalesInvoice.InvoiceDate <= today)
             .Select(l => new { l.ItemId, l.Quantity })
@@ -88,7 +66,7 @@ public class PurchasePlanningService
         // Returns are loaded and grouped separately, in memory after ToList, so the sold and
         // returned maps can be matched per item id in the loop below.
         var returned = db.CreditNoteItems
-            .Where(l => l.CreditNote.Status == DocumentStatus.Final
+            .Where(l => l.CreditNote.Status == InvoiceStatus.Active
                         && l.CreditNote.NoteDate >= since
                         && l.CreditNote.NoteDate <= today)
             .Select(l => new { l.ItemId, l.Quantity })
@@ -132,7 +110,7 @@ public class PurchasePlanningService
         // to the higher invoice id and then the higher line id, so the pick is deterministic.
         // Items never bought are absent from this map.
         var lastSupplier = db.PurchaseInvoiceItems
-            .Where(l => l.PurchaseInvoice.Status == DocumentStatus.Final
+            .Where(l => l.PurchaseInvoice.Status == InvoiceStatus.Active
                         && watchedIds.Contains(l.ItemId))
             .Select(l => new { l.ItemId, l.PurchaseInvoice.InvoiceDate, l.PurchaseInvoiceId, LineId = l.Id,
                                SupplierId = l.PurchaseInvoice.PartyId,

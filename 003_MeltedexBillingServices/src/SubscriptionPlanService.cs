@@ -230,7 +230,7 @@ public sealed class SubscriptionPlanService
                 var capturedAt = fileInfo.Exists ? (DateTimeOffset)fileInfo.LastWriteTimeUtc : DateTimeOffset.UtcNow;
                 _inMemorySnapshot = new CatalogSnapshot(
                     cached,
-                    CatalogSource.DiskCache,
+                    CatalogSource.Cache,
                     capturedAt);
                 return _inMemorySnapshot;
             }
@@ -559,7 +559,7 @@ public sealed class SubscriptionPlanService
         {
             if (!current.IsCloudLinked && current.IsActive)
                 return new PlanActionInfo(PlanActionKind.CurrentPlan, "Current Plan", "वर्तमान प्लान", false, true);
-            if (current.IsReadOnlyGrace || current.Mode == LicenseAccessMode.Locked)
+            if (current.IsReadOnlyGrace || current.Mode == LicenseAccessMode.Blocked)
                 return new PlanActionInfo(PlanActionKind.RenewLicense, "Renew Licence", "लाइसेंस चालू करें", true, false);
             return new PlanActionInfo(
                 comingSoon ? PlanActionKind.ComingSoon : PlanActionKind.ContactSupport,
