@@ -203,6 +203,7 @@ public static partial class RulesInterpreter
             .Concat(validation.UnresolvedQualifiers ?? [])
             .Concat(unresolved)
             .Concat(AskNumberGrounding.Ungrounded(decided.Plan, text, previous).Select(e => e.Code))
+            .Concat(UnusedFigures(q, decided.Plan))
             .Distinct().ToList();
 
         // Only Unhandled and Confidence are replaced; everything else stays as Decide built it.
@@ -286,6 +287,41 @@ public static partial class RulesInterpreter
         // Reached when a topic word is present but no rule used it, or when no word was left over;
         // both ask which report.
         return Clarify("which_report", q);
+    }
+
+    /// <summary>
+    /// The figures the question states that no step of the plan uses, as typed. A figure counts as
+    /// used when a step carries it, or a multiple the question may state it with ("5 lakh"), in a
+    /// filter, its period or its limit; digits inside a document number are the number's own.
+    /// </summary>
+    static IEnumerable<string> UnusedFigures(Question q, AskPlan plan)
+    {
+        if (plan.Steps is not { Count: > 0 } steps) return [];
+        var used = new HashSet<decimal>();
+        foreach (var step in steps)
+        {
+            if (step.Limit is { } limit) used.Add(limit);
+            if (step.Period is { } p)
+            {
+                foreach (var n in new[] { p.N, p.Day, p.Month, p.Year }) if (n is { } v) used.Add(v);
+                foreach (var date in new[] { p.From, p.To })
+                    if (DateTime.TryParseExact(date, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture,
+                            System.Globalization.DateTimeStyles.None, out var d))
+                        used.UnionWith([d.Year, d.Month, d.Day]);
+            }
+            foreach (var f in step.Filters ?? [])
+            {
+                if (f.Value is { ValueKind: JsonValueKind.Number } number) used.Add(number.GetDecimal());
+                foreach (var text in (f.Values ?? []).Append(f.Mention ?? ""))
+                    used.UnionWith(AskNumberGrounding.NumbersIn(text));
+            }
+        }
+        decimal[] multipliers = [1m, 100m, 1_000m, 100_000m, 10_000_000m];
+        return q.Words
+            .Where(w => decimal.TryParse(w, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var n)
+                && !multipliers.Any(m => used.Contains(n * m))
+                && !q.DocumentNumbers.Any(d => d.Contains(w, StringComparison.OrdinalIgnoreCase)))
+            .Distinct();
     }
 
     static bool IsWriteAction(Question q) =>
@@ -399,6 +435,8 @@ public static partial class RulesInterpreter
                 ? new List<string> { bare.Groups[1].Value } : new List<string>();
         if (numbers.Count > 0)
         {
+            // The words that name the document are understood along with its number.
+            q.Has("bill", "bills", "invoice", "invoices", "no", "number");
             // One number filters with eq and several with in over a "|" list, so "INV-12, INV-13"
             // gives in "INV-12|INV-13".
             var f = new AskFilter("number", numbers.Count == 1 ? "eq" : "in", string.Join("|", numbers));
