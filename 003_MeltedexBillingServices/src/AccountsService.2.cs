@@ -4,7 +4,6 @@
  */
 using Microsoft.EntityFrameworkCore;
 using Meltedex.Billing.Data;
-using Meltedex.Billing.Domain.Accounts;
 
 namespace Meltedex.Billing.Services;
 

@@ -14,24 +14,6 @@ using Meltedex.Billing.Domain;
 
 namespace Meltedex.Billing.Services;
 
-/// <summary>One ledger on Accounts, with the fixed facts the screen needs.</summary>
-public sealed record AccountLine(int Id, int? SyncId, string Name, AccountKind Kind, decimal Balance, string GroupName, bool IsSystem, bool IsPartyOrAccount, bool ThisYear);
-
-/// <summary>The numbers at the top of Accounts.</summary>
-public sealed record AccountsOverview(
-    decimal ReceivableTotal, int ReceivableCount,
-    decimal PayableTotal, int PayableCount,
-    decimal CashInHand, decimal InBank, decimal YourExpenses);
-
-/// <summary>
-/// The full list of lines together with the totals computed from that same list, so the two always
-/// agree.
-/// </summary>
-public sealed record AccountsSnapshot(IReadOnlyList<AccountLine> All, AccountsOverview Overview);
-
-/// <summary>A kind of account that can be opened, with the group it is placed under.</summary>
-public sealed record NewAccountKind(string Code, string Label, string Placement, bool HasOpeningBalance);
-
 /// <summary>
 /// The ledgers on Accounts — customers, suppliers, cash, banks, your tax, and the accounts you
 /// opened yourself.
@@ -39,7 +21,7 @@ public sealed record NewAccountKind(string Code, string Label, string Placement,
 public sealed class AccountsService
 {
     /// <summary>
-    /// Each Placement is the group name a new account is filed under. Bank Accounts, Cash-in-Hand
+    /// Each GroupName is the group name a new account is filed under. Bank Accounts, Cash-in-Hand
     /// and Capital Account match KindOf's group names directly, while the other placements are
     /// classified through the group's nature. Only bank and cash take an opening balance.
     /// </summary>

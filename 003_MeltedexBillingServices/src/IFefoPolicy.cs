@@ -1,4 +1,4 @@
-using Meltedex.Billing.Domain.Entities;
+using Meltedex.Billing.Domain;
 
 namespace Meltedex.Billing.Services;
 

@@ -3,6 +3,7 @@
  * movement history.
  */
 using Meltedex.Billing.Core;
+using Meltedex.Billing.Domain;
 
 namespace Meltedex.Billing.Services;
 

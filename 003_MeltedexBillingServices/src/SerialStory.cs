@@ -1,4 +1,5 @@
 using Meltedex.Billing.Core;
+using Meltedex.Billing.Domain;
 
 namespace Meltedex.Billing.Services;
 
