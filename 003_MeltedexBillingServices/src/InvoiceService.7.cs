@@ -41,7 +41,7 @@ namespace Meltedex.Billing.Services
             if (original == null) return Result<PurchaseInvoice>.Fail("Original purchase bill not found.");
             bool cloudSave = _cloudPurchases.IsActive(db);
             if (cloudSave && original.IsOpeningDocument) return Result<PurchaseInvoice>.Fail("This purchase came from the opening position and cannot be corrected in the cloud.\nUse a Purchase Return instead.\nयह खरीद शुरुआती हिसाब की है — इसके बजाय खरीद वापसी बनाएँ।");
-            if (original.Status != InvoiceStatus.Posted) return Result<PurchaseInvoice>.Fail("Only a posted purchase can be corrected.\nरद्द खरीद बिल सुधार नहीं सकते।");
+            if (original.Status != InvoiceStatus.Active) return Result<PurchaseInvoice>.Fail("Only a posted purchase can be corrected.\nरद्द खरीद बिल सुधार नहीं सकते।");
             var locked = LockedMessage(original.InvoiceDate);
             if (locked != null) return Result<PurchaseInvoice>.Fail(locked);
             // Input GST taken in a filing-locked month is already in that month's credit ledger and
@@ -65,7 +65,7 @@ namespace Meltedex.Billing.Services
                 }
             }
             // Only posted debit notes block the correction; cancelled ones are ignored.
-            if (db.DebitNotes.Any(n => n.AgainstPurchaseInvoiceId == oldId && n.Status == InvoiceStatus.Posted))
+            if (db.DebitNotes.Any(n => n.AgainstPurchaseInvoiceId == oldId && n.Status == InvoiceStatus.Active))
                 return Result<PurchaseInvoice>.Fail("This purchase has a return against it — cancel that return first.\nपहले खरीद वापसी रद्द करें।");
 
             // Non-batch lines are summed per item and compared with current stock, with a
@@ -83,10 +83,10 @@ namespace Meltedex.Billing.Services
 
             // The reversals run before the status changes and are dated with the new invoice date,
             // so they land in the same month as the replacement.
-            _batches.MirrorCancel(db, original.Items.Select(l=>(l.BatchId,l.Quantity)), throughDate: false);
+            _batches.MirrorCancel(db, original.Items.Select(l=>(l.BatchId,l.Quantity)), addBack: false);
             var serialReverse = ReversePurchaseSerials(db, original, req.InvoiceDate);
             if (!serialReverse.Success) return Result<PurchaseInvoice>.Fail(serialReverse.Error!);
-            ReverseStock(db, VoucherType.Purchase, oldId, onlyBeforeOrAt: false, voucherOverride: req.InvoiceDate);
+            ReverseStock(db, VoucherType.Purchase, oldId, addBack: false, on: req.InvoiceDate);
             ReverseLedger(db, VoucherType.Purchase, oldId, original.InvoiceNumber, original.FinancialYearId, req.InvoiceDate);
             original.Status = InvoiceStatus.Cancelled;
             original.ModifiedAt = _clock.Now;
@@ -98,7 +98,7 @@ namespace Meltedex.Billing.Services
                 req.Narration = $"Corrected purchase · replaces {original.InvoiceNumber}";
             // When the request names no UPI account, the account kept on the original is reused.
             if (req.UpiLedgerId == null)
-                req.UpiLedgerId = BillMoneyAccounts.KeptUpiAccount(db, original: oldId);
+                req.UpiLedgerId = BillMoneyAccounts.KeptUpiAccount(db, purchaseInvoiceId: oldId);
             // The deferral exists only for cloud saves; the later deferral! relies on this pairing
             // with cloudSave.
             var deferral = cloudSave ? new CloudPurchaseCommandDeferral() : null;
@@ -232,12 +232,12 @@ namespace Meltedex.Billing.Services
             // carried.
             inv.PaidNowAmount = inv.PaymentParts.Sum(p => p.Amount);
 
-            // One part gives its own mode, several give Mixed, and none falls back to the
+            // One part gives its own mode, several give Other, and none falls back to the
             // request's mode.
             inv.PaymentMode = inv.PaymentParts.Count == 1
                 ? inv.PaymentParts.Single().PaymentMode
                 : inv.PaymentParts.Count > 1
-                    ? PaymentMode.Mixed
+                    ? PaymentMode.Other
                     : req.PaymentMode;
 
             // More than half a paisa unpaid makes the bill credit; a total of 1,000 with 999.99
