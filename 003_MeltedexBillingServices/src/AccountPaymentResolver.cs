@@ -22,7 +22,7 @@ public sealed class AccountPaymentPartInput
 internal static class AccountPaymentResolver
 {
     /// <summary>
-    /// SplitPayment is not listed, so a single part can never itself be a split.
+    /// Other is not listed, so a single part can never itself be a split.
     /// </summary>
     private static readonly PaymentMode[] AllowedModes = [PaymentMode.Cash, PaymentMode.Upi, PaymentMode.Card, PaymentMode.Cheque, PaymentMode.Bank];
 
@@ -101,8 +101,8 @@ internal static class AccountPaymentResolver
     };
 
     /// <summary>
-    /// One part gives its own mode, several give SplitPayment, and none gives the fallback.
+    /// One part gives its own mode, several give Other, and none gives the fallback.
     /// </summary>
     public static PaymentMode SummaryMode(IReadOnlyCollection<AccountPaymentPartInput> parts, PaymentMode fallback) =>
-        parts.Count == 1 ? parts.Single().PaymentMode : parts.Count > 1 ? PaymentMode.SplitPayment : fallback;
+        parts.Count == 1 ? parts.Single().PaymentMode : parts.Count > 1 ? PaymentMode.Other : fallback;
 }

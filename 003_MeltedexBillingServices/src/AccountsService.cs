@@ -129,7 +129,7 @@ public sealed class AccountsService
             {
                 LedgerNature.Expense => AccountKind.Expense,
                 LedgerNature.Income => AccountKind.Income,
-                LedgerNature.CapitalAccount => AccountKind.Capital,
+                LedgerNature.Equity => AccountKind.Capital,
                 LedgerNature.Liability => AccountKind.OtherLiability,
                 _ => AccountKind.OtherAsset,
             },

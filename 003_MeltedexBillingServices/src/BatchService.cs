@@ -685,11 +685,11 @@ public class BatchService
         var company = db.Companies.Include(c => c.GstSchemePeriods)
             .FirstOrDefault();
         // GST is charged on the card only when that company's scheme on the clock's date is
-        // Registered. No company or no matching period means no GST.
+        // Regular. No company or no matching period means no GST.
         var chargeGst = company is { }
             && GstSchemePeriodPolicy.OnDate(company, _clock.Today, out _)
                is { } treatment
-            && treatment.GstScheme == GstScheme.Registered;
+            && treatment.GstScheme == GstScheme.Regular;
 
         // Zero-quantity batches are loaded too, since includeDepleted may need them.
         var batches = db.ItemBatches.Where(b => b.ItemId == itemId).ToList();
@@ -700,7 +700,7 @@ public class BatchService
         // Opening stock owns no batch row; when an opening entry exists, its
         // cost is the item's own average opening rate.
         var openingCost = db.StockTransactions.Any(x =>
-                x.ItemId == itemId && x.TransactionType == VoucherType.Opening)
+                x.ItemId == itemId && x.TransactionType == VoucherType.OpeningStock)
             && item.OpeningStockQty > 0
             ? PackUnitService.RoundRate(item.OpeningStockValue / item.OpeningStockQty)
             : 0m;

@@ -57,7 +57,7 @@ public sealed class BillPaymentAccountService(IDbContextFactory<BillingDbContext
         if (upi.Count < 2) return new BillAccountChoice(upi, false, false);
 
         var linkEnabled = db.CloudFirmLinks.AsNoTracking()
-            .Where(l => l.LinkState == FirmLinkState.Active)
+            .Where(l => l.LinkState == CloudFirmLinkState.Linked)
             .Select(l => (bool?)l.BillAccountChoiceEnabled)
             .FirstOrDefault();
         // With no active link the result is (upi, true, false). An active link with the flag true

@@ -154,7 +154,7 @@ namespace Meltedex.Billing.Services
                 PaidFromLedgerId = paidFrom?.Id,
                 PaymentMode = (PaymentMode)command.PaymentMode,
                 Narration = command.Narration,
-                Status = InvoiceStatus.Posted,
+                Status = InvoiceStatus.Active,
                 CreatedAt = DateTime.UtcNow,
                 CreatedBy = "Cloud replication"
             };
@@ -310,7 +310,7 @@ namespace Meltedex.Billing.Services
                 PaymentMode = (PaymentMode)command.PaymentMode,
                 Amount = command.Amount.Value,
                 Narration = command.Narration,
-                Status = InvoiceStatus.Posted,
+                Status = InvoiceStatus.Active,
                 CreatedAt = DateTime.UtcNow,
                 CreatedBy = "Cloud replication"
             };

@@ -177,7 +177,7 @@ namespace Meltedex.Billing.Services
             {
                 var billNo = request.SupplierBillNumber.Trim();
                 if (db.ExpenseEntries.Any(x => x.PartyId == party.Id && x.SupplierBillNumber == billNo
-                        && x.Status == InvoiceStatus.Posted))
+                        && x.Status == InvoiceStatus.Active))
                     return Result<ExpenseEntry>.Fail($"Supplier bill {billNo} is already recorded.\nसप्लायर बिल {billNo} पहले से दर्ज है।");
             }
 
@@ -268,7 +268,7 @@ namespace Meltedex.Billing.Services
                 PaidFromLedgerId = paidFrom?.Id,
                 PaymentMode = request.PaymentMode,
                 Narration = Clean(request.Narration),
-                Status = InvoiceStatus.Posted,
+                Status = InvoiceStatus.Active,
                 CreatedAt = DateTime.Now,
                 CreatedBy = _session.CurrentUser?.Username
             };
@@ -338,14 +338,14 @@ namespace Meltedex.Billing.Services
             try {
             var expense = db.ExpenseEntries.Include(x => x.Party).Include(x => x.Payments)
                 .FirstOrDefault(x => x.Id == request.ExpenseEntryId);
-            if (expense == null || expense.Status != InvoiceStatus.Posted)
+            if (expense == null || expense.Status != InvoiceStatus.Active)
                 return Result<ExpensePayment>.Fail("Expense bill not found or cancelled.\nखर्च का बिल नहीं मिला या रद्द है।");
             if (expense.Party == null)
                 return Result<ExpensePayment>.Fail("This expense has no supplier balance to pay.");
             // Cancelled payments are not counted. Example: a total of 1000.00 with 400.00 paid now
             // and a posted payment of 300.00 leaves 300.00; a request for 300.01 is refused
             // because it exceeds 300.005.
-            var paid = expense.PaidNowAmount + expense.Payments.Where(x => x.Status == InvoiceStatus.Posted).Sum(x => x.Amount);
+            var paid = expense.PaidNowAmount + expense.Payments.Where(x => x.Status == InvoiceStatus.Active).Sum(x => x.Amount);
             var balance = Rounding.Money(expense.TotalAmount - paid);
             if (request.Amount > balance + 0.005m)
                 return Result<ExpensePayment>.Fail($"Payment is more than the balance ₹{balance:N2}.\nभुगतान बाकी ₹{balance:N2} से अधिक है।");
@@ -373,7 +373,7 @@ namespace Meltedex.Billing.Services
                 Amount = request.Amount,
                 RefNumber = Clean(request.RefNumber),
                 Narration = Clean(request.Narration),
-                Status = InvoiceStatus.Posted,
+                Status = InvoiceStatus.Active,
                 CreatedAt = DateTime.Now,
                 CreatedBy = _session.CurrentUser?.Username
             };
@@ -418,7 +418,7 @@ namespace Meltedex.Billing.Services
             using var trx = db.Database.BeginTransaction();
             try {
             var payment = db.ExpensePayments.Find(paymentId);
-            if (payment == null || payment.Status != InvoiceStatus.Posted)
+            if (payment == null || payment.Status != InvoiceStatus.Active)
                 return Result.Fail("Payment not found or already cancelled.");
             // Refused when the payment date is on or before the books-lock date, or its year is
             // closed.
@@ -462,13 +462,13 @@ namespace Meltedex.Billing.Services
             using var trx = db.Database.BeginTransaction();
             try {
             var expense = db.ExpenseEntries.Include(x => x.Payments).FirstOrDefault(x => x.Id == expenseId);
-            if (expense == null || expense.Status != InvoiceStatus.Posted)
+            if (expense == null || expense.Status != InvoiceStatus.Active)
                 return Result.Fail("Expense not found or already cancelled.");
             var msg = ChangeGuard(db, expense.ExpenseDate, expense.FinancialYearId);
             if (msg != null) return Result.Fail(msg);
             // Any posted later payment blocks the cancel, so the payments must be cancelled first;
             // this keeps the supplier ledger from holding payments against a cancelled bill.
-            if (expense.Payments.Any(x => x.Status == InvoiceStatus.Posted))
+            if (expense.Payments.Any(x => x.Status == InvoiceStatus.Active))
                 return Result.Fail("Cancel its later payments first, then cancel this expense.\nपहले बाद के भुगतान रद्द करें, फिर खर्च रद्द करें।");
             var cancelledOn = DateTime.Today;
             ReverseLedger(db, VoucherType.Expense, expense.Id, expense.ExpenseNumber,
@@ -515,7 +515,7 @@ namespace Meltedex.Billing.Services
             // The amounts are read into memory and then summed, so an empty match gives zero.
             // Cancelled entries are left out of the total even though Search lists them.
             return SearchQuery(db, from, to, text)
-                .Where(x => x.Status == InvoiceStatus.Posted)
+                .Where(x => x.Status == InvoiceStatus.Active)
                 .Select(x => x.TotalAmount).ToList().Sum();
         }
 
@@ -544,7 +544,7 @@ namespace Meltedex.Billing.Services
         {
             using var db = _factory.CreateDbContext();
             return db.ExpenseEntries.Include(x => x.ExpenseLedger).Include(x => x.Party).Include(x => x.Payments)
-                .Where(x => x.Status == InvoiceStatus.Posted && x.PartyId != null).OrderBy(x => x.DueDate).ThenBy(x => x.Id)
+                .Where(x => x.Status == InvoiceStatus.Active && x.PartyId != null).OrderBy(x => x.DueDate).ThenBy(x => x.Id)
                 .AsEnumerable().Select(ToRow).Where(x => x.Balance > 0.005m).ToList();
         }
 
@@ -568,7 +568,7 @@ namespace Meltedex.Billing.Services
         /// </summary>
         private static ExpenseRow ToRow(ExpenseEntry x)
         {
-            var paid = x.PaidNowAmount + x.Payments.Where(p => p.Status == InvoiceStatus.Posted).Sum(p => p.Amount);
+            var paid = x.PaidNowAmount + x.Payments.Where(p => p.Status == InvoiceStatus.Active).Sum(p => p.Amount);
             return new ExpenseRow(x.Id, x.ExpenseNumber, x.ExpenseDate, x.ExpenseLedger?.Name ?? "?",
                 x.Party?.Name ?? "Paid directly · सीधा भुगतान", x.SupplierBillNumber, x.TotalAmount, paid,
                 Math.Max(0, Rounding.Money(x.TotalAmount - paid)), x.DueDate, x.ClaimInputTax, x.Status,

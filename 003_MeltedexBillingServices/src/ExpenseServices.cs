@@ -29,12 +29,12 @@ public sealed record ExpenseRow(
     int PartyLedgerId = 0)
 {
     /// <summary>
-    /// Overdue needs all four tests to hold. Any status other than Unpaid is never overdue, and a
+    /// Overdue needs all four tests to hold. Any status other than Active is never overdue, and a
     /// balance of 0.005 or less counts as settled. The due date is compared by date alone, so a
-    /// bill due today turns overdue only tomorrow. For example, an Unpaid bill with a balance of 10
+    /// bill due today turns overdue only tomorrow. For example, an Active bill with a balance of 10
     /// that fell due yesterday is overdue, while the same bill with a balance of 0.004 is not.
     /// </summary>
-    public bool IsOverdue => Status == InvoiceStatus.Unpaid && Balance > 0.005m && DueDate.HasValue && DueDate.Value.Date < DateTime.Today;
+    public bool IsOverdue => Status == InvoiceStatus.Active && Balance > 0.005m && DueDate.HasValue && DueDate.Value.Date < DateTime.Today;
 }
 
 /// <summary>Quick-entry defaults for a new expense type.</summary>

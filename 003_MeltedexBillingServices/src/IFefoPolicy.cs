@@ -13,7 +13,7 @@ public sealed record SellableStock(decimal OnShelf, decimal Sellable, decimal Ex
 }
 
 /// <summary>
-/// Why an item could not be fulfilled — the two cases that have to be told apart
+/// Why an item could not be fulfilled — the cases that have to be told apart
 /// before the user sees anything.
 /// </summary>
 public enum FefoFailure
@@ -22,7 +22,13 @@ public enum FefoFailure
     Empty,
 
     /// <summary>Stock exists, but every unit of it is past expiry.</summary>
-    Expired
+    Expired,
+
+    /// <summary>The batch the line names is past expiry on the bill date.</summary>
+    ChosenBatchExpired,
+
+    /// <summary>Unexpired stock falls short of the line while expired stock is still on hand.</summary>
+    NotEnoughUnexpiredStock
 }
 
 /// <summary>What FEFO turned up for one item when a pick failed to find live stock.</summary>

@@ -67,7 +67,7 @@ public sealed class ItemTrackingConversionService
 
         // Only opening-balance entries may exist, because the new tracking must account for stock
         // that has no later movements.
-        if (db.StockTransactions.Any(x => x.ItemId == item.Id && x.TransactionType != VoucherType.OpeningBalance))
+        if (db.StockTransactions.Any(x => x.ItemId == item.Id && x.TransactionType != VoucherType.OpeningStock))
             return Result.Fail("This item has already been used in stock entries or bills. Its tracking cannot be changed here.");
         if (CloudFirmMode.IsLive(db))
             return Result.Fail("Tracking conversion for a cloud-linked shop is not available yet.");
@@ -111,7 +111,7 @@ public sealed class ItemTrackingConversionService
         {
             // Choosing the current kind is rejected, but switching between serial and IMEI goes
             // through the removal below.
-            if (item.SerialTracking == (request.Target == ItemTrackingTarget.Imei ? SerialTracking.IMEI : SerialTracking.SerialNo))
+            if (item.SerialTracking == (request.Target == ItemTrackingTarget.Imei ? SerialTracking.Imei : SerialTracking.Serial))
                 return Result.Fail("This item already uses that tracking choice.");
             if (item.UnitsPerPack > 1m) return Result.Fail("Numbered pieces must be sold one at a time. Remove the pack size first.");
             if (request.Batches.Count != 0) return Result.Fail("No batch entry is needed for numbered pieces.");
@@ -126,7 +126,7 @@ public sealed class ItemTrackingConversionService
                 var removed = RemoveCurrentPieces();
                 if (!removed.Success) return removed;
             }
-            item.SerialTracking = request.Target == ItemTrackingTarget.Imei ? SerialTracking.IMEI : SerialTracking.SerialNo;
+            item.SerialTracking = request.Target == ItemTrackingTarget.Imei ? SerialTracking.Imei : SerialTracking.Serial;
             var pieces = request.Numbers.Select(x => new SerialPieceInput(x.Number, x.SecondNumber)).ToList();
             // Receives the whole current stock quantity along with the entered numbers, and any
             // error it returns is passed on unchanged.
@@ -139,7 +139,7 @@ public sealed class ItemTrackingConversionService
             // Recorded as an opening movement dated on the item's opening stock date, or today
             // when none is set.
             new SerialService(factory, clock).RecordInward(
-                db, prepared.Value!, SerialMovementKind.Opening, item.OpeningStockDate ?? clock.Today, narration: "TRACK CHANGE");
+                db, prepared.Value!, SerialMovementKind.Opening, item.OpeningStockDate ?? clock.Today, null, null, "TRACK CHANGE", null);
             audit.Add(db, "Change tracking", "Item", item.ItemCode, $"Count or batch → {item.SerialTracking}; {item.CurrentStockQty:0.###} numbered pieces");
             BumpRevision();
             return Result.Ok();
@@ -232,7 +232,7 @@ public sealed class ItemTrackingConversionService
                 return Result.Fail("Numbered pieces have later history and cannot be changed here.");
             foreach (var piece in current)
             {
-                piece.Status = SerialStatus.Voided;
+                piece.Status = SerialStatus.Removed;
                 db.ItemSerialMovements.Add(new ItemSerialMovement
                 {
                     ItemSerial = piece,

@@ -75,7 +75,7 @@ public sealed class MoneyVoucherContextService
             // Ordering by ID after date makes Take pick the same rows each time when several
             // vouchers share a date.
             var payments = db.PaymentVouchers.AsNoTracking()
-                .Where(v => v.AgainstLedgerId == ledgerId && v.Status == VoucherStatus.Posted)
+                .Where(v => v.AgainstLedgerId == ledgerId && v.Status == InvoiceStatus.Active)
                 .OrderByDescending(v => v.VoucherDate).ThenByDescending(v => v.Id).Take(take)
                 .Include(v => v.BankCashLedger).Include(v => v.PaymentParts).ThenInclude(p => p.Ledger)
                 .ToList();
@@ -93,7 +93,7 @@ public sealed class MoneyVoucherContextService
         }
 
         var receipts = db.ReceiptVouchers.AsNoTracking()
-            .Where(v => v.AgainstLedgerId == ledgerId && v.Status == VoucherStatus.Posted)
+            .Where(v => v.AgainstLedgerId == ledgerId && v.Status == InvoiceStatus.Active)
             .OrderByDescending(v => v.VoucherDate).ThenByDescending(v => v.Id).Take(take)
             .Include(v => v.BankCashLedger).Include(v => v.PaymentParts).ThenInclude(p => p.Ledger)
             .ToList();
@@ -148,9 +148,9 @@ public sealed class MoneyVoucherContextService
     {
         ArgumentNullException.ThrowIfNull(bill);
         if (bill.InvoiceId <= 0) throw new ArgumentException("The bill has no document ID.", nameof(bill));
-        var type = outgoing ? VoucherType.PurchaseInvoice : VoucherType.SalesInvoice;
+        var type = outgoing ? VoucherType.Purchase : VoucherType.SalesInvoice;
         var header = new DayBookEntry(type, bill.InvoiceId, bill.Number, bill.Date, bill.Party, bill.Total, 0, 0,
-            DayBookStatus.Posted, null, null, []);
+            DayBookStatus.Active, null, null, []);
         return _reports.DayBookDetails(header);
     }
 
@@ -195,7 +195,7 @@ public sealed class MoneyVoucherContextService
     /// </summary>
     private static string Mode(PaymentMode mode) => mode switch
     {
-        PaymentMode.UPI => "UPI",
+        PaymentMode.Upi => "UPI",
         PaymentMode.Bank => "Bank/NEFT",
         PaymentMode.Cash => "Cash",
         PaymentMode.Cheque => "Cheque",

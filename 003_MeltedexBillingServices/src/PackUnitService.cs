@@ -26,14 +26,14 @@ public static class PackUnitService
         item.UnitsPerPack > 1m &&
         !string.IsNullOrWhiteSpace(item.PackName);
 
-    public static decimal DisplayFactor(Item? item, bool looseMode) =>
+    public static decimal DisplayFactor(Item? item, bool looseMode = false) =>
         HasPack(item) && !looseMode ? item!.UnitsPerPack : 1m;
 
     /// <summary>
     /// Falls back from the pack name to the unit symbol, then the unit name, then the literal
     /// "Unit".
     /// </summary>
-    public static string DisplayUnit(Item? item, bool looseMode)
+    public static string DisplayUnit(Item? item, bool looseMode = false)
         => HasPack(item) && !looseMode
             ? item!.PackName.Trim()
             : item!.PrimaryUnit?.Symbol ?? item.PrimaryUnit?.Name ?? "Unit";

@@ -27,7 +27,7 @@ public static class QuantityUnitRules
 
     public static bool RequiresWholeQuantity(Item item, BusinessType businessType)
     {
-        if (businessType == BusinessType.CA_Firm)
+        if (businessType == BusinessType.Pharmacy)
             return true;
 
         // A missing unit, a missing symbol or a blank symbol also requires whole quantities.

@@ -63,7 +63,7 @@ public sealed class SerialService
         // Rows returns oldest first, so reversing it gives latest arrival first; pieces that
         // arrived on the same date also swap order by Id.
         return Rows(db, db.ItemSerials.AsNoTracking().Where(s => s.ItemId == itemId && s.Status != SerialStatus.InStock))
-            .Reverse().ToList();
+            .AsEnumerable().Reverse().ToList();
     }
 
     private static List<SerialStockRow> Rows(BillingDbContext db, IQueryable<ItemSerial> pieces)
@@ -81,8 +81,8 @@ public sealed class SerialService
         // returned by the customer shows the return, not the purchase.
         var inward = db.ItemSerialMovements.AsNoTracking()
             .Where(m => ids.Contains(m.ItemSerialId) &&
-                        (m.Kind == SerialMovementKind.OpeningStock || m.Kind == SerialMovementKind.Purchased ||
-                         m.Kind == SerialMovementKind.RecoveredFromShop || m.Kind == SerialMovementKind.SaleReturned))
+                        (m.Kind == SerialMovementKind.Opening || m.Kind == SerialMovementKind.Purchase ||
+                         m.Kind == SerialMovementKind.RecoveredFromShop || m.Kind == SerialMovementKind.SalesReturn))
             .Select(m => new { m.ItemSerialId, m.Id, m.Kind, m.Date, m.DocumentNumber, m.PartyName })
             .ToList()
             .GroupBy(m => m.ItemSerialId)
@@ -98,7 +98,7 @@ public sealed class SerialService
                 // number with " · ", skipping blanks. For example, a party "Star Traders" with no
                 // number gives just "Star Traders".
                 var from = buy == null ? ""
-                    : buy.Kind == SerialMovementKind.OpeningStock ? "Opening stock"
+                    : buy.Kind == SerialMovementKind.Opening ? "Opening stock"
                     : buy.Kind == SerialMovementKind.RecoveredFromShop ? "Found in the shop"
                     : string.Join(" · ", new[] { buy.PartyName, buy.DocumentNumber }.Where(x => !string.IsNullOrWhiteSpace(x)));
                 return new SerialStockRow(s.Id, s.Number, s.Number2, buy?.Date ?? DateTime.MinValue, from);
@@ -142,7 +142,7 @@ public sealed class SerialService
 
         // A piece in stock with no movements at all still gets the short message without a source.
         return came != null
-            ? $"is already in stock ({(came.Kind == SerialMovementKind.OpeningStock ? "opening" : came.DocumentNumber)}, {came.Date:dd-MM-yyyy})."
+            ? $"is already in stock ({(came.Kind == SerialMovementKind.Opening ? "opening" : came.DocumentNumber)}, {came.Date:dd-MM-yyyy})."
             : "is already in stock.";
     }
 
@@ -704,7 +704,7 @@ public sealed class SerialService
     /// A number that has moved since is refused by <see cref="CanReverse"/>, and nothing is undone.
     /// </para>
     /// </summary>
-    /// <param name="forward">The kind the saving step wrote, e.g. <c>Purchased</c>.</param>
+    /// <param name="forward">The kind the saving step wrote, e.g. <c>Purchase</c>.</param>
     /// <param name="lineIds">The lines being undone.</param>
     /// <param name="mustBe">The status it left the pieces in.</param>
     /// <param name="backTo">Where a piece is put back to.</param>
@@ -863,8 +863,8 @@ public sealed class SerialService
     
     /// <summary>
     /// Walks the steps by Id. An undo step removes the most recent uncancelled forward step of its
-    /// matching kind; any other step is appended. For example, Purchased 1, Sold 2, SaleReturned 3,
-    /// SaleUndone 4 removes 2 and leaves [1, 3], giving 3. An undo with nothing left to cancel is
+    /// matching kind; any other step is appended. For example, Purchase 1, Sold 2, SalesReturn 3,
+    /// SaleCancelled 4 removes 2 and leaves [1, 3], giving 3. An undo with nothing left to cancel is
     /// appended itself. No standing step gives 0.
     /// </summary>
     private static int LatestStanding(IEnumerable<(int Id, SerialMovementKind Kind)> steps)
@@ -872,8 +872,8 @@ public sealed class SerialService
         var standing = new List<(int Id, SerialMovementKind Kind)>();
         foreach (var step in steps.OrderBy(s => s.Id))
         {
-            if (step.Kind switch { SerialMovementKind.SaleUndone => SerialMovementKind.Sold, SerialMovementKind.PurchaseUndone => SerialMovementKind.Purchased,
-                SerialMovementKind.SaleReturnUndone => SerialMovementKind.SaleReturned, SerialMovementKind.SupplierReturnUndone => SerialMovementKind.ReturnedToSupplier, _ => (SerialMovementKind?)null } is { } kind
+            if (step.Kind switch { SerialMovementKind.SaleCancelled => SerialMovementKind.Sold, SerialMovementKind.PurchaseVoided => SerialMovementKind.Purchase,
+                SerialMovementKind.ReturnReversal => SerialMovementKind.SalesReturn, SerialMovementKind.CancelledDocument => SerialMovementKind.PurchaseReturn, _ => (SerialMovementKind?)null } is { } kind
                 && standing.FindLastIndex(s => s.Kind == kind) is >= 0 and var found)
             {
                 standing.RemoveAt(found);

@@ -172,7 +172,7 @@ public class SettlementService
         // Same flow as the receipt side, but the open list comes from the party's purchase bills,
         // and rows are tagged Payment against PurchaseInvoice.
         return AddExplicit(db, OpenPurchasesOf(db, partyId), allocations, v.Amount,
-            VoucherType.Payment, v.Id, VoucherType.PurchaseInvoice);
+            VoucherType.Payment, v.Id, VoucherType.Purchase);
     }
 
     /// <summary>
@@ -292,7 +292,7 @@ public class SettlementService
             {
                 SettledByType = VoucherType.Payment,
                 SettledById = v.Id,
-                InvoiceType = VoucherType.PurchaseInvoice,
+                InvoiceType = VoucherType.Purchase,
                 InvoiceId = invoiceId,
                 Amount = used,
                 CreatedAt = DateTime.Now,
@@ -376,7 +376,7 @@ public class SettlementService
             {
                 SettledByType = VoucherType.DebitNote,
                 SettledById = debitNoteId,
-                InvoiceType = VoucherType.PurchaseInvoice,
+                InvoiceType = VoucherType.Purchase,
                 InvoiceId = invoiceId,
                 Amount = used,
                 CreatedAt = DateTime.Now,
@@ -395,7 +395,7 @@ public class SettlementService
         // Only finalized credit bills can be open. Cash bills, and bills in any other status,
         // never appear and never receive settlements.
         var invoices = db.SalesInvoices
-            .Where(i => i.PartyId == partyId && i.Status == InvoiceStatus.Finalized && i.IsCredit)
+            .Where(i => i.PartyId == partyId && i.Status == InvoiceStatus.Active && i.IsCredit)
             .OrderBy(i => i.InvoiceDate).ThenBy(i => i.Id)
             .Select(i => new { i.Id, i.GrandTotal, i.PaidNowAmount })
             .AsEnumerable();
@@ -411,9 +411,9 @@ public class SettlementService
     /// </summary>
     private static List<(int Id, decimal Balance)> OpenPurchasesOf(BillingDbContext db, int partyId)
     {
-        var paid = PaidByInvoice(db, VoucherType.PurchaseInvoice);
+        var paid = PaidByInvoice(db, VoucherType.Purchase);
         var invoices = db.PurchaseInvoices
-            .Where(i => i.PartyId == partyId && i.Status == InvoiceStatus.Finalized && i.IsCredit)
+            .Where(i => i.PartyId == partyId && i.Status == InvoiceStatus.Active && i.IsCredit)
             .OrderBy(i => i.InvoiceDate).ThenBy(i => i.Id)
             .Select(i => new { i.Id, i.GrandTotal, i.PaidNowAmount })
             .AsEnumerable();
@@ -573,7 +573,7 @@ public class SettlementService
         // the call.
         using var db = _factory.CreateDbContext();
         var inv = db.SalesInvoices.AsNoTracking()
-            .Where(i => i.Id == invoiceId && i.Status == InvoiceStatus.Finalized)
+            .Where(i => i.Id == invoiceId && i.Status == InvoiceStatus.Active)
             .Select(i => new { i.GrandTotal, i.PaidNowAmount, i.IsCredit })
             .FirstOrDefault();
         // A null result covers a bill that was not found or is not finalized. Together with the
@@ -609,7 +609,7 @@ public class SettlementService
         var paid = PaidByInvoice(db, VoucherType.SalesInvoice);
         // A bill with no party gets a blank name and ledger id 0.
         return db.SalesInvoices.AsNoTracking().Include(i => i.Party)
-            .Where(i => i.Status == InvoiceStatus.Finalized && i.IsCredit)
+            .Where(i => i.Status == InvoiceStatus.Active && i.IsCredit)
             .OrderBy(i => i.InvoiceDate).ThenBy(i => i.Id)
             .AsEnumerable()
             .Select(i => new OutstandingRow(
@@ -637,9 +637,9 @@ public class SettlementService
         // Same shape as OutstandingSales over purchase bills, including the credit-days fallback
         // chain and the 0.005 balance threshold.
         using var db = _factory.CreateDbContext();
-        var paid = PaidByInvoice(db, VoucherType.PurchaseInvoice);
+        var paid = PaidByInvoice(db, VoucherType.Purchase);
         return db.PurchaseInvoices.AsNoTracking().Include(i => i.Party)
-            .Where(i => i.Status == InvoiceStatus.Finalized && i.IsCredit)
+            .Where(i => i.Status == InvoiceStatus.Active && i.IsCredit)
             .OrderBy(i => i.InvoiceDate).ThenBy(i => i.Id)
             .AsEnumerable()
             .Select(i => new OutstandingRow(
@@ -671,7 +671,7 @@ public class SettlementService
         // the same figures in both lists.
         var paid = PaidByInvoice(db, VoucherType.SalesInvoice);
         return db.SalesInvoices.AsNoTracking().Include(i => i.Party)
-            .Where(i => i.PartyId == partyId && i.Status == InvoiceStatus.Finalized && i.IsCredit)
+            .Where(i => i.PartyId == partyId && i.Status == InvoiceStatus.Active && i.IsCredit)
             .OrderBy(i => i.InvoiceDate).ThenBy(i => i.Id)
             .AsEnumerable()
             .Select(i => new OutstandingRow(
@@ -698,9 +698,9 @@ public class SettlementService
         // Purchase mirror of OutstandingOfParty, also with a blank name column and the same
         // filters, ordering and threshold.
         using var db = _factory.CreateDbContext();
-        var paid = PaidByInvoice(db, VoucherType.PurchaseInvoice);
+        var paid = PaidByInvoice(db, VoucherType.Purchase);
         return db.PurchaseInvoices.AsNoTracking().Include(i => i.Party)
-            .Where(i => i.PartyId == partyId && i.Status == InvoiceStatus.Finalized && i.IsCredit)
+            .Where(i => i.PartyId == partyId && i.Status == InvoiceStatus.Active && i.IsCredit)
             .OrderBy(i => i.InvoiceDate).ThenBy(i => i.Id)
             .AsEnumerable()
             .Select(i => new OutstandingRow(

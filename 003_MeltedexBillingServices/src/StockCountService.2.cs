@@ -73,19 +73,19 @@ public sealed class StockCountService(
         var itemsWithRealMovement = db.StockTransactions.AsNoTracking()
             .Where(t => ids.Contains(t.ItemId) && t.TransactionType != VoucherType.OpeningStock)
             .Select(t => t.ItemId).Distinct().ToHashSet();
-        // ShowInOpeningMode needs zero current stock, no real movement, and no positive batch
+        // CanEnterOpeningStock needs zero current stock, no real movement, and no positive batch
         // other than the placeholder OPENING batch without expiry; PostOpeningStock repeats this
         // batch test in its hadStock check.
         return items.Select(i => new StockCountCatalogItem(
             i.Id, i.ItemCode, i.ItemName, i.Barcode,
-            PackUnitService.DisplayUnit(i), PackUnitService.DisplayUnit(i, compact: true),
+            PackUnitService.DisplayUnit(i), PackUnitService.DisplayUnit(i, looseMode: true),
             PackUnitService.DisplayFactor(i), i.CurrentStockQty / PackUnitService.DisplayFactor(i),
             i.TrackBatches, PackUnitService.RoundRate(i.Mrp * PackUnitService.DisplayFactor(i)),
             PackUnitService.RoundRate(i.PurchaseRate * PackUnitService.DisplayFactor(i)), i.RackLocation,
             batches.GetValueOrDefault(i.Id, [])
                 .Select(b => new StockCountBatchChoice(
                     b.BatchNumber, b.ExpiryDate, b.Quantity / PackUnitService.DisplayFactor(i))).ToList(),
-            ShowInOpeningMode: i.CurrentStockQty == 0
+            CanEnterOpeningStock: i.CurrentStockQty == 0
                 && !itemsWithRealMovement.Contains(i.Id)
                 && !batches.GetValueOrDefault(i.Id, []).Any(b =>
                     b.Quantity > 0 && (b.BatchNumber != "OPENING" || b.ExpiryDate.HasValue)))).ToList();
@@ -193,9 +193,9 @@ public sealed class StockCountService(
                         var qtyFactor = QuantityFactor(row, item, displayFactor, rn, errors);
                         if (row.CountedQuantity <= 0) errors.Add(new(rn, nameof(row.CountedQuantity), "Opening quantity must be more than zero. · शुरुआती मात्रा शून्य से अधिक रखें।"));
                         if (NumericRules.HasMoreThan(row.CountedQuantity, 3)) errors.Add(new(rn, nameof(row.CountedQuantity), "Quantity can have at most 3 decimal places. · अधिकतम 3 दशमलव लिखें।"));
-                        // Medical businesses need whole counts in the chosen unit; 2.5 is
+                        // Pharmacy businesses need whole counts in the chosen unit; 2.5 is
                         // rejected, 3 is accepted.
-                        if (_session.CurrentCompany?.BusinessType == BusinessType.Medical && row.CountedQuantity != decimal.Truncate(row.CountedQuantity))
+                        if (_session.CurrentCompany?.BusinessType == BusinessType.Pharmacy && row.CountedQuantity != decimal.Truncate(row.CountedQuantity))
                             errors.Add(new(rn, nameof(row.CountedQuantity), "Write complete packs; use a separate loose row only where supported. · पूरे पैक लिखें।"));
                         if (row.MrpPerDisplayUnit < 0) errors.Add(new(rn, "Mrp", "MRP cannot be negative. · MRP शून्य से कम नहीं हो सकती।"));
                         if (NumericRules.HasMoreThan(row.MrpPerDisplayUnit, 4))
@@ -222,9 +222,9 @@ public sealed class StockCountService(
                             else if (normalizedBatch.Equals("OPENING", StringComparison.OrdinalIgnoreCase))
                                 errors.Add(new(rn, nameof(row.BatchNumber),
                                     "OPENING is reserved; write the batch printed on the pack. · पैक पर छपा असली बैच नंबर लिखें।"));
-                            if (_session.CurrentCompany?.BusinessType == BusinessType.Medical && normalizedExpiry is null)
+                            if (_session.CurrentCompany?.BusinessType == BusinessType.Pharmacy && normalizedExpiry is null)
                                 errors.Add(new(rn, "Expiry", "Expiry is required for opening medicine stock. · दवाई की एक्सपायरी जरूरी है।"));
-                            if (_session.CurrentCompany?.BusinessType == BusinessType.Medical && row.MrpPerDisplayUnit <= 0)
+                            if (_session.CurrentCompany?.BusinessType == BusinessType.Pharmacy && row.MrpPerDisplayUnit <= 0)
                                 errors.Add(new(rn, "Mrp", "Enter the printed MRP for this batch. · इस बैच की छपी MRP लिखें।"));
                         }
                         else if (!string.IsNullOrWhiteSpace(row.BatchNumber) || row.BatchExpiry != null)
@@ -433,7 +433,7 @@ public sealed class StockCountService(
                 if (row.CountedQuantity<0) errors.Add(new(rn, nameof(row.CountedQuantity), "Physical count cannot be negative. · गिनती शून्य से कम नहीं हो सकती।"));
                 if (NumericRules.HasMoreThan(row.CountedQuantity, 3))
                     errors.Add(new(rn, nameof(row.CountedQuantity), "Quantity can have at most 3 decimal places. · अधिकतम 3 दशमलव लिखें।"));
-                if (_session.CurrentCompany?.BusinessType == BusinessType.Medical && row.CountedQuantity != decimal.Truncate(row.CountedQuantity))
+                if (_session.CurrentCompany?.BusinessType == BusinessType.Pharmacy && row.CountedQuantity != decimal.Truncate(row.CountedQuantity))
                     errors.Add(new(rn, nameof(row.CountedQuantity), "Write complete packs only. · केवल पूरे पैक लिखें।"));
                 if (row.Reason is not (StockAdjustmentReason.PhysicalCount or StockAdjustmentReason.Correction))
                     errors.Add(new(rn, nameof(row.Reason), "Bulk count allows Physical count or Correction only. · गिनती या सुधार चुनें।"));
@@ -479,7 +479,7 @@ public sealed class StockCountService(
                 // The delta goes to QtyIn or QtyOut and is valued at the item's purchase rate; for
                 // example, -10 at a rate of 2.5 gives QtyOut 10 and ValueOut 25.
                 var transactionRow = new StockTransaction {
-                    ItemId=p.Item.Id,TransactionDate=_clock.Today,TransactionType=VoucherType.PhysicalCount,
+                    ItemId=p.Item.Id,TransactionDate=_clock.Today,TransactionType=VoucherType.StockAdjustment,
                     ReferenceNumber=$"{ReasonLabel(p.Input.Reason)} · physical count{(p.Batch==null?"":" · batch "+p.Batch.BatchNumber)}",
                     QtyIn=p.Delta>0?p.Delta:0,QtyOut=p.Delta<0?-p.Delta:0,Rate=p.Item.PurchaseRate,
                     ValueIn=p.Delta>0?Money(p.Delta*p.Item.PurchaseRate):0,ValueOut=p.Delta<0?Money(-p.Delta*p.Item.PurchaseRate):0,CreatedAt=_clock.Now,CloudDocumentSyncId=cloudSyncId };
@@ -527,7 +527,7 @@ public sealed class StockCountService(
         if (selected == 1m || selected == packFactor) return selected;
         errors.Add(new StockCountRowError(
             rowNumber, nameof(row.QuantityDisplayFactor),
-            $"The count unit no longer matches {item.ItemName}. Choose {PackUnitService.DisplayUnit(item, compact: true)} or {PackUnitService.DisplayUnit(item)} again."));
+            $"The count unit no longer matches {item.ItemName}. Choose {PackUnitService.DisplayUnit(item, looseMode: true)} or {PackUnitService.DisplayUnit(item)} again."));
         return packFactor;
     }
 

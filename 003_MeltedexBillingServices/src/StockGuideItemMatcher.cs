@@ -113,8 +113,8 @@ public static class StockGuideItemMatcher
             // Items tied at the best length are all returned for confirmation rather than picked
             // arbitrarily.
             return matches.Count == 1
-                ? new(StockGuideMatchStatus.Ready, subject, Items: matches)
-                : new(StockGuideMatchStatus.ConfirmItem, subject, Items: matches);
+                ? new(StockGuideMatchStatus.Ready, subject, Choices: matches)
+                : new(StockGuideMatchStatus.ConfirmItem, subject, Choices: matches);
         }
 
         // Distinct stops a repeated word from claiming two reference tokens.
@@ -138,7 +138,7 @@ public static class StockGuideItemMatcher
             .ToList();
         return approximate.Count == 0
             ? new(StockGuideMatchStatus.ItemNotFound, subject)
-            : new(StockGuideMatchStatus.ConfirmItem, subject, Items: approximate);
+            : new(StockGuideMatchStatus.ConfirmItem, subject, Choices: approximate);
     }
 
     /// <summary>

@@ -76,7 +76,7 @@ public sealed class AskMeltedexStockWorkflow
             _stock.Catalog(),
             confirmedItemId,
             confirmedBatchKey,
-            _session.CurrentCompany?.BusinessType == BusinessType.Export);
+            _session.CurrentCompany?.BusinessType == BusinessType.Pharmacy);
     }
 }
 

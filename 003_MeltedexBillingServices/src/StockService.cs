@@ -88,9 +88,9 @@ public partial class StockService
         // The upload path needs a committed cutover for the command's firm; the peer path needs an
         // active firm link. Either way a firm these books do not hold is refused.
         bool owned = cloudUpload
-            ? db.CloudCutovers.AsNoTracking().Any(x => x.State == CloudCutoverState.Committed
+            ? db.CloudCutovers.AsNoTracking().Any(x => x.State == CloudCutoverState.Active
                 && x.CloudFirmId == command.CloudFirmId)
-            : db.CloudFirmLinks.AsNoTracking().Any(x => x.LinkState == CloudFirmLinkState.Active
+            : db.CloudFirmLinks.AsNoTracking().Any(x => x.LinkState == CloudFirmLinkState.Linked
                 && x.CloudFirmId == command.CloudFirmId);
         if (!owned)
         {
@@ -196,6 +196,178 @@ public partial class StockService
         BillingDbContext db, OpeningStockCommandV1 command)
         => ReplayOpeningStockCore(db, command, cloudUpload: false);
 
+    /// <summary>
+    /// Shared core of both opening stock replays, checked in the adjustment's order: transaction,
+    /// structure, identity reuse, ownership, item, service, then batches. Opening stock is
+    /// entered only once, on an item with no stock and no movement, as a cloud-linked shop enters
+    /// it here; a second opening for the item is refused as already established. The item's
+    /// opening quantity, value, date, stock and purchase rate are then set from the lines, and each
+    /// line becomes one OpeningStock movement under its own identity.
+    /// </summary>
+    private CloudSettlementReplayOutcome ReplayOpeningStockCore(
+        BillingDbContext db, OpeningStockCommandV1 command, bool cloudUpload)
+    {
+        if (db.Database.CurrentTransaction is null)
+        {
+            throw new InvalidOperationException(
+                "A replicated opening stock must be applied inside its receipt transaction.");
+        }
+
+        Result structure = CloudOpeningPositionCommand.ValidateStock(command);
+        if (!structure.Success)
+        {
+            return CloudSettlementReplayOutcome.Refuse(
+                CloudPostingRefusal.Malformed, structure.Error);
+        }
+
+        var movementIds = command.Lines.Select(x => (Guid?)x.MovementSyncId).ToList();
+        if (db.StockTransactions.AsNoTracking().Any(x => movementIds.Contains(x.CloudDocumentSyncId)))
+        {
+            return CloudSettlementReplayOutcome.Refuse(
+                CloudPostingRefusal.DocumentIdentityAlreadyUsed,
+                "That permanent movement identity already belongs to another operation.");
+        }
+
+        bool owned = cloudUpload
+            ? db.CloudCutovers.AsNoTracking().Any(x => x.State == CloudCutoverState.Active
+                && x.CloudFirmId == command.CloudFirmId)
+            : db.CloudFirmLinks.AsNoTracking().Any(x => x.LinkState == CloudFirmLinkState.Linked
+                && x.CloudFirmId == command.CloudFirmId);
+        if (!owned)
+        {
+            return CloudSettlementReplayOutcome.Refuse(
+                cloudUpload
+                    ? CloudPostingRefusal.CutoverNotActive
+                    : CloudPostingRefusal.FirmNotLinked,
+                "These books are not active for the command's cloud firm.");
+        }
+
+        Item? item = db.Items.FirstOrDefault(x => x.SyncId == command.ItemSyncId);
+        if (item is null)
+        {
+            return CloudSettlementReplayOutcome.Refuse(
+                CloudPostingRefusal.MasterUnknown, "This item has not arrived here yet.");
+        }
+
+        if (item.IsService)
+        {
+            return CloudSettlementReplayOutcome.Refuse(
+                CloudPostingRefusal.Malformed, "Services have no stock.");
+        }
+
+        if (SerialService.UnnumberedStockProblem(item) is { } serialProblem)
+        {
+            return CloudSettlementReplayOutcome.Refuse(CloudPostingRefusal.Malformed, serialProblem);
+        }
+
+        if (item.CurrentStockQty != 0
+            || db.StockTransactions.Any(x => x.ItemId == item.Id)
+            || db.ItemBatches.Any(x => x.ItemId == item.Id && x.Quantity != 0))
+        {
+            return CloudSettlementReplayOutcome.Refuse(
+                CloudPostingRefusal.OpeningAlreadyEstablished,
+                $"{item.ItemName} already has opening stock here.");
+        }
+
+        // Each line resolves its batch first, so a bad line refuses the whole opening with
+        // nothing changed. A batch not yet here is made from the line under its carried identity;
+        // two lines of one batch share it.
+        DateTime now = DateTime.Now;
+        var made = new Dictionary<Guid, ItemBatch>();
+        var pending = new List<(OpeningStockLineV1 Line, ItemBatch? Batch)>();
+        foreach (OpeningStockLineV1 line in command.Lines)
+        {
+            ItemBatch? batch = null;
+            if (item.TrackBatches)
+            {
+                if (line.BatchSyncId is not { } batchSyncId || string.IsNullOrWhiteSpace(line.BatchNumber))
+                {
+                    return CloudSettlementReplayOutcome.Refuse(
+                        CloudPostingRefusal.Malformed, "A batch-tracked item opens batch by batch.");
+                }
+
+                batch = made.GetValueOrDefault(batchSyncId)
+                        ?? db.ItemBatches.FirstOrDefault(x => x.SyncId == batchSyncId);
+                if (batch is null)
+                {
+                    batch = new ItemBatch
+                    {
+                        SyncId = batchSyncId,
+                        ItemId = item.Id,
+                        BatchNumber = line.BatchNumber.Trim().ToUpperInvariant(),
+                        ExpiryDate = line.BatchExpiry?.ToDateTime(TimeOnly.MinValue),
+                        Mrp = line.BatchMrp?.Value ?? 0m,
+                        CreatedAt = now
+                    };
+                    db.ItemBatches.Add(batch);
+                }
+                else if (batch.ItemId != item.Id)
+                {
+                    return CloudSettlementReplayOutcome.Refuse(
+                        CloudPostingRefusal.Malformed, "That batch belongs to another item.");
+                }
+
+                made[batchSyncId] = batch;
+            }
+            else if (line.BatchSyncId is not null)
+            {
+                return CloudSettlementReplayOutcome.Refuse(
+                    CloudPostingRefusal.Malformed, "This item does not track batches.");
+            }
+
+            pending.Add((line, batch));
+        }
+
+        try
+        {
+            // Every line is valued at its own rate; a line sent with a value and no rate takes the
+            // rate from the value, and one sent with a rate and no value takes the value from the
+            // rate.
+            DateTime date = command.AsOfDate.ToDateTime(TimeOnly.MinValue);
+            var movements = new List<StockTransaction>();
+            decimal totalQty = 0m, totalValue = 0m;
+            foreach (var (line, batch) in pending)
+            {
+                decimal qty = line.Quantity.Value;
+                decimal rate = line.Rate?.Value
+                               ?? (line.Value is { } sent ? PackUnitService.RoundRate(sent.Value / qty) : 0m);
+                decimal value = line.Value?.Value ?? Rounding.Money(qty * rate);
+                if (batch is not null) batch.Quantity += qty;
+                totalQty += qty;
+                totalValue += value;
+                var movement = new StockTransaction
+                {
+                    ItemId = item.Id,
+                    TransactionDate = date,
+                    TransactionType = VoucherType.OpeningStock,
+                    ReferenceNumber = batch is null ? "OPENING" : $"OPENING · batch {batch.BatchNumber}",
+                    QtyIn = qty,
+                    ValueIn = value,
+                    Rate = rate,
+                    CreatedAt = now,
+                    CloudDocumentSyncId = line.MovementSyncId
+                };
+                db.StockTransactions.Add(movement);
+                movements.Add(movement);
+            }
+
+            item.OpeningStockQty = totalQty;
+            item.OpeningStockValue = Rounding.Money(totalValue);
+            item.OpeningStockDate = date;
+            item.CurrentStockQty = totalQty;
+            item.PurchaseRate = totalQty > 0 ? PackUnitService.RoundRate(item.OpeningStockValue / totalQty) : 0m;
+            item.ModifiedAt = now;
+            db.SaveChanges();
+            return new CloudSettlementReplayOutcome(CloudPostingRefusal.None, null, movements[0].Id);
+        }
+        catch (DbUpdateException)
+        {
+            return CloudSettlementReplayOutcome.Refuse(
+                CloudPostingRefusal.NotStored,
+                "This opening stock could not be stored as sent; it will be offered again.");
+        }
+    }
+
     /// Applies a replicated set of physical count rectifications inside the receipt
     /// transaction. Each line carries its own quantity delta and movement identity.
     internal CloudSettlementReplayOutcome ReplayStockCountInCurrentTransaction(
@@ -240,9 +412,9 @@ public partial class StockService
         }
 
         bool owned = cloudUpload
-            ? db.CloudCutovers.AsNoTracking().Any(x => x.State == CloudCutoverState.Committed
+            ? db.CloudCutovers.AsNoTracking().Any(x => x.State == CloudCutoverState.Active
                 && x.CloudFirmId == command.CloudFirmId)
-            : db.CloudFirmLinks.AsNoTracking().Any(x => x.LinkState == CloudFirmLinkState.Active
+            : db.CloudFirmLinks.AsNoTracking().Any(x => x.LinkState == CloudFirmLinkState.Linked
                 && x.CloudFirmId == command.CloudFirmId);
         if (!owned)
         {
@@ -384,7 +556,7 @@ public partial class StockService
         // Only final invoices count. Rows are fetched and then grouped in memory into one total
         // per item.
         var sold = db.SalesInvoiceItems
-            .Where(l => l.SalesInvoice.Status == InvoiceStatus.Final
+            .Where(l => l.SalesInvoice.Status == InvoiceStatus.Active
                         && l.SalesInvoice.InvoiceDate >= since
                         && l.SalesInvoice.InvoiceDate <= today)
             .Select(l => new { l.ItemId, l.Quantity })
@@ -394,7 +566,7 @@ public partial class StockService
 
         // Returns on final credit notes in the same window are netted off the sales totals below.
         var returned = db.CreditNoteItems
-            .Where(l => l.CreditNote.Status == InvoiceStatus.Final
+            .Where(l => l.CreditNote.Status == InvoiceStatus.Active
                         && l.CreditNote.NoteDate >= since
                         && l.CreditNote.NoteDate <= today)
             .Select(l => new { l.ItemId, l.Quantity })
@@ -665,9 +837,9 @@ public partial class StockService
         // Saving first gives the movement its Id, which ties each serial history entry to this
         // movement.
         db.SaveChanges();
-        // Counted-out pieces leave the shelf marked Destroyed under an AdjustmentOut movement.
+        // Counted-out pieces leave the shelf marked Removed under an AdjustmentOut movement.
         serials.RecordOutward(db, claimed.Value, SerialMovementKind.AdjustmentOut,
-            SerialStatus.Destroyed, DateTime.Today,
+            SerialStatus.Removed, DateTime.Today,
             transaction.Id, transaction.Id, StoryNote(reason), null);
         db.SaveChanges();
 
@@ -701,7 +873,7 @@ public partial class StockService
             item.PurchaseRate, null);
         db.StockTransactions.Add(transaction);
         db.SaveChanges();
-        serials.RecordInward(db, received.Value, SerialMovementKind.AdjustmentIn, today,
+        serials.RecordInward(db, received.Value, SerialMovementKind.RecoveredFromShop, today,
             transaction.Id, transaction.Id, StoryNote(reason), null);
         db.SaveChanges();
         return Result<int>.Ok(transaction.Id);

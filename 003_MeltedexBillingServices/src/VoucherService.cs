@@ -100,7 +100,7 @@ public class VoucherService
         var firmIsActive = cloudUpload
             ? db.CloudCutovers.AsNoTracking().Any(x => x.State == CloudCutoverState.Active &&
                 x.CloudFirmId == command.CloudFirmId)
-            : db.CloudFirmLinks.AsNoTracking().Any(x => x.LinkState == CloudFirmLinkState.Active &&
+            : db.CloudFirmLinks.AsNoTracking().Any(x => x.LinkState == CloudFirmLinkState.Linked &&
                 x.CloudFirmId == command.CloudFirmId);
         if (!firmIsActive)
             return CloudSettlementReplayOutcome.Refuse(
@@ -222,7 +222,7 @@ public class VoucherService
         var firmIsActive = cloudUpload
             ? db.CloudCutovers.AsNoTracking().Any(x => x.State == CloudCutoverState.Active &&
                 x.CloudFirmId == command.CloudFirmId)
-            : db.CloudFirmLinks.AsNoTracking().Any(x => x.LinkState == CloudFirmLinkState.Active &&
+            : db.CloudFirmLinks.AsNoTracking().Any(x => x.LinkState == CloudFirmLinkState.Linked &&
                 x.CloudFirmId == command.CloudFirmId);
         if (!firmIsActive)
             return CloudSettlementReplayOutcome.Refuse(
@@ -391,7 +391,7 @@ public class VoucherService
         var firmIsActive = cloudUpload
             ? db.CloudCutovers.AsNoTracking().Any(x => x.State == CloudCutoverState.Active &&
                 x.CloudFirmId == command.CloudFirmId)
-            : db.CloudFirmLinks.AsNoTracking().Any(x => x.LinkState == CloudFirmLinkState.Active &&
+            : db.CloudFirmLinks.AsNoTracking().Any(x => x.LinkState == CloudFirmLinkState.Linked &&
                 x.CloudFirmId == command.CloudFirmId);
         if (!firmIsActive)
             return CloudSettlementReplayOutcome.Refuse(
@@ -464,7 +464,7 @@ public class VoucherService
         var firmIsActive = cloudUpload
             ? db.CloudCutovers.AsNoTracking().Any(x => x.State == CloudCutoverState.Active &&
                 x.CloudFirmId == command.CloudFirmId)
-            : db.CloudFirmLinks.AsNoTracking().Any(x => x.LinkState == CloudFirmLinkState.Active &&
+            : db.CloudFirmLinks.AsNoTracking().Any(x => x.LinkState == CloudFirmLinkState.Linked &&
                 x.CloudFirmId == command.CloudFirmId);
         if (!firmIsActive)
             return CloudSettlementReplayOutcome.Refuse(
@@ -554,9 +554,8 @@ public class VoucherService
         if (accountRows.Values.Any(x => !x.IsBankCash))
             return CloudSettlementReplayOutcome.Refuse(CloudPostingRefusal.Malformed,
                 "A payment account is not a cash or bank ledger.");
-        // Unlike the local CreatePayment and CreateReceipt paths, no fallback ledger is given,
-        // missing ledgers are not filled in and legacy modes are refused. The parts must therefore
-        // stand as sent against the command's mode and total.
+        // Unlike the local CreatePayment and CreateReceipt paths, no fallback ledger is given. The
+        // parts must therefore stand as sent against the command's mode and total.
         var parts = AccountPaymentResolver.Resolve(
             db,
             command.PaymentParts.Select(x => new AccountPaymentPartInput
@@ -567,9 +566,7 @@ public class VoucherService
             }).ToList(),
             null,
             (PaymentMode)command.PaymentMode,
-            command.Amount!.Value,
-            resolveMissingLedger: false,
-            refuseLegacyMode: true);
+            command.Amount!.Value);
         if (!parts.Success)
             return CloudSettlementReplayOutcome.Refuse(CloudPostingRefusal.Malformed, parts.Error);
         var allocations = new List<BillAllocation>();
@@ -763,7 +760,7 @@ public class VoucherService
     /// <summary>
     /// Only Cheque and NEFT count as bank modes; UPI, card and cash pick from the full list.
     /// </summary>
-    public static bool IsBankMode(PaymentMode mode) => mode is PaymentMode.Cheque or PaymentMode.Neft;
+    public static bool IsBankMode(PaymentMode mode) => mode is PaymentMode.Cheque or PaymentMode.Bank;
 
     /// <summary>
     /// Keeps the current account when it is a bank account, otherwise picks the only bank account
@@ -800,7 +797,7 @@ public class VoucherService
                 ? PaymentMode.Upi
                 : ledger.Name == "Card Collection · कार्ड"
                     ? PaymentMode.Card
-                    : current == PaymentMode.Cheque ? PaymentMode.Cheque : PaymentMode.Neft;
+                    : current == PaymentMode.Cheque ? PaymentMode.Cheque : PaymentMode.Bank;
 
     /// <summary>
     /// A bank account is anything that is neither one of the three named cash or collection ledgers
@@ -1171,7 +1168,7 @@ public class VoucherService
         IReadOnlyList<AccountPaymentPartInput>? paymentParts = null)
     {
         // The amount is validated before any year or context work, and zero is not allowed.
-        var moneyFault = NumericRules.ValidateMoney(v.Amount, "Amount", zeroAllowed: false);
+        var moneyFault = NumericRules.ValidateMoney(v.Amount, "Amount", allowZero: false);
         if (moneyFault is not null) return Result<PaymentVoucher>.Fail(moneyFault);
         // The posting year is chosen from the voucher date; a refusal or a missing year stops the
         // payment before any context is opened.
@@ -1191,16 +1188,14 @@ public class VoucherService
             // party's, while taking the settlement lock.
             v.PartyId = _settlements.LockPartyByLedgerForSettlement(db, v.AgainstLedgerId);
             // With no parts given, the voucher's own account and mode are used, where 0 means no
-            // account and the resolver may fill one in. A failure here returns before the commit,
+            // account, which the resolver refuses. A failure here returns before the commit,
             // so the transaction is discarded.
             var resolved = AccountPaymentResolver.Resolve(
                 db,
                 paymentParts,
                 v.BankCashLedgerId != 0 ? v.BankCashLedgerId : null,
                 v.PaymentMode,
-                v.Amount,
-                resolveMissingLedger: true,
-                refuseLegacyMode: false);
+                v.Amount);
             if (!resolved.Success)
                 return Result<PaymentVoucher>.Fail(resolved.Error!);
             var accountParts = resolved.Value!;
@@ -1288,7 +1283,7 @@ public class VoucherService
     {
         // Receipts follow the payment sequence: validate, choose the year, lock the party, resolve
         // the accounts, number, save, settle, post, queue, commit and log.
-        var moneyFault = NumericRules.ValidateMoney(v.Amount, "Amount", zeroAllowed: false);
+        var moneyFault = NumericRules.ValidateMoney(v.Amount, "Amount", allowZero: false);
         if (moneyFault is not null) return Result<ReceiptVoucher>.Fail(moneyFault);
         var chosen = PostingYear.For(_factory, _session, v.VoucherDate);
         if (chosen.Refusal is not null)
@@ -1307,9 +1302,7 @@ public class VoucherService
                 paymentParts,
                 v.BankCashLedgerId != 0 ? v.BankCashLedgerId : null,
                 v.PaymentMode,
-                v.Amount,
-                resolveMissingLedger: true,
-                refuseLegacyMode: false);
+                v.Amount);
             if (!resolved.Success)
                 return Result<ReceiptVoucher>.Fail(resolved.Error!);
             var accountParts = resolved.Value!;

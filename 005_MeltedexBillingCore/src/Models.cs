@@ -165,6 +165,9 @@ public sealed record PaymentAccount(string Id, string? Label, string? BankName,
         || !string.IsNullOrWhiteSpace(BankIfsc) || !string.IsNullOrWhiteSpace(BankBranch);
     public bool IsEmpty => !HasBank && string.IsNullOrWhiteSpace(UpiId);
 
+    /// <summary>True when the account takes UPI payments, that is when it carries a UPI ID.</summary>
+    public bool IsUpi => !string.IsNullOrWhiteSpace(UpiId);
+
     /// <summary>The account's own name on an invoice.</summary>
     public string Name => Clean(Label) ?? Clean(BankName) ?? Clean(UpiId) ?? "Account";
 

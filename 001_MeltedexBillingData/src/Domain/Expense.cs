@@ -56,7 +56,7 @@ public class ExpensePayment : TransactionalEntity
     public ExpenseEntry? ExpenseEntry { get; set; }
     public decimal Amount { get; set; }
     public PaymentMode PaymentMode { get; set; }
-    public int? PaidFromLedgerId { get; set; }
+    public int PaidFromLedgerId { get; set; }
     public Ledger? PaidFromLedger { get; set; }
     public string? RefNumber { get; set; }
     public string? Narration { get; set; }

@@ -1837,7 +1837,7 @@ namespace Meltedex.Billing.Data.MigrationsSqlite
                     ExpenseEntryId = table.Column<int>(type: "INTEGER", nullable: false),
                     Amount = table.Column<decimal>(type: "TEXT", nullable: false),
                     PaymentMode = table.Column<int>(type: "INTEGER", nullable: false),
-                    PaidFromLedgerId = table.Column<int>(type: "INTEGER", nullable: true),
+                    PaidFromLedgerId = table.Column<int>(type: "INTEGER", nullable: false),
                     RefNumber = table.Column<string>(type: "TEXT", maxLength: 100, nullable: true),
                     Narration = table.Column<string>(type: "TEXT", maxLength: 500, nullable: true),
                     Status = table.Column<int>(type: "INTEGER", nullable: false),
