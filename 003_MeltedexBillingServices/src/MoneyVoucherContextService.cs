@@ -150,7 +150,7 @@ public sealed class MoneyVoucherContextService
         if (bill.InvoiceId <= 0) throw new ArgumentException("The bill has no document ID.", nameof(bill));
         var type = outgoing ? VoucherType.Purchase : VoucherType.SalesInvoice;
         var header = new DayBookEntry(type, bill.InvoiceId, bill.Number, bill.Date, bill.Party, bill.Total, 0, 0,
-            DayBookStatus.Active, null, null, []);
+            DayBookStatus.Posted, null, null, []);
         return _reports.DayBookDetails(header);
     }
 
