@@ -89,7 +89,7 @@ public partial class AccountSplitPaymentEditor : ComponentBase
     {
         var (mode, locked) = DefaultMode(ledger);
         if (locked && mode == PaymentMode.Cash) return 0;
-        if (locked && mode == PaymentMode.UPI) return 1;
+        if (locked && mode == PaymentMode.Upi) return 1;
         if (locked && mode == PaymentMode.Card) return 2;
         return 3;
     }
@@ -99,11 +99,11 @@ public partial class AccountSplitPaymentEditor : ComponentBase
         // A ledger counts as Cash either by its own name or by the name of its ledger group.
         if (ledger.Name == "Cash" || ledger.LedgerGroup?.Name == "Cash-in-Hand")
             return (PaymentMode.Cash, true);
-        if (ledger.Name == "UPI Collection · यूपीआई") return (PaymentMode.UPI, true);
+        if (ledger.Name == "UPI Collection · यूपीआई") return (PaymentMode.Upi, true);
         if (ledger.Name == "Card Collection · कार्ड") return (PaymentMode.Card, true);
         // Any other ledger is treated as a bank account: it starts as NEFT and the user can change
         // the method.
-        return (PaymentMode.NEFT, false);
+        return (PaymentMode.Bank, false);
     }
 
     /// <summary>
@@ -112,13 +112,13 @@ public partial class AccountSplitPaymentEditor : ComponentBase
     /// </summary>
     private static string ShortName(Row row) =>
         row.Mode == PaymentMode.Cash ? "Cash" :
-        row.Mode == PaymentMode.UPI ? "UPI" :
+        row.Mode == PaymentMode.Upi ? "UPI" :
         row.Mode == PaymentMode.Card ? "Card" : row.Ledger.Name.Length <= 14 ? row.Ledger.Name : "Bank";
 
     private static string ModeLabel(PaymentMode mode) => mode switch
     {
         PaymentMode.Cash => "Cash · नकद",
-        PaymentMode.UPI => "UPI · यूपीआई",
+        PaymentMode.Upi => "UPI · यूपीआई",
         PaymentMode.Card => "Card · कार्ड",
         PaymentMode.Cheque => "Cheque · चेक",
         _ => "Bank / NEFT · बैंक"

@@ -13,6 +13,7 @@ using System.Text.Json;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using MouseEventArgs = Microsoft.AspNetCore.Components.Web.MouseEventArgs;
 using Microsoft.JSInterop;
 using Meltedex.Billing.Core;
 using Meltedex.Billing.Domain;
@@ -117,7 +118,7 @@ public class BulkItemEntry : ComponentBase, IAsyncDisposable
     /// choice.
     /// </summary>
     private string ColumnKey => $"dalrovio:bulk-columns:v3:{Session.CurrentCompany?.Id ?? 0}:{Biz}";
-    private BusinessType Biz => Session.CurrentCompany?.BusinessType ?? BusinessType.General;
+    private BusinessType Biz => Session.CurrentCompany?.BusinessType ?? BusinessType.Retail;
     private bool IsPharma => Session.IsPharma;
     /// <summary>
     /// Counts rows with typed data; rows holding only default cells are not counted.
@@ -479,11 +480,11 @@ public class BulkItemEntry : ComponentBase, IAsyncDisposable
 
     private string CategoryPlaceholder() => Biz switch
     {
-        BusinessType.Pharma => "e.g. Tablets",
-        BusinessType.Grocery => "e.g. Rice",
+        BusinessType.Pharmacy => "e.g. Tablets",
+        BusinessType.Kirana => "e.g. Rice",
         BusinessType.Stationery => "e.g. Paper",
         BusinessType.Hardware => "e.g. Tools",
-        BusinessType.Clothing => "e.g. Men",
+        BusinessType.Garment => "e.g. Men",
         BusinessType.Electronics => "e.g. Mobiles",
         _ => "e.g. General",
     };
@@ -1386,7 +1387,7 @@ public class BulkItemEntry : ComponentBase, IAsyncDisposable
     /// A new row carries the defaults for unit, GST, pack size and Y/N cells, with TrackBatches Y
     /// for pharma; none of these make it count as filled.
     /// </summary>
-    private Row NewRow() => new() { Unit = _defaultUnit, GstPercent = "0", GstIncluded = "Y", UnitsPerPack = "1", IsService = "N", TrackBatches = Biz == BusinessType.Pharma ? "Y" : "N" };
+    private Row NewRow() => new() { Unit = _defaultUnit, GstPercent = "0", GstIncluded = "Y", UnitsPerPack = "1", IsService = "N", TrackBatches = Biz == BusinessType.Pharmacy ? "Y" : "N" };
 
     /// <summary>
     /// Cancels the pending draft, stops the grid script and releases the .NET reference; a failed

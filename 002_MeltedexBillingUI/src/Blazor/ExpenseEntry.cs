@@ -11,6 +11,7 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using MouseEventArgs = Microsoft.AspNetCore.Components.Web.MouseEventArgs;
 using Microsoft.JSInterop;
 using System.Globalization;
 using Meltedex.Billing.Core;
@@ -190,7 +191,7 @@ public class ExpenseEntry : ComponentBase
     private string SelectedModeKey => _credit ? "credit" : _mode switch
     {
         PaymentMode.Upi => "upi", PaymentMode.Card => "card",
-        PaymentMode.Cheque or PaymentMode.BankTransfer => "bank", PaymentMode.PartialPayments => "bank", _ => "cash"
+        PaymentMode.Cheque or PaymentMode.Bank => "bank", PaymentMode.Other => "bank", _ => "cash"
     };
 
     /// <summary>
@@ -488,7 +489,7 @@ public class ExpenseEntry : ComponentBase
         b.OpenElement(19, "div");
         b.AddAttribute(20, "class", "selected-actions");
         // A balance can be paid only on a posted expense that still has something owing.
-        if (selected.Status == InvoiceStatus.Posted && selected.Balance > 0)
+        if (selected.Status == InvoiceStatus.Active && selected.Balance > 0)
         {
             b.OpenElement(21, "button");
             b.AddAttribute(22, "class", "primary");
@@ -504,7 +505,7 @@ public class ExpenseEntry : ComponentBase
         b.AddContent(28, "Close · बंद");
         b.CloseElement();
         // Only posted expenses offer cancellation.
-        if (selected.Status == InvoiceStatus.Posted)
+        if (selected.Status == InvoiceStatus.Active)
         {
             b.OpenElement(29, "button");
             b.AddAttribute(30, "class", "danger");
@@ -553,7 +554,7 @@ public class ExpenseEntry : ComponentBase
                     b.CloseElement();
                     // Posted payments get a cancel button, and any other status shows the
                     // cancelled label.
-                    if (payment.Status == InvoiceStatus.Posted)
+                    if (payment.Status == InvoiceStatus.Active)
                     {
                         b.OpenElement(54, "button");
                         b.AddAttribute(55, "class", "small-danger");
@@ -918,8 +919,8 @@ public class ExpenseEntry : ComponentBase
             b.AddAttribute(68, "aria-label", "Bank payment kind");
             b.OpenElement(69, "button");
             b.AddAttribute(70, "type", "button");
-            b.AddAttribute(71, "class", _mode == PaymentMode.BankTransfer ? "on" : "");
-            b.AddAttribute(72, "onclick", Click(() => SetBankKind(PaymentMode.BankTransfer)));
+            b.AddAttribute(71, "class", _mode == PaymentMode.Bank ? "on" : "");
+            b.AddAttribute(72, "onclick", Click(() => SetBankKind(PaymentMode.Bank)));
             b.AddContent(73, "Transfer");
             b.CloseElement();
             b.OpenElement(74, "button");
@@ -1542,7 +1543,7 @@ public class ExpenseEntry : ComponentBase
         ApplyMode(key switch
         {
             "upi" => PaymentMode.Upi, "card" => PaymentMode.Card,
-            "bank" => _mode is PaymentMode.Cheque ? PaymentMode.Cheque : PaymentMode.BankTransfer,
+            "bank" => _mode is PaymentMode.Cheque ? PaymentMode.Cheque : PaymentMode.Bank,
             _ => PaymentMode.Cash
         });
     }
@@ -1850,7 +1851,7 @@ public class ExpenseEntry : ComponentBase
         if (parts.Count > 0)
         {
             _paidFromId = parts[0].LedgerId;
-            _mode = parts.Count == 1 ? parts[0].PaymentMode : PaymentMode.PartialPayments;
+            _mode = parts.Count == 1 ? parts[0].PaymentMode : PaymentMode.Other;
         }
         _showExpenseSplit = false;
         Dirty();
@@ -1902,10 +1903,10 @@ public class ExpenseEntry : ComponentBase
         var supplier = _suppliers.FirstOrDefault(x => x.Id == _partyId);
         var company = Session.CurrentCompany;
         // Without a company or a supplier, the tax defaults to the CGST/SGST route.
-        var tax = company is not null && supplier is not null ? TaxRules.Determine(company.StateCode, supplier.StateCode) : TaxType.Cgst;
+        var tax = company is not null && supplier is not null ? TaxRules.Determine(company.StateCode, supplier.StateCode) : TaxType.IntraState;
         // The amount is passed as tax-inclusive. For CGST the rate is halved into two equal parts
         // (18 gives 9 and 9); for IGST the full rate goes to IGST and the other two are zero.
-        var line = Tax.ComputeLine(1, _total, 0, tax, tax == TaxType.Cgst ? _gstRate / 2 : 0, tax == TaxType.Cgst ? _gstRate / 2 : 0, tax == TaxType.Igst ? _gstRate : 0, 0, SalePriceTaxMode.Inclusive);
+        var line = Tax.ComputeLine(1, _total, 0, tax, tax == TaxType.IntraState ? _gstRate / 2 : 0, tax == TaxType.IntraState ? _gstRate / 2 : 0, tax == TaxType.InterState ? _gstRate : 0, 0, SalePriceTaxMode.Inclusive);
         _taxable = line.Taxable;
         // The credit is the sum of the three tax parts, only one route of which is non-zero.
         _inputTax = line.CgstAmount + line.SgstAmount + line.IgstAmount;
@@ -2179,7 +2180,7 @@ public class ExpenseEntry : ComponentBase
     /// Mode for an account, with BankTransfer as the fallback when the account gives no clearer
     /// answer.
     /// </summary>
-    private PaymentMode ModeForLedger(int ledgerId) => VoucherService.ModeForAccount(_paymentLedgers.FirstOrDefault(x => x.Id == ledgerId), PaymentMode.BankTransfer);
+    private PaymentMode ModeForLedger(int ledgerId) => VoucherService.ModeForAccount(_paymentLedgers.FirstOrDefault(x => x.Id == ledgerId), PaymentMode.Bank);
     /// <summary>
     /// Zero shows as an empty box so a placeholder or typing starts clean. 12.5 shows "12.5" and
     /// 12.345 shows "12.35", with the invariant culture.

@@ -28,7 +28,7 @@ public partial class ItemMaster : ComponentBase, IDisposable
     // A wholesaler wants a proper pack unit -- box, strip, packet, case --
     // because an item comes in as 30 strips of 10. A retailer's stock is
     // measured in single pieces or loose kilograms and a box is just a box.
-    private BusinessType Biz => Session.CurrentCompany?.BusinessType ?? BusinessType.RetailGeneral;
+    private BusinessType Biz => Session.CurrentCompany?.BusinessType ?? BusinessType.Retail;
 
     // Select distinct by BOTH symbol and name -- not symbol alone. The
     // company's first setup wrote every unit as "" (Bag, Blade, Bore, ...
@@ -201,7 +201,7 @@ public partial class ItemMaster : ComponentBase, IDisposable
             if (c.Mrp > 0m) parts.Add($"MRP {R(c.Mrp)}");
             // With the percentage method the MRP discount stands in for the selling price, and a
             // zero discount adds nothing.
-            if (c.Method == SalePriceMethod.PercentageOfMrp) { if (c.MrpDiscount > 0m) parts.Add($"{c.MrpDiscount:0.##}% off MRP"); }
+            if (c.Method == SalePriceMethod.MrpDiscount) { if (c.MrpDiscount > 0m) parts.Add($"{c.MrpDiscount:0.##}% off MRP"); }
             else if (c.Sale > 0m) parts.Add($"Selling {R(c.Sale)}");
             if (c.Wholesale > 0m) parts.Add($"Wholesale {R(c.Wholesale)}");
             // Gives the number of tiers, with "rate" made singular for exactly one.

@@ -76,7 +76,7 @@ public partial class ItemMaster : ComponentBase, IDisposable
         Item? it = _editing;
         // Guesses only for a new item in a department store, and only while the shopkeeper has not
         // picked tracking by hand.
-        if (it == null || it.Id != 0 || _trackExplicit || Biz != BusinessType.DepartmentStore) return;
+        if (it == null || it.Id != 0 || _trackExplicit || Biz != BusinessType.Retail) return;
         // Batch tracking and pack sizes rule out serial counting, since SetTrack refuses serial
         // with a pack, so no guess is made for them.
         if (it.TrackBatches || PackUnitService.HasPack(it)) return;
@@ -122,7 +122,7 @@ public partial class ItemMaster : ComponentBase, IDisposable
         // always leaves serial off.
         var serial = value switch
         {
-            "serial" => SerialTracking.Individually,
+            "serial" => SerialTracking.Serial,
             "imei" => SerialTracking.Imei,
             _ => SerialTracking.None
         };
@@ -307,17 +307,17 @@ public partial class ItemMaster : ComponentBase, IDisposable
     /// </summary>
     private static string StepWord(SerialMovementKind kind) => kind switch
     {
-        SerialMovementKind.OpeningStock => "Opening stock",
+        SerialMovementKind.Opening => "Opening stock",
         SerialMovementKind.Purchase => "Bought",
-        SerialMovementKind.Sale => "Sold",
-        SerialMovementKind.CustomerReturn => "Returned by customer",
-        SerialMovementKind.SupplierReturn => "Returned to supplier",
-        SerialMovementKind.SaleCancellation => "Sale cancelled",
-        SerialMovementKind.PurchaseCancellation => "Purchase cancelled",
-        SerialMovementKind.CustomerReturnCancellation => "Customer return cancelled",
-        SerialMovementKind.SupplierReturnCancellation => "Supplier return cancelled",
-        SerialMovementKind.PhysicalCount => "Found in stock count",
-        SerialMovementKind.TrackingCorrection => "Tracking changed",
+        SerialMovementKind.Sold => "Sold",
+        SerialMovementKind.SalesReturn => "Returned by customer",
+        SerialMovementKind.PurchaseReturn => "Returned to supplier",
+        SerialMovementKind.SaleCancelled => "Sale cancelled",
+        SerialMovementKind.PurchaseVoided => "Purchase cancelled",
+        SerialMovementKind.ReturnReversal => "Customer return cancelled",
+        SerialMovementKind.CancelledDocument => "Supplier return cancelled",
+        SerialMovementKind.RecoveredFromShop => "Found in stock count",
+        SerialMovementKind.TrackingOff => "Tracking changed",
         _ => "Removed in stock count"
     };
 
@@ -351,7 +351,7 @@ public partial class ItemMaster : ComponentBase, IDisposable
     /// until a minimum quantity is entered.
     /// </summary>
     private void AddTier() => Set(() => _editing.WholesalePriceTiers.Add(new WholesalePriceTier
-        { MinQuantity = 0, Mode = WholesaleTierMode.Rupees, Value = 0 }));
+        { MinQuantity = 0, Mode = WholesaleTierMode.Amount, Value = 0 }));
 
     private void RemoveTier(WholesalePriceTier tier) => Set(() => _editing.WholesalePriceTiers.Remove(tier));
 
@@ -409,7 +409,7 @@ public partial class ItemMaster : ComponentBase, IDisposable
     private (decimal baseRate, decimal gst, decimal incl) PriceMath(decimal sell)
     {
         decimal p = SlabPct;
-        if (_editing?.SalePriceTaxMode == SalePriceTaxMode.IncludesGst)
+        if (_editing?.SalePriceTaxMode == SalePriceTaxMode.Inclusive)
         {
             // Backs GST out of the typed price: at 18%, a typed 118 gives base 100.00 and GST
             // 18.00. GST is taken as the remainder, so base plus GST gives back the typed price.
@@ -437,7 +437,7 @@ public partial class ItemMaster : ComponentBase, IDisposable
             // The last argument tells the calculator whether the base rate already includes GST.
             return ItemMarginPreview.Calculate(
                 EffectiveBaseRate, _editing.PurchaseRate, SlabPct,
-                _editing.SalePriceTaxMode == SalePriceTaxMode.IncludesGst);
+                _editing.SalePriceTaxMode == SalePriceTaxMode.Inclusive);
         }
     }
 

@@ -272,7 +272,7 @@ public partial class ItemMaster
             {
                 MinQuantity = Plain(t.MinQuantity / f),
                 Mode = t.Mode,
-                Value = Plain(t.Mode == WholesaleTierMode.Percent
+                Value = Plain(t.Mode == WholesaleTierMode.Percentage
                     ? t.Value
                     : PackUnitService.RoundRate(t.Value * f)),
             }).ToList(),
@@ -324,7 +324,7 @@ public partial class ItemMaster
             {
                 MinQuantity = t.MinQuantity * f,
                 Mode = t.Mode,
-                Value = t.Mode == WholesaleTierMode.Percent
+                Value = t.Mode == WholesaleTierMode.Percentage
                     ? t.Value
                     : PackUnitService.RoundRate(t.Value / f),
             }).ToList(),

@@ -14,6 +14,7 @@ using System.Linq;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using MouseEventArgs = Microsoft.AspNetCore.Components.Web.MouseEventArgs;
 using Meltedex.Billing.Core;
 using Meltedex.Billing.Domain;
 using Meltedex.Billing.Services;
@@ -1780,7 +1781,7 @@ namespace Meltedex.Billing.UI.Blazor
                     _editing.SalePriceMethod = SalePriceMethod.MrpDiscount;
                     // Choosing % off MRP also sets the tax mode to Included in the same Set call,
                     // so the discount starts from the GST-inclusive printed price.
-                    _editing.SalePriceTaxMode = SalePriceTaxMode.Included;
+                    _editing.SalePriceTaxMode = SalePriceTaxMode.Inclusive;
                 });
             }));
             builder.AddMarkupContent(14, "% off MRP · MRP पर छूट");
@@ -1835,7 +1836,7 @@ namespace Meltedex.Billing.UI.Blazor
                 // Warns only when all four hold: GST is added on top, there is an MRP, there is a
                 // discount, and a slab is set. In plain arithmetic, 20% off 100 is 80, and adding
                 // 18% GST makes 94.40, a 5.6% saving rather than 20%.
-                if (_editing.SalePriceTaxMode == SalePriceTaxMode.Excluded && _editing.Mrp > 0
+                if (_editing.SalePriceTaxMode == SalePriceTaxMode.Exclusive && _editing.Mrp > 0
                     && _editing.MrpDiscountPercent > 0 && CurSlab != null)
                 {
                     builder.OpenElement(42, "div");
@@ -1912,19 +1913,19 @@ namespace Meltedex.Billing.UI.Blazor
             builder.AddAttribute(10, "id", "gstIncluded");
             // Both mode buttons set SalePriceTaxMode through Set. The "on" class marks the current
             // mode.
-            builder.AddAttribute(11, "class", _editing.SalePriceTaxMode == SalePriceTaxMode.Included ? "on" : "");
+            builder.AddAttribute(11, "class", _editing.SalePriceTaxMode == SalePriceTaxMode.Inclusive ? "on" : "");
             builder.AddAttribute(12, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () =>
             {
-                Set(() => _editing.SalePriceTaxMode = SalePriceTaxMode.Included);
+                Set(() => _editing.SalePriceTaxMode = SalePriceTaxMode.Inclusive);
             }));
             builder.AddContent(13, L("ItemMaster_GstIncluded"));
             builder.CloseElement();
             builder.OpenElement(14, "button");
             builder.AddAttribute(15, "id", "gstExtra");
-            builder.AddAttribute(16, "class", _editing.SalePriceTaxMode == SalePriceTaxMode.Excluded ? "on" : "");
+            builder.AddAttribute(16, "class", _editing.SalePriceTaxMode == SalePriceTaxMode.Exclusive ? "on" : "");
             builder.AddAttribute(17, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () =>
             {
-                Set(() => _editing.SalePriceTaxMode = SalePriceTaxMode.Excluded);
+                Set(() => _editing.SalePriceTaxMode = SalePriceTaxMode.Exclusive);
             }));
             builder.AddContent(18, L("ItemMaster_GstExtra"));
             builder.CloseElement();
@@ -1976,7 +1977,7 @@ namespace Meltedex.Billing.UI.Blazor
                 builder.AddAttribute(45, "class", "tot");
                 // The closing label describes the direction of the split: GST taken out of the
                 // price when Included, GST added on top when Excluded.
-                builder.AddContent(46, _editing.SalePriceTaxMode == SalePriceTaxMode.Included ? L("ItemMaster_GstTakenOut") : L("ItemMaster_GstAdded"));
+                builder.AddContent(46, _editing.SalePriceTaxMode == SalePriceTaxMode.Inclusive ? L("ItemMaster_GstTakenOut") : L("ItemMaster_GstAdded"));
                 builder.CloseElement();
                 builder.OpenElement(47, "span");
                 builder.AddAttribute(48, "class", "v tot");

@@ -13,6 +13,7 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using MouseEventArgs = Microsoft.AspNetCore.Components.Web.MouseEventArgs;
 using Microsoft.JSInterop;
 using System.Globalization;
 using Meltedex.Billing.Core;
@@ -175,7 +176,7 @@ public class MoneyIn : ComponentBase, IDisposable
     /// receipts never load or match sales bills.
     /// </summary>
     private bool IsSupplierReceipt => SelectedParty is { } party
-                                      && (_treatAsSupplier || party.PartyType == PartyType.Creditor);
+                                      && (_treatAsSupplier || party.PartyType == PartyType.Supplier);
 
     /// <summary>
     /// Sequence numbers are fixed per call site and reused inside loops, which lets the renderer
@@ -1242,7 +1243,7 @@ public class MoneyIn : ComponentBase, IDisposable
         if (parts.Count > 0)
         {
             _bankId = parts[0].LedgerId;
-            _mode = parts.Count == 1 ? parts[0].PaymentMode : PaymentMode.Split;
+            _mode = parts.Count == 1 ? parts[0].PaymentMode : PaymentMode.Other;
         }
         _showSplit = false;
         SyncDirty();
@@ -1375,8 +1376,8 @@ public class MoneyIn : ComponentBase, IDisposable
                     && b.Number.Contains(q, StringComparison.OrdinalIgnoreCase)));
         _partyMatches = source
             .Where(p => _partyFilter == "all"
-                || (_partyFilter == "customer" && p.PartyType is PartyType.Debtor or PartyType.Both)
-                || (_partyFilter == "supplier" && p.PartyType is PartyType.Creditor or PartyType.Both))
+                || (_partyFilter == "customer" && p.PartyType is PartyType.Customer or PartyType.Both)
+                || (_partyFilter == "supplier" && p.PartyType is PartyType.Supplier or PartyType.Both))
             .Take(60)
             .ToList();
         _partySel = _partyMatches.Count > 0 ? 0 : -1;
@@ -1422,7 +1423,7 @@ public class MoneyIn : ComponentBase, IDisposable
                 _notify = "Person changed. Unsaved amount and details were cleared.";
             _amount = 0m; _splitMode = false; _splitParts.Clear(); _ref = null; _narration = null; _proofFile = null;
         }
-        _treatAsSupplier = _partyFilter == "supplier" || p.PartyType == PartyType.Creditor;
+        _treatAsSupplier = _partyFilter == "supplier" || p.PartyType == PartyType.Supplier;
         if (openEntry) _partyChosenByUser = true;
         _entryOpen = openEntry;
         // The id must be set before PartyChanged, since LoadBills and the history load read
@@ -1443,7 +1444,7 @@ public class MoneyIn : ComponentBase, IDisposable
 
     private static string PartyRole(Party p) => p.PartyType switch
     {
-        PartyType.Creditor => "Supplier",
+        PartyType.Supplier => "Supplier",
         PartyType.Both => "Customer & supplier",
         _ => "Customer"
     };

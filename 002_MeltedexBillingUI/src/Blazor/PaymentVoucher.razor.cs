@@ -12,6 +12,7 @@ using System.IO;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using MouseEventArgs = Microsoft.AspNetCore.Components.Web.MouseEventArgs;
 using Microsoft.JSInterop;
 using Meltedex.Billing.Core;
 using Meltedex.Billing.Domain;
@@ -46,9 +47,9 @@ public class PaymentVoucher : ComponentBase
     private static readonly Mode[] Modes =
     {
         new(PayMode.Cash, "Cash · नकद"),
-        new(PayMode.UPI, "UPI"),
+        new(PayMode.Upi, "UPI"),
         new(PayMode.Cheque, "Cheque"),
-        new(PayMode.BankTransfer, "Bank / NEFT"),
+        new(PayMode.Bank, "Bank / NEFT"),
         new(PayMode.Card, "Card")
     };
 
@@ -248,7 +249,7 @@ public class PaymentVoucher : ComponentBase
     /// Shortens BankTransfer to "Bank"; every other mode falls back to its enum name, so Cheque
     /// shows "Cheque" and Card shows "Card".
     /// </summary>
-    private string ModeShort => _mode switch { PayMode.BankTransfer => "Bank", PayMode.UPI => "UPI", _ => _mode.ToString() };
+    private string ModeShort => _mode switch { PayMode.Bank => "Bank", PayMode.Upi => "UPI", _ => _mode.ToString() };
     /// <summary>
     /// Uses what the bills would still owe after this payment's allocations, floored at zero. For
     /// example, balances 1,000 and 800 with 1,200 allocated give "₹600.00 still due"; a remainder
@@ -280,14 +281,14 @@ public class PaymentVoucher : ComponentBase
         && !Over;
     private string ReferenceLabel => _mode switch
     {
-        PayMode.UPI => "UPI reference (optional)",
+        PayMode.Upi => "UPI reference (optional)",
         PayMode.Card => "Card reference (optional)",
         PayMode.Cheque => "Cheque number (optional)",
         _ => "Bank reference (optional)"
     };
     private string ReferenceHint => _mode switch
     {
-        PayMode.UPI => "UPI transaction ID",
+        PayMode.Upi => "UPI transaction ID",
         PayMode.Card => "Card receipt number",
         PayMode.Cheque => "Cheque number",
         _ => "NEFT / bank transaction ID"
@@ -314,7 +315,7 @@ public class PaymentVoucher : ComponentBase
     private IEnumerable<Ledger> AccountsForMode => _bankCash.Where(l => _mode switch
     {
         PayMode.Cash => VoucherService.IsCashAccount(l),
-        PayMode.UPI => l.Name == "UPI Collection · यूपीआई" || VoucherService.IsBankAccount(l),
+        PayMode.Upi => l.Name == "UPI Collection · यूपीआई" || VoucherService.IsBankAccount(l),
         PayMode.Card => l.Name == "Card Collection · कार्ड" || VoucherService.IsBankAccount(l),
         _ => VoucherService.IsBankAccount(l)
     });
@@ -1691,7 +1692,7 @@ public class PaymentVoucher : ComponentBase
         // field is not rendered for Cash.
         if (_mode == PayMode.Cash) _ref = null;
         // Each mode remembers the account the cashier last picked for it.
-        string? preferredName = mode switch { PayMode.UPI => "UPI Collection · यूपीआई", PayMode.Card => "Card Collection · कार्ड", PayMode.Cash => "Cash", _ => null };
+        string? preferredName = mode switch { PayMode.Upi => "UPI Collection · यूपीआई", PayMode.Card => "Card Collection · कार्ड", PayMode.Cash => "Cash", _ => null };
         // Account choice falls through in order: the last explicit pick for this mode if it still
         // fits; the preferred ledger by exact name; for bank-style modes, the account chosen by
         // BankAccountFor; otherwise the current account if it fits, else the only fitting account,
@@ -1742,7 +1743,7 @@ public class PaymentVoucher : ComponentBase
         {
             // Legacy voucher fields mirror the first part; the real split is AccountSplit.
             _fromId = parts[0].LedgerId;
-            _mode = parts.Count == 1 ? parts[0].PaymentMode : PayMode.Split;
+            _mode = parts.Count == 1 ? parts[0].PaymentMode : PayMode.Other;
         }
         _showSplit = false;
         SyncDirty();
@@ -1768,7 +1769,7 @@ public class PaymentVoucher : ComponentBase
         var account = _bankCash.FirstOrDefault(x => x.Id == _fromId);
         // UPI and Card stay as they are on a bank account, which accepts them; any other
         // combination lets ModeForAccount choose a mode that suits the picked account.
-        if (account != null && (_mode is not (PayMode.UPI or PayMode.Card)
+        if (account != null && (_mode is not (PayMode.Upi or PayMode.Card)
             || !VoucherService.IsBankAccount(account)))
             _mode = VoucherService.ModeForAccount(account, _mode);
         if (_mode == PayMode.Cash) _ref = null;
@@ -1868,7 +1869,7 @@ public class PaymentVoucher : ComponentBase
             if (attached is { Success: true })
                 _okMsg += " · Proof saved on this PC; it will be shared when linked PCs can receive it.";
             // Asks the host to offer a transaction message for the saved voucher.
-            Host?.RequestTransactionMessage(WhatsAppDocumentType.PaymentInvoice, saved.Value!.Id);
+            Host?.RequestTransactionMessage(WhatsAppDocumentType.Payment, saved.Value!.Id);
             Reset();
             try
             {

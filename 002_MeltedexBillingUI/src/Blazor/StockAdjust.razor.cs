@@ -11,6 +11,7 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using MouseEventArgs = Microsoft.AspNetCore.Components.Web.MouseEventArgs;
 using Microsoft.JSInterop;
 using Meltedex.Billing.Core;
 using Meltedex.Billing.Domain;
@@ -1108,7 +1109,7 @@ public class StockAdjust : ComponentBase
     private bool IsSerial => _item is { } i && i.SerialTracking != SerialTracking.None && !i.IsService;
 
     /// <summary>The word used for the item's pieces in prompts and buttons.</summary>
-    private string PieceWords => _item?.SerialTracking == SerialTracking.PerBatch ? "Phones" : "Pieces";
+    private string PieceWords => _item?.SerialTracking == SerialTracking.Imei ? "Phones" : "Pieces";
 
     /// <summary>Pieces FOUND in the shop, each scanned in.</summary>
     private List<SerialPieceInput> _foundPieces = new();

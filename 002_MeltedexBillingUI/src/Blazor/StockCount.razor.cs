@@ -12,6 +12,7 @@ using System.Text.Json;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using MouseEventArgs = Microsoft.AspNetCore.Components.Web.MouseEventArgs;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.JSInterop;
 using Meltedex.Billing.Core;
@@ -1194,7 +1195,7 @@ public class StockCountEntry : ComponentBase, IAsyncDisposable
             inputs.Add(new StockCountRowInput { RowNumber = index + 1, ItemReference = row.Item, BatchNumber = row.Batch,
                 BatchExpiry = expiry, CountedQuantity = counted, QuantityDisplayFactor = row.LooseMode ? 1m : row.Factor,
                 MrpPerDisplayUnit = mrp, CostPerDisplayUnit = cost, RackLocation = row.Rack,
-                Reason = _mode == StockEntryMode.StockCorrection ? StockAdjustmentReason.Correction : StockAdjustmentReason.StockCount });
+                Reason = _mode == StockEntryMode.StockCorrection ? StockAdjustmentReason.Correction : StockAdjustmentReason.PhysicalCount });
         }
         _errorCount = _rows.Sum(row => row.Errors.Count);
         // The draft is rescheduled so the sheet with its errors survives a restart.

@@ -136,9 +136,9 @@ public class GstModeReviewDialog : Form
         none.Click += (_, _) => SetAllChecked(false);
 
         Button included = UiKit.Button("Price includes GST", 260, 8, 200, true, UiKit.Success);
-        included.Click += (_, _) => Apply(SalePriceTaxMode.AlreadyIncluded);
+        included.Click += (_, _) => Apply(SalePriceTaxMode.Inclusive);
         Button onTop = UiKit.Button("Add GST on top", 470, 8, 190);
-        onTop.Click += (_, _) => Apply(SalePriceTaxMode.AddOnTop);
+        onTop.Click += (_, _) => Apply(SalePriceTaxMode.Exclusive);
 
         Button close = UiKit.Button("Close · बंद करें", 670, 8, 120);
         // Marking the button as CancelButton lets Escape close the dialog with Cancel.
@@ -222,7 +222,7 @@ public class GstModeReviewDialog : Form
         // Only candidates that add GST on top count here. With MRP 50, selling price 50 and
         // AddOnTop the item counts, but the same prices with AlreadyIncluded do not.
         int suspect = _items.Count(i => i.Mrp > 0 && i.Mrp == i.SaleRate
-                                        && i.SalePriceTaxMode == SalePriceTaxMode.AddOnTop);
+                                        && i.SalePriceTaxMode == SalePriceTaxMode.Exclusive);
         if (suspect == 0)
         {
             _verdict.ForeColor = UiKit.Success;

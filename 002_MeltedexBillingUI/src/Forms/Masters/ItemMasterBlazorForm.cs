@@ -93,7 +93,7 @@ public sealed class ItemMasterBlazorForm : Form, IDirtyAware
 
             // When no company is selected, the business type falls back to TradingGeneral.
             return MasterImportDialogs.ImportItems(
-                this, data, session.CurrentCompany?.BusinessType ?? Core.BusinessType.TradingGeneral);
+                this, data, session.CurrentCompany?.BusinessType ?? Core.BusinessType.Retail);
         };
         _bridge.OpenItemGstReview = () =>
         {
