@@ -51,6 +51,9 @@ public sealed record ItemEntryChoiceLists(
     IReadOnlyList<ItemEntryChoice> RackLocations,
     IReadOnlyList<ItemEntryChoice> DosageForms)
 {
+    /// <summary>No choices in any list, until the lists are loaded.</summary>
+    public static ItemEntryChoiceLists Empty { get; } = new([], [], [], [], []);
+
     /// <summary>
     /// Matching is exact and case-sensitive, so an unknown or differently cased name gets an empty
     /// list rather than an error.

@@ -35,6 +35,9 @@ public sealed class ProductSuggestionIndex
 
     internal ProductSuggestionIndex(List<Entry> entries) => Entries = entries;
 
+    /// <summary>A pool with no candidates, until one is built.</summary>
+    public static ProductSuggestionIndex Empty { get; } = new([]);
+
     /// <summary>Number of distinct suggestion candidates in the pool.</summary>
     public int Count => Entries.Count;
 

@@ -53,7 +53,7 @@ public partial class ItemMaster : ComponentBase, IDisposable
     /// Shows the correction problem only while the form is open on an item with stock, and
     /// otherwise gives null so nothing is shown.
     /// </summary>
-    private string StockedTrackingProblem => HasStock && _mode != FormMode.Nothing ? _trackingCorrectionProblem : null;
+    private string StockedTrackingProblem => HasStock && _mode != FormMode.List ? _trackingCorrectionProblem : null;
     // The choice which needs work: changing it on a stocked item.
     // Changing how a brand-new item is tracked needs none -- it has
     // no pieces to allocate -- and editing an item with stock but
@@ -498,8 +498,8 @@ public partial class ItemMaster : ComponentBase, IDisposable
         try
         {
             var q = string.IsNullOrWhiteSpace(_query) ? null : _query.Trim();
-            _list  = Data.Items(q, includeRetired: false, 2000);
-            _total = Data.CountItems(q, includeRetired: false);
+            _list  = Data.Items(q, activeOnly: true, 2000);
+            _total = Data.CountItems(q, activeOnly: true);
             // Pulls the cursor back inside a shorter list. An empty list leaves it at 0.
             if (_cur >= _list.Count) _cur = Math.Max(0, _list.Count - 1);
         }
@@ -507,10 +507,10 @@ public partial class ItemMaster : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Leaving to Nothing drops the edited item, its lifecycle state, the confirmation and any
+    /// Leaving to the list drops the edited item, its lifecycle state, the confirmation and any
     /// notice before the dirty state is synced.
     /// </summary>
-    private void SetMode(FormMode m) { _mode = m; if (m == FormMode.Nothing) { _editing = null; _lifecycle = null; _showLifecycleConfirm = false; _notify = null; } SyncDirty(); }
+    private void SetMode(FormMode m) { _mode = m; if (m == FormMode.List) { _editing = null; _lifecycle = null; _showLifecycleConfirm = false; _notify = null; } SyncDirty(); }
     /// <summary>
     /// The change is applied first, then the record is marked edited, the notice, choice error and
     /// success message are cleared, and the dirty flag is synced.

@@ -32,14 +32,14 @@ public partial class ItemMaster : ComponentBase, IDisposable
     /// </summary>
     private bool TrackLocked
     {
-        // Checks run in order and the first match wins. Mode.New always locks, an item without a
+        // Checks run in order and the first match wins. The list mode always locks, an item without a
         // positive Id is open, and a starting batch locks. With no stock on hand, any serial piece
         // ever recorded, in stock or gone, locks. Otherwise the lock follows whether a
         // tracking-correction problem is set. For example, a saved item with zero stock and 2 sold
         // pieces gives 0 + 2 > 0, so it is locked.
         get
         {
-            if (_mode == Mode.New) return true;
+            if (_mode == FormMode.List) return true;
             if (_editing is not { Id: > 0 }) return false;
             if (HasStartingBatch) return true;
             if (!HasStock) return SerialCounts.instock + SerialCounts.gone > 0;
@@ -178,9 +178,9 @@ public partial class ItemMaster : ComponentBase, IDisposable
         get
         {
             Item? it = _editing;
-            // Mode.New hides the link. Otherwise a new item (Id 0) qualifies, while a saved one
+            // The list mode hides the link. Otherwise a new item (Id 0) qualifies, while a saved one
             // also needs saved tracking "none", a non-negative saved quantity and no lock.
-            return it != null && !it.IsService && !it.TrackBatches && _mode != Mode.New && _serialsAvailable
+            return it != null && !it.IsService && !it.TrackBatches && _mode != FormMode.List && _serialsAvailable
                    && !PackUnitService.HasPack(it)
                    && (it.Id == 0 || (_savedTrackValue == "none" && _savedStockQty >= 0 && !TrackLocked));
         }
@@ -504,7 +504,7 @@ public partial class ItemMaster : ComponentBase, IDisposable
         _catalogueSuggestion = null;
         _pendingCatalogueFields.Clear();
         _reviewedCatalogueFields.Clear();
-        Set<string>(v => _editing!.ItemName = v, e);
+        Set(v => _editing!.ItemName = v, e);
         if (_variantSource != null) _variantNameEdited = true;
         // Defaults and suggestions are recomputed only after the new name has been written.
         ApplyItemDefaults(_editing?.ItemName);
@@ -532,7 +532,7 @@ public partial class ItemMaster : ComponentBase, IDisposable
         CancelCategory();
         MarkSuggestionEdited("Category");
         _categoryExplicit = true;
-        Set<string>(v => _categoryText = v, e);
+        Set(v => _categoryText = v, e);
         // Runs after the category is written, because the guess reads _categoryText.
         SuggestTrackFromCategory();
     }
@@ -592,20 +592,20 @@ public partial class ItemMaster : ComponentBase, IDisposable
     private void SetDosageForm(Microsoft.AspNetCore.Components.ChangeEventArgs e)
     {
         _dosageFormExplicit = true;
-        Set<string>(v => _editing!.DosageForm = Blank(v), e);
+        Set(v => _editing!.DosageForm = Blank(v), e);
     }
 
     private void SetPack(Microsoft.AspNetCore.Components.ChangeEventArgs e)
     {
         MarkSuggestionEdited("PackName");
         _packExplicit = true;
-        Set<string>(v => _editing!.PackName = Blank(v), e);
+        Set(v => _editing!.PackName = Blank(v), e);
     }
 
     private void SetAlias(Microsoft.AspNetCore.Components.ChangeEventArgs e)
     {
         MarkSuggestionEdited("Alias");
-        Set<string>(v => _editing!.SearchAlias = Blank(v), e);
+        Set(v => _editing!.SearchAlias = Blank(v), e);
     }
 
     private void SetUnitsPerPack(Microsoft.AspNetCore.Components.ChangeEventArgs e)
@@ -625,7 +625,7 @@ public partial class ItemMaster : ComponentBase, IDisposable
     private void SetHsn(Microsoft.AspNetCore.Components.ChangeEventArgs e)
     {
         MarkSuggestionEdited("Hsn");
-        Set<string>(v => _editing!.HsnCode = Blank(v), e);
+        Set(v => _editing!.HsnCode = Blank(v), e);
     }
 
     private void SetTax(Microsoft.AspNetCore.Components.ChangeEventArgs e)
@@ -764,7 +764,7 @@ public partial class ItemMaster : ComponentBase, IDisposable
         _checkedBarcode = null;
         _barcodeLinkResult = BarcodeLinkResult.None;
         _barcodeLinkSerial = null;
-        Set<string>(v => _editing!.Barcode = Blank(v), e);
+        Set(v => _editing!.Barcode = Blank(v), e);
     }
 
     /// <summary>
@@ -820,7 +820,7 @@ public partial class ItemMaster : ComponentBase, IDisposable
                         bool duplicate = _openingPieces.Any(p =>
                             string.Equals(SerialNumbers.Normalize(p.Number), serial, StringComparison.Ordinal));
                         if (!duplicate) _openingPieces.Add(new SerialPieceInput(serial, null));
-                        _barcodeLinkResult = duplicate ? BarcodeLinkResult.AlreadyAdded : BarcodeLinkResult.IdentifierAdded;
+                        _barcodeLinkResult = duplicate ? BarcodeLinkResult.AlreadyPiece : BarcodeLinkResult.AddedPiece;
                     });
                     return;
                 }

@@ -170,7 +170,7 @@ public partial class ItemMaster
         // With no item open or an unsaved item (Id 0), this goes to the general stock adjustment
         // screen. Otherwise the host is asked to adjust this item, and a null Host does nothing.
         if (_editing is null || _editing.Id == 0) { GoTo("stockadjust"); return; }
-        Host?.RequestStockAdjustment(_editing.Id);
+        Host?.RequestStockAdjustment(_editing.Id, null, StockAdjustmentReason.PhysicalCount);
     }
 
     private void OpenExpiryFix(BatchCardRow row)
@@ -386,48 +386,35 @@ public partial class ItemMaster
         { _notify = "You do not have permission to add items. · नया माल जोड़ने की अनुमति नहीं है।"; return; }
         GuardExit(() =>
         {
-            _state = RecState.New;
+            _state = RecState.Clean;
             // Holding the source id here is what makes Save send the record through SaveVariant
             // instead of SaveItem.
             _variantSource = open.Id;
             _variantNameEdited = false;
             // This runs while _editing still refers to the open source item.
             FillSourceValuesFromName();
-            // Copy batch-tracking on. Serial tracking needs a unique number per
-            // piece, so a variant starts untracked instead.
-            _trackBatches = open.TrackBatches;
-            // The new record copies the source's tax, unit, pack, rate and category fields.
-            // ItemCode and serial tracking are not set here.
+            // The new record copies the source's tax, unit, pack, rate, batch-tracking and category
+            // fields. ItemCode and serial tracking are not set here: serial tracking needs a unique
+            // number per piece, so a variant starts without it.
             _editing = new Item
             {
                 ItemName = open.ItemName,
-                BarcodeHelp = open.ItemName,
-                SearchEnglish = open.SearchEnglish,
-                SearchHindi = open.SearchHindi,
+                SearchAlias = open.SearchAlias,
                 HsnCode = open.HsnCode,
-                HsnHelp = open.HsnHelp,
                 TaxSlabId = open.TaxSlabId,
-                TaxIncludedInPrice = open.TaxIncludedInPrice,
-                CessRate = open.CessRate,
-                CessEntryPerUnit = open.CessEntryPerUnit,
-                ItemKind = open.ItemKind,
+                SalePriceTaxMode = open.SalePriceTaxMode,
+                IsService = open.IsService,
                 PrimaryUnitId = open.PrimaryUnitId,
-                SecondaryUnitId = open.SecondaryUnitId,
                 PackName = open.PackName,
                 UnitsPerPack = open.UnitsPerPack,
-                MinQty = open.MinQty,
+                ReorderLevel = open.ReorderLevel,
                 CurrentStockQty = open.CurrentStockQty,
                 DosageForm = open.DosageForm,
                 TrackBatches = open.TrackBatches,
                 PurchaseRate = open.PurchaseRate,
                 SaleRate = open.SaleRate,
-                MrpRate = open.MrpRate,
+                Mrp = open.Mrp,
                 WholesaleRate = open.WholesaleRate,
-                WholesaleRate2 = open.WholesaleRate2,
-                WholesaleRate3 = open.WholesaleRate3,
-                CustomerRate = open.CustomerRate,
-                UrgentRate = open.UrgentRate,
-                FreeIssueQty = open.FreeIssueQty,
                 CategoryId = open.CategoryId,
             };
             if (_categories.FirstOrDefault(c => c.Id == open.CategoryId) is { } cat)
@@ -435,11 +422,10 @@ public partial class ItemMaster
                 _categoryText = cat.Name;
             }
             _variantBase = open.ItemName;
-            // The variant starts with one placeholder attribute row whose values are empty. Its
-            // print text is the base name followed by " / ".
+            // The variant starts with one placeholder attribute row whose values are empty.
             _variantRows = new List<VariantRow>
             {
-                new() { Name = "New value · नई वैल्यू", Value = "", SourceValue = "", Code = "", Print = $"{open.ItemName} / " },
+                new() { Name = "New value · नई वैल्यू", Value = "", SourceValue = "" },
             };
             _siblings = Data.VariantSiblings(open.Id);
             // When the family already has siblings, the unit, pack and dosage form count as
@@ -448,7 +434,6 @@ public partial class ItemMaster
             _unitExplicit = _packExplicit = _dosageFormExplicit = _siblings.Count > 0;
             _catalogueSuggestion = null;
             _catalogueAppliedAlias = null;
-            _catalogueMeta = null;
             _editing.ItemName = _variantBase;
             _openingPieces = new List<SerialPieceInput>();
             _trackingCorrectionProblem = null;
@@ -501,49 +486,14 @@ public partial class ItemMaster
 
         GuardExit(() =>
         {
-            _state = RecState.New;
-            _notify = null;
-            _trackBatches = false;
-            // Serial tracking is now allowed up front: the number is the same
-            // item code, so each new piece sells and returns without a tick.
-            _trackSerial = false;
-            _isServiceMode = false;
-            // The first configured price mode is trimmed and lower-cased; a missing or blank value
-            // falls back to PackRates.
-            _priceMode = _entryLists.Values("PriceMode").FirstOrDefault() is { } mode
-                && !string.IsNullOrWhiteSpace(mode)
-                    ? mode.Trim().ToLowerInvariant()
-                    : ItemPricingModes.PackRates;
-            _primaryPackUnitId = null;
-            _secondaryPackUnitId = null;
-            _unitExplicit = _packExplicit = _dosageFormExplicit = false;
-            // The category text starts as the first configured category, or the default category
-            // name when none is configured.
-            _categoryText = _entryLists.Values("Category").FirstOrDefault() ?? DefaultCategoryName;
             _variantBase = "";
             _variantRows = new();
-            _siblings = new();
             _variantNameEdited = false;
-            _editing = new Item
-            {
-                ItemCode = Data.NextItemCode(),
-                PrimaryUnitId = _units.FirstOrDefault()?.Id ?? 0,
-                CategoryId = 1,
-                SaleRate = 0,
-                UnitsPerPack = 1,
-                TaxSlabId = DefaultTaxSlab?.Id ?? 0,
-                TaxIncludedInPrice = CompanyProfiles.Resolve(Session.CurrentCompany).PricesInclusive,
-                ItemKind = ItemKinds.Goods,
-            };
-            _catalogueSuggestion = null;
-            _catalogueAppliedAlias = null;
-            _pendingCatalogueFields.Clear();
-            _reviewedCatalogueFields.Clear();
-            SeedEntryProfile();
             _openingPieces = new List<SerialPieceInput>();
-            ResetStartingBatch();
+            // StartNewItem builds the item from the business-type and company defaults, clears the
+            // per-item flags and catalogue sets, and switches to the form.
+            StartNewItem();
             RefreshLifecycle();
-            SetMode(FormMode.Form);
         });
     }
 

@@ -133,13 +133,13 @@ public partial class ItemMaster
     {
         if (_entryLists is null)
             ReloadEntryChoices();
-        if (!IsSavedChoice("Category", _categoryText))
+        if (!IsListedChoice("Category", _categoryText))
         {
             _choiceErrorField = "Category";
             _notify = "Choose a saved category, or add it in Settings & Tools → Item Entry Lists. · सेव की हुई श्रेणी चुनें या सेटिंग्स में जोड़ें।";
             return false;
         }
-        if (!_editing!.IsService && !IsSavedChoice("PackName", _editing.PackName))
+        if (!_editing!.IsService && !IsListedChoice("PackName", _editing.PackName))
         {
             _choiceErrorField = "PackName";
             _notify = "Choose a saved pack name, or add it in Settings first. · सेव किया पैक नाम चुनें या पहले सेटिंग्स में जोड़ें।";

@@ -275,7 +275,8 @@ public partial class ItemMaster : ComponentBase, IDisposable
     {
         Delete,
         Retire,
-        Restore
+        Restore,
+        KeepActive
     }
 }
 }

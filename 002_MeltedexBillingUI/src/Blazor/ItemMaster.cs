@@ -1011,7 +1011,7 @@ namespace Meltedex.Billing.UI.Blazor
             builder.OpenComponent<CatalogOnlinePicker>(22);
             builder.AddComponentParameter(23, "Query", _editing.ItemName);
             builder.AddComponentParameter(24, "Disabled", _editing.Id != 0);
-            builder.AddComponentParameter(25, "Selected", EventCallback.Factory.Create<CatalogLookup.CatalogLookupItem>(this, PickOnlineSuggestion));
+            builder.AddComponentParameter(25, "Selected", EventCallback.Factory.Create<Meltedex.Billing.Services.CatalogLookup.CatalogLookupItem>(this, PickOnlineSuggestion));
             builder.CloseComponent();
 
             // The dropdown needs both the open flag and at least one suggestion. An empty list
@@ -1308,7 +1308,7 @@ namespace Meltedex.Billing.UI.Blazor
             // Like the name picker, barcode lookups are only enabled while the item is unsaved (Id
             // 0).
             builder.AddComponentParameter(15, "Disabled", _editing.Id != 0);
-            builder.AddComponentParameter(16, "Selected", EventCallback.Factory.Create<CatalogLookup.CatalogLookupItem>(this, PickBarcodeSuggestion));
+            builder.AddComponentParameter(16, "Selected", EventCallback.Factory.Create<Meltedex.Billing.Services.CatalogLookup.CatalogLookupItem>(this, PickBarcodeSuggestion));
             // When a scan matches an item that already exists, the picker reports its Id and
             // OpenBarcodeItem opens that item.
             builder.AddComponentParameter(17, "ExistingSelected", EventCallback.Factory.Create<int>(this, OpenBarcodeItem));
@@ -1318,7 +1318,7 @@ namespace Meltedex.Billing.UI.Blazor
             builder.CloseComponent();
 
             // Say plainly what just happened to a scan.
-            if (_barcodeLinkResult is BarcodeLinkResult.Linked or BarcodeLinkResult.AlreadyPiece)
+            if (_barcodeLinkResult is BarcodeLinkResult.AddedPiece or BarcodeLinkResult.AlreadyPiece)
             {
                 // The scan note is chosen in this order: a linked or already-present piece, a
                 // one-piece QR, a product code taken from a link, the scan-pieces hint, and
@@ -3236,7 +3236,7 @@ namespace Meltedex.Billing.UI.Blazor
             builder.AddComponentParameter(3, "Tracking", _editing.SerialTracking);
             // Context is given only for opening stock. Numbers still to allocate read "existing
             // stock", found pieces read "found in the shop", and a new item reads "opening stock".
-            builder.AddComponentParameter(4, "Context", panelStep == SerialPanel.SerialPanelMode.OpeningStock
+            builder.AddComponentParameter(4, "Context", panelStep == SerialPanel.SerialPanelMode.Inward
                 ? (NeedsNumberAllocation ? "existing stock" : FindingPieces ? "found in the shop" : "opening stock")
                 : null);
             // The panel is given the same _openingPieces list object, and PiecesChanged re-renders

@@ -197,10 +197,10 @@ public partial class ItemMaster : ComponentBase, IDisposable
     private string? _barcodeLinkSerial;
 
     /// <summary>
-    /// A new component opens in add mode with an idle record state.
+    /// A new component opens on the list with a clean record state.
     /// </summary>
-    private FormMode _mode = FormMode.Add;
-    private RecState _state = RecState.Idle;
+    private FormMode _mode = FormMode.List;
+    private RecState _state = RecState.Clean;
 
     // The local message tray (design-system rule 5) — Info + Success kinds plus an inline
     // Error region; the Success kind carries the Build/Save confirmations the retir surface
