@@ -123,6 +123,18 @@ public sealed class CloudSessionManager
     /// </summary>
     public static readonly TimeSpan RenewBefore = TimeSpan.FromMinutes(2);
 
+    /// <summary>
+    /// The role ("Owner", "Administrator"...) the in-memory bearer carries while it is live, or
+    /// null when this desktop holds no live bearer or the bearer names no role.
+    /// </summary>
+    public string? LiveCloudRole()
+    {
+        string? token;
+        lock (_stateLock)
+            token = _accessToken is not null && _accessExpiresAtUtc - RenewBefore > _clock.UtcNow ? _accessToken : null;
+        return token is null ? null : CloudStaffAdminClient.ReadAccess(token)?.Role;
+    }
+
     /// <summary>Stores a newly issued session and makes its bearer the current one.</summary>
     public Result Adopt(
         string cloudOrigin,

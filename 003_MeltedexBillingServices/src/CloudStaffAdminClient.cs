@@ -272,7 +272,7 @@ public sealed partial class CloudStaffAdminClient : ICloudStaffAdminClient
     /// missing or unreadable, gives null. Nothing is verified here; the server checks the token
     /// on every call.
     /// </summary>
-    static CloudStaffAdminAccess? ReadAccess(string accessToken)
+    internal static CloudStaffAdminAccess? ReadAccess(string accessToken)
     {
         var parts = (accessToken ?? string.Empty).Split('.');
         if (parts.Length != 3) return null;

@@ -55,7 +55,16 @@ public static class CloudStaffWire
     /// CloudAuthAccountService.AssignableStaffRoles (the Owner/customer.admin
     /// is reserved: immutable, non-lockout-able, set only by signup/GA approval).</summary>
     public static readonly IReadOnlyList<string> AssignableRoles =
-        ["Administrator", "Accountant", "Cashier", "Viewer"];
+        [Roles.Administrator, Roles.Accountant, Roles.Cashier, Roles.Viewer];
+
+    /// <summary>The staff roles an owner may assign, as the cloud names them.</summary>
+    public static class Roles
+    {
+        public const string Administrator = "Administrator";
+        public const string Accountant = "Accountant";
+        public const string Cashier = "Cashier";
+        public const string Viewer = "Viewer";
+    }
 
     /// <summary>
     /// Unlike the username check, the length is counted without trimming. Whitespace-only input

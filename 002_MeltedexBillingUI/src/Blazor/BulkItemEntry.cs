@@ -128,7 +128,7 @@ public class BulkItemEntry : ComponentBase, IAsyncDisposable
     /// True when any row has an error on a Settings-list field, which decides whether the message
     /// bar offers the entry-list button.
     /// </summary>
-    private bool HasEntryListErrors => _rows.Any(r => r.Errors.Keys.Any(field => field is "Category" or "Unit" or "PackName"));
+    private bool HasEntryListErrors => _rows.Any(r => r.Errors.Keys.Any(f => f is "Category" or "Unit" or "PackName"));
 
     /// <summary>
     /// Built fresh on each call, in the order of _columns and not in the order of the saved

@@ -449,7 +449,7 @@ public class CloudMasterImport : ComponentBase
             var file = Host?.PickImportFile?.Invoke();
             if (file is null) return;
             _busy = true; _message = null;
-            var result = await Client.ReviewAsync(file.Bytes, file.Name, entity: Entity, migrationChecklist: FromMigrationChecklist);
+            var result = await Client.ReviewAsync(file.Bytes, file.Name, entity: Entity, fromMigrationChecklist: FromMigrationChecklist);
             // On failure the previous review, file name and flags stay as they were, and only the
             // error is shown.
             if (!result.Success || result.Value is null) { _message = result.Error; return; }

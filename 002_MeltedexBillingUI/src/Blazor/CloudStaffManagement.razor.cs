@@ -668,7 +668,7 @@ public class CloudStaffManagement : ComponentBase, IDisposable
     {
         // The access check and any auto-load happen once, after the first (empty) render.
         if (!firstRender) { return; }
-        var access = await _client.AccessAsync();
+        var access = await _client.AccessAsync(CancellationToken.None);
         // A failed access check leaves _access null, so the card stays empty for the rest of its
         // life. A card disposed while waiting stores nothing.
         if (_disposed || !access.Success) { return; }
@@ -705,7 +705,7 @@ public class CloudStaffManagement : ComponentBase, IDisposable
         _invite = null;
         try
         {
-            var people = await _client.ListAsync();
+            var people = await _client.ListAsync(CancellationToken.None);
             // On failure the previous list, or null, is kept and the error is shown instead.
             if (people.Success) { _people = people.Value; }
             else { _message = people.Error; }
@@ -777,7 +777,7 @@ public class CloudStaffManagement : ComponentBase, IDisposable
         _busy = true;
         try
         {
-            var added = await _client.AddAsync(request);
+            var added = await _client.AddAsync(request, CancellationToken.None);
             // On failure the form stays open, but its password field is now empty, since it was
             // cleared before the call.
             if (!added.Success) { _message = added.Error; return; }
@@ -808,7 +808,7 @@ public class CloudStaffManagement : ComponentBase, IDisposable
         _busy = true;
         try
         {
-            var reset = await _client.ResetPasswordAsync(staffId, password);
+            var reset = await _client.ResetPasswordAsync(staffId, password, CancellationToken.None);
             if (!reset.Success) { _message = reset.Error; return; }
             Close();
             // The success banner is whatever ResetPasswordAsync returned, and it stays because
@@ -829,7 +829,7 @@ public class CloudStaffManagement : ComponentBase, IDisposable
         {
             // The result text becomes the banner. The list is then reloaded so the row shows as
             // removed and loses its buttons.
-            var removed = await _client.DeactivateAsync(staffId);
+            var removed = await _client.DeactivateAsync(staffId, CancellationToken.None);
             if (!removed.Success) { _message = removed.Error; return; }
             Close();
             _done = removed.Value;
@@ -852,7 +852,7 @@ public class CloudStaffManagement : ComponentBase, IDisposable
         _busy = true;
         try
         {
-            var made = await _client.CreateInviteAsync(person.UserId);
+            var made = await _client.CreateInviteAsync(person.UserId, CancellationToken.None);
             // Both a success flag and a value are needed before the code is shown. The expiry is
             // kept in UTC and converted only when rendered.
             if (made.Success && made.Value is not null)

@@ -1115,7 +1115,7 @@ public class MoneyIn : ComponentBase, IDisposable
         _shortcuts.Add("A", true, "Auto-match", async () => AutoFifo(), "⚡", false, () => _bills.Count > 0 && _amount > 0m, null, false, true);
         _shortcuts.Add("M", true, "Split payment", async () => OpenSplit(), "₹", false, () => _amount > 0m, null, false, true);
         _shortcuts.Add("S", true, "Save", async () => Save(print: false), "💾", true, () => _partyId > 0 && _amount > 0m, null, false, false).Alias("F9");
-        _shortcuts.Add("P", true, "Save & Print", async () => Save(print: true), "🖨", when: () => _partyId > 0 && _amount > 0m);
+        _shortcuts.Add("P", true, "Save & Print", async () => Save(print: true), "🖨", enabled: () => _partyId > 0 && _amount > 0m);
         _shortcuts.Add("N", true, "New", NewEntry, "＋");
     }
 
@@ -1488,7 +1488,7 @@ public class MoneyIn : ComponentBase, IDisposable
 
     private void ViewBill(OutstandingRow bill)
     {
-        try { _billDetail = Context.BillDetail(bill); _detailBillId = bill.InvoiceId; _contextTab = "bills"; }
+        try { _billDetail = Context.BillDetail(bill, false); _detailBillId = bill.InvoiceId; _contextTab = "bills"; }
         catch (Exception ex) { _notify = UiErrorReporter.Report(ex, "Could not load bill details"); }
     }
 

@@ -1328,12 +1328,12 @@ public class PaymentVoucher : ComponentBase
         // Availability predicates hide shortcuts that would do nothing, such as matching bills
         // without an amount, or saving without a payee and a positive amount.
         _shortcuts.Add("A", true, "Auto-match", () => { AutoFifo(); return Task.CompletedTask; },
-            "⚡", available: () => _bills.Count > 0 && _amount > 0, showInHint: true);
+            "⚡", enabled: () => _bills.Count > 0 && _amount > 0, shift: true);
         _shortcuts.Add("M", true, "Split payment", () => { OpenSplit(); return Task.CompletedTask; },
-            "₹", available: () => _amount > 0, showInHint: true);
+            "₹", enabled: () => _amount > 0, shift: true);
         _shortcuts.Add("S", true, "Save", () => Save(false), "💾", true,
             () => _toId > 0 && _amount > 0).Alias("F9");
-        _shortcuts.Add("P", true, "Save & Print", () => Save(true), "🖨", available: () => _toId > 0 && _amount > 0);
+        _shortcuts.Add("P", true, "Save & Print", () => Save(true), "🖨", enabled: () => _toId > 0 && _amount > 0);
         _shortcuts.Add("N", true, "New", NewEntry, "＋");
     }
 
@@ -1822,7 +1822,7 @@ public class PaymentVoucher : ComponentBase
         if (shortfalls.Count > 0)
         {
             string lines = string.Join("\n", shortfalls.Select(x =>
-                $"{_bankCash.FirstOrDefault(l => l.Id == x.Part.LedgerId)?.Name ?? "Cash"}: available ₹{x.Gap!.Value.Balance:N2}, short ₹{x.Gap.Value.Shortfall:N2}"));
+                $"{_bankCash.FirstOrDefault(l => l.Id == x.Part.LedgerId)?.Name ?? "Cash"}: available ₹{x.Gap!.Value.balance:N2}, short ₹{x.Gap.Value.shortfall:N2}"));
             if (!await JS.InvokeAsync<bool>("confirm", $"Cash account is short:\n{lines}\nContinue?")) return;
         }
         _saving = true;
@@ -1843,7 +1843,7 @@ public class PaymentVoucher : ComponentBase
             // split mode.
             var allocs = _bills.Where(b => b.Amt > 0).Select(b => new BillAllocation(b.Row.InvoiceId, b.Amt)).ToList();
             var saved = Vouchers.CreatePayment(v, allocations: allocs,
-                accountParts: _splitMode ? _splitParts : null);
+                paymentParts: _splitMode ? _splitParts : null);
             // After a failed save the bills are checked again. If they changed, the freshness
             // notice replaces the service error; either way the entry is kept for another try.
             if (!saved.Success) { if (EnsureBillSplitFresh()) _notify = saved.Error; return; }

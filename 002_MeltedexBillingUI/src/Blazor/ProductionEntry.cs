@@ -446,12 +446,11 @@ public class ProductionEntry : ComponentBase
         _shortcuts.Busy = () => _saving;
         // F or F2 focuses the search box through the JS helper, S or F9 runs Save, and N runs
         // NewEntry, which may ask for confirmation first.
-        _shortcuts
-            .Add("F", true, "Add material", () => JS.InvokeVoidAsync("dalrovioFocus", "itemSearch").AsTask(), "🔍")
-            .Alias("F2")
-            .Add("S", true, "Save", () => { Save(); return Task.CompletedTask; }, "💾", prominent: true)
-            .Alias("F9")
-            .Add("N", true, "New", NewEntry, "↺");
+        _shortcuts.Add("F", true, "Add material", () => JS.InvokeVoidAsync("dalrovioFocus", "itemSearch").AsTask(), "🔍")
+            .Alias("F2");
+        _shortcuts.Add("S", true, "Save", () => { Save(); return Task.CompletedTask; }, "💾", primary: true)
+            .Alias("F9");
+        _shortcuts.Add("N", true, "New", NewEntry, "↺");
     }
 
     protected override async Task OnAfterRenderAsync(bool first)

@@ -121,7 +121,7 @@ public class StockAdjust : ComponentBase
     /// A permission check. It decides whether the new-batch cost is prefilled and shown as a
     /// placeholder; without it the cost starts at 0 and Save demands a typed cost above zero.
     /// </summary>
-    private bool CanSeeStockCost => Session.Can("AccountsReports");
+    private bool CanSeeStockCost => Session.Can("AccountsReports", PermissionAction.View);
 
     // Gift billed as a taxable supply (GST charged on it) — then no ITC reversal is due.
     private bool _scheduleI;
@@ -899,7 +899,7 @@ public class StockAdjust : ComponentBase
         try
         {
             // Stock adjust needs ONLY stockable items (services excluded downstream)
-            _matches = Data.SearchItems(q, q.Length == 1 ? 40 : 8, includeService: true);
+            _matches = Data.SearchItems(q, q.Length == 1 ? 40 : 8);
         }
         catch (Exception ex)
         {
@@ -1057,8 +1057,8 @@ public class StockAdjust : ComponentBase
                 // Found pieces take priority. Opening one panel empties the other list, so the
                 // remove list is used only when nothing was scanned in.
                 r = _foundPieces.Count > 0
-                    ? Stock.AdjustPieces(_item.Id, inward: true, _foundPieces, _reason!.Trim())
-                    : Stock.AdjustPieces(_item.Id, inward: false,
+                    ? Stock.AdjustPieces(_item.Id, found: true, _foundPieces, _reason!.Trim())
+                    : Stock.AdjustPieces(_item.Id, found: false,
                         _removePieces.Select(n => new SerialPieceInput(n)).ToList(), _reason!.Trim());
             }
             else { if (_delta == 0m) { _notify = "Enter the counted quantity or a change."; return; }

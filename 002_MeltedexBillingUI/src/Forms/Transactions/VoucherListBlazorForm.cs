@@ -66,7 +66,7 @@ public sealed class VoucherListBlazorForm : Form
             bool allFilter = req.Filter == "All";
             // The Search line is given only when the search text is not blank; otherwise null is
             // passed for its value.
-            var sheet = report.Sheet("Vouchers", title, $"{req.From:dd MMM yyyy} to {req.To:dd MMM yyyy}", allFilter ? 10 : 8, ("Search", string.IsNullOrWhiteSpace(req.Text) ? null : req.Text));
+            var sheet = report.Sheet("Vouchers", title, $"{req.From:dd MMM yyyy} to {req.To:dd MMM yyyy}", allFilter ? 10 : 8, new[] { ("Search", string.IsNullOrWhiteSpace(req.Text) ? null : req.Text) });
             // Cancelled vouchers are counted across all types, but in the All view that count is
             // attached only to the Journals figure.
             int cancelled = rows.Count(v => v.Status == "Cancelled");
@@ -85,17 +85,19 @@ public sealed class VoucherListBlazorForm : Form
                     new ExcelReport.Figure("Journals", Sum("Journal"), ExcelReport.BillCountNote(Count("Journal"), cancelled, "journal"), false));
                 // The cancelled-row test below reads index 9, which is Status in this 10-column
                 // layout, so reordering columns means updating that index.
-                report.Table(sheet,
+                report.Table(sheet, new[]
+                    {
                     new ExcelReport.Column("Type", ExcelReport.Kind.Text),
                     new ExcelReport.Column("No.", ExcelReport.Kind.Text),
                     new ExcelReport.Column("Date", ExcelReport.Kind.Date),
                     new ExcelReport.Column("Cash / bank account", ExcelReport.Kind.Text, Width: 26),
                     new ExcelReport.Column("Party / account", ExcelReport.Kind.Text, Width: 30),
-                    new ExcelReport.Column("Money in (₹)", ExcelReport.Kind.Money, ZeroBlank: true),
-                    new ExcelReport.Column("Money out (₹)", ExcelReport.Kind.Money, ZeroBlank: true),
-                    new ExcelReport.Column("Journal (₹)", ExcelReport.Kind.Money, ZeroBlank: true),
+                    new ExcelReport.Column("Money in (₹)", ExcelReport.Kind.Money, Total: true),
+                    new ExcelReport.Column("Money out (₹)", ExcelReport.Kind.Money, Total: true),
+                    new ExcelReport.Column("Journal (₹)", ExcelReport.Kind.Money, Total: true),
                     new ExcelReport.Column("Note", ExcelReport.Kind.Text, Width: 30),
                     new ExcelReport.Column("Status", ExcelReport.Kind.Text),
+                    },
                     rows.Select(v =>
                     {
                         // A cancelled row shows 0 and every other row shows its amount. The two
@@ -118,14 +120,16 @@ public sealed class VoucherListBlazorForm : Form
                     new ExcelReport.Figure("Average", live.Count == 0 ? 0 : Math.Round(live.Average(v => v.Amount), 2)));
                 // For journals the third column is headed Lines, and the cancelled-row test reads
                 // index 6, the Status column here.
-                report.Table(sheet,
+                report.Table(sheet, new[]
+                    {
                     new ExcelReport.Column("No.", ExcelReport.Kind.Text),
                     new ExcelReport.Column("Date", ExcelReport.Kind.Date),
                     new ExcelReport.Column(req.Filter == "Journal" ? "Lines" : "Cash / bank account", ExcelReport.Kind.Text, Width: 26),
                     new ExcelReport.Column("Party / account", ExcelReport.Kind.Text, Width: 30),
-                    new ExcelReport.Column("Amount (₹)", ExcelReport.Kind.Money, ZeroBlank: true),
+                    new ExcelReport.Column("Amount (₹)", ExcelReport.Kind.Money, Total: true),
                     new ExcelReport.Column("Note", ExcelReport.Kind.Text, Width: 34),
                     new ExcelReport.Column("Status", ExcelReport.Kind.Text),
+                    },
                     rows.Select(v => new object?[] { v.Number, v.Date, v.Account, v.Against, v.Status != "Cancelled" ? v.Amount : 0, v.Note, v.Status }),
                     "Total", line => line[6] as string == "Cancelled");
             }
