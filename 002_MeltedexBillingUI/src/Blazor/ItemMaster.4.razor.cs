@@ -391,6 +391,8 @@ public partial class ItemMaster
             // instead of SaveItem.
             _variantSource = open.Id;
             _variantNameEdited = false;
+            // The source's values are read from its name, here and on each later variant edit.
+            _variantSourceName = open.ItemName;
             // This runs while _editing still refers to the open source item.
             FillSourceValuesFromName();
             // The new record copies the source's tax, unit, pack, rate, batch-tracking and category
