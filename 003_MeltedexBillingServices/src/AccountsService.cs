@@ -11,6 +11,7 @@ using Microsoft.EntityFrameworkCore;
 using Meltedex.Billing.Core;
 using Meltedex.Billing.Data;
 using Meltedex.Billing.Domain;
+using Meltedex.Billing.Domain.Accounting;
 
 namespace Meltedex.Billing.Services;
 
