@@ -34,7 +34,6 @@ public partial class DetailedSale : Microsoft.AspNetCore.Components.ComponentBas
     Meltedex.Billing.Core.PaymentMode _mode = Meltedex.Billing.Core.PaymentMode.Split;
 
     decimal _billDiscount;
-    bool _saving;
 
     bool _loadingCorrection;
     bool _correctionDirty;

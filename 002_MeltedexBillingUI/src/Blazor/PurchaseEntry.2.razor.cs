@@ -27,7 +27,7 @@ public partial class PurchaseEntry : ComponentBase, IDisposable
     /// dialog passes the row to UnconfirmLine, so a tick is tied to the values as they were when it
     /// was given.
     /// </summary>
-    private sealed class AiReviewLine
+    private sealed partial class AiReviewLine
     {
         public string Description { get; set; } = "";
         public string HsnSac { get; set; } = "";

@@ -445,40 +445,14 @@ public partial class PurchaseEntry : ComponentBase, IDisposable
         public int Zoom { get; set; } = 100;
     }
 
-    private sealed class AiReviewLine
+    private sealed partial class AiReviewLine
     {
-        /// <summary>
-        /// 0 means no item is matched yet.
-        /// </summary>
-        public int ItemId { get; set; }
-        public bool ItemSearchOpen { get; set; }
-        public bool Confirmed { get; set; }
-        public bool SuspectedRepeat { get; set; }
-        /// <summary>
-        /// Null means not yet decided, and counts as included; only an explicit false drops the
-        /// line from Counts.
-        /// </summary>
-        public bool? Included { get; set; }
-        public bool Counts => Included != false;
         public ExtractedPurchaseLine OriginalLine { get; set; } = new();
-        public string Description { get; set; } = "";
-        public int EvidencePage { get; set; } = 1;
-        public string EvidenceText { get; set; } = "";
-        public List<Item> Candidates { get; set; } = [];
-        public string ItemSearch { get; set; } = "";
-        public string Quantity { get; set; } = "";
-        public string Rate { get; set; } = "";
-        public string Discount { get; set; } = "";
-        public string GstRate { get; set; } = "";
         /// <summary>
         /// Keeps the rate first extracted, so an edited GstRate can be compared with it.
         /// </summary>
         public string OriginalGstRate { get; set; } = "";
         public string GstSplit { get; set; } = "";
         public string ExpectedTaxable { get; set; } = "";
-        public string HsnSac { get; set; } = "";
-        public string Batch { get; set; } = "";
-        public string Expiry { get; set; } = "";
-        public string Mrp { get; set; } = "";
     }
 }

@@ -11,8 +11,6 @@ namespace Meltedex.Billing.UI.Blazor;
 
 public partial class PurchaseEntry : ComponentBase, IDisposable
 {
-    private sealed partial record MarginView(decimal PerUnit, decimal Pct, string Tone, string MrpText, bool MrpOver);
-
     private sealed record StockProjection(string Before, string After);
 
     private async Task HandleKeyDown(Microsoft.AspNetCore.Components.Web.KeyboardEventArgs e)

@@ -2,8 +2,6 @@
  * Immutable records carry a supplier with prefilled purchase lines: draft lines for a bulk
  * purchase, or an order's pending quantities and ordered rates for a bill.
  */
-using Meltedex.Billing.Services.Sales;
-
 namespace Meltedex.Billing.UI.Blazor;
 
 public sealed record BulkPurchasePrefill(
