@@ -12,4 +12,9 @@ public class PaymentPartInput
 {
     public PaymentMode PaymentMode { get; set; }
     public decimal Amount { get; set; }
+    /// <summary>
+    /// The tender's reference and note as a saved bill holds them, so a correction carries them on.
+    /// </summary>
+    public string? LedgerReference { get; set; }
+    public string? Notes { get; set; }
 }

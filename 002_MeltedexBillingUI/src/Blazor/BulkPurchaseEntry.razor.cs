@@ -14,6 +14,7 @@ using System.Text.Json.Serialization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using MouseEventArgs = Microsoft.AspNetCore.Components.Web.MouseEventArgs;
 using Microsoft.JSInterop;
 using Meltedex.Billing.Core;
 using Meltedex.Billing.Domain;
@@ -1483,7 +1484,7 @@ public class BulkPurchaseEntry : ComponentBase, IAsyncDisposable
                 gstRate = catalogueItem.TaxSlab.IgstRate;
                 // Linked items have quantity and rate converted by PackUnitService.ToInput before
                 // tax, so pack-based entry is priced on the item's own terms.
-                var normalized = PackUnitService.ToInput(catalogueItem, qty, rate, discount);
+                var normalized = PackUnitService.ToInput(catalogueItem, qty, rate, discount, false);
                 taxQuantity = normalized.Quantity;
                 taxRate = normalized.Rate;
             }
@@ -1491,21 +1492,21 @@ public class BulkPurchaseEntry : ComponentBase, IAsyncDisposable
             {
                 // In a GST-registered company, a new item with an unreadable GST% is left out of
                 // the totals; an unregistered company prices it at 0%.
-                if (company.GstScheme != GstScheme.NotRegistered) continue;
+                if (company.GstScheme != GstScheme.Unregistered) continue;
                 gstRate = 0;
             }
             // Intra-state splits the rate in halves: 18% goes in as 9% CGST and 9% SGST.
             // Inter-state passes 0, 0 and 18% IGST.
             var lt = Tax.ComputeLine(
                 taxQuantity, taxRate, discount,
-                tax, tax == TaxType.Intra ? gstRate / 2 : 0, tax == TaxType.Intra ? gstRate / 2 : 0,
-                tax == TaxType.Inter ? gstRate : 0);
+                tax, tax == TaxType.IntraState ? gstRate / 2 : 0, tax == TaxType.IntraState ? gstRate / 2 : 0,
+                tax == TaxType.InterState ? gstRate : 0, catalogueItem?.TaxSlab?.CessRate ?? 0);
             var gstA = lt.CgstAmount + lt.SgstAmount + lt.IgstAmount + lt.CessAmount;
             row.LineTotal = lt.Taxable + gstA;
             _taxable += lt.Taxable; _gst += gstA;
         }
         // Only the grand total is rounded; taxable and GST keep their exact sums.
-        _grand = Meltedex.Billing.Core.Rounding.RoundInvoiceTotal(_taxable + _gst).Rounded;
+        _grand = Meltedex.Billing.Core.Rounding.RoundInvoiceTotal(_taxable + _gst).roundedTotal;
     }
 
     /// <summary>

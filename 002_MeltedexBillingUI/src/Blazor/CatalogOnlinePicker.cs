@@ -10,6 +10,7 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using MouseEventArgs = Microsoft.AspNetCore.Components.Web.MouseEventArgs;
 using Meltedex.Billing.Core;
 using Meltedex.Billing.Domain;
 using Meltedex.Billing.Services;
@@ -298,7 +299,7 @@ public class CatalogOnlinePicker : ComponentBase, IDisposable
             // is set; other lookups run the medicine search with the optional refresh.
             var result = BarcodeMode
                 ? await Lookup.Service.FindItemAsync(_query, Session.CurrentCompany?.BusinessType
-                    ?? BusinessType.General, request.Token)
+                    ?? BusinessType.Retail, request.Token)
                 : await Lookup.Service.CheckMedicinesOnlineAsync(
                     _query, request.Token, forceRefresh);
             // A result arriving after cancellation is dropped, so a closed or superseded lookup

@@ -16,6 +16,7 @@ using Meltedex.Billing.UI.Common;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using MouseEventArgs = Microsoft.AspNetCore.Components.Web.MouseEventArgs;
 using Microsoft.JSInterop;
 using System.Globalization;
 
@@ -1245,7 +1246,7 @@ public class CounterBill : ComponentBase, IAsyncDisposable
         // A one-character query returns up to 40 items and a longer one up to 8. Serial hits from
         // WithSerialHits are put first, and availability and cost hints are then read for exactly
         // the items listed.
-        _matches = q.Length == 0 ? new() : WithSerialHits(q, Data.SearchItems(q, limit: q.Length == 1 ? 40 : 8));
+        _matches = q.Length == 0 ? new() : WithSerialHits(q, Data.SearchItems(q, take: q.Length == 1 ? 40 : 8));
         _sel = _matches.Count > 0 ? 0 : -1;
         RefreshAvailability(_matches);
         RefreshCosts(_matches);
@@ -1303,7 +1304,7 @@ public class CounterBill : ComponentBase, IAsyncDisposable
 
     private void RefreshTodayCount()
     {
-        try { _todayCount = Invoices.CountSales(DateTime.Today, DateTime.Today); }
+        try { _todayCount = Invoices.CountSales(DateTime.Today, DateTime.Today, null); }
         catch { /* the count is decoration — never let it break the till */ }
     }
 
@@ -2227,7 +2228,7 @@ public class CounterBill : ComponentBase, IAsyncDisposable
         // The hint uses IGST plus cess as the full rate, however the tax is split. Rate 100 at 18
         // with no cess, exclusive of GST, reads "₹100 + ₹18 GST = ₹118".
         var roundedGst = slab.IgstRate + slab.CessRate;
-        _taxHint = sel.Item.SalePriceTaxMode == SalePriceTaxMode.InclusiveOfGst
+        _taxHint = sel.Item.SalePriceTaxMode == SalePriceTaxMode.Inclusive
             ? $"{sel.Item.ItemName}: ₹{sel.Rate:0.##} total · GST included · कुल में GST शामिल"
             : $"{sel.Item.ItemName}: ₹{sel.Rate:0.##} + ₹{Rounding.Money(sel.Rate*roundedGst/100):0.##} GST = ₹{Rounding.Money(sel.Rate*(100+roundedGst)/100):0.##}";
     }
@@ -2794,7 +2795,7 @@ public class CounterBill : ComponentBase, IAsyncDisposable
     /// </summary>
     private decimal? ApplicableMrp(Line line)
     {
-        if (line.Item.SalePriceMethod != SalePriceMethod.MrpMinusPercent) return null;
+        if (line.Item.SalePriceMethod != SalePriceMethod.MrpDiscount) return null;
         // The batch on the shelf wins over the item's fallback.
         if (line.Item.TrackBatches)
         {

@@ -11,6 +11,7 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using MouseEventArgs = Microsoft.AspNetCore.Components.Web.MouseEventArgs;
 using Microsoft.JSInterop;
 using System;
 using System.Collections.Generic;
@@ -615,8 +616,8 @@ namespace Meltedex.Billing.UI.Blazor
             // Sends the period and the trimmed find text, or null when blank, with state "all".
             Host.RequestExport(new SalesExportRequest(
                 _from, _to,
-                Query: string.IsNullOrWhiteSpace(_query) ? null : _query.Trim(),
-                StateFilter: "all"));
+                Text: string.IsNullOrWhiteSpace(_query) ? null : _query.Trim(),
+                Filter: "all"));
             _statusMsg = "Exported to Excel";
         }
 

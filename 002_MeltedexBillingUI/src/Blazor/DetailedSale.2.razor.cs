@@ -14,6 +14,7 @@ using System.Linq;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using MouseEventArgs = Microsoft.AspNetCore.Components.Web.MouseEventArgs;
 using Meltedex.Billing.Core;
 using Meltedex.Billing.Domain;
 using Meltedex.Billing.Services;
@@ -1219,7 +1220,7 @@ public partial class DetailedSale : ComponentBase, IAsyncDisposable
         __builder.CloseElement();
         // CGST and SGST rows are shown only for an intrastate tax type. Any other result of
         // CurrentTaxType shows a single IGST row.
-        if (CurrentTaxType() == TaxType.Intrastate)
+        if (CurrentTaxType() == TaxType.IntraState)
         {
             __builder.OpenElement(654, "div");
             __builder.AddAttribute(655, "class", "trow sub");

@@ -77,7 +77,7 @@ public partial class DetailedSale : ComponentBase, IAsyncDisposable
 
     /// <summary>The operator chose to leave the payment with the previous customer.</summary>
     private bool CounterBlocked =>
-        AskCounter && _counterChoice is ReceiptMoveKind.Kept;
+        AskCounter && _counterChoice is ReceiptMoveKind.Keep;
 
     /// <summary>
     /// Only SyncDirty follows, because SettledKept ignores this choice; it changes CounterBlocked
@@ -102,7 +102,7 @@ public partial class DetailedSale : ComponentBase, IAsyncDisposable
     private decimal SettledKept => AskReceipts
         ? Rounding.Money(_origSettled
             - _linkedReceipts.Sum(r => r.AllocatedToThisBill)
-            + _linkedReceipts.Where(r => ChoiceFor(r) == ReceiptMoveKind.Transferred).Sum(r => r.Amount))
+            + _linkedReceipts.Where(r => ChoiceFor(r) == ReceiptMoveKind.ReassignToSelectedCustomer).Sum(r => r.Amount))
         : _origSettled;
 
     /// <summary>Whether what was received covers the bill's original total.</summary>
@@ -121,7 +121,7 @@ public partial class DetailedSale : ComponentBase, IAsyncDisposable
     {
         // A transfer the receipt does not allow is ignored without a message, and the earlier
         // choice stays.
-        if (kind == ReceiptMoveKind.Transferred && !r.TransferAllowed)
+        if (kind == ReceiptMoveKind.ReassignToSelectedCustomer && !r.TransferAllowed)
         {
             return;
         }
@@ -249,7 +249,7 @@ public partial class DetailedSale : ComponentBase, IAsyncDisposable
     private void SetEarlierMode(int index, PaymentMode mode)
     {
         // An out-of-range index is ignored.
-        if (index < 0 || index >= _earlierParts.Count || mode == PaymentMode.PartialAdjustment)
+        if (index < 0 || index >= _earlierParts.Count || mode == PaymentMode.Other)
         {
             return; // adjustment is settlement, not how a payment is taken
         }

@@ -90,7 +90,7 @@ public partial class DetailedSale
         // that fails a check is never half loaded.
         var si = Invoices.GetSalesInvoice(id);
         if (si is null) { _notify = "Original bill was not found."; return; }
-        if (si.Status != InvoiceStatus.Posted) { _notify = "Only a posted bill can be corrected."; return; }
+        if (si.Status != InvoiceStatus.Active) { _notify = "Only a posted bill can be corrected."; return; }
         // The customer must still be in the page's own party list, not only exist on the bill.
         if (si.Party is null || !_parties.Any(p => p.Id == si.PartyId))
         { _notify = "The bill's customer is unavailable. Restore/activate it before correction."; return; }
@@ -99,7 +99,7 @@ public partial class DetailedSale
         { _notify = "Some items on this bill are inactive or missing. Activate them before correction."; return; }
         // Only tax-invoice bills need each non-fee line's saved slab to resolve, because the lines
         // are reloaded with that slab.
-        if (si.GstSchemeSnapshot == GstScheme.TaxInvoice &&
+        if (si.GstSchemeSnapshot == GstScheme.Regular &&
             si.Items.Any(l => l.Item?.ItemCode != "OPDFEE" && SavedTaxSlab(si, l) is null))
         { _notify = "A GST rate used by this bill is no longer configured. Restore that GST slab before correcting the bill."; return; }
         // OPD fee lines come back as one fee amount, and the fee item is restored.

@@ -127,15 +127,15 @@ public partial class DetailedSale
         {
             // The credit flag is tested before the mode, so a credit bill always wraps back to
             // cash.
-            SetMode(PaymentMode.Cash, informational: false);
+            SetMode(PaymentMode.Cash, credit: false);
         }
         else if (_mode == PaymentMode.Cash)
         {
-            SetMode(PaymentMode.Card, informational: false);
+            SetMode(PaymentMode.Card, credit: false);
         }
         else if (_mode == PaymentMode.Card)
         {
-            SetMode(PaymentMode.Cheque, informational: false);
+            SetMode(PaymentMode.Cheque, credit: false);
         }
         else if (SelectedParty?.IsSystem == true)
         {
@@ -146,7 +146,7 @@ public partial class DetailedSale
         }
         else
         {
-            SetMode(PaymentMode.Credit, informational: true);
+            SetMode(PaymentMode.Credit, credit: true);
         }
     }
 
@@ -419,7 +419,7 @@ public partial class DetailedSale
         // "₹100 + ₹12 GST = ₹112".
         decimal totalSlab = slab.IgstRate + slab.CessRate;
         // Prices that already include all taxes get a label only, without the breakdown.
-        _taxHint = line.Item.SalePriceTaxMode == SalePriceTaxMode.IncludesAllTaxes
+        _taxHint = line.Item.SalePriceTaxMode == SalePriceTaxMode.Inclusive
             ? $"{line.Item.ItemName}: ₹{line.Rate:0.##} total · {UiLocalizer.TranslateHtmlCaption("GST included · कुल में GST शामिल", "Detailed Bill")}"
             : $"{line.Item.ItemName}: ₹{line.Rate:0.##} + ₹{Rounding.Money(line.Rate * totalSlab / 100m):0.##} GST = ₹{Rounding.Money(line.Rate * (100m + totalSlab) / 100m):0.##}";
     }
@@ -539,7 +539,7 @@ public partial class DetailedSale
         }
 
         // Moving the counter payment to the new customer is refused outright.
-        if (AskCounter && _counterChoice == ReceiptMoveKind.CounterToCustomer)
+        if (AskCounter && _counterChoice == ReceiptMoveKind.ReassignToSelectedCustomer)
         {
             ShowError("This bill can't move to the new customer - see Who paid?", "whoPaid-counter-old");
             return;

@@ -188,24 +188,20 @@ public partial class DetailedSale
     /// both run — the retry must not skip the preview/print action.</summary>
     private void FinishSale(SalesInvoice inv, AfterSave afterSave)
     {
-        // A new bill records _lastSaved, with AutoPrint true for Print, A4 or Thermal, and
+        // A new bill records _lastSaved, marked printing for A4, Thermal or PrintOnce, and
         // increments the day's count. A correction only sets a confirmation naming the old and new
         // numbers.
         if (_correctingId is null)
         {
             _lastSaved = new SavedBill(inv.Id, inv.InvoiceNumber, inv.GrandTotal,
-                                       AutoPrint: afterSave is AfterSave.Print or AfterSave.A4
-                                                             or AfterSave.Thermal,
-                                       Refunded: false, InvoiceNumberApiMode: null);
+                                       afterSave is AfterSave.A4 or AfterSave.Thermal or AfterSave.PrintOnce);
             _todayCount++;
         }
         else
         {
             _okMsg = $"✓ {_correctingNumber} replaced by {inv.InvoiceNumber} · ₹{inv.GrandTotal:N2}";
         }
-        // Only one branch runs. AfterSave.Print matches none of the explicit branches, so a new
-        // bill saved with Print still requests the transaction message, and printing is left to
-        // the AutoPrint flag set above.
+        // Only one branch runs; a new bill saved with None requests the transaction message.
         if (afterSave == AfterSave.Preview)
             Host?.RequestView(inv.Id);
         else if (afterSave == AfterSave.A4)
@@ -220,7 +216,7 @@ public partial class DetailedSale
         }
         else if (_correctingId is null)
         // Not for a correction.
-            Host?.RequestTransactionMessage(WhatsAppDocumentType.Invoice, inv.Id);
+            Host?.RequestTransactionMessage(WhatsAppDocumentType.SalesInvoice, inv.Id);
 
         // A correction clears both dirty flags before it navigates, so leaving does not prompt; a
         // new bill resets the screen for the next sale.

@@ -34,7 +34,7 @@ public partial class DetailedSale : ComponentBase, IAsyncDisposable
     /// Payable modes offered at the counter for a walk-in (Cash / Card / UPI).
     private static readonly PaymentMode[] CounterModes =
     {
-        PaymentMode.Cash, PaymentMode.Card, PaymentMode.UPI
+        PaymentMode.Cash, PaymentMode.Card, PaymentMode.Upi
     };
 
     /// <summary>
@@ -217,6 +217,28 @@ public partial class DetailedSale : ComponentBase, IAsyncDisposable
     private bool NotEditingCell() => !_editingCell;
 
     private bool NotCorrecting() => _correctingId is null;
+
+    /// <summary>
+    /// Registers the bottom coach and its keys on the handlers above, in the counter bill's order.
+    /// Save, print and WhatsApp work from the keyboard only; the money keys follow the tender
+    /// checks of a correction, and New Bill is offered only outside one.
+    /// </summary>
+    private void BuildShortcuts()
+    {
+        _shortcuts.Busy = IsSaving;
+        _shortcuts.Add("F", true, "Item · माल", FocusItemSearch).Alias("F2");
+        _shortcuts.Add("M", true, "Pay mode", OnCycleMode, enabled: IsTenderOpen, visible: NotCorrectingMoney).Alias("F4");
+        _shortcuts.Add("M", true, "Split payment", OpenSplitPayment, enabled: IsBankTenderOpen, visible: NotCorrectingMoneyAlt, shift: true);
+        _shortcuts.Add("D", true, "Disc.", FocusBillDiscount).Alias("F6");
+        _shortcuts.Add("F8", false, "Pack / loose · पैक / खुली", OnConvertPack, visible: CanConvertPackNow);
+        _shortcuts.Add("S", true, "Save", OnSaveAfter, visible: () => false).Alias("F9");
+        _shortcuts.Add("P", true, "Print", OnSaveOrPrint, visible: () => false);
+        _shortcuts.Add("P", true, "Choose printer for this print", OnSavePrintOnce, visible: () => false, shift: true);
+        _shortcuts.Add("W", true, "WhatsApp the bill just saved", OnWhatsApp, visible: () => false);
+        _shortcuts.Add("B", true, "Today's bills", OnOpenBills, visible: () => false);
+        _shortcuts.Add("Delete", false, "Line · हटाएँ", OnRemoveLine, enabled: NotEditingCell);
+        _shortcuts.Add("N", true, "New Bill", NewBill, "＋", visible: NotCorrecting);
+    }
 
     /// <summary>
     /// A blank value never matches. Only the value is trimmed, so value "Ram " matches query "ram"

@@ -353,7 +353,7 @@ public partial class DetailedSale : ComponentBase, IAsyncDisposable
     private decimal? ApplicableMrp(Line line)
     {
         // MRP matters only for items priced by MRP; every other item gets null.
-        if (line.Item.SalePriceMethod != SalePriceMethod.Mrp)
+        if (line.Item.SalePriceMethod != SalePriceMethod.MrpDiscount)
         {
             return null;
         }

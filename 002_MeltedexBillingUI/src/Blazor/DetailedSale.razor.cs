@@ -31,7 +31,7 @@ public partial class DetailedSale : Microsoft.AspNetCore.Components.ComponentBas
     /// <summary>
     /// Starts as Split, so a new bill begins in split mode until another mode is chosen.
     /// </summary>
-    Meltedex.Billing.Core.PaymentMode _mode = Meltedex.Billing.Core.PaymentMode.Split;
+    Meltedex.Billing.Core.PaymentMode _mode = Meltedex.Billing.Core.PaymentMode.Other;
 
     decimal _billDiscount;
 
@@ -91,9 +91,9 @@ public partial class DetailedSale : Microsoft.AspNetCore.Components.ComponentBas
     bool _showConfirm;
 
     /// <summary>
-    /// Starts as Stay until another after-save action is set.
+    /// Starts as None until another after-save action is set.
     /// </summary>
-    AfterSave _pendingAfterSave = AfterSave.Stay;
+    AfterSave _pendingAfterSave = AfterSave.None;
     string? _creditWarning;
     bool _showZeroConfirm;
     bool _zeroAcknowledged;

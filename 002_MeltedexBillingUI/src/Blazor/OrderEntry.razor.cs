@@ -12,6 +12,7 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using MouseEventArgs = Microsoft.AspNetCore.Components.Web.MouseEventArgs;
 using Microsoft.JSInterop;
 using Meltedex.Billing.Core;
 using Meltedex.Billing.Data;
@@ -369,7 +370,7 @@ public class OrderEntry : ComponentBase
         builder.AddAttribute(92, "aria-label", "Document type");
         // Each button gets its own outer sequence number and renders inside a region, so the inner
         // sequence numbers can repeat safely across the three calls.
-        RenderModeButton(builder, 93, SalesOrderKind.SalesOrder, "Sales Order", "ऑर्डर");
+        RenderModeButton(builder, 93, SalesOrderKind.Order, "Sales Order", "ऑर्डर");
         RenderModeButton(builder, 94, SalesOrderKind.Quotation, "Quotation", "कोटेशन");
         RenderModeButton(builder, 95, SalesOrderKind.DeliveryChallan, "Delivery Challan", "डिलीवरी चालान");
         builder.CloseElement();
@@ -1143,7 +1144,7 @@ public class OrderEntry : ComponentBase
         // F8 is offered only when the current row holds a pack item, the same check TogglePack
         // repeats before acting.
         _shortcuts.Add("F8", ctrl: false, "Pack / loose · पैक / खुली", () => { TogglePack(); return Task.CompletedTask; },
-            canRun: () => CanTogglePack);
+            enabled: () => CanTogglePack);
         // Ctrl+S and F9 both save. The caption is read through a callback, so it follows the
         // current mode.
         _shortcuts.Add("S", ctrl: true, "Save order", () => { Save(); return Task.CompletedTask; }, icon: "💾", true)
@@ -1192,7 +1193,7 @@ public class OrderEntry : ComponentBase
         var suggested = PackUnitService.RoundRate(WholesalePricingService.SuggestedRate(
             item,
             quantity: displayFactor,
-            isWholesaleParty: SelectedParty?.IsWholesale == true) * displayFactor);
+            wholesaleCustomer: SelectedParty?.IsWholesale == true) * displayFactor);
 
         // The rate is also recorded as the last suggestion, so later quantity or party changes may
         // update it until the user types a rate by hand.
@@ -1291,7 +1292,7 @@ public class OrderEntry : ComponentBase
         _editingNumber = order.OrderNumber;
         _kind = order.Kind;
         // A record without a stored reason shows as Job in the reason box.
-        _challanReason = order.ChallanReason ?? DeliveryChallanReason.Job;
+        _challanReason = order.ChallanReason ?? DeliveryChallanReason.JobWork;
         _vehicle = order.VehicleNumber;
         _partyId = order.PartyId;
         // Uses the name loaded with the order, then the loaded party list, and finally leaves the
@@ -1545,7 +1546,7 @@ public class OrderEntry : ComponentBase
     /// </summary>
     private bool RequiresWholeQuantity(Line line)
         => (!line.LooseMode && IsPackItem(line.Item))
-           || QuantityUnitRules.RequiresWholeQuantity(line.Item, Session.CurrentCompany?.BusinessType ?? BusinessType.Unknown);
+           || QuantityUnitRules.RequiresWholeQuantity(line.Item, Session.CurrentCompany?.BusinessType ?? BusinessType.Retail);
 
     /// <summary>
     /// F8 applies only to a valid current row whose item has a pack.

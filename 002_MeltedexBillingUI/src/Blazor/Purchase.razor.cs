@@ -116,7 +116,7 @@ public partial class PurchaseEntry
     /// <summary>
     /// Falls back to General, and ChargeGst to false, when no company is set in the session.
     /// </summary>
-    private BusinessType Biz => Session.CurrentCompany?.BusinessType ?? BusinessType.General;
+    private BusinessType Biz => Session.CurrentCompany?.BusinessType ?? BusinessType.Retail;
     private bool ChargeGst => Session.CurrentCompany?.GstScheme == GstScheme.Regular;
 
     /// <summary>Whether quantities may only be whole numbers.</summary>
@@ -349,6 +349,74 @@ public partial class PurchaseEntry
     }
 
     /// <summary>
+    /// Posts the bill through the invoice service: a correction replaces the original bill, and
+    /// anything else creates a new one. Lines without a quantity stay off the bill, and every other
+    /// check is the service's, whose message FocusServiceError routes to the box it names. After a
+    /// save the attached supplier bills are stored against it and an AI draft's inbox entry is
+    /// marked applied; a correction then hands back to the host, and a new bill clears the screen.
+    /// </summary>
+    private void Save()
+    {
+        if (_saving) return;
+        if (SelectedSupplier is null) { ShowError("Choose a supplier first. · पहले सप्लायर चुनें।", "supplierSel"); return; }
+        var lines = _lines.Where(l => l.Qty > 0).ToList();
+        if (lines.Count == 0) { ShowError("Add at least one item. · कम से कम एक माल जोड़ें।", "itemSearch"); return; }
+        _saving = true;
+        try
+        {
+            // Batch, expiry and MRP go only with batch-tracked items; the bill's own GST rate goes
+            // as the line's override. An order's receipt carries the base quantity of each item.
+            var req = new PurchaseInvoiceRequest
+            {
+                PartyId = _partyId,
+                InvoiceDate = _date,
+                SupplierInvoiceNumber = NullIfBlank(_supplierBillNo),
+                SupplierInvoiceDate = _date,
+                DeliveryChallanNumber = NullIfBlank(_challanNumber),
+                DeliveryChallanDate = _challanDate,
+                PlaceOfSupplyStateCode = _purchasePlaceOfSupply,
+                IsReverseCharge = _reverseCharge,
+                IsCredit = IsCreditPurchase,
+                CreditDays = IsCreditPurchase ? _creditDays : null,
+                PaymentMode = _mode,
+                PaidNowAmount = _paidNow,
+                PaymentParts = _splitMode ? _paymentParts.ToList() : null,
+                UpiLedgerId = UsesUpi ? UpiBankShown : null,
+                Narration = NullIfBlank(_narration),
+                Lines = lines.Select(l => WithSerials(l, PackUnitService.ToInput(l.Item, l.Qty, l.Rate, l.DiscPct, l.LooseMode,
+                    l.Item.TrackBatches ? NullIfBlank(l.BatchNumber) : null,
+                    l.Item.TrackBatches ? l.BatchExpiry : null,
+                    l.Item.TrackBatches && l.BatchMrp > 0 ? l.BatchMrp : null,
+                    purchaseGstRateOverride: l.PurchaseGstRate))).ToList(),
+                PurchaseOrderReceipt = _orderId is int orderId
+                    ? new PurchaseOrderReceiptInput(orderId, lines.GroupBy(l => l.Item.Id).ToDictionary(g => g.Key, g => g.Sum(BaseQty)))
+                    : null
+            };
+            var result = _correctingId is int id
+                ? Invoices.ReplacePurchaseInvoice(id, req)
+                : Invoices.CreatePurchaseInvoice(req);
+            if (!result.Success) { FocusServiceError(result.Error!); return; }
+            var inv = result.Value!;
+            // The bill is saved whatever happens to its files; a file that could not be stored is
+            // named in the notice.
+            var failedDocs = _pendingDocs.Where(path => !Documents.AddToPurchase(inv.Id, path).Success).ToList();
+            if (_draftAiInboxId is Guid inboxId) _ = MarkAiAppliedAsync(inboxId, inv.InvoiceNumber, inv.Id);
+            if (_correctingId is not null)
+            {
+                _correctionDirty = false;
+                Host?.SetDirty(false);
+                Host?.RequestNavigate("correction-complete");
+                return;
+            }
+            Reset();
+            _okMsg = $"✓ Saved {inv.InvoiceNumber} · {Money(inv.GrandTotal)}";
+            if (failedDocs.Count > 0) _notify = "Bill saved, but these files could not be attached: " + string.Join(", ", failedDocs.Select(Path.GetFileName));
+        }
+        catch (Exception ex) { _notify = UiErrorReporter.Report(ex, _correctingId is null ? "Could not save" : "Could not correct the bill"); }
+        finally { _saving = false; }
+    }
+
+    /// <summary>
     /// A purchase order lands here already shaped as a bill: supplier fixed and the
     /// ordered rates on the lines. The pending quantity is shown in packs where the item
     /// has one, and every line remains editable.
@@ -447,7 +515,7 @@ public partial class PurchaseEntry
             _notify = "Original purchase bill was not found.";
             return;
         }
-        if (inv.Status != InvoiceStatus.Posted)
+        if (inv.Status != InvoiceStatus.Active)
         {
             _notify = "Only a posted purchase can be corrected.";
             return;
@@ -513,7 +581,7 @@ public partial class PurchaseEntry
             // Inter-state bills carry IGST; others carry CGST plus SGST. The master rate is the
             // slab's IGST. A missing slab makes the master equal the line rate, which records no
             // mismatch. Example: 9+9 billed against a 12% slab keeps 18 as PurchaseGstRate.
-            decimal lineRate = inv.TaxType == TaxType.Inter ? pi.IgstRate : pi.CgstRate + pi.SgstRate;
+            decimal lineRate = inv.TaxType == TaxType.InterState ? pi.IgstRate : pi.CgstRate + pi.SgstRate;
             decimal master = _slabs.TryGetValue(pi.Item.TaxSlabId, out TaxSlab? slab) ? slab.IgstRate : lineRate;
             // MRP falls back to the batch's per-unit MRP times the divisor, so 5 per piece with 12
             // per pack gives 60. LooseMode marks pack items billed at factor 1.

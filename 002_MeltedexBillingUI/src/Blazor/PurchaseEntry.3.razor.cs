@@ -499,7 +499,7 @@ public partial class PurchaseEntry
     private void OpenSampleReview()
     {
         var supplier = _suppliers.FirstOrDefault();
-        var pharmaItems = Data.Items(null, showService: true, 2000)
+        var pharmaItems = Data.Items(null, true, 2000)
             .Where(x => !x.IsService).Take(2).ToArray();
         var raw = new ExtractedPurchaseBill
         {
@@ -560,17 +560,15 @@ public partial class PurchaseEntry
         _aiInbox = new List<PurchaseBillInboxEntry>
         {
             new(Guid.NewGuid(), "apex-pharma-bill.pdf", "a.pdf", null, 242000, "a1",
-                PurchaseBillInboxStatus.NeedsReview, now, now, null, null, null, null, null, null, null,
-                IsSourceDeleted: false),
+                PurchaseBillInboxStatus.NeedsReview, now, now, null, null, null, null, null, null, null),
             new(Guid.NewGuid(), "supplier-invoice.pdf", "b.pdf", null, 181000, "b2",
                 PurchaseBillInboxStatus.Applied, now, now, null, null, "PB-2025-1", null,
-                null, Guid.NewGuid(), Guid.NewGuid(), IsSourceDeleted: false),
+                null, Guid.NewGuid(), Guid.NewGuid()),
             new(Guid.NewGuid(), "reading-now.jpg", "c.jpg", null, 96000, "c3",
-                PurchaseBillInboxStatus.Reading, now, now, null, null, null, null, null, null, null,
-                IsSourceDeleted: false),
+                PurchaseBillInboxStatus.Reading, now, now, null, null, null, null, null, null, null),
             new(Guid.NewGuid(), "failed-scan.pdf", "d.pdf", null, 52000, "d4",
                 PurchaseBillInboxStatus.Failed, now, now, null, "Could not read this bill.", null, null, null,
-                null, null, IsSourceDeleted: false)
+                null, null)
         };
         _showAiInbox = true;
     }

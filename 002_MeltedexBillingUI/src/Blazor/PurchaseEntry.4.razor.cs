@@ -100,7 +100,7 @@ public partial class PurchaseEntry
         // state when the bill printed none. If the company or either state code is missing, the
         // tax type stays null.
         var reviewTaxType=company is not null&&!string.IsNullOrWhiteSpace(company.StateCode)&&!string.IsNullOrWhiteSpace(supplierStateCode)
-            ?TaxRules.Determine(supplierStateCode,string.IsNullOrWhiteSpace(original.PlaceOfSupplyStateCode)?company.StateCode:original.PlaceOfSupplyStateCode)
+            ?(TaxType?)TaxRules.Determine(supplierStateCode,string.IsNullOrWhiteSpace(original.PlaceOfSupplyStateCode)?company.StateCode:original.PlaceOfSupplyStateCode)
             :null;
         var lines=review.Lines.Select(line=>{
             var originalLine=line.OriginalLine;
@@ -112,7 +112,7 @@ public partial class PurchaseEntry
             // CGST, SGST and IGST rates.
             var rateOk=TryAiDecimal(line.GstRate,out var gst);
             // Segment on what the user confirmed and the supply is — never on the raw bill's stale printed labels.
-            var labelsMatchState=reviewTaxType==TaxType.IGST||(reviewTaxType is null&&AiComponentRate(originalLine.IgstRate,original.IgstRate)>0);
+            var labelsMatchState=reviewTaxType==TaxType.InterState||(reviewTaxType is null&&AiComponentRate(originalLine.IgstRate,original.IgstRate)>0);
             // For example, an 18 rate within the state gives CGST "9", SGST "9" and IGST "0",
             // while across states it gives IGST "18" and zero halves. A rate of 5 halves to "2.5".
             // Only the rates are rewritten; the extracted tax amounts and line total pass through
@@ -134,7 +134,7 @@ public partial class PurchaseEntry
     {
         "InvoiceNumber" or "InvoiceDate" or "Quantity" or "Included" or "Rate" or "DiscountPercent"=>true,
         "HsnSac"=>line is {ItemId:0},
-        "BatchNumber" or "ExpiryDate" or "Mrp"=>Biz==BusinessType.Medicals,
+        "BatchNumber" or "ExpiryDate" or "Mrp"=>Biz==BusinessType.Pharmacy,
         _=>false
     };
 

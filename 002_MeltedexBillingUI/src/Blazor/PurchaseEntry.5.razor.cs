@@ -238,7 +238,7 @@ namespace Meltedex.Billing.UI.Blazor
             if (_aiReview is null || _aiReview.SupplierId == 0) return;
             var existing = Invoices.FindDuplicateSupplierBill(_aiReview.SupplierId, _aiReview.InvoiceNumber);
             if (existing.HasValue)
-                _aiDuplicate = $"{L("PR_DupWarn")} {existing.Value.InvoiceNumber} ({existing.Value.InvoiceDate:dd-MM-yyyy})";
+                _aiDuplicate = $"{L("PR_DupWarn")} {existing.Value.InvoiceNumber} ({existing.Value.Date:dd-MM-yyyy})";
         }
 
         /// <summary>

@@ -371,7 +371,7 @@ public partial class PurchaseEntry : ComponentBase, IDisposable
     /// an AiReviewLine whose fields are the editable copies. The matched item goes into the line
     /// only when selected is true; otherwise it just appears as a candidate.
     /// </summary>
-    private AiReviewLine BuildReviewLine(string desc, string qty, string rate, string taxable , string batch, string exp, string mrp, Meltedex.Billing.Domain.Item? matchedItem, bool selected, bool confirmed = false ){
+    private AiReviewLine Sample(string desc, string qty, string rate, string taxable , string batch, string exp, string mrp, Meltedex.Billing.Domain.Item? matchedItem, bool selected, bool confirmed = false ){
         // Uses the matched item's IGST slab rate, formatted invariantly (18.00 becomes "18"), and
         // falls back to "12" when there is no item or no slab.
         string gstRate = matchedItem is not null && _slabs.TryGetValue(matchedItem.TaxSlabId, out var slab)

@@ -13,7 +13,7 @@ public partial class PurchaseEntry : ComponentBase, IDisposable
 {
     private sealed record StockProjection(string Before, string After);
 
-    private async Task HandleKeyDown(Microsoft.AspNetCore.Components.Web.KeyboardEventArgs e)
+    private async Task OnKey(Microsoft.AspNetCore.Components.Web.KeyboardEventArgs e)
     {
         // While a serial line is open every key is swallowed, Escape included.
         if (_serialLine is not null)

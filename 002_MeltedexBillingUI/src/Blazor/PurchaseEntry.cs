@@ -64,7 +64,7 @@ public partial class PurchaseEntry : ComponentBase, IDisposable
         {
             // The chosen item may not be among the line's candidates; look it up again by its description.
             var item = source.Candidates.SingleOrDefault(x => x.Id == source.ItemId)
-                ?? Data.SearchItems(source.Description, 50, includeDisabled: true).SingleOrDefault(x => x.Id == source.ItemId);
+                ?? Data.SearchItems(source.Description, 50, activeOnly: false).SingleOrDefault(x => x.Id == source.ItemId);
             if (item is null) { _aiReview.Error = "Item match is no longer available: " + source.Description; return; }
             // Lines are checked in order, and the first failing line stops the import with its
             // description in the message. Quantity must be positive and rate may be 0. A blank
@@ -86,7 +86,7 @@ public partial class PurchaseEntry : ComponentBase, IDisposable
             }
             // extended is the master MRP, converted with PackUnitService.ToDisplayRate for pack
             // items so that it is in the same unit as the bill line.
-            var extended = IsPackItem(item) ? PackUnitService.ToDisplayRate(item, item.Mrp) : item.Mrp;
+            var extended = IsPackItem(item) ? PackUnitService.ToDisplayRate(item, item.Mrp, false) : item.Mrp;
             var itemMrp = 0m;
             // The bill's MRP becomes the batch MRP only when the item is batch-tracked, the value
             // parses as positive and does not look like a line amount. A failed parse can still
@@ -112,7 +112,7 @@ public partial class PurchaseEntry : ComponentBase, IDisposable
             // The sale rate comes from the master and is converted for pack items like the MRP.
             // SellText is left blank when the rate is 0. BatchMrpFromMaster is set only for
             // batch-tracked items whose batch MRP came from the master and is positive.
-            var sell = IsPackItem(item) ? PackUnitService.ToDisplayRate(item, item.SaleRate) : item.SaleRate;
+            var sell = IsPackItem(item) ? PackUnitService.ToDisplayRate(item, item.SaleRate, false) : item.SaleRate;
             prepared.Add(new Line
             {
                 Item = item,

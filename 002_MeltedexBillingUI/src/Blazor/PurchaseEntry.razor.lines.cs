@@ -68,7 +68,7 @@ public partial class PurchaseEntry
         // pieces yields an empty list rather than null.
         var map = Serials.OnLines(SerialMovementKind.Purchase, new[] { purchaseLineId });
         return map.TryGetValue(purchaseLineId, out var pieces)
-            ? pieces.Select(p => new SerialPieceInput(p.IMEI1, p.IMEI2)).ToList()
+            ? pieces.Select(p => new SerialPieceInput(p.Number, p.Number2)).ToList()
             : new();
     }
 
@@ -150,7 +150,7 @@ public partial class PurchaseEntry
         // so the note matches the line total.
         var t = Tax.ComputeLine(BaseQty(line), BaseRate(line), line.DiscPct, tax, cgst, sgst, igst, cess,
             SalePriceTaxMode.Exclusive);
-        var split = tax == TaxType.CGST_SGST
+        var split = tax == TaxType.IntraState
             ? $"CGST ₹{t.CgstAmount:0.##} + SGST ₹{t.SgstAmount:0.##}"
             : $"IGST ₹{t.IgstAmount:0.##}";
         // ChargeGst picks the wording: when set, GST is shown on top of the taxable value with
@@ -240,7 +240,7 @@ public partial class PurchaseEntry
         // Edit mode ends first so that every early return below still leaves the cell.
         _editingCell = false;
         // Cost-priced items and a non-positive sell price are never saved.
-        if (i < 0 || i >= _lines.Count || _lines[i].Item.SalePriceMethod == SalePriceMethod.Cost) return;
+        if (i < 0 || i >= _lines.Count || _lines[i].Item.SalePriceMethod == SalePriceMethod.MarkupOnCost) return;
         if (_lines[i].SellRate <= 0) return;
         var f = DisplayFactor(_lines[i]);
         // The display price is turned back into a base rate; if it equals the stored sale rate,
@@ -423,7 +423,7 @@ public partial class PurchaseEntry
         var co = Session.CurrentCompany;
         // With no supplier chosen, CGST plus SGST is assumed; otherwise Jurisdiction decides from
         // the company, supplier and place of supply.
-        if (SelectedSupplier is null) return TaxType.CGST_SGST;
+        if (SelectedSupplier is null) return TaxType.IntraState;
         return PurchaseTaxTreatment.Jurisdiction(co, SelectedSupplier, _purchasePlaceOfSupply).TaxType;
     }
 
@@ -522,7 +522,7 @@ public partial class PurchaseEntry
         // The difference between the rounded grand total and taxable plus GST is stored as the
         // round-off.
         var rounded = Rounding.RoundInvoiceTotal(taxable + _gst);
-        _grand = rounded.Rounded; _roundOff = rounded.Diff;
+        _grand = rounded.roundedTotal; _roundOff = rounded.roundOff;
 
         // Paid-now priority is the split sum, then 0 for credit, then the grand total unless the
         // user typed an amount.
@@ -601,6 +601,7 @@ public partial class PurchaseEntry
         _splitMode = false; _showSplitPayment = false; _paymentParts.Clear();
         _reverseCharge = false; _purchasePlaceOfSupply = null; _date = DateTime.Today;
         _pendingDocs.Clear(); _challanNumber = null; _challanDate = null; _orderId = null; _orderNumber = null;
+        _draftAiInboxId = null;
         // Clear warning state — a fresh bill is not correcting an earlier one.
         _correctionOriginalQuantities.Clear();
         // Recalc zeroes the totals and paid-now for the empty bill, then focus goes to the

@@ -438,7 +438,7 @@ public partial class PurchaseList : ComponentBase, IDisposable
         _paying = true;
         try
         {
-            var voucher = new PaymentVoucher
+            var voucher = new Meltedex.Billing.Domain.PaymentVoucher
             {
                 VoucherDate = _payDate,
                 AgainstLedgerId = supplierId,
@@ -449,7 +449,7 @@ public partial class PurchaseList : ComponentBase, IDisposable
             };
             // Passing the bill id links the voucher to this bill; the result carries Success,
             // Error and the saved voucher.
-            var result = Vouchers.CreatePayment(voucher, createdFromPurchaseInvoiceId: _payBill.Id);
+            var result = Vouchers.CreatePayment(voucher, againstInvoiceId: _payBill.Id);
             if (!result.Success)
             {
                 _payError = result.Error ?? "Could not save the payment.";
@@ -470,10 +470,10 @@ public partial class PurchaseList : ComponentBase, IDisposable
     private static string ModeLabel(PaymentMode m) => m switch
     {
         PaymentMode.Cash => "Cash · नकद",
-        PaymentMode.UPI => "UPI",
+        PaymentMode.Upi => "UPI",
         PaymentMode.Card => "Card · कार्ड",
         PaymentMode.Cheque => "Cheque · चेक",
-        PaymentMode.NEFT => "NEFT",
+        PaymentMode.Bank => "NEFT",
         _ => m.ToString(),
     };
 

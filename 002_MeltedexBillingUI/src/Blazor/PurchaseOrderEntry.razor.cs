@@ -12,6 +12,7 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using MouseEventArgs = Microsoft.AspNetCore.Components.Web.MouseEventArgs;
 using Microsoft.JSInterop;
 using Meltedex.Billing.Core;
 using Meltedex.Billing.Domain;
@@ -647,7 +648,7 @@ public class PurchaseOrderEntry : ComponentBase
         BuildShortcuts();
         try
         {
-            _parties = Data.Parties(null, PartyType.Dealer, 2000);
+            _parties = Data.Parties(null, PartyType.Supplier, 2000);
         }
         catch (Exception ex)  // DB can fail at Initialize; don't throw
         {
@@ -733,7 +734,7 @@ public class PurchaseOrderEntry : ComponentBase
         _shortcuts.Add("F", true, "Find item", async () => await JS.InvokeVoidAsync("dalrovioFocus", "itemSearch"), icon: "🔍")
             .Alias("F2");
         _shortcuts.Add("F8", false, "Pack / loose · पैक / खुली", () => { TogglePack(); return Task.CompletedTask; }, enabled: () => CanTogglePack);
-        _shortcuts.Add("S", true, "Save order", () => { Save(); return Task.CompletedTask; }, icon: "💾", wide: true).Alias("F9");
+        _shortcuts.Add("S", true, "Save order", () => { Save(); return Task.CompletedTask; }, icon: "💾", primary: true).Alias("F9");
         _shortcuts.Add("N", true, "New", NewEntry, icon: "↺");
     }
 
@@ -1101,7 +1102,7 @@ public class PurchaseOrderEntry : ComponentBase
     /// </summary>
     private bool RequiresWholeQuantity(Line line) =>
         (!line.LooseMode && IsPackItem(line.Item))
-        || QuantityUnitRules.RequiresWholeQuantity(line.Item, Session.CurrentCompany?.BusinessType ?? BusinessType.Wholesale);
+        || QuantityUnitRules.RequiresWholeQuantity(line.Item, Session.CurrentCompany?.BusinessType ?? BusinessType.Retail);
 
     /// <summary>
     /// True only while _cur points at a real row whose item has a pack; this gates both TogglePack
@@ -1121,7 +1122,7 @@ public class PurchaseOrderEntry : ComponentBase
     /// unchanged.
     /// </summary>
     private decimal DisplayPurchaseRate(Item item) => IsPackItem(item)
-        ? PackUnitService.ToDisplayRate(item, item.PurchaseRate)
+        ? PackUnitService.ToDisplayRate(item, item.PurchaseRate, false)
         : item.PurchaseRate;
     /// <summary>
     /// Pack items show stock through PackConversionService with the pack size and names; others

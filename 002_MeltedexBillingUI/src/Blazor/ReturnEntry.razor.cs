@@ -12,6 +12,7 @@ using System.Globalization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using MouseEventArgs = Microsoft.AspNetCore.Components.Web.MouseEventArgs;
 using Microsoft.JSInterop;
 using Meltedex.Billing.Core;
 using Meltedex.Billing.Domain;
@@ -102,7 +103,7 @@ public class ReturnEntry : ComponentBase
     /// Placeholder until OnInitialized loads the stored return print choice for this user and
     /// document kind.
     /// </summary>
-    private BillPrintChoice _print = new(false, BillPrintPreference.A4);
+    private BillPrintChoice _print = new(false, BillPrintPreference.A4, null);
 
     /// <summary>
     /// Sums Qty × UnitValue over every line, e.g. 2 × 118 + 1.5 × 40 = 296. ReturnValue and
@@ -110,14 +111,14 @@ public class ReturnEntry : ComponentBase
     /// and the grand total always agree.
     /// </summary>
     private decimal ApproxTotal => Rounding.Money(_lines.Sum(l => l.Qty * l.UnitValue));
-    private decimal ReturnValue => Rounding.RoundInvoiceTotal(ApproxTotal).Total;
-    private decimal ReturnRoundOff => Rounding.RoundInvoiceTotal(ApproxTotal).RoundOff;
+    private decimal ReturnValue => Rounding.RoundInvoiceTotal(ApproxTotal).roundedTotal;
+    private decimal ReturnRoundOff => Rounding.RoundInvoiceTotal(ApproxTotal).roundOff;
     /// <summary>
     /// Counts as unsaved work any loaded bill, any positive quantity, or non-blank search or reason
     /// text. SyncDirty reports this flag to the host after each change.
     /// </summary>
     private bool HasUnsavedChanges => _billId != null || _lines.Any(l => l.Qty > 0) || !string.IsNullOrWhiteSpace(_search) || !string.IsNullOrWhiteSpace(_reason);
-    private BusinessType CurrentBusinessType => Session.CurrentCompany?.BusinessType ?? BusinessType.GeneralRetail;
+    private BusinessType CurrentBusinessType => Session.CurrentCompany?.BusinessType ?? BusinessType.Retail;
     /// <summary>
     /// The cash wording depends on direction: a purchase return brings supplier money into the
     /// drawer, a sales return pays the customer out. The account wording says no cash moves now.
@@ -583,22 +584,22 @@ public class ReturnEntry : ComponentBase
     protected override void OnInitialized()
     {
         _shortcuts
-            .Add("F", handled: true, "Find bill", () => JS.InvokeVoidAsync("dalrovioFocus", "returnBillSearch").AsTask(), "🔍")
+            .Add("F", ctrl: true, "Find bill", () => JS.InvokeVoidAsync("dalrovioFocus", "returnBillSearch").AsTask(), "🔍")
             .Alias("F2");
         _shortcuts
-            .Add("M", handled: true, "Refund mode", () => { SetRefund(_refund == RefundMode.Cash ? RefundMode.Refund : RefundMode.Cash); return Task.CompletedTask; })
+            .Add("M", ctrl: true, "Refund mode", () => { SetRefund(_refund == RefundMode.Cash ? RefundMode.Refund : RefundMode.Cash); return Task.CompletedTask; })
             .Alias("F4");
         // Loads the stored A4 choice for this document kind and user. The save shortcuts read
         // _print when they run.
         _print = BillPrintSetup.LoadReturn(Purchase, Session.CurrentUser?.Username);
         _shortcuts
-            .Add("S", handled: true, "Save return", () => Save(_print.PrintEvery), "💾", recommended: true, available: () => false)
+            .Add("S", ctrl: true, "Save return", () => Save(_print.PrintEvery), "💾", primary: true, visible: () => false)
             .Alias("F9");
         _shortcuts
-            .Add("P", handled: true, "Save & open A4", () => Save(true), "🧾", available: () => false)
+            .Add("P", ctrl: true, "Save & open A4", () => Save(true), "🧾", visible: () => false)
             .Alias("F10");
         _shortcuts
-            .Add("N", handled: true, "New return", NewEntry, "＋");
+            .Add("N", ctrl: true, "New return", NewEntry, "＋");
 
         // When the host opens the page for a specific bill, it is loaded at once. A failed load
         // only sets _notify.
@@ -738,7 +739,7 @@ public class ReturnEntry : ComponentBase
                     _lines.Add(Row(item, line.Id, line.Quantity, line.BaseUnitsPerDisplayUnit, line.DisplayUnit,
                         line.DisplayRate, line.Rate, line.LineTotal,
                         line.BatchNumber, line.BatchExpiry, line.DisplayMrp, done.GetValueOrDefault(line.Id), null,
-                        IsSerial(item) ? Serials.StillOnDocument(SerialMovementKind.Sale, new[] { line.Id }, SerialStatus.Sold) : null));
+                        IsSerial(item) ? Serials.StillOnDocument(SerialMovementKind.Sold, new[] { line.Id }, SerialStatus.Sold) : null));
                 }
                 SetBill(invoice.Id, invoice.InvoiceNumber, invoice.InvoiceDate,
                     invoice.PartyId, invoice.Party?.Name ?? "", invoice.IsCredit,
@@ -1138,11 +1139,9 @@ public class ReturnEntry : ComponentBase
     private InvoiceLineInput Input(ReturnLine l)
     {
         var input = PackUnitService.ToInput(l.Item, l.Qty, l.Rate, 0, l.LooseMode);
-        return input with
-        {
-            OriginalLineId = l.LineId,
-            Serials = l.Pieces == null ? input.Serials : l.Picked.Select(n => new SerialPieceInput(n)).ToList(),
-        };
+        input.OriginalLineId = l.LineId;
+        input.Serials = l.Pieces == null ? input.Serials : l.Picked.Select(n => new SerialPieceInput(n)).ToList();
+        return input;
     }
 
     /// <summary>

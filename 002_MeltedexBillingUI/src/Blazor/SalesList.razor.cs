@@ -10,6 +10,7 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using MouseEventArgs = Microsoft.AspNetCore.Components.Web.MouseEventArgs;
 using Microsoft.JSInterop;
 using Meltedex.Billing.Core;
 using Meltedex.Billing.Domain;
@@ -622,7 +623,7 @@ public class SalesList : ComponentBase, IDisposable
             builder.AddAttribute(305, "class", "paymodes");
             // The sheet offers these five modes in this order; picking one reloads the account
             // list for that mode through SelectCollectMode.
-            var modes = new[] { PaymentMode.Cash, PaymentMode.UPI, PaymentMode.Card, PaymentMode.Cheque, PaymentMode.NEFT };
+            var modes = new[] { PaymentMode.Cash, PaymentMode.Upi, PaymentMode.Card, PaymentMode.Cheque, PaymentMode.Bank };
             foreach (var mode in modes)
             {
                 builder.OpenElement(306, "button");
@@ -888,7 +889,7 @@ public class SalesList : ComponentBase, IDisposable
                 { _statusMsg = "No permission to create a return"; break; }
                 // Any status other than Posted stops here with a message, before the return screen
                 // is requested.
-                if (r.Status != InvoiceStatus.Posted)
+                if (r.Status != InvoiceStatus.Active)
                 { _statusMsg = "Only a posted bill can be returned"; break; }
                 if (IsFullyReturned(r))
                 { _statusMsg = "This bill is already fully returned"; break; }
@@ -1025,7 +1026,7 @@ public class SalesList : ComponentBase, IDisposable
             if (!Session.Can("SalesInvoice", PermissionAction.Create)) return false;
             var invoice = SelectedInvoice;
             return invoice != null
-                && invoice.Status == InvoiceStatus.Posted
+                && invoice.Status == InvoiceStatus.Active
                 && !IsFullyReturned(invoice);
         }
     }
@@ -1134,12 +1135,8 @@ public class SalesList : ComponentBase, IDisposable
                 BankCashLedgerId = _collectAccountId,
                 Narration = "Receipt for " + _collectBill.InvoiceNumber,
             };
-            // allocateAgainstInvoiceId passes this bill's id so the receipt is booked against it;
-            // rows and accountRows are passed as null.
-            var result = Vouchers.CreateReceipt(receipt,
-                allocateAgainstInvoiceId: _collectBill.Id,
-                rows: null,
-                accountRows: null);
+            // againstInvoiceId passes this bill's id so the receipt is booked against it.
+            var result = Vouchers.CreateReceipt(receipt, againstInvoiceId: _collectBill.Id);
             if (!result.Success) { _collectError = result.Error ?? "Could not save the receipt."; return; }
 
             // The message rounds the amount to whole rupees with N0 in the current culture, while
@@ -1158,10 +1155,10 @@ public class SalesList : ComponentBase, IDisposable
     private static string ModeLabel(PaymentMode m) => m switch
     {
         PaymentMode.Cash => "Cash · नकद",
-        PaymentMode.UPI => "UPI",
+        PaymentMode.Upi => "UPI",
         PaymentMode.Card => "Card · कार्ड",
         PaymentMode.Cheque => "Cheque · चेक",
-        PaymentMode.NEFT => "NEFT",
+        PaymentMode.Bank => "NEFT",
         _ => m.ToString(),
     };
 

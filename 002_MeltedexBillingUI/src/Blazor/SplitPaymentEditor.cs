@@ -58,8 +58,8 @@ public partial class SplitPaymentEditor : ComponentBase
         if (_loaded) return;
         // Parts of the same mode are summed into one box, and a zero sum shows as an empty box.
         _cash = Text(InitialParts.Where(p => p.PaymentMode == PaymentMode.Cash).Sum(p => p.Amount));
-        _upi = Text(InitialParts.Where(p => p.PaymentMode == PaymentMode.UpiCollection).Sum(p => p.Amount));
-        _card = Text(InitialParts.Where(p => p.PaymentMode == PaymentMode.CardCollection).Sum(p => p.Amount));
+        _upi = Text(InitialParts.Where(p => p.PaymentMode == PaymentMode.Upi).Sum(p => p.Amount));
+        _card = Text(InitialParts.Where(p => p.PaymentMode == PaymentMode.Card).Sum(p => p.Amount));
         _loaded = true;
     }
 
@@ -85,8 +85,8 @@ public partial class SplitPaymentEditor : ComponentBase
     {
         // Puts the whole total in the chosen mode and blanks the other two.
         _cash = mode == PaymentMode.Cash ? Text(Total) : "";
-        _upi = mode == PaymentMode.UpiCollection ? Text(Total) : "";
-        _card = mode == PaymentMode.CardCollection ? Text(Total) : "";
+        _upi = mode == PaymentMode.Upi ? Text(Total) : "";
+        _card = mode == PaymentMode.Card ? Text(Total) : "";
     }
     private void Clear() => _cash = _upi = _card = "";
 
@@ -96,8 +96,8 @@ public partial class SplitPaymentEditor : ComponentBase
         if (!CanApply) return;
         var parts = new List<PaymentPartInput>();
         if (Cash > 0) parts.Add(new() { PaymentMode = PaymentMode.Cash, Amount = Cash });
-        if (Upi > 0) parts.Add(new() { PaymentMode = PaymentMode.UpiCollection, Amount = Upi });
-        if (Card > 0) parts.Add(new() { PaymentMode = PaymentMode.CardCollection, Amount = Card });
+        if (Upi > 0) parts.Add(new() { PaymentMode = PaymentMode.Upi, Amount = Upi });
+        if (Card > 0) parts.Add(new() { PaymentMode = PaymentMode.Card, Amount = Card });
         await OnApply.InvokeAsync(parts);
     }
 

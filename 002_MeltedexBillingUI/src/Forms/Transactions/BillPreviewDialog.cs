@@ -54,7 +54,7 @@ public class BillPreviewDialog : Form
         if (InvoicePdf.UsesStudioLayout(invoice, company))
         {
             var payload = HtmlInvoicePdf.BuildPayload(invoice, company, InvoicePdf.SalesDocumentTitle(invoice, company),
-                InvoicePdf.ReturnInfo(invoice), isEdit: false);
+                InvoicePdf.ReturnInfo(invoice));
             return new BillPreviewDialog(title, payload, print, printThermal, sendWhatsApp, save, liveTemplate: true);
         }
 

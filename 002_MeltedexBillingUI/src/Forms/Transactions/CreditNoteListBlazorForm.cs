@@ -72,7 +72,7 @@ public sealed class CreditNoteListBlazorForm : Form
     private string? AgainstRef(int id)
     {
         var against = _notes.AgainstBillOf(id);
-        return against is { } a ? $"Against Invoice: {a.No} dt {a.Date:dd-MM-yyyy}" : null;
+        return against is { } a ? $"Against Invoice: {a.InvoiceNumber} dt {a.InvoiceDate:dd-MM-yyyy}" : null;
     }
 
     /// <summary>

@@ -87,7 +87,7 @@ public sealed class PurchaseReturnBlazorForm : Form, IDirtyAware
         // When the note is tied to a bill, its number and day-month-year date go into the header
         // line. When it is not, against stays null and the line is left out.
         var agst = _notes.AgainstBillOf(id);
-        var against = agst is null ? null : $"Against Invoice: {agst.Value.Number} dt {agst.Value.Date:dd-MM-yyyy}";
+        var against = agst is null ? null : $"Against Invoice: {agst.Value.InvoiceNumber} dt {agst.Value.InvoiceDate:dd-MM-yyyy}";
         // The note is already stored when it is printed, so a PDF failure is reported as an
         // after-save error and the form stays open.
         try { InvoicePdf.GenerateDebitNoteAndOpen(note, _session.CurrentCompany, against); }

@@ -87,7 +87,7 @@ public sealed class SalesReturnBlazorForm : Form, IDirtyAware
         // to one: "Against Invoice: <no> dt <date>".
         var agst = _notes.AgainstBillOf(id);
         var against = agst is null ? null
-            : $"Against Invoice: {agst.Value.Number} dt {agst.Value.Date:dd-MM-yyyy}";
+            : $"Against Invoice: {agst.Value.InvoiceNumber} dt {agst.Value.InvoiceDate:dd-MM-yyyy}";
         // The note is already stored when it is printed, so failures are reported as after-save
         // errors and the entry stays open.
         try { InvoicePdf.GenerateCreditNoteAndOpen(note, _session.CurrentCompany, against); }
