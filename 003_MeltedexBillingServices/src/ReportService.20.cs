@@ -1,6 +1,6 @@
 /*
- * Defines the private shapes ReportService uses to build day-book and ledger-card reports, plus
- * the public GSTR-3B result. Ledger posting rows of one voucher are grouped into an Event by
+ * Defines the private shapes ReportService uses to build day-book and ledger-card reports. Ledger
+ * posting rows of one voucher are grouped into an Event by
  * ForMoney, which sums their debits and credits on cash and bank ledgers into money in and out.
  * Stock movement rows become an Event through ForStock, always marked Posted and carrying no money
  * amounts. A Basis pairs a BasisKey (database, period, accounts, and the max id and count of
@@ -92,7 +92,7 @@ namespace Meltedex.Billing.Services
             /// <summary>
             /// Whether the event counts toward the day's money total.
             /// </summary>
-            public bool Counts => Status is not (DayBookStatus.Cancelled or DayBookStatus.Draft);
+            public bool Counts => Status is not (DayBookStatus.Cancelled or DayBookStatus.ReplacedBy);
 
             /// <summary>True when the event carries stock rows.</summary>
             public bool StockOnly => Stock.Count > 0;
@@ -133,7 +133,7 @@ namespace Meltedex.Billing.Services
             {
                 Type = rows[0].Type,
                 DocumentId = rows[0].Id,
-                Number = rows[0].Type == VoucherType.StockTake ? rows[0].Reference ?? "" : "",
+                Number = rows[0].Type == VoucherType.StockAdjustment ? rows[0].Reference ?? "" : "",
                 Date = rows[0].Date.Date,
                 OrderAt = rows.Min(r => r.CreatedAt),
                 Tie = rows[0].Id,
@@ -183,13 +183,5 @@ namespace Meltedex.Billing.Services
         /// A period's rows and events, with the cash balance just before the period.
         /// </summary>
         private sealed record Basis(BasisKey Key, List<Row> Rows, List<Event> Events, decimal CashBefore);
-
-        /// <summary>
-        /// GSTR-3B summary: outward and inward taxable values with their heads.
-        /// </summary>
-        public record Gstr3BResult(
-            decimal OutwardTaxable,
-            decimal InwardTaxable,
-            List<Gstr3BHead> Heads);
     }
 }
