@@ -1391,7 +1391,7 @@ public class OrderEntry : ComponentBase
 
             // The host is asked to offer the saved document for sharing, by document type and the
             // new record's id.
-            Host?.RequestTransactionMessage(_isChallan ? WhatsAppDocumentType.DeliveryChallan : WhatsAppDocumentType.Quotation, result.Value.Id);
+            Host?.RequestTransactionMessage(_isChallan ? WhatsAppDocumentType.DeliveryChallan : _isQuotation ? WhatsAppDocumentType.Quotation : WhatsAppDocumentType.SalesOrder, result.Value.Id);
             // Reset runs only after a successful save, so a failure leaves everything typed in
             // place for correction.
             Reset();
