@@ -14,6 +14,7 @@ using System.Linq;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using MouseEventArgs = Microsoft.AspNetCore.Components.Web.MouseEventArgs;
 using Meltedex.Billing.Core;
 using Meltedex.Billing.Domain;
 using Meltedex.Billing.Services;
@@ -1010,7 +1011,7 @@ namespace Meltedex.Billing.UI.Blazor
             builder.OpenComponent<CatalogOnlinePicker>(22);
             builder.AddComponentParameter(23, "Query", _editing.ItemName);
             builder.AddComponentParameter(24, "Disabled", _editing.Id != 0);
-            builder.AddComponentParameter(25, "Selected", EventCallback.Factory.Create<CatalogLookup.CatalogLookupItem>(this, PickOnlineSuggestion));
+            builder.AddComponentParameter(25, "Selected", EventCallback.Factory.Create<Meltedex.Billing.Services.CatalogLookup.CatalogLookupItem>(this, PickOnlineSuggestion));
             builder.CloseComponent();
 
             // The dropdown needs both the open flag and at least one suggestion. An empty list
@@ -1307,7 +1308,7 @@ namespace Meltedex.Billing.UI.Blazor
             // Like the name picker, barcode lookups are only enabled while the item is unsaved (Id
             // 0).
             builder.AddComponentParameter(15, "Disabled", _editing.Id != 0);
-            builder.AddComponentParameter(16, "Selected", EventCallback.Factory.Create<CatalogLookup.CatalogLookupItem>(this, PickBarcodeSuggestion));
+            builder.AddComponentParameter(16, "Selected", EventCallback.Factory.Create<Meltedex.Billing.Services.CatalogLookup.CatalogLookupItem>(this, PickBarcodeSuggestion));
             // When a scan matches an item that already exists, the picker reports its Id and
             // OpenBarcodeItem opens that item.
             builder.AddComponentParameter(17, "ExistingSelected", EventCallback.Factory.Create<int>(this, OpenBarcodeItem));
@@ -1317,7 +1318,7 @@ namespace Meltedex.Billing.UI.Blazor
             builder.CloseComponent();
 
             // Say plainly what just happened to a scan.
-            if (_barcodeLinkResult is BarcodeLinkResult.Linked or BarcodeLinkResult.AlreadyPiece)
+            if (_barcodeLinkResult is BarcodeLinkResult.AddedPiece or BarcodeLinkResult.AlreadyPiece)
             {
                 // The scan note is chosen in this order: a linked or already-present piece, a
                 // one-piece QR, a product code taken from a link, the scan-pieces hint, and
@@ -1780,7 +1781,7 @@ namespace Meltedex.Billing.UI.Blazor
                     _editing.SalePriceMethod = SalePriceMethod.MrpDiscount;
                     // Choosing % off MRP also sets the tax mode to Included in the same Set call,
                     // so the discount starts from the GST-inclusive printed price.
-                    _editing.SalePriceTaxMode = SalePriceTaxMode.Included;
+                    _editing.SalePriceTaxMode = SalePriceTaxMode.Inclusive;
                 });
             }));
             builder.AddMarkupContent(14, "% off MRP · MRP पर छूट");
@@ -1835,7 +1836,7 @@ namespace Meltedex.Billing.UI.Blazor
                 // Warns only when all four hold: GST is added on top, there is an MRP, there is a
                 // discount, and a slab is set. In plain arithmetic, 20% off 100 is 80, and adding
                 // 18% GST makes 94.40, a 5.6% saving rather than 20%.
-                if (_editing.SalePriceTaxMode == SalePriceTaxMode.Excluded && _editing.Mrp > 0
+                if (_editing.SalePriceTaxMode == SalePriceTaxMode.Exclusive && _editing.Mrp > 0
                     && _editing.MrpDiscountPercent > 0 && CurSlab != null)
                 {
                     builder.OpenElement(42, "div");
@@ -1912,19 +1913,19 @@ namespace Meltedex.Billing.UI.Blazor
             builder.AddAttribute(10, "id", "gstIncluded");
             // Both mode buttons set SalePriceTaxMode through Set. The "on" class marks the current
             // mode.
-            builder.AddAttribute(11, "class", _editing.SalePriceTaxMode == SalePriceTaxMode.Included ? "on" : "");
+            builder.AddAttribute(11, "class", _editing.SalePriceTaxMode == SalePriceTaxMode.Inclusive ? "on" : "");
             builder.AddAttribute(12, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () =>
             {
-                Set(() => _editing.SalePriceTaxMode = SalePriceTaxMode.Included);
+                Set(() => _editing.SalePriceTaxMode = SalePriceTaxMode.Inclusive);
             }));
             builder.AddContent(13, L("ItemMaster_GstIncluded"));
             builder.CloseElement();
             builder.OpenElement(14, "button");
             builder.AddAttribute(15, "id", "gstExtra");
-            builder.AddAttribute(16, "class", _editing.SalePriceTaxMode == SalePriceTaxMode.Excluded ? "on" : "");
+            builder.AddAttribute(16, "class", _editing.SalePriceTaxMode == SalePriceTaxMode.Exclusive ? "on" : "");
             builder.AddAttribute(17, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () =>
             {
-                Set(() => _editing.SalePriceTaxMode = SalePriceTaxMode.Excluded);
+                Set(() => _editing.SalePriceTaxMode = SalePriceTaxMode.Exclusive);
             }));
             builder.AddContent(18, L("ItemMaster_GstExtra"));
             builder.CloseElement();
@@ -1976,7 +1977,7 @@ namespace Meltedex.Billing.UI.Blazor
                 builder.AddAttribute(45, "class", "tot");
                 // The closing label describes the direction of the split: GST taken out of the
                 // price when Included, GST added on top when Excluded.
-                builder.AddContent(46, _editing.SalePriceTaxMode == SalePriceTaxMode.Included ? L("ItemMaster_GstTakenOut") : L("ItemMaster_GstAdded"));
+                builder.AddContent(46, _editing.SalePriceTaxMode == SalePriceTaxMode.Inclusive ? L("ItemMaster_GstTakenOut") : L("ItemMaster_GstAdded"));
                 builder.CloseElement();
                 builder.OpenElement(47, "span");
                 builder.AddAttribute(48, "class", "v tot");
@@ -3235,7 +3236,7 @@ namespace Meltedex.Billing.UI.Blazor
             builder.AddComponentParameter(3, "Tracking", _editing.SerialTracking);
             // Context is given only for opening stock. Numbers still to allocate read "existing
             // stock", found pieces read "found in the shop", and a new item reads "opening stock".
-            builder.AddComponentParameter(4, "Context", panelStep == SerialPanel.SerialPanelMode.OpeningStock
+            builder.AddComponentParameter(4, "Context", panelStep == SerialPanel.SerialPanelMode.Inward
                 ? (NeedsNumberAllocation ? "existing stock" : FindingPieces ? "found in the shop" : "opening stock")
                 : null);
             // The panel is given the same _openingPieces list object, and PiecesChanged re-renders
