@@ -13,6 +13,7 @@ using System.Globalization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using MouseEventArgs = Microsoft.AspNetCore.Components.Web.MouseEventArgs;
 using Meltedex.Billing.Core;
 using Meltedex.Billing.Domain;
 using Meltedex.Billing.Services;
@@ -27,7 +28,7 @@ public partial class PurchaseEntry : ComponentBase, IDisposable
     /// dialog passes the row to UnconfirmLine, so a tick is tied to the values as they were when it
     /// was given.
     /// </summary>
-    private sealed class AiReviewLine
+    private sealed partial class AiReviewLine
     {
         public string Description { get; set; } = "";
         public string HsnSac { get; set; } = "";
