@@ -198,7 +198,7 @@ public static class Program
         // cannot be opened. That switches startup into the recovery path.
         try
         {
-            services.AddBillingServices(connString, protectedDatabase: true);
+            services.AddBillingServices(connString, validateDatabase: true);
         }
         catch (DatabaseSecurityException ex)
         {
@@ -207,7 +207,7 @@ public static class Program
             try
             {
                 var recoveryServices = new ServiceCollection();
-                recoveryServices.AddBillingServices(connString, protectedDatabase: false);
+                recoveryServices.AddBillingServices(connString, validateDatabase: false);
                 using var recoveryProvider = recoveryServices.BuildServiceProvider();
                 // A true result from the workflow starts a fresh process on the recovered data.
                 // Either way, this process ends at the return below.
@@ -382,7 +382,7 @@ public static class Program
             if (signInActivation?.OwnerLogin is { } ownerLogin && !auth.HasAnyUser())
             {
                 var owner = auth.ApplyCloudOwnerLogin(ownerLogin, signInActivation.CloudOrigin,
-                    signInActivation.Firm.FirmId, replaceIfFreshDatabase: true);
+                    signInActivation.Firm.FirmId, allowCreate: true);
                 // If the offline owner login cannot be prepared, startup ends rather than falling
                 // back to the default admin.
                 if (!owner.Success)
@@ -541,6 +541,8 @@ public static class Program
         var bucket = 99; // Withholds by default until this installation can be identified.
         try { bucket = DesktopUpdateService.BucketFor(services.GetRequiredService<IDeviceIdentityProvider>().GetOrCreate().DeviceId); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException) { /* no identity → not in the rollout */ }
+        // An update must carry the same Windows signer as this program.
+        var signer = new WindowsAuthenticodeSigner();
         // No automatic redirects, no cookies and no total timeout for the update download.
         var transport = new SocketsHttpHandler { AllowAutoRedirect = false, UseCookies = false };
         // With no overall timeout, a long download is limited only by the cancellation token
@@ -564,7 +566,8 @@ public static class Program
                     : CloudApiResult<Meltedex.Billing.Contracts.DesktopUpdateOffer>.Fail(CloudApiFailure.Network);
             },
             download,
-            new WindowsAuthenticodeSigner());
+            signer,
+            DesktopInstall.Publisher(signer));
     }
 
     /// <summary>
@@ -609,7 +612,7 @@ public static class Program
     private static bool OfferPendingStaffPassword()
     {
         // False ends the login loop in Main, which then exits.
-        return StaffPasswordQuarantine.Enforce();
+        return StaffPasswordQuarantine.Enforce(null);
     }
 
     /// <summary>

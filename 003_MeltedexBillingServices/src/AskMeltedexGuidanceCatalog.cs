@@ -113,6 +113,31 @@ public static class AskMeltedexGuidanceCatalog
         Regex.Replace(value.ToLowerInvariant().Replace('&', ' '), "[^a-z0-9]+", " ", RegexOptions.CultureInvariant).Trim();
 
     /// <summary>
+    /// The definition whose phrase best fits the question, or null when none does. A phrase found
+    /// word for word in the normalized question scores above one whose words merely all appear in
+    /// it, and among equals the longer phrase wins; the first definition keeps a full tie.
+    /// </summary>
+    public static AskMeltedexGuidanceMatch Match(string question)
+    {
+        var text = Normalize(question ?? "");
+        if (text.Length == 0) return null;
+        var words = Tokens(text).ToHashSet(StringComparer.Ordinal);
+        AskMeltedexGuidanceMatch best = null;
+        foreach (var definition in Definitions)
+        {
+            foreach (var phrase in definition.Phrases)
+            {
+                var tokens = Tokens(phrase);
+                var score = (" " + text + " ").Contains(" " + phrase + " ", StringComparison.Ordinal) ? 100 + tokens.Length
+                    : tokens.Length > 0 && tokens.All(words.Contains) ? tokens.Length
+                    : 0;
+                if (score > 0 && (best is null || score > best.Score)) best = new(definition, phrase, score);
+            }
+        }
+        return best;
+    }
+
+    /// <summary>
     /// Splits on single spaces and drops empties, so Normalize output such as "p l report" gives
     /// ["p", "l", "report"] and an empty string gives an empty array.
     /// </summary>

@@ -12,7 +12,17 @@ public sealed record WhatsAppBridgeStatus(
     WhatsAppConnectionState State,
     string? ConnectedPhone = null,
     string? QrDataUrl = null,
-    string? Error = null);
+    string? Error = null)
+{
+    /// <summary>One sentence on this state for the person at the shop: the error when there is one.</summary>
+    public string Detail => Error ?? State switch
+    {
+        WhatsAppConnectionState.Connected => "WhatsApp is connected" + (ConnectedPhone is { Length: > 0 } phone ? " as " + phone : "") + ". Bills can be sent.",
+        WhatsAppConnectionState.Connecting => "WhatsApp is connecting…",
+        WhatsAppConnectionState.NeedsQrScan => "Scan the QR code in Settings > Transaction Messages with the shop's phone.",
+        _ => "WhatsApp is not connected. Connect it in Settings > Transaction Messages.",
+    };
+}
 
 public sealed record WhatsAppBridgeSendRequest(
     string RecipientPhone,

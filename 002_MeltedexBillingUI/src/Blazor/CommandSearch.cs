@@ -261,7 +261,7 @@ public class CommandSearch : ComponentBase
     private IEnumerable<AskDalrovioIntentDefinition> Questions =>
         AskService.SupportedQuestions().Where(x =>
             x.Intent != AskDalrovioIntent.ExpiringBatches
-            || Session.CurrentCompany?.BusinessType is BusinessType.PharmaMedical);
+            || Session.CurrentCompany?.BusinessType is BusinessType.Pharmacy);
 
     /// <summary>
     /// Facts of the grid answer without the period start and end, which PeriodText shows in the
@@ -2210,7 +2210,7 @@ public class CommandSearch : ComponentBase
         if (filter.SupplierBillNumber is not null) parts.Add("bill " + filter.SupplierBillNumber);
         if (filter.PartyText is not null) parts.Add(filter.PartyText);
         if (filter.Amount is { } amount) parts.Add($"₹{amount:N0}");
-        if (filter.Period != RelativePeriod.WholeFy) parts.Add(filter.Period.ToString());
+        if (filter.Period != RelativePeriod.None) parts.Add(filter.Period.ToString());
         return parts.Count == 0 ? null : string.Join(" · ", parts);
     }
 

@@ -18,6 +18,7 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using MouseEventArgs = Microsoft.AspNetCore.Components.Web.MouseEventArgs;
 using Microsoft.JSInterop;
 using Meltedex.Billing.Core;
 using Meltedex.Billing.Domain;
@@ -2557,7 +2558,7 @@ public class HomeDashboard : ComponentBase, IDisposable
         if (status.License is null)
             return new LicenceBadge(LE("Dashboard_LicenceChipNone"), "danger", LE("Dashboard_LicenceNone") + " · Open the licence screen", "license");
 
-        if (status.Mode == LicenseAccessMode.Grace)
+        if (status.Mode == LicenseAccessMode.ReadOnlyGrace)
         {
             var detail = status.ExpiresOn is { } expired
                 ? string.Format(In, LE("Dashboard_LicenceExpired"), expired.ToString("dd-MM-yyyy"))

@@ -10,6 +10,7 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using MouseEventArgs = Microsoft.AspNetCore.Components.Web.MouseEventArgs;
 using Microsoft.JSInterop;
 using Meltedex.Billing.Services;
 using Meltedex.Billing.UI.Forms;
@@ -357,7 +358,7 @@ public class LockScreen : ComponentBase, IDisposable
         {
             // A PIN success counts only when it signs in the same user as the current session; Ok
             // for another account falls through to the default case.
-            case AuthService.QuickPinOutcome.Ok when result.User?.Id == Session.CurrentUser?.Id:
+            case AuthService.QuickPinOutcome.SignedIn when result.User?.Id == Session.CurrentUser?.Id:
                 Session.SignedInWithPin = true;
                 Host.Unlock();                  // the host takes the screen back down
                 return;
@@ -368,7 +369,7 @@ public class LockScreen : ComponentBase, IDisposable
                     : $"Wrong PIN. {result.AttemptsLeft} tries left.";
                 await Shake();
                 break;
-            case AuthService.QuickPinOutcome.LockedOut:
+            case AuthService.QuickPinOutcome.Locked:
                 _error = "PIN locked after 5 wrong tries. Use your password.";
                 // After a lockout the screen moves to the password field, and _pinLocked hides the
                 // way back.

@@ -278,12 +278,12 @@ public partial class Login : ComponentBase
                 // to the password path.
                 switch (quick.Outcome)
                 {
-                    case AuthService.QuickPinOutcome.Success:
+                    case AuthService.QuickPinOutcome.SignedIn:
                         Session.CurrentUser = quick.User;
                         Session.SignedInWithPin = true;
                         Host.Complete();
                         break;
-                    case AuthService.QuickPinOutcome.Incorrect:
+                    case AuthService.QuickPinOutcome.Wrong:
                         // Login_WrongPin is a format string that receives the number of attempts
                         // left.
                         _error = string.Format(L("Login_WrongPin"), quick.AttemptsLeft);
@@ -332,7 +332,7 @@ public partial class Login : ComponentBase
                         cloud.Value!.OwnerLogin!,
                         cloudLink.CloudOrigin,
                         cloudLink.CloudFirmId,
-                        claimLegacyBinding: boundBefore is null,
+                        allowCreate: boundBefore is null,
                         true);
                     if (!r.Success)
                     {

@@ -176,7 +176,7 @@ public static class ExcelImport
                 ReorderLevel = D(13) * factor,
                 PackName = packName,
                 UnitsPerPack = unitsPerPack,
-                TrackBatches = businessType == BusinessType.MedicalRetail,
+                TrackBatches = businessType == BusinessType.Pharmacy,
             });
             // Only a successful save updates the duplicate set. On failure, only the first line of
             // the error is kept, so each row's message stays on one line.

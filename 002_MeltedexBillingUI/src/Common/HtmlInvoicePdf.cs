@@ -21,7 +21,7 @@ public static class HtmlInvoicePdf
     {using var window=new RenderWindow(BuildPayload(inv,company,title,returned,testDocument),path);window.ShowDialog();if(window.Error!=null)throw new InvalidOperationException(window.Error);return path;}
     /// <summary>The JSON the template's <c>render()</c> reads.</summary>
     public static string BuildPayload(SalesInvoice inv,Company company,string title,InvoiceReturnInfo?returned=null,bool testDocument=false)
-    {var s=InvoiceTemplateSettings.ForBill(company,inv);bool hasGstin=inv.GstSchemeSnapshot==GstScheme.UnderComposition;
+    {var s=InvoiceTemplateSettings.ForBill(company,inv);bool hasGstin=inv.GstSchemeSnapshot==GstScheme.Composition;
     return JsonSerializer.Serialize(new{settings=new{template=s.TemplateId,accent=s.Accent,hsn=s.ShowHsn||hasGstin,tax=s.ShowTaxSummary||hasGstin,
         bank=s.ShowBank,paymentQr=s.ShowPaymentQr,sign=s.ShowSignature||hasGstin,logo=s.LogoDataUri},data=BuildData(inv,company,title,s,returned,testDocument)});
     }
@@ -31,7 +31,7 @@ public static class HtmlInvoicePdf
         // the QR.
         decimal due=InvoicePdf.CurrentAmountDue(inv);
         // The payment QR is only for a saved, open bill.
-        bool showQr=!testDocument&&inv.Id>0&&inv.Status==InvoiceStatus.Open&&s.ShowPaymentQr;
+        bool showQr=!testDocument&&inv.Id>0&&inv.Status==InvoiceStatus.Active&&s.ShowPaymentQr;
         string? payUri=showQr?UpiPaymentLink.ForAmount(s.UpiId,company.Name,due):null;
         // If no amount link is produced, the QR falls back to a plain shop link, and qr.amount is
         // then left null so no amount is printed beside it.

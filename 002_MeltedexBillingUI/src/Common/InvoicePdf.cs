@@ -384,7 +384,7 @@ public static class InvoicePdf
                         // The QR code is drawn only for a saved, posted bill. Records made by the
                         // Adapt methods never set Id, so they fail the first test and never show
                         // it.
-                        if (inv.Id > 0 && inv.Status == InvoiceStatus.Posted && settings.ShowPaymentQr)
+                        if (inv.Id > 0 && inv.Status == InvoiceStatus.Active && settings.ShowPaymentQr)
                         {
                             // A link for the exact amount due is tried first. If it is null, the
                             // plain shop link is tried; if that is also null, neither caption nor
@@ -654,7 +654,7 @@ public static class InvoicePdf
     public static string OrderDocumentTitle(SalesOrder order) => order.Kind switch
     {
         SalesOrderKind.Quotation => "QUOTATION",
-        SalesOrderKind.ChallanRaise => "DELIVERY CHALLAN",
+        SalesOrderKind.DeliveryChallan => "DELIVERY CHALLAN",
         _ => "SALES ORDER"
     };
 
@@ -686,7 +686,7 @@ public static class InvoicePdf
     /// BuildFrom prints one unlabelled copy.
     /// </summary>
     private static ChallanPrint? ChallanOf(SalesOrder order) =>
-        order.Kind == SalesOrderKind.ChallanRaise
+        order.Kind == SalesOrderKind.DeliveryChallan
             ? new ChallanPrint(ChallanPurpose(order.ChallanReason), order.VehicleNumber)
             : null;
 

@@ -293,7 +293,7 @@ public static class LicenseGate
             : form.ShowDialog(owner) == DialogResult.OK;
 
         return ok &&
-               RefreshAccess().Mode == LicenseAccessMode.Licensed;
+               RefreshAccess().Mode == LicenseAccessMode.Active;
     }
 
     /// <summary>

@@ -68,7 +68,7 @@ public sealed class LocalWhatsAppBridgeProcessClient : IWhatsAppBridgeClient, ID
                 false,
                 null,
                 Unavailable().Error,
-                RetryUnknown: true);
+                IsTransient: true);
 
         return await _client!.SendAsync(request, cancellationToken);
     }

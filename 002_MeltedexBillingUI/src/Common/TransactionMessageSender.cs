@@ -83,7 +83,7 @@ public sealed class TransactionMessageSender
             if (!queuedResult.Success) return TransactionMessageSender.FailedBeforeQueue($"{prepared.Number} saved; message was not queued.");
             // The queue may already report the message as Sent, and then no dispatch is attempted.
             queued = true; if (queuedResult.Value.Status == WhatsAppOutboxStatus.Sent) return TransactionMessageSender.Sent(prepared.Number);
-            if (queuedResult.Value.Status == WhatsAppOutboxStatus.Cancelled) return TransactionMessageSender.QueuedForRetry($"{prepared.Number} saved; message was not sent.");
+            if (queuedResult.Value.Status == WhatsAppOutboxStatus.SkippedNoConsent) return TransactionMessageSender.QueuedForRetry($"{prepared.Number} saved; message was not sent.");
             // This reads the cached status without a network call. A null status counts as
             // disconnected and leaves the message queued.
             var bridgeStatus = _messaging.LastKnownConnectionStatus;
@@ -125,12 +125,12 @@ public sealed class TransactionMessageSender
     /// </summary>
     private PreparedMessage? Prepare(WhatsAppDocumentType type, int id, Company company) => type switch
     {
-        WhatsAppDocumentType.Sales => _invoices.GetSalesInvoice(id) is { } x ? Build(x.InvoiceNumber, x.PartyId, x.Party?.Name, x.CustomerPhone ?? x.Party?.Phone, "Sales invoice", x.InvoiceDate, x.GrandTotal, x.PaidNowAmount, Math.Max(0, x.GrandTotal - x.PaidNowAmount), company) : null,
-        WhatsAppDocumentType.Purchase => _invoices.GetPurchaseInvoice(id) is { } x ? Build(x.InvoiceNumber, x.PartyId, x.Party?.Name, x.Party?.Phone, "Purchase invoice", x.InvoiceDate, x.GrandTotal, x.PaidNowAmount, Math.Max(0, x.GrandTotal - x.PaidNowAmount), company) : null,
-        WhatsAppDocumentType.CreditNote => _creditNotes.Get(id) is { } x ? Build(x.NoteNumber, x.PartyId, x.Party?.Name, x.Party?.Phone, "Sales return", x.NoteDate, x.GrandTotal, x.GrandTotal, 0, company) : null,
-        WhatsAppDocumentType.DebitNote => _debitNotes.Get(id) is { } x ? Build(x.NoteNumber, x.PartyId, x.Party?.Name, x.Party?.Phone, "Purchase return", x.NoteDate, x.GrandTotal, x.GrandTotal, 0, company) : null,
-        WhatsAppDocumentType.ReceiptVoucher => ReceiptPreview(id, company),
-        WhatsAppDocumentType.PaymentVoucher => PaymentPreview(id, company),
+        WhatsAppDocumentType.SalesInvoice => _invoices.GetSalesInvoice(id) is { } x ? Build(x.InvoiceNumber, x.PartyId, x.Party?.Name, x.CustomerPhone ?? x.Party?.Phone, "Sales invoice", x.InvoiceDate, x.GrandTotal, x.PaidNowAmount, Math.Max(0, x.GrandTotal - x.PaidNowAmount), company) : null,
+        WhatsAppDocumentType.PurchaseInvoice => _invoices.GetPurchaseInvoice(id) is { } x ? Build(x.InvoiceNumber, x.PartyId, x.Party?.Name, x.Party?.Phone, "Purchase invoice", x.InvoiceDate, x.GrandTotal, x.PaidNowAmount, Math.Max(0, x.GrandTotal - x.PaidNowAmount), company) : null,
+        WhatsAppDocumentType.SalesReturn => _creditNotes.Get(id) is { } x ? Build(x.NoteNumber, x.PartyId, x.Party?.Name, x.Party?.Phone, "Sales return", x.NoteDate, x.GrandTotal, x.GrandTotal, 0, company) : null,
+        WhatsAppDocumentType.PurchaseReturn => _debitNotes.Get(id) is { } x ? Build(x.NoteNumber, x.PartyId, x.Party?.Name, x.Party?.Phone, "Purchase return", x.NoteDate, x.GrandTotal, x.GrandTotal, 0, company) : null,
+        WhatsAppDocumentType.Receipt => ReceiptPreview(id, company),
+        WhatsAppDocumentType.Payment => PaymentPreview(id, company),
         WhatsAppDocumentType.Quotation => OrderPreview(id, WhatsAppDocumentType.Quotation, company),
         WhatsAppDocumentType.SalesOrder => OrderPreview(id, WhatsAppDocumentType.SalesOrder, company),
         _ => null
@@ -170,19 +170,19 @@ public sealed class TransactionMessageSender
     {
         switch (type)
         {
-            case WhatsAppDocumentType.Sales:
+            case WhatsAppDocumentType.SalesInvoice:
                 var sale = _invoices.GetSalesInvoice(id); return sale is not null && InvoicePdf.Generate(sale, company, path).Length > 0;
-            case WhatsAppDocumentType.Purchase:
+            case WhatsAppDocumentType.PurchaseInvoice:
                 var purchase = _invoices.GetPurchaseInvoice(id); return purchase is not null && InvoicePdf.GeneratePurchase(purchase, company, path).Length > 0;
-            case WhatsAppDocumentType.CreditNote:
+            case WhatsAppDocumentType.SalesReturn:
                 var credit = _creditNotes.Get(id); return credit is not null && InvoicePdf.GenerateCreditNote(credit, company, path).Length > 0;
             case WhatsAppDocumentType.Quotation:
                 var order = _orders.Get(id); return order is not null && InvoicePdf.GenerateSalesOrder(order, company, path).Length > 0;
-            case WhatsAppDocumentType.DebitNote:
+            case WhatsAppDocumentType.PurchaseReturn:
                 var debit = _debitNotes.Get(id); return debit is not null && InvoicePdf.GenerateDebitNote(debit, company, path).Length > 0;
-            case WhatsAppDocumentType.ReceiptVoucher:
+            case WhatsAppDocumentType.Receipt:
                 using (var db = _factory.CreateDbContext()) { var v = db.ReceiptVouchers.AsNoTracking().Include(x => x.Party).SingleOrDefault(x => x.Id == id); if (v is null) return false; InvoicePdf.GenerateVoucher("RECEIPT · रसीद", company, v.VoucherNumber, v.VoucherDate, v.Party?.Name ?? string.Empty, v.Amount, v.PaymentMode.ToString(), v.RefNumber, v.Narration, path); return true; }
-            case WhatsAppDocumentType.PaymentVoucher:
+            case WhatsAppDocumentType.Payment:
                 using (var db = _factory.CreateDbContext()) { var v = db.PaymentVouchers.AsNoTracking().Include(x => x.Party).SingleOrDefault(x => x.Id == id); if (v is null) return false; InvoicePdf.GenerateVoucher("PAYMENT VOUCHER · भुगतान", company, v.VoucherNumber, v.VoucherDate, v.Party?.Name ?? string.Empty, v.Amount, v.PaymentMode.ToString(), v.RefNumber, v.Narration, path); return true; }
             case WhatsAppDocumentType.SalesOrder:
                 // Items are loaded with their item and tax slab, which the order PDF is given

@@ -22,9 +22,9 @@ public static class UiBusinessLabels
     /// </summary>
     public static string Tip(BusinessType type) => type switch
     {
-        BusinessType.Grocery => UiLocalizer.Bilingual("Business_Grocery_Tip", "Item Master"),
-        BusinessType.Pharma => UiLocalizer.Bilingual("Business_Pharma_Tip", "Item Master"),
-        BusinessType.Apparel => UiLocalizer.Bilingual("Business_Apparel_Tip", "Item Master"),
+        BusinessType.Kirana => UiLocalizer.Bilingual("Business_Grocery_Tip", "Item Master"),
+        BusinessType.Pharmacy => UiLocalizer.Bilingual("Business_Pharma_Tip", "Item Master"),
+        BusinessType.Garment => UiLocalizer.Bilingual("Business_Apparel_Tip", "Item Master"),
         BusinessType.Electronics => UiLocalizer.Bilingual("Business_Electronics_Tip", "Item Master"),
         BusinessType.Hardware => UiLocalizer.Bilingual("Business_Hardware_Tip", "Item Master"),
         _ => string.Empty

@@ -91,7 +91,7 @@ public sealed class ActivationForm : Form
                 LicenseAccessMode.Active when currentLicence.ExpiresOn is not null =>
                     $"Active · {Math.Max(0, currentLicence.DaysRemaining)} day(s) remaining",
                 LicenseAccessMode.Active => "Active · no expiry",
-                LicenseAccessMode.ReadOnly => "Expired · read-only; books remain available",
+                LicenseAccessMode.ReadOnlyGrace => "Expired · read-only; books remain available",
                 _ => "Renewal required"
             };
             bool hasLicenceId = !string.IsNullOrWhiteSpace(license.LicenseId);

@@ -126,16 +126,16 @@ public partial class MainForm : Form
         _sidebarSearch = MakeSidebarButton("⌕", "Search · खोजें (Ctrl+K)", 46);
         _sidebarSearch.MenuLabel = UiLocalizer.Bilingual("Common_Search", "Navigation") + " (Ctrl+K)";
         _sidebarSearch.Font = new Font("Segoe UI Semibold", 11.5F);
-        _sidebarSearch.Click += (_, _) => OpenFormSearch();
+        _sidebarSearch.Click += (_, _) => OpenCommandPalette();
         _sidebarTips.SetToolTip(_sidebarSearch, UiLocalizer.Bilingual("Common_Search", "Navigation") + " (Ctrl+K)");
         flow.Controls.Add(_sidebarSearch);
 
         // ── Quick access ── standalone screens (no group).
         AddSidebarSection("Quick Work · रोज़ का काम");
         // Each entry gets a key, a glyph, a bilingual caption, a permission key, the action to run
-        // and the permission action it needs. Home and Reports both open the reports screen with
-        // no kind, while Stock Summary opens it at StockValuation.
-        AddSidebarItem(flow, "home", "⌂", "Home · होम", "Reports", () => OpenReports(), PermissionAction.View);
+        // and the permission action it needs. Home opens the dashboard, Reports the reports hub
+        // (no kind), and Stock Summary the stock report (StockValuation).
+        AddSidebarItem(flow, "home", "⌂", "Home · होम", "Reports", () => Open<DashboardBlazorForm>(), PermissionAction.View);
         AddSidebarItem(flow, "counter", "▣", "POS · काउंटर", "SalesInvoice", () => OpenCounterBill(), PermissionAction.Create);
         AddSidebarItem(flow, "newsale", "▤", "Sale · बिक्री", "SalesInvoice", () => OpenNewSale(), PermissionAction.Create);
         AddSidebarItem(flow, "purchase", "🛒", "Purchase · खरीद", "PurchaseInvoice", () => OpenNewPurchase(), PermissionAction.Create);
@@ -194,7 +194,7 @@ public partial class MainForm : Form
         // The Ledgers entry checks the AccountsReports key when the session holds it and otherwise
         // checks the Ledgers key, so a user without accounts-report rights can still reach it
         // through ledger rights.
-        AddSidebarItem(accounts.Body, "accounts", "▤", "Ledgers · खाते", _session.Can("AccountsReports") ? "AccountsReports" : "Ledgers", () => OpenLedgers(), PermissionAction.View, accounts);
+        AddSidebarItem(accounts.Body, "accounts", "▤", "Ledgers · खाते", _session.Can("AccountsReports", PermissionAction.View) ? "AccountsReports" : "Ledgers", () => OpenLedgers(), PermissionAction.View, accounts);
         AddSidebarItem(accounts.Body, "daybook", "▦", "Day Book", "AccountsReports", () => OpenDayBook(), PermissionAction.View, accounts);
         AddSidebarItem(accounts.Body, "cashbook", "₹", "Cash Book · कैश बुक", "AccountsReports", () => OpenCashBook(), PermissionAction.View, accounts);
         AddSidebarItem(accounts.Body, "trialbalance", "⚖", "Trial Balance · तलपट", "AccountsReports", () => OpenTrialBalance(), PermissionAction.View, accounts);

@@ -523,8 +523,9 @@ namespace Meltedex.Billing.UI.Forms
                 }).ToList();
 
             var selectedKey = visible.FirstOrDefault(x => ReferenceEquals(x.Button, _selectedNav))?.Key;
-            // This is the key of the first visible item that belongs to a group, not a group key.
-            var firstModuleKey = visible.FirstOrDefault(x => x.Group != null)?.Key;
+            // The row the guided tour points at, if any; the menu rings it and scrolls to it.
+            var coachKey = _coachHighlighted is null ? null
+                : visible.FirstOrDefault(x => ReferenceEquals(x.Button, _coachHighlighted))?.Key;
             var favourites = visible.Where(x => x.Group == null && x.Key != "support").Select(x => new SidebarRow {
                 Key = x.Key, Label = x.Label, Caption = SidebarCaption(x.Label), EnglishCaption = x.Caption,
                 HinglishCaption = x.Details, Icon = x.Icon,
@@ -538,12 +539,12 @@ namespace Meltedex.Billing.UI.Forms
                 Selected = ReferenceEquals(x.Button, _selectedNav)
             }).ToList();
             // Only the first part of each bilingual title is sent.
-            var quickWorkTitle = SplitBilingual("Quick Work · रोज़ का काम").Item1;
-            var modulesTitle = SplitBilingual("Modules · विभाग").Item1;
+            var quickWorkTitle = SplitSidebarCaption("Quick Work · रोज़ का काम").Primary;
+            var modulesTitle = SplitSidebarCaption("Modules · विभाग").Primary;
 
             // Fallbacks when nothing is set: the role name, then the username, then empty; the
             // year label is empty.
-            _sidebarBridge.Publish(new SidebarSnapshot(compact, selectedKey, firstModuleKey,
+            _sidebarBridge.Publish(new SidebarSnapshot(compact, selectedKey, coachKey,
                 _session.CurrentCompany?.Name ?? "Meltedex Billing",
                 _session.CurrentUser?.Role?.Name ?? _session.CurrentUser?.Username ?? "",
                 _session.CurrentFinancialYear?.Label ?? "",

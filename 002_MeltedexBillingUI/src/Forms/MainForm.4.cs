@@ -393,7 +393,7 @@ public partial class MainForm : Form
         _ => null
     };
 
-    private void OpenCommandPalette()
+    internal void OpenCommandPalette()
     {
         // The assistant panel is closed first so it does not stay over the modal palette.
         _askPanel?.Close();
@@ -433,6 +433,8 @@ public partial class MainForm : Form
         {
             Resize -= PositionAskPanel;
             if (_askButton is not null && !_askButton.IsDisposed) _askButton.Active = false;
+            // A pick in the panel closes it and goes where the pick points, as a palette pick does.
+            if (panel.DialogResult == DialogResult.OK && panel.SelectedKey is { } key) HandleAskSelection(panel, key);
         };
         // Added as a child of the main window rather than the content panel, so it survives screen
         // swaps, which clear only the content panel.

@@ -49,14 +49,18 @@ public partial class MainForm : Form
                     try
                     {
                         // A message that is not valid JSON throws JsonException, which the catch
-                        // below swallows, so control falls through to the launcher search.
+                        // below swallows, and the message is dropped.
                         using var doc = System.Text.Json.JsonDocument.Parse(e.WebMessageAsJson);
+                        // Plain string messages belong to the page's own channels (Blazor, page
+                        // script), so only an object message is acted on here.
+                        if (doc.RootElement.ValueKind != System.Text.Json.JsonValueKind.Object) return;
                         // Only a "type" property equal to "toolsearch:open" opens the tools
                         // search; any other value goes on to the relays.
                         if (doc.RootElement.TryGetProperty("type", out var t) &&
+                            t.ValueKind == System.Text.Json.JsonValueKind.String &&
                             t.GetString() == "toolsearch:open")
                         {
-                            ShowToolsSearch();
+                            OpenCommandPalette();
                             return;
                         }
                         // Quote and compare-prices relays.
@@ -66,11 +70,11 @@ public partial class MainForm : Form
                         // is skipped.
                         if (!quote && await BlazorRouteRelay.TryHandleComparePricesAsync(Sp, form, e))
                         {
-                            Reflow();
+                            ScheduleActiveScreenReflow();
                             return;
                         }
                     }
-                    catch (System.Text.Json.JsonException) { }
+                    catch (System.Text.Json.JsonException) { return; }
                     // Not a tools action — run the launcher search.
                     QuickLaunch.Show(FindForm() ?? (Form?)this, host.WebView);
                 };
@@ -336,6 +340,11 @@ public partial class MainForm : Form
         public bool ContextVisible { get; set; } = true;
         public required SidebarMenuButton Button { get; init; }
         public SidebarGroup? Group { get; init; }
+        /// <summary>The English part of the localised caption, and the part after " · ".</summary>
+        public string Caption => SplitSidebarCaption(Label).Primary;
+        public string? Details => SplitSidebarCaption(Label).Secondary;
+        /// <summary>True for an entry that opens a window over the shell instead of a screen in it.</summary>
+        public bool OpensDialog { get; init; }
     }
     private sealed class SidebarGroup
     {
@@ -347,6 +356,10 @@ public partial class MainForm : Form
         public required FlowLayoutPanel Body { get; init; }
         public bool Expanded { get; set; }
         public List<SidebarNavItem> Items { get; } = [];
+        /// <summary>The localised caption, its English part and the part after " · ".</summary>
+        public string Title => SidebarCaption(Label);
+        public string Subtitle => SplitSidebarCaption(Label).Primary;
+        public string? Details => SplitSidebarCaption(Label).Secondary;
     }
 
     private void OnShellLayoutChanged(object? a, EventArgs b) => ScheduleActiveScreenReflow();

@@ -93,7 +93,7 @@ public partial class MainForm : Form
         };
         _globalSearchHint = searchHint;
         _topbarTips.SetToolTip(searchHint, UiLocalizer.Bilingual("Common_Search", "Navigation") + " (Ctrl+K)");
-        searchHint.Click += (_, _) => ShowGlobalSearch();
+        searchHint.Click += (_, _) => OpenCommandPalette();
 
         // Ask Meltedex — the AI chat pill.
         var askHost = new Panel
@@ -499,7 +499,7 @@ public partial class MainForm : Form
             }
             // Only a change from Full to ReadOnly on this tick triggers a prompt; staying
             // read-only on later ticks does not repeat it.
-            if (before.Mode == LicenseAccessMode.Full && now.Mode == LicenseAccessMode.ReadOnly)
+            if (before.Mode == LicenseAccessMode.Active && now.Mode == LicenseAccessMode.ReadOnlyGrace)
             {
                 if (now.IsCloudSubscription)
                 {

@@ -71,6 +71,12 @@ public sealed class StartChoiceForm : Form
         // be started.
         _model.OpenUrl = Open;
 
+        // The welcome screen runs before the program's own container exists, so the page gets a
+        // small container of its own with only the web view's services; it is disposed on close.
+        var services = new ServiceCollection();
+        services.AddWindowsFormsBlazorWebView();
+        _services = services.BuildServiceProvider();
+
         var blazor = new BlazorWebView
         {
             Dock = DockStyle.Fill,
@@ -156,7 +162,7 @@ public sealed class StartChoiceForm : Form
             var snapshot = await new SubscriptionPlanService(null!, null!, null!, null!, null!).GetCatalogSnapshotAsync(true, timeout.Token);
             // Only a catalog actually loaded from the cloud counts as live; any other source
             // returns null, so the page keeps the built-in catalog marked Unavailable.
-            return snapshot.Source == CatalogSource.LoadedFromCloud ? snapshot.Catalog : null;
+            return snapshot.Source == CatalogSource.Server ? snapshot.Catalog : null;
         }
         catch
         {

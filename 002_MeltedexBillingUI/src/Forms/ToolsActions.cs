@@ -163,9 +163,9 @@ public sealed class ToolsActions
         var runtime = LicenseRuntime.Current;
         if (runtime.IsCloudSubscription)
         {
-            // Every mode other than FullOffline is described as read-only here. The day count is
+            // Every mode other than Active is described as read-only here. The day count is
             // shown only when full access is confirmed.
-            return runtime.Mode != LicenseAccessMode.FullOffline
+            return runtime.Mode != LicenseAccessMode.Active
                 ? "This firm runs on its Meltedex Cloud subscription · read-only until the cloud confirms it (Cloud Account)"
                 : $"This firm runs on its Meltedex Cloud subscription · confirmed for {runtime.DaysRemaining} more day(s) offline";
         }
@@ -178,7 +178,7 @@ public sealed class ToolsActions
         // Any mode other than the two named ones falls to "Renewal required".
         string mode = runtime.Mode switch
         {
-            LicenseAccessMode.FullOffline => "Active",
+            LicenseAccessMode.Active => "Active",
             LicenseAccessMode.ReadOnlyGrace => "Expired — read-only",
             _ => "Renewal required"
         };
