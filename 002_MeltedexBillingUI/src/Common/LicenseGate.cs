@@ -286,7 +286,8 @@ public static class LicenseGate
 
         using var form = new ActivationForm(
             machineId,
-            current: LicenseRuntime.Current);
+            null,
+            currentLicence: LicenseRuntime.Current);
 
         bool ok = owner == null
             ? form.ShowDialog() == DialogResult.OK

@@ -241,11 +241,14 @@ public partial class MainForm : Form
         // The cash book shares AccountStatementBlazorForm with the "cashbook" entry in
         // DrillDownTargetType, but only this path switches it into cash-book mode.
         if (key == "cashbook") { OpenCashBook(); if (_lastOpenSucceeded) SelectSidebarKey("cashbook"); return; }
+        // These keys are Tools actions rather than screens: they run as the Tools card of the same
+        // key does, after the tile's own event has unwound.
         if (key is "license" or "cloudaccount" or "studio" or "yearclose")
         {
             if (key == "yearclose") key = "yearend";
-            if (IsHandleCreated && !IsDisposed) BeginInvoke(new Action(() => UiKit.Info("Licence and cloud point-in-time restore are being rebuilt for Windows Forms.", "Meltedex Billing")));
-            else UiKit.Info("Licence and cloud point-in-time restore are being rebuilt for Windows Forms.", "Meltedex Billing");
+            var actions = Program.Services.GetRequiredService<ToolsActions>();
+            actions.Bind(() => IsDisposed ? null : this);
+            if (IsHandleCreated && !IsDisposed) BeginInvoke(new Action(async () => await actions.RunAsync(key)));
             return;
         }
         if (key.StartsWith("ledger:", StringComparison.Ordinal))

@@ -27,6 +27,8 @@ public partial class MainForm : Form
     private const int FirmNameMinimumWidth = 180;
 
     private IServiceProvider Sp { get; }
+    /// <summary>Whether the sidebar offers every screen or only the everyday ones, as the user chose.</summary>
+    private NavigationFeatureMode EffectiveFeatureMode => _sidebarPreference.FeatureMode;
     private readonly AppSession _session;
     private readonly CoachRunner _coach;
     private readonly WhatsAppMessagingService _messaging;
