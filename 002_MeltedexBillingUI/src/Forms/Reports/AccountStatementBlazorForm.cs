@@ -12,7 +12,6 @@ using Microsoft.Web.WebView2.Core;
 using Meltedex.Billing.Core;
 using Meltedex.Billing.Data;
 using Meltedex.Billing.Services;
-using Meltedex.Billing.Services.Excel;
 using Meltedex.Billing.UI.Blazor;
 using Meltedex.Billing.UI.Common;
 
