@@ -9,7 +9,7 @@ namespace Meltedex.Billing.Services;
 public sealed record CloudCutoverPlan(
     Guid SnapshotId,
     DateTime AsOfUtc,
-    int StockRows,
+    int ItemCount,
     int BatchRows,
     int LedgerRows,
     int PartyRows,

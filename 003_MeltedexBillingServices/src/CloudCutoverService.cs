@@ -165,7 +165,7 @@ public sealed class CloudCutoverService
         return Result<CloudCutoverPlan>.Ok(new CloudCutoverPlan(
             SnapshotId: snapshotId ?? Guid.NewGuid(),
             AsOfUtc: _clock.UtcNow,
-            StockRows: stock.Count,
+            ItemCount: stock.Count,
             BatchRows: batches.Count,
             LedgerRows: ledger.Count,
             PartyRows: parties.Count,

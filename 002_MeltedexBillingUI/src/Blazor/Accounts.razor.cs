@@ -14,6 +14,7 @@ using System.Runtime.CompilerServices;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using MouseEventArgs = Microsoft.AspNetCore.Components.Web.MouseEventArgs;
 using Microsoft.JSInterop;
 using Meltedex.Billing.Core;
 using Meltedex.Billing.Domain;
@@ -1506,16 +1507,16 @@ public class Accounts : ComponentBase
         var kind = Enum.TryParse<VoucherType>(r.VoucherType, out var t) ? t switch
         {
             VoucherType.SalesInvoice => "Sales bill",
-            VoucherType.PurchaseInvoice => "Purchase bill",
+            VoucherType.Purchase => "Purchase bill",
             VoucherType.Receipt => "Money in",
             VoucherType.Payment => "Money out",
             VoucherType.Journal => "Journal",
-            VoucherType.SalesReturn => "Sales return",
-            VoucherType.PurchaseReturn => "Purchase return",
+            VoucherType.CreditNote => "Sales return",
+            VoucherType.DebitNote => "Purchase return",
             VoucherType.Expense => "Expense",
             VoucherType.ExpensePayment => "Expense paid",
             VoucherType.StockAdjustment => "Stock correction",
-            VoucherType.Opening => "Opening",
+            VoucherType.OpeningStock => "Opening",
             _ => "",
         } : "";
         // For example, a Receipt numbered R-7 is labelled "Money in R-7".
@@ -1531,7 +1532,7 @@ public class Accounts : ComponentBase
         // Both kinds of narration use the same "received/paid" phrase, so the voucher type decides
         // whether it reads as paid at purchase or received at billing.
         if (nar.Contains("received/paid", StringComparison.Ordinal))
-            return r.VoucherType == "PurchaseInvoice" ? "Paid at purchase" : "Received at billing";
+            return r.VoucherType == nameof(VoucherType.Purchase) ? "Paid at purchase" : "Received at billing";
         if (nar.StartsWith("Cancellation of", StringComparison.Ordinal)) return "Cancelled";
         // A narration that matches no known phrase is shown as it is.
         return nar;
@@ -1545,12 +1546,12 @@ public class Accounts : ComponentBase
         (string screen, DocumentTarget target)? go = Enum.TryParse<VoucherType>(r.VoucherType, out var t) ? t switch
         {
             VoucherType.SalesInvoice => ("sales", new DocumentTarget(DocumentKind.SalesInvoice, r.VoucherId)),
-            VoucherType.PurchaseInvoice => ("purchases", new DocumentTarget(DocumentKind.PurchaseInvoice, r.VoucherId)),
+            VoucherType.Purchase => ("purchases", new DocumentTarget(DocumentKind.PurchaseInvoice, r.VoucherId)),
             VoucherType.Receipt => ("vouchers", new DocumentTarget(DocumentKind.Receipt, r.VoucherId, r.Date)),
             VoucherType.Payment => ("vouchers", new DocumentTarget(DocumentKind.Payment, r.VoucherId, r.Date)),
             VoucherType.Journal => ("vouchers", new DocumentTarget(DocumentKind.Journal, r.VoucherId, r.Date)),
-            VoucherType.SalesReturn => ("returnlist", new DocumentTarget(DocumentKind.SalesReturn, r.VoucherId, r.Date)),
-            VoucherType.PurchaseReturn => ("purchasereturnlist", new DocumentTarget(DocumentKind.PurchaseReturn, r.VoucherId, r.Date)),
+            VoucherType.CreditNote => ("returnlist", new DocumentTarget(DocumentKind.SalesReturn, r.VoucherId, r.Date)),
+            VoucherType.DebitNote => ("purchasereturnlist", new DocumentTarget(DocumentKind.PurchaseReturn, r.VoucherId, r.Date)),
             VoucherType.Expense or VoucherType.ExpensePayment => ("expenses", new DocumentTarget(DocumentKind.Expense, r.VoucherId)),
             _ => null,
         } : null;
@@ -1652,7 +1653,7 @@ public class Accounts : ComponentBase
         // A ledger id that is no longer in the data leaves the drawer closed.
         if (ledger is null) return;
         var group = ledger.LedgerGroup?.Name ?? "";
-        var kind = AccountsService.KindOf(ledger.Name, group, ledger.LedgerGroup?.Nature);
+        var kind = AccountsService.KindOf(ledger.Name, group, ledger.LedgerGroup?.Nature, null);
         // A ledger whose sync id appears among the linked payment accounts has its kind fixed, so
         // it cannot be moved out of its group.
         var hasEntries = Data.LinkedPaymentAccountNames().ContainsKey(ledger.SyncId);
@@ -1679,7 +1680,7 @@ public class Accounts : ComponentBase
     {
         // The name is passed empty so only the group and its nature decide the kind.
         var group = Data.LedgerGroups().FirstOrDefault(g => g.Name == groupName);
-        return AccountsService.KindOf("", groupName, group?.Nature);
+        return AccountsService.KindOf("", groupName, group?.Nature, null);
     }
 
     private void PickKind(NewAccountKind k)

@@ -213,7 +213,7 @@ public partial class AuditTrail : ComponentBase, IDisposable
             string.IsNullOrWhiteSpace(_query) ? null : _query.Trim(),
             "audit-log",
             EmptyToNull(_user), EmptyToNull(_machine), EmptyToNull(_action), EmptyToNull(_entity),
-            FilingIdentity: null));
+            GstIdentity: null));
 
     // Actions that are alarming at a glance — highlighted rows keep ordinary
     // churn (creates, edits) visually quiet and draw the eye to these.

@@ -213,7 +213,7 @@ public partial class CloudAccount : IDisposable
         _devicesNotYours = false;
         // Only a linked, signed-in PC asks the cloud; otherwise the role stays null and the device
         // list is left as it was.
-        if (_status?.State != CloudConnectionState.LinkedSessionReady || NeedsSignIn) return;
+        if (_status?.State is not (CloudConnectionState.LinkedSessionReady or CloudConnectionState.LinkedNotChecked) || NeedsSignIn) return;
         // "Not yours" means the cloud positively said so. An indeterminate answer falls
         // through to the device load, so its error shows and the caller can retry.
         var access = await StaffAdmin.AccessAsync(CancellationToken.None);
@@ -455,14 +455,14 @@ public partial class CloudAccount : IDisposable
     // ---------------- year end ----------------
 
     /// <summary>Rupees and paise, without the sign.</summary>
-    private string YearEndAmount => Math.Abs(_yearEnd?.ProfitToTransfer ?? 0).ToString("N2");
+    private string YearEndAmount => Math.Abs(_yearEnd?.ProfitToTransfer?.Value ?? 0).ToString("N2");
 
     /// <summary>
     /// An open year names profit or loss by the sign; for example -12500.5 reads as a loss of
     /// 12,500.50 in the local number format. A closed year shows what arrived after the close.
     /// </summary>
     private string YearEndAmountLabel => _yearEnd is null ? ""
-        : !_yearEnd.IsClosed ? (_yearEnd.ProfitToTransfer >= 0)
+        : !_yearEnd.IsClosed ? (_yearEnd.ProfitToTransfer?.Value >= 0)
             ? "Profit to move into Retained Earnings:"
             : "Loss to move into Retained Earnings:"
         : "Arrived since the close:";
@@ -472,7 +472,7 @@ public partial class CloudAccount : IDisposable
     /// </summary>
     private string YearEndWarning => _yearEnd is null ? ""
         : !_yearEnd.IsClosed
-            ? $"This moves the {((_yearEnd.ProfitToTransfer ?? 0) >= 0 ? "profit" : "loss")} " +
+            ? $"This moves the {((_yearEnd.ProfitToTransfer?.Value ?? 0) >= 0 ? "profit" : "loss")} " +
               $"of ₹ {YearEndAmount} into Retained Earnings and locks {_yearEnd.Label} on " +
               $"every PC and the phone. It cannot be undone from here."
             : $"This posts ₹ {YearEndAmount} that reached {_yearEnd.Label} after it was " +
@@ -965,7 +965,7 @@ public partial class CloudAccount : IDisposable
         if (first)
         {
             await _root.FocusAsync();
-            if (_status?.State == CloudConnectionState.LinkedSessionReady && !NeedsSignIn)
+            if (_status?.State is CloudConnectionState.LinkedSessionReady or CloudConnectionState.LinkedNotChecked && !NeedsSignIn)
             {
                 await RefreshIdentityAsync();
                 // Needed because a change made in OnAfterRenderAsync does not trigger a render by
@@ -976,7 +976,7 @@ public partial class CloudAccount : IDisposable
     }
 
     /// <summary>
-    /// True for every known state except NotLinked, including Unavailable and SignInExpired.
+    /// True for every known state except NotLinked, including Unavailable and SessionExpired.
     /// </summary>
     private bool Linked => _status?.State is not null and not CloudConnectionState.NotLinked;
 
@@ -1159,8 +1159,7 @@ public partial class CloudAccount : IDisposable
             // updated; a failed update is reported, not ignored.
             if (rebind == ownerLogin.AccountId
                 && !OwnerAuth.ApplyCloudOwnerLogin(ownerLogin,
-                    binding.CloudOrigin, binding.CloudFirmId,
-                    preserveIfFirstTimeConversion: false, preserveIfOfflineMutated: false).Success)
+                    binding.CloudOrigin, binding.CloudFirmId, allowCreate: false).Success)
             { Fail("Cloud sign-in succeeded, but the offline password was not updated. " +
                    "Sign in again to retry."); return; }
         }
@@ -1200,18 +1199,18 @@ public partial class CloudAccount : IDisposable
     /// not against a rendered page.</summary>
     private CloudAccountView View => CloudAccountView.For(new(
         State: _status?.State,
-        PausedForSignIn: NeedsSignIn,
-        StaffSignInInProgress: _staffChange is not null,
+        NeedsSignIn: NeedsSignIn,
+        StaffPasswordOwed: _staffChange is not null,
         Onboarding: _onboarding.Stage,
-        SyncProblems: _sync.Conflicted + _sync.Failed,
+        Refused: _sync.Conflicted + _sync.Failed,
         InboundFailureCode: _sync.InboundFailureCode,
         Outstanding: _sync.Outstanding,
-        SyncUpToDate: _sync.UpToDate,
-        SyncLastErrorCode: _sync.LastErrorCode,
-        DesktopAccess: _status?.DesktopAccess?.State,
-        BillingUntilUtc: BillingAccess.BillingUntilUtc,
+        UpToDate: _sync.UpToDate,
+        LastErrorCode: _sync.LastErrorCode,
+        Access: _status?.DesktopAccess?.State,
+        LeaseEndsUtc: BillingAccess.BillingUntilUtc,
         YearEndDue: YearEndDue,
-        UtcNow: DateTime.UtcNow));
+        NowUtc: DateTime.UtcNow));
 
     /// <summary>Offered only when there is a year to close or late entries to post.</summary>
     private bool YearEndDue => _offerYearEnd

@@ -828,7 +828,7 @@ public class CloudSignup : ComponentBase, IDisposable
 
         _owner = "Asha Verma";
         _shop = "Verma Medical Store";
-        _type = BusinessType.MedicalStore;
+        _type = BusinessType.Pharmacy;
         _gstin = "27AAPFU0939F1ZV";
         _stateCode = "27";
         _category = 1;

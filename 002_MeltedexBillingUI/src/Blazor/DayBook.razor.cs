@@ -13,6 +13,7 @@ using System.Runtime.CompilerServices;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using MouseEventArgs = Microsoft.AspNetCore.Components.Web.MouseEventArgs;
 using Microsoft.JSInterop;
 using Meltedex.Billing.Core;
 using Meltedex.Billing.Services;
@@ -333,7 +334,7 @@ public class DayBook : ComponentBase, IDisposable
     }
 
     /// <summary>The plain identity of an entry.</summary>
-    private static (VoucherType, int, bool) KeyOf(DayBookEntry e) => (e.Type, e.DocumentId, e.Status == DayBookStatus.Deleted);
+    private static (VoucherType, int, bool) KeyOf(DayBookEntry e) => (e.Type, e.DocumentId, e.Status == DayBookStatus.Cancellation);
 
     /// <summary>
     /// The line under the list: how many entries, and which of them are shown.
@@ -806,10 +807,10 @@ public class DayBook : ComponentBase, IDisposable
                 builder.AddAttribute(215, "type", "button");
                 builder.AddAttribute(216, "id", RowId(idx, child));
                 // Class flags: cur for the selection, ingroup for a child row, superseded when the
-                // entry does not count, reversal for a Deleted entry, stock for stock-only. Unused
+                // entry does not count, reversal for a Cancellation entry, stock for stock-only. Unused
                 // flags leave only extra spaces.
                 builder.AddAttribute(217, "class", "dbrow " + (current ? "cur" : "") + " " + (child >= 0 ? "ingroup" : "") + " "
-                    + (item.Counts ? "" : "superseded") + " " + (item.Status == DayBookStatus.Deleted ? "reversal" : "") + " "
+                    + (item.Counts ? "" : "superseded") + " " + (item.Status == DayBookStatus.Cancellation ? "reversal" : "") + " "
                     + (item.StockOnly ? "stock" : ""));
                 builder.AddAttribute(218, "aria-current", current ? "true" : "false");
                 // Clicking a row both selects it and opens the detail pane.
@@ -1154,7 +1155,7 @@ public class DayBook : ComponentBase, IDisposable
         }
         // Print is offered only for a sale that is not a reversal, and it prints by the entry's
         // DocumentId.
-        if (selected.Type == VoucherType.Sales && selected.Status != DayBookStatus.Deleted)
+        if (selected.Type == VoucherType.SalesInvoice && selected.Status != DayBookStatus.Cancellation)
         {
             builder.OpenElement(421, "button");
             builder.AddAttribute(422, "type", "button");
@@ -1227,7 +1228,7 @@ public class DayBook : ComponentBase, IDisposable
             var run = await _runner.RunAsync(cancel => Reports.DayBook(from, to, filter, text, offset, 150, cancel));
             // An incomplete run or an empty value returns at once and leaves the current result
             // and selection as they were.
-            if (!run.Completed || run.Value is not { } loaded) return;
+            if (!run.started || run.result is not { } loaded) return;
             result = loaded;
         }
         catch (Exception ex)
@@ -1431,13 +1432,13 @@ public class DayBook : ComponentBase, IDisposable
     private static string? RowLine(DayBookEntry e)
     {
         // A correction with a note shows its link and note together, for example "link · note".
-        if (e.Status == DayBookStatus.Correction && e.Note != null)
+        if (e.Status == DayBookStatus.Replaces && e.Note != null)
             return e.Link + " · " + e.Note;
         // Otherwise the link wins when present. A stock-only entry shows "No money entry", except
         // a stock journal, which puts its note before that text. Anything else shows its note, and
         // a null result adds no second line.
         return e.Link ?? (e.StockOnly
-            ? e.Type != VoucherType.StockJournal ? "No money entry" : e.Note + " · no money entry"
+            ? e.Type != VoucherType.StockAdjustment ? "No money entry" : e.Note + " · no money entry"
             : e.Note);
     }
 
@@ -1445,7 +1446,7 @@ public class DayBook : ComponentBase, IDisposable
     /// shown with the same minus.</summary>
     private static string AmountText(DayBookEntry e) =>
         e.StockOnly ? e.Quantity ?? ""
-        : (e.Status == DayBookStatus.Deleted ? "−" : "") + Money(e.Amount);
+        : (e.Status == DayBookStatus.Cancellation ? "−" : "") + Money(e.Amount);
 
     private static string DotClass(DayBookEntry e)
     {
@@ -1453,10 +1454,10 @@ public class DayBook : ComponentBase, IDisposable
         if (e.StockOnly) return "stock";
         return e.Type switch
         {
-            VoucherType.Sales or VoucherType.SalesReturn => "sale",
-            VoucherType.Purchase or VoucherType.PurchaseReturn => "buy",
+            VoucherType.SalesInvoice or VoucherType.CreditNote => "sale",
+            VoucherType.Purchase or VoucherType.DebitNote => "buy",
             VoucherType.Receipt => "in",
-            VoucherType.Payment or VoucherType.DirectExpense or VoucherType.Expense => "out",
+            VoucherType.Payment or VoucherType.ExpensePayment or VoucherType.Expense => "out",
             _ => "other"
         };
     }
@@ -1470,14 +1471,14 @@ public class DayBook : ComponentBase, IDisposable
         // for the host request. Money in and out, journals and returns also pass the entry's date.
         return e.Type switch
         {
-            VoucherType.Sales => ("sales", new DocumentTarget(DocumentKind.SalesInvoice, e.OpenId)),
+            VoucherType.SalesInvoice => ("sales", new DocumentTarget(DocumentKind.SalesInvoice, e.OpenId)),
             VoucherType.Purchase => ("purchases", new DocumentTarget(DocumentKind.PurchaseInvoice, e.OpenId)),
             VoucherType.Receipt => ("vouchers", new DocumentTarget(DocumentKind.Receipt, e.OpenId, e.Date)),
             VoucherType.Payment => ("vouchers", new DocumentTarget(DocumentKind.Payment, e.OpenId, e.Date)),
             VoucherType.Journal => ("vouchers", new DocumentTarget(DocumentKind.Journal, e.OpenId, e.Date)),
-            VoucherType.SalesReturn => ("returnlist", new DocumentTarget(DocumentKind.SalesReturn, e.OpenId, e.Date)),
-            VoucherType.PurchaseReturn => ("purchasereturnlist", new DocumentTarget(DocumentKind.PurchaseReturn, e.OpenId, e.Date)),
-            VoucherType.Expense or VoucherType.DirectExpense => ("expenses", new DocumentTarget(DocumentKind.Expense, e.OpenId)),
+            VoucherType.CreditNote => ("returnlist", new DocumentTarget(DocumentKind.SalesReturn, e.OpenId, e.Date)),
+            VoucherType.DebitNote => ("purchasereturnlist", new DocumentTarget(DocumentKind.PurchaseReturn, e.OpenId, e.Date)),
+            VoucherType.Expense or VoucherType.ExpensePayment => ("expenses", new DocumentTarget(DocumentKind.Expense, e.OpenId)),
             _ => null
         };
     }
@@ -1487,10 +1488,10 @@ public class DayBook : ComponentBase, IDisposable
     /// </summary>
     private static string OpenWhat(VoucherType type) => type switch
     {
-        VoucherType.Sales or VoucherType.Purchase => "bill",
+        VoucherType.SalesInvoice or VoucherType.Purchase => "bill",
         VoucherType.Receipt or VoucherType.Payment => "voucher",
         VoucherType.Journal => "journal",
-        VoucherType.SalesReturn or VoucherType.PurchaseReturn => "return",
+        VoucherType.CreditNote or VoucherType.DebitNote => "return",
         _ => "expense"
     };
 
@@ -1512,17 +1513,17 @@ public class DayBook : ComponentBase, IDisposable
     /// </summary>
     private static string TypeLabel(VoucherType type) => type switch
     {
-        VoucherType.Sales => "Sale",
+        VoucherType.SalesInvoice => "Sale",
         VoucherType.Purchase => "Purchase",
         VoucherType.Receipt => "Money in",
         VoucherType.Payment => "Money out",
-        VoucherType.DirectExpense => "Expense paid",
+        VoucherType.ExpensePayment => "Expense paid",
         VoucherType.Expense => "Expense",
-        VoucherType.SalesReturn => "Sales return",
-        VoucherType.PurchaseReturn => "Purchase return",
+        VoucherType.CreditNote => "Sales return",
+        VoucherType.DebitNote => "Purchase return",
         VoucherType.Journal => "Journal",
         VoucherType.OpeningStock => "Opening stock",
-        VoucherType.StockJournal => "Stock",
+        VoucherType.StockAdjustment => "Stock",
         VoucherType.Production => "Production",
         _ => Labels.Voucher(type)
     };

@@ -10,6 +10,7 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using MouseEventArgs = Microsoft.AspNetCore.Components.Web.MouseEventArgs;
 using Microsoft.JSInterop;
 using Meltedex.Billing.Services;
 using Meltedex.Billing.Core;
@@ -473,7 +474,7 @@ public class ExpiryReport : ComponentBase, IDisposable
      /// </summary>
      private void WriteOff(ExpiryRow row)
         => Host.RequestStockAdjustment(row.ItemId, row.BatchId,
-               StockAdjustmentReason.WriteOff, restrictToBatch: true);
+               StockAdjustmentReason.WriteOff, clearStock: true);
 
     /// <summary>
     /// Calls a page-level JavaScript function by name; nothing is returned to the component.

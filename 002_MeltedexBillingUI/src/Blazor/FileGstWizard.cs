@@ -13,6 +13,7 @@ using System.Globalization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using MouseEventArgs = Microsoft.AspNetCore.Components.Web.MouseEventArgs;
 using Microsoft.JSInterop;
 using Meltedex.Billing.Core;
 using Meltedex.Billing.Domain;
@@ -1003,11 +1004,11 @@ public class FileGstWizard : ComponentBase
             // Covers reaching step 3 without a loaded working; an existing working is kept, along
             // with any amounts already confirmed.
             if (IsComposition && _compositionWorking is null) LoadCompositionWorking();
-            // The format string picks the composition or the regular package; _downloaded becomes
+            // The filter string picks the composition or the regular package; _downloaded becomes
             // whatever TryExport returns, so a failed export clears a previous success.
             _downloaded = Host.TryExport(new SalesExportRequest(
-                _from, _to, Format: IsComposition ? "composition-filing-package" : "gst-filing-package",
-                FilingIdentity: _filingIdentity));
+                _from, _to, null, IsComposition ? "composition-filing-package" : "gst-filing-package",
+                GstIdentity: _filingIdentity));
         }
         catch (Exception ex) { _notify = UI.Common.UiErrorReporter.Report(ex, "Could not create GST files"); }
     }

@@ -15,6 +15,7 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using MouseEventArgs = Microsoft.AspNetCore.Components.Web.MouseEventArgs;
 using Microsoft.JSInterop;
 using Meltedex.Billing.Core;
 using Meltedex.Billing.Services;
@@ -188,16 +189,16 @@ public class GstSummary : ComponentBase
 	private void ExportExcel()
 	{
 		if (Session.CurrentCompany?.GstScheme != GstScheme.Regular) { Load(); return; }
-		// The format string tells the bridge which file to build. The result of TryExport is not
+		// The filter string tells the bridge which file to build. The result of TryExport is not
 		// used here.
-		Host.TryExport(new SalesExportRequest(_from, _to, Format: "gst-summary-xlsx"));
+		Host.TryExport(new SalesExportRequest(_from, _to, null, "gst-summary-xlsx"));
 	}
 
 	// The same for the GST working-data file behind the "ZIP" download button.
 	private void ExportJson()
 	{
 		if (Session.CurrentCompany?.GstScheme != GstScheme.Regular) { Load(); return; }
-		Host.TryExport(new SalesExportRequest(_from, _to, Format: "gst-summary-json"));
+		Host.TryExport(new SalesExportRequest(_from, _to, null, "gst-summary-json"));
 	}
 
 	// Light/dark is switched by the page script.

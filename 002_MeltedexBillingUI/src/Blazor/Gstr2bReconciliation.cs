@@ -208,8 +208,8 @@ public class Gstr2bReconciliation : ComponentBase
     private static string StatusLabel(Gstr2bMatchStatus status) => status switch
     {
         Gstr2bMatchStatus.Exact => "Exact match",
-        Gstr2bMatchStatus.Partial => "Partial match",
-        Gstr2bMatchStatus.PortalOnly => "Portal only",
+        Gstr2bMatchStatus.DirectoryMatch => "Partial match",
+        Gstr2bMatchStatus.NoBookMatch => "Portal only",
         Gstr2bMatchStatus.BooksOnly => "Books only",
         Gstr2bMatchStatus.Ambiguous => "Multiple possible matches",
         Gstr2bMatchStatus.Confirmed => "Confirmed",
@@ -230,9 +230,9 @@ public class Gstr2bReconciliation : ComponentBase
     {
         Gstr2bMatchStatus.Exact => "row-exact",
         Gstr2bMatchStatus.Confirmed => "row-confirmed",
-        Gstr2bMatchStatus.Partial => "row-partial",
+        Gstr2bMatchStatus.DirectoryMatch => "row-partial",
         Gstr2bMatchStatus.Ambiguous => "row-ambiguous",
-        Gstr2bMatchStatus.PortalOnly => "row-portal",
+        Gstr2bMatchStatus.NoBookMatch => "row-portal",
         Gstr2bMatchStatus.BooksOnly => "row-books",
         Gstr2bMatchStatus.Ignored => "row-ignored",
         _ => string.Empty,
@@ -246,12 +246,12 @@ public class Gstr2bReconciliation : ComponentBase
             .Select(x => x switch
             {
                 Gstr2bDifference.DocumentNumber => "document number",
-                Gstr2bDifference.Date => "date",
+                Gstr2bDifference.DocumentDate => "date",
                 Gstr2bDifference.InvoiceValue => "invoice value",
-                Gstr2bDifference.Taxable => "taxable value",
-                Gstr2bDifference.Tax => "total tax",
-                Gstr2bDifference.TaxSplit => "tax split",
-                Gstr2bDifference.ItcEligibility => "ITC eligibility",
+                Gstr2bDifference.TaxableValue => "taxable value",
+                Gstr2bDifference.TaxAmount => "total tax",
+                Gstr2bDifference.TaxRateOrHead => "tax split",
+                Gstr2bDifference.ItcAvailability => "ITC eligibility",
                 _ => x.ToString(),
             });
         return "Differs: " + string.Join(", ", labels);

@@ -35,7 +35,7 @@ public class HelpSupport : ComponentBase, IAsyncDisposable
     /// rather than editing it.
     /// </summary>
     private CatalogSnapshot _snapshot = new(SubscriptionPlanService.ShippingFallback,
-        CatalogSource.Bundled, DateTimeOffset.UtcNow);
+        CatalogSource.ShippingFallback, DateTimeOffset.UtcNow);
     /// <summary>
     /// Cancelled only in DisposeAsync; its token flows into the refresh, the wait on the elevated
     /// child and the launcher, so all of them stop when the page closes.
@@ -141,7 +141,7 @@ public class HelpSupport : ComponentBase, IAsyncDisposable
     {
         CatalogSource.Cache => $"Saved support contacts · "
             + $"{_snapshot.LoadedAtUtc.ToLocalTime():dd MMM yyyy}",
-        CatalogSource.Cloud => "Support contacts checked with Meltedex Cloud.",
+        CatalogSource.Server => "Support contacts checked with Meltedex Cloud.",
         _ => "Support contacts included with this release."
     };
 

@@ -14,6 +14,7 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using MouseEventArgs = Microsoft.AspNetCore.Components.Web.MouseEventArgs;
 using Microsoft.JSInterop;
 using Meltedex.Billing.Core;
 using Meltedex.Billing.Domain;
@@ -588,7 +589,7 @@ public class PurchasePlan : ComponentBase
             var qty = r.HasPack ? Math.Ceiling(r.SuggestedQty / r.UnitsPerPack) : r.SuggestedQty;
             // Uses the same whole-pack rounding as the bill path before converting through
             // PackUnitService.
-            lines.Add(PackUnitService.ToInput(item, qty, RateFor(r), 0m));
+            lines.Add(PackUnitService.ToInput(item, qty, RateFor(r), 0m, !r.HasPack));
         }
         if (lines.Count == 0) { _notify = "Nothing to order."; return; }
 

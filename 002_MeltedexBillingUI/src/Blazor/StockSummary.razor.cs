@@ -11,6 +11,7 @@ using System.Globalization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
+using Meltedex.Billing.Core;
 using Meltedex.Billing.Services;
 using Meltedex.Billing.UI.Common;
 
@@ -423,7 +424,7 @@ public partial class StockSummary : ComponentBase, IDisposable
     {
         // Makes this row the current one, so it stays highlighted and Enter opens this same item.
         _selectedCode = r.ItemCode;
-        Host!.RequestStockAdjustment(r.ItemId);
+        Host!.RequestStockAdjustment(r.ItemId, null, StockAdjustmentReason.PhysicalCount);
     }
 
     // Opens the Item Master at this item, keyed on its Id rather than on a

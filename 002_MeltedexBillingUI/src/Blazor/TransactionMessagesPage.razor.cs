@@ -11,6 +11,7 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using MouseEventArgs = Microsoft.AspNetCore.Components.Web.MouseEventArgs;
 using Microsoft.JSInterop;
 using Meltedex.Billing.Core;
 using Meltedex.Billing.Services;
@@ -296,7 +297,7 @@ public class WhatsAppSettings : ComponentBase, IDisposable
             builder.AddAttribute(110, "type", "checkbox");
             // The PDF box is ticked only for SendConfiguredDocument; unticking it stores
             // SendMessageOnly.
-            builder.AddAttribute(111, "checked", row.AttachmentMode == WhatsAppAttachmentMode.SendConfiguredDocument);
+            builder.AddAttribute(111, "checked", row.AttachmentMode == WhatsAppAttachmentMode.Pdf);
             builder.AddAttribute(112, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e => SetPdf(type, (bool)e.Value!)));
             builder.CloseElement();
             builder.AddMarkupContent(113, " ");
@@ -409,7 +410,7 @@ public class WhatsAppSettings : ComponentBase, IDisposable
         builder.CloseElement();
         // The attachment area follows the previewed template's attachment mode. The file name
         // shown is fixed text, not the real document.
-        if (preview.AttachmentMode == WhatsAppAttachmentMode.SendConfiguredDocument)
+        if (preview.AttachmentMode == WhatsAppAttachmentMode.Pdf)
             builder.AddMarkupContent(156, "<div class=\"preview-file\"><span>PDF</span> <div><b>Invoice.pdf</b><small>Bill attached · बिल साथ में</small></div></div>");
         else
             builder.AddMarkupContent(157, "<div class=\"tm-message-only\">Message only · केवल संदेश</div>");
@@ -528,7 +529,7 @@ public class WhatsAppSettings : ComponentBase, IDisposable
     /// instead of editing the existing instance.
     /// </summary>
     private void SetEnabled(WhatsAppDocumentType type, bool value) => Replace(type, Template(type) with { Enabled = value });
-    private void SetPdf(WhatsAppDocumentType type, bool value) => Replace(type, Template(type) with { AttachmentMode = value ? WhatsAppAttachmentMode.SendConfiguredDocument : WhatsAppAttachmentMode.SendMessageOnly });
+    private void SetPdf(WhatsAppDocumentType type, bool value) => Replace(type, Template(type) with { AttachmentMode = value ? WhatsAppAttachmentMode.Pdf : WhatsAppAttachmentMode.None });
     private void SetBody(WhatsAppDocumentType type, string value) => Replace(type, Template(type) with { Body = value });
     /// <summary>
     /// A null input value becomes an empty body instead of null.

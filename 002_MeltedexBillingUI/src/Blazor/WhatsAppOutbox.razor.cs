@@ -10,6 +10,7 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using MouseEventArgs = Microsoft.AspNetCore.Components.Web.MouseEventArgs;
 using Microsoft.JSInterop;
 using Meltedex.Billing.Core;
 using Meltedex.Billing.Domain;
@@ -345,7 +346,7 @@ public class WhatsAppOutbox : ComponentBase
                 builder.AddMarkupContent(161, "Retry · फिर भेजें");
                 builder.CloseElement();
             }
-            else if (row.Status == WhatsAppOutboxStatus.Pending)
+            else if (row.Status == WhatsAppOutboxStatus.Queued)
             {
                 builder.OpenElement(162, "button");
                 builder.AddAttribute(163, "class", "mini");
@@ -355,7 +356,7 @@ public class WhatsAppOutbox : ComponentBase
             }
             // Cancel is offered for the same two states that have a send action, never for
             // messages already sent, in flight or removed.
-            if (row.Status is WhatsAppOutboxStatus.Pending or WhatsAppOutboxStatus.Failed)
+            if (row.Status is WhatsAppOutboxStatus.Queued or WhatsAppOutboxStatus.Failed)
             {
                 builder.OpenElement(166, "button");
                 builder.AddAttribute(167, "class", "mini danger");
@@ -643,11 +644,11 @@ public class WhatsAppOutbox : ComponentBase
     /// </summary>
     private static string StatusLabel(WhatsAppOutboxStatus status) => status switch
     {
-        WhatsAppOutboxStatus.Pending => "Waiting · बाकी",
+        WhatsAppOutboxStatus.Queued => "Waiting · बाकी",
         WhatsAppOutboxStatus.Sending => "Sending · भेज रहा है",
         WhatsAppOutboxStatus.Sent => "Sent · भेजा",
         WhatsAppOutboxStatus.Failed => "Not sent · नहीं भेजा",
-        WhatsAppOutboxStatus.Cancelled => "Removed · हटाया",
+        WhatsAppOutboxStatus.SkippedNoConsent => "Removed · हटाया",
         _ => status.ToString(),
     };
 

@@ -43,7 +43,8 @@ public static class DashboardNavigation
         "support" => true,   // raising a request needs no permission
         "yearclose" => session.CurrentUser?.Role is { IsSystem: true, Name: "Admin" },
         "home" => session.Can("Reports", PermissionAction.View),
-        "tools" or "license" or "studio" or "preferences" or "cloudaccount" => session.Can("CompanySetup", PermissionAction.View),
+        "tools" or "license" or "studio" or "preferences" or "cloudaccount"
+            or "transactionmessages" or "whatsapp" or "whatsappoutbox" => session.Can("CompanySetup", PermissionAction.View),
         "salesorder" or "counter" or "newsale" or "salesreturn" => session.Can("SalesInvoice", PermissionAction.Create),
         "returnlist" or "pendingorders" => session.Can("SalesInvoice", PermissionAction.View),
         "purchase" => session.Can("PurchaseInvoice", PermissionAction.Create),

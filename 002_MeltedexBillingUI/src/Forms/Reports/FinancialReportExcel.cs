@@ -29,7 +29,7 @@ internal static class FinancialReportExcel
     {
         List<TrialBalanceRow> rows = reports.TrialBalance(upto);
         ClosedXML.Excel.IXLWorksheet sheet = report.Sheet("Trial Balance", "Trial Balance", AsOn(upto),
-            columns: 4, rowTotalColumn: null);
+            columns: 4);
 
         decimal debit = rows.Sum(x => x.Debit);
         decimal credit = rows.Sum(x => x.Credit);
@@ -64,7 +64,7 @@ internal static class FinancialReportExcel
     public static void WriteProfitLoss(ExcelReport report, ReportService reports, DateTime upto)
     {
         ProfitLossResult result = reports.ProfitAndLoss(upto);
-        ClosedXML.Excel.IXLWorksheet sheet = report.Sheet("Profit & Loss", "Profit & Loss", AsOn(upto), columns: 3, rowTotalColumn: null);
+        ClosedXML.Excel.IXLWorksheet sheet = report.Sheet("Profit & Loss", "Profit & Loss", AsOn(upto), columns: 3);
 
         // The net result is shown as a positive amount labelled by its sign: a NetProfit of -1200
         // appears as Net loss 1200.
@@ -113,7 +113,7 @@ internal static class FinancialReportExcel
     public static void WriteBalanceSheet(ExcelReport report, ReportService reports, DateTime upto)
     {
         BalanceSheetResult result = reports.BalanceSheet(upto);
-        ClosedXML.Excel.IXLWorksheet sheet = report.Sheet("Balance Sheet", "Balance Sheet", AsOn(upto), columns: 3, rowTotalColumn: null);
+        ClosedXML.Excel.IXLWorksheet sheet = report.Sheet("Balance Sheet", "Balance Sheet", AsOn(upto), columns: 3);
 
         const decimal settle = 0.01m;
         // The gap is the absolute difference, and the sheet counts as balanced when it is below
@@ -142,13 +142,13 @@ internal static class FinancialReportExcel
         if (result.ReportedNetProfit > 0) liabilities.Add(new object?[] { "Net profit", result.ReportedNetProfit, null });
         // The override keyed 1 targets the Amount column of the total row, setting
         // TotalLiabilities from the report service so it matches the headline figure.
-        report.Table(sheet, columns, liabilities, "Total liabilities", cellOverrides: new Dictionary<int, object?> { [1] = result.TotalLiabilities });
+        report.Table(sheet, columns, liabilities, "Total liabilities", totalOverrides: new Dictionary<int, object?> { [1] = result.TotalLiabilities });
 
         report.Heading(sheet, "Assets");
         var assets = result.Assets.Select(x => new object?[] { x.Name, x.Amount, null }).ToList();
         // Closing stock is always listed under assets, even when it is zero.
         assets.Add(new object?[] { "Closing stock", result.ClosingStock, null });
         if (result.NetLoss > 0) assets.Add(new object?[] { "Net loss", result.NetLoss, null });
-        report.Table(sheet, columns, assets, "Total assets", cellOverrides: new Dictionary<int, object?> { [1] = result.TotalAssets });
+        report.Table(sheet, columns, assets, "Total assets", totalOverrides: new Dictionary<int, object?> { [1] = result.TotalAssets });
     }
 }

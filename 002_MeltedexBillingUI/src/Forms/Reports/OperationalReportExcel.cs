@@ -41,7 +41,7 @@ internal static class OperationalReportExcel
         var rows = audit.Search(filter, 2000);
         // The 7 passed here equals the table's seven columns, as the number passed to Sheet does
         // in every report here, so change both together when a column is added or removed.
-        var sheet = report.Sheet("Audit Log", "Audit Log", Period(filter.From, filter.To), 7, ("Entries", rows.Count.ToString(CultureInfo.InvariantCulture)));
+        var sheet = report.Sheet("Audit Log", "Audit Log", Period(filter.From, filter.To), 7, new (string Label, string? Value)[] { ("Entries", rows.Count.ToString(CultureInfo.InvariantCulture)) });
         report.Table(sheet, new[]
         {
             new ExcelReport.Column("When", ExcelReport.Kind.DateTime), new ExcelReport.Column("User", ExcelReport.Kind.Text),
@@ -67,7 +67,7 @@ internal static class OperationalReportExcel
         // The switch gives null for any filter value not listed, the same value a blank search
         // gives for the Search line.
         var sheet = report.Sheet("Day Book", "Day Book", Period(from, to), 10,
-            ("Showing", filter switch
+            new (string Label, string? Value)[] { ("Showing", filter switch
             {
                 DayBookFilter.Sales => "Sales", DayBookFilter.Purchases => "Purchases",
                 DayBookFilter.MoneyIn => "Money In receipts", DayBookFilter.MoneyOut => "Money Out payments",
@@ -75,7 +75,7 @@ internal static class OperationalReportExcel
                 DayBookFilter.Journals => "Journals", DayBookFilter.StockOnly => "Stock-only entries",
                 _ => null
             }),
-            ("Search", string.IsNullOrWhiteSpace(search) ? null : search));
+            ("Search", string.IsNullOrWhiteSpace(search) ? null : search) });
         // Sales billed and the money figures come from one result object, so they describe the
         // same period and filter as the rows below.
         var figures = result.Figures;
@@ -83,7 +83,7 @@ internal static class OperationalReportExcel
             new ExcelReport.Figure("Sales billed", figures.SalesBilled, $"{figures.SalesBills} bills"),
             new ExcelReport.Figure("Money received", figures.Received, $"cash {figures.ReceivedCash:N2} · UPI/bank {figures.ReceivedBank:N2}"),
             new ExcelReport.Figure("Money paid", figures.Paid, $"cash {figures.PaidCash:N2} · UPI/bank {figures.PaidBank:N2}"),
-            new ExcelReport.Figure("Cash balance (books)", result.BookCashClosing, "Cash in hand at the end of the period", Strong: true));
+            new ExcelReport.Figure("Cash balance (books)", result.BookCashClosing, "Cash in hand at the end of the period", Highlight: true));
         // Entries that have Children are replaced by their children, and the rest are written as
         // themselves. The row test at the end matches rows whose amount is a decimal zero and
         // whose status column holds text, which are the entries that do not count. Stock-only rows
@@ -204,7 +204,7 @@ internal static class OperationalReportExcel
             new ExcelReport.Figure("Opening balance", Math.Abs(opening), Side(opening) is var openSide && openSide.Length > 0 ? openSide + " as on " + from.ToString("dd MMM yyyy", CultureInfo.InvariantCulture) : "Nil"),
             new ExcelReport.Figure(cashBook ? "Money in" : "Total debits", debit, cashBook ? "Receipts in this period" : "Bills & charges"),
             new ExcelReport.Figure(cashBook ? "Money out" : "Total credits", credit, cashBook ? "Payments in this period" : "Payments & returns"),
-            new ExcelReport.Figure("Closing balance", Math.Abs(closing), caption, Strong: true));
+            new ExcelReport.Figure("Closing balance", Math.Abs(closing), caption, Highlight: true));
         // Rows are recorded by reference as Table enumerates them. The row test only finds a
         // superseded row if Table gives it back the same array and asks about it after producing
         // it. Opening rows are matched by their Particulars text, so that label and the test must
@@ -255,7 +255,7 @@ internal static class OperationalReportExcel
         // Ranges are inclusive and sum the bills' open Balance. The four buckets 0, 1–30, 31–90
         // and 91+ cover every clamped value, so they add up to the sheet's total pending.
         decimal Over(int fromDays, int toDays) => due.Where(d => DaysOverdue(d.Row) >= fromDays && DaysOverdue(d.Row) <= toDays).Sum(d => d.Row.Balance);
-        var pending = report.Sheet("Pending Bills", "Pending Bills", "Open on " + today.ToString("dd MMM yyyy", CultureInfo.InvariantCulture), 8, ("Party", party.Name), ("Bills open", due.Count.ToString(CultureInfo.InvariantCulture)));
+        var pending = report.Sheet("Pending Bills", "Pending Bills", "Open on " + today.ToString("dd MMM yyyy", CultureInfo.InvariantCulture), 8, new (string Label, string? Value)[] { ("Party", party.Name), ("Bills open", due.Count.ToString(CultureInfo.InvariantCulture)) });
         // The over-90 figure is emphasised only when it is above zero.
         report.Figures(pending,
             new ExcelReport.Figure("Not yet due", Over(0, 0), "Within credit days"),
@@ -291,13 +291,13 @@ internal static class OperationalReportExcel
         var heading = receivable ? "Outstanding Receivables" : "Outstanding Payables";
         // Parties counts distinct party values among the open bills.
         var sheet = report.Sheet(receivable ? "Receivables" : "Payables", heading, "As on " + DateTime.Today.ToString("dd MMM yyyy", CultureInfo.InvariantCulture), 9,
-            ("Parties", rows.Select(r => r.Party).Distinct().Count().ToString(CultureInfo.InvariantCulture)), ("Open bills", rows.Count.ToString(CultureInfo.InvariantCulture)));
+            new (string Label, string? Value)[] { ("Parties", rows.Select(r => r.Party).Distinct().Count().ToString(CultureInfo.InvariantCulture)), ("Open bills", rows.Count.ToString(CultureInfo.InvariantCulture)) });
         // Uses each row's own DaysOverdue, which is not clamped here. Starting the first bucket at
         // int.MinValue takes in any value of 0 or below, so the three buckets cover every integer
         // and add up to the total.
         decimal Over(int from, int to) => rows.Where(r => r.DaysOverdue >= from && r.DaysOverdue <= to).Sum(r => r.Balance);
         report.Figures(sheet,
-            new ExcelReport.Figure(receivable ? "Total to collect" : "Total to pay", rows.Sum(r => r.Balance), Strong: true),
+            new ExcelReport.Figure(receivable ? "Total to collect" : "Total to pay", rows.Sum(r => r.Balance), Highlight: true),
             new ExcelReport.Figure("Not yet due", Over(int.MinValue, 0)),
             new ExcelReport.Figure("1–30 days overdue", Over(1, 30)),
             new ExcelReport.Figure("Over 30 days", Over(31, int.MaxValue), "Follow up first"));
@@ -323,7 +323,7 @@ internal static class OperationalReportExcel
         var sheet = report.Sheet("Expense Payables", "Outstanding Expenses", "As on " + DateTime.Today.ToString("dd MMM yyyy", CultureInfo.InvariantCulture), 10);
         // The fifth argument true is passed for figures that are counts, as in the expiry report.
         report.Figures(sheet,
-            new ExcelReport.Figure("Total to pay", rows.Sum(r => r.Balance), Strong: true),
+            new ExcelReport.Figure("Total to pay", rows.Sum(r => r.Balance), Highlight: true),
             new ExcelReport.Figure("Open expenses", rows.Count, "Not fully paid", false, true));
         // The GST credit column turns the ClaimInputTax flag into Yes or No.
         report.Table(sheet, new[]
@@ -345,7 +345,7 @@ internal static class OperationalReportExcel
         // title and a column heading.
         var rows = planning.Suggestions(days);
         var sheet = report.Sheet("Order List", "Order List", $"Based on sales in the last {days} days", 9,
-            ("Items to order", rows.Count.ToString(CultureInfo.InvariantCulture)));
+            new (string Label, string? Value)[] { ("Items to order", rows.Count.ToString(CultureInfo.InvariantCulture)) });
         report.Table(sheet, new[]
         {
             new ExcelReport.Column("Item", ExcelReport.Kind.Text, Width: 34), new ExcelReport.Column("Stock", ExcelReport.Kind.Text), new ExcelReport.Column("Unit", ExcelReport.Kind.Text),

@@ -147,7 +147,7 @@ public sealed class OutstandingBlazorForm : Form
             using var pp = new BillPreviewDialog(
                 "Purchase " + pInv.InvoiceNumber + " · " + pInv.Party?.Name,
                 pages,
-                printAction: () => InvoicePdf.GeneratePurchaseAndOpen(pInv, company));
+                printA4: () => InvoicePdf.GeneratePurchaseAndOpen(pInv, company));
             pp.ShowDialog(this);
         }
         catch (Exception ex)

@@ -165,7 +165,7 @@ internal static class ReportCatalog
         // they say "outstanding".
         new ReportEntry("receivables", "outstanding", "sales", "Reports_HintReceivables", ReportTime.Now,
             (_, _) => OperationalReportExcel.OutstandingFile(true), (r, _, _) => OperationalReportExcel.WriteOutstanding(r, Service<SettlementService>(), true),
-            ScreenTitleKey: "Reports_TitleReceivables", ScreenParty: "receive"),
+            TitleKey: "Reports_TitleReceivables", ScreenView: "receive"),
 
         new ReportEntry("purchaselist", "purchaselist", "purchases", "Reports_HintPurchaseList", ReportTime.Period, ReportSheets.PurchaseListFile,
             (r, from, to) => ReportSheets.PurchaseList(r, from, to)),
@@ -175,7 +175,7 @@ internal static class ReportCatalog
 
         new ReportEntry("payables", "outstanding", "purchases", "Reports_HintPayables", ReportTime.Now,
             (_, _) => OperationalReportExcel.OutstandingFile(false), (r, _, _) => OperationalReportExcel.WriteOutstanding(r, Service<SettlementService>(), false),
-            ScreenTitleKey: "Reports_TitlePayables", ScreenParty: "purchase"),
+            TitleKey: "Reports_TitlePayables", ScreenView: "purchase"),
 
         new ReportEntry("orderlist", "orderlist", "purchases", "Reports_HintOrderList", ReportTime.Now,
             (from, to) => $"Order List - 30 days - {DateTime.Today:dd-MMM-yyyy}.xlsx",
@@ -193,7 +193,7 @@ internal static class ReportCatalog
 
         new ReportEntry("daybook", "daybook", "money", "Reports_HintDayBook", ReportTime.Period,
             (from, to) => $"Day Book - {from:dd-MMM-yyyy} to {to:dd-MMM-yyyy}.xlsx",
-            (r, from, to) => OperationalReportExcel.WriteDayBook(r, Service<ReportService>(), from, to, DayBookFilter.All)),
+            (r, from, to) => OperationalReportExcel.WriteDayBook(r, Service<ReportService>(), from, to, DayBookFilter.All, null)),
 
         // One account over a date range - the statement a cash or bank account is asked for,
         // with the opening and running balance.
@@ -206,7 +206,7 @@ internal static class ReportCatalog
         new ReportEntry("expensesdue", "outstanding", "money", "Reports_HintExpensesDue", ReportTime.Now,
             (_, _) => $"Outstanding Expenses - {DateTime.Today:dd-MMM-yyyy}.xlsx",
             (r, _, _) => OperationalReportExcel.WriteExpenseOutstanding(r, Service<ExpenseService>()),
-            InPack: false, ScreenTitleKey: "Reports_TitleExpensesDue", ScreenParty: "expense"),
+            InPack: false, TitleKey: "Reports_TitleExpensesDue", ScreenView: "expense"),
 
         new ReportEntry("pnl", "pnl", "money", "Reports_HintProfitLoss", ReportTime.AsOn,
             (from, to) => $"Profit and Loss - {to:dd-MMM-yyyy}.xlsx", (r, _, to) => FinancialReportExcel.WriteProfitLoss(r, Service<ReportService>(), to)),

@@ -62,13 +62,13 @@ internal static class ReportSheets
         };
         // The 10 equals the number of table columns below, so change both together.
         var sheet = report.Sheet("Sales List", "Sales List", $"{from:dd MMM yyyy} to {to:dd MMM yyyy}", 10,
-            ("Showing", showing), ("Search", string.IsNullOrWhiteSpace(text) ? null : text));
+            new (string Label, string? Value)[] { ("Showing", showing), ("Search", string.IsNullOrWhiteSpace(text) ? null : text) });
 
         // The headline figures use only bills whose status is not Cancelled, and the bill count
         // note also gets the number left out.
         var current = invoices.Where(i => i.Status != InvoiceStatus.Cancelled).ToList();
         report.Figures(sheet,
-            new ExcelReport.Figure("Sales", current.Sum(i => i.GrandTotal), ExcelReport.BillCountNote(current.Count, invoices.Count - current.Count, "bill"), Emphasised: true),
+            new ExcelReport.Figure("Sales", current.Sum(i => i.GrandTotal), ExcelReport.BillCountNote(current.Count, invoices.Count - current.Count, "bill"), Highlight: true),
             new ExcelReport.Figure("Taxable value", current.Sum(i => i.TotalTaxable)),
             new ExcelReport.Figure("GST collected", current.Sum(i => i.TotalCgst + i.TotalSgst + i.TotalIgst + i.TotalCess)),
             new ExcelReport.Figure("On credit", current.Where(i => i.IsCredit).Sum(i => i.GrandTotal),
@@ -91,7 +91,7 @@ internal static class ReportSheets
                 return new object?[]
                 {
                     inv.InvoiceDate, inv.InvoiceNumber, inv.Party?.Name ?? "Cash", inv.Party?.Gstin,
-                    inv.TaxType == TaxType.CGstSGst ? "Within state" : "Other state",
+                    inv.TaxType == TaxType.IntraState ? "Within state" : "Other state",
                     cancelled ? 0m : inv.TotalTaxable,
                     cancelled ? 0m : ExportGst(inv),
                     cancelled ? 0m : inv.GrandTotal,
@@ -99,7 +99,7 @@ internal static class ReportSheets
                     ExportStatus(inv, returned, replacementNumbers, outstanding.GetValueOrDefault(inv.Id))
                 };
             }),
-            totalKeySelector: values => values[9] is string s && (s == "Cancelled" || s.StartsWith("Corrected", StringComparison.Ordinal)));
+            emphasis: values => values[9] is string s && (s == "Cancelled" || s.StartsWith("Corrected", StringComparison.Ordinal)));
 
         // This note is written every time, whether or not any listed bill is cancelled.
         report.Note(sheet, "Cancelled bills are listed at zero and are not in any total.");
@@ -167,10 +167,10 @@ internal static class ReportSheets
 
         // The 11 matches the columns below, with Status at index 9 and Challan at index 10.
         var sheet = report.Sheet("Purchase List", "Purchase List", $"{from:dd MMM yyyy} to {to:dd MMM yyyy}", 11,
-            ("Search", string.IsNullOrWhiteSpace(text) ? null : text));
+            new (string Label, string? Value)[] { ("Search", string.IsNullOrWhiteSpace(text) ? null : text) });
 
         report.Figures(sheet,
-            new ExcelReport.Figure("Purchases", current.Sum(i => i.GrandTotal), ExcelReport.BillCountNote(current.Count, invoices.Count - current.Count, "bill"), Emphasised: true),
+            new ExcelReport.Figure("Purchases", current.Sum(i => i.GrandTotal), ExcelReport.BillCountNote(current.Count, invoices.Count - current.Count, "bill"), Highlight: true),
             new ExcelReport.Figure("Taxable value", current.Sum(i => i.TotalTaxable)),
             new ExcelReport.Figure("GST on purchases", current.Sum(i => i.TotalCgst + i.TotalSgst + i.TotalIgst + i.TotalCess)));
 
@@ -188,14 +188,14 @@ internal static class ReportSheets
                 return new object?[]
                 {
                     inv.InvoiceDate, inv.InvoiceNumber, inv.SupplierInvoiceNumber, inv.Party?.Name,
-                    inv.TaxType == TaxType.CGstSGst ? "Within state" : "Other state",
+                    inv.TaxType == TaxType.IntraState ? "Within state" : "Other state",
                     documentCounts.GetValueOrDefault(inv.Id), cancelled ? 0m : inv.TotalTaxable,
                     cancelled ? 0m : gst, cancelled ? 0m : inv.GrandTotal,
                     inv.ReplacedByPurchaseInvoiceId.HasValue ? "Corrected → " + replacementNumbers.GetValueOrDefault(inv.ReplacedByPurchaseInvoiceId.Value, "?") : cancelled ? "Cancelled" : PaymentStatus(inv),
                     inv.DeliveryChallanNumber
                 };
             }),
-            totalKeySelector: values => values[9] is string s && (s == "Cancelled" || s.StartsWith("Corrected", StringComparison.Ordinal)));
+            emphasis: values => values[9] is string s && (s == "Cancelled" || s.StartsWith("Corrected", StringComparison.Ordinal)));
     }
 
     public static string SalesReturnsFile(DateTime from, DateTime to) =>
@@ -210,19 +210,19 @@ internal static class ReportSheets
         var current = notes.Where(n => n.Status != "Cancelled").ToList();
 
         var sheet = report.Sheet("Sales Returns", "Sales Returns (Credit Notes)", $"{from:dd MMM yyyy} to {to:dd MMM yyyy}", 7,
-            ("Search", string.IsNullOrWhiteSpace(text) ? null : text));
+            new (string Label, string? Value)[] { ("Search", string.IsNullOrWhiteSpace(text) ? null : text) });
         // DefaultIfEmpty gives one null when no return is current, so Largest return shows 0
         // instead of Max failing on an empty sequence.
         report.Figures(sheet,
-            new ExcelReport.Figure("Returned value", current.Sum(n => n.Amount), ExcelReport.BillCountNote(current.Count, notes.Count - current.Count, "return"), Emphasised: true),
+            new ExcelReport.Figure("Returned value", current.Sum(n => n.Amount), ExcelReport.BillCountNote(current.Count, notes.Count - current.Count, "return"), Highlight: true),
             new ExcelReport.Figure("Largest return", current.DefaultIfEmpty().Select(n => n?.Amount ?? 0m).Max()),
-            new ExcelReport.Figure("Parties", current.Select(n => n.Party).Distinct().Count(), "Different parties", Surface: true));
+            new ExcelReport.Figure("Parties", current.Select(n => n.Party).Distinct().Count(), "Different parties", Count: true));
         // The selector reads Status at index 5, and cancelled rows carry a zero amount.
         report.Table(sheet,
             [new("Date", Kind.Date), new("Return No."), new("Party", Width: 30), new("Against bill"),
              new("Amount (₹)", Kind.Money, Total: true), new("Status"), new("Reason", Width: 34)],
             notes.Select(n => new object?[] { n.Date, n.Number, n.Party, n.AgainstBill, n.Status == "Cancelled" ? 0m : n.Amount, n.Status, n.Reason }),
-            totalKeySelector: values => values[5] as string == "Cancelled");
+            emphasis: values => values[5] as string == "Cancelled");
         // The note appears only when at least one listed return is cancelled.
         if (notes.Count > current.Count) report.Note(sheet, "Cancelled returns are listed at zero and are not in the total.");
     }
@@ -237,16 +237,16 @@ internal static class ReportSheets
         var notes = Program.Services.GetRequiredService<DebitNoteService>().Search(from, to, text);
         var current = notes.Where(n => n.Status != "Cancelled").ToList();
         var sheet = report.Sheet("Purchase Returns", "Purchase Returns (Debit Notes)", $"{from:dd MMM yyyy} to {to:dd MMM yyyy}", 7,
-            ("Search", string.IsNullOrWhiteSpace(text) ? null : text));
+            new (string Label, string? Value)[] { ("Search", string.IsNullOrWhiteSpace(text) ? null : text) });
         report.Figures(sheet,
-            new ExcelReport.Figure("Returned value", current.Sum(n => n.Amount), ExcelReport.BillCountNote(current.Count, notes.Count - current.Count, "return"), Emphasised: true),
+            new ExcelReport.Figure("Returned value", current.Sum(n => n.Amount), ExcelReport.BillCountNote(current.Count, notes.Count - current.Count, "return"), Highlight: true),
             new ExcelReport.Figure("Largest return", current.DefaultIfEmpty().Select(n => n?.Amount ?? 0m).Max()),
-            new ExcelReport.Figure("Suppliers", current.Select(n => n.Party).Distinct().Count(), "Different suppliers", Surface: true));
+            new ExcelReport.Figure("Suppliers", current.Select(n => n.Party).Distinct().Count(), "Different suppliers", Count: true));
         report.Table(sheet,
             [new("Date", Kind.Date), new("Return No."), new("Supplier", Width: 30), new("Against bill"),
              new("Amount (₹)", Kind.Money, Total: true), new("Status"), new("Reason", Width: 34)],
             notes.Select(n => new object?[] { n.Date, n.Number, n.Party, n.AgainstBill, n.Status == "Cancelled" ? 0m : n.Amount, n.Status, n.Reason }),
-            totalKeySelector: values => values[5] as string == "Cancelled");
+            emphasis: values => values[5] as string == "Cancelled");
         if (notes.Count > current.Count) report.Note(sheet, "Cancelled returns are listed at zero and are not in the total.");
     }
 
@@ -275,17 +275,17 @@ internal static class ReportSheets
         // culture.
         var sheet = report.Sheet("Stock Summary", lowOnly ? "Stock Summary - Low Stock" : "Stock Summary",
             "As on " + DateTime.Now.ToString("dd MMM yyyy, hh:mm tt", System.Globalization.CultureInfo.InvariantCulture),
-            includeValue ? 9 : 8, ("Search", string.IsNullOrWhiteSpace(query) ? null : query));
+            includeValue ? 9 : 8, new (string Label, string? Value)[] { ("Search", string.IsNullOrWhiteSpace(query) ? null : query) });
         // The counts cover only the listed rows, and a zero or negative quantity counts as out of
         // stock.
         var figures = new List<ExcelReport.Figure>
         {
-            new("Items", rows.Count, "In this list", Surface: true),
+            new("Items", rows.Count, "In this list", Count: true),
             new("Low stock", rows.Count(r => r.LowStock), "Below reorder level", rows.Any(r => r.LowStock), true),
-            new("Out of stock", rows.Count(r => r.Quantity <= 0), "Nothing on the shelf", Surface: true)
+            new("Out of stock", rows.Count(r => r.Quantity <= 0), "Nothing on the shelf", Count: true)
         };
         // Inserting at index 1 places Stock value right after Items.
-        if (includeValue) figures.Insert(1, new ExcelReport.Figure("Stock value", rows.Sum(r => r.Value), "At purchase cost", Emphasised: true));
+        if (includeValue) figures.Insert(1, new ExcelReport.Figure("Stock value", rows.Sum(r => r.Value), "At purchase cost", Highlight: true));
         report.Figures(sheet, figures.ToArray());
         var columns = new List<ExcelReport.Column> { new("Code"), new("Item", Width: 34), new("Rack"), new("Unit"), new("Quantity", Kind.Quantity), new("In packs", Width: 18), new("Reorder level", Kind.Quantity), new("Status", Width: 18) };
         // Index 7 puts Value just before Status. The row values are inserted at the same index, so
@@ -316,7 +316,7 @@ internal static class ReportSheets
         if (cash == null) return;
         var statement = reports.LedgerStatement(cash.Id, from, to);
         OperationalReportExcel.WriteAccountStatement(report, cash.Name, null, statement, from, to,
-            forExport: true, subtitle: "Cash Book");
+            cashBook: true, title: "Cash Book");
     }
 
     /// <summary>
@@ -333,7 +333,7 @@ internal static class ReportSheets
         // The short name serves as the title, the subtitle and the account name alike.
         var name = ReportCatalog.ShortName(ledger.Name);
         OperationalReportExcel.WriteAccountStatement(report, name, null, statement, from, to,
-            forExport: true, subtitle: $"Bank statement · {name}", accountName: name);
+            cashBook: true, title: $"Bank statement · {name}");
     }
 
     public static string GstSummaryFile(DateTime from, DateTime to) =>
@@ -352,7 +352,7 @@ internal static class ReportSheets
         report.Figures(sheet,
             new ExcelReport.Figure("GST on sales", outward.Sum(Tax), "Output tax"),
             new ExcelReport.Figure("GST on purchases", inward.Sum(Tax), "Input tax credit"),
-            new ExcelReport.Figure("Difference", outward.Sum(Tax) - inward.Sum(Tax), "Sales GST less purchase GST", Emphasised: true));
+            new ExcelReport.Figure("Difference", outward.Sum(Tax) - inward.Sum(Tax), "Sales GST less purchase GST", Highlight: true));
         // One column set serves both tables, and the sheet width of 7 matches it.
         var columns = new[]
         {

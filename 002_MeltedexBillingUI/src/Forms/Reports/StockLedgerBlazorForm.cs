@@ -97,7 +97,7 @@ public sealed class StockLedgerBlazorForm : Form
         {
             // The search is capped at 2000 active items. Only a non-service item whose code equals
             // the request text, ignoring case, is taken, so a partial match leaves item null.
-            Item? item = _data.Items(req.Text, onlyActive: true, limit: 2000)
+            Item? item = _data.Items(req.Text, activeOnly: true, take: 2000)
                 .FirstOrDefault(i => !i.IsService
                     && i.ItemCode.Equals(req.Text, StringComparison.OrdinalIgnoreCase));
             if (item is null)
@@ -116,10 +116,10 @@ public sealed class StockLedgerBlazorForm : Form
                     // show.
                     IXLWorksheet sheet = report.Sheet("Stock Ledger", "Stock Ledger",
                         "Every movement, in " + unit, pack ? 7 : 6,
-                        ("Item", item.ItemName + "  (" + item.ItemCode + ")"),
+                        new (string Label, string? Value)[] { ("Item", item.ItemName + "  (" + item.ItemCode + ")"),
                         ("Rack", string.IsNullOrWhiteSpace(item.RackLocation)
                             ? null : item.RackLocation),
-                        ("Pack", pack ? $"1 {item.PackName} = {item.UnitsPerPack:0.##} {unit}" : null));
+                        ("Pack", pack ? $"1 {item.PackName} = {item.UnitsPerPack:0.##} {unit}" : null) });
                     // The last row's running balance is the closing figure; with no movements it
                     // is 0 instead of an index error.
                     decimal closing = rows.Count == 0 ? 0m : rows[^1].Balance;

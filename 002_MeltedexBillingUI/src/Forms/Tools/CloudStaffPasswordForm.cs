@@ -56,7 +56,7 @@ public sealed class CloudStaffPasswordForm : Form
     }
 
     public static Form CreateForEvaluation(IServiceProvider services) => new CloudStaffPasswordForm(services,
-        new CloudFirmBinding(Guid.NewGuid(), "https://api.cloud.example", "Demo Firm", 1, DateTime.UtcNow, "admin", CloudFirmLinkState.Active, DateTime.UtcNow, null),
+        new CloudFirmBinding(Guid.NewGuid(), "https://api.cloud.example", "Demo Firm", 1, DateTime.UtcNow, "admin", CloudFirmLinkState.Linked, DateTime.UtcNow, null),
         new CloudStaffPasswordChangeMarker(Guid.NewGuid(), Guid.NewGuid(), "cashier.1"),
         proof: null);
 
