@@ -98,8 +98,8 @@ internal static class OperationalReportExcel
         }, result.Entries.SelectMany(e => e.Children ?? [e]).Select(e =>
         {
             // A cancellation is shown with a negative amount.
-            var sign = e.Status == DayBookStatus.Cancelled ? -1m : 1m;
-            // Example: a counting entry of 500 with status Cancelled writes -500, and an entry
+            var sign = e.Status == DayBookStatus.Cancellation ? -1m : 1m;
+            // Example: a cancellation entry of 500 writes -500, and an entry
             // that does not count writes 0 in all three money columns. A stock-only row leaves the
             // amount blank and shows its quantity instead. A link replaces the note, and a
             // stock-only row without a link gets its note plus "no money entry". Accounts lists
