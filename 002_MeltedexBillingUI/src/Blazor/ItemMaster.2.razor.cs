@@ -28,7 +28,7 @@ public partial class ItemMaster : ComponentBase, IDisposable
     // A wholesaler wants a proper pack unit -- box, strip, packet, case --
     // because an item comes in as 30 strips of 10. A retailer's stock is
     // measured in single pieces or loose kilograms and a box is just a box.
-    private BusinessType Biz => Session.CurrentCompany?.BusinessType ?? BusinessType.RetailGeneral;
+    private BusinessType Biz => Session.CurrentCompany?.BusinessType ?? BusinessType.Retail;
 
     // Select distinct by BOTH symbol and name -- not symbol alone. The
     // company's first setup wrote every unit as "" (Bag, Blade, Bore, ...
@@ -53,7 +53,7 @@ public partial class ItemMaster : ComponentBase, IDisposable
     /// Shows the correction problem only while the form is open on an item with stock, and
     /// otherwise gives null so nothing is shown.
     /// </summary>
-    private string StockedTrackingProblem => HasStock && _mode != FormMode.Nothing ? _trackingCorrectionProblem : null;
+    private string StockedTrackingProblem => HasStock && _mode != FormMode.List ? _trackingCorrectionProblem : null;
     // The choice which needs work: changing it on a stocked item.
     // Changing how a brand-new item is tracked needs none -- it has
     // no pieces to allocate -- and editing an item with stock but
@@ -201,7 +201,7 @@ public partial class ItemMaster : ComponentBase, IDisposable
             if (c.Mrp > 0m) parts.Add($"MRP {R(c.Mrp)}");
             // With the percentage method the MRP discount stands in for the selling price, and a
             // zero discount adds nothing.
-            if (c.Method == SalePriceMethod.PercentageOfMrp) { if (c.MrpDiscount > 0m) parts.Add($"{c.MrpDiscount:0.##}% off MRP"); }
+            if (c.Method == SalePriceMethod.MrpDiscount) { if (c.MrpDiscount > 0m) parts.Add($"{c.MrpDiscount:0.##}% off MRP"); }
             else if (c.Sale > 0m) parts.Add($"Selling {R(c.Sale)}");
             if (c.Wholesale > 0m) parts.Add($"Wholesale {R(c.Wholesale)}");
             // Gives the number of tiers, with "rate" made singular for exactly one.
@@ -498,8 +498,8 @@ public partial class ItemMaster : ComponentBase, IDisposable
         try
         {
             var q = string.IsNullOrWhiteSpace(_query) ? null : _query.Trim();
-            _list  = Data.Items(q, includeRetired: false, 2000);
-            _total = Data.CountItems(q, includeRetired: false);
+            _list  = Data.Items(q, activeOnly: true, 2000);
+            _total = Data.CountItems(q, activeOnly: true);
             // Pulls the cursor back inside a shorter list. An empty list leaves it at 0.
             if (_cur >= _list.Count) _cur = Math.Max(0, _list.Count - 1);
         }
@@ -507,10 +507,10 @@ public partial class ItemMaster : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Leaving to Nothing drops the edited item, its lifecycle state, the confirmation and any
+    /// Leaving to the list drops the edited item, its lifecycle state, the confirmation and any
     /// notice before the dirty state is synced.
     /// </summary>
-    private void SetMode(FormMode m) { _mode = m; if (m == FormMode.Nothing) { _editing = null; _lifecycle = null; _showLifecycleConfirm = false; _notify = null; } SyncDirty(); }
+    private void SetMode(FormMode m) { _mode = m; if (m == FormMode.List) { _editing = null; _lifecycle = null; _showLifecycleConfirm = false; _notify = null; } SyncDirty(); }
     /// <summary>
     /// The change is applied first, then the record is marked edited, the notice, choice error and
     /// success message are cleared, and the dirty flag is synced.
