@@ -13,7 +13,6 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using MouseEventArgs = Microsoft.AspNetCore.Components.Web.MouseEventArgs;
 using Microsoft.JSInterop;
-using MouseEventArgs = Microsoft.AspNetCore.Components.Web.MouseEventArgs;
 using Meltedex.Billing.Contracts;
 using Meltedex.Billing.Core;
 using Meltedex.Billing.Services;
