@@ -18,6 +18,7 @@ using MouseEventArgs = Microsoft.AspNetCore.Components.Web.MouseEventArgs;
 using Microsoft.JSInterop;
 using Meltedex.Billing.Core;
 using Meltedex.Billing.Domain;
+using Meltedex.Billing.Domain.Accounting;
 using Meltedex.Billing.Services;
 using Meltedex.Billing.UI.Common;
 
