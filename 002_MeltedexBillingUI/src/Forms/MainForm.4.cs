@@ -241,11 +241,14 @@ public partial class MainForm : Form
         // The cash book shares AccountStatementBlazorForm with the "cashbook" entry in
         // DrillDownTargetType, but only this path switches it into cash-book mode.
         if (key == "cashbook") { OpenCashBook(); if (_lastOpenSucceeded) SelectSidebarKey("cashbook"); return; }
+        // These keys are Tools actions rather than screens: they run as the Tools card of the same
+        // key does, after the tile's own event has unwound.
         if (key is "license" or "cloudaccount" or "studio" or "yearclose")
         {
             if (key == "yearclose") key = "yearend";
-            if (IsHandleCreated && !IsDisposed) BeginInvoke(new Action(() => UiKit.Info("Licence and cloud point-in-time restore are being rebuilt for Windows Forms.", "Meltedex Billing")));
-            else UiKit.Info("Licence and cloud point-in-time restore are being rebuilt for Windows Forms.", "Meltedex Billing");
+            var actions = Program.Services.GetRequiredService<ToolsActions>();
+            actions.Bind(() => IsDisposed ? null : this);
+            if (IsHandleCreated && !IsDisposed) BeginInvoke(new Action(async () => await actions.RunAsync(key)));
             return;
         }
         if (key.StartsWith("ledger:", StringComparison.Ordinal))
@@ -393,7 +396,7 @@ public partial class MainForm : Form
         _ => null
     };
 
-    private void OpenCommandPalette()
+    internal void OpenCommandPalette()
     {
         // The assistant panel is closed first so it does not stay over the modal palette.
         _askPanel?.Close();
@@ -433,6 +436,8 @@ public partial class MainForm : Form
         {
             Resize -= PositionAskPanel;
             if (_askButton is not null && !_askButton.IsDisposed) _askButton.Active = false;
+            // A pick in the panel closes it and goes where the pick points, as a palette pick does.
+            if (panel.DialogResult == DialogResult.OK && panel.SelectedKey is { } key) HandleAskSelection(panel, key);
         };
         // Added as a child of the main window rather than the content panel, so it survives screen
         // swaps, which clear only the content panel.
