@@ -11,8 +11,9 @@ namespace Meltedex.Billing.Tests;
 /// A new firm's books in a temp folder, opened the way Program opens them: the container from
 /// AddBillingServices (unprotected, with the firm's key in the connection string as the code
 /// allows, since the installation key store is Windows-only), Migrate, DbSeeder, the firm and its first
-/// year through CompanyService, the owner through AuthService, and the session filled as the login
-/// loop fills it. Tests that use it join the "LicenseRuntime" collection, since the licence status
+/// year (this year, or one some years back; a Composition firm with its category) through
+/// CompanyService, the owner through AuthService, and the session filled as the login loop fills
+/// it, the year rolled over first. Tests that use it join the "LicenseRuntime" collection, since the licence status
 /// is process-wide; the test sets it to Active here, in test code only.
 /// </summary>
 public sealed class TestBooks : IDisposable
@@ -25,7 +26,8 @@ public sealed class TestBooks : IDisposable
     public User Owner { get; private set; } = null!;
 
     public TestBooks(string stateCode = "27", GstScheme scheme = GstScheme.Regular, string? gstin = "27AAPFU0939F1ZV",
-        BusinessType businessType = BusinessType.Retail, Action<IServiceCollection>? configure = null)
+        BusinessType businessType = BusinessType.Retail, Action<IServiceCollection>? configure = null,
+        CompositionCategory category = CompositionCategory.None, int firstYearAgo = 0)
     {
         Directory.CreateDirectory(Folder);
         ConnectionString = $"Data Source={Path.Combine(Folder, "firm.db")};Password={Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32))}";
@@ -40,9 +42,10 @@ public sealed class TestBooks : IDisposable
             DbSeeder.Seed(db);
         }
         var today = DateTime.Today;
-        var start = new DateTime(today.Month >= 4 ? today.Year : today.Year - 1, 4, 1);
+        var start = new DateTime(today.Month >= 4 ? today.Year : today.Year - 1, 4, 1).AddYears(-firstYearAgo);
         var company = Get<CompanyService>().CreateCompany(
-            new Company { Name = "Test Traders", StateCode = stateCode, GstScheme = scheme, Gstin = gstin, BusinessType = businessType },
+            new Company { Name = "Test Traders", StateCode = stateCode, GstScheme = scheme, Gstin = gstin, BusinessType = businessType,
+                CompositionCategory = category },
             new FinancialYear { Label = $"{start.Year}-{(start.Year + 1) % 100:00}", StartDate = start, EndDate = start.AddYears(1).AddDays(-1) });
         Assert.True(company.Success, company.Error);
         Company = company.Value!;
@@ -54,6 +57,7 @@ public sealed class TestBooks : IDisposable
         var session = Get<AppSession>();
         session.CurrentUser = Owner;
         session.CurrentCompany = Get<CompanyService>().GetCurrentCompany();
+        Get<CompanyService>().RollOverFinancialYear(Company.Id);
         Year = Get<CompanyService>().GetCurrentFinancialYear(Company.Id)!;
         session.CurrentFinancialYear = Year;
     }
