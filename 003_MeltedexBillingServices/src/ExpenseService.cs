@@ -230,12 +230,13 @@ namespace Meltedex.Billing.Services
             var taxType = party == null ? TaxType.IntraState : TaxRules.Determine(company.StateCode, party.StateCode);
             // Intra-state splits the rate in half between CGST and SGST, and inter-state puts the
             // whole rate into IGST. Example: 18% intra-state passes 9 and 9, while inter-state
-            // passes 0, 0 and 18. Without a claim, no tax is split out of the total.
+            // passes 0, 0 and 18. The total is what the bill asks, tax included, so a claim splits
+            // the tax out of it (1180 at 18% gives 1000 taxable); without a claim, none is.
             var tax = request.ClaimInputTax
                 ? _tax.ComputeLine(1, request.TotalAmount, 0, taxType,
                     taxType == TaxType.IntraState ? request.GstRate / 2 : 0,
                     taxType == TaxType.IntraState ? request.GstRate / 2 : 0,
-                    taxType == TaxType.InterState ? request.GstRate : 0, 0)
+                    taxType == TaxType.InterState ? request.GstRate : 0, 0, SalePriceTaxMode.Inclusive)
                 : new LineTax(request.TotalAmount, 0, 0, 0, 0, 0, 0, 0, 0,
                     Rounding.Money(request.TotalAmount));
 

@@ -201,6 +201,26 @@ public sealed class MoneyStockTests
     }
 
     [Fact]
+    public void An_expense_claiming_GST_credit_splits_the_tax_out_of_its_total_and_needs_a_registered_supplier_bill()
+    {
+        using var books = new TestBooks();
+        var expenses = books.Get<ExpenseService>();
+        var repairs = expenses.CreateExpenseLedger("Repairs", direct: false).Value!.Id;
+        var unregistered = Shop.Party(books, "Local Mistri", PartyType.Supplier);
+        var registered = Shop.Party(books, "Cool Air Services", PartyType.Supplier, gstin: "27AADCS0472N1Z2");
+        ExpenseCreateRequest Claim(Party party, string? bill) => new() { ExpenseLedgerId = repairs, PartyId = party.Id,
+            SupplierBillNumber = bill, TotalAmount = 1180, ClaimInputTax = true, GstRate = 18 };
+        Assert.False(expenses.Create(Claim(unregistered, "LM-1")).Success);
+        Assert.False(expenses.Create(Claim(registered, null)).Success);
+        var entry = expenses.Create(Claim(registered, "CA-1"));
+        Assert.True(entry.Success, entry.Error);
+        Assert.Equal((1000m, 90m, 90m), (entry.Value!.TaxableAmount, entry.Value.CgstAmount, entry.Value.SgstAmount));
+        Assert.Equal(1000m, Balance(books, repairs));
+        Assert.Equal(-1180m, Balance(books, registered.LedgerId));
+        Assert.Contains("already recorded", expenses.Create(Claim(registered, "CA-1")).Error);
+    }
+
+    [Fact]
     public void Outstanding_receivables_and_payables_are_told_by_party()
     {
         using var books = new TestBooks();
