@@ -373,4 +373,61 @@ public sealed class MoneyStockTests
         wrongPack.DisplayUnit = "Carton";
         Assert.False(invoices.CreateSalesInvoice(new SalesInvoiceRequest { PartyId = customer.Id, IsCredit = true, Lines = [wrongPack] }).Success);
     }
+
+    [Fact]
+    public void Money_parts_and_bill_allocations_are_refused_when_they_do_not_fit()
+    {
+        using var books = new TestBooks();
+        var pen = Shop.Item(books, "Pen", openQty: 50);
+        var customer = Shop.Party(books, "Asha Stores", PartyType.Customer);
+        var sale = Shop.Sale(books, customer, null, (pen, 10, 100));
+        var vouchers = books.Get<VoucherService>();
+        var cash = Shop.Ledger(books, "Cash");
+        var upi = Shop.Ledger(books, "UPI Collection · यूपीआई");
+        string? Receive(decimal amount, IReadOnlyList<BillAllocation>? bills = null, IReadOnlyList<AccountPaymentPartInput>? parts = null,
+            int? against = null) => vouchers.CreateReceipt(new ReceiptVoucher { VoucherDate = DateTime.Today,
+                AgainstLedgerId = against ?? customer.LedgerId, BankCashLedgerId = cash, PaymentMode = PaymentMode.Cash, Amount = amount },
+                allocations: bills, paymentParts: parts).Error;
+        AccountPaymentPartInput Part(int ledger, PaymentMode mode, decimal amount) => new() { LedgerId = ledger, PaymentMode = mode, Amount = amount };
+        Assert.Contains("Split total", Receive(500, parts: [Part(cash, PaymentMode.Cash, 200), Part(upi, PaymentMode.Upi, 200)]));
+        Assert.Contains("twice", Receive(500, parts: [Part(cash, PaymentMode.Cash, 200), Part(cash, PaymentMode.Cash, 300)]));
+        Assert.Contains("can't be recorded in Cash", Receive(500, parts: [Part(cash, PaymentMode.Upi, 500)]));
+        Assert.Contains("more than once", Receive(500, [new(sale.Id, 100), new(sale.Id, 100)]));
+        Assert.Contains("more than the voucher", Receive(500, [new(sale.Id, 600)]));
+        Assert.Contains("needs a party", Receive(500, [new(sale.Id, 100)], against: Shop.Ledger(books, "Sales")));
+        Assert.Equal(1180m, books.Get<SettlementService>().ReceivableOfLedger(customer.LedgerId));
+        using var db = books.Db();
+        Assert.Empty(db.ReceiptVouchers);
+    }
+
+    [Fact]
+    public void Stock_is_refused_where_a_blind_change_would_lose_its_batch_or_piece_record_or_an_expired_batch_would_be_sold()
+    {
+        using var books = new TestBooks();
+        var syrup = Shop.Item(books, "Cough Syrup", gst: 12, shape: i => i.TrackBatches = true);
+        var phone = Shop.Item(books, "Phone X", shape: i => i.SerialTracking = SerialTracking.Imei);
+        var repair = Shop.Item(books, "Repair", shape: i => i.IsService = true);
+        var supplier = Shop.Party(books, "Pharma Distributors", PartyType.Supplier);
+        var customer = Shop.Party(books, "Asha Stores", PartyType.Customer);
+        var invoices = books.Get<InvoiceService>();
+        Assert.True(invoices.CreatePurchaseInvoice(new PurchaseInvoiceRequest { PartyId = supplier.Id, SupplierInvoiceNumber = "PD-1", Lines =
+            [new() { ItemId = syrup, Quantity = 5, Rate = 50, BatchNumber = "OLD", BatchExpiry = DateTime.Today.AddDays(5), BatchMrp = 90 },
+             new() { ItemId = phone, Quantity = 1, Rate = 9000, Serials = [new("356938035643809")] }] }).Success);
+        var stock = books.Get<StockService>();
+        Assert.Contains("batch-tracked", stock.Adjust(syrup, -1, "count").Error);
+        Assert.Contains("IMEI", stock.Adjust(phone, -1, "count").Error);
+        Assert.False(stock.Adjust(repair, 1, "count").Success);
+        Assert.False(stock.Adjust(syrup, 0, "count").Success);
+
+        var batch = books.Get<BatchService>().BatchesOf(syrup).Single();
+        var batches = books.Get<BatchService>();
+        Assert.True(batches.CorrectExpiry(batch.Id, DateTime.Today.AddDays(-1), "misread", checkedAgainstPack: true).Success);
+        var expired = invoices.CreateSalesInvoice(new SalesInvoiceRequest { PartyId = customer.Id, IsCredit = true,
+            Lines = [new() { ItemId = syrup, Quantity = 1, Rate = 80 }] });
+        Assert.False(expired.Success);
+        var soldTwice = new SalesInvoiceRequest { PartyId = customer.Id, IsCredit = true,
+            Lines = [new() { ItemId = phone, Quantity = 1, Rate = 12000, Serials = [new("356938035643809")] }] };
+        Assert.True(invoices.CreateSalesInvoice(soldTwice).Success);
+        Assert.False(invoices.CreateSalesInvoice(soldTwice).Success);
+    }
 }

@@ -256,4 +256,52 @@ public sealed class ReportsYearEndTests
         Assert.Equal((pen, "Bharat Supplies", 90m, 4m), (suggestion.ItemId, suggestion.Supplier, suggestion.LastRate, suggestion.Stock));
         Assert.True(suggestion.SuggestedQty > 0);
     }
+
+    [Fact]
+    public void A_receipt_cancelled_the_same_day_stays_in_the_day_book_marked_cancelled_and_out_of_its_money()
+    {
+        using var books = new TestBooks();
+        var day = Trade(books);
+        var vouchers = books.Get<VoucherService>();
+        var extra = vouchers.CreateReceipt(new ReceiptVoucher { VoucherDate = DateTime.Today, AgainstLedgerId = day.Ravi.LedgerId,
+            BankCashLedgerId = Shop.Ledger(books, "Cash"), PaymentMode = PaymentMode.Cash, Amount = 354 }).Value!;
+        Assert.True(vouchers.CancelReceipt(extra.Id, "wrong party").Success);
+        var book = books.Get<ReportService>().DayBook(DateTime.Today, DateTime.Today);
+        Assert.Equal(DayBookStatus.Cancelled, book.Entries.Single(e => e.Number == extra.VoucherNumber).Status);
+        Assert.Equal((1000m, 500m), (book.MoneyIn, book.MoneyOut));
+        var (debit, credit) = books.Get<ReportService>().TrialBalanceTotals();
+        Assert.Equal(debit, credit);
+    }
+
+    [Fact]
+    public void A_GSTR2B_file_is_refused_when_it_is_not_this_firms_or_not_a_portal_file()
+    {
+        using var books = new TestBooks();
+        var reconciliation = books.Get<Gstr2bReconciliationService>();
+        string File2b(string name, string text) { var path = Path.Combine(books.Folder, name); File.WriteAllText(path, text); return path; }
+        var other = "{\"gstin\":\"" + SupplierGstin + "\",\"rtnprd\":\"" + DateTime.Today.ToString("MMyyyy") + "\",\"b2b\":[{\"ctin\":\"" + CustomerGstin
+            + "\",\"inv\":[{\"inum\":\"X-1\",\"dt\":\"" + DateTime.Today.ToString("dd-MM-yyyy") + "\",\"val\":118,\"txval\":100,\"igst\":18}]}]}";
+        Assert.False(reconciliation.ImportFile(File2b("other.json", other)).Success);
+        Assert.Contains("Invalid GSTR-2B JSON", reconciliation.ImportFile(File2b("broken.json", "{ not json")).Error);
+        Assert.Contains("JSON downloaded", reconciliation.ImportFile(File2b("gstr2b.txt", other)).Error);
+        Assert.Null(reconciliation.Latest(DateTime.Today.ToString("yyyy-MM")));
+    }
+
+    [Fact]
+    public void A_closed_year_refuses_changes_and_nothing_is_closed_before_a_year_has_ended()
+    {
+        using var fresh = new TestBooks();
+        Assert.Null(fresh.Get<YearEndService>().PreviewLastYear());
+        Assert.False(fresh.Get<YearEndService>().CloseLastYear().Success);
+        Assert.False(fresh.Get<YearEndService>().CanReopen().Success);
+
+        using var books = new TestBooks(firstYearAgo: 1);
+        var last = books.Get<YearEndService>().YearToClose()!;
+        var ravi = Shop.Party(books, "Ravi", PartyType.Customer);
+        var receipt = books.Get<VoucherService>().CreateReceipt(new ReceiptVoucher { VoucherDate = last.EndDate, AgainstLedgerId = ravi.LedgerId,
+            BankCashLedgerId = Shop.Ledger(books, "Cash"), PaymentMode = PaymentMode.Cash, Amount = 100 });
+        Assert.Equal(last.Id, receipt.Value!.FinancialYearId);
+        Assert.True(books.Get<YearEndService>().CloseLastYear().Success);
+        Assert.Contains("closed year", books.Get<VoucherService>().CancelReceipt(receipt.Value.Id).Error);
+    }
 }
