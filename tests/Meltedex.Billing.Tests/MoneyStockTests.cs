@@ -67,7 +67,7 @@ public sealed class MoneyStockTests
         using var books = new TestBooks();
         var pen = Shop.Item(books, "Pen", openQty: 100);
         var customer = Shop.Party(books, "Asha Stores", PartyType.Customer);
-        var first = Shop.Sale(books, customer, DateTime.Today.AddDays(-1), (pen, 10, 100));
+        var first = Shop.Sale(books, customer, books.Year.StartDate, (pen, 10, 100));
         var second = Shop.Sale(books, customer, null, (pen, 5, 100));
         Assert.Equal(1180m, first.GrandTotal);
         var vouchers = books.Get<VoucherService>();
