@@ -113,11 +113,32 @@ public class CompanyService
             if (planAhead)
                 FinancialYearRollover.PrepareFollowing(db, companyId, _clock.Today, _clock.Now);
 
-            var applied = FinancialYearRollover.ApplyAsync(db, companyId, _clock.Today).GetAwaiter().GetResult();
+            // Both steps only create the following year (not current); the books move into it
+            // below, so the session and new documents post there while the ended year stays
+            // open for late entries.
+            FinancialYearRollover.ApplyAsync(db, companyId, _clock.Today).GetAwaiter().GetResult();
+            var applied = AdvanceToFollowing(db, companyId);
             if (applied is null) break;
             rolled = applied;
         }
         return rolled;
+    }
+
+    /// <summary>
+    /// Marks the year that follows an ended current year as current; null when the current year
+    /// has not ended or no following year exists.
+    /// </summary>
+    private FinancialYear? AdvanceToFollowing(BillingDbContext db, int companyId)
+    {
+        var years = db.FinancialYears.Where(x => x.CompanyId == companyId).ToList();
+        var current = years.Where(x => x.IsCurrent && !x.IsLocked).ToList();
+        if (current.Count != 1 || _clock.Today <= current[0].EndDate.Date) return null;
+        var following = FinancialYearRollover.Following(years, current[0]);
+        if (following is null) return null;
+        current[0].IsCurrent = false;
+        following.IsCurrent = true;
+        db.SaveChanges();
+        return following;
     }
 
     /// <summary>

@@ -164,8 +164,11 @@ public partial class CreditNoteService
             var returnCategory = returnScheme != GstScheme.Composition
                 ? CompositionCategory.None
                 : (bill?.CompositionCategorySnapshot ?? historySource.CompositionCategory);
+            // A posted return is Active; the lists, the remaining quantities and cancelling read
+            // only Active notes.
             var note = new CreditNote
             {
+                Status = InvoiceStatus.Active,
                 NoteDate = req.NoteDate,
                 PartyId = party.Id,
                 FinancialYearId = fy.Id,

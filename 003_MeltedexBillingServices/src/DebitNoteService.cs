@@ -344,6 +344,7 @@ public class DebitNoteService
         // when it has one.
         var note = new DebitNote
         {
+            Status = InvoiceStatus.Active,
             CloudDocumentSyncId = command.NoteSyncId,
             NoteNumber = command.NoteNumber, NoteDate = noteDate,
             PartyId = party.Id, FinancialYearId = year.Id,
@@ -711,7 +712,9 @@ public class DebitNoteService
 
             // Snapshots of scheme, GSTIN and eligibility come from the bill when there is one, so
             // a late return carries the bill's GST posture.
-            var note = new DebitNote { NoteDate = req.NoteDate, PartyId = party.Id,
+            // A posted return is Active; the lists, the remaining quantities and cancelling read
+            // only Active notes.
+            var note = new DebitNote { Status = InvoiceStatus.Active, NoteDate = req.NoteDate, PartyId = party.Id,
                 FinancialYearId = year.Id, AgainstPurchaseInvoiceId = req.AgainstPurchaseInvoiceId,
                 PlaceOfSupplyStateCode = stateCode, TaxType = taxType,
                 // Preserve the original GSTIN/scheme posture when correcting historical data.

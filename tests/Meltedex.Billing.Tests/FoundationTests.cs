@@ -1,0 +1,227 @@
+using Meltedex.Billing.Core;
+using Meltedex.Billing.Data;
+using Meltedex.Billing.Domain;
+using Meltedex.Billing.Services;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Meltedex.Billing.Tests;
+
+/// <summary>
+/// The foundation jobs: the firm and its years, users and rights, masters, numbering, the audit
+/// trail, backup and restore, factory reset and the books lock, each through the container.
+/// </summary>
+[Collection("LicenseRuntime")]
+public sealed class FoundationTests
+{
+    /// <summary>A business clock a fixed span ahead of the machine's, to reach past the year end.</summary>
+    private sealed class ShiftedClock(TimeSpan by) : IBusinessClock
+    {
+        public DateTime Today => DateTime.Today.Add(by).Date;
+        public DateTime Now => DateTime.Now.Add(by);
+        public DateTime UtcNow => DateTime.UtcNow.Add(by);
+    }
+
+    internal static Item NewItem(TestBooks books, string code, string name, decimal rate, decimal stock = 0, string slab = "GST 18%")
+    {
+        var master = books.Get<MasterDataService>();
+        return new Item
+        {
+            ItemCode = code, ItemName = name, SaleRate = rate, PurchaseRate = Math.Round(rate * 0.7m, 2),
+            OpeningStockQty = stock, SalePriceTaxMode = SalePriceTaxMode.Exclusive,
+            PrimaryUnitId = master.Units().First(u => u.Symbol == "PCS").Id,
+            TaxSlabId = master.TaxSlabs().First(t => t.Name == slab).Id,
+        };
+    }
+
+    [Fact]
+    public void The_firm_has_one_current_year_that_rolls_over_after_its_end()
+    {
+        using var books = new TestBooks();
+        var companies = books.Get<CompanyService>();
+        Assert.Equal(books.Year.Id, companies.GetCurrentFinancialYear(books.Company.Id)!.Id);
+        Assert.Null(companies.RollOverFinancialYear(books.Company.Id));
+        Assert.False(companies.CreateCompany(new Company { Name = "Second", StateCode = "27" },
+            new FinancialYear { Label = "x", StartDate = books.Year.StartDate, EndDate = books.Year.EndDate }).Success);
+
+        // A year later the program's start rolls the books into the following year.
+        using var later = new TestBooks(configure: s => s.AddSingleton<IBusinessClock>(new ShiftedClock(TimeSpan.FromDays(366))));
+        var laterCompanies = later.Get<CompanyService>();
+        var rolled = laterCompanies.RollOverFinancialYear(later.Company.Id);
+        Assert.NotNull(rolled);
+        Assert.Equal(later.Year.EndDate.AddDays(1), rolled!.StartDate);
+        Assert.Equal(rolled.Id, laterCompanies.GetCurrentFinancialYear(later.Company.Id)!.Id);
+    }
+
+    [Fact]
+    public void Users_sign_in_by_password_and_quick_pin_and_a_role_gets_the_rights_saved()
+    {
+        using var books = new TestBooks();
+        var auth = books.Get<AuthService>();
+        Assert.False(auth.Login("owner", "not-the-password").Success);
+        Assert.False(auth.Login("nobody", "Owner@2026pass").Success);
+
+        Assert.False(auth.SetQuickPin(books.Owner.Id, "1111").Success);
+        Assert.True(auth.SetQuickPin(books.Owner.Id, "2580").Success);
+        Assert.Equal(AuthService.QuickPinOutcome.Wrong, auth.LoginWithPin("owner", "2581").Outcome);
+        var pin = auth.LoginWithPin("owner", "2580");
+        Assert.Equal(AuthService.QuickPinOutcome.SignedIn, pin.Outcome);
+        Assert.Equal(books.Owner.Id, pin.User!.Id);
+
+        var roles = auth.ListRoles();
+        var admin = roles.Single(r => r.Name == "Admin");
+        var biller = roles.Single(r => r.Name == "Biller");
+        Assert.False(auth.SavePermissions(admin.Id, new[] { new RolePermission { ModuleKey = "Items" } }).Success);
+        Assert.True(auth.SaveUser(new User { Username = "clerk", FullName = "Clerk", RoleId = biller.Id, IsActive = true }, "Clerk#2026").Success);
+        Assert.True(auth.SavePermissions(biller.Id, new[] { new RolePermission { ModuleKey = "Items", CanView = true } }).Success);
+
+        var session = books.Get<AppSession>();
+        session.CurrentUser = auth.Login("clerk", "Clerk#2026").Value;
+        Assert.True(session.Can("Items", PermissionAction.View));
+        Assert.False(session.Can("Items", PermissionAction.Create));
+        Assert.True(auth.SavePermissions(biller.Id, new[] { new RolePermission { ModuleKey = "Items", CanView = true, CanCreate = true } }).Success);
+        Assert.True(auth.GetPermissions(biller.Id).Single(p => p.ModuleKey == "Items").CanCreate);
+        session.CurrentUser = auth.Login("clerk", "Clerk#2026").Value;
+        Assert.True(session.Can("Items", PermissionAction.Create));
+    }
+
+    [Fact]
+    public void Masters_are_added_edited_and_found_and_a_duplicate_item_code_is_refused()
+    {
+        using var books = new TestBooks();
+        var master = books.Get<MasterDataService>();
+        var categoryId = master.EnsureCategory(" Soaps ");
+        Assert.Equal(categoryId, master.EnsureCategory("Soaps"));
+        Assert.Contains(master.Categories(), c => c.Name == "Soaps");
+        Assert.Contains(master.Units(), u => u.Symbol == "KG");
+
+        var soap = NewItem(books, "SOAP1", "Neem Soap", 40m, stock: 10);
+        soap.CategoryId = categoryId;
+        Assert.True(master.SaveItem(soap).Success);
+        Assert.Equal(10m, master.GetItem(soap.Id)!.CurrentStockQty);
+        Assert.False(master.SaveItem(NewItem(books, "soap1", "Rose Soap", 45m)).Success);
+        Assert.True(master.SaveItem(NewItem(books, "SOAP2", "Rose Soap", 45m)).Success);
+        Assert.Equal("Neem Soap", master.SearchItems("neem").First().ItemName);
+        Assert.Equal(2, master.CountItems("soap"));
+
+        var edited = master.GetItem(soap.Id)!;
+        edited.SaleRate = 42m;
+        Assert.True(master.SaveItem(edited).Success);
+        Assert.Equal(42m, master.Items("neem").Single().SaleRate);
+
+        var customer = new Party { Name = "Ravi Stores", PartyType = PartyType.Customer, StateCode = "27", Phone = "9876543210" };
+        Assert.True(master.SaveParty(customer).Success);
+        Assert.False(master.SaveParty(new Party { Name = "Ravi Two", PartyType = PartyType.Customer, Phone = "98765 43210" }).Success);
+        Assert.False(master.SaveParty(new Party { Name = "Odd GSTIN", PartyType = PartyType.Supplier, StateCode = "08", Gstin = "21AAPFU0939F1ZV" }).Success);
+        Assert.Single(master.Parties("ravi"));
+        Assert.True(master.Ledgers().Single(l => l.Id == customer.LedgerId).IsPartyLedger);
+
+        var expenses = master.LedgerGroups().First(g => g.Name == "Indirect Expenses");
+        Assert.True(master.SaveLedger(new Ledger { Name = "Shop Rent", LedgerGroupId = expenses.Id }).Success);
+        Assert.False(master.SaveLedger(new Ledger { Name = "Shop Rent", LedgerGroupId = expenses.Id }).Success);
+        Assert.Contains(master.Ledgers(includeParty: false), l => l.Name == "Shop Rent");
+    }
+
+    [Fact]
+    public void A_series_hands_out_the_next_number_only_inside_the_saving_transaction()
+    {
+        using var books = new TestBooks();
+        var numbers = books.Get<NumberSeriesService>();
+        using var db = books.Db();
+        Assert.Throws<InvalidOperationException>(() => numbers.Next(db, books.Year.Id, VoucherType.Journal, "JV/"));
+        using (var tx = db.Database.BeginTransaction())
+        {
+            Assert.Equal("JV/0001", numbers.Next(db, books.Year.Id, VoucherType.Journal, "JV/"));
+            Assert.Equal("JV/0002", numbers.Next(db, books.Year.Id, VoucherType.Journal, "JV/"));
+            tx.Rollback();
+        }
+        // A document that rolls back gives its number back: no gap in the series.
+        using (var tx = db.Database.BeginTransaction())
+        {
+            Assert.Equal("JV/0001", numbers.Next(db, books.Year.Id, VoucherType.Journal, "JV/"));
+            tx.Commit();
+        }
+    }
+
+    [Fact]
+    public void The_audit_trail_records_an_item_edit_and_finds_it()
+    {
+        using var books = new TestBooks();
+        var master = books.Get<MasterDataService>();
+        var item = NewItem(books, "TEA1", "Green Tea", 120m);
+        Assert.True(master.SaveItem(item).Success);
+        item = master.GetItem(item.Id)!;
+        item.SalePriceTaxMode = SalePriceTaxMode.Inclusive;
+        Assert.True(master.SaveItem(item).Success);
+
+        var found = books.Get<AuditService>().Search(DateTime.Today, DateTime.Today, "tea1");
+        var edit = Assert.Single(found, a => a.Action == "Update");
+        Assert.Equal("owner", edit.Username);
+        Assert.Empty(books.Get<AuditService>().Search(DateTime.Today.AddDays(-9), DateTime.Today.AddDays(-2), "tea1"));
+    }
+
+    [Fact]
+    public void A_backup_restores_the_books_as_they_were_saved()
+    {
+        using var books = new TestBooks();
+        var master = books.Get<MasterDataService>();
+        var maintenance = books.Get<MaintenanceService>();
+        Assert.True(master.SaveItem(NewItem(books, "KEPT", "Kept Item", 10m)).Success);
+        var backup = Path.Combine(books.Folder, "saved.bak");
+        Assert.True(maintenance.BackupTo(backup).Success);
+        Assert.True(master.SaveItem(NewItem(books, "LATER", "Later Item", 10m)).Success);
+
+        var restored = maintenance.RestoreFrom(backup, safetyCopyFolder: Path.Combine(books.Folder, "safety"));
+        Assert.True(restored.Success, restored.Error);
+        Assert.Equal(new[] { "KEPT" }, master.Items().Select(i => i.ItemCode));
+        Assert.Single(Directory.GetFiles(Path.Combine(books.Folder, "safety"), "*.bak"));
+        Assert.True(books.Get<AuthService>().Login("owner", "Owner@2026pass").Success);
+
+        File.WriteAllText(Path.Combine(books.Folder, "junk.bak"), "not a database");
+        Assert.False(maintenance.RestoreFrom(Path.Combine(books.Folder, "junk.bak")).Success);
+        Assert.Single(master.Items());
+    }
+
+    [Fact]
+    public void A_factory_reset_is_scheduled_and_carried_out_at_the_next_start()
+    {
+        using var books = new TestBooks();
+        var marker = Path.Combine(books.Folder, "reset.pending");
+        var registry = Path.Combine(books.Folder, "companies.json");
+        var file = Path.Combine(books.Folder, "firm.db");
+        Assert.True(FactoryResetService.ProcessPending(books.ConnectionString, marker, registry).Success);
+        Assert.True(File.Exists(file));
+
+        FactoryResetService.Schedule(marker);
+        Assert.True(FactoryResetService.IsPending(marker));
+        var reset = FactoryResetService.ProcessPending(books.ConnectionString, marker, registry);
+        Assert.True(reset.Success, reset.Error);
+        Assert.Equal(1, reset.Value);
+        Assert.False(File.Exists(file));
+        Assert.False(FactoryResetService.IsPending(marker));
+    }
+
+    [Fact]
+    public void The_books_lock_refuses_a_bill_dated_on_or_before_it_and_cannot_move_back()
+    {
+        using var books = new TestBooks();
+        var companies = books.Get<CompanyService>();
+        var master = books.Get<MasterDataService>();
+        var item = NewItem(books, "PEN", "Blue Pen", 10m, stock: 20);
+        Assert.True(master.SaveItem(item).Success);
+        var day = DateTime.Today;
+        Assert.True(companies.SetBooksLock(books.Company.Id, day).Success);
+        books.Get<AppSession>().CurrentCompany!.BooksLockedUpto = day;
+
+        var sale = books.Get<InvoiceService>().CreateSalesInvoice(new SalesInvoiceRequest
+        {
+            PartyId = SalesPurchaseTests.WalkIn(books), InvoiceDate = day, PaymentMode = PaymentMode.Cash,
+            Lines = { new InvoiceLineInput { ItemId = item.Id, Quantity = 1, Rate = 10m } },
+        });
+        Assert.False(sale.Success);
+        Assert.Contains("locked", sale.Error);
+        Assert.False(companies.SetBooksLock(books.Company.Id, day.AddDays(-1)).Success);
+        Assert.True(companies.SetBooksLock(books.Company.Id, null).Success);
+        Assert.Null(companies.GetCurrentCompany()!.BooksLockedUpto);
+    }
+}
