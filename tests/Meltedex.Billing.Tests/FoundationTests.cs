@@ -67,6 +67,13 @@ public sealed class FoundationTests
         var pin = auth.LoginWithPin("owner", "2580");
         Assert.Equal(AuthService.QuickPinOutcome.SignedIn, pin.Outcome);
         Assert.Equal(books.Owner.Id, pin.User!.Id);
+        // Five wrong PINs lock the PIN until a password sign-in.
+        for (var i = 0; i < AuthService.QuickPinMaximumAttempts - 1; i++)
+            Assert.Equal(AuthService.QuickPinOutcome.Wrong, auth.LoginWithPin("owner", "0000").Outcome);
+        Assert.Equal(AuthService.QuickPinOutcome.Locked, auth.LoginWithPin("owner", "0000").Outcome);
+        Assert.Equal(AuthService.QuickPinOutcome.Locked, auth.LoginWithPin("owner", "2580").Outcome);
+        Assert.True(auth.Login("owner", "Owner@2026pass").Success);
+        Assert.Equal(AuthService.QuickPinOutcome.SignedIn, auth.LoginWithPin("owner", "2580").Outcome);
 
         var roles = auth.ListRoles();
         var admin = roles.Single(r => r.Name == "Admin");

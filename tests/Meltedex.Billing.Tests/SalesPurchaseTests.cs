@@ -293,6 +293,63 @@ public sealed class SalesPurchaseTests
         });
         Assert.False(tooMuch.Success);
         Assert.Equal(4m, Stock(books, item.Id));
+
+        // A walk-in sale is refunded in cash: it has no account to keep a credit in.
+        var counter = invoices.CreateSalesInvoice(new SalesInvoiceRequest { PartyId = WalkIn(books), PaymentMode = PaymentMode.Cash, Lines = { Line(item, 1, 500m) } });
+        Assert.True(counter.Success, counter.Error);
+        var credit = new CreditNoteRequest { PartyId = WalkIn(books), AgainstSalesInvoiceId = counter.Value!.Id, RefundMode = RefundMode.Refund, Lines = { Line(item, 1, 500m) } };
+        Assert.False(notes.Create(credit).Success);
+        credit.RefundMode = RefundMode.Cash;
+        Assert.True(notes.Create(credit).Success);
+    }
+
+    [Fact]
+    public void A_bill_is_not_cancelled_under_a_posted_return_nor_a_purchase_whose_goods_are_sold()
+    {
+        using var books = new TestBooks();
+        var invoices = books.Get<InvoiceService>();
+        var notes = books.Get<CreditNoteService>();
+        var customer = NewParty(books, "Gopal", PartyType.Customer);
+        var supplier = NewParty(books, "Gopal Supplies", PartyType.Supplier);
+        var item = SavedItem(books, "LAMP", 200m);
+        var bought = invoices.CreatePurchaseInvoice(new PurchaseInvoiceRequest { PartyId = supplier.Id, SupplierInvoiceNumber = "GS-1", Lines = { Line(item, 10, 120m) } });
+        Assert.True(bought.Success, bought.Error);
+        var sale = invoices.CreateSalesInvoice(new SalesInvoiceRequest { PartyId = customer.Id, IsCredit = true, Lines = { Line(item, 8, 200m) } });
+        Assert.True(sale.Success, sale.Error);
+        Assert.False(invoices.CancelPurchaseInvoice(bought.Value!.Id).Success);
+        Assert.Equal(2m, Stock(books, item.Id));
+
+        var returned = notes.Create(new CreditNoteRequest { PartyId = customer.Id, AgainstSalesInvoiceId = sale.Value!.Id, RefundMode = RefundMode.Refund, Lines = { Line(item, 1, 200m) } });
+        Assert.True(returned.Success, returned.Error);
+        Assert.False(invoices.CancelSalesInvoice(sale.Value.Id).Success);
+        Assert.True(notes.Cancel(returned.Value!.Id, "entered by mistake").Success);
+        Assert.Equal(2m, Stock(books, item.Id));
+        Assert.Equal(0m, Net(books, customer.Name, VoucherType.CreditNote, returned.Value.Id));
+        Assert.True(invoices.CancelSalesInvoice(sale.Value.Id).Success);
+        Assert.True(invoices.CancelPurchaseInvoice(bought.Value.Id).Success);
+        Assert.Equal(0m, Stock(books, item.Id));
+    }
+
+    [Fact]
+    public void A_split_payment_is_refused_above_the_bill_with_a_repeated_mode_or_a_mode_not_collected_at_the_counter()
+    {
+        using var books = new TestBooks();
+        var customer = NewParty(books, "Split Payer", PartyType.Customer);
+        var item = SavedItem(books, "FAN", 1000m, stock: 5);
+        Result<SalesInvoice> Pay(params (PaymentMode Mode, decimal Amount)[] parts) => books.Get<InvoiceService>().CreateSalesInvoice(new SalesInvoiceRequest
+        {
+            PartyId = customer.Id, IsCredit = true, Lines = { Line(item, 1, 1000m) },
+            PaymentParts = parts.Select(p => new PaymentPartInput { PaymentMode = p.Mode, Amount = p.Amount }).ToList(),
+        });
+        Assert.False(Pay((PaymentMode.Cash, 1000m), (PaymentMode.Upi, 180.01m)).Success);
+        Assert.False(Pay((PaymentMode.Cash, 100m), (PaymentMode.Cash, 100m)).Success);
+        Assert.False(Pay((PaymentMode.Cheque, 100m)).Success);
+        Assert.False(Pay((PaymentMode.Card, 0m)).Success);
+        Assert.Equal(5m, Stock(books, item.Id));
+        var full = Pay((PaymentMode.Cash, 1000m), (PaymentMode.Card, 180m));
+        Assert.True(full.Success, full.Error);
+        Assert.False(full.Value!.IsCredit);
+        Assert.Equal(0m, Net(books, customer.Name, VoucherType.SalesInvoice, full.Value.Id));
     }
 
     [Fact]
