@@ -286,14 +286,15 @@ public static class LicenseGate
 
         using var form = new ActivationForm(
             machineId,
-            current: LicenseRuntime.Current);
+            null,
+            currentLicence: LicenseRuntime.Current);
 
         bool ok = owner == null
             ? form.ShowDialog() == DialogResult.OK
             : form.ShowDialog(owner) == DialogResult.OK;
 
         return ok &&
-               RefreshAccess().Mode == LicenseAccessMode.Licensed;
+               RefreshAccess().Mode == LicenseAccessMode.Active;
     }
 
     /// <summary>
