@@ -51,6 +51,24 @@ public sealed class FoundationTests
         Assert.NotNull(rolled);
         Assert.Equal(later.Year.EndDate.AddDays(1), rolled!.StartDate);
         Assert.Equal(rolled.Id, laterCompanies.GetCurrentFinancialYear(later.Company.Id)!.Id);
+        Assert.Null(laterCompanies.RollOverFinancialYear(later.Company.Id));
+
+        // New bills post into the new year; a late bill still reaches the ended year while it is open.
+        later.Get<AppSession>().CurrentFinancialYear = rolled;
+        var item = NewItem(later, "LATE", "Late Item", 10m, stock: 5);
+        Assert.True(later.Get<MasterDataService>().SaveItem(item).Success);
+        SalesInvoice Sell(DateTime on)
+        {
+            var sale = later.Get<InvoiceService>().CreateSalesInvoice(new SalesInvoiceRequest
+            {
+                PartyId = SalesPurchaseTests.WalkIn(later), InvoiceDate = on, PaymentMode = PaymentMode.Cash,
+                Lines = { new InvoiceLineInput { ItemId = item.Id, Quantity = 1, Rate = 10m } },
+            });
+            Assert.True(sale.Success, sale.Error);
+            return sale.Value!;
+        }
+        Assert.Equal(rolled.Id, Sell(later.Get<IBusinessClock>().Today).FinancialYearId);
+        Assert.Equal(later.Year.Id, Sell(later.Year.EndDate).FinancialYearId);
     }
 
     [Fact]
@@ -121,6 +139,14 @@ public sealed class FoundationTests
         Assert.False(master.SaveParty(new Party { Name = "Ravi Two", PartyType = PartyType.Customer, Phone = "98765 43210" }).Success);
         Assert.False(master.SaveParty(new Party { Name = "Odd GSTIN", PartyType = PartyType.Supplier, StateCode = "08", Gstin = "21AAPFU0939F1ZV" }).Success);
         Assert.Single(master.Parties("ravi"));
+        // An edit made from an older copy of the party is refused rather than overwriting a newer one.
+        var stale = master.GetParty(customer.Id)!;
+        var fresh = master.GetParty(customer.Id)!;
+        fresh.City = "Pune";
+        Assert.True(master.SaveParty(fresh).Success);
+        stale.City = "Nagpur";
+        Assert.False(master.SaveParty(stale).Success);
+        Assert.Equal("Pune", master.GetParty(customer.Id)!.City);
         Assert.True(master.Ledgers().Single(l => l.Id == customer.LedgerId).IsPartyLedger);
 
         var expenses = master.LedgerGroups().First(g => g.Name == "Indirect Expenses");
