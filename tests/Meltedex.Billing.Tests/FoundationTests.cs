@@ -202,6 +202,7 @@ public sealed class FoundationTests
         Assert.True(master.SaveItem(NewItem(books, "KEPT", "Kept Item", 10m)).Success);
         var backup = Path.Combine(books.Folder, "saved.bak");
         Assert.True(maintenance.BackupTo(backup).Success);
+        Assert.False(BillingDatabase.HasPlainSqliteHeader(backup));
         Assert.True(master.SaveItem(NewItem(books, "LATER", "Later Item", 10m)).Success);
 
         var restored = maintenance.RestoreFrom(backup, safetyCopyFolder: Path.Combine(books.Folder, "safety"));
@@ -210,8 +211,15 @@ public sealed class FoundationTests
         Assert.Single(Directory.GetFiles(Path.Combine(books.Folder, "safety"), "*.bak"));
         Assert.True(books.Get<AuthService>().Login("owner", "Owner@2026pass").Success);
 
+        // A file that is no backup, or a backup under another firm's key, changes nothing.
         File.WriteAllText(Path.Combine(books.Folder, "junk.bak"), "not a database");
         Assert.False(maintenance.RestoreFrom(Path.Combine(books.Folder, "junk.bak")).Success);
+        using (var other = new TestBooks())
+        {
+            var foreign = Path.Combine(books.Folder, "other.bak");
+            Assert.True(other.Get<MaintenanceService>().BackupTo(foreign).Success);
+            Assert.StartsWith("RECOVERY_KEY_REQUIRED:", maintenance.RestoreFrom(foreign).Error);
+        }
         Assert.Single(master.Items());
     }
 
