@@ -2,8 +2,8 @@
  * Creates the next financial year for a company after the current unlocked year has ended.
  * PrepareFollowing does this with plain reads and a single save. ApplyAsync makes the same
  * decision inside a transaction through Due, which uses Following to see whether a year already
- * starts the day after the current one ends. PrepareFollowing adds the new year as not current and
- * not locked; ApplyAsync then makes it the current year, leaving the ended year unlocked.
+ * starts the day after the current one ends. Both paths add the new year as not current and not
+ * locked. Neither changes the existing current year.
  */
 using Microsoft.EntityFrameworkCore;
 using Meltedex.Billing.Core;
@@ -96,36 +96,33 @@ public static class FinancialYearRollover
 
         // Same decisions PrepareFollowing makes, against one snapshot.
         var (current, next) = Due(years, today);
-        // Returns null when there is no single unlocked current year past its end.
-        if (current == null)
+        // Returns null when there is no single unlocked current year past its end, or when a
+        // following year is already present.
+        if (current == null || next != null)
             return null;
 
-        // A following year already prepared ahead is the one advanced to; otherwise it is made.
         var start = current.EndDate.Date.AddDays(1);
-        var created = next ?? new FinancialYear
+        var created = new FinancialYear
         {
             CompanyId = companyId,
             StartDate = start,
             EndDate = start.AddYears(1).AddDays(-1),
             Label = LabelFor(start),
+            IsCurrent = false,
             IsLocked = false,
             CreatedAt = DateTime.UtcNow,
             CreatedBy = "New year"
         };
-        if (next == null) db.FinancialYears.Add(created);
-        // The following year becomes current; the ended year stays unlocked, open for late
-        // entries, until it is closed.
-        current.IsCurrent = false;
-        created.IsCurrent = true;
 
-        // Saved before the commit, so a cancellation between the two steps discards the change.
+        // Saved before the commit, so a cancellation between the two steps discards the insert.
+        db.FinancialYears.Add(created);
         await db.SaveChangesAsync(cancellationToken);
         await transaction.CommitAsync(cancellationToken);
         return created;
     }
 
     // Re-runs the eligibility checks against the snapshot taken under the transaction: a
-    // second worker that lost the race finds the new year already current and does nothing.
+    // second worker that lost the race finds the year already present and does nothing.
     private static (FinancialYear? Current, FinancialYear? Next) Due(List<FinancialYear> years, DateTime today)
     {
         var current = years.Where(x => x.IsCurrent && !x.IsLocked).ToList();

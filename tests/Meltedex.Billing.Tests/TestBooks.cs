@@ -11,10 +11,10 @@ namespace Meltedex.Billing.Tests;
 /// A new firm's books in a temp folder, opened the way Program opens them: the container from
 /// AddBillingServices (unprotected, with the firm's key in the connection string as the code
 /// allows, since the installation key store is Windows-only), Migrate, DbSeeder, the firm and its first
-/// year (this year, or one some years back; a Composition firm with its category) through
-/// CompanyService, the owner through AuthService, and the session filled as the login loop fills
-/// it, the year rolled over first. Tests that use it join the "LicenseRuntime" collection, since the licence status
-/// is process-wide; the test sets it to Active here, in test code only.
+/// year (this year, or one some years back, then rolled over into this one as Program's start
+/// does; a Composition firm with its category) through CompanyService, the owner through
+/// AuthService, and the session filled as the login loop fills it. Tests that use it join the
+/// "LicenseRuntime" collection, since the licence status is process-wide; the test sets it to Active here, in test code only.
 /// </summary>
 public sealed class TestBooks : IDisposable
 {
@@ -57,7 +57,7 @@ public sealed class TestBooks : IDisposable
         var session = Get<AppSession>();
         session.CurrentUser = Owner;
         session.CurrentCompany = Get<CompanyService>().GetCurrentCompany();
-        Get<CompanyService>().RollOverFinancialYear(Company.Id);
+        if (firstYearAgo > 0) Get<CompanyService>().RollOverFinancialYear(Company.Id);
         Year = Get<CompanyService>().GetCurrentFinancialYear(Company.Id)!;
         session.CurrentFinancialYear = Year;
     }
