@@ -74,6 +74,9 @@ public sealed class CloudStandIn : IAsyncDisposable
         return new CloudStandIn(app, new Uri(address.Replace("[::1]", "127.0.0.1")), book);
     }
 
+    /// <summary>Ends when the server is told to stop (Ctrl+C or a termination signal when run as a program).</summary>
+    public Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();
+
     public async ValueTask DisposeAsync()
     {
         await _app.StopAsync();

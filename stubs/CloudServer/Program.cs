@@ -35,8 +35,5 @@ var options = new CloudStandInOptions
 
 await using var server = await CloudStandIn.StartAsync(options);
 Console.WriteLine($"Cloud stand-in listening on {server.Address} (firm {server.Book.FirmId:D}).");
-var stop = new TaskCompletionSource();
-Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
-AppDomain.CurrentDomain.ProcessExit += (_, _) => stop.TrySetResult();
-await stop.Task;
+await server.WaitForShutdownAsync();
 return 0;

@@ -135,6 +135,11 @@ public sealed class BridgeStandIn : IAsyncDisposable
     private static IResult Refuse(int status, string error) =>
         Results.Json(new { success = false, error, isTransient = false }, Json, statusCode: status);
 
+    /// <summary>Ends when the bridge is told to stop (Ctrl+C, a termination signal, or Stop).</summary>
+    public Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();
+
+    public void Stop() => _app.Lifetime.StopApplication();
+
     public async ValueTask DisposeAsync()
     {
         await _app.StopAsync();

@@ -23,13 +23,12 @@ await using var bridge = await BridgeStandIn.StartAsync(new BridgeOptions(
     portNumber, token, Environment.GetEnvironmentVariable("DALROVIO_WA_STANDIN_PHONE"), record));
 Console.WriteLine($"WhatsApp bridge stand-in listening on {bridge.Address}; sends are recorded in {record}.");
 
-var stop = new TaskCompletionSource();
-Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
 if (int.TryParse(Environment.GetEnvironmentVariable("DALROVIO_WA_PARENT_PID"), out var parentId))
 {
+    // The bridge ends with the desktop that started it.
     _ = Task.Run(async () =>
     {
-        while (!stop.Task.IsCompleted)
+        while (true)
         {
             try
             {
@@ -42,8 +41,8 @@ if (int.TryParse(Environment.GetEnvironmentVariable("DALROVIO_WA_PARENT_PID"), o
             }
             await Task.Delay(2000);
         }
-        stop.TrySetResult();
+        bridge.Stop();
     });
 }
-await stop.Task;
+await bridge.WaitForShutdownAsync();
 return 0;
