@@ -1,8 +1,9 @@
 /*
  * Stands in for the licence and trial server: https://127.0.0.1 with a certificate made at start,
- * refusing every request it gets, whatever the route (the trial availability check, the trial
- * code request and its confirmation). The refusal says the trial is not available and carries an
- * error, in the shape the trial contracts read, so no trial, key or licence ever comes from it.
+ * refusing every request it gets, whatever the route: the trial availability check, the trial
+ * code request and its confirmation (v1/desktop-trial/status, /code and /confirm). The refusal
+ * says no trial is available and carries an error sentence, in the shapes the trial client reads,
+ * so no trial, key or licence ever comes from it.
  */
 using System.Net;
 using CloudServer;
@@ -38,8 +39,7 @@ public sealed class LicenceStandIn : IAsyncDisposable
             {
                 available = false,
                 code = "trial_refused",
-                error = "trial_refused",
-                message = "This server issues no trials or licences.",
+                error = "This server offers no trials or licence keys.",
                 retryAfterSeconds = 0,
             }, statusCode: StatusCodes.Status403Forbidden).ExecuteAsync(context);
         });
