@@ -1,8 +1,8 @@
 /*
  * Stands in for the cloud server's routes about a firm's books: the firm's details and its GST
  * registration change, the year-end status and close, the sync upload (commands are checked
- * against their hash and kept in the firm's change feed) and the change feed each device pulls by
- * cursor, attachment upload and download through short-lived storage addresses, and the Ask
+ * against their hash; the replicated ones are kept in the firm's change feed) and the change feed
+ * each device pulls by cursor, attachment upload and download through short-lived storage addresses, and the Ask
  * interpreter, which this stand-in refuses: it cannot read questions.
  */
 using System.Security.Cryptography;
@@ -21,6 +21,9 @@ internal static partial class BooksRoutes
 
     [GeneratedRegex("^[A-Za-z][A-Za-z0-9_.-]{0,79}$")]
     private static partial Regex SafeType();
+
+    [GeneratedRegex(@"\.v[0-9]+$")]
+    private static partial Regex Replicated();
 
     public static void Map(WebApplication app)
     {
@@ -218,9 +221,9 @@ internal static partial class BooksRoutes
         var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(normalized)));
         if (!string.Equals(hash, Text(SyncUploadWire.PayloadSha256), StringComparison.OrdinalIgnoreCase))
             return (operation, SyncAcknowledgementStatuses.Rejected, "sync.payload-hash-mismatch");
-        if (book.Events.FirstOrDefault(e => e.OperationId == operation) is { } earlier)
+        if (book.Received.TryGetValue(operation, out var earlier))
         {
-            return earlier.PayloadSha256 == hash && earlier.CommandType == type
+            return earlier == (type, hash)
                 ? (operation, SyncAcknowledgementStatuses.Duplicate, null)
                 : (operation, SyncAcknowledgementStatuses.Conflict, "sync.operation-conflict");
         }
@@ -234,17 +237,24 @@ internal static partial class BooksRoutes
                 return (operation, SyncAcknowledgementStatuses.Conflict, "sync.profile-revision");
             book.Profile = profile;
         }
-        Append(book, operation, device.Id, type, aggregateType, aggregateId, normalized);
+        book.Received[operation] = (type, hash);
+        // Only the replicated commands, whose names end in a version (".v1"), go to the devices;
+        // the first copy of the masters and the opening checkpoint a PC uploads when it goes live
+        // are taken by the cloud and not replayed.
+        if (Replicated().IsMatch(type))
+            Append(book, operation, device.Id, type, aggregateType, aggregateId, normalized);
         return (operation, SyncAcknowledgementStatuses.Accepted, null);
     }
 
+    /// <summary>Adds a change to the feed under the next sequence number.</summary>
     private static void Append(CloudBook book, Guid operation, Guid device, string type, string aggregateType,
         string aggregateId, string normalizedPayload)
     {
         using var payload = JsonDocument.Parse(normalizedPayload);
+        var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(normalizedPayload)));
+        book.Received[operation] = (type, hash);
         book.Events.Add(new SyncChangeEventResponse(
-            book.Events.Count + 1, operation, device, type, aggregateType, aggregateId, DateTimeOffset.UtcNow,
-            Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(normalizedPayload))),
+            book.Events.Count + 1, operation, device, type, aggregateType, aggregateId, DateTimeOffset.UtcNow, hash,
             payload.RootElement.Clone()));
     }
 

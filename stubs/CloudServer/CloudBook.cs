@@ -110,7 +110,9 @@ public sealed class CloudBook
     /// <summary>The text messages the stand-in would have sent: phone and text.</summary>
     public List<(string Phone, string Text)> TextMessages { get; } = [];
 
-    /// <summary>The firm's change feed: every accepted command, numbered from 1.</summary>
+    /// <summary>Every operation taken, by id: its command type and payload hash.</summary>
+    public Dictionary<Guid, (string Type, string Hash)> Received { get; } = new();
+    /// <summary>The firm's change feed: every accepted command the devices replay, numbered from 1.</summary>
     public List<SyncChangeEventResponse> Events { get; } = [];
     public Dictionary<Guid, CloudAttachment> Attachments { get; } = new();
     internal ImportRoutes.Migration Migration { get; } = new();

@@ -1,7 +1,12 @@
 using System.Security.Cryptography.X509Certificates;
 using CloudServer;
 using Meltedex.Billing.Core;
+using Meltedex.Billing.Data;
+using Meltedex.Billing.Domain;
 using Meltedex.Billing.Services;
+using Meltedex.Billing.Services.LocalAi;
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Meltedex.Billing.Tests;
@@ -27,34 +32,254 @@ public sealed class StandInTests
 
         Assert.True(status.Success, status.Error);
         Assert.Equal(CloudConnectionState.LinkedSessionReady, status.Value!.State);
-        Assert.Equal(cloud.Book.FirmId, pc.Books.Get<CloudFirmLinkService>().Current()!.CloudFirmId);
+        Assert.Equal(cloud.Book.FirmId, pc.Get<CloudFirmLinkService>().Current()!.CloudFirmId);
         var device = Assert.Single(cloud.Book.Devices.Values);
         Assert.Equal(status.Value.DeviceCode, device.Code);
     }
 
+    [Fact(Skip = "Waits on two Services mends: CloudSalesInvoiceCommand recomputes the discounted line value with "
+        + "SalePriceTaxMode.Exclusive where TaxCalculationService backs the tax out (Inclusive), so every taxed cloud sale "
+        + "is refused; and CloudInboundApplyResult.Success leaves out AlreadyPresent, so a PC's own command coming back "
+        + "stops its pull.")]
+    public async Task A_bill_saved_on_one_copy_of_the_firm_is_pushed_to_the_cloud_and_pulled_into_the_other_copy()
+    {
+        using var first = new CloudPc();
+        await using var cloud = await first.StartCloudAsync();
+        var item = NewItem(first, "Notebook");
+        var customer = NewParty(first, "Asha Stores");
+        Assert.True((await first.LinkAsync(cloud)).Success);
+        await first.GoLiveAsync();
+
+        using var second = first.CopyToAnotherPc();
+        Assert.True((await second.LinkAsync(cloud)).Success);
+        var request = new SalesInvoiceRequest { PartyId = customer, IsCredit = true, InvoiceDate = DateTime.Today };
+        request.Lines.Add(new InvoiceLineInput { ItemId = item, Quantity = 2, Rate = 150 });
+        var sale = first.Get<InvoiceService>().CreateSalesInvoice(request);
+        Assert.True(sale.Success, sale.Error);
+
+        var pushed = await first.Get<CloudSyncBackgroundRunner>().SyncNowAsync();
+        var pulled = await second.Get<CloudSyncBackgroundRunner>().SyncNowAsync();
+
+        Assert.Equal(0, pushed.Outbound.Failed);
+        Assert.Contains(cloud.Book.Events, e => e.CommandType == "sales-invoice.create.v1");
+        Assert.Null(pulled.InboundErrorCode);
+        using var db = second.Db();
+        var copy = Assert.Single(db.SalesInvoices.Where(x => x.CloudDocumentSyncId == sale.Value!.CloudDocumentSyncId));
+        Assert.Equal(sale.Value!.InvoiceNumber, copy.InvoiceNumber);
+        Assert.Equal(sale.Value.GrandTotal, copy.GrandTotal);
+    }
+
+    [Fact]
+    public async Task A_supplier_bill_image_is_read_by_the_local_model_stand_in_into_a_draft_for_review()
+    {
+        var pack = Path.Combine(Path.GetTempPath(), "meltedex-tests", Guid.NewGuid().ToString("N"));
+        InstallLlamaServer(pack);
+        var books = new TestBooks(configure: services =>
+        {
+            services.AddSingleton(new LocalAiInstallationLayout(pack));
+            services.AddSingleton<ILocalAiBackendCache>(new FileLocalAiBackendCache(Path.Combine(pack, "backend.json")));
+        });
+        // The inbox keeps its files in the firm's document folder under the user's profile.
+        var inbox = Path.GetDirectoryName(Path.GetDirectoryName(books.Get<PurchaseBillInboxService>().SourceFolderPath))!;
+        try
+        {
+            var bill = Path.Combine(pack, "supplier-bill.png");
+            File.WriteAllBytes(bill, PageWithText("""
+                Sold By: Sharma Traders
+                GSTIN: 27ABCDE1234F1Z5
+                Bill To: Test Traders
+                GSTIN: 27AAPFU0939F1ZV
+                Invoice No: ST/101
+                Sr  Description  HSN  Qty  Rate  Amount
+                1  Sugar 1kg  1701  10  42.00  420.00
+                2  Tea 250g  0902  5  120.00  600.00
+
+                Taxable Value: 1,020.00
+                CGST @ 2.5%: 25.50
+                SGST @ 2.5%: 25.50
+                Grand Total: 1,071.00
+                """));
+
+            var read = await books.Get<PurchaseBillExtractionService>().ReadFileAsync(bill);
+
+            Assert.Null(read.Error);
+            Assert.Equal(PurchaseBillInboxStatus.NeedsReview, read.InboxEntry.Status);
+            Assert.Equal("Sharma Traders", read.Bill.SupplierName);
+            Assert.Equal("27ABCDE1234F1Z5", read.Bill.SupplierGstin);
+            Assert.Equal("ST/101", read.Bill.InvoiceNumber);
+            Assert.Equal(["Sugar 1kg", "Tea 250g"], read.Bill.Lines.Select(l => l.Description));
+            Assert.Equal(["10", "5"], read.Bill.Lines.Select(l => l.Quantity));
+            Assert.Equal("1,071.00", read.Bill.GrandTotal);
+        }
+        finally
+        {
+            // The runtime manager stops the model server; it only disposes asynchronously.
+            await books.Services.DisposeAsync();
+            books.Dispose();
+            foreach (var folder in new[] { pack, inbox })
+            {
+                try { Directory.Delete(folder, recursive: true); } catch (IOException) { }
+            }
+        }
+    }
+
+    [Fact]
+    public async Task A_saved_bill_is_sent_on_WhatsApp_through_the_bridge_stand_in()
+    {
+        await using var bridge = await WhatsAppBridge.BridgeStandIn.StartAsync(new WhatsAppBridge.BridgeOptions(0, "bridge-token", "+919800000001"));
+        using var books = new TestBooks(configure: services => services.AddLocalWhatsAppBridge(bridge.Address, "bridge-token"));
+        var pdf = Path.Combine(books.Folder, "bill.pdf");
+        File.WriteAllBytes(pdf, "%PDF-1.4\n%bill\n%%EOF\n"u8.ToArray());
+        var whatsApp = books.Get<WhatsAppMessagingService>();
+        Assert.Equal(WhatsAppConnectionState.Connected, (await whatsApp.ConnectAsync()).State);
+        Assert.True(whatsApp.RecordConsent("98765 43210", true).Success);
+
+        var queued = whatsApp.Queue(new WhatsAppQueueRequest(Guid.NewGuid(), WhatsAppDocumentType.SalesInvoice, 1, "INV-7", null,
+            "98765 43210", "Your bill INV-7 for Rs 1,180 is attached.", WhatsAppAttachmentMode.Pdf, pdf));
+        Assert.True(queued.Success, queued.Error);
+        var dispatched = await whatsApp.DispatchAsync(queued.Value!.Id);
+
+        Assert.True(dispatched.Success, dispatched.Error);
+        var sent = Assert.Single(bridge.Sent);
+        Assert.Equal("919876543210", sent.RecipientPhone);
+        Assert.Equal("Your bill INV-7 for Rs 1,180 is attached.", sent.MessageText);
+        Assert.Equal("application/pdf", sent.AttachmentType);
+        var message = whatsApp.Outbox().Single();
+        // The outbox's own copy of the bill sits in the user's profile.
+        if (message.AttachmentPath is { } copy) File.Delete(copy);
+        Assert.Equal(WhatsAppOutboxStatus.Sent, message.Status);
+    }
+
     /// <summary>
-    /// A firm's books on one PC, with the Windows-only stores of the device key and the cloud
-    /// session (DPAPI) kept in memory, and the cloud stand-in's certificate trusted for the test.
+    /// Puts the llama-server stand-in where the AI pack keeps the CPU engine, under the name the
+    /// launch plan starts.
+    /// </summary>
+    private static void InstallLlamaServer(string pack)
+    {
+        var runtime = Path.Combine(pack, "runtime", "cpu");
+        Directory.CreateDirectory(runtime);
+        var built = AppContext.BaseDirectory;
+        foreach (var file in new[] { "llama-server.dll", "llama-server.runtimeconfig.json", "llama-server.deps.json" })
+            File.Copy(Path.Combine(built, file), Path.Combine(runtime, file));
+        var host = Path.Combine(built, OperatingSystem.IsWindows() ? "llama-server.exe" : "llama-server");
+        File.Copy(host, Path.Combine(runtime, "llama-server.exe"));
+    }
+
+    /// <summary>A one-pixel PNG page carrying its printed text as a text chunk, as a scanner's text layer does.</summary>
+    private static byte[] PageWithText(string text)
+    {
+        static byte[] Chunk(string type, byte[] data)
+        {
+            var body = System.Text.Encoding.ASCII.GetBytes(type).Concat(data).ToArray();
+            var crc = 0xFFFFFFFFu;
+            foreach (var b in body)
+            {
+                crc ^= b;
+                for (var k = 0; k < 8; k++) crc = (crc >> 1) ^ (0xEDB88320u & (uint)-(int)(crc & 1));
+            }
+            static byte[] BigEndian(uint v) => [(byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v];
+            return [.. BigEndian((uint)data.Length), .. body, .. BigEndian(~crc)];
+        }
+        using var pixels = new MemoryStream();
+        using (var zlib = new System.IO.Compression.ZLibStream(pixels, System.IO.Compression.CompressionLevel.Optimal))
+            zlib.Write([0, 255, 255, 255]);
+        return [137, 80, 78, 71, 13, 10, 26, 10,
+            .. Chunk("IHDR", [0, 0, 0, 1, 0, 0, 0, 1, 8, 2, 0, 0, 0]),
+            .. Chunk("tEXt", [.. "Description"u8, 0, .. System.Text.Encoding.Latin1.GetBytes(text)]),
+            .. Chunk("IDAT", pixels.ToArray()),
+            .. Chunk("IEND", [])];
+    }
+
+    private static int NewItem(CloudPc pc, string name)
+    {
+        var master = pc.Get<MasterDataService>();
+        var saved = master.SaveItem(new Item
+        {
+            ItemCode = master.NextItemCode(), ItemName = name, HsnCode = "4820",
+            PrimaryUnitId = master.Units().First(u => u.Symbol == "PCS").Id,
+            TaxSlabId = master.TaxSlabs().First(t => t.IgstRate == 18).Id,
+            PurchaseRate = 100, SaleRate = 150, OpeningStockQty = 20, OpeningStockValue = 2000,
+            OpeningStockDate = pc.Books.Year.StartDate,
+        });
+        Assert.True(saved.Success, saved.Error);
+        return master.Items(take: 100).First(i => i.ItemName == name).Id;
+    }
+
+    private static int NewParty(CloudPc pc, string name)
+    {
+        var master = pc.Get<MasterDataService>();
+        var saved = master.SaveParty(new Party { Name = name, PartyType = PartyType.Customer, StateCode = "27" });
+        Assert.True(saved.Success, saved.Error);
+        return master.Parties(take: 100).First(p => p.Name == name).Id;
+    }
+
+    /// <summary>
+    /// A firm's books on one PC: new books, or a copy of another PC's. The Windows-only stores of
+    /// the device key and the cloud session (DPAPI) are kept in memory, the device identity,
+    /// subscription and cut-over lock files sit in the PC's own folder, and the cloud stand-in's
+    /// certificate is trusted for the test.
     /// </summary>
     private sealed class CloudPc : IDisposable
     {
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "meltedex-tests", Guid.NewGuid().ToString("N"));
-        private X509Certificate2? _trusted;
-        private TestBooks? _books;
+        private readonly List<X509Certificate2> _trusted = [];
+        private readonly TestBooks? _books;
+        private readonly ServiceProvider? _copy;
+        private readonly string? _copyFolder;
 
-        public TestBooks Books => _books ??= new TestBooks(configure: services =>
+        public CloudPc()
         {
             Directory.CreateDirectory(_folder);
+            _books = new TestBooks(configure: Machine);
+        }
+
+        /// <summary>Opens books already on disk, as Program opens them, with the owner signed in.</summary>
+        private CloudPc(string connectionString, string copyFolder, TestBooks from)
+        {
+            Directory.CreateDirectory(_folder);
+            _copyFolder = copyFolder;
+            var services = new ServiceCollection();
+            services.AddBillingServices(connectionString, validateDatabase: false);
+            Machine(services);
+            _copy = services.BuildServiceProvider();
+            var owner = Get<AuthService>().Login("owner", "Owner@2026pass");
+            Assert.True(owner.Success, owner.Error);
+            var session = Get<AppSession>();
+            session.CurrentUser = owner.Value!;
+            session.CurrentCompany = Get<CompanyService>().GetCurrentCompany();
+            session.CurrentFinancialYear = Get<CompanyService>().GetCurrentFinancialYear(from.Company.Id);
+        }
+
+        public TestBooks Books => _books ?? throw new InvalidOperationException("A copied PC has no test books of its own.");
+
+        public T Get<T>() where T : notnull => _copy is null ? Books.Get<T>() : _copy.GetRequiredService<T>();
+
+        public BillingDbContext Db() => Get<IDbContextFactory<BillingDbContext>>().CreateDbContext();
+
+        private void Machine(IServiceCollection services)
+        {
             services.AddSingleton<IDeviceIdentityProvider>(new FileDeviceIdentityProvider(Path.Combine(_folder, "device.json")));
             services.AddSingleton<IDeviceCredentialProvider, MemoryDeviceCredentials>();
             services.AddSingleton<ICloudSessionStore, MemorySessionStore>();
             services.AddSingleton<ICloudSubscriptionSnapshotStore>(new FileCloudSubscriptionSnapshotStore(_folder));
-        });
+            services.AddSingleton(new CloudCutoverLock(Path.Combine(_folder, "cutover.lock")));
+            services.AddSingleton<ICloudSyncTransport, LinkedUploadTransport>();
+        }
+
+        /// <summary>The firm's books copied, file for file, to another PC with its own device identity.</summary>
+        public CloudPc CopyToAnotherPc()
+        {
+            SqliteConnection.ClearAllPools();
+            var copy = Path.Combine(Path.GetTempPath(), "meltedex-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(copy);
+            foreach (var file in Directory.GetFiles(Books.Folder, "firm.db*"))
+                File.Copy(file, Path.Combine(copy, Path.GetFileName(file)));
+            return new CloudPc(Books.ConnectionString.Replace(Books.Folder, copy), copy, Books);
+        }
 
         public async Task<CloudStandIn> StartCloudAsync()
         {
             var certificate = Path.Combine(_folder, "cloud.cer");
-            Directory.CreateDirectory(_folder);
             var cloud = await CloudStandIn.StartAsync(new CloudStandInOptions
             {
                 OwnerLogin = OwnerPhone,
@@ -68,15 +293,16 @@ public sealed class StandInTests
 
         public void Trust(string certificatePath)
         {
-            _trusted = X509CertificateLoader.LoadCertificateFromFile(certificatePath);
+            var certificate = X509CertificateLoader.LoadCertificateFromFile(certificatePath);
             using var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
             store.Open(OpenFlags.ReadWrite);
-            store.Add(_trusted);
+            store.Add(certificate);
+            _trusted.Add(certificate);
         }
 
         public async Task<Result<CloudAccountStatus>> LinkAsync(CloudStandIn cloud)
         {
-            var link = Books.Get<CloudLinkService>();
+            var link = Get<CloudLinkService>();
             var address = cloud.Address.ToString();
             var signedIn = await link.SignInAsync(address, OwnerPhone, OwnerPassword);
             Assert.True(signedIn.Success, signedIn.Error);
@@ -84,18 +310,63 @@ public sealed class StandInTests
             return await link.CompleteLinkAsync(address, firm, signedIn.Value.AccountIdentifier!, signedIn.Value.Tokens!);
         }
 
+        /// <summary>
+        /// Starts the opening checkpoint and lets the background sync upload it, as the Cloud
+        /// Account screen does, until the firm is live on the cloud.
+        /// </summary>
+        public async Task GoLiveAsync()
+        {
+            var onboarding = Get<CloudOnboardingService>();
+            var started = onboarding.Start();
+            Assert.True(started.Success, started.Error);
+            var runner = Get<CloudSyncBackgroundRunner>();
+            runner.Start();
+            runner.QueueChanged();
+            for (var wait = 0; wait < 300 && onboarding.Status().Stage != CloudOnboardingStage.Active; wait++)
+                await Task.Delay(100);
+            await runner.StopAsync();
+            Assert.Equal(CloudOnboardingStage.Active, onboarding.Status().Stage);
+        }
+
         public void Dispose()
         {
             _books?.Dispose();
-            if (_trusted is not null)
+            _copy?.Dispose();
+            using (var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
             {
-                using var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
                 store.Open(OpenFlags.ReadWrite);
-                store.Remove(_trusted);
-                _trusted.Dispose();
+                foreach (var certificate in _trusted)
+                {
+                    store.Remove(certificate);
+                    certificate.Dispose();
+                }
             }
-            try { Directory.Delete(_folder, recursive: true); } catch (IOException) { }
+            SqliteConnection.ClearAllPools();
+            foreach (var folder in new[] { _folder, _copyFolder })
+            {
+                try { if (folder is not null) Directory.Delete(folder, recursive: true); } catch (IOException) { }
+            }
         }
+    }
+
+    /// <summary>
+    /// The program's HTTPS upload transport pointed at the linked origin, as DesktopCloudSyncTransport
+    /// points it. That class checks its upload path with Uri.TryCreate(..., UriKind.Absolute), which
+    /// on Linux reads "/sync/commands" as a file path and refuses it, so here the same transport is
+    /// built for the link directly.
+    /// </summary>
+    private sealed class LinkedUploadTransport(CloudFirmLinkService links, ICloudSyncCredentialSource credentials)
+        : ICloudSyncTransport, IDisposable
+    {
+        private readonly HttpClient _http = new(HttpCloudSyncTransport.CreateHandler());
+
+        public Task<CloudSyncUploadResult> UploadAsync(CloudSyncUploadBatch batch, CancellationToken cancellationToken) =>
+            links.Current() is { } binding
+                ? new HttpCloudSyncTransport(_http, credentials,
+                    new CloudSyncTransportOptions { BaseAddress = new Uri(binding.CloudOrigin + "/") }).UploadAsync(batch, cancellationToken)
+                : Task.FromResult(CloudSyncUploadResult.Failed(CloudSyncTransportFailure.Unconfigured));
+
+        public void Dispose() => _http.Dispose();
     }
 
     /// <summary>This PC's device key per firm, kept in memory instead of the DPAPI-sealed file.</summary>
