@@ -71,7 +71,7 @@ public sealed class CloudStandIn : IAsyncDisposable
         ImportRoutes.Map(app);
         await app.StartAsync(cancellationToken);
         var address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
-        return new CloudStandIn(app, new Uri(address.Replace("[::1]", "127.0.0.1")), book);
+        return new CloudStandIn(app, new Uri(address), book);
     }
 
     /// <summary>Ends when the server is told to stop (Ctrl+C or a termination signal when run as a program).</summary>
