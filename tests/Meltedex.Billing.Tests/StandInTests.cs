@@ -37,10 +37,7 @@ public sealed class StandInTests
         Assert.Equal(status.Value.DeviceCode, device.Code);
     }
 
-    [Fact(Skip = "Waits on two Services mends: CloudSalesInvoiceCommand recomputes the discounted line value with "
-        + "SalePriceTaxMode.Exclusive where TaxCalculationService backs the tax out (Inclusive), so every taxed cloud sale "
-        + "is refused; and CloudInboundApplyResult.Success leaves out AlreadyPresent, so a PC's own command coming back "
-        + "stops its pull.")]
+    [Fact]
     public async Task A_bill_saved_on_one_copy_of_the_firm_is_pushed_to_the_cloud_and_pulled_into_the_other_copy()
     {
         using var first = new CloudPc();
