@@ -43,7 +43,7 @@ public sealed partial class DocumentLocator
     // The key the list for each kind of document is opened under; sales is the fallback.
     private static string NavigationKeyOf(DocumentKind kind) => kind switch
     {
-        DocumentKind.PurchaseInvoice => "purchaselist",
+        DocumentKind.PurchaseInvoice => "purchases",
         DocumentKind.PurchaseOrder => "purchaseorderlist",
         _ => "sales",
     };

@@ -554,7 +554,7 @@ public class TodaysBillsDrawer : ComponentBase
     async Task Older()
     {
         await Close();
-        Host?.RequestNavigate("saleslist");
+        Host?.RequestNavigate("sales");
     }
 
     /// <summary>

@@ -133,6 +133,7 @@ public sealed class TransactionMessageSender
         WhatsAppDocumentType.Payment => PaymentPreview(id, company),
         WhatsAppDocumentType.Quotation => OrderPreview(id, WhatsAppDocumentType.Quotation, company),
         WhatsAppDocumentType.SalesOrder => OrderPreview(id, WhatsAppDocumentType.SalesOrder, company),
+        WhatsAppDocumentType.DeliveryChallan => OrderPreview(id, WhatsAppDocumentType.DeliveryChallan, company),
         _ => null
     };
 
@@ -177,6 +178,7 @@ public sealed class TransactionMessageSender
             case WhatsAppDocumentType.SalesReturn:
                 var credit = _creditNotes.Get(id); return credit is not null && InvoicePdf.GenerateCreditNote(credit, company, path).Length > 0;
             case WhatsAppDocumentType.Quotation:
+            case WhatsAppDocumentType.DeliveryChallan:
                 var order = _orders.Get(id); return order is not null && InvoicePdf.GenerateSalesOrder(order, company, path).Length > 0;
             case WhatsAppDocumentType.PurchaseReturn:
                 var debit = _debitNotes.Get(id); return debit is not null && InvoicePdf.GenerateDebitNote(debit, company, path).Length > 0;

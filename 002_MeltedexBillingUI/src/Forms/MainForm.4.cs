@@ -361,9 +361,10 @@ public partial class MainForm : Form
         "preferences" => typeof(ApplicationPreferencesBlazorForm),
         "migration" => typeof(MigrationChecklistBlazorForm),
         "plans" => typeof(PlansPricingBlazorForm),
-        // WhatsApp settings live under Tools.
-        "transactionmessages" or "whatsapp" or "whatsappoutbox" =>
+        // WhatsApp settings live under Tools; the outbox is the message history on its own.
+        "transactionmessages" or "whatsapp" =>
             typeof(WhatsAppSettingsBlazorForm),
+        "whatsappoutbox" => typeof(WhatsAppOutboxBlazorForm),
         "counter" => typeof(CounterBillBlazorForm), "purchase" => typeof(PurchaseInvoiceBlazorForm),
         "newsale" => typeof(DetailedSaleBlazorForm), "itemsmaster" => typeof(ItemMasterBlazorForm),
         "bulkitems" => typeof(BulkItemEntryBlazorForm),
