@@ -16,7 +16,7 @@ namespace Meltedex.Billing.Services.LocalAi;
 /// <summary>Where a running server answers, and the key it asks for.</summary>
 public sealed record LocalAiServerEndpoint(Uri BaseAddress, string ApiKey, LocalAiBackendKind Backend);
 
-public sealed class LocalAiRuntimeManager : IAsyncDisposable
+public sealed class LocalAiRuntimeManager : IAsyncDisposable, IDisposable
 {
     /// <summary>How long a freshly started server may take to load the model.</summary>
     private static readonly TimeSpan StartupTimeout = TimeSpan.FromMinutes(2);
@@ -113,9 +113,16 @@ public sealed class LocalAiRuntimeManager : IAsyncDisposable
 
     public ValueTask DisposeAsync()
     {
+        Dispose();
+        return ValueTask.CompletedTask;
+    }
+
+    // A container disposed synchronously (the startup recovery one is) refuses a service that
+    // is only async-disposable, so the same stop is offered both ways.
+    public void Dispose()
+    {
         Stop();
         _gate.Dispose();
-        return ValueTask.CompletedTask;
     }
 
     private void Stop()
