@@ -162,6 +162,19 @@ public sealed class AskTests
         Assert.Contains(stray.Answer.Lines, l => l.Contains("Not used") && l.Contains("500"));
     }
 
+    [Fact]
+    public async Task A_login_that_may_not_see_sales_is_told_so_instead_of_the_figure()
+    {
+        using var books = new TestBooks();
+        Shop(books);
+
+        var asked = await books.Get<AskQuestionFlow>().AskAsync("sales this month", module => module != "SalesInvoice");
+
+        var step = Step(asked);
+        Assert.Equal(AskStepStatus.Denied, step.Status);
+        Assert.Null(step.Totals);
+    }
+
     /// <summary>An on-device interpreter that hands back a fixed plan.</summary>
     private sealed class FixedInterpreter(string source, AskPlan plan) : IAskPlanInterpreter
     {
