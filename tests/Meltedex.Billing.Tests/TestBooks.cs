@@ -32,6 +32,8 @@ public sealed class TestBooks : IDisposable
         LicenseRuntime.Update(new LicenseAccessStatus(LicenseAccessMode.Active, null, null, int.MaxValue, null));
         var services = new ServiceCollection();
         services.AddBillingServices(ConnectionString, validateDatabase: false);
+        // The cloud handoff lock is a per-user file; each test's books keep their own.
+        services.AddSingleton(new CloudCutoverLock(Path.Combine(Folder, "cloud-cutover.lock.v1.json")));
         configure?.Invoke(services);
         Services = services.BuildServiceProvider();
         using (var db = Get<IDbContextFactory<BillingDbContext>>().CreateDbContext())
