@@ -616,7 +616,8 @@ public static class CloudSalesInvoiceCommand
                 return "sales-invoice: a line's allocated bill discount is more than its value.";
             }
 
-            // The discounted value becomes the tax base and is taxed once, with no further discount
+            // The discounted value still holds its tax, so the tax is backed out of it once, with
+            // no further discount, as TaxCalculationService.ApplyBillDiscount prices the line
             var line_ = calculator.ComputeLine(
                 1,
                 netValue,
@@ -626,7 +627,7 @@ public static class CloudSalesInvoiceCommand
                 line.SgstRate.Value,
                 line.IgstRate.Value,
                 line.CessRate.Value,
-                SalePriceTaxMode.Exclusive);
+                SalePriceTaxMode.Inclusive);
             if (Differs(line_.Taxable, line.Taxable)
                 || Differs(line_.CgstAmount, line.CgstAmount)
                 || Differs(line_.SgstAmount, line.SgstAmount)

@@ -89,9 +89,11 @@ public sealed record CloudSyncTransportOptions
         }
 
         // New URI(base, path) silently discards the base address for an absolute path, so a
-        // misconfigured client would sync somewhere other than the one the operator chose.
+        // misconfigured client would sync somewhere other than the one the operator chose. A
+        // rooted path that Uri reads as a local file name (as it does "/sync/commands" outside
+        // Windows) still resolves beneath the base, so only a non-file absolute URI is refused.
         if (!UploadPath.StartsWith('/') || UploadPath.StartsWith("//", StringComparison.Ordinal)
-            || Uri.TryCreate(UploadPath, UriKind.Absolute, out _))
+            || Uri.TryCreate(UploadPath, UriKind.Absolute, out var absolute) && !absolute.IsFile)
         {
             // Reached for a path without a leading slash, a protocol-relative path starting with
             // two slashes, or text that parses as an absolute URI. Any of these could resolve to a

@@ -154,6 +154,25 @@ internal sealed class CloudRig : IDisposable
             new DeviceRegistrationResponse(FirmId, device, "D101", now, now.AddDays(7), [lease]));
     }
 
+    /// A firm linked to a cloud at an address where nothing answers, past its opening handoff
+    /// (the cloud has acknowledged the cutover.complete command), so its work goes to the cloud.
+    public static CloudRig Live(Action<IServiceCollection>? configure = null)
+    {
+        var rig = new CloudRig(configure);
+        var linked = rig.Link(ClosedOrigin());
+        Assert.True(linked.Success, linked.Error);
+        using var db = rig.Books.Db();
+        db.CloudSyncOutboxMessages.Add(new CloudSyncOutboxMessage
+        {
+            OperationId = Guid.NewGuid(), DeviceId = rig.Books.Get<IDeviceIdentityProvider>().GetOrCreate().DeviceId,
+            CommandType = "cutover.complete", AggregateType = "Cutover", AggregateId = rig.FirmId.ToString("N"),
+            PayloadJson = "{}", PayloadSha256 = "", Status = CloudSyncOutboxStatus.Acknowledged,
+            CreatedAt = DateTime.UtcNow, AcknowledgedAtUtc = DateTime.UtcNow,
+        });
+        db.SaveChanges();
+        return rig;
+    }
+
     public void Dispose()
     {
         Books.Dispose();
