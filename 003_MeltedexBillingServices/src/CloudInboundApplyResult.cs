@@ -1,6 +1,6 @@
 /*
- * Result of applying an incoming cloud record, where Applied, Unchanged and Deferred all count as
- * success.
+ * Result of applying an incoming cloud record, where Applied, AlreadyPresent and Deferred all
+ * count as success.
  */
 namespace Meltedex.Billing.Services;
 
@@ -9,6 +9,6 @@ public sealed record CloudInboundApplyResult(
     string? Code)
 {
     public bool Success => Outcome is CloudInboundApplyOutcome.Applied
-        or CloudInboundApplyOutcome.Unchanged
+        or CloudInboundApplyOutcome.AlreadyPresent
         or CloudInboundApplyOutcome.Deferred;
 }

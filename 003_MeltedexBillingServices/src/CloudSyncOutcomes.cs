@@ -36,7 +36,6 @@ public enum CloudUnsupportedWrite
 public enum CloudInboundApplyOutcome
 {
     Applied,
-    Unchanged,
     AlreadyPresent,
     Deferred,
     DependencyMissing,

@@ -77,6 +77,59 @@ public class CloudSyncTests
         using (var db = rig.Books.Db())
             Assert.Equal(2, db.CloudSyncOutboxMessages.Single(x => x.AggregateType == "SalesInvoice").AttemptCount);
     }
+
+    [Fact]
+    public async Task A_bill_made_on_the_phone_is_posted_once_and_a_bill_already_here_or_delivered_again_is_not()
+    {
+        var feed = new Feed();
+        using var rig = CloudRig.Live(s => s.AddSingleton<ICloudChangePullTransport>(feed));
+        var own = rig.Books.Get<InvoiceService>().CreateSalesInvoice(Bills.TwoLines(rig.Books));
+        Assert.True(own.Success, own.Error);
+        var ownRow = feed.Echo(rig.Books);
+        var phone = feed.PhoneBill(ownRow, "M201/0001");
+        var sync = rig.Books.Get<CloudInboundSyncService>();
+
+        var first = await sync.PullOnceAsync();
+
+        // This PC's own bill coming back is already here; the phone's bill is posted.
+        Assert.Equal((2, 1, 1, 2L, (string?)null), (first.Received, first.Applied, first.AlreadyPresent, first.Cursor, first.ErrorCode));
+        using (var db = rig.Books.Db())
+        {
+            var posted = db.SalesInvoices.Include(x => x.Party).Single(x => x.InvoiceNumber == "M201/0001");
+            Assert.Equal(("Asha Traders", own.Value!.GrandTotal), (posted.Party!.Name, posted.GrandTotal));
+        }
+        // The same change delivered again under a later sequence is held as a conflict, not posted twice.
+        feed.Add(phone with { Sequence = 3 });
+        var second = await sync.PullOnceAsync();
+        Assert.Equal((0, 2L, "inbound.receipt-conflict"), (second.Applied, second.Cursor, second.ErrorCode));
+        using (var db = rig.Books.Db())
+            Assert.Equal(2, db.SalesInvoices.Count());
+    }
+
+    [Fact]
+    public async Task In_a_locked_period_this_PCs_bill_is_refused_and_a_phone_bill_the_cloud_accepted_is_posted_for_review()
+    {
+        var feed = new Feed();
+        using var rig = CloudRig.Live(s => s.AddSingleton<ICloudChangePullTransport>(feed));
+        var bill = Bills.TwoLines(rig.Books);
+        Assert.True(rig.Books.Get<InvoiceService>().CreateSalesInvoice(bill).Success);
+        var template = feed.Echo(rig.Books, deliver: false);
+        var companies = rig.Books.Get<CompanyService>();
+        Assert.True(companies.SetBooksLock(rig.Books.Company.Id, DateTime.Today).Success);
+        rig.Books.Get<AppSession>().CurrentCompany = companies.GetCurrentCompany();
+
+        var refused = rig.Books.Get<InvoiceService>().CreateSalesInvoice(bill);
+        Assert.StartsWith($"Books are locked till {DateTime.Today:dd-MM-yyyy}", refused.Error);
+
+        var lockedThrough = DateOnly.FromDateTime(DateTime.Today);
+        feed.PhoneBill(template, "M201/0002", CloudLateLockedEntry.AcknowledgementCode(lockedThrough));
+        var pulled = await rig.Books.Get<CloudInboundSyncService>().PullOnceAsync();
+        Assert.Equal((1, (string?)null), (pulled.Applied, pulled.ErrorCode));
+        using var db = rig.Books.Db();
+        var review = Assert.Single(db.AuditLogs, x => x.Action == CloudLateLockedEntry.AuditAction);
+        Assert.Equal("M201/0002", review.Reference);
+        Assert.Contains($"books locked through {lockedThrough:dd-MM-yyyy}", review.Detail);
+    }
 }
 
 /// The bills the cloud tests save: two lines for a named customer, as the sales screen sends them.
@@ -105,5 +158,49 @@ internal static class Bills
             PartyId = party.Id, InvoiceDate = date ?? DateTime.Today, PaymentMode = PaymentMode.Cash, IsCredit = true,
             Lines = [new() { ItemId = bolts.Id, Quantity = 10, Rate = 100m }, new() { ItemId = wire.Id, Quantity = 2, Rate = 90m }],
         };
+    }
+}
+
+/// The cloud's change feed for this PC, handed in where the desktop's pull transport stands: each
+/// pull gets the changes after its cursor, each with the payload hash the cloud computes.
+internal sealed class Feed : ICloudChangePullTransport
+{
+    readonly List<SyncChangeEventResponse> _events = [];
+    public Guid Phone { get; } = Guid.NewGuid();
+
+    public Task<CloudChangePullResult> PullAsync(long after, int limit, CancellationToken cancellationToken)
+    {
+        var page = _events.Where(x => x.Sequence > after).Take(limit).ToList();
+        return Task.FromResult(CloudChangePullResult.Ok(new SyncChangesResponse(page, page.Count > 0 ? page[^1].Sequence : after, false)));
+    }
+
+    public void Add(SyncChangeEventResponse change) => _events.Add(change);
+
+    SyncChangeEventResponse Add(Guid operation, Guid device, string commandType, string aggregateType, string aggregateId, string payload, string? lateLocked = null)
+    {
+        var fingerprint = CloudSyncCommandFingerprint.Create(new CloudSyncCommand(operation, device, commandType, aggregateType, aggregateId, payload)).Value!;
+        var change = new SyncChangeEventResponse(_events.Count + 1, operation, device, commandType, aggregateType, aggregateId,
+            DateTimeOffset.UtcNow, fingerprint.PayloadSha256, JsonDocument.Parse(fingerprint.NormalizedPayloadJson).RootElement, lateLocked);
+        _events.Add(change);
+        return change;
+    }
+
+    /// The bill this PC queued, as the cloud sends it back (or only read, when not delivered).
+    public CloudSyncOutboxMessage Echo(TestBooks books, bool deliver = true)
+    {
+        using var db = books.Db();
+        var row = db.CloudSyncOutboxMessages.AsNoTracking().Single(x => x.AggregateType == "SalesInvoice");
+        if (deliver) Add(row.OperationId, row.DeviceId, row.CommandType, row.AggregateType, row.AggregateId, row.PayloadJson);
+        return row;
+    }
+
+    /// A bill made on the phone: the same customer and items as this PC's bill, under the phone's
+    /// own identity, number and series.
+    public SyncChangeEventResponse PhoneBill(CloudSyncOutboxMessage template, string number, string? lateLocked = null)
+    {
+        Assert.True(CloudSalesInvoiceCommand.TryDeserialize(template.PayloadJson, out var command));
+        var bill = command! with { InvoiceSyncId = Guid.NewGuid(), InvoiceNumber = number, DeviceId = Phone, SeriesAssignmentId = Guid.NewGuid() };
+        return Add(Guid.NewGuid(), Phone, template.CommandType, "SalesInvoice", bill.InvoiceSyncId.ToString("N"),
+            CloudSalesInvoiceCommand.Serialize(bill), lateLocked);
     }
 }

@@ -1,3 +1,4 @@
+using Meltedex.Billing.Services;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
@@ -7,11 +8,12 @@ namespace Meltedex.Billing.Tests;
 
 /// The layout jobs the bill, order and receipt documents rely on, through the QuestPDF replacement
 /// in stubs/, read back from the PDF it writes.
+[Collection("LicenseRuntime")]
 public class QuestPdfReplacementTests
 {
-    /// An A4 bill shaped as CloudInvoiceDocument lays it out: header, a bordered party box, an
-    /// item table with a header row, a total row, and a page counter in the footer.
-    static Document Bill(string party, IEnumerable<(string Item, decimal Amount)> lines) => Document.Create(container =>
+    /// An A4 bill shaped as CloudInvoiceDocument lays it out: header, an item table with a header
+    /// row, and a page counter in the footer.
+    static Document Bill(IEnumerable<(string Item, decimal Amount)> lines) => Document.Create(container =>
         container.Page(page =>
         {
             page.Size(PageSizes.A4);
@@ -28,12 +30,7 @@ public class QuestPdfReplacementTests
             });
             page.Content().PaddingVertical(8).Column(col =>
             {
-                col.Item().Border(1).Padding(6).Column(c =>
-                {
-                    c.Item().Text("Bill To:").Bold();
-                    c.Item().Text(party);
-                });
-                col.Item().PaddingTop(8).Table(table =>
+                col.Item().Table(table =>
                 {
                     table.ColumnsDefinition(cols =>
                     {
@@ -55,11 +52,6 @@ public class QuestPdfReplacementTests
                             .Element(x => x.AlignRight()).Text(amount.ToString("N2")).FontSize(8);
                     }
                 });
-                col.Item().PaddingTop(8).AlignRight().Row(r =>
-                {
-                    r.ConstantItem(120).Text("Total").FontSize(11).Bold();
-                    r.ConstantItem(90).AlignRight().Text("1,180.00").FontSize(11).Bold();
-                });
             });
             page.Footer().AlignCenter().Text(x =>
             {
@@ -77,24 +69,29 @@ public class QuestPdfReplacementTests
     }
 
     [Fact]
-    public void A_bill_comes_out_as_a_pdf_with_its_party_both_lines_and_the_total_on_the_page()
+    public void A_saved_bill_renders_through_CloudInvoiceDocument_with_its_party_both_lines_and_the_total_on_the_page()
     {
-        var pdf = Bill("Asha Traders", [("Steel bolts 10mm", 1000m), ("Copper wire", 180m)]).GeneratePdf();
+        using var books = new TestBooks();
+        var saved = books.Get<InvoiceService>().CreateSalesInvoice(Bills.TwoLines(books));
+        Assert.True(saved.Success, saved.Error);
+        var invoice = books.Get<InvoiceService>().GetSalesInvoice(saved.Value!.Id)!;
 
-        var text = Assert.Single(PageTexts(pdf));
+        var text = Assert.Single(PageTexts(CloudInvoiceDocument.Render(invoice, books.Get<CompanyService>().GetCurrentCompany()!)));
+
         Assert.Contains("TAX INVOICE", text);
+        Assert.Contains("Test Traders", text);
+        Assert.Contains($"Invoice No: {invoice.InvoiceNumber}", text);
         Assert.Contains("Asha Traders", text);
         Assert.Contains("Steel bolts 10mm", text);
         Assert.Contains("Copper wire", text);
-        Assert.Contains("Total 1,180.00", text);
-        Assert.Contains("Page 1 of 1", text);
+        Assert.Contains($"{invoice.GrandTotal.ToString("N2", System.Globalization.CultureInfo.InvariantCulture)}", text);
     }
 
     [Fact]
     public void A_long_table_breaks_onto_further_pages_with_its_header_on_each_and_no_row_lost()
     {
         var lines = Enumerable.Range(1, 90).Select(i => ($"Line item {i:000}", i * 10m)).ToList();
-        var document = Bill("Asha Traders", lines);
+        var document = Bill(lines);
 
         var pages = PageTexts(document.GeneratePdf());
         Assert.True(pages.Count >= 2);
