@@ -68,6 +68,24 @@ public class CloudAccountTests
     }
 
     [Fact]
+    public void A_link_is_refused_with_nothing_changed_when_the_cloud_answers_for_another_firm_or_this_PC_keeps_another_firms_books()
+    {
+        using var rig = new CloudRig();
+        var origin = CloudRig.ClosedOrigin();
+        var accounts = rig.Books.Get<CloudAccountService>();
+
+        Assert.Equal("The cloud returned a device lease for a different firm. Nothing was linked.",
+            rig.Link(origin, answeredFor: Guid.NewGuid()).Error);
+        Assert.Equal(CloudConnectionState.NotLinked, accounts.Status().State);
+
+        Assert.True(rig.Link(origin).Success);
+        Assert.Equal(CloudConnectionState.LinkedSessionReady, accounts.Status().State);
+        Assert.StartsWith("This PC keeps the books of Test Traders Cloud, and that account belongs to a different firm.",
+            rig.Link(origin, firm: Guid.NewGuid()).Error);
+        Assert.Equal(rig.FirmId, rig.Books.Get<CloudFirmLinkService>().Current()!.CloudFirmId);
+    }
+
+    [Fact]
     public void The_plan_catalogue_and_the_current_plan_are_read_from_their_saved_snapshots()
     {
         using var rig = new CloudRig();
@@ -136,7 +154,9 @@ internal sealed class CloudRig : IDisposable
         return $"https://127.0.0.1:{port}";
     }
 
-    public Result<CloudAccountStatus> Link(string origin, CloudTokenResponse? tokens = null)
+    /// Links to FirmId, or to <paramref name="firm"/>; <paramref name="answeredFor"/> is the firm the
+    /// cloud's device registration names.
+    public Result<CloudAccountStatus> Link(string origin, CloudTokenResponse? tokens = null, Guid? firm = null, Guid? answeredFor = null)
     {
         var device = Books.Get<IDeviceIdentityProvider>().GetOrCreate().DeviceId;
         var now = DateTimeOffset.UtcNow;
@@ -149,9 +169,9 @@ internal sealed class CloudRig : IDisposable
             AccessToken = "access-token", AccessTokenExpiresAtUtc = now.AddHours(1),
             RefreshToken = "refresh-token", RefreshTokenExpiresAtUtc = now.AddDays(30),
         };
-        return Books.Get<CloudLinkService>().FinishLink(origin, new CloudFirmChoice(FirmId, "Test Traders Cloud", "Owner"),
+        return Books.Get<CloudLinkService>().FinishLink(origin, new CloudFirmChoice(firm ?? FirmId, "Test Traders Cloud", "Owner"),
             "9876543210", tokens, device, "device-credential",
-            new DeviceRegistrationResponse(FirmId, device, "D101", now, now.AddDays(7), [lease]));
+            new DeviceRegistrationResponse(answeredFor ?? firm ?? FirmId, device, "D101", now, now.AddDays(7), [lease]));
     }
 
     /// A firm linked to a cloud at an address where nothing answers, past its opening handoff

@@ -99,11 +99,32 @@ public class CloudSyncTests
             Assert.Equal(("Asha Traders", own.Value!.GrandTotal), (posted.Party!.Name, posted.GrandTotal));
         }
         // The same change delivered again under a later sequence is held as a conflict, not posted twice.
-        feed.Add(phone with { Sequence = 3 });
+        feed.Events.Add(phone with { Sequence = 3 });
         var second = await sync.PullOnceAsync();
         Assert.Equal((0, 2L, "inbound.receipt-conflict"), (second.Applied, second.Cursor, second.ErrorCode));
         using (var db = rig.Books.Db())
             Assert.Equal(2, db.SalesInvoices.Count());
+    }
+
+    [Fact]
+    public async Task A_page_whose_payload_was_altered_or_that_skips_a_sequence_is_refused_whole_until_the_cloud_sends_it_intact()
+    {
+        var feed = new Feed();
+        using var rig = CloudRig.Live(s => s.AddSingleton<ICloudChangePullTransport>(feed));
+        Assert.True(rig.Books.Get<InvoiceService>().CreateSalesInvoice(Bills.TwoLines(rig.Books)).Success);
+        var phone = feed.PhoneBill(feed.Echo(rig.Books, deliver: false), "M201/0001");
+        var sync = rig.Books.Get<CloudInboundSyncService>();
+
+        feed.Events[0] = phone with { PayloadSha256 = new string('A', 64) };
+        Assert.Equal((0, 0L, "pull.payload-hash-mismatch"), Summary(await sync.PullOnceAsync()));
+        feed.Events[0] = phone with { Sequence = 2 };
+        Assert.Equal((0, 0L, "pull.sequence-gap"), Summary(await sync.PullOnceAsync()));
+        using (var db = rig.Books.Db())
+            Assert.Equal(1, db.SalesInvoices.Count());
+
+        feed.Events[0] = phone;
+        Assert.Equal((1, 1L, (string?)null), Summary(await sync.PullOnceAsync()));
+        static (int, long, string?) Summary(CloudInboundSyncReport r) => (r.Applied, r.Cursor, r.ErrorCode);
     }
 
     [Fact]
@@ -165,23 +186,21 @@ internal static class Bills
 /// pull gets the changes after its cursor, each with the payload hash the cloud computes.
 internal sealed class Feed : ICloudChangePullTransport
 {
-    readonly List<SyncChangeEventResponse> _events = [];
+    public List<SyncChangeEventResponse> Events { get; } = [];
     public Guid Phone { get; } = Guid.NewGuid();
 
     public Task<CloudChangePullResult> PullAsync(long after, int limit, CancellationToken cancellationToken)
     {
-        var page = _events.Where(x => x.Sequence > after).Take(limit).ToList();
+        var page = Events.Where(x => x.Sequence > after).Take(limit).ToList();
         return Task.FromResult(CloudChangePullResult.Ok(new SyncChangesResponse(page, page.Count > 0 ? page[^1].Sequence : after, false)));
     }
-
-    public void Add(SyncChangeEventResponse change) => _events.Add(change);
 
     SyncChangeEventResponse Add(Guid operation, Guid device, string commandType, string aggregateType, string aggregateId, string payload, string? lateLocked = null)
     {
         var fingerprint = CloudSyncCommandFingerprint.Create(new CloudSyncCommand(operation, device, commandType, aggregateType, aggregateId, payload)).Value!;
-        var change = new SyncChangeEventResponse(_events.Count + 1, operation, device, commandType, aggregateType, aggregateId,
+        var change = new SyncChangeEventResponse(Events.Count + 1, operation, device, commandType, aggregateType, aggregateId,
             DateTimeOffset.UtcNow, fingerprint.PayloadSha256, JsonDocument.Parse(fingerprint.NormalizedPayloadJson).RootElement, lateLocked);
-        _events.Add(change);
+        Events.Add(change);
         return change;
     }
 
