@@ -1,6 +1,6 @@
 /*
- * Result of applying an incoming cloud record, where Applied, AlreadyPresent and Deferred all
- * count as success.
+ * Result of applying an incoming cloud record, where Applied, AlreadyPresent and Deferred all count as
+ * success.
  */
 namespace Meltedex.Billing.Services;
 

@@ -616,8 +616,8 @@ public static class CloudSalesInvoiceCommand
                 return "sales-invoice: a line's allocated bill discount is more than its value.";
             }
 
-            // The discounted value still holds its tax, so the tax is backed out of it once, with
-            // no further discount, as TaxCalculationService.ApplyBillDiscount prices the line
+            // The discounted value, tax included, is split into its tax base and taxes once, with no
+            // further discount, as TaxCalculationService spreads a bill discount.
             var line_ = calculator.ComputeLine(
                 1,
                 netValue,
