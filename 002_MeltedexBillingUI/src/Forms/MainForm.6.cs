@@ -13,6 +13,7 @@ using Meltedex.Billing.Core;
 using Meltedex.Billing.Services;
 using Meltedex.Billing.Services.LocalAi;
 using Meltedex.Billing.UI.Common;
+using Meltedex.Billing.UI.Forms.Common;
 using Meltedex.Billing.UI.Forms.Masters;
 using Meltedex.Billing.UI.Forms.Reports;
 using Meltedex.Billing.UI.Forms.Tools;
