@@ -126,16 +126,11 @@ public static class Program
                 MessageBoxButtons.OK, MessageBoxIcon.Warning);
         };
 
-        // Licence activation is settled before any configuration or database file is touched.
+        // Licence activation is settled before any database file is touched; of the
+        // configuration, the activation window reads only the trial service's address.
         if (!LicenseGate.EnsureActivated()) return;
 
-        var localConfigPath = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-            "DalrovioBilling", "appsettings.json");
-        // Both files are optional. The per-user roaming file is added last, so its keys override
-        // the same keys in the file beside the executable.
-        IConfigurationRoot cfg = new ConfigurationBuilder().SetBasePath(AppContext.BaseDirectory)
-            .AddJsonFile("appsettings.json", optional: true).AddJsonFile(localConfigPath, optional: true).Build();
+        IConfigurationRoot cfg = LoadSettings();
 
         // The raw configured connection string is only used to find the data folder that is
         // scanned for databases without their key.
@@ -534,6 +529,19 @@ public static class Program
     }
 
     /// <summary>Builds the desktop update service with its rollout bucket, update folder and download client.</summary>
+    /// <summary>
+    /// The app settings. Both files are optional. The per-user roaming file is added last, so its
+    /// keys override the same keys in the file beside the executable.
+    /// </summary>
+    internal static IConfigurationRoot LoadSettings()
+    {
+        var localConfigPath = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            "DalrovioBilling", "appsettings.json");
+        return new ConfigurationBuilder().SetBasePath(AppContext.BaseDirectory)
+            .AddJsonFile("appsettings.json", optional: true).AddJsonFile(localConfigPath, optional: true).Build();
+    }
+
     private static DesktopUpdateService CreateDesktopUpdates(IServiceProvider services)
     {
         // 99 is kept when the device identity cannot be read. The catch narrows this to I/O,

@@ -1,5 +1,6 @@
 using System.Security.Cryptography.X509Certificates;
 using CloudServer;
+using Meltedex.Billing.Contracts;
 using Meltedex.Billing.Core;
 using Meltedex.Billing.Data;
 using Meltedex.Billing.Domain;
@@ -12,9 +13,9 @@ using Microsoft.Extensions.DependencyInjection;
 namespace Meltedex.Billing.Tests;
 
 /// <summary>
-/// The cloud, local model and WhatsApp jobs run through the program's own clients against the
-/// stand-ins in stubs/, each reached on this machine through the setting the client reads: the
-/// cloud address, the AI pack's folder, the bridge address.
+/// The cloud, local model, WhatsApp and trial jobs run through the program's own clients against
+/// the stand-ins in stubs/, each reached on this machine through the setting the client reads: the
+/// cloud address, the AI pack's folder, the bridge address, the licensing address.
 /// </summary>
 [Collection("LicenseRuntime")]
 public sealed class StandInTests
@@ -145,6 +146,39 @@ public sealed class StandInTests
         // The outbox's own copy of the bill sits in the user's profile.
         if (message.AttachmentPath is { } copy) File.Delete(copy);
         Assert.Equal(WhatsAppOutboxStatus.Sent, message.Status);
+    }
+
+    [Fact]
+    public async Task A_trial_request_to_the_licence_stand_in_is_refused_and_no_trial_key_comes_back()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "meltedex-tests", Guid.NewGuid().ToString("N"));
+        var certificatePath = Path.Combine(folder, "licence.cer");
+        await using var licence = await LicenceServer.LicenceStandIn.StartAsync(certificatePath);
+        using var certificate = X509CertificateLoader.LoadCertificateFromFile(certificatePath);
+        using var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+        store.Open(OpenFlags.ReadWrite);
+        store.Add(certificate);
+        try
+        {
+            var origin = licence.Address.ToString();
+            using var client = new DesktopTrialClient(origin);
+
+            var offered = await DesktopTrialClient.IsAvailableAsync(origin, TimeSpan.FromSeconds(5), null);
+            var code = await client.RequestCodeAsync(new DesktopTrialCodeRequest("9876543210", "Asha Stores", "PC-1"));
+            var key = await client.ConfirmAsync(new DesktopTrialConfirmRequest("token", "123456", "PC-1", false, "desktop-trial-notice-1", "1.0"));
+
+            Assert.False(offered);
+            Assert.Null(code.ChallengeToken);
+            Assert.Equal("This server offers no trials or licence keys.", code.Error);
+            Assert.False(key.Success);
+            Assert.Equal("This server offers no trials or licence keys.", key.Error);
+            Assert.Equal(3, licence.Refused);
+        }
+        finally
+        {
+            store.Remove(certificate);
+            try { Directory.Delete(folder, recursive: true); } catch (IOException) { }
+        }
     }
 
     /// <summary>

@@ -216,7 +216,7 @@ public sealed class ActivationForm : Form
         if (!renewing)
         {
             // no licence + online reachable = offer the trial automatically, on screen
-            OfferTrialWhenAvailable(trialOffered ?? (() => DesktopTrialClient.IsAvailableAsync("https://api.licensing.example", TimeSpan.FromSeconds(5), null)));
+            OfferTrialWhenAvailable(trialOffered ?? (() => DesktopTrialClient.IsAvailableAsync(TrialOrigin(), TimeSpan.FromSeconds(5), null)));
         }
 
         // Shown handlers run in the order they were added. The trial-check handler from
@@ -280,11 +280,14 @@ public sealed class ActivationForm : Form
         if (moveToCenter) CenterToScreen();
     }
 
+    /// <summary>The trial service's origin: "Licensing:Origin" in the app settings, else the public service.</summary>
+    private static string TrialOrigin() => Program.LoadSettings()["Licensing:Origin"] ?? DesktopTrialClient.DefaultOrigin;
+
     private void StartTrial()
     {
         // The trial dialog is modal and owned by this form. Any result other than OK leaves this
         // form open and unchanged.
-        using var form = new DesktopTrialForm("https://api.licensing.example", _machineId);
+        using var form = new DesktopTrialForm(TrialOrigin(), _machineId);
         if (form.ShowDialog(this) != DialogResult.OK) return;
 
         // The shop name verified for the trial becomes the setup wizard's default.

@@ -10,10 +10,13 @@ using System.Net.Http.Json;
 using Meltedex.Billing.Contracts;
 using Meltedex.Billing.Core;
 
-namespace Meltedex.Billing.UI.Common;
+namespace Meltedex.Billing.Services;
 
 public sealed class DesktopTrialClient : IDisposable
 {
+    /// <summary>The licensing service's origin when the app settings name none.</summary>
+    public const string DefaultOrigin = "https://api.licensing.example";
+
     private readonly HttpClient _http;
 
     public DesktopTrialClient(string origin, HttpMessageHandler? handler = null, TimeSpan? timeout = null)
