@@ -565,8 +565,9 @@ public static class Program
             DesktopInstall.UpdatesItself,
             async (current, rolloutBucket, cancellationToken) =>
             {
-                // A new cloud client with a 20-second timeout is made for each update check.
-                var client = CloudHttpClientFactory.Create("https://api.billing-cloud.example", TimeSpan.FromSeconds(20));
+                // A new cloud client with a 20-second timeout is made for each update check, on the
+                // address "Updates:Origin" in appsettings.json names, else the release server.
+                var client = CloudHttpClientFactory.Create(LoadSettings()["Updates:Origin"] ?? "https://api.billing-cloud.example", TimeSpan.FromSeconds(20));
                 // When no client could be created, the check reports a network failure instead of
                 // throwing.
                 return client.Success && client.Value is not null
