@@ -2,10 +2,11 @@
  * Builds and sends a WhatsApp message for a saved business document, as the messaging settings
  * allow. SendAsync loads the document through the invoice, note and order services or a fresh
  * database context and turns it into a PreparedMessage holding the party, phone and template
- * values. It then renders the template, can write a PDF to a temporary file, and queues the
- * request. It dispatches at once only when the bridge was last known to be connected. Every path
- * returns a TransactionMessageSendResult whose state says whether the message was sent, skipped,
- * failed before queueing or kept for retry, and the temporary PDF is deleted in a finally block.
+ * values. It then renders the template, can write a PDF or a PNG of the bill's first page to a
+ * temporary file, and queues the request. It dispatches at once only when the bridge was last known
+ * to be connected. Every path returns a TransactionMessageSendResult whose state says whether the
+ * message was sent, skipped, failed before queueing or kept for retry, and the temporary file is
+ * deleted in a finally block.
  */
 using Microsoft.EntityFrameworkCore;
 using System.Security.Cryptography;
@@ -68,14 +69,16 @@ public sealed class TransactionMessageSender
             try { onSending?.Invoke(); } catch { }
             var rendered = WhatsAppMessagingService.RenderTemplate(template.Body, prepared.Values);
             if (!rendered.Success) return TransactionMessageSender.Failed($"{prepared.Number} saved; message wording needs correction.");
-            if (template.AttachmentMode == WhatsAppAttachmentMode.Pdf)
+            if (template.AttachmentMode is WhatsAppAttachmentMode.Pdf or WhatsAppAttachmentMode.Image)
             {
                 var folder = Path.GetTempPath();
+                var image = template.AttachmentMode == WhatsAppAttachmentMode.Image;
                 // The name joins a fixed prefix, the document number with unsafe characters
                 // replaced, and a 32-digit GUID. For example, on Windows "INV/12" becomes
                 // "INV-12", and two sends of the same number never share a file.
-                tempFile = Path.Combine(folder, $"Dalrovio_{SafeFileName(prepared.Number)}_{Guid.NewGuid():N}.pdf");
-                if (!GeneratePdf(documentType, documentId, company, tempFile)) return TransactionMessageSender.Failed($"{prepared.Number} saved; PDF could not be prepared.");
+                tempFile = Path.Combine(folder, $"Dalrovio_{SafeFileName(prepared.Number)}_{Guid.NewGuid():N}{(image ? ".png" : ".pdf")}");
+                if (image && !GenerateImage(documentType, documentId, company, tempFile)) return TransactionMessageSender.Failed($"{prepared.Number} saved; bill image could not be prepared.");
+                if (!image && !GeneratePdf(documentType, documentId, company, tempFile)) return TransactionMessageSender.Failed($"{prepared.Number} saved; PDF could not be prepared.");
             }
             // The request id depends only on document type and id, so saving the same document
             // again always produces the same id.
@@ -192,6 +195,24 @@ public sealed class TransactionMessageSender
                 using (var db = _factory.CreateDbContext()) { var o = db.SalesOrders.AsNoTracking().Include(x => x.Party).Include(x => x.Items).ThenInclude(i => i.Item).ThenInclude(i => i.TaxSlab).SingleOrDefault(x => x.Id == id); if (o is null) return false; InvoicePdf.GenerateSalesOrder(o, company, path); return true; }
         }
         return false;
+    }
+    /// <summary>
+    /// Writes the first page of the same document's preview (PNG, 144 DPI). Receipts and payments
+    /// have no preview, so they return false like any other type.
+    /// </summary>
+    private bool GenerateImage(WhatsAppDocumentType type, int id, Company company, string path)
+    {
+        var pages = type switch
+        {
+            WhatsAppDocumentType.SalesInvoice => _invoices.GetSalesInvoice(id) is { } sale ? InvoicePdf.RenderSalesPreview(sale, company) : null,
+            WhatsAppDocumentType.PurchaseInvoice => _invoices.GetPurchaseInvoice(id) is { } purchase ? InvoicePdf.RenderPurchasePreview(purchase, company) : null,
+            WhatsAppDocumentType.SalesReturn => _creditNotes.Get(id) is { } credit ? InvoicePdf.RenderCreditNotePreview(credit, company) : null,
+            WhatsAppDocumentType.PurchaseReturn => _debitNotes.Get(id) is { } debit ? InvoicePdf.RenderDebitNotePreview(debit, company) : null,
+            WhatsAppDocumentType.Quotation or WhatsAppDocumentType.SalesOrder or WhatsAppDocumentType.DeliveryChallan => _orders.Get(id) is { } order ? InvoicePdf.RenderSalesOrderPreview(order, company) : null,
+            _ => null
+        };
+        if (pages is not { Count: > 0 }) return false;
+        File.WriteAllBytes(path, pages[0]); return true;
     }
     /// <summary>
     /// A missing party name becomes an empty string in both the record and the template values,
