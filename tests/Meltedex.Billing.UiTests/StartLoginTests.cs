@@ -1,0 +1,101 @@
+using Bunit;
+using Meltedex.Billing.Services;
+using Meltedex.Billing.UI.Blazor;
+using Meltedex.Billing.UI.Forms;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Web;
+
+namespace Meltedex.Billing.Tests;
+
+/// <summary>
+/// The screens Program's start passes through, as the components their windows host: the welcome
+/// screen's choices (StartChoiceForm), the login (LoginBlazorForm) and the lock screen
+/// (LockScreenForm), each with the bridge or model its window hands it. The windows themselves
+/// are not created; a test stops at the callback the window closes on.
+/// </summary>
+[Collection("LicenseRuntime")]
+public class StartLoginTests
+{
+    private static BunitContext Ui(TestBooks books)
+    {
+        var ui = new BunitContext();
+        ui.JSInterop.Mode = JSRuntimeMode.Loose;
+        ui.Services.AddFallbackServiceProvider(books.Services);
+        return ui;
+    }
+
+    [Fact]
+    public void The_welcome_screen_shows_the_shipped_plans_and_hands_each_pick_to_the_licence_gate()
+    {
+        // As StartChoiceForm builds it: its own model on the shipped catalogue, Finish reporting the pick.
+        var model = new StartPlansModel();
+        var picked = new List<StartChoice>();
+        model.Finish = picked.Add;
+        using var ui = new BunitContext();
+        ui.JSInterop.Mode = JSRuntimeMode.Loose;
+        var page = ui.Render<StartPlans>(p => p.Add(s => s.Model, model));
+
+        var cards = page.FindAll("article.sp-plan");
+        Assert.Equal(new[] { "Desktop", "Desktop + Cloud", "Desktop + Cloud + Phone" }, cards.Select(c => c.QuerySelector("h2")!.TextContent));
+        Assert.Contains("Price on request", cards[0].TextContent);
+        page.FindAll("article.sp-plan button.primary")[0].Click();
+        page.FindAll("article.sp-plan button.primary")[2].Click();
+        page.FindAll("footer.sp-actions button").Single(b => b.TextContent == "I have an activation key").Click();
+        page.FindAll("footer.sp-actions button").Single(b => b.TextContent == "Sign in to Meltedex Cloud").Click();
+        page.Find(".sp-page").KeyDown(new KeyboardEventArgs { Key = "Escape" });
+        Assert.Equal(new[] { StartChoice.OfflineTrial, StartChoice.CloudTrial, StartChoice.ActivationKey, StartChoice.Cloud, StartChoice.Exit }, picked);
+    }
+
+    [Fact]
+    public void The_login_signs_the_owner_in_with_the_password_and_a_wrong_one_is_refused_with_nobody_signed_in()
+    {
+        using var books = new TestBooks();
+        var session = books.Get<AppSession>();
+        session.CurrentUser = null;   // as the login loop leaves it before the login window
+        using var ui = Ui(books);
+        var bridge = new LoginBridge();
+        var succeeded = 0;
+        bridge.Succeeded += () => succeeded++;
+        var page = ui.Render<Login>(p => p.Add(l => l.Host, bridge));
+        Assert.Contains("Test Traders", page.Find(".loginfirm").TextContent);
+
+        page.Find("#loginUser").Input("owner");
+        page.Find("#loginPassword").Input("Owner@2026wrong");
+        page.Find("button.loginbtn").Click();
+        Assert.StartsWith("Wrong username or password.", page.Find(".loginerror").TextContent);
+        Assert.Equal(0, succeeded);
+        Assert.Null(session.CurrentUser);
+
+        page.Find("#loginPassword").Input("Owner@2026pass");
+        page.Find("button.loginbtn").Click();
+        Assert.Equal(1, succeeded);
+        Assert.Equal(books.Owner.Id, session.CurrentUser?.Id);
+        Assert.False(session.SignedInWithPin);
+    }
+
+    [Fact]
+    public async Task The_lock_screen_unlocks_with_the_owners_quick_PIN_and_refuses_a_wrong_one()
+    {
+        using var books = new TestBooks();
+        var auth = books.Get<AuthService>();
+        Assert.True(auth.SetQuickPin(books.Owner.Id, "4826").Success);
+        using var ui = Ui(books);
+        // As MainForm.LockScreen fills the bridge for the signed-in owner.
+        var bridge = new LockBridge
+        {
+            Username = books.Owner.Username, Name = books.Owner.FullName, Firm = books.Company.Name,
+            HasPin = auth.QuickPinUsernames().Contains(books.Owner.Username),
+        };
+        var unlocked = 0;
+        bridge.Unlocked += () => unlocked++;
+        var page = ui.Render<LockScreen>(p => p.Add(l => l.Host, bridge));
+
+        await page.Find("#lockPin").InputAsync(new ChangeEventArgs { Value = "4827" });
+        Assert.Equal("Wrong PIN. 4 tries left.", page.Find(".lk-error").TextContent);
+        Assert.Equal(0, unlocked);
+
+        await page.Find("#lockPin").InputAsync(new ChangeEventArgs { Value = "4826" });
+        Assert.Equal(1, unlocked);
+        Assert.True(books.Get<AppSession>().SignedInWithPin);
+    }
+}
