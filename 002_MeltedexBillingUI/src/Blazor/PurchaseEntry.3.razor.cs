@@ -335,8 +335,9 @@ public partial class PurchaseEntry
     {
         _showAiInbox = true;
         // The retention setting is reread on every open. Task.Yield lets the dialog render before
-        // the focus trap looks for it.
+        // the focus trap looks for it. Opening the inbox also starts the day's retention sweep.
         _retentionDays = Retention.RetentionDays;
+        Retention.RunDailyInBackground();
         await RefreshAiInbox();
         await Task.Yield();
         await JS.InvokeVoidAsync("dalrovioTrapFocus", ".aiinboxdialog");
