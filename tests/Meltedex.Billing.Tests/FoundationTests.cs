@@ -229,7 +229,7 @@ public sealed class FoundationTests
         using var books = new TestBooks();
         var marker = Path.Combine(books.Folder, "reset.pending");
         var registry = Path.Combine(books.Folder, "companies.json");
-        var file = Path.Combine(books.Folder, "firm.db");
+        var file = CompanyRegistry.FileOf(books.ConnectionString);
         Assert.True(FactoryResetService.ProcessPending(books.ConnectionString, marker, registry).Success);
         Assert.True(File.Exists(file));
 

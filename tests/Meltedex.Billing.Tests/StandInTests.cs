@@ -303,7 +303,7 @@ public sealed class StandInTests
             SqliteConnection.ClearAllPools();
             var copy = Path.Combine(Path.GetTempPath(), "meltedex-tests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(copy);
-            foreach (var file in Directory.GetFiles(Books.Folder, "firm.db*"))
+            foreach (var file in Directory.GetFiles(Books.Folder, Path.GetFileName(CompanyRegistry.FileOf(Books.ConnectionString)) + "*"))
                 File.Copy(file, Path.Combine(copy, Path.GetFileName(file)));
             return new CloudPc(Books.ConnectionString.Replace(Books.Folder, copy), copy, Books);
         }

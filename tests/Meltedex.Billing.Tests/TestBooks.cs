@@ -8,9 +8,11 @@ using Microsoft.Extensions.DependencyInjection;
 namespace Meltedex.Billing.Tests;
 
 /// <summary>
-/// A new firm's books in a temp folder, opened the way Program opens them: the container from
-/// AddBillingServices (unprotected, with the firm's key in the connection string as the code
-/// allows, since the installation key store is Windows-only), Migrate, DbSeeder, the firm and its first
+/// A new firm's books in a temp folder, in a file named for that folder (so the per-firm folders
+/// the program derives from the file's name stay apart between books and between runs), opened
+/// the way Program opens them: the container from AddBillingServices (unprotected, with the
+/// firm's key in the connection string as the code allows, since the installation key store is
+/// Windows-only), Migrate, DbSeeder, the firm and its first
 /// year (this year, or one some years back, then rolled over into this one as Program's start
 /// does; a Composition firm with its category) through CompanyService, the owner through
 /// AuthService, and the session filled as the login loop fills it. Tests that use it join the
@@ -30,7 +32,7 @@ public sealed class TestBooks : IDisposable
         CompositionCategory category = CompositionCategory.None, int firstYearAgo = 0)
     {
         Directory.CreateDirectory(Folder);
-        ConnectionString = $"Data Source={Path.Combine(Folder, "firm.db")};Password={Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32))}";
+        ConnectionString = $"Data Source={Path.Combine(Folder, $"firm-{Path.GetFileName(Folder)}.db")};Password={Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32))}";
         LicenseRuntime.Update(new LicenseAccessStatus(LicenseAccessMode.Active, null, null, int.MaxValue, null));
         var services = new ServiceCollection();
         services.AddBillingServices(ConnectionString, validateDatabase: false);
