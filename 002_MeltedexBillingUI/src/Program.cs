@@ -528,7 +528,6 @@ public static class Program
         }
     }
 
-    /// <summary>Builds the desktop update service with its rollout bucket, update folder and download client.</summary>
     /// <summary>
     /// The app settings. Both files are optional. The per-user roaming file is added last, so its
     /// keys override the same keys in the file beside the executable.
@@ -542,6 +541,7 @@ public static class Program
             .AddJsonFile("appsettings.json", optional: true).AddJsonFile(localConfigPath, optional: true).Build();
     }
 
+    /// <summary>Builds the desktop update service with its rollout bucket, update folder and download client.</summary>
     private static DesktopUpdateService CreateDesktopUpdates(IServiceProvider services)
     {
         // 99 is kept when the device identity cannot be read. The catch narrows this to I/O,
