@@ -15,7 +15,8 @@ namespace Meltedex.Billing.Tests;
 /// Windows-only), Migrate, DbSeeder, the firm and its first
 /// year (this year, or one some years back, then rolled over into this one as Program's start
 /// does; a Composition firm with its category) through CompanyService, the owner through
-/// AuthService, and the session filled as the login loop fills it. Tests that use it join the
+/// AuthService (or, asked for none, no user at all and nobody signed in, as a firm's first start
+/// finds it), and the session filled as the login loop fills it. Tests that use it join the
 /// "LicenseRuntime" collection, since the licence status is process-wide; the test sets it to Active here, in test code only.
 /// </summary>
 public sealed class TestBooks : IDisposable
@@ -29,7 +30,7 @@ public sealed class TestBooks : IDisposable
 
     public TestBooks(string stateCode = "27", GstScheme scheme = GstScheme.Regular, string? gstin = "27AAPFU0939F1ZV",
         BusinessType businessType = BusinessType.Retail, Action<IServiceCollection>? configure = null,
-        CompositionCategory category = CompositionCategory.None, int firstYearAgo = 0)
+        CompositionCategory category = CompositionCategory.None, int firstYearAgo = 0, bool owner = true)
     {
         Directory.CreateDirectory(Folder);
         ConnectionString = $"Data Source={Path.Combine(Folder, $"firm-{Path.GetFileName(Folder)}.db")};Password={Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32))}";
@@ -53,11 +54,14 @@ public sealed class TestBooks : IDisposable
             new FinancialYear { Label = $"{start.Year}-{(start.Year + 1) % 100:00}", StartDate = start, EndDate = start.AddYears(1).AddDays(-1) });
         Assert.True(company.Success, company.Error);
         Company = company.Value!;
-        var owner = Get<AuthService>().CreateOwner("Test Owner", "owner", "Owner@2026pass");
-        Assert.True(owner.Success, owner.Error);
-        var login = Get<AuthService>().Login("owner", "Owner@2026pass");
-        Assert.True(login.Success, login.Error);
-        Owner = login.Value!;
+        if (owner)
+        {
+            var created = Get<AuthService>().CreateOwner("Test Owner", "owner", "Owner@2026pass");
+            Assert.True(created.Success, created.Error);
+            var login = Get<AuthService>().Login("owner", "Owner@2026pass");
+            Assert.True(login.Success, login.Error);
+            Owner = login.Value!;
+        }
         var session = Get<AppSession>();
         session.CurrentUser = Owner;
         session.CurrentCompany = Get<CompanyService>().GetCurrentCompany();

@@ -74,6 +74,35 @@ public class StartLoginTests
     }
 
     [Fact]
+    public void On_a_new_firms_first_start_the_default_admin_must_choose_a_new_password_before_the_sign_in_completes()
+    {
+        using var books = new TestBooks(owner: false);
+        var auth = books.Get<AuthService>();
+        var session = books.Get<AppSession>();
+        if (!auth.HasAnyUser()) auth.EnsureDefaultAdmin();   // as Program.Main does before the login loop
+        using var ui = Ui(books);
+        var bridge = new LoginBridge();
+        var succeeded = 0;
+        bridge.Succeeded += () => succeeded++;
+        var page = ui.Render<Login>(p => p.Add(l => l.Host, bridge));
+        Assert.Contains("admin / admin", page.Find(".firstlogin").TextContent);
+
+        page.Find("#loginUser").Input("admin");
+        page.Find("#loginPassword").Input("admin");
+        page.Find("button.loginbtn").Click();
+        Assert.Equal(0, succeeded);
+        Assert.Null(session.CurrentUser);
+
+        page.Find("#loginNewPassword").Input("Shop@2026new");
+        page.FindAll("input[type=password]")[1].Input("Shop@2026new");
+        page.Find("button.loginbtn").Click();
+        Assert.Equal(1, succeeded);
+        Assert.Equal("admin", session.CurrentUser?.Username);
+        Assert.False(auth.Login("admin", "admin").Success);
+        Assert.True(auth.Login("admin", "Shop@2026new").Success);
+    }
+
+    [Fact]
     public async Task The_lock_screen_unlocks_with_the_owners_quick_PIN_and_refuses_a_wrong_one()
     {
         using var books = new TestBooks();
