@@ -206,6 +206,77 @@ public sealed class AiImportMessagingTests
     }
 
     [Fact]
+    public async Task Bill_files_past_the_retention_lose_their_file_once_a_day_and_the_saved_purchase_stays()
+    {
+        using var books = new TestBooks();
+        var inbox = books.Get<PurchaseBillInboxService>();
+        var retention = books.Get<PurchaseBillRetentionService>();
+        var supplier = Shop.Party(books, "Verma Traders", PartyType.Supplier);
+        var sugar = Shop.Item(books, "Sugar 50 kg bag", gst: 5);
+        var firm = Meltedex.Billing.Services.DocumentStorage.FirmRoot(CompanyRegistry.DatabaseOf(books.ConnectionString));
+        // A PDF bill queued and read; when saved, its purchase gets the file attached, as the purchase screen does.
+        async Task<(Guid Id, int? Purchase)> Bill(string number, bool save)
+        {
+            var pdf = Path.Combine(books.Folder, number + ".pdf");
+            await File.WriteAllBytesAsync(pdf, RandomNumberGenerator.GetBytes(256));
+            var id = (await inbox.ImportFileAsync(pdf)).Id;
+            await inbox.SetStatusAsync(id, PurchaseBillInboxStatus.Reading);
+            await inbox.SetStatusAsync(id, PurchaseBillInboxStatus.Ready);
+            if (!save) return (id, null);
+            var purchase = Shop.Purchase(books, supplier, null, number, (sugar, 1, 1000m));
+            Assert.True(books.Get<DocumentService>().AddToPurchase(purchase.Id, pdf).Success);
+            await inbox.MarkAppliedAsync(id, purchase.InvoiceNumber, purchase.Id);
+            return (id, purchase.Id);
+        }
+        // Moves the given bills' last change back by the given days in the inbox's own queue file.
+        async Task Age(int days, params Guid[] ids)
+        {
+            var queue = Path.Combine(firm, "PurchaseInbox", "queue.json");
+            var entries = System.Text.Json.JsonSerializer.Deserialize<List<PurchaseBillInboxEntry>>(await File.ReadAllTextAsync(queue))!;
+            await File.WriteAllTextAsync(queue, System.Text.Json.JsonSerializer.Serialize(entries.Select(e =>
+                ids.Contains(e.Id) ? e with { UpdatedAtUtc = e.UpdatedAtUtc.AddDays(-days) } : e)));
+        }
+        async Task<bool> HasFile(Guid id)
+        {
+            var entry = (await inbox.ListAsync()).Single(e => e.Id == id);
+            return File.Exists(Path.Combine(inbox.SourceFolderPath, entry.StoredFileName));
+        }
+        try
+        {
+            var old = await Bill("VT-1", save: true);
+            var recent = await Bill("VT-2", save: true);
+            var unsaved = await Bill("VT-3", save: false);
+            Assert.Equal(30, retention.RetentionDays);
+            await Age(31, old.Id, unsaved.Id);
+
+            // Opening the inbox sweeps once and records the day.
+            retention.RunDailyInBackground();
+            var waited = System.Diagnostics.Stopwatch.StartNew();
+            while (inbox.LastCleanupLocalDate != DateTime.Today && waited.Elapsed < TimeSpan.FromSeconds(10)) await Task.Delay(10);
+            Assert.Equal(DateTime.Today, inbox.LastCleanupLocalDate);
+            Assert.False(await HasFile(old.Id));
+            Assert.NotNull((await inbox.ListAsync()).Single(e => e.Id == old.Id).SourceDeletedAtUtc);
+            var attachment = Assert.Single(books.Get<DocumentService>().ForPurchase(old.Purchase!.Value));
+            Assert.True(books.Get<DocumentService>().VerifyIntegrity(attachment.Id).Success);
+            // A recent bill keeps its file, and so does one never saved as a purchase, however old.
+            Assert.True(await HasFile(recent.Id));
+            Assert.True(await HasFile(unsaved.Id));
+
+            // A second visit the same day does not sweep again, though the recent bill is now due.
+            await Age(31, recent.Id);
+            retention.RunDailyInBackground();
+            await Task.Delay(100);
+            Assert.True(await HasFile(recent.Id));
+            Assert.Equal(1, await retention.RunAsync());
+            Assert.False(await HasFile(recent.Id));
+        }
+        finally
+        {
+            if (Directory.Exists(firm)) Directory.Delete(firm, recursive: true);
+        }
+    }
+
+    [Fact]
     public void The_catalogue_finds_a_product_by_the_start_of_its_name()
     {
         using var books = new TestBooks(businessType: BusinessType.Kirana);
