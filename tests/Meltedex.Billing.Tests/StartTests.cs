@@ -1,4 +1,11 @@
+using Meltedex.Billing.Core;
+using Meltedex.Billing.Data;
 using Meltedex.Billing.Services;
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Meltedex.Billing.Tests;
 
@@ -13,5 +20,72 @@ public sealed class StartTests
         Assert.True(session.IsLoggedIn);
         Assert.Equal("Test Traders", session.CurrentCompany!.Name);
         Assert.True(session.CurrentFinancialYear!.IsCurrent);
+    }
+
+    [Fact]
+    public void A_firm_file_left_by_an_older_version_is_backed_up_then_upgraded_with_its_rows_kept()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "meltedex-tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        var password = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
+        var cs = $"Data Source={Path.Combine(folder, $"firm-{Path.GetFileName(folder)}.db")};Password={password}";
+        const string oldVersion = "20260801000000_InitialSqlite";
+        var start = new DateTime(2025, 4, 1);
+        // The file as the first schema left it, with the firm and its year written the way that schema allows.
+        using (var old = new BillingDbContext(new DbContextOptionsBuilder<BillingDbContext>().UseSqlite(cs).Options))
+        {
+            old.GetService<IMigrator>().Migrate(oldVersion);
+            old.Database.ExecuteSql($"INSERT INTO Companies (Name, StateCode, BusinessType, GstScheme, DefaultOpdFee, CreatedAt) VALUES ({"Old Traders"}, {"27"}, {0}, {0}, {0m}, {start})");
+            old.Database.ExecuteSql($"INSERT INTO FinancialYears (CompanyId, Label, StartDate, EndDate, IsCurrent, IsLocked, CreatedAt) VALUES ({1}, {"2025-26"}, {start}, {start.AddYears(1).AddDays(-1)}, {true}, {false}, {start})");
+        }
+        SqliteConnection.ClearAllPools();
+
+        LicenseRuntime.Update(new LicenseAccessStatus(LicenseAccessMode.Active, null, null, int.MaxValue, null));
+        var services = new ServiceCollection();
+        services.AddBillingServices(cs, validateDatabase: true);
+        services.AddSingleton(new CloudCutoverLock(Path.Combine(folder, "cloud-cutover.lock.v1.json")));
+        using var provider = services.BuildServiceProvider();
+        var maintenance = provider.GetRequiredService<MaintenanceService>();
+        var backups = () => Directory.Exists(MaintenanceService.GetDefaultBackupFolder())
+            ? Directory.GetFiles(MaintenanceService.GetDefaultBackupFolder(), maintenance.DatabaseName() + "_PreUpgrade_*.bak") : [];
+        try
+        {
+            // Program.Main's database step.
+            var factory = provider.GetRequiredService<IDbContextFactory<BillingDbContext>>();
+            using (var db = factory.CreateDbContext())
+            {
+                var baseline = maintenance.BackupBeforeUpgrade();
+                Assert.True(baseline.Success, baseline.Error);
+                db.Database.Migrate();
+                DbSeeder.Seed(db);
+            }
+
+            // The safety copy holds the file as it was before the upgrade.
+            using (var copy = new SqliteConnection(BillingDatabase.BuildForBackup(Assert.Single(backups()), password, readOnly: true)))
+            {
+                copy.Open();
+                using var read = copy.CreateCommand();
+                read.CommandText = "SELECT group_concat(MigrationId) FROM __EFMigrationsHistory; SELECT Name FROM Companies;";
+                using var reader = read.ExecuteReader();
+                Assert.True(reader.Read());
+                Assert.Equal(oldVersion, reader.GetString(0));
+                Assert.True(reader.NextResult() && reader.Read());
+                Assert.Equal("Old Traders", reader.GetString(0));
+            }
+
+            using var upgraded = factory.CreateDbContext();
+            Assert.Empty(upgraded.Database.GetPendingMigrations());
+            var company = Assert.Single(upgraded.Companies.AsNoTracking());
+            Assert.Equal("Old Traders", company.Name);
+            Assert.Equal(start, company.GstSchemeEffectiveFrom);
+            Assert.Equal("2025-26", Assert.Single(upgraded.FinancialYears.AsNoTracking()).Label);
+            Assert.Contains(upgraded.Units, u => u.Symbol == "PCS");
+        }
+        finally
+        {
+            foreach (var file in backups()) File.Delete(file);
+            SqliteConnection.ClearAllPools();
+            try { Directory.Delete(folder, recursive: true); } catch (IOException) { }
+        }
     }
 }
