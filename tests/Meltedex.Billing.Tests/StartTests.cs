@@ -88,4 +88,23 @@ public sealed class StartTests
             try { Directory.Delete(folder, recursive: true); } catch (IOException) { }
         }
     }
+
+    [Fact]
+    public void The_picker_names_a_new_firm_s_file_from_its_name_and_the_licence_limits_how_many_firms_are_added()
+    {
+        // The registry itself is the user's own file with no other place to point it, so only the
+        // name and the limit the picker applies are tried here.
+        Assert.Equal("DalrovioBilling_ABCo", CompanyRegistry.SanitizeDbName("A&B Co."));
+        Assert.Equal("DalrovioBilling_Firm", CompanyRegistry.SanitizeDbName(" & "));
+        Assert.Equal("DalrovioBilling_" + new string('x', 40), CompanyRegistry.SanitizeDbName(new string('x', 50)));
+
+        LicenseAccessStatus Covering(string firms, LicenseAuthority authority = LicenseAuthority.OfflineLicence) => new(
+            LicenseAccessMode.Active, new LicensePayload(2, "L-1", "PC-1", "Shop", "Standard", DateTime.UtcNow, "2099-12-31",
+                Entitlements: new Dictionary<string, string> { [LicenseFirmPolicy.Capability] = firms }), null, 100, null, Authority: authority);
+        Assert.Null(LicenseFirmPolicy.RefuseAddFirm(1, Covering("2")));
+        Assert.Contains("covers 2 firms on this PC, and it already has 2", LicenseFirmPolicy.RefuseAddFirm(2, Covering("2")));
+        Assert.Contains("covers one firm", LicenseFirmPolicy.RefuseAddFirm(1, Covering("1")));
+        Assert.Null(LicenseFirmPolicy.RefuseAddFirm(5, Covering("1", LicenseAuthority.Cloud)));
+        Assert.Null(LicenseFirmPolicy.RefuseAddFirm(5, Covering("0")));
+    }
 }
