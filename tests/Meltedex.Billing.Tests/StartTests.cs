@@ -31,10 +31,11 @@ public sealed class StartTests
         var cs = $"Data Source={Path.Combine(folder, $"firm-{Path.GetFileName(folder)}.db")};Password={password}";
         const string oldVersion = "20260801000000_InitialSqlite";
         var start = new DateTime(2025, 4, 1);
-        // The file as the first schema left it, with the firm and its year written the way that schema allows.
+        // The file as the first schema and its seeder left it: the change counter, the firm and its year.
         using (var old = new BillingDbContext(new DbContextOptionsBuilder<BillingDbContext>().UseSqlite(cs).Options))
         {
             old.GetService<IMigrator>().Migrate(oldVersion);
+            old.Database.ExecuteSql($"INSERT INTO CloudChangeSequences (SingletonKey, NextSequence, CreatedAt) VALUES ({1}, {2L}, {start})");
             old.Database.ExecuteSql($"INSERT INTO Companies (Name, StateCode, BusinessType, GstScheme, DefaultOpdFee, CreatedAt) VALUES ({"Old Traders"}, {"27"}, {0}, {0}, {0m}, {start})");
             old.Database.ExecuteSql($"INSERT INTO FinancialYears (CompanyId, Label, StartDate, EndDate, IsCurrent, IsLocked, CreatedAt) VALUES ({1}, {"2025-26"}, {start}, {start.AddYears(1).AddDays(-1)}, {true}, {false}, {start})");
         }

@@ -1,9 +1,8 @@
 /*
  * Adds an indexed SyncChangeSequence column to six master-data tables. Every existing row is
- * stamped with one shared value taken from the single CloudChangeSequences row, or 1 where a file
- * has no such row yet (the seeder then starts the counter at 2). Up runs in passes: it adds the
- * columns, overwrites all rows with that value, advances the counter once, and builds the indexes
- * last.
+ * stamped with one shared value taken from the single CloudChangeSequences row. Up runs in passes:
+ * it adds the columns, overwrites all rows with the current NextSequence, advances that counter
+ * once, and builds the indexes last. It requires a CloudChangeSequences row with SingletonKey 1.
  */
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
@@ -48,13 +47,14 @@ namespace Meltedex.Billing.Data.MigrationsSqlite
             {
                 // Each table gets the same subquery result. For example, if NextSequence is 42,
                 // every existing unit, party, ledger, item, batch and financial-year row is
-                // stamped 42, and the update below moves the counter to 43. Without a row with
-                // SingletonKey 1 the rows keep 1, as DbSeeder.SeedChangeSequence expects.
+                // stamped 42, and the update below moves the counter to 43. If no row with
+                // SingletonKey 1 exists, the subquery yields NULL, which the NOT NULL column
+                // rejects on any non-empty table.
                 migrationBuilder.Sql(
                     $$"""
                     UPDATE "{{table}}"
-                    SET "SyncChangeSequence" = COALESCE(
-                        (SELECT "NextSequence" FROM "CloudChangeSequences" WHERE "SingletonKey" = 1), 1);
+                    SET "SyncChangeSequence" =
+                        (SELECT "NextSequence" FROM "CloudChangeSequences" WHERE "SingletonKey" = 1);
                     """);
             }
 
