@@ -1,4 +1,11 @@
+using Meltedex.Billing.Core;
+using Meltedex.Billing.Data;
 using Meltedex.Billing.Services;
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Meltedex.Billing.Tests;
 
@@ -13,5 +20,92 @@ public sealed class StartTests
         Assert.True(session.IsLoggedIn);
         Assert.Equal("Test Traders", session.CurrentCompany!.Name);
         Assert.True(session.CurrentFinancialYear!.IsCurrent);
+    }
+
+    [Fact]
+    public void A_firm_file_left_by_an_older_version_is_backed_up_then_upgraded_with_its_rows_kept()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "meltedex-tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        var password = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
+        var cs = $"Data Source={Path.Combine(folder, $"firm-{Path.GetFileName(folder)}.db")};Password={password}";
+        const string oldVersion = "20260801000000_InitialSqlite";
+        var start = new DateTime(2025, 4, 1);
+        // The file as the first schema and its seeder left it: the change counter, the firm and its year.
+        using (var old = new BillingDbContext(new DbContextOptionsBuilder<BillingDbContext>().UseSqlite(cs).Options))
+        {
+            old.GetService<IMigrator>().Migrate(oldVersion);
+            old.Database.ExecuteSql($"INSERT INTO CloudChangeSequences (SingletonKey, NextSequence, CreatedAt) VALUES ({1}, {2L}, {start})");
+            old.Database.ExecuteSql($"INSERT INTO Companies (Name, StateCode, BusinessType, GstScheme, DefaultOpdFee, CreatedAt) VALUES ({"Old Traders"}, {"27"}, {0}, {0}, {0m}, {start})");
+            old.Database.ExecuteSql($"INSERT INTO FinancialYears (CompanyId, Label, StartDate, EndDate, IsCurrent, IsLocked, CreatedAt) VALUES ({1}, {"2025-26"}, {start}, {start.AddYears(1).AddDays(-1)}, {true}, {false}, {start})");
+        }
+        SqliteConnection.ClearAllPools();
+
+        LicenseRuntime.Update(new LicenseAccessStatus(LicenseAccessMode.Active, null, null, int.MaxValue, null));
+        var services = new ServiceCollection();
+        services.AddBillingServices(cs, validateDatabase: true);
+        services.AddSingleton(new CloudCutoverLock(Path.Combine(folder, "cloud-cutover.lock.v1.json")));
+        using var provider = services.BuildServiceProvider();
+        var maintenance = provider.GetRequiredService<MaintenanceService>();
+        var backups = () => Directory.Exists(MaintenanceService.GetDefaultBackupFolder())
+            ? Directory.GetFiles(MaintenanceService.GetDefaultBackupFolder(), maintenance.DatabaseName() + "_PreUpgrade_*.bak") : [];
+        try
+        {
+            // Program.Main's database step.
+            var factory = provider.GetRequiredService<IDbContextFactory<BillingDbContext>>();
+            using (var db = factory.CreateDbContext())
+            {
+                var baseline = maintenance.BackupBeforeUpgrade();
+                Assert.True(baseline.Success, baseline.Error);
+                db.Database.Migrate();
+                DbSeeder.Seed(db);
+            }
+
+            // The safety copy holds the file as it was before the upgrade.
+            using (var copy = new SqliteConnection(BillingDatabase.BuildForBackup(Assert.Single(backups()), password, readOnly: true)))
+            {
+                copy.Open();
+                using var read = copy.CreateCommand();
+                read.CommandText = "SELECT group_concat(MigrationId) FROM __EFMigrationsHistory; SELECT Name FROM Companies;";
+                using var reader = read.ExecuteReader();
+                Assert.True(reader.Read());
+                Assert.Equal(oldVersion, reader.GetString(0));
+                Assert.True(reader.NextResult() && reader.Read());
+                Assert.Equal("Old Traders", reader.GetString(0));
+            }
+
+            using var upgraded = factory.CreateDbContext();
+            Assert.Empty(upgraded.Database.GetPendingMigrations());
+            var company = Assert.Single(upgraded.Companies.AsNoTracking());
+            Assert.Equal("Old Traders", company.Name);
+            Assert.Equal(start, company.GstSchemeEffectiveFrom);
+            Assert.Equal("2025-26", Assert.Single(upgraded.FinancialYears.AsNoTracking()).Label);
+            Assert.Contains(upgraded.Units, u => u.Symbol == "PCS");
+        }
+        finally
+        {
+            foreach (var file in backups()) File.Delete(file);
+            SqliteConnection.ClearAllPools();
+            try { Directory.Delete(folder, recursive: true); } catch (IOException) { }
+        }
+    }
+
+    [Fact]
+    public void The_picker_names_a_new_firm_s_file_from_its_name_and_the_licence_limits_how_many_firms_are_added()
+    {
+        // The registry itself is the user's own file with no other place to point it, so only the
+        // name and the limit the picker applies are tried here.
+        Assert.Equal("DalrovioBilling_ABCo", CompanyRegistry.SanitizeDbName("A&B Co."));
+        Assert.Equal("DalrovioBilling_Firm", CompanyRegistry.SanitizeDbName(" & "));
+        Assert.Equal("DalrovioBilling_" + new string('x', 40), CompanyRegistry.SanitizeDbName(new string('x', 50)));
+
+        LicenseAccessStatus Covering(string firms, LicenseAuthority authority = LicenseAuthority.OfflineLicence) => new(
+            LicenseAccessMode.Active, new LicensePayload(2, "L-1", "PC-1", "Shop", "Standard", DateTime.UtcNow, "2099-12-31",
+                Entitlements: new Dictionary<string, string> { [LicenseFirmPolicy.Capability] = firms }), null, 100, null, Authority: authority);
+        Assert.Null(LicenseFirmPolicy.RefuseAddFirm(1, Covering("2")));
+        Assert.Contains("covers 2 firms on this PC, and it already has 2", LicenseFirmPolicy.RefuseAddFirm(2, Covering("2")));
+        Assert.Contains("covers one firm", LicenseFirmPolicy.RefuseAddFirm(1, Covering("1")));
+        Assert.Null(LicenseFirmPolicy.RefuseAddFirm(5, Covering("1", LicenseAuthority.Cloud)));
+        Assert.Null(LicenseFirmPolicy.RefuseAddFirm(5, Covering("0")));
     }
 }
