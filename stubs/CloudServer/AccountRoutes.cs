@@ -115,6 +115,8 @@ internal static class AccountRoutes
             {
                 PasswordChangeRequired = true, PasswordChangeProof = proof, PasswordChangeProofExpiresAtUtc = expires,
                 FirmId = book.FirmId, DeviceId = device.Id,
+                // The desktop takes a change reply only when it names the one firm asked for, as a sign-in does.
+                Firms = [new CloudFirmChoice(book.FirmId, FirmName(book), staff.Role)],
             });
         }
         return Json(new CloudLoginResponse

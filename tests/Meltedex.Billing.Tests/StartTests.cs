@@ -1,5 +1,9 @@
+using System.Security.Cryptography.X509Certificates;
+using CloudServer;
+using Meltedex.Billing.Contracts;
 using Meltedex.Billing.Core;
 using Meltedex.Billing.Data;
+using Meltedex.Billing.Domain;
 using Meltedex.Billing.Services;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
@@ -107,5 +111,113 @@ public sealed class StartTests
         Assert.Contains("covers one firm", LicenseFirmPolicy.RefuseAddFirm(1, Covering("1")));
         Assert.Null(LicenseFirmPolicy.RefuseAddFirm(5, Covering("1", LicenseAuthority.Cloud)));
         Assert.Null(LicenseFirmPolicy.RefuseAddFirm(5, Covering("0")));
+    }
+
+    [Fact]
+    public void After_a_password_sign_in_a_quick_PIN_is_offered_to_an_active_local_user_who_has_none()
+    {
+        // The login loop also asks LastLoginStore (UI) whether this firm file and user were offered
+        // one already; that store is a fixed file in the user's profile, so only the rule the loop
+        // asks of AuthService, and what the offer's dialog saves, are tried here.
+        using var books = new TestBooks();
+        var auth = books.Get<AuthService>();
+        var owner = books.Owner.Id;
+        Assert.True(auth.CanOfferQuickPin(owner));
+        Assert.True(auth.SetQuickPin(owner, "4826").Success);
+        Assert.False(auth.CanOfferQuickPin(owner));
+        Assert.True(auth.ClearQuickPin(owner).Success);
+        Assert.True(auth.CanOfferQuickPin(owner));
+
+        // A turned-off login and a cloud staff login are offered none and can be given none.
+        int[] others;
+        using (var db = books.Db())
+        {
+            var role = db.Roles.Single(r => r.Name == "Biller").Id;
+            var users = new[]
+            {
+                new User { Username = "leftshop", RoleId = role, IsActive = false, CreatedAt = DateTime.Now },
+                new User { Username = "cashier1", RoleId = role, CloudUserAccountId = Guid.NewGuid(), CreatedAt = DateTime.Now },
+            };
+            db.Users.AddRange(users);
+            db.SaveChanges();
+            others = [.. users.Select(u => u.Id), 999];
+        }
+        foreach (var id in others)
+        {
+            Assert.False(auth.CanOfferQuickPin(id));
+            Assert.False(auth.SetQuickPin(id, "4826").Success);
+        }
+    }
+
+    [Fact]
+    public async Task A_cloud_staff_member_on_a_temporary_password_must_choose_their_own_before_billing_opens()
+    {
+        var marks = Path.Combine(Path.GetTempPath(), "meltedex-tests", Guid.NewGuid().ToString("N"));
+        using var rig = new CloudRig(s => s.AddSingleton<ICloudStaffPasswordPendingStore>(new FileCloudStaffPasswordPendingStore(marks)));
+        var certificatePath = Path.Combine(rig.Folder, "cloud.cer");
+        await using var cloud = await CloudStandIn.StartAsync(new CloudStandInOptions
+        {
+            OwnerLogin = "9876543210", OwnerPassword = "Stand-in@2026", CertificatePath = certificatePath,
+            YearStart = DateOnly.FromDateTime(rig.Books.Year.StartDate),
+        });
+        using var certificate = X509CertificateLoader.LoadCertificateFromFile(certificatePath);
+        using var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+        store.Open(OpenFlags.ReadWrite);
+        store.Add(certificate);
+        try
+        {
+            var origin = cloud.Address.ToString();
+            var link = rig.Books.Get<CloudLinkService>();
+            var owner = await link.SignInAsync(origin, "9876543210", "Stand-in@2026");
+            Assert.True(owner.Success, owner.Error);
+            Assert.True((await link.CompleteLinkAsync(origin, owner.Value!.Firms.Single(), owner.Value.AccountIdentifier!, owner.Value.Tokens!)).Success);
+            // A cashier the owner gave a temporary password on the cloud (the stand-in's tokens carry no
+            // claims for the desktop's staff admin client to read, so the cloud's book is given it), and
+            // the owner signed out of the cloud on this PC.
+            var cashier = new CloudStaff { Id = Guid.NewGuid(), Username = "cashier1", DisplayName = "Counter One", Role = "Cashier",
+                Password = "Temp#pass22", MustChangePassword = true };
+            lock (cloud.Book.Gate) cloud.Book.Staff[cashier.Id] = cashier;
+            await link.SignOutAsync();
+
+            // The Cloud Account screen's staff sign-in keeps the owed change, as CloudAccount.StaffSignIn does.
+            var pending = rig.Books.Get<ICloudStaffPasswordPendingStore>();
+            var binding = rig.Books.Get<CloudFirmLinkService>().Current()!;
+            var staff = rig.Books.Get<DesktopCloudStaffService>();
+            var first = await staff.SignInAsync(binding.CloudOrigin, binding.CloudFirmId, "cashier1", "Temp#pass22");
+            Assert.True(first.Success, first.Error);
+            Assert.True(first.Value!.PasswordChangeRequired);
+            pending.Save(new CloudStaffPasswordChangeMarker(first.Value.FirmId, first.Value.DeviceId, "cashier1"));
+
+            // StaffPasswordQuarantine.Enforce's question, at login and before every screen.
+            var sessions = rig.Books.Get<CloudSessionManager>();
+            CloudStaffPasswordStep? Owed() => CloudStaffPasswordGate.PendingAtStartup(pending,
+                rig.Books.Get<CloudFirmLinkService>().Current, rig.Books.Get<IDeviceIdentityProvider>(),
+                (l, device) => sessions.StateOf(l.CloudOrigin, l.CloudFirmId, device));
+            var step = Owed();
+            Assert.NotNull(step);
+            Assert.Equal("cashier1", step.Marker.Username);
+
+            // The password page with no proof from the host (the start): sign in for a proof, change,
+            // sign in with the new password; then CloudStaffPasswordForm links the PC as the staff member.
+            var again = await staff.SignInAsync(step.Link.CloudOrigin, step.Marker.FirmId, step.Marker.Username, "Temp#pass22");
+            Assert.False((await staff.ChangePasswordAsync(step.Link.CloudOrigin, again.Value!.PasswordChangeProof!, "Temp#pass22", "Temp#pass22")).Success);
+            Assert.True((await staff.ChangePasswordAsync(step.Link.CloudOrigin, again.Value.PasswordChangeProof!, "Temp#pass22", "Mine#own2026")).Success);
+            var signedIn = await staff.SignInAsync(step.Link.CloudOrigin, step.Marker.FirmId, step.Marker.Username, "Mine#own2026");
+            Assert.True(signedIn.Success, signedIn.Error);
+            Assert.False(signedIn.Value!.PasswordChangeRequired);
+            var linked = await link.CompleteLinkAsync(step.Link.CloudOrigin, signedIn.Value.Firm,
+                DesktopCloudStaffService.AccountIdentifierFor(step.Marker.Username), signedIn.Value.Tokens);
+            Assert.True(linked.Success, linked.Error);
+            // The staff member's own session now stands, so nothing is owed even before the form clears the mark.
+            Assert.Null(Owed());
+            pending.Clear();
+            Assert.False(cashier.MustChangePassword);
+            Assert.Equal("staff:cashier1", sessions.AccountIdentifier(binding.CloudOrigin, binding.CloudFirmId, first.Value.DeviceId));
+        }
+        finally
+        {
+            store.Remove(certificate);
+            try { Directory.Delete(marks, recursive: true); } catch (IOException) { }
+        }
     }
 }
