@@ -279,7 +279,7 @@ internal static class AccountRoutes
             book.Staff[id] = new CloudStaff
             {
                 Id = id, Username = request.Username.Trim(), DisplayName = request.DisplayName.Trim(),
-                Role = request.Role, Password = request.Password,
+                Role = request.Role, Password = request.Password, MustChangePassword = true,
             };
             return Results.Ok();
         }
@@ -492,7 +492,10 @@ internal static class AccountRoutes
     private static CloudTokenResponse Issue(CloudBook book, Guid userId, string role, Guid? deviceId, string? family = null)
     {
         var now = DateTimeOffset.UtcNow;
-        var access = NewToken();
+        // Shaped as a bearer token whose middle part names the user and role, as the desktop's
+        // staff admin client reads them; the last part is the random secret the sessions are keyed by.
+        static string Part(string json) => Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(json)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        var access = Part("{\"alg\":\"none\"}") + "." + Part(System.Text.Json.JsonSerializer.Serialize(new { sub = userId, role })) + "." + NewToken();
         var session = new CloudSession
         {
             UserId = userId, Role = role, DeviceId = deviceId, RefreshToken = NewToken(),

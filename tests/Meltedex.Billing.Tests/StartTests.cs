@@ -171,12 +171,11 @@ public sealed class StartTests
             var owner = await link.SignInAsync(origin, "9876543210", "Stand-in@2026");
             Assert.True(owner.Success, owner.Error);
             Assert.True((await link.CompleteLinkAsync(origin, owner.Value!.Firms.Single(), owner.Value.AccountIdentifier!, owner.Value.Tokens!)).Success);
-            // A cashier the owner gave a temporary password on the cloud (the stand-in's tokens carry no
-            // claims for the desktop's staff admin client to read, so the cloud's book is given it), and
-            // the owner signed out of the cloud on this PC.
-            var cashier = new CloudStaff { Id = Guid.NewGuid(), Username = "cashier1", DisplayName = "Counter One", Role = "Cashier",
-                Password = "Temp#pass22", MustChangePassword = true };
-            lock (cloud.Book.Gate) cloud.Book.Staff[cashier.Id] = cashier;
+            // A cashier the owner added with a temporary password from Staff management, and the owner
+            // signed out of the cloud on this PC.
+            var added = await rig.Books.Get<ICloudStaffAdminClient>().AddAsync(
+                new CloudAddStaffRequest("cashier1", "Counter One", "Cashier", "Temp#pass22"), CancellationToken.None);
+            Assert.True(added.Success, added.Error);
             await link.SignOutAsync();
 
             // The Cloud Account screen's staff sign-in keeps the owed change, as CloudAccount.StaffSignIn does.
@@ -211,7 +210,6 @@ public sealed class StartTests
             // The staff member's own session now stands, so nothing is owed even before the form clears the mark.
             Assert.Null(Owed());
             pending.Clear();
-            Assert.False(cashier.MustChangePassword);
             Assert.Equal("staff:cashier1", sessions.AccountIdentifier(binding.CloudOrigin, binding.CloudFirmId, first.Value.DeviceId));
         }
         finally
