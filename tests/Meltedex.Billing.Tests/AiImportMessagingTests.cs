@@ -460,4 +460,75 @@ public sealed class AiImportMessagingTests
         var bill = Assert.Single(search.Search(sale.InvoiceNumber), r => r.Target is not null);
         Assert.Equal(("sales", DocumentKind.SalesInvoice, sale.Id), (bill.Key, bill.Target!.Kind, bill.Target.Id));
     }
+
+    /// <summary>A file of the given size that holds no data (sparse where the disk allows), in a folder made for it.</summary>
+    private static void SizedFile(string path, long size)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        using var file = File.Create(path);
+        file.SetLength(size);
+    }
+
+    // The manifest is fixed in code with the real model's and engines' sizes and SHA-256, so no
+    // small payload can ever pass: the offline install is tested refusing a wrong file. The pack
+    // folder is the installer's root parameter, here a temp folder instead of the machine-wide one.
+    [Fact]
+    public async Task An_offline_AI_pack_payload_with_a_wrong_model_file_is_refused_and_nothing_is_installed()
+    {
+        var payload = Path.Combine(Path.GetTempPath(), "meltedex-tests", Guid.NewGuid().ToString("N"));
+        var root = Path.Combine(payload, "pack");
+        Directory.CreateDirectory(payload);
+        try
+        {
+            await File.WriteAllBytesAsync(Path.Combine(payload, "Qwen3.5-0.8B-Q6_K.gguf"), RandomNumberGenerator.GetBytes(1024));
+            // Built as --install-ai-pack-offline-all builds it.
+            using var http = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
+            var installer = new LocalAiPackInstaller(http, new LocalAiArtifactVerifier());
+
+            var refused = await Assert.ThrowsAsync<InvalidDataException>(() => installer.InstallOfflineAllAsync(payload, root));
+
+            Assert.Contains($"{LocalAiArtifactManifest.Model.Id} in the payload folder is {LocalAiArtifactStatus.WrongSize}", refused.Message);
+            Assert.False(Directory.Exists(root));
+        }
+        finally
+        {
+            Directory.Delete(payload, recursive: true);
+        }
+    }
+
+    // The Tools card `localai` asks the status service over the folder the layout setting names.
+    // Files of the manifest's sizes but not its bytes stand for a damaged pack: the quick status
+    // goes by sizes, the full check by SHA-256.
+    [Fact]
+    public async Task The_Tools_card_finds_no_AI_pack_then_one_of_the_right_sizes_that_its_full_check_finds_damaged()
+    {
+        var root = Path.Combine(Path.GetTempPath(), "meltedex-tests", Guid.NewGuid().ToString("N"));
+        using var books = new TestBooks(configure: s => s.AddSingleton(new LocalAiInstallationLayout(root)));
+        var status = books.Get<LocalAiPackStatusService>();
+        var layout = books.Get<LocalAiInstallationLayout>();
+        try
+        {
+            Assert.Equal((false, 0), (status.GetQuickStatus().Installed, status.GetQuickStatus().InstalledBackends.Count));
+            Assert.False(await status.VerifyInstalledPackAsync());
+
+            SizedFile(layout.ModelPath, LocalAiArtifactManifest.Model.DownloadSize);
+            SizedFile(layout.ProjectorPath, LocalAiArtifactManifest.Projector.DownloadSize - 1);
+            SizedFile(layout.CpuServerPath, 1);
+            var cpuArchive = Path.Combine(root, LocalAiArtifactManifest.CpuRuntime.RelativePath);
+            SizedFile(cpuArchive, LocalAiArtifactManifest.CpuRuntime.DownloadSize);
+            Assert.False(status.GetQuickStatus().Installed);
+
+            SizedFile(layout.ProjectorPath, LocalAiArtifactManifest.Projector.DownloadSize);
+            var quick = status.GetQuickStatus();
+            Assert.True(quick.Installed);
+            Assert.Equal([LocalAiBackendKind.Cpu], quick.InstalledBackends);
+            Assert.False(await status.VerifyInstalledPackAsync());
+            var damaged = await books.Get<LocalAiArtifactVerifier>().VerifyAsync(root, LocalAiArtifactManifest.CpuRuntime);
+            Assert.Equal(LocalAiArtifactStatus.WrongHash, damaged.Status);
+        }
+        finally
+        {
+            if (Directory.Exists(root)) Directory.Delete(root, recursive: true);
+        }
+    }
 }
