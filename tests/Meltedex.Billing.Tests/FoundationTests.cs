@@ -9,7 +9,8 @@ namespace Meltedex.Billing.Tests;
 
 /// <summary>
 /// The foundation jobs: the firm and its years, users and rights, masters, numbering, the audit
-/// trail, backup and restore, factory reset and the books lock, each through the container.
+/// trail, backup and restore, the automatic protection, a firm file whose key is missing, factory
+/// reset and the books lock, each through the container.
 /// </summary>
 [Collection("LicenseRuntime")]
 public sealed class FoundationTests
@@ -221,6 +222,96 @@ public sealed class FoundationTests
             Assert.StartsWith("RECOVERY_KEY_REQUIRED:", maintenance.RestoreFrom(foreign).Error);
         }
         Assert.Single(master.Items());
+    }
+
+    [Fact]
+    public async Task Protection_copies_the_startup_backup_offsite_and_checkpoints_only_a_change_at_shutdown()
+    {
+        // The OneDrive folder and a Drive set up but never signed in, all in a temp folder.
+        var outside = Path.Combine(Path.GetTempPath(), "meltedex-tests", Guid.NewGuid().ToString("N"));
+        var oneDrive = Directory.CreateDirectory(Path.Combine(outside, "OneDrive")).FullName;
+        File.WriteAllText(Path.Combine(outside, "google_credentials.json"), "{}");
+        using var books = new TestBooks(configure: s => s.AddSingleton(
+            new CloudBackupService(Path.Combine(outside, "google_credentials.json"), Path.Combine(outside, "token"))));
+        var maintenance = books.Get<MaintenanceService>();
+        // The default backup folder is per user; only this firm's own names are written and removed there.
+        var folder = MaintenanceService.GetDefaultBackupFolder();
+        string[] Checkpoints() => Directory.GetFiles(folder, maintenance.DatabaseName() + "_Checkpoint_*.bak");
+        var previous = Environment.GetEnvironmentVariable("OneDrive");
+        Environment.SetEnvironmentVariable("OneDrive", oneDrive);
+        try
+        {
+            // Program.Main: the day's backup, its upload, the runner at the first main window, the backup at exit.
+            var daily = maintenance.AutoBackup();
+            Assert.True(daily.Success, daily.Error);
+            var protection = books.Get<BackupProtectionService>();
+            await protection.UploadStartupBackupAsync(daily.Value!);
+            Assert.True(File.Exists(Path.Combine(oneDrive, "Meltedex Billing Backups", Path.GetFileName(daily.Value!))));
+            Assert.Null(protection.LastWarning);
+            Assert.Null(protection.CurrentOperation);
+
+            for (var day = 1; day <= 7; day++)
+            {
+                var old = Path.Combine(folder, $"{maintenance.DatabaseName()}_Checkpoint_2020-01-0{day}_0000.bak");
+                File.WriteAllText(old, "");
+                File.SetLastWriteTimeUtc(old, new DateTime(2020, 1, day));
+            }
+            protection.Start();
+            protection.BackupOnShutdown();
+            Assert.Equal(7, Checkpoints().Length);
+
+            Assert.True(books.Get<MasterDataService>().SaveItem(NewItem(books, "LAST", "Last Item", 10m)).Success);
+            protection.BackupOnShutdown();
+            var kept = Checkpoints();
+            Assert.Equal(maintenance.CurrentProtectionPolicy().LocalCheckpointRetention, kept.Length);
+            Assert.DoesNotContain(kept, f => f.EndsWith("2020-01-01_0000.bak") || f.EndsWith("2020-01-02_0000.bak"));
+            var taken = Assert.Single(kept, f => !f.Contains("_2020-"));
+            var key = new Microsoft.Data.Sqlite.SqliteConnectionStringBuilder(books.ConnectionString).Password;
+            using var copy = new Microsoft.Data.Sqlite.SqliteConnection(BillingDatabase.BuildForBackup(taken, key, readOnly: true));
+            copy.Open();
+            using var read = copy.CreateCommand();
+            read.CommandText = "SELECT count(*) FROM Items WHERE ItemCode = 'LAST'";
+            Assert.Equal(1L, read.ExecuteScalar());
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("OneDrive", previous);
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            foreach (var file in Directory.GetFiles(folder, maintenance.DatabaseName() + "_*")) File.Delete(file);
+            Directory.Delete(outside, recursive: true);
+        }
+    }
+
+    [Fact]
+    public void A_firm_file_whose_key_is_missing_is_found_refused_a_foreign_code_and_set_aside()
+    {
+        using var books = new TestBooks();
+        var file = CompanyRegistry.FileOf(books.ConnectionString);
+        var key = Path.Combine(books.Folder, "database-key.v1");
+        File.WriteAllText(Path.Combine(books.Folder, "empty.db"), "");
+        var orphans = DatabaseKeyRecovery.OrphanedDatabases(books.Folder, key);
+        Assert.Equal(new[] { file }, orphans);
+        File.WriteAllText(Path.Combine(books.Folder, "present.key"), "x");
+        Assert.Empty(DatabaseKeyRecovery.OrphanedDatabases(books.Folder, Path.Combine(books.Folder, "present.key")));
+
+        // Saving a recovered key is Windows-only; a code that opens nothing is refused before it.
+        Assert.False(DatabaseKeyRecovery.Unlock("DALROVIO1-AAAAA", orphans, key).Success);
+        var foreign = DatabaseKeyStore.FormatRecoveryCode(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
+        Assert.False(DatabaseKeyRecovery.Unlock(foreign, orphans, key).Success);
+        Assert.False(File.Exists(key));
+
+        var registry = Path.Combine(books.Folder, "companies.json");
+        File.WriteAllText(registry, "[]");
+        var name = Path.GetFileNameWithoutExtension(file);
+        Directory.CreateDirectory(Path.Combine(books.Folder, "docs", name));
+        File.WriteAllText(Path.Combine(books.Folder, "docs", name, "bill.pdf"), "pdf");
+        var moved = DatabaseKeyRecovery.SetAside(books.Folder, orphans, registry, firm => Path.Combine(books.Folder, "docs", firm));
+        Assert.True(moved.Success, moved.Error);
+        Assert.False(File.Exists(file) || File.Exists(registry));
+        Assert.True(File.Exists(Path.Combine(moved.Value!, Path.GetFileName(file))));
+        Assert.True(File.Exists(Path.Combine(moved.Value!, "companies.json")));
+        Assert.True(File.Exists(Path.Combine(moved.Value!, "Documents", name, "bill.pdf")));
+        Assert.Empty(DatabaseKeyRecovery.OrphanedDatabases(books.Folder, key));
     }
 
     [Fact]
