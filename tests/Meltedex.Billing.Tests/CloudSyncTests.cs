@@ -59,7 +59,9 @@ public class CloudSyncTests
         Assert.True(rig.Books.Get<InvoiceService>().CreateSalesInvoice(Bills.TwoLines(rig.Books)).Success);
         var dispatcher = rig.Books.Get<CloudSyncDispatcher>();
 
+        var attempt = System.Diagnostics.Stopwatch.StartNew();
         var report = await dispatcher.DispatchOnceAsync();
+        attempt.Stop();
 
         // The bill and the master changes it brought (customer, its ledger, the items) go in one upload.
         Assert.Equal((5, 5, CloudSyncTransportFailure.Network), (report.Sent, report.Retrying, report.Failure));
@@ -68,7 +70,8 @@ public class CloudSyncTests
             var row = db.CloudSyncOutboxMessages.Single(x => x.AggregateType == "SalesInvoice");
             Assert.Equal((CloudSyncOutboxStatus.Pending, 1, report.FailureCode), (row.Status, row.AttemptCount, row.LastErrorCode));
             var wait = row.NextAttemptAtUtc!.Value - row.LastAttemptAtUtc!.Value;
-            Assert.InRange(wait, CloudSyncDispatcher.RetryDelay(1, dispatcher.Options, 1), CloudSyncDispatcher.RetryDelay(1, dispatcher.Options, 0));
+            // The wait runs from the failure, so it is the retry delay plus the time the attempt took.
+            Assert.InRange(wait, CloudSyncDispatcher.RetryDelay(1, dispatcher.Options, 1), CloudSyncDispatcher.RetryDelay(1, dispatcher.Options, 0) + attempt.Elapsed);
         }
         // Inside their wait they are not sent again; once the wait is cleared, they are.
         Assert.Equal(0, (await dispatcher.DispatchOnceAsync()).Sent);
