@@ -56,22 +56,7 @@ public class NavigationTests
     public void The_palette_hands_the_shell_a_typed_screen_and_a_bill_with_its_document()
     {
         using var books = new TestBooks();
-        var master = books.Get<MasterDataService>();
-        var item = new Item
-        {
-            ItemCode = "SOAP", ItemName = "Soap", SaleRate = 100m, PurchaseRate = 70m, OpeningStockQty = 5,
-            PrimaryUnitId = master.Units().First(u => u.Symbol == "PCS").Id,
-            TaxSlabId = master.TaxSlabs().First(t => t.Name == "GST 18%").Id,
-        };
-        Assert.True(master.SaveItem(item).Success);
-        int walkIn;
-        using (var db = books.Db()) walkIn = db.Parties.Single(p => p.Name == DbSeeder.WalkInCustomerName).Id;
-        var sale = books.Get<InvoiceService>().CreateSalesInvoice(new SalesInvoiceRequest
-        {
-            PartyId = walkIn, PaymentMode = PaymentMode.Cash,
-            Lines = { new InvoiceLineInput { ItemId = item.Id, Quantity = 1, Rate = 100m } },
-        });
-        Assert.True(sale.Success, sale.Error);
+        var sale = ShellTests.SaveCashSale(books, 100m);
 
         using var ui = new BunitContext();
         ui.JSInterop.Mode = JSRuntimeMode.Loose;
@@ -86,10 +71,10 @@ public class NavigationTests
         Assert.Equal("purchases", Assert.Single(picked));
         Assert.Equal(typeof(PurchaseListBlazorForm), MainForm.DrillDownTargetType(picked[0]));
 
-        palette.Find("#globalSearch").Input(sale.Value!.InvoiceNumber);
-        palette.FindAll(".palrow").Single(r => r.TextContent.Contains(sale.Value.InvoiceNumber)).Click();
+        palette.Find("#globalSearch").Input(sale.InvoiceNumber);
+        palette.FindAll(".palrow").Single(r => r.TextContent.Contains(sale.InvoiceNumber)).Click();
         Assert.Equal("sales", picked[1]);
         Assert.Equal(typeof(SalesListBlazorForm), MainForm.DrillDownTargetType(picked[1]));
-        Assert.Equal((DocumentKind.SalesInvoice, sale.Value.Id), (host.SelectedDocument!.Kind, host.SelectedDocument.Id));
+        Assert.Equal((DocumentKind.SalesInvoice, sale.Id), (host.SelectedDocument!.Kind, host.SelectedDocument.Id));
     }
 }

@@ -40,23 +40,7 @@ public class ShellTests
     public void The_dashboard_shows_the_cash_sale_saved_today_and_a_tile_asks_the_host_for_its_screen()
     {
         using var books = new TestBooks();
-        var master = books.Get<MasterDataService>();
-        var item = new Item
-        {
-            ItemCode = "SOAP", ItemName = "Soap", SaleRate = 1000m, PurchaseRate = 700m, OpeningStockQty = 5,
-            SalePriceTaxMode = SalePriceTaxMode.Exclusive,
-            PrimaryUnitId = master.Units().First(u => u.Symbol == "PCS").Id,
-            TaxSlabId = master.TaxSlabs().First(t => t.Name == "GST 18%").Id,
-        };
-        Assert.True(master.SaveItem(item).Success);
-        int walkIn;
-        using (var db = books.Db()) walkIn = db.Parties.Single(p => p.Name == DbSeeder.WalkInCustomerName).Id;
-        var sale = books.Get<InvoiceService>().CreateSalesInvoice(new SalesInvoiceRequest
-        {
-            PartyId = walkIn, PaymentMode = PaymentMode.Cash,
-            Lines = { new InvoiceLineInput { ItemId = item.Id, Quantity = 1, Rate = 1000m } },
-        });
-        Assert.True(sale.Success, sale.Error);
+        SaveCashSale(books, 1000m);
 
         using var ui = new BunitContext();
         ui.JSInterop.Mode = JSRuntimeMode.Loose;
@@ -69,5 +53,28 @@ public class ShellTests
         Assert.Contains("₹1,180", page.Markup);
         page.Find("[data-nav='sales']").Click();
         Assert.Equal(new[] { "sales" }, asked);
+    }
+
+    /// <summary>A cash bill of one taxable item to the walk-in customer, saved as the counter saves it.</summary>
+    internal static SalesInvoice SaveCashSale(TestBooks books, decimal rate)
+    {
+        var master = books.Get<MasterDataService>();
+        var item = new Item
+        {
+            ItemCode = "SOAP", ItemName = "Soap", SaleRate = rate, PurchaseRate = rate * 0.7m, OpeningStockQty = 5,
+            SalePriceTaxMode = SalePriceTaxMode.Exclusive,
+            PrimaryUnitId = master.Units().First(u => u.Symbol == "PCS").Id,
+            TaxSlabId = master.TaxSlabs().First(t => t.Name == "GST 18%").Id,
+        };
+        Assert.True(master.SaveItem(item).Success);
+        int walkIn;
+        using (var db = books.Db()) walkIn = db.Parties.Single(p => p.Name == DbSeeder.WalkInCustomerName).Id;
+        var sale = books.Get<InvoiceService>().CreateSalesInvoice(new SalesInvoiceRequest
+        {
+            PartyId = walkIn, PaymentMode = PaymentMode.Cash,
+            Lines = { new InvoiceLineInput { ItemId = item.Id, Quantity = 1, Rate = rate } },
+        });
+        Assert.True(sale.Success, sale.Error);
+        return sale.Value!;
     }
 }
