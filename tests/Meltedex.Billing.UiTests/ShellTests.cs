@@ -18,12 +18,16 @@ namespace Meltedex.Billing.Tests;
 [Collection("LicenseRuntime")]
 public class ShellTests
 {
+    /// <summary>The forms Program registers in the firm's container.</summary>
+    internal static void RegisterForms(IServiceCollection services) =>
+        typeof(Program).GetMethod("RegisterForms", BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, new object[] { services });
+
     [Fact]
     public void Every_drill_key_opens_a_form_the_container_can_make()
     {
         var forms = new ServiceCollection();
-        typeof(Program).GetMethod("RegisterForms", BindingFlags.NonPublic | BindingFlags.Static)!
-            .Invoke(null, new object[] { forms });
+        RegisterForms(forms);
         var keys = ("sales purchases outstanding pnl stock stockcount orderlist gstsummary filegst gstr2b tools "
             + "preferences migration plans transactionmessages whatsapp whatsappoutbox counter purchase newsale "
             + "itemsmaster bulkitems entrylists bulkpurchase parties bulkparties cashbook daybook reports expiry "

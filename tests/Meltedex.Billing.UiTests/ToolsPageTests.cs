@@ -1,6 +1,4 @@
 using Bunit;
-using System.Reflection;
-using Meltedex.Billing.UI;
 using Meltedex.Billing.UI.Blazor;
 using Meltedex.Billing.UI.Forms;
 using Microsoft.Extensions.DependencyInjection;
@@ -15,14 +13,10 @@ namespace Meltedex.Billing.Tests;
 [Collection("LicenseRuntime")]
 public class ToolsPageTests
 {
-    private static void RegisterForms(IServiceCollection services) =>
-        typeof(Program).GetMethod("RegisterForms", BindingFlags.NonPublic | BindingFlags.Static)!
-            .Invoke(null, new object[] { services });
-
     [Fact]
     public void The_tools_page_shows_the_firms_backup_and_year_state_and_each_card_hands_a_key_the_actions_run()
     {
-        using var books = new TestBooks(configure: RegisterForms, firstYearAgo: 1);
+        using var books = new TestBooks(configure: ShellTests.RegisterForms, firstYearAgo: 1);
         var actions = books.Get<ToolsActions>();
         actions.Bind(() => null);
 
