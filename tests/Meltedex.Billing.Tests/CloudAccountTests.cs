@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
+using CloudServer;
 using Meltedex.Billing.Contracts;
 using Meltedex.Billing.Core;
 using Meltedex.Billing.Data;
@@ -12,7 +14,9 @@ using Microsoft.Extensions.DependencyInjection;
 namespace Meltedex.Billing.Tests;
 
 /// The cloud account jobs: this PC's device identity, an unlinked firm's cloud state and refusals,
-/// sign-in and device listing with the cloud not answering, linking, and the plans read offline.
+/// sign-in and device listing with the cloud not answering, linking, and the plans read offline;
+/// Company Setup's save of the firm's details, locally and, for a cloud firm, through the cloud;
+/// and the sync problems the Cloud Account screen lists.
 [Collection("LicenseRuntime")]
 public class CloudAccountTests
 {
@@ -118,6 +122,122 @@ public class CloudAccountTests
         var shown = CurrentSubscriptionPresentation.Create(plans.GetCurrentPlanInfo(), current, plans.GetCatalog(), DateTime.UtcNow);
         Assert.Equal(("Desktop + Cloud", "Active", 3), (shown.Name, shown.Status, shown.MaximumDevices));
     }
+
+    [Fact]
+    public void Company_setup_saves_the_firms_details_and_bank_account_for_the_next_bill_and_refuses_a_bad_GSTIN_or_a_change_over_issued_bills()
+    {
+        using var books = new TestBooks();
+        var companies = books.Get<CompanyService>();
+        var session = books.Get<AppSession>();
+
+        // Save as CompanySetup.Save does: the edited copy of the firm, then the bill accounts with
+        // the screen's ledger choice (a new bank ledger for a new account), then the session re-read.
+        var edit = companies.GetCurrentCompany()!;
+        (edit.Name, edit.Address, edit.City, edit.StateCode, edit.Gstin) = ("Asha Hardware", "12 MG Road", "Bengaluru", "29", "29AAPFU0939F1ZR");
+        Assert.True(companies.UpdateCompany(edit).Success);
+        var account = new PaymentAccount(PaymentAccounts.NewId(), null, "State Bank", "0012 3456 7890", "SBIN0001234", null, "asha@sbi",
+            IsDefault: true, AccountName: "Asha Hardware");
+        var linked = companies.SaveLinkedPaymentAccounts(edit.Id, [account],
+            new Dictionary<string, CompanyService.BankLedgerChoice> { [account.Id] = new(OpeningBalance: 2500m, CreateLedger: true) });
+        Assert.True(linked.Success, linked.Error);
+        session.CurrentCompany = companies.GetCurrentCompany();
+
+        Assert.Equal(("Asha Hardware", "12 MG Road", "Bengaluru", "29"),
+            (session.CurrentCompany!.Name, session.CurrentCompany.Address, session.CurrentCompany.City, session.CurrentCompany.StateCode));
+        using (var db = books.Db())
+        {
+            var ledger = db.Ledgers.Include(l => l.LedgerGroup).Single(l => l.SyncId == linked.Value!.Single().LedgerSyncId);
+            Assert.Equal(("State Bank ···7890", "Bank Accounts", 2500m), (ledger.Name, ledger.LedgerGroup.Name, ledger.OpeningBalance));
+        }
+        // The next bill is made from the saved firm: its GSTIN, its state (a Maharashtra customer is
+        // now inter-state) and its bank and UPI account.
+        var sale = books.Get<InvoiceService>().CreateSalesInvoice(Bills.TwoLines(books));
+        Assert.True(sale.Success, sale.Error);
+        Assert.Equal(("29AAPFU0939F1ZR", TaxType.InterState), (sale.Value!.FirmGstinSnapshot, sale.Value.TaxType));
+        var printed = PaymentAccounts.ForBill(sale.Value.PaymentAccountJson, session.CurrentCompany.InvoiceTemplateJson);
+        Assert.Equal(("0012 3456 7890", "asha@sbi"), (printed?.BankAccount, printed?.UpiId));
+
+        // What UpdateCompany refuses, each with nothing saved.
+        Company Edit(Action<Company> change) { var c = companies.GetCurrentCompany()!; change(c); return c; }
+        Assert.Equal("The GSTIN is not valid: it has 15 characters, like 27ABCDE1234F1Z5.",
+            companies.UpdateCompany(Edit(c => c.Gstin = "29AAPFU0939F1")).Error);
+        Assert.Equal("The GSTIN starts with 27, which is not the code of the chosen state (29).",
+            companies.UpdateCompany(Edit(c => c.Gstin = "27AAPFU0939F1ZV")).Error);
+        Assert.StartsWith("This firm has already issued GST documents that print this GSTIN",
+            companies.UpdateCompany(Edit(c => c.Gstin = "29AAPFU0939F2ZQ")).Error);
+        // The screen dates a scheme change today; today's bill stands in the way.
+        Assert.Equal($"Documents already exist on or after {DateTime.Today:dd-MM-yyyy}. A retroactive GST treatment would rewrite their audit period; no changes were saved.",
+            companies.UpdateCompany(Edit(c => (c.GstScheme, c.CompositionCategory, c.GstSchemeEffectiveFrom) =
+                (GstScheme.Composition, CompositionCategory.Trader, DateTime.Today))).Error);
+        var kept = companies.GetCurrentCompany()!;
+        Assert.Equal(("29AAPFU0939F1ZR", GstScheme.Regular), (kept.Gstin, kept.GstScheme));
+    }
+
+    [Fact]
+    public async Task A_cloud_firms_GSTIN_change_is_confirmed_by_the_cloud_which_then_holds_it_and_the_next_bill_prints_it()
+    {
+        using var rig = new CloudRig();
+        var companies = rig.Books.Get<CompanyService>();
+        // The firm as Company Setup first saves it, with its default item category, which the
+        // cloud's profile must carry.
+        Assert.True(companies.UpdateCompany(companies.GetCurrentCompany()!).Success);
+        await using var cloud = await rig.StartCloudAsync();
+        await rig.GoLiveAsync(cloud);
+        // A GST bill, synced: from now on a GSTIN change needs the cloud's confirmation.
+        var bill = Bills.TwoLines(rig.Books);
+        var first = rig.Books.Get<InvoiceService>().CreateSalesInvoice(bill);
+        Assert.True(first.Success, first.Error);
+        Assert.Equal(0, (await rig.Books.Get<CloudSyncBackgroundRunner>().SyncNowAsync()).Outbound.Failed);
+
+        // CompanySetup.Save for a cloud firm: the cloud changes the registration, then the rest is saved.
+        var gst = rig.Books.Get<CloudGstRegistrationClient>();
+        var edit = companies.GetCurrentCompany()!;
+        edit.Gstin = "27AAPFU0939F2ZU";
+        Assert.True(gst.RequiresConfirmation(edit));
+        var changed = await gst.ChangeAsync(edit);
+        Assert.True(changed.Success, changed.Error);
+        Assert.True(companies.UpdateCompany(edit).Success);
+        rig.Books.Get<AppSession>().CurrentCompany = companies.GetCurrentCompany();
+
+        Assert.Equal("27AAPFU0939F2ZU", cloud.Book.Profile!.Gstin);
+        Assert.Equal("27AAPFU0939F2ZU", companies.GetCurrentCompany()!.Gstin);
+        var next = rig.Books.Get<InvoiceService>().CreateSalesInvoice(new SalesInvoiceRequest
+        {
+            PartyId = bill.PartyId, InvoiceDate = DateTime.Today, IsCredit = true,
+            Lines = [new() { ItemId = bill.Lines[0].ItemId, Quantity = 1, Rate = 100m }],
+        });
+        Assert.True(next.Success, next.Error);
+        Assert.Equal("27AAPFU0939F2ZU", next.Value!.FirmGstinSnapshot);
+        using var db = rig.Books.Db();
+        Assert.Equal("27AAPFU0939F1ZV", db.SalesInvoices.Single(x => x.Id == first.Value!.Id).FirmGstinSnapshot);
+    }
+
+    [Fact]
+    public async Task A_firm_profile_edited_on_two_PCs_at_once_is_refused_by_the_cloud_for_the_second_and_listed_as_its_sync_problem()
+    {
+        using var rig = new CloudRig();
+        await using var cloud = await rig.StartCloudAsync();
+        await rig.GoLiveAsync(cloud);
+        using var other = rig.CopyToAnotherPc();
+        await CloudRig.LinkAsync(other, cloud);
+
+        // Each counter saves a change to the firm's details before either has synced.
+        foreach (var (pc, phone) in new[] { (rig.Books.Services, "9822001122"), (other, "9822003344") })
+        {
+            var companies = pc.GetRequiredService<CompanyService>();
+            var edit = companies.GetCurrentCompany()!;
+            edit.Phone = phone;
+            Assert.True(companies.UpdateCompany(edit).Success);
+        }
+        Assert.Equal(1, (await rig.Books.Get<CloudSyncBackgroundRunner>().SyncNowAsync()).Outbound.Acknowledged);
+        Assert.Equal(1, (await other.GetRequiredService<CloudSyncBackgroundRunner>().SyncNowAsync()).Outbound.Conflicted);
+
+        var problems = await other.GetRequiredService<CloudSyncProblemService>().LoadAsync();
+        var problem = Assert.Single(problems.Outbound);
+        Assert.Equal(("Conflict", "sync.operation-conflict"), (problem.State, problem.ErrorCode));
+        Assert.Equal("Cloud and this PC disagree. Do not recreate the document; give the operation ID to support.", problem.Advice);
+        Assert.Empty((await rig.Books.Get<CloudSyncProblemService>().LoadAsync()).Outbound);
+    }
 }
 
 /// A firm's books with the two Windows-only cloud stores (the DPAPI-sealed session and device
@@ -131,17 +251,107 @@ internal sealed class CloudRig : IDisposable
     public Guid FirmId { get; } = Guid.NewGuid();
     public Guid AssignmentId { get; } = Guid.NewGuid();
 
+    readonly List<X509Certificate2> _trusted = [];
+
     public CloudRig(Action<IServiceCollection>? configure = null)
     {
         Directory.CreateDirectory(Folder);
         Books = new TestBooks(configure: s =>
         {
-            s.AddSingleton<IDeviceIdentityProvider>(new FileDeviceIdentityProvider(Path.Combine(Folder, "device-identity.v1.json")));
-            s.AddSingleton<ICloudSubscriptionSnapshotStore>(new FileCloudSubscriptionSnapshotStore(Path.Combine(Folder, "CloudSubscription")));
-            s.AddSingleton<ICloudSessionStore, MemorySessionStore>();
-            s.AddSingleton<IDeviceCredentialProvider, MemoryDeviceCredentials>();
+            Machine(s, Folder);
             configure?.Invoke(s);
         });
+    }
+
+    /// This PC's own stores: the device identity and plan snapshot files in its folder, the
+    /// DPAPI-sealed session and device credential in memory.
+    static void Machine(IServiceCollection s, string folder)
+    {
+        s.AddSingleton<IDeviceIdentityProvider>(new FileDeviceIdentityProvider(Path.Combine(folder, "device-identity.v1.json")));
+        s.AddSingleton<ICloudSubscriptionSnapshotStore>(new FileCloudSubscriptionSnapshotStore(Path.Combine(folder, "CloudSubscription")));
+        s.AddSingleton<ICloudSessionStore, MemorySessionStore>();
+        s.AddSingleton<IDeviceCredentialProvider, MemoryDeviceCredentials>();
+    }
+
+    public const string OwnerLogin = "9876543210", OwnerPassword = "Stand-in@2026";
+
+    /// The cloud stand-in on this machine for this firm's year, its certificate trusted until the rig is disposed.
+    public async Task<CloudStandIn> StartCloudAsync()
+    {
+        var certificate = Path.Combine(Folder, "cloud.cer");
+        var cloud = await CloudStandIn.StartAsync(new CloudStandInOptions
+        {
+            OwnerLogin = OwnerLogin, OwnerPassword = OwnerPassword, CertificatePath = certificate,
+            YearStart = DateOnly.FromDateTime(Books.Year.StartDate),
+        });
+        var trusted = X509CertificateLoader.LoadCertificateFromFile(certificate);
+        using var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+        store.Open(OpenFlags.ReadWrite);
+        store.Add(trusted);
+        _trusted.Add(trusted);
+        // The user's root store is read from a cache refreshed every few seconds: wait until the
+        // certificate is trusted, as the cloud client's connection will check it.
+        for (var wait = 0; wait < 100 && !Trusted(trusted); wait++)
+            await Task.Delay(100);
+        return cloud;
+    }
+
+    static bool Trusted(X509Certificate2 certificate)
+    {
+        using var chain = new X509Chain();
+        chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+        return chain.Build(certificate);
+    }
+
+    /// The owner signs in to the stand-in and links these books (or a copy's) to its firm, as the Cloud Account screen does.
+    public static async Task LinkAsync(IServiceProvider pc, CloudStandIn cloud)
+    {
+        var link = pc.GetRequiredService<CloudLinkService>();
+        var origin = cloud.Address.ToString();
+        var owner = await link.SignInAsync(origin, OwnerLogin, OwnerPassword);
+        Assert.True(owner.Success, owner.Error);
+        var linked = await link.CompleteLinkAsync(origin, owner.Value!.Firms.Single(), owner.Value.AccountIdentifier!, owner.Value.Tokens!);
+        Assert.True(linked.Success, linked.Error);
+    }
+
+    /// Links to the stand-in and lets the background sync upload the opening checkpoint until the
+    /// firm is live on the cloud.
+    public async Task GoLiveAsync(CloudStandIn cloud)
+    {
+        await LinkAsync(Books.Services, cloud);
+        var onboarding = Books.Get<CloudOnboardingService>();
+        var started = onboarding.Start();
+        Assert.True(started.Success, started.Error);
+        var runner = Books.Get<CloudSyncBackgroundRunner>();
+        runner.Start();
+        runner.QueueChanged();
+        for (var wait = 0; wait < 300 && onboarding.Status().Stage != CloudOnboardingStage.Active; wait++)
+            await Task.Delay(100);
+        await runner.StopAsync();
+        Assert.Equal(CloudOnboardingStage.Active, onboarding.Status().Stage);
+    }
+
+    /// These books copied file for file to another PC with its own stores and device identity,
+    /// opened as Program opens them with the owner signed in. The caller disposes it.
+    public ServiceProvider CopyToAnotherPc()
+    {
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        var other = Path.Combine(Folder, "other-pc");
+        Directory.CreateDirectory(other);
+        foreach (var file in Directory.GetFiles(Books.Folder, Path.GetFileName(CompanyRegistry.FileOf(Books.ConnectionString)) + "*"))
+            File.Copy(file, Path.Combine(other, Path.GetFileName(file)));
+        var services = new ServiceCollection();
+        services.AddBillingServices(Books.ConnectionString.Replace(Books.Folder, other), validateDatabase: false);
+        services.AddSingleton(new CloudCutoverLock(Path.Combine(other, "cloud-cutover.lock.v1.json")));
+        Machine(services, other);
+        var pc = services.BuildServiceProvider();
+        var owner = pc.GetRequiredService<AuthService>().Login("owner", "Owner@2026pass");
+        Assert.True(owner.Success, owner.Error);
+        var session = pc.GetRequiredService<AppSession>();
+        session.CurrentUser = owner.Value!;
+        session.CurrentCompany = pc.GetRequiredService<CompanyService>().GetCurrentCompany();
+        session.CurrentFinancialYear = pc.GetRequiredService<CompanyService>().GetCurrentFinancialYear(session.CurrentCompany!.Id);
+        return pc;
     }
 
     /// An https origin on this machine where nothing listens.
@@ -196,6 +406,15 @@ internal sealed class CloudRig : IDisposable
     public void Dispose()
     {
         Books.Dispose();
+        using (var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+        {
+            store.Open(OpenFlags.ReadWrite);
+            foreach (var certificate in _trusted)
+            {
+                store.Remove(certificate);
+                certificate.Dispose();
+            }
+        }
         try { Directory.Delete(Folder, recursive: true); } catch (IOException) { }
     }
 
