@@ -2,8 +2,9 @@
  * Stands in for the cloud server's routes about a firm's books: the firm's details and its GST
  * registration change, the year-end status and close, the sync upload (commands are checked
  * against their hash; the replicated ones are kept in the firm's change feed) and the change feed
- * each device pulls by cursor, attachment upload and download through short-lived storage addresses, and the Ask
- * interpreter, which this stand-in refuses: it cannot read questions.
+ * each device pulls by cursor, the snapshot of the firm's books a new PC starts from, attachment
+ * upload and download through short-lived storage addresses, and the Ask interpreter, which this
+ * stand-in refuses: it cannot read questions.
  */
 using System.Security.Cryptography;
 using System.Text;
@@ -33,6 +34,7 @@ internal static partial class BooksRoutes
         app.MapPost(YearEndWire.ClosePath, CloseYear);
         app.MapPost(SyncUploadWire.UploadPath, Upload);
         app.MapGet(SyncChangesWire.ChangesPath, Changes);
+        app.MapGet("/sync/snapshot", Snapshot);
         app.MapPost(AttachmentWire.UploadsPath, AnnounceAttachment);
         app.MapPut("/attachments/storage/{attachmentId:guid}", StoreAttachment);
         app.MapPost(AttachmentWire.CompletePathTemplate, CompleteAttachment);
@@ -282,6 +284,21 @@ internal static partial class BooksRoutes
             var next = page.Count == 0 ? from : page[^1].Sequence;
             return Json(new SyncChangesResponse(page, next, next < book.Events.Count));
         }
+    }
+
+    /// <summary>
+    /// The firm's books as one archive, for a new PC to start from; a device reads it with its
+    /// own credential, as it pulls the feed that follows.
+    /// </summary>
+    private static IResult Snapshot(HttpContext context, CloudBook book)
+    {
+        lock (book.Gate)
+        {
+            if (Signed(context, book) is null) return SignInFirst();
+        }
+        return book.Options.SnapshotPath is { } path && File.Exists(path)
+            ? Results.File(path, "application/x-ndjson")
+            : Error(404, "snapshot_missing", "This server holds no copy of the firm's books.");
     }
 
     // ----- attachments -----

@@ -125,6 +125,6 @@ public sealed class CloudBook
     /// <summary>The offline lease the stand-in hands a device: the catalogue's days, at most 30.</summary>
     public TimeSpan LeaseLength => TimeSpan.FromDays(Math.Clamp(Catalogue?.OfflineLeaseDays ?? 7, 1, 30));
 
-    /// <summary>"Empty" until the books hold a document or master; then "Begun".</summary>
-    public string OpeningState => Events.Count == 0 ? "Empty" : "Begun";
+    /// <summary>"AwaitingOpening" until the books hold a document or master (or were given as a snapshot); then "Begun".</summary>
+    public string OpeningState => Events.Count == 0 && Options.SnapshotPath is null ? "AwaitingOpening" : "Begun";
 }

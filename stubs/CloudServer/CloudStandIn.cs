@@ -34,6 +34,12 @@ public sealed record CloudStandInOptions
     public string? OffersPath { get; init; }
     /// <summary>A folder whose files are served at /downloads/{name}, for the offers' download addresses.</summary>
     public string? DownloadsFolder { get; init; }
+    /// <summary>
+    /// The firm's books as the cloud keeps them: a snapshot archive (NDJSON, as the desktop's snapshot
+    /// writer writes it) served at /sync/snapshot to a signed device. Read when asked, so it may be
+    /// written after start for the firm the stand-in holds.
+    /// </summary>
+    public string? SnapshotPath { get; init; }
     /// <summary>Where the certificate (DER) is written.</summary>
     public string? CertificatePath { get; init; }
     /// <summary>0 takes a free port.</summary>

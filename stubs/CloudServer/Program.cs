@@ -2,7 +2,8 @@
  * Starts the cloud server stand-in from the command line and keeps it running until Ctrl+C:
  *   CloudServer --owner <mobile or e-mail> --password <password> --certificate <file.cer>
  *               [--firm <name>] [--state <code>] [--year-start yyyy-mm-dd] [--devices <n>]
- *               [--catalogue <plans.json>] [--offers <offers.json>] [--downloads <folder>] [--port <n>]
+ *               [--catalogue <plans.json>] [--offers <offers.json>] [--downloads <folder>]
+ *               [--snapshot <books.ndjson>] [--port <n>]
  * It prints the https address to point the desktop's cloud address at.
  */
 using CloudServer;
@@ -29,6 +30,7 @@ var options = new CloudStandInOptions
     CataloguePath = given.GetValueOrDefault("catalogue"),
     OffersPath = given.GetValueOrDefault("offers"),
     DownloadsFolder = given.GetValueOrDefault("downloads"),
+    SnapshotPath = given.GetValueOrDefault("snapshot"),
     CertificatePath = given.GetValueOrDefault("certificate"),
     Port = given.TryGetValue("port", out var port) ? int.Parse(port) : 0,
 };

@@ -68,6 +68,59 @@ public sealed class StandInTests
     }
 
     [Fact]
+    public async Task Starting_from_the_cloud_copies_the_firm_into_a_new_firm_file_makes_the_cloud_login_its_owner_and_finishes_the_link()
+    {
+        using var first = new CloudPc();
+        var request = new SalesInvoiceRequest { PartyId = NewParty(first, "Asha Stores"), IsCredit = true, InvoiceDate = DateTime.Today };
+        request.Lines.Add(new InvoiceLineInput { ItemId = NewItem(first, "Notebook"), Quantity = 2, Rate = 150 });
+        var sale = first.Get<InvoiceService>().CreateSalesInvoice(request);
+        Assert.True(sale.Success, sale.Error);
+        // The cloud holds the firm's books as the snapshot archive the snapshot writer makes of them.
+        var archive = Path.Combine(first.Books.Folder, "books.ndjson");
+        await using var cloud = await first.StartCloudAsync(archive);
+        await using (var file = File.Create(archive))
+        await using (var books = first.Db())
+            await CloudFirmSnapshotWriter.WriteAsync(books, cloud.Book.FirmId, cloud.Book.Events.Count, DateTimeOffset.UtcNow, file);
+        using var second = CloudPc.NewFirmFile();
+        var (activation, pending) = await second.SignInToCopyAsync(cloud);
+
+        // Program.Main with the pending activation: the copy into the empty file, the seed, the
+        // firm opened, the cloud login made the owner of a file with no users, and after that
+        // first login the link finished.
+        await using (var db = second.Db())
+        {
+            var copied = await activation.ImportFirmAsync(pending, db, DateTime.UtcNow);
+            Assert.True(copied.Success, copied.Error);
+            DbSeeder.Seed(db);
+        }
+        var companies = second.Get<CompanyService>();
+        var session = second.Get<AppSession>();
+        session.CurrentCompany = companies.GetCurrentCompany();
+        Assert.Equal("Test Traders", session.CurrentCompany?.Name);
+        session.CurrentFinancialYear = companies.GetCurrentFinancialYear(session.CurrentCompany!.Id);
+        var auth = second.Get<AuthService>();
+        Assert.False(auth.HasAnyUser());
+        var owner = auth.ApplyCloudOwnerLogin(pending.OwnerLogin!, pending.CloudOrigin, pending.Firm.FirmId, allowCreate: true);
+        Assert.True(owner.Success, owner.Error);
+        session.CurrentUser = owner.Value;
+        var linked = second.Get<CloudLinkService>().FinishLink(pending.CloudOrigin, pending.Firm, pending.AccountIdentifier,
+            pending.Tokens, pending.DeviceId, pending.DeviceCredential!, pending.Registration);
+
+        Assert.True(linked.Success, linked.Error);
+        Assert.Equal(first.Books.Year.StartDate, session.CurrentFinancialYear!.StartDate);
+        Assert.Equal("Admin", owner.Value!.Role!.Name);
+        Assert.True(auth.Login(OwnerPhone, OwnerPassword).Success);
+        var link = second.Get<CloudFirmLinkService>().Current()!;
+        Assert.Equal((cloud.Book.FirmId, session.CurrentCompany.Id), (link.CloudFirmId, link.LinkedCompanyId));
+        // The cloud's word now rules this PC's licence: its unpaid account leaves the books read-only.
+        Assert.Equal(LicenseAccessMode.ReadOnlyGrace, second.Get<CloudDesktopAuthority>().Apply(LicenseRuntime.Current).Mode);
+        using var copy = second.Db();
+        var bill = Assert.Single(copy.SalesInvoices);
+        Assert.Equal((sale.Value!.InvoiceNumber, sale.Value.GrandTotal), (bill.InvoiceNumber, bill.GrandTotal));
+        Assert.Equal("Asha Stores", copy.Parties.Single(p => p.Id == bill.PartyId).Name);
+    }
+
+    [Fact]
     public async Task A_supplier_bill_image_is_read_by_the_local_model_stand_in_into_a_draft_for_review()
     {
         var pack = Path.Combine(Path.GetTempPath(), "meltedex-tests", Guid.NewGuid().ToString("N"));
@@ -264,8 +317,8 @@ public sealed class StandInTests
             _books = new TestBooks(configure: Machine);
         }
 
-        /// <summary>Opens books already on disk, as Program opens them, with the owner signed in.</summary>
-        private CloudPc(string connectionString, string copyFolder, TestBooks from)
+        /// <summary>Opens a firm file already on disk (or a new one), as Program opens it, with nobody signed in.</summary>
+        private CloudPc(string connectionString, string copyFolder)
         {
             Directory.CreateDirectory(_folder);
             _copyFolder = copyFolder;
@@ -273,12 +326,21 @@ public sealed class StandInTests
             services.AddBillingServices(connectionString, validateDatabase: false);
             Machine(services);
             _copy = services.BuildServiceProvider();
-            var owner = Get<AuthService>().Login("owner", "Owner@2026pass");
-            Assert.True(owner.Success, owner.Error);
-            var session = Get<AppSession>();
-            session.CurrentUser = owner.Value!;
-            session.CurrentCompany = Get<CompanyService>().GetCurrentCompany();
-            session.CurrentFinancialYear = Get<CompanyService>().GetCurrentFinancialYear(from.Company.Id);
+        }
+
+        /// <summary>
+        /// A new, empty firm file on another PC, as Program has it when a start from the cloud
+        /// reaches the copy: migrated, not yet seeded, with no firm and no users.
+        /// </summary>
+        public static CloudPc NewFirmFile()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "meltedex-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            var pc = new CloudPc($"Data Source={Path.Combine(folder, $"firm-{Path.GetFileName(folder)}.db")};Password="
+                + Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32)), folder);
+            using var db = pc.Db();
+            db.Database.Migrate();
+            return pc;
         }
 
         public TestBooks Books => _books ?? throw new InvalidOperationException("A copied PC has no test books of its own.");
@@ -297,7 +359,7 @@ public sealed class StandInTests
             services.AddSingleton<ICloudSyncTransport, LinkedUploadTransport>();
         }
 
-        /// <summary>The firm's books copied, file for file, to another PC with its own device identity.</summary>
+        /// <summary>The firm's books copied, file for file, to another PC with its own device identity, the owner signed in.</summary>
         public CloudPc CopyToAnotherPc()
         {
             SqliteConnection.ClearAllPools();
@@ -305,10 +367,17 @@ public sealed class StandInTests
             Directory.CreateDirectory(copy);
             foreach (var file in Directory.GetFiles(Books.Folder, Path.GetFileName(CompanyRegistry.FileOf(Books.ConnectionString)) + "*"))
                 File.Copy(file, Path.Combine(copy, Path.GetFileName(file)));
-            return new CloudPc(Books.ConnectionString.Replace(Books.Folder, copy), copy, Books);
+            var pc = new CloudPc(Books.ConnectionString.Replace(Books.Folder, copy), copy);
+            var owner = pc.Get<AuthService>().Login("owner", "Owner@2026pass");
+            Assert.True(owner.Success, owner.Error);
+            var session = pc.Get<AppSession>();
+            session.CurrentUser = owner.Value!;
+            session.CurrentCompany = pc.Get<CompanyService>().GetCurrentCompany();
+            session.CurrentFinancialYear = pc.Get<CompanyService>().GetCurrentFinancialYear(Books.Company.Id);
+            return pc;
         }
 
-        public async Task<CloudStandIn> StartCloudAsync()
+        public async Task<CloudStandIn> StartCloudAsync(string? snapshotPath = null)
         {
             var certificate = Path.Combine(_folder, "cloud.cer");
             var cloud = await CloudStandIn.StartAsync(new CloudStandInOptions
@@ -317,6 +386,7 @@ public sealed class StandInTests
                 OwnerPassword = OwnerPassword,
                 YearStart = DateOnly.FromDateTime(Books.Year.StartDate),
                 CertificatePath = certificate,
+                SnapshotPath = snapshotPath,
             });
             Trust(certificate);
             return cloud;
@@ -339,6 +409,36 @@ public sealed class StandInTests
             Assert.True(signedIn.Success, signedIn.Error);
             var firm = Assert.Single(signedIn.Value!.Firms);
             return await link.CompleteLinkAsync(address, firm, signedIn.Value.AccountIdentifier!, signedIn.Value.Tokens!);
+        }
+
+        /// <summary>
+        /// CloudActivationForm's steps for a firm whose books have begun, with the copy agreed. The
+        /// form's PrepareAsync is refused, as the stand-in's account is unpaid and hands no
+        /// certificate, so the registration and firm details it would fetch are fetched here with
+        /// the same calls and values, and the activation it would leave pending is made of them.
+        /// </summary>
+        public async Task<(CloudActivationService, PendingCloudActivation)> SignInToCopyAsync(CloudStandIn cloud)
+        {
+            var identity = Get<IDeviceIdentityProvider>();
+            var credentials = Get<IDeviceCredentialProvider>();
+            var activation = new CloudActivationService(identity, credentials, Get<DesktopEntitlementKeeper>());
+            var address = cloud.Address.ToString();
+            var signedIn = await activation.SignInAsync(address, OwnerPhone, OwnerPassword, null);
+            Assert.True(signedIn.Success, signedIn.Error);
+            var (firm, tokens) = (Assert.Single(signedIn.Value!.Firms), signedIn.Value.Tokens!);
+            Assert.False((await activation.PrepareAsync(address, firm, signedIn.Value.AccountIdentifier!, tokens, fromCloudCopy: true)).Success);
+
+            var client = CloudHttpClientFactory.Create(address, CloudHttpClientFactory.InteractiveTimeout).Value!;
+            var deviceId = identity.GetOrCreate().DeviceId;
+            var credential = credentials.GetOrCreate(firm.FirmId, deviceId).Credential;
+            var registration = await client.RegisterDeviceAsync(tokens.AccessToken, new DeviceRegistrationRequest(deviceId,
+                Environment.MachineName, credential, "Desktop", true, CloudMachineKey.For(firm.FirmId), null, DeviceCapabilities.ThisBuild), default);
+            var details = await client.DesktopFirmAsync(tokens.AccessToken, deviceId, default);
+            var profile = details.Value!.Data!;
+            Assert.Equal("Begun", profile.OpeningState);
+            return (activation, new PendingCloudActivation(CloudFirmLinkService.NormalizeOrigin(address)!, firm,
+                signedIn.Value.AccountIdentifier!, tokens, deviceId, credential, registration.Value!, profile)
+            { FromCloudCopy = true, OwnerLogin = signedIn.Value.OwnerLogin });
         }
 
         /// <summary>
