@@ -172,6 +172,35 @@ public sealed class MoneyStockTests
     }
 
     [Fact]
+    public void The_voucher_register_lists_receipts_payments_and_journals_for_the_year_and_narrows_by_text_and_kind()
+    {
+        using var books = new TestBooks();
+        var customer = Shop.Party(books, "Asha Stores", PartyType.Customer);
+        var supplier = Shop.Party(books, "Mehta Wholesale", PartyType.Supplier);
+        var vouchers = books.Get<VoucherService>();
+        var cash = Shop.Ledger(books, "Cash");
+        foreach (var amount in new[] { 500m, 300m })
+            Assert.True(vouchers.CreateReceipt(new ReceiptVoucher { VoucherDate = DateTime.Today, AgainstLedgerId = customer.LedgerId,
+                BankCashLedgerId = cash, PaymentMode = PaymentMode.Cash, Amount = amount }).Success);
+        Assert.True(vouchers.CreatePayment(new PaymentVoucher { VoucherDate = DateTime.Today, AgainstLedgerId = supplier.LedgerId,
+            BankCashLedgerId = cash, PaymentMode = PaymentMode.Cash, Amount = 200 }).Success);
+        Assert.True(vouchers.CreateJournal(new JournalVoucher { VoucherDate = DateTime.Today, Lines =
+            [new() { LedgerId = customer.LedgerId, DebitAmount = 50 }, new() { LedgerId = cash, CreditAmount = 50 }] }).Success);
+        // The register opens on the current financial year, kind "All", no search text.
+        var year = books.Get<AppSession>().CurrentFinancialYear!;
+        var (from, to) = (year.StartDate, year.EndDate);
+
+        var all = vouchers.SearchAll(from, to, null, 2000);
+        Assert.Equal(new[] { ("Journal", 50m), ("Payment", 200m), ("Receipt", 300m), ("Receipt", 500m) },
+            all.Select(v => (v.Type, v.Amount)).OrderBy(v => v.Type).ThenBy(v => v.Amount));
+        Assert.Equal(new VoucherSearchSummary(4, 2, 1, 1, 1050m), vouchers.Summary(from, to, null, "All"));
+        Assert.Equal("Payment", Assert.Single(vouchers.SearchAll(from, to, "Mehta", 2000)).Type);
+        Assert.Equal(new VoucherSearchSummary(1, 0, 1, 0, 200m), vouchers.Summary(from, to, "Mehta", "Payment"));
+        Assert.Equal(2, vouchers.SearchReceipts(from, to, "Asha", 2000).Count);
+        Assert.Equal(new VoucherSearchSummary(2, 2, 0, 0, 800m), vouchers.Summary(from, to, "Asha", "Receipt"));
+    }
+
+    [Fact]
     public void An_expense_paid_later_is_then_paid_and_cancelled_after_its_payment()
     {
         using var books = new TestBooks();
