@@ -10,7 +10,8 @@ namespace Meltedex.Billing.Tests;
 /// <summary>
 /// The foundation jobs: the firm and its years, users and rights, masters, numbering, the audit
 /// trail, backup and restore, the automatic protection, a firm file whose key is missing, factory
-/// reset and the books lock, each through the container.
+/// reset, the books lock, bulk item entry, the item entry lists and the GST review, each through the
+/// container.
 /// </summary>
 [Collection("LicenseRuntime")]
 public sealed class FoundationTests
@@ -355,5 +356,98 @@ public sealed class FoundationTests
         Assert.False(companies.SetBooksLock(books.Company.Id, day.AddDays(-1)).Success);
         Assert.True(companies.SetBooksLock(books.Company.Id, null).Success);
         Assert.Null(companies.GetCurrentCompany()!.BooksLockedUpto);
+    }
+
+    [Fact]
+    public void Bulk_item_entry_saves_every_grid_row_in_one_go_or_none_when_a_row_is_bad()
+    {
+        using var books = new TestBooks();
+        var master = books.Get<MasterDataService>();
+        Assert.True(master.SaveItem(NewItem(books, "RICE", "Basmati Rice", 90m)).Success);
+        var biz = books.Company.BusinessType;
+        var category = books.Get<ItemEntrySettingsService>().GetLists(biz).Categories.First(c => c.IsBuiltIn).Value;
+        // Filled rows as the grid hands them over: numbered by grid row, unit PCS, GST included (Y).
+        BulkItemInput Row(int number, string name, decimal selling, decimal opening = 0) => new()
+        {
+            RowNumber = number, ItemName = name, CategoryName = category, UnitSymbol = "PCS", HsnCode = "", Barcode = "",
+            PurchasePrice = 30m, SellingPrice = selling, GstPercent = 18m, GstIncludedInSellingPrice = true,
+            OpeningQuantity = opening, UnitsPerPack = 1m,
+        };
+
+        // A name already stored and a row without a selling price refuse the whole sheet.
+        var refused = master.CreateItemsBulk(new[] { Row(1, "Sugar 1kg", 50m), Row(3, "basmati  rice", 95m), Row(4, "Tea", 0m) }, biz);
+        Assert.False(refused.Success);
+        Assert.Equal(new[] { (3, "ItemName"), (4, "SellingPrice") }, refused.Errors.Select(e => (e.RowNumber, e.Field)));
+        Assert.Single(master.Items());
+
+        var saved = master.CreateItemsBulk(new[] { Row(1, "Sugar 1kg", 50m, opening: 5), Row(2, "Tea", 120m) }, biz);
+        Assert.True(saved.Success);
+        Assert.Equal(2, saved.SavedCount);
+        var sugar = master.Items("sugar").Single();
+        Assert.Equal(("ITM0001", 5m, SalePriceTaxMode.Inclusive), (sugar.ItemCode, sugar.CurrentStockQty, sugar.SalePriceTaxMode));
+        Assert.Equal(category, master.Categories().Single(c => c.Id == sugar.CategoryId).Name);
+        Assert.Contains("Tea", master.ItemNameSuggestions(biz));
+    }
+
+    [Fact]
+    public void A_custom_entry_list_value_is_offered_to_item_entry_until_removed_and_only_a_custom_unused_one_goes()
+    {
+        using var books = new TestBooks();
+        var settings = books.Get<ItemEntrySettingsService>();
+        var biz = books.Company.BusinessType;
+        Assert.True(settings.Add(biz, ItemEntryField.Category, "  Gift   Hampers ").Success);
+        Assert.True(settings.Add(biz, ItemEntryField.Category, "gift hampers").Success);
+        var added = Assert.Single(settings.GetLists(biz).Categories, c => c.Value.Equals("Gift Hampers", StringComparison.OrdinalIgnoreCase));
+        Assert.Equal(("Gift Hampers", true, false), (added.Value, added.IsCustom, added.IsBuiltIn));
+        Assert.Contains(books.Get<MasterDataService>().Categories(), c => c.Name == "Gift Hampers");
+
+        // Refused: a list the screen has no card for, a blank value, a built-in value, a value an item uses.
+        Assert.False(settings.Add(biz, "Brand", "Acme").Success);
+        Assert.False(settings.Add(biz, ItemEntryField.RackLocation, "   ").Success);
+        Assert.False(settings.RemoveCustom(biz, ItemEntryField.Category, ItemEntrySettingsService.FallbackCategory).Success);
+        Assert.True(settings.Add(biz, ItemEntryField.RackLocation, "Shelf A").Success);
+        var shelved = NewItem(books, "JAR", "Glass Jar", 60m);
+        shelved.RackLocation = "Shelf A";
+        Assert.True(books.Get<MasterDataService>().SaveItem(shelved).Success);
+        Assert.False(settings.RemoveCustom(biz, ItemEntryField.RackLocation, "shelf a").Success);
+
+        Assert.True(settings.RemoveCustom(biz, ItemEntryField.Category, "gift hampers").Success);
+        Assert.DoesNotContain(settings.GetLists(biz).Categories, c => c.Value == "Gift Hampers");
+    }
+
+    [Fact]
+    public void Gst_review_sets_the_chosen_items_tax_inclusive_and_the_next_bill_splits_gst_out_of_the_rate()
+    {
+        using var books = new TestBooks();
+        var master = books.Get<MasterDataService>();
+        var biscuit = NewItem(books, "BIS", "Biscuit Box", 118m, stock: 5);
+        biscuit.Mrp = 118m;
+        biscuit.SalePriceTaxMode = SalePriceTaxMode.Inclusive;
+        var pen = NewItem(books, "PEN", "Gel Pen", 20m, stock: 5);
+        pen.Mrp = 30m;
+        Assert.True(master.SaveItem(biscuit).Success && master.SaveItem(pen).Success);
+        // An earlier review's "Add GST on top" left the biscuit adding GST over its printed MRP.
+        Assert.Equal(1, master.BulkSetSalePriceTaxMode(new[] { biscuit.Id, pen.Id }, SalePriceTaxMode.Exclusive).Value);
+
+        // The review shows the MRP = selling price items; the shopkeeper ticks them and picks "Price includes GST".
+        var ticked = master.Items(null, false, 100000).Where(i => i.Mrp > 0 && i.Mrp == i.SaleRate).Select(i => i.Id).ToList();
+        Assert.Equal(new[] { biscuit.Id }, ticked);
+        Assert.Equal(SalePriceTaxMode.Exclusive, master.GetItem(biscuit.Id)!.SalePriceTaxMode);
+        Assert.Equal(1, master.BulkSetSalePriceTaxMode(ticked, SalePriceTaxMode.Inclusive).Value);
+        Assert.Equal(SalePriceTaxMode.Inclusive, master.GetItem(biscuit.Id)!.SalePriceTaxMode);
+        Assert.Equal(SalePriceTaxMode.Exclusive, master.GetItem(pen.Id)!.SalePriceTaxMode);
+
+        var sale = books.Get<InvoiceService>().CreateSalesInvoice(new SalesInvoiceRequest
+        {
+            PartyId = SalesPurchaseTests.WalkIn(books), InvoiceDate = DateTime.Today, PaymentMode = PaymentMode.Cash,
+            Lines =
+            {
+                new InvoiceLineInput { ItemId = biscuit.Id, Quantity = 1, Rate = 118m },
+                new InvoiceLineInput { ItemId = pen.Id, Quantity = 1, Rate = 20m },
+            },
+        });
+        Assert.True(sale.Success, sale.Error);
+        Assert.Equal(120m, sale.Value!.TotalTaxable);
+        Assert.Equal(21.6m, sale.Value.TotalCgst + sale.Value.TotalSgst);
     }
 }
