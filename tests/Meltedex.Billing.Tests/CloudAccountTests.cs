@@ -243,7 +243,10 @@ public class CloudAccountTests
 /// A firm's books with the two Windows-only cloud stores (the DPAPI-sealed session and device
 /// credential) held in memory, and the device identity and plan snapshot files in a temp folder.
 /// Link plays the cloud's side of a sign-in: it hands CloudLinkService.FinishLink the tokens and
-/// device registration a cloud would send, as Program does after activation.
+/// device registration a cloud would send, as Program does after activation. StartCloudAsync runs
+/// the cloud stand-in instead, its certificate trusted (TrustAsync) until the rig is disposed, for
+/// LinkAsync and GoLiveAsync; CopyToAnotherPc and NewFirmFileOnAnotherPc open these books' file, or
+/// a new one, on another PC with its own stores.
 internal sealed class CloudRig : IDisposable
 {
     public string Folder { get; } = Path.Combine(Path.GetTempPath(), "meltedex-tests", "cloud-" + Guid.NewGuid().ToString("N"));
@@ -275,25 +278,34 @@ internal sealed class CloudRig : IDisposable
 
     public const string OwnerLogin = "9876543210", OwnerPassword = "Stand-in@2026";
 
-    /// The cloud stand-in on this machine for this firm's year, its certificate trusted until the rig is disposed.
-    public async Task<CloudStandIn> StartCloudAsync()
+    /// The cloud stand-in on this machine for this firm's year (serving <paramref name="snapshotPath"/>
+    /// as the firm's snapshot, if given), its certificate trusted until the rig is disposed.
+    public async Task<CloudStandIn> StartCloudAsync(string? snapshotPath = null)
     {
         var certificate = Path.Combine(Folder, "cloud.cer");
         var cloud = await CloudStandIn.StartAsync(new CloudStandInOptions
         {
             OwnerLogin = OwnerLogin, OwnerPassword = OwnerPassword, CertificatePath = certificate,
-            YearStart = DateOnly.FromDateTime(Books.Year.StartDate),
+            YearStart = DateOnly.FromDateTime(Books.Year.StartDate), SnapshotPath = snapshotPath,
         });
-        var trusted = X509CertificateLoader.LoadCertificateFromFile(certificate);
-        using var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
-        store.Open(OpenFlags.ReadWrite);
-        store.Add(trusted);
-        _trusted.Add(trusted);
-        // The user's root store is read from a cache refreshed every few seconds: wait until the
-        // certificate is trusted, as the cloud client's connection will check it.
-        for (var wait = 0; wait < 100 && !Trusted(trusted); wait++)
-            await Task.Delay(100);
+        _trusted.Add(await TrustAsync(certificate));
         return cloud;
+    }
+
+    /// Adds a stand-in's certificate to the current user's root store and waits until it is
+    /// trusted, as a client's connection will check it: the store is read from a cache refreshed
+    /// every few seconds. Untrust removes it.
+    public static async Task<X509Certificate2> TrustAsync(string certificatePath)
+    {
+        var certificate = X509CertificateLoader.LoadCertificateFromFile(certificatePath);
+        using (var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+        {
+            store.Open(OpenFlags.ReadWrite);
+            store.Add(certificate);
+        }
+        for (var wait = 0; wait < 100 && !Trusted(certificate); wait++)
+            await Task.Delay(100);
+        return certificate;
     }
 
     static bool Trusted(X509Certificate2 certificate)
@@ -303,15 +315,26 @@ internal sealed class CloudRig : IDisposable
         return chain.Build(certificate);
     }
 
+    public static void Untrust(X509Certificate2 certificate)
+    {
+        using (var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+        {
+            store.Open(OpenFlags.ReadWrite);
+            store.Remove(certificate);
+        }
+        certificate.Dispose();
+    }
+
     /// The owner signs in to the stand-in and links these books (or a copy's) to its firm, as the Cloud Account screen does.
-    public static async Task LinkAsync(IServiceProvider pc, CloudStandIn cloud)
+    public static async Task<Result<CloudAccountStatus>> LinkAsync(IServiceProvider pc, CloudStandIn cloud)
     {
         var link = pc.GetRequiredService<CloudLinkService>();
         var origin = cloud.Address.ToString();
         var owner = await link.SignInAsync(origin, OwnerLogin, OwnerPassword);
         Assert.True(owner.Success, owner.Error);
-        var linked = await link.CompleteLinkAsync(origin, owner.Value!.Firms.Single(), owner.Value.AccountIdentifier!, owner.Value.Tokens!);
+        var linked = await link.CompleteLinkAsync(origin, Assert.Single(owner.Value!.Firms), owner.Value.AccountIdentifier!, owner.Value.Tokens!);
         Assert.True(linked.Success, linked.Error);
+        return linked;
     }
 
     /// Links to the stand-in and lets the background sync upload the opening checkpoint until the
@@ -340,11 +363,7 @@ internal sealed class CloudRig : IDisposable
         Directory.CreateDirectory(other);
         foreach (var file in Directory.GetFiles(Books.Folder, Path.GetFileName(CompanyRegistry.FileOf(Books.ConnectionString)) + "*"))
             File.Copy(file, Path.Combine(other, Path.GetFileName(file)));
-        var services = new ServiceCollection();
-        services.AddBillingServices(Books.ConnectionString.Replace(Books.Folder, other), validateDatabase: false);
-        services.AddSingleton(new CloudCutoverLock(Path.Combine(other, "cloud-cutover.lock.v1.json")));
-        Machine(services, other);
-        var pc = services.BuildServiceProvider();
+        var pc = AnotherPc(Books.ConnectionString.Replace(Books.Folder, other), other);
         var owner = pc.GetRequiredService<AuthService>().Login("owner", "Owner@2026pass");
         Assert.True(owner.Success, owner.Error);
         var session = pc.GetRequiredService<AppSession>();
@@ -353,6 +372,31 @@ internal sealed class CloudRig : IDisposable
         session.CurrentFinancialYear = pc.GetRequiredService<CompanyService>().GetCurrentFinancialYear(session.CurrentCompany!.Id);
         return pc;
     }
+
+    /// A new, empty firm file on another PC, as Program has it when a start from the cloud reaches
+    /// the copy: migrated, not yet seeded, with no firm and no users. The caller disposes it.
+    public ServiceProvider NewFirmFileOnAnotherPc()
+    {
+        var other = Path.Combine(Folder, "new-pc");
+        Directory.CreateDirectory(other);
+        var pc = AnotherPc($"Data Source={Path.Combine(other, $"firm-{Guid.NewGuid():N}.db")};Password="
+            + Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32)), other);
+        using var db = Db(pc);
+        db.Database.Migrate();
+        return pc;
+    }
+
+    /// A firm file in <paramref name="folder"/> opened as Program opens it, with that PC's own stores and nobody signed in.
+    static ServiceProvider AnotherPc(string connectionString, string folder)
+    {
+        var services = new ServiceCollection();
+        services.AddBillingServices(connectionString, validateDatabase: false);
+        services.AddSingleton(new CloudCutoverLock(Path.Combine(folder, "cloud-cutover.lock.v1.json")));
+        Machine(services, folder);
+        return services.BuildServiceProvider();
+    }
+
+    public static BillingDbContext Db(IServiceProvider pc) => pc.GetRequiredService<IDbContextFactory<BillingDbContext>>().CreateDbContext();
 
     /// An https origin on this machine where nothing listens.
     public static string ClosedOrigin()
@@ -406,15 +450,7 @@ internal sealed class CloudRig : IDisposable
     public void Dispose()
     {
         Books.Dispose();
-        using (var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
-        {
-            store.Open(OpenFlags.ReadWrite);
-            foreach (var certificate in _trusted)
-            {
-                store.Remove(certificate);
-                certificate.Dispose();
-            }
-        }
+        _trusted.ForEach(Untrust);
         try { Directory.Delete(Folder, recursive: true); } catch (IOException) { }
     }
 

@@ -1,5 +1,3 @@
-using System.Security.Cryptography.X509Certificates;
-using CloudServer;
 using Meltedex.Billing.Contracts;
 using Meltedex.Billing.Core;
 using Meltedex.Billing.Data;
@@ -154,23 +152,11 @@ public sealed class StartTests
     {
         var marks = Path.Combine(Path.GetTempPath(), "meltedex-tests", Guid.NewGuid().ToString("N"));
         using var rig = new CloudRig(s => s.AddSingleton<ICloudStaffPasswordPendingStore>(new FileCloudStaffPasswordPendingStore(marks)));
-        var certificatePath = Path.Combine(rig.Folder, "cloud.cer");
-        await using var cloud = await CloudStandIn.StartAsync(new CloudStandInOptions
-        {
-            OwnerLogin = "9876543210", OwnerPassword = "Stand-in@2026", CertificatePath = certificatePath,
-            YearStart = DateOnly.FromDateTime(rig.Books.Year.StartDate),
-        });
-        using var certificate = X509CertificateLoader.LoadCertificateFromFile(certificatePath);
-        using var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
-        store.Open(OpenFlags.ReadWrite);
-        store.Add(certificate);
+        await using var cloud = await rig.StartCloudAsync();
         try
         {
-            var origin = cloud.Address.ToString();
             var link = rig.Books.Get<CloudLinkService>();
-            var owner = await link.SignInAsync(origin, "9876543210", "Stand-in@2026");
-            Assert.True(owner.Success, owner.Error);
-            Assert.True((await link.CompleteLinkAsync(origin, owner.Value!.Firms.Single(), owner.Value.AccountIdentifier!, owner.Value.Tokens!)).Success);
+            await CloudRig.LinkAsync(rig.Books.Services, cloud);
             // A cashier the owner added with a temporary password from Staff management, and the owner
             // signed out of the cloud on this PC.
             var added = await rig.Books.Get<ICloudStaffAdminClient>().AddAsync(
@@ -214,7 +200,6 @@ public sealed class StartTests
         }
         finally
         {
-            store.Remove(certificate);
             try { Directory.Delete(marks, recursive: true); } catch (IOException) { }
         }
     }
