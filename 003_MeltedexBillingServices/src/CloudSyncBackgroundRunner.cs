@@ -200,7 +200,11 @@ public sealed class CloudSyncBackgroundRunner : ICloudSyncSignal, IBackgroundDat
         _status.SetRunActive(true);
         try
         {
-            var lease = await _leases.RenewIfDueAsync(cancellationToken, forceLeaseCheck);
+            CloudLeaseRenewalOutcome lease;
+            // While the opening checkpoint holds the books, the renewed lease cannot be saved; the
+            // pass still pushes and pulls, and the lease is renewed on a later pass.
+            try { lease = await _leases.RenewIfDueAsync(cancellationToken, forceLeaseCheck); }
+            catch (InvalidOperationException) { lease = CloudLeaseRenewalOutcome.Failed; }
             var credentials = await _credentials.CurrentAsync(cancellationToken);
             _status.SetNoCredentials(credentials is null);
 

@@ -33,6 +33,23 @@ public sealed class StandInTests
     }
 
     [Fact]
+    public async Task Check_now_while_the_opening_checkpoint_runs_uploads_it_and_the_firm_goes_live()
+    {
+        using var pc = new CloudRig();
+        await using var cloud = await pc.StartCloudAsync();
+        Assert.True((await CloudRig.LinkAsync(pc.Books.Services, cloud)).Success);
+        var onboarding = pc.Books.Get<CloudOnboardingService>();
+        Assert.True(onboarding.Start().Success);
+
+        // The Cloud Account screen's "Check now", pressed until the checkpoint is up.
+        var runner = pc.Books.Get<CloudSyncBackgroundRunner>();
+        for (var press = 0; press < 20 && onboarding.Status().Stage != CloudOnboardingStage.Active; press++)
+            await runner.SyncNowAsync();
+
+        Assert.Equal(CloudOnboardingStage.Active, onboarding.Status().Stage);
+    }
+
+    [Fact]
     public async Task A_bill_saved_on_one_copy_of_the_firm_is_pushed_to_the_cloud_and_pulled_into_the_other_copy()
     {
         using var first = new CloudRig();
