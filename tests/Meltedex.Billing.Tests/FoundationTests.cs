@@ -226,6 +226,63 @@ public sealed class FoundationTests
     }
 
     [Fact]
+    public void A_firm_file_that_no_longer_opens_is_recovered_from_its_newest_backup()
+    {
+        using var books = new TestBooks();
+        var master = books.Get<MasterDataService>();
+        var maintenance = books.Get<MaintenanceService>();
+        var name = maintenance.DatabaseName();
+        // The default backup folder is per user; only this firm's own names are written and removed there.
+        var folder = MaintenanceService.GetDefaultBackupFolder();
+        ServiceProvider Container(bool validate)
+        {
+            var services = new ServiceCollection().AddBillingServices(books.ConnectionString, validateDatabase: validate);
+            return services.AddSingleton(new CloudCutoverLock(Path.Combine(books.Folder, "cloud-cutover.lock.v1.json"))).BuildServiceProvider();
+        }
+        try
+        {
+            // A saved backup from yesterday, the day's automatic one, and a newer one of another firm "<name>_2".
+            Assert.True(master.SaveItem(NewItem(books, "FIRST", "First Item", 10m)).Success);
+            var older = Path.Combine(folder, $"{name}_Backup_older.bak");
+            Assert.True(maintenance.BackupTo(older).Success);
+            File.SetLastWriteTime(older, DateTime.Now.AddDays(-1));
+            Assert.True(master.SaveItem(NewItem(books, "KEPT", "Kept Item", 10m)).Success);
+            var daily = maintenance.AutoBackup();
+            Assert.True(daily.Success, daily.Error);
+            var foreign = Path.Combine(folder, $"{name}_2_Auto_{DateTime.Now:yyyy-MM-dd_HHmm}.bak");
+            File.WriteAllText(foreign, "another firm");
+            File.SetLastWriteTime(foreign, DateTime.Now.AddHours(1));
+            Assert.True(master.SaveItem(NewItem(books, "LATER", "Later Item", 10m)).Success);
+
+            // The firm file is damaged: Program's protected registration refuses it.
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            using (var file = File.OpenWrite(CompanyRegistry.FileOf(books.ConnectionString))) file.Write(new byte[4096]);
+            Assert.Throws<DatabaseSecurityException>(() => Container(validate: true));
+
+            // StartupRecoveryWorkflow.Run on the unprotected recovery container: the latest backup, restored over the damaged file.
+            using (var recovery = Container(validate: false))
+            {
+                recovery.GetRequiredService<CloudBackupService>();
+                var latest = recovery.GetRequiredService<MaintenanceService>().LatestRecoveryBackup();
+                Assert.Equal(daily.Value, latest?.path);
+                var restored = recovery.GetRequiredService<MaintenanceService>().RestoreCorruptDatabaseFrom(latest!.Value.path, null);
+                Assert.True(restored.Success, restored.Error);
+            }
+            Assert.Single(Directory.GetFiles(books.Folder, "*.damaged-*"));
+
+            // The restarted program opens the books as the backup saved them.
+            using var reopened = Container(validate: true);
+            Assert.Equal(new[] { "FIRST", "KEPT" }, reopened.GetRequiredService<MasterDataService>().Items().Select(i => i.ItemCode).Order());
+            Assert.True(reopened.GetRequiredService<AuthService>().Login("owner", "Owner@2026pass").Success);
+        }
+        finally
+        {
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            foreach (var file in Directory.GetFiles(folder, name + "_*")) File.Delete(file);
+        }
+    }
+
+    [Fact]
     public async Task Protection_copies_the_startup_backup_offsite_and_checkpoints_only_a_change_at_shutdown()
     {
         // The OneDrive folder and a Drive set up but never signed in, all in a temp folder.
