@@ -33,6 +33,52 @@ public sealed class StandInTests
     }
 
     [Fact]
+    public async Task The_cloud_owner_signs_in_on_a_linked_PC_with_the_mobile_number_and_cloud_password_and_a_wrong_one_is_refused()
+    {
+        using var pc = new CloudRig();
+        await using var cloud = await pc.StartCloudAsync();
+        Assert.True((await CloudRig.LinkAsync(pc.Books.Services, cloud)).Success);
+        var (auth, session) = (pc.Books.Get<AuthService>(), pc.Books.Get<AppSession>());
+        session.CurrentUser = null;   // the login loop, after Switch user
+
+        // Login.SignIn's password path: a mobile number refused here is tried as the linked firm's
+        // cloud owner, and the sign-in it proves is applied as this PC's owner login.
+        async Task<Result<User>> SignInAsync(string password)
+        {
+            var r = auth.Login(CloudRig.OwnerLogin, password);
+            var link = pc.Books.Get<CloudFirmLinkService>().Current()!;
+            if (!r.Success)
+            {
+                var boundBefore = auth.BoundCloudOwnerAccount(CloudRig.OwnerLogin, link.CloudOrigin, link.CloudFirmId);
+                var signedIn = await pc.Books.Get<CloudLinkService>().SignInForLocalLoginAsync(
+                    link.CloudOrigin, CloudRig.OwnerLogin, password, link.CloudFirmId);
+                r = signedIn.Value?.OwnerLogin is { } owner && (boundBefore is null || owner.AccountId == boundBefore)
+                    ? auth.ApplyCloudOwnerLogin(owner, link.CloudOrigin, link.CloudFirmId, allowCreate: boundBefore is null, true)
+                    : Result<User>.Fail(signedIn.Error);
+            }
+            if (r.Success) session.CurrentUser = r.Value;
+            return r;
+        }
+
+        var wrong = await SignInAsync("Wrong@2026");
+        Assert.False(wrong.Success);
+        Assert.StartsWith("That mobile number or password was not accepted.", wrong.Error);
+        Assert.False(session.IsLoggedIn);
+        Assert.False(auth.HasMobileOwnerLogin());
+
+        var first = await SignInAsync(CloudRig.OwnerPassword);
+        Assert.True(first.Success, first.Error);
+        Assert.Equal("+91" + CloudRig.OwnerLogin, session.CurrentUser!.Username);
+        Assert.True(session.Can("CloudAccount", PermissionAction.Edit));
+        Assert.Equal(cloud.Book.OwnerId, auth.BoundCloudOwnerAccount(CloudRig.OwnerLogin, cloud.Address.ToString(), cloud.Book.FirmId));
+        // The next sign-in finds the owner login this PC now keeps.
+        session.CurrentUser = null;
+        var again = await SignInAsync(CloudRig.OwnerPassword);
+        Assert.Equal(first.Value!.Id, again.Value?.Id);
+        Assert.Equal(first.Value.Id, session.CurrentUser?.Id);
+    }
+
+    [Fact]
     public async Task Check_now_while_the_opening_checkpoint_runs_uploads_it_and_the_firm_goes_live()
     {
         using var pc = new CloudRig();
