@@ -63,7 +63,7 @@ public sealed record CloudAccountView(
         var facts_ = new List<CloudAccountLead>();
         if (facts.StaffPasswordOwed) facts_.Add(CloudAccountLead.StaffPassword);
         if (facts.NeedsSignIn) facts_.Add(CloudAccountLead.SignIn);
-        if (facts.Onboarding is CloudOnboardingStage.Uploading or CloudOnboardingStage.NeedsAttention)
+        if (facts.Onboarding is CloudOnboardingStage.NotStarted or CloudOnboardingStage.Uploading or CloudOnboardingStage.NeedsAttention)
             facts_.Add(CloudAccountLead.Opening);
         if (facts.Refused > 0) facts_.Add(CloudAccountLead.Refused);
         if (facts.InboundFailureCode is not null) facts_.Add(CloudAccountLead.ReceivingStopped);

@@ -223,7 +223,7 @@ public sealed class CloudSessionManager
 
             lock (_stateLock)
                 if (_origin == origin && _firmId == cloudFirmId && _deviceId == deviceId
-                    && (forceRefresh || _accessExpiresAtUtc - RenewBefore > _clock.UtcNow))
+                    && _accessToken is not null && (forceRefresh || _accessExpiresAtUtc - RenewBefore > _clock.UtcNow))
                     _accessToken = null;
 
             if (Interlocked.Read(ref _sessionRevision) == revision)

@@ -300,7 +300,10 @@ public sealed class MaintenanceService
             {
                 try
                 {
-                    var safety = Path.Combine(safetyCopyFolder ?? GetDefaultBackupFolder(), BackupName("_PreRestore_"));
+                    var first = Path.Combine(safetyCopyFolder ?? GetDefaultBackupFolder(), BackupName("_PreRestore_"));
+                    var safety = first;
+                    // A restore undone within the same minute must not overwrite the copy it restores from.
+                    for (var n = 2; File.Exists(safety); n++) safety = Path.ChangeExtension(first, null) + $"_{n}.bak";
                     WriteSnapshot(safety);
                     DocumentStorage.BackupTo(safety, DatabaseName(), Password);
                 }

@@ -122,8 +122,8 @@ public partial class ReportService
         // each line's account and its narration. A narration is skipped when it is empty.
         return e.Number.Contains(q, StringComparison.OrdinalIgnoreCase)
             || e.Name.Contains(q, StringComparison.OrdinalIgnoreCase)
-            || e.LinkNumber.Contains(q, StringComparison.OrdinalIgnoreCase)
-            || e.Note.Contains(q, StringComparison.OrdinalIgnoreCase)
+            || e.LinkNumber?.Contains(q, StringComparison.OrdinalIgnoreCase) == true
+            || e.Note?.Contains(q, StringComparison.OrdinalIgnoreCase) == true
             || e.Lines.Any(l =>
                 l.Account.Contains(q, StringComparison.OrdinalIgnoreCase)
                 || !string.IsNullOrEmpty(l.Narration) && l.Narration.Contains(q, StringComparison.OrdinalIgnoreCase));
