@@ -21,7 +21,7 @@ using Meltedex.Billing.Services;
 
 namespace Meltedex.Billing.UI.Blazor;
 
-public class Gstr2bReconciliation : ComponentBase
+public partial class Gstr2bReconciliation : ComponentBase
 {
     [Parameter, EditorRequired] public BlazorHostBridge Host { get; set; } = default!;
     [Inject] private IJSRuntime JS { get; set; } = default!;
