@@ -29,9 +29,9 @@ public partial class DetailedSale : Microsoft.AspNetCore.Components.ComponentBas
     bool _credit;
     bool _paidNowDirty;
     /// <summary>
-    /// Starts as Split, so a new bill begins in split mode until another mode is chosen.
+    /// Starts as Cash, the mode the new-bill reset gives a fresh bill.
     /// </summary>
-    Meltedex.Billing.Core.PaymentMode _mode = Meltedex.Billing.Core.PaymentMode.Other;
+    Meltedex.Billing.Core.PaymentMode _mode = Meltedex.Billing.Core.PaymentMode.Cash;
 
     decimal _billDiscount;
 

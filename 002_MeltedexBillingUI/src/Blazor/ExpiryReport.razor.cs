@@ -360,7 +360,7 @@ public class ExpiryReport : ComponentBase, IDisposable
     protected override void OnInitialized()
     {
         // ⸻ Host bridge ⸻
-        Host.ReloadRequested += Load;
+        Host.ReloadRequested += OnReload;
         // Loads synchronously during initialization, so the first render already has rows or an
         // error banner.
         Load();
@@ -372,6 +372,9 @@ public class ExpiryReport : ComponentBase, IDisposable
         // re-renders do not pull focus back from the inputs.
         if (first) await _root.FocusAsync();
     }
+
+    // The host's reload arrives outside the renderer and no UI event follows it, so it redraws itself.
+    private void OnReload() => InvokeAsync(() => { Load(); StateHasChanged(); });
 
     // ⸻ Data ⸻
     private void Load()
@@ -504,6 +507,6 @@ public class ExpiryReport : ComponentBase, IDisposable
     /// </summary>
     public void Dispose()
     {
-        Host.ReloadRequested -= Load;
+        Host.ReloadRequested -= OnReload;
     }
 }

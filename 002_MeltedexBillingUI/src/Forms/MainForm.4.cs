@@ -486,6 +486,11 @@ public partial class MainForm : Form
             BeginInvoke(new Action(LockScreen));
             return true;
         }
+        if (keyData == (Keys.Control | Keys.M) || keyData == Keys.F11) // zen mode: the same key brings the chrome back
+        {
+            SetImmersive(!_immersive);
+            return true;
+        }
         if (keyData == (Keys.Control | Keys.N))
         {
             // Ctrl+N starts a fresh product only when the

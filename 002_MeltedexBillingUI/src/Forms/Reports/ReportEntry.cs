@@ -13,7 +13,7 @@ internal sealed record ReportEntry(
     ReportTime Time,
     Func<DateTime, DateTime, string>? FileName = null,
     Action<ExcelReport, DateTime, DateTime>? Write = null,
-    bool InPack = false,
+    bool InPack = true,
     string? TitleKey = null,
     string? ScreenOnlyKey = null,
     string? ScreenView = null,
