@@ -1,14 +1,19 @@
+using System.Linq.Expressions;
 using Bunit;
+using ClosedXML.Excel;
 using Meltedex.Billing.Core;
 using Meltedex.Billing.Domain;
 using Meltedex.Billing.Services;
+using Meltedex.Billing.UI;
 using Meltedex.Billing.UI.Blazor;
+using Meltedex.Billing.UI.Forms.Reports;
 
 namespace Meltedex.Billing.Tests;
 
 /// <summary>
 /// Screens tried as a new user would, rendered from the firm's container with the bridge their
-/// window hands them: the sale saved on its first Save.
+/// window hands them: the sale saved on its first Save, the expiry report after a write-off, and
+/// the Reports hub's month-end pack.
 /// </summary>
 [Collection("LicenseRuntime")]
 public class ScreenSlipTests
@@ -77,5 +82,51 @@ public class ScreenSlipTests
         host.RaiseReload();
 
         page.WaitForAssertion(() => Assert.DoesNotContain("OLD1", page.Markup));
+    }
+
+    /// <summary>
+    /// What the Reports window does with the hub's Download all: the shown rows with the banks,
+    /// their pack written into one workbook, saved where its save dialog would put it.
+    /// </summary>
+    private static void SavePack(TestBooks books, ReportsBridge host, DateTime from, DateTime to, string path)
+    {
+        var catalog = typeof(Program).Assembly.GetType("Meltedex.Billing.UI.Forms.Reports.ReportCatalog")!;
+        var excel = typeof(Program).Assembly.GetType("Meltedex.Billing.UI.Common.ExcelReport")!;
+        var shown = catalog.GetMethod("Shown")!.Invoke(null, [host.Menu.Select(m => m.Key),
+            books.Get<AppSession>().CurrentCompany?.GstScheme, catalog.GetMethod("BankEntries")!.Invoke(null, null)]);
+        var writePack = catalog.GetMethod("WritePack")!;
+        var report = Expression.Parameter(excel);
+        var build = Expression.Lambda(typeof(Action<>).MakeGenericType(excel), Expression.Call(writePack, report,
+            Expression.Constant(shown, writePack.GetParameters()[1].ParameterType), Expression.Constant(from), Expression.Constant(to)), report);
+        excel.GetMethod("SaveTo")!.Invoke(null, [path, build.Compile(), null]);
+    }
+
+    [Fact]
+    public void Download_all_writes_this_months_pack_with_a_sheet_per_month_end_report()
+    {
+        using var books = new TestBooks();
+        var before = Program.Services;
+        Program.UseServices(books.Services);
+        try
+        {
+            using var ui = new BunitContext();
+            ui.JSInterop.Mode = JSRuntimeMode.Loose;
+            ui.Services.AddFallbackServiceProvider(books.Services);
+            var keys = "saleslist returnlist outstanding purchaselist purchasereturnlist orderlist stocksummary stockledger "
+                + "expiry daybook cashbook accounts pnl trialbalance balancesheet gstsummary gstr2b itcreversal audit";
+            var host = new ReportsBridge { Menu = keys.Split(' ').Select(k => new ReportsMenuRow(k, k)).ToList() };
+            var pack = Path.Combine(books.Folder, "pack.xlsx");
+            host.PackRequested += (from, to) => SavePack(books, host, from, to, pack);
+            var page = ui.Render<ReportsHub>(p => p.Add(h => h.Host, host));
+
+            page.Find("#repPackButton").Click();
+
+            using var workbook = new XLWorkbook(pack);
+            // Order list, expiry, expenses due, balance sheet and audit log stay out.
+            Assert.Equal(new[] { "Sales List", "Sales Returns", "Receivables", "Purchase List", "Purchase Returns", "Payables",
+                "Stock Summary", "Day Book", "Cash Book", "Profit & Loss", "Trial Balance", "GST Summary" },
+                workbook.Worksheets.Select(w => w.Name));
+        }
+        finally { typeof(Program).GetProperty(nameof(Program.Services))!.SetValue(null, before); }
     }
 }
