@@ -1,0 +1,45 @@
+using System.Text.RegularExpressions;
+using Bunit;
+using Meltedex.Billing.UI.Blazor;
+using Meltedex.Billing.UI.Forms.Reports;
+using Microsoft.AspNetCore.Components.Web;
+
+namespace Meltedex.Billing.Tests;
+
+/// <summary>
+/// The screens whose text UiLocalizer looks up by key, rendered from the firm's container with the
+/// bridge their windows hand them: each shows its English text, never a key such as Reports_GroupSales.
+/// </summary>
+[Collection("LicenseRuntime")]
+public class ScreenTextTests
+{
+    [Fact]
+    public void Reports_ledgers_item_master_company_setup_and_the_dashboard_show_english_text_not_keys()
+    {
+        using var books = new TestBooks();
+        ShellTests.SaveCashSale(books, 100m);
+
+        using var ui = new BunitContext();
+        ui.JSInterop.Mode = JSRuntimeMode.Loose;
+        ui.Services.AddFallbackServiceProvider(books.Services);
+        static void NoKeys(string markup) =>
+            Assert.Empty(Regex.Matches(markup, @"\b[A-Z][A-Za-z]+_[A-Z][A-Za-z0-9]+\b").Select(m => m.Value).Distinct());
+
+        var menu = ("saleslist returnlist outstanding purchaselist purchasereturnlist orderlist stocksummary stockledger expiry "
+            + "daybook cashbook accounts pnl trialbalance balancesheet gstsummary gstr2b itcreversal audit").Split(' ');
+        NoKeys(ui.Render<ReportsHub>(p => p.Add(r => r.Host, new ReportsBridge { Menu = menu.Select(k => new ReportsMenuRow(k, k)).ToList() })).Markup);
+        NoKeys(ui.Render<Accounts>(p => p.Add(a => a.Host, new BlazorHostBridge())).Markup);
+        NoKeys(ui.Render<HomeDashboard>(p => p.Add(d => d.Host, new BlazorHostBridge())).Markup);
+        NoKeys(ui.Render<CompanySetup>(p => p.Add(c => c.Host, new BlazorHostBridge())).Markup);
+
+        var items = ui.Render<ItemMaster>(p => p.Add(i => i.Host, new BlazorHostBridge()));
+        items.Find(".itemmasterapp").KeyDown(new KeyboardEventArgs { Key = "n", CtrlKey = true });
+        foreach (var track in new[] { "batch", "serial", "imei", "none" })
+        {
+            items.Find($"#itemTrack-{track}").Click();
+            NoKeys(items.Markup);
+        }
+        items.Find("#barcodeScanPieces").Click();
+        NoKeys(items.Markup);
+    }
+}
