@@ -39,3 +39,7 @@ await using var server = await CloudStandIn.StartAsync(options);
 Console.WriteLine($"Cloud stand-in listening on {server.Address} (firm {server.Book.FirmId:D}).");
 await server.WaitForShutdownAsync();
 return 0;
+
+// Declared here so the SDK leaves Program internal: a test assembly that references the stand-in
+// keeps its own Program in view.
+internal partial class Program;

@@ -5,8 +5,8 @@ using Meltedex.Billing.Services;
 namespace Meltedex.Billing.Tests;
 
 /// <summary>
-/// Day book Find, undoing a restore, starting the cloud copy from Cloud Account and Check now
-/// after a failed sign-in refresh, through the services the screens call.
+/// Day book Find, undoing a restore and Check now after a failed sign-in refresh, through the
+/// services the screens call.
 /// </summary>
 [Collection("LicenseRuntime")]
 public sealed class ServiceSlipTests
@@ -41,27 +41,6 @@ public sealed class ServiceSlipTests
         Assert.True(undone.Success, undone.Error);
         using var db = books.Db();
         Assert.Equal(bill.InvoiceNumber, Assert.Single(db.SalesInvoices).InvoiceNumber);
-    }
-
-    [Fact]
-    public async Task A_firm_linked_on_Cloud_Account_is_offered_its_cloud_copy_and_starting_it_then_Check_now_takes_it_live()
-    {
-        using var pc = new CloudRig();
-        await using var cloud = await pc.StartCloudAsync();
-        Assert.True((await CloudRig.LinkAsync(pc.Books.Services, cloud)).Success);
-        var onboarding = pc.Books.Get<CloudOnboardingService>();
-
-        // The screen's View, from the status, onboarding and sync it reads after linking.
-        var (status, sync) = (pc.Books.Get<CloudAccountService>().Status(), await pc.Books.Get<CloudSyncStatusService>().RefreshAsync());
-        var view = CloudAccountView.For(new(status.State, sync.PausedForSignIn, false, onboarding.Status().Stage, sync.Conflicted + sync.Failed,
-            sync.InboundFailureCode, sync.Outstanding, sync.UpToDate, sync.LastErrorCode, status.DesktopAccess?.State, null, false, DateTime.UtcNow));
-        Assert.Equal((CloudAccountLead.Opening, CloudOnboardingStage.NotStarted), (view.Lead, onboarding.Status().Stage));
-
-        Assert.True(onboarding.Start().Success);
-        var runner = pc.Books.Get<CloudSyncBackgroundRunner>();
-        for (var press = 0; press < 20 && onboarding.Status().Stage != CloudOnboardingStage.Active; press++)
-            await runner.SyncNowAsync();
-        Assert.Equal(CloudOnboardingStage.Active, onboarding.Status().Stage);
     }
 
     [Fact]

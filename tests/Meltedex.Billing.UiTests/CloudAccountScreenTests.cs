@@ -1,0 +1,44 @@
+using Bunit;
+using Meltedex.Billing.Services;
+using Meltedex.Billing.UI.Blazor;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Meltedex.Billing.Tests;
+
+/// <summary>
+/// The Cloud Account screen as CloudAccountBlazorForm hosts it, against the cloud stand-in: the
+/// window's callbacks are left out, as no step here reaches them.
+/// </summary>
+[Collection("LicenseRuntime")]
+public class CloudAccountScreenTests
+{
+    [Fact]
+    public async Task A_firm_linked_on_the_screen_is_offered_its_cloud_copy_and_starting_it_then_Check_now_takes_it_live()
+    {
+        using var pc = new CloudRig();
+        await using var cloud = await pc.StartCloudAsync();
+        using var ui = new BunitContext();
+        ui.JSInterop.Mode = JSRuntimeMode.Loose;
+        ui.Services.AddFallbackServiceProvider(pc.Books.Services);
+        // The staff card takes its client from the IServiceProvider it is handed, here bUnit's own.
+        ui.Services.AddSingleton(pc.Books.Get<ICloudStaffAdminClient>());
+        var page = ui.Render<CloudAccount>();
+
+        page.Find("#cloudAddressChange").Click();
+        page.Find("#cloudAddress").Change(cloud.Address.ToString());
+        page.Find("#cloudAccount").Input(CloudRig.OwnerLogin);
+        page.Find("#cloudPassword").Input(CloudRig.OwnerPassword);
+        await page.Find("#cloudSignIn").ClickAsync(new());
+        page.WaitForElement(".warncard");
+        await page.FindAll(".warncard button").Single(b => b.TextContent == "Link this firm").ClickAsync(new());
+        page.WaitForAssertion(() => Assert.Contains("Not started", page.Find("#cloudOpeningChip").TextContent));
+
+        await page.FindAll("#cloudOpeningCard button").Single(b => b.TextContent.Trim() == "Prepare cloud copy").ClickAsync(new());
+        await page.FindAll("#cloudOpeningCard button").Single(b => b.TextContent.Trim() == "Start and pause book changes").ClickAsync(new());
+        for (var press = 0; press < 20 && page.FindAll("#cloudOpeningCard").Count > 0; press++)
+            await page.Find("#cloudSyncNow").ClickAsync(new());
+
+        Assert.Empty(page.FindAll("#cloudOpeningCard"));
+        Assert.Equal(CloudOnboardingStage.Active, pc.Books.Get<CloudOnboardingService>().Status().Stage);
+    }
+}
