@@ -475,10 +475,10 @@ public partial class StockSummary : ComponentBase, IDisposable
             if (!outcome.Success) _notify = outcome.Error;
             else
             {
-                _notify = $"{outcome.Value} item(s) retired. They stay on old bills and reports. · हटाए गए माल पुराने बिलों में बने रहते हैं।";
                 // Ticks are cleared before the reload, so no id of a retired item stays ticked.
                 ClearPicks();
                 Load();
+                _notify = $"{outcome.Value} item(s) retired. They stay on old bills and reports. · हटाए गए माल पुराने बिलों में बने रहते हैं।";
             }
         }
         catch (Exception ex)
