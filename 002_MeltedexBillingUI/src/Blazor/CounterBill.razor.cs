@@ -1356,7 +1356,7 @@ public class CounterBill : ComponentBase, IAsyncDisposable
             _notify = "Open Medicines and add the item, then return to this bill.";
             return;
         }
-        Host.OpenNewItemEntry(proposedName, () => InvokeAsync(() => ReloadAfterNewItem(proposedName)));
+        Host.OpenNewItemEntry(proposedName, () => InvokeAsync(() => { ReloadAfterNewItem(proposedName); StateHasChanged(); }));
     }
 
     /// <summary>

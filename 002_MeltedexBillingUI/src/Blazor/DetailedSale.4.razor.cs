@@ -391,7 +391,7 @@ public partial class DetailedSale
         }
         // The callback comes back through InvokeAsync and reloads using the name proposed here,
         // not any later search text.
-        Host.OpenNewItemEntry(proposedName, () => _ = InvokeAsync(() => ReloadAfterNewItem(proposedName)));
+        Host.OpenNewItemEntry(proposedName, () => _ = InvokeAsync(() => { ReloadAfterNewItem(proposedName); StateHasChanged(); }));
     }
 
     private void ReloadAfterNewItem(string proposedName)

@@ -1,0 +1,70 @@
+using Bunit;
+using Meltedex.Billing.Core;
+using Meltedex.Billing.Domain;
+using Meltedex.Billing.Services;
+using Meltedex.Billing.UI.Blazor;
+
+namespace Meltedex.Billing.Tests;
+
+/// <summary>
+/// The sales and purchase screens tried as a new shop user would, each rendered from the firm's
+/// container with the bridge its window hands it.
+/// </summary>
+[Collection("LicenseRuntime")]
+public class SalesPurchaseScreenTests
+{
+    private static BunitContext Ui(TestBooks books)
+    {
+        var ui = new BunitContext();
+        ui.JSInterop.Mode = JSRuntimeMode.Loose;
+        ui.Services.AddFallbackServiceProvider(books.Services);
+        return ui;
+    }
+
+    /// <summary>What the Item Master window does once the clerk saves the item it was opened with.</summary>
+    private static void SaveNewItem(TestBooks books, string name)
+    {
+        var master = books.Get<MasterDataService>();
+        Assert.True(master.SaveItem(new Item
+        {
+            ItemCode = name.ToUpperInvariant(), ItemName = name, SaleRate = 50, PurchaseRate = 30, OpeningStockQty = 5,
+            SalePriceTaxMode = SalePriceTaxMode.Exclusive,
+            PrimaryUnitId = master.Units().First(u => u.Symbol == "PCS").Id,
+            TaxSlabId = master.TaxSlabs().First(t => t.Name == "GST 5%").Id,
+        }).Success);
+    }
+
+    [Fact]
+    public void An_item_added_from_the_counter_search_shows_on_the_bill_when_its_window_closes()
+    {
+        using var books = new TestBooks();
+        using var ui = Ui(books);
+        Action? closed = null;
+        var bill = ui.Render<CounterBill>(p => p.Add(c => c.Host, new BlazorHostBridge { OpenNewItemEntry = (_, after) => closed = after }));
+        bill.Find("#itemSearch").Focus();
+        bill.Find("#itemSearch").Input("Kettle");
+        bill.Find("#counterAddNewItem").MouseDown();
+
+        SaveNewItem(books, "Kettle");
+        closed!();
+
+        bill.WaitForAssertion(() => Assert.Contains("Kettle", bill.Find("#counterLines").TextContent));
+    }
+
+    [Fact]
+    public void An_item_added_from_the_sale_search_shows_on_the_bill_when_its_window_closes()
+    {
+        using var books = new TestBooks();
+        using var ui = Ui(books);
+        Action? closed = null;
+        var page = ui.Render<DetailedSale>(p => p.Add(s => s.Host, new BlazorHostBridge { OpenNewItemEntry = (_, after) => closed = after }));
+        page.Find("#itemSearch").Focus();
+        page.Find("#itemSearch").Input("Toaster");
+        page.Find("#detailAddNewItem").MouseDown();
+
+        SaveNewItem(books, "Toaster");
+        closed!();
+
+        page.WaitForAssertion(() => Assert.Single(page.FindAll("[id^=saleQty-]")));
+    }
+}
