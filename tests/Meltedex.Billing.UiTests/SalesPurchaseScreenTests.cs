@@ -3,6 +3,7 @@ using Meltedex.Billing.Core;
 using Meltedex.Billing.Domain;
 using Meltedex.Billing.Services;
 using Meltedex.Billing.UI.Blazor;
+using Microsoft.EntityFrameworkCore;
 
 namespace Meltedex.Billing.Tests;
 
@@ -66,5 +67,33 @@ public class SalesPurchaseScreenTests
         closed!();
 
         page.WaitForAssertion(() => Assert.Single(page.FindAll("[id^=saleQty-]")));
+    }
+
+    [Fact]
+    public async Task A_purchase_paid_part_now_saves_on_the_first_bill_of_a_newly_opened_screen()
+    {
+        using var books = new TestBooks();
+        // The bill reader the page takes from the container is disposed asynchronously only.
+        await using var container = books.Services;
+        var master = books.Get<MasterDataService>();
+        Assert.True(master.SaveParty(new Party { Name = "Ravi Traders", PartyType = PartyType.Supplier, StateCode = "27", IsActive = true }).Success);
+        SaveNewItem(books, "Rice");
+
+        using var ui = Ui(books);
+        var page = ui.Render<PurchaseEntry>(p => p.Add(c => c.Host, new BlazorHostBridge()));
+        page.Find("#supplierSel").Focus();
+        page.Find("#supplierSel").Input("Ravi");
+        page.Find(".sugg .sg").MouseDown();
+        page.Find("#supplierBillNo").Input("RT-77");
+        page.Find("#itemSearch").Focus();
+        page.Find("#itemSearch").Input("Rice");
+        page.Find(".sugg .sg").MouseDown();
+        page.Find("#purchaseQty-0").Input("100");
+        page.Find("#purchasePaidNow").Input("1000");
+        page.Find("#purchaseSave").Click();
+
+        using var db = books.Db();
+        var bill = Assert.Single(db.PurchaseInvoices.Include(p => p.PaymentParts));
+        Assert.Equal((3150m, 1000m), (bill.GrandTotal, bill.PaymentParts.Sum(p => p.Amount)));
     }
 }

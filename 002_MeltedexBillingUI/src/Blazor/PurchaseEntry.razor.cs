@@ -33,9 +33,9 @@ public partial class PurchaseEntry : ComponentBase, IDisposable
     string? _challanNumber;
     DateTime? _challanDate;
     /// <summary>
-    /// New instances start on PaymentMode.Credit.
+    /// New instances start on PaymentMode.Cash, as Reset leaves a fresh bill.
     /// </summary>
-    PaymentMode _mode = PaymentMode.Credit;
+    PaymentMode _mode = PaymentMode.Cash;
     /// <summary>
     /// Every total begins at zero, so an empty bill shows zero amounts.
     /// </summary>
