@@ -96,4 +96,22 @@ public class SalesPurchaseScreenTests
         var bill = Assert.Single(db.PurchaseInvoices.Include(p => p.PaymentParts));
         Assert.Equal((3150m, 1000m), (bill.GrandTotal, bill.PaymentParts.Sum(p => p.Amount)));
     }
+
+    [Fact]
+    public void A_bulk_purchase_started_from_what_to_order_shows_the_suggested_lines_for_the_supplier()
+    {
+        using var books = new TestBooks();
+        var master = books.Get<MasterDataService>();
+        Assert.True(master.SaveParty(new Party { Name = "Ravi Traders", PartyType = PartyType.Supplier, StateCode = "27", IsActive = true }).Success);
+        SaveNewItem(books, "Rice");
+
+        using var ui = Ui(books);
+        var host = new BlazorHostBridge();
+        host.StartBulkPurchase(new BulkPurchasePrefill(master.Parties("Ravi Traders").Single().Id, "Ravi Traders", [new PurchaseDraftLine("Rice", 40, 28)]));
+        var page = ui.Render<BulkPurchaseEntry>(p => p.Add(c => c.Host, host));
+
+        Assert.Equal("Ravi Traders", page.Find("#bulkSupplier").GetAttribute("value"));
+        Assert.Equal(("Rice", "40"), (page.Find("input[data-row='0'][data-field='ItemReference']").GetAttribute("value"),
+            page.Find("input[data-row='0'][data-field='Quantity']").GetAttribute("value")));
+    }
 }

@@ -977,7 +977,7 @@ public class BulkPurchaseEntry : ComponentBase, IAsyncDisposable
         {
             // Checked on every render until the host supplies a prefill, then applied exactly
             // once.
-            if (Host?.InitialBulkPurchase is { } prefill) { _prefillApplied = true; ApplyPurchasePrefill(prefill); }
+            if (Host?.InitialBulkPurchase is { } prefill) { _prefillApplied = true; ApplyPurchasePrefill(prefill); StateHasChanged(); }
         }
         if (!_gridInitialized || _needsGridRefresh)
         {
