@@ -1,0 +1,117 @@
+using Bunit;
+using Meltedex.Billing.Core;
+using Meltedex.Billing.Domain;
+using Meltedex.Billing.Services;
+using Meltedex.Billing.UI.Blazor;
+using Microsoft.EntityFrameworkCore;
+
+namespace Meltedex.Billing.Tests;
+
+/// <summary>
+/// The sales and purchase screens tried as a new shop user would, each rendered from the firm's
+/// container with the bridge its window hands it.
+/// </summary>
+[Collection("LicenseRuntime")]
+public class SalesPurchaseScreenTests
+{
+    private static BunitContext Ui(TestBooks books)
+    {
+        var ui = new BunitContext();
+        ui.JSInterop.Mode = JSRuntimeMode.Loose;
+        ui.Services.AddFallbackServiceProvider(books.Services);
+        return ui;
+    }
+
+    /// <summary>What the Item Master window does once the clerk saves the item it was opened with.</summary>
+    private static void SaveNewItem(TestBooks books, string name)
+    {
+        var master = books.Get<MasterDataService>();
+        Assert.True(master.SaveItem(new Item
+        {
+            ItemCode = name.ToUpperInvariant(), ItemName = name, SaleRate = 50, PurchaseRate = 30, OpeningStockQty = 5,
+            SalePriceTaxMode = SalePriceTaxMode.Exclusive,
+            PrimaryUnitId = master.Units().First(u => u.Symbol == "PCS").Id,
+            TaxSlabId = master.TaxSlabs().First(t => t.Name == "GST 5%").Id,
+        }).Success);
+    }
+
+    [Fact]
+    public void An_item_added_from_the_counter_search_shows_on_the_bill_when_its_window_closes()
+    {
+        using var books = new TestBooks();
+        using var ui = Ui(books);
+        Action? closed = null;
+        var bill = ui.Render<CounterBill>(p => p.Add(c => c.Host, new BlazorHostBridge { OpenNewItemEntry = (_, after) => closed = after }));
+        bill.Find("#itemSearch").Focus();
+        bill.Find("#itemSearch").Input("Kettle");
+        bill.Find("#counterAddNewItem").MouseDown();
+
+        SaveNewItem(books, "Kettle");
+        closed!();
+
+        bill.WaitForAssertion(() => Assert.Contains("Kettle", bill.Find("#counterLines").TextContent));
+    }
+
+    [Fact]
+    public void An_item_added_from_the_sale_search_shows_on_the_bill_when_its_window_closes()
+    {
+        using var books = new TestBooks();
+        using var ui = Ui(books);
+        Action? closed = null;
+        var page = ui.Render<DetailedSale>(p => p.Add(s => s.Host, new BlazorHostBridge { OpenNewItemEntry = (_, after) => closed = after }));
+        page.Find("#itemSearch").Focus();
+        page.Find("#itemSearch").Input("Toaster");
+        page.Find("#detailAddNewItem").MouseDown();
+
+        SaveNewItem(books, "Toaster");
+        closed!();
+
+        page.WaitForAssertion(() => Assert.Single(page.FindAll("[id^=saleQty-]")));
+    }
+
+    [Fact]
+    public async Task A_purchase_paid_part_now_saves_on_the_first_bill_of_a_newly_opened_screen()
+    {
+        using var books = new TestBooks();
+        // The bill reader the page takes from the container is disposed asynchronously only.
+        await using var container = books.Services;
+        var master = books.Get<MasterDataService>();
+        Assert.True(master.SaveParty(new Party { Name = "Ravi Traders", PartyType = PartyType.Supplier, StateCode = "27", IsActive = true }).Success);
+        SaveNewItem(books, "Rice");
+
+        using var ui = Ui(books);
+        var page = ui.Render<PurchaseEntry>(p => p.Add(c => c.Host, new BlazorHostBridge()));
+        page.Find("#supplierSel").Focus();
+        page.Find("#supplierSel").Input("Ravi");
+        page.Find(".sugg .sg").MouseDown();
+        page.Find("#supplierBillNo").Input("RT-77");
+        page.Find("#itemSearch").Focus();
+        page.Find("#itemSearch").Input("Rice");
+        page.Find(".sugg .sg").MouseDown();
+        page.Find("#purchaseQty-0").Input("100");
+        page.Find("#purchasePaidNow").Input("1000");
+        page.Find("#purchaseSave").Click();
+
+        using var db = books.Db();
+        var bill = Assert.Single(db.PurchaseInvoices.Include(p => p.PaymentParts));
+        Assert.Equal((3150m, 1000m), (bill.GrandTotal, bill.PaymentParts.Sum(p => p.Amount)));
+    }
+
+    [Fact]
+    public void A_bulk_purchase_started_from_what_to_order_shows_the_suggested_lines_for_the_supplier()
+    {
+        using var books = new TestBooks();
+        var master = books.Get<MasterDataService>();
+        Assert.True(master.SaveParty(new Party { Name = "Ravi Traders", PartyType = PartyType.Supplier, StateCode = "27", IsActive = true }).Success);
+        SaveNewItem(books, "Rice");
+
+        using var ui = Ui(books);
+        var host = new BlazorHostBridge();
+        host.StartBulkPurchase(new BulkPurchasePrefill(master.Parties("Ravi Traders").Single().Id, "Ravi Traders", [new PurchaseDraftLine("Rice", 40, 28)]));
+        var page = ui.Render<BulkPurchaseEntry>(p => p.Add(c => c.Host, host));
+
+        Assert.Equal("Ravi Traders", page.Find("#bulkSupplier").GetAttribute("value"));
+        Assert.Equal(("Rice", "40"), (page.Find("input[data-row='0'][data-field='ItemReference']").GetAttribute("value"),
+            page.Find("input[data-row='0'][data-field='Quantity']").GetAttribute("value")));
+    }
+}
