@@ -23,7 +23,7 @@ using Meltedex.Billing.UI.Common;
 namespace Meltedex.Billing.UI.Blazor;
 
 /// <summary>Outstanding — who owes, who is owed, overdue buckets, collect/pay.</summary>
-public class Outstanding : ComponentBase
+public class Outstanding : ComponentBase, IDisposable
 {
     [Inject] private IJSRuntime JS { get; set; } = null!;
     [Inject] private AppSession Session { get; set; } = null!;
@@ -535,9 +535,15 @@ public class Outstanding : ComponentBase
         {
             _view = requested;
         }
+        Host.ReloadRequested += OnReload;
         // Loading synchronously here means the first render already has rows, buckets and totals.
         Load();
     }
+
+    /// <summary>The host saved money against a bill; the rows, buckets and totals follow.</summary>
+    private void OnReload() => InvokeAsync(() => { Load(); StateHasChanged(); });
+
+    public void Dispose() => Host.ReloadRequested -= OnReload;
 
     protected override async Task OnAfterRenderAsync(bool first)
     {

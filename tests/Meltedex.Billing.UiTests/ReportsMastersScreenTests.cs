@@ -1,0 +1,54 @@
+using Bunit;
+using Meltedex.Billing.Core;
+using Meltedex.Billing.Domain;
+using Meltedex.Billing.Services;
+using Meltedex.Billing.UI.Blazor;
+
+namespace Meltedex.Billing.Tests;
+
+/// <summary>
+/// The reports and masters screens as their windows host them: each component from the firm's
+/// container with the bridge its window hands it, driven as a user drives it.
+/// </summary>
+[Collection("LicenseRuntime")]
+public class ReportsMastersScreenTests
+{
+    private static BunitContext Ui(TestBooks books)
+    {
+        var ui = new BunitContext();
+        ui.JSInterop.Mode = JSRuntimeMode.Loose;
+        ui.Services.AddFallbackServiceProvider(books.Services);
+        return ui;
+    }
+
+    [Fact]
+    public void Money_received_from_an_outstanding_bills_receive_button_takes_the_bill_off_the_list()
+    {
+        using var books = new TestBooks();
+        var master = books.Get<MasterDataService>();
+        var asha = new Party { Name = "Asha Stores", PartyType = PartyType.Customer, StateCode = "27" };
+        Assert.True(master.SaveParty(asha).Success);
+        var soap = new Item { ItemCode = "SOAP", ItemName = "Soap", SaleRate = 100, PurchaseRate = 70, OpeningStockQty = 5,
+            PrimaryUnitId = master.Units().First(u => u.Symbol == "PCS").Id, TaxSlabId = master.TaxSlabs().First(t => t.Name == "GST 18%").Id };
+        Assert.True(master.SaveItem(soap).Success);
+        var sale = books.Get<InvoiceService>().CreateSalesInvoice(new SalesInvoiceRequest { PartyId = asha.Id, IsCredit = true,
+            Lines = { new InvoiceLineInput { ItemId = soap.Id, Quantity = 1, Rate = 100 } } });
+        Assert.True(sale.Success, sale.Error);
+
+        using var ui = Ui(books);
+        // As OutstandingBlazorForm does: Money In saves against the bill, then the screen is told to reload.
+        var host = new BlazorHostBridge();
+        host.MoneyEntryRequested += (_, prefill) =>
+        {
+            Assert.True(books.Get<VoucherService>().CreateReceipt(new ReceiptVoucher { VoucherDate = DateTime.Today,
+                AgainstLedgerId = prefill.LedgerId, Amount = prefill.SuggestedAmount!.Value, PaymentMode = PaymentMode.Cash,
+                BankCashLedgerId = master.Ledgers().First(l => l.Name == "Cash").Id }, prefill.InvoiceId).Success);
+            host.RaiseReload();
+        };
+        var page = ui.Render<Outstanding>(p => p.Add(c => c.Host, host));
+        Assert.Contains(sale.Value!.InvoiceNumber, page.Markup);
+        page.FindAll("tbody button").Single(b => b.TextContent.Contains("Receive")).Click();
+
+        page.WaitForAssertion(() => Assert.DoesNotContain(sale.Value!.InvoiceNumber, page.Markup));
+    }
+}
