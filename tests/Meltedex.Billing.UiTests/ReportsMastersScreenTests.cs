@@ -51,4 +51,27 @@ public class ReportsMastersScreenTests
 
         page.WaitForAssertion(() => Assert.DoesNotContain(sale.Value!.InvoiceNumber, page.Markup));
     }
+    [Fact]
+    public void A_purchase_saved_from_what_to_order_takes_the_item_off_the_list_when_its_window_reloads_it()
+    {
+        using var books = new TestBooks();
+        var master = books.Get<MasterDataService>();
+        var supplier = new Party { Name = "Agro Traders", PartyType = PartyType.Supplier, StateCode = "27" };
+        Assert.True(master.SaveParty(supplier).Success);
+        var rice = new Item { ItemCode = "RICE", ItemName = "Rice", SaleRate = 60, PurchaseRate = 50, OpeningStockQty = 2, ReorderLevel = 10,
+            PrimaryUnitId = master.Units().First(u => u.Symbol == "PCS").Id, TaxSlabId = master.TaxSlabs().First(t => t.Name == "GST 5%").Id };
+        Assert.True(master.SaveItem(rice).Success);
+
+        using var ui = Ui(books);
+        var host = new BlazorHostBridge();
+        var page = ui.Render<PurchasePlan>(p => p.Add(c => c.Host, host));
+        Assert.Contains("Rice", page.Markup);
+
+        // As PurchasePlanBlazorForm does: the bulk purchase window saves the bill, then the queue is told to reload.
+        Assert.True(books.Get<InvoiceService>().CreatePurchaseInvoice(new PurchaseInvoiceRequest { PartyId = supplier.Id,
+            SupplierInvoiceNumber = "AT-1", Lines = { new InvoiceLineInput { ItemId = rice.Id, Quantity = 20, Rate = 50 } } }).Success);
+        host.RaiseReload();
+
+        page.WaitForAssertion(() => Assert.DoesNotContain("Rice", page.Markup));
+    }
 }

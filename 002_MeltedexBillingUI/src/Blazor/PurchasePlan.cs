@@ -23,7 +23,7 @@ using Meltedex.Billing.UI.Common;
 
 namespace Meltedex.Billing.UI.Blazor;
 
-public class PurchasePlan : ComponentBase
+public class PurchasePlan : ComponentBase, IDisposable
 {
     /// <summary>
     /// Supplied by the hosting window; the bill draft and the Excel export are handed to it rather
@@ -434,10 +434,14 @@ public class PurchasePlan : ComponentBase
     private void SortNow(string key) { _sort.By(key); ReSort(); }
 
     /// <summary>
-    /// Loads once when the component starts; after that only the period picker, Refresh, F5 and a
-    /// created order reload.
+    /// Loads once when the component starts; after that the period picker, Refresh, F5, a created
+    /// order and the window's reload (once the purchase entry it opened closes) reload.
     /// </summary>
-    protected override void OnInitialized() => Load();
+    protected override void OnInitialized() { Host.ReloadRequested += OnReload; Load(); }
+
+    private void OnReload() => InvokeAsync(() => { Load(); StateHasChanged(); });
+
+    public void Dispose() => Host.ReloadRequested -= OnReload;
 
     protected override async Task OnAfterRenderAsync(bool first)
     {
