@@ -322,6 +322,9 @@ public partial class PartyMaster : ComponentBase
             // A blank name falls back to "Party" in the confirmation text.
             _okMsg = "✓ " + (string.IsNullOrWhiteSpace(name) ? "Party" : name) + " saved · सेव हो गया";
             SyncDirty();
+            // The stored row is read back so the form carries its new RowVersion, and a second
+            // save of the same open party is not taken for another user's change.
+            if (Data.GetParty(_editing.Id) is { } saved) _editing = Clone(saved);
             // Reload so a new or renamed party appears in the list, then refresh the balance card
             // for the saved copy.
             ReloadList();

@@ -1,0 +1,41 @@
+using Bunit;
+using Meltedex.Billing.Core;
+using Meltedex.Billing.Domain;
+using Meltedex.Billing.Services;
+using Meltedex.Billing.UI.Blazor;
+
+namespace Meltedex.Billing.Tests;
+
+/// <summary>
+/// The masters screens and the home dashboard as their windows host them: each component from
+/// the firm's container with the bridge its window hands it, driven as a user drives it.
+/// </summary>
+[Collection("LicenseRuntime")]
+public class BulkMastersScreenTests
+{
+    private static BunitContext Ui(TestBooks books)
+    {
+        var ui = new BunitContext();
+        ui.JSInterop.Mode = JSRuntimeMode.Loose;
+        ui.Services.AddFallbackServiceProvider(books.Services);
+        return ui;
+    }
+
+    [Fact]
+    public void A_party_opened_in_the_party_master_saves_a_second_edit_without_a_conflict()
+    {
+        using var books = new TestBooks();
+        Assert.True(books.Get<MasterDataService>().SaveParty(new Party { Name = "Asha Stores", PartyType = PartyType.Customer, StateCode = "27" }).Success);
+
+        using var ui = Ui(books);
+        var page = ui.Render<PartyMaster>(p => p.Add(c => c.Host, new BlazorHostBridge()));
+        page.FindAll(".li").First(e => e.TextContent.Contains("Asha")).Click();
+        page.FindAll("input").First(i => i.GetAttribute("value") == "Asha Stores").Input("Asha General Stores");
+        page.FindAll("button").First(b => b.TextContent.Contains("Save")).Click();
+        page.FindAll("input").First(i => i.GetAttribute("value") == "Asha General Stores").Input("Asha Stores Pune");
+        page.FindAll("button").First(b => b.TextContent.Contains("Save")).Click();
+
+        Assert.Contains("Asha Stores Pune saved", page.Markup);
+        Assert.Single(books.Get<MasterDataService>().Parties("Asha Stores Pune"));
+    }
+}
