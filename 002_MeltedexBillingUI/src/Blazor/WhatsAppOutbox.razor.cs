@@ -597,14 +597,14 @@ public class WhatsAppOutbox : ComponentBase
     }
 
     /// <summary>
-    /// Dispatches the message by id, sets a success or mapped error notice, then reloads so the row
-    /// shows its stored status.
+    /// Dispatches the message by id, reloads so the row shows its stored status, then sets a
+    /// success or mapped error notice, which the reload would otherwise clear.
     /// </summary>
     private async Task SendPending(WhatsAppOutboxMessage row)
     {
         var result = await Messaging.DispatchAsync(row.Id);
-        Notice(result.Success ? "Message sent · संदेश भेज दिया" : Friendly(result.Error), !result.Success);
         Load();
+        Notice(result.Success ? "Message sent · संदेश भेज दिया" : Friendly(result.Error), !result.Success);
     }
 
     /// <summary>
@@ -615,11 +615,11 @@ public class WhatsAppOutbox : ComponentBase
         if (!await JS.InvokeAsync<bool>("confirm",
                 $"Remove {row.DocumentNumber} from the outbox? · सूची से हटाएँ?"))
             return;
-        // Cancellation goes through the service by id; the reload that follows drops or restyles
-        // the row according to the stored status.
+        // Cancellation goes through the service by id; the reload that follows restyles the row
+        // according to the stored status, and the notice is set after it.
         var result = Messaging.Cancel(row.Id);
-        Notice(result.Success ? "Removed from outbox · सूची से हटा दिया" : Friendly(result.Error), !result.Success);
         Load();
+        Notice(result.Success ? "Removed from outbox · सूची से हटा दिया" : Friendly(result.Error), !result.Success);
     }
 
     /// <summary>
@@ -658,11 +658,16 @@ public class WhatsAppOutbox : ComponentBase
     private static string DocumentLabel(WhatsAppDocumentType type) => type switch
     {
         WhatsAppDocumentType.SalesInvoice => "Sales bill · बिक्री बिल",
+        WhatsAppDocumentType.PurchaseInvoice => "Purchase bill · खरीद बिल",
         WhatsAppDocumentType.SalesReturn => "Sales return · बिक्री वापसी",
+        WhatsAppDocumentType.PurchaseReturn => "Purchase return · खरीद वापसी",
         WhatsAppDocumentType.Receipt => "Money received · पैसा आया",
+        WhatsAppDocumentType.Payment => "Money paid · पैसा गया",
         WhatsAppDocumentType.Reminder => "Payment reminder · बकाया याद",
         WhatsAppDocumentType.SalesOrder => "Sales order · बिक्री ऑर्डर",
         WhatsAppDocumentType.PurchaseOrder => "Purchase order · खरीद ऑर्डर",
+        WhatsAppDocumentType.Quotation => "Quotation · कोटेशन",
+        WhatsAppDocumentType.DeliveryChallan => "Delivery challan · डिलीवरी चालान",
         _ => type.ToString(),
     };
 
