@@ -13,21 +13,13 @@ namespace Meltedex.Billing.Tests;
 [Collection("LicenseRuntime")]
 public class BulkMastersScreenTests
 {
-    private static BunitContext Ui(TestBooks books)
-    {
-        var ui = new BunitContext();
-        ui.JSInterop.Mode = JSRuntimeMode.Loose;
-        ui.Services.AddFallbackServiceProvider(books.Services);
-        return ui;
-    }
-
     [Fact]
     public void A_party_opened_in_the_party_master_saves_a_second_edit_without_a_conflict()
     {
         using var books = new TestBooks();
         Assert.True(books.Get<MasterDataService>().SaveParty(new Party { Name = "Asha Stores", PartyType = PartyType.Customer, StateCode = "27" }).Success);
 
-        using var ui = Ui(books);
+        using var ui = ShellTests.Ui(books);
         var page = ui.Render<PartyMaster>(p => p.Add(c => c.Host, new BlazorHostBridge()));
         page.FindAll(".li").First(e => e.TextContent.Contains("Asha")).Click();
         page.FindAll("input").First(i => i.GetAttribute("value") == "Asha Stores").Input("Asha General Stores");

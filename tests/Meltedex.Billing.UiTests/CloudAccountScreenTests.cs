@@ -17,9 +17,7 @@ public class CloudAccountScreenTests
     {
         using var pc = new CloudRig();
         await using var cloud = await pc.StartCloudAsync();
-        using var ui = new BunitContext();
-        ui.JSInterop.Mode = JSRuntimeMode.Loose;
-        ui.Services.AddFallbackServiceProvider(pc.Books.Services);
+        using var ui = ShellTests.Ui(pc.Books);
         // The staff card takes its client from the IServiceProvider it is handed, here bUnit's own.
         ui.Services.AddSingleton(pc.Books.Get<ICloudStaffAdminClient>());
         var page = ui.Render<CloudAccount>();

@@ -37,9 +37,7 @@ public class Gstr2bScreenTests
             + "\",\"docdata\":{\"b2b\":[{\"ctin\":\"29AAGCB7383J1Z4\",\"trdnm\":\"Bharat Supplies\",\"inv\":["
             + Doc("BS-1", 2360, 2000, 360) + "," + Doc("BS-2", 590, 450, 90) + "]}]}}}");
 
-        using var ui = new BunitContext();
-        ui.JSInterop.Mode = JSRuntimeMode.Loose;
-        ui.Services.AddFallbackServiceProvider(books.Services);
+        using var ui = ShellTests.Ui(books);
         var host = new BlazorHostBridge { PickGstr2bJson = () => path };
         var page = ui.Render<Gstr2bReconciliation>(p => p.Add(c => c.Host, host));
         page.Find("#gstr2bImport").Click();

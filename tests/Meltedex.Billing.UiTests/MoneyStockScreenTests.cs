@@ -18,9 +18,7 @@ public class MoneyStockScreenTests
         using var books = new TestBooks();
         ShellTests.SaveCashSale(books, 100m);
 
-        using var ui = new BunitContext();
-        ui.JSInterop.Mode = JSRuntimeMode.Loose;
-        ui.Services.AddFallbackServiceProvider(books.Services);
+        using var ui = ShellTests.Ui(books);
         var page = ui.Render<StockSummary>(p => p.Add(s => s.Host, new BlazorHostBridge()));
         page.Find("tbody tr .pick input").Change(true);
         page.FindAll(".selbar button").Single(b => b.TextContent.Contains("Retire")).Click();

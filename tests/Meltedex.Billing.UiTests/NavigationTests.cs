@@ -58,9 +58,7 @@ public class NavigationTests
         using var books = new TestBooks();
         var sale = ShellTests.SaveCashSale(books, 100m);
 
-        using var ui = new BunitContext();
-        ui.JSInterop.Mode = JSRuntimeMode.Loose;
-        ui.Services.AddFallbackServiceProvider(books.Services);
+        using var ui = ShellTests.Ui(books);
         var host = new CommandPaletteBridge();
         var picked = new List<string>();
         host.Selected += picked.Add;

@@ -13,14 +13,6 @@ namespace Meltedex.Billing.Tests;
 [Collection("LicenseRuntime")]
 public class ReportsMastersScreenTests
 {
-    private static BunitContext Ui(TestBooks books)
-    {
-        var ui = new BunitContext();
-        ui.JSInterop.Mode = JSRuntimeMode.Loose;
-        ui.Services.AddFallbackServiceProvider(books.Services);
-        return ui;
-    }
-
     [Fact]
     public void Money_received_from_an_outstanding_bills_receive_button_takes_the_bill_off_the_list()
     {
@@ -35,7 +27,7 @@ public class ReportsMastersScreenTests
             Lines = { new InvoiceLineInput { ItemId = soap.Id, Quantity = 1, Rate = 100 } } });
         Assert.True(sale.Success, sale.Error);
 
-        using var ui = Ui(books);
+        using var ui = ShellTests.Ui(books);
         // As OutstandingBlazorForm does: Money In saves against the bill, then the screen is told to reload.
         var host = new BlazorHostBridge();
         host.MoneyEntryRequested += (_, prefill) =>
@@ -62,7 +54,7 @@ public class ReportsMastersScreenTests
             PrimaryUnitId = master.Units().First(u => u.Symbol == "PCS").Id, TaxSlabId = master.TaxSlabs().First(t => t.Name == "GST 5%").Id };
         Assert.True(master.SaveItem(rice).Success);
 
-        using var ui = Ui(books);
+        using var ui = ShellTests.Ui(books);
         var host = new BlazorHostBridge();
         var page = ui.Render<PurchasePlan>(p => p.Add(c => c.Host, host));
         Assert.Contains("Rice", page.Markup);

@@ -14,14 +14,6 @@ namespace Meltedex.Billing.Tests;
 [Collection("LicenseRuntime")]
 public class SalesPurchaseScreenTests
 {
-    private static BunitContext Ui(TestBooks books)
-    {
-        var ui = new BunitContext();
-        ui.JSInterop.Mode = JSRuntimeMode.Loose;
-        ui.Services.AddFallbackServiceProvider(books.Services);
-        return ui;
-    }
-
     /// <summary>What the Item Master window does once the clerk saves the item it was opened with.</summary>
     private static void SaveNewItem(TestBooks books, string name)
     {
@@ -39,7 +31,7 @@ public class SalesPurchaseScreenTests
     public void An_item_added_from_the_counter_search_shows_on_the_bill_when_its_window_closes()
     {
         using var books = new TestBooks();
-        using var ui = Ui(books);
+        using var ui = ShellTests.Ui(books);
         Action? closed = null;
         var bill = ui.Render<CounterBill>(p => p.Add(c => c.Host, new BlazorHostBridge { OpenNewItemEntry = (_, after) => closed = after }));
         bill.Find("#itemSearch").Focus();
@@ -56,7 +48,7 @@ public class SalesPurchaseScreenTests
     public void An_item_added_from_the_sale_search_shows_on_the_bill_when_its_window_closes()
     {
         using var books = new TestBooks();
-        using var ui = Ui(books);
+        using var ui = ShellTests.Ui(books);
         Action? closed = null;
         var page = ui.Render<DetailedSale>(p => p.Add(s => s.Host, new BlazorHostBridge { OpenNewItemEntry = (_, after) => closed = after }));
         page.Find("#itemSearch").Focus();
@@ -79,7 +71,7 @@ public class SalesPurchaseScreenTests
         Assert.True(master.SaveParty(new Party { Name = "Ravi Traders", PartyType = PartyType.Supplier, StateCode = "27", IsActive = true }).Success);
         SaveNewItem(books, "Rice");
 
-        using var ui = Ui(books);
+        using var ui = ShellTests.Ui(books);
         var page = ui.Render<PurchaseEntry>(p => p.Add(c => c.Host, new BlazorHostBridge()));
         page.Find("#supplierSel").Focus();
         page.Find("#supplierSel").Input("Ravi");
@@ -105,7 +97,7 @@ public class SalesPurchaseScreenTests
         Assert.True(master.SaveParty(new Party { Name = "Ravi Traders", PartyType = PartyType.Supplier, StateCode = "27", IsActive = true }).Success);
         SaveNewItem(books, "Rice");
 
-        using var ui = Ui(books);
+        using var ui = ShellTests.Ui(books);
         var host = new BlazorHostBridge();
         host.StartBulkPurchase(new BulkPurchasePrefill(master.Parties("Ravi Traders").Single().Id, "Ravi Traders", [new PurchaseDraftLine("Rice", 40, 28)]));
         var page = ui.Render<BulkPurchaseEntry>(p => p.Add(c => c.Host, host));

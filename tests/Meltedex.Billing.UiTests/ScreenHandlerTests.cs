@@ -16,14 +16,6 @@ namespace Meltedex.Billing.Tests;
 [Collection("LicenseRuntime")]
 public class ScreenHandlerTests
 {
-    private static BunitContext Ui(TestBooks books)
-    {
-        var ui = new BunitContext();
-        ui.JSInterop.Mode = JSRuntimeMode.Loose;
-        ui.Services.AddFallbackServiceProvider(books.Services);
-        return ui;
-    }
-
     [Fact]
     public void A_counter_bill_paid_cash_1000_and_upi_2000_through_split_saves_two_payment_parts()
     {
@@ -38,7 +30,7 @@ public class ScreenHandlerTests
             TaxSlabId = master.TaxSlabs().First(t => t.Name == "GST 18%").Id,
         }).Success);
 
-        using var ui = Ui(books);
+        using var ui = ShellTests.Ui(books);
         var bill = ui.Render<CounterBill>(p => p.Add(c => c.Host, new BlazorHostBridge()));
         bill.Find("#counterParty").Focus();
         bill.Find("#counterParty").Input("Asha");
@@ -66,7 +58,7 @@ public class ScreenHandlerTests
         using var books = new TestBooks();
         ShellTests.SaveCashSale(books, 1000m);
 
-        using var ui = Ui(books);
+        using var ui = ShellTests.Ui(books);
         var pnl = ui.Render<ProfitLoss>(p => p.Add(c => c.Host, new BlazorHostBridge()));
         Assert.Contains("₹1,000.00", pnl.Find(".stmtsum .ssrow b").TextContent);
         var before = DateTime.Today.AddDays(-1);
@@ -87,7 +79,7 @@ public class ScreenHandlerTests
             BankCashLedgerId = master.Ledgers().First(l => l.Name == "Cash").Id });
         Assert.True(receipt.Success, receipt.Error);
 
-        using var ui = Ui(books);
+        using var ui = ShellTests.Ui(books);
         var list = ui.Render<VoucherList>(p => p.Add(c => c.Host, new BlazorHostBridge()));
         list.Find("#voucherRow-0").Click();
         list.FindAll(".keys button").Single(b => b.TextContent.Contains("Cancel Voucher")).Click();
@@ -104,7 +96,7 @@ public class ScreenHandlerTests
         using var books = new TestBooks();
         var sale = ShellTests.SaveCashSale(books, 100m);
 
-        using var ui = Ui(books);
+        using var ui = ShellTests.Ui(books);
         var log = ui.Render<AuditTrail>(p => p.Add(c => c.Host, new BlazorHostBridge()));
         var all = log.FindAll("tbody tr").Count;
         log.Find("#findBox").Input(sale.InvoiceNumber);
@@ -132,7 +124,7 @@ public class ScreenHandlerTests
             Lines = [new() { ItemId = syrup, Quantity = 5, Rate = 50, BatchNumber = "SOON", BatchExpiry = DateTime.Today.AddDays(40), BatchMrp = 90 }],
         }).Success);
 
-        using var ui = Ui(books);
+        using var ui = ShellTests.Ui(books);
         var report = ui.Render<ExpiryReport>(p => p.Add(c => c.Host, new BlazorHostBridge()));
         report.Find("tbody .idlink").Click();
         var fixedTo = DateTime.Today.AddYears(2);

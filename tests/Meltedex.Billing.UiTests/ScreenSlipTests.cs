@@ -41,9 +41,7 @@ public class ScreenSlipTests
         Assert.True(books.Get<MasterDataService>().SaveParty(new Party
             { Name = "Ramesh Kirana", PartyType = PartyType.Customer, StateCode = "27", IsActive = true }).Success);
 
-        using var ui = new BunitContext();
-        ui.JSInterop.Mode = JSRuntimeMode.Loose;
-        ui.Services.AddFallbackServiceProvider(books.Services);
+        using var ui = ShellTests.Ui(books);
         var page = ui.Render<DetailedSale>(p => p.Add(s => s.Host, new BlazorHostBridge()));
 
         page.Find("#dsParty").Input("Ramesh");
@@ -68,9 +66,7 @@ public class ScreenSlipTests
         var stock = books.Get<StockService>();
         Assert.True(stock.AdjustBatch(syrup, null, 5, "Found on shelf", "OLD1", DateTime.Today.AddDays(-5), 90m, 50m).Success);
 
-        using var ui = new BunitContext();
-        ui.JSInterop.Mode = JSRuntimeMode.Loose;
-        ui.Services.AddFallbackServiceProvider(books.Services);
+        using var ui = ShellTests.Ui(books);
         var host = new BlazorHostBridge();
         StockAdjustmentPrefill? asked = null;
         host.StockAdjustmentRequested += r => asked = r;
@@ -109,9 +105,7 @@ public class ScreenSlipTests
         Program.UseServices(books.Services);
         try
         {
-            using var ui = new BunitContext();
-            ui.JSInterop.Mode = JSRuntimeMode.Loose;
-            ui.Services.AddFallbackServiceProvider(books.Services);
+            using var ui = ShellTests.Ui(books);
             var keys = "saleslist returnlist outstanding purchaselist purchasereturnlist orderlist stocksummary stockledger "
                 + "expiry daybook cashbook accounts pnl trialbalance balancesheet gstsummary gstr2b itcreversal audit";
             var host = new ReportsBridge { Menu = keys.Split(' ').Select(k => new ReportsMenuRow(k, k)).ToList() };

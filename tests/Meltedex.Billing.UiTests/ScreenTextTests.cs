@@ -19,9 +19,7 @@ public class ScreenTextTests
         using var books = new TestBooks();
         ShellTests.SaveCashSale(books, 100m);
 
-        using var ui = new BunitContext();
-        ui.JSInterop.Mode = JSRuntimeMode.Loose;
-        ui.Services.AddFallbackServiceProvider(books.Services);
+        using var ui = ShellTests.Ui(books);
         static void NoKeys(string markup) =>
             Assert.Empty(Regex.Matches(markup, @"\b[A-Z][A-Za-z]+_[A-Z][A-Za-z0-9]+\b").Select(m => m.Value).Distinct());
 

@@ -23,6 +23,15 @@ public class ShellTests
         typeof(Program).GetMethod("RegisterForms", BindingFlags.NonPublic | BindingFlags.Static)!
             .Invoke(null, new object[] { services });
 
+    /// <summary>A renderer whose components take their services from the firm's container, as a window's web view does.</summary>
+    internal static BunitContext Ui(TestBooks books)
+    {
+        var ui = new BunitContext();
+        ui.JSInterop.Mode = JSRuntimeMode.Loose;
+        ui.Services.AddFallbackServiceProvider(books.Services);
+        return ui;
+    }
+
     [Fact]
     public void Every_drill_key_opens_a_form_the_container_can_make()
     {
@@ -46,9 +55,7 @@ public class ShellTests
         using var books = new TestBooks();
         SaveCashSale(books, 1000m);
 
-        using var ui = new BunitContext();
-        ui.JSInterop.Mode = JSRuntimeMode.Loose;
-        ui.Services.AddFallbackServiceProvider(books.Services);
+        using var ui = ShellTests.Ui(books);
         var host = new BlazorHostBridge();
         var asked = new List<string>();
         host.NavigateRequested += asked.Add;

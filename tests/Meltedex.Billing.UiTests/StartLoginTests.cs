@@ -16,14 +16,6 @@ namespace Meltedex.Billing.Tests;
 [Collection("LicenseRuntime")]
 public class StartLoginTests
 {
-    private static BunitContext Ui(TestBooks books)
-    {
-        var ui = new BunitContext();
-        ui.JSInterop.Mode = JSRuntimeMode.Loose;
-        ui.Services.AddFallbackServiceProvider(books.Services);
-        return ui;
-    }
-
     [Fact]
     public void The_welcome_screen_shows_the_shipped_plans_and_hands_each_pick_to_the_licence_gate()
     {
@@ -52,7 +44,7 @@ public class StartLoginTests
         using var books = new TestBooks();
         var session = books.Get<AppSession>();
         session.CurrentUser = null;   // as the login loop leaves it before the login window
-        using var ui = Ui(books);
+        using var ui = ShellTests.Ui(books);
         var bridge = new LoginBridge();
         var succeeded = 0;
         bridge.Succeeded += () => succeeded++;
@@ -80,7 +72,7 @@ public class StartLoginTests
         var auth = books.Get<AuthService>();
         var session = books.Get<AppSession>();
         if (!auth.HasAnyUser()) auth.EnsureDefaultAdmin();   // as Program.Main does before the login loop
-        using var ui = Ui(books);
+        using var ui = ShellTests.Ui(books);
         var bridge = new LoginBridge();
         var succeeded = 0;
         bridge.Succeeded += () => succeeded++;
@@ -108,7 +100,7 @@ public class StartLoginTests
         using var books = new TestBooks();
         var auth = books.Get<AuthService>();
         Assert.True(auth.SetQuickPin(books.Owner.Id, "4826").Success);
-        using var ui = Ui(books);
+        using var ui = ShellTests.Ui(books);
         // As MainForm.LockScreen fills the bridge for the signed-in owner.
         var bridge = new LockBridge
         {

@@ -20,9 +20,7 @@ public class ToolsPageTests
         var actions = books.Get<ToolsActions>();
         actions.Bind(() => null);
 
-        using var ui = new BunitContext();
-        ui.JSInterop.Mode = JSRuntimeMode.Loose;
-        ui.Services.AddFallbackServiceProvider(books.Services);
+        using var ui = ShellTests.Ui(books);
         var page = ui.Render<ToolsHub>(p => p.Add(t => t.Actions, actions));
 
         Assert.Contains("No backup yet for Test Traders", page.Find(".toolstat").TextContent);

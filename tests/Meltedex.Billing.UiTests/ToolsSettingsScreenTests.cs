@@ -16,9 +16,7 @@ public class ToolsSettingsScreenTests
     public async Task Unpaid_bills_chosen_before_their_parties_file_wait_for_it_and_come_in_once_Continue_is_pressed()
     {
         using var books = new TestBooks(configure: ShellTests.RegisterForms);
-        using var ui = new BunitContext();
-        ui.JSInterop.Mode = JSRuntimeMode.Loose;
-        ui.Services.AddFallbackServiceProvider(books.Services);
+        using var ui = ShellTests.Ui(books);
         var page = ui.Render<MoveData>(p => p.Add(m => m.Plan, books.Get<OfflineMigrationPlanClient>())
             .Add(m => m.Import, books.Get<OfflineMasterImportClient>()).Add(m => m.CloseScreen, () => { }));
         page.WaitForElement(".mv-drop");
