@@ -14,19 +14,6 @@ namespace Meltedex.Billing.Tests;
 [Collection("LicenseRuntime")]
 public class SalesPurchaseScreenTests
 {
-    /// <summary>What the Item Master window does once the clerk saves the item it was opened with.</summary>
-    private static void SaveNewItem(TestBooks books, string name)
-    {
-        var master = books.Get<MasterDataService>();
-        Assert.True(master.SaveItem(new Item
-        {
-            ItemCode = name.ToUpperInvariant(), ItemName = name, SaleRate = 50, PurchaseRate = 30, OpeningStockQty = 5,
-            SalePriceTaxMode = SalePriceTaxMode.Exclusive,
-            PrimaryUnitId = master.Units().First(u => u.Symbol == "PCS").Id,
-            TaxSlabId = master.TaxSlabs().First(t => t.Name == "GST 5%").Id,
-        }).Success);
-    }
-
     [Fact]
     public void An_item_added_from_the_counter_search_shows_on_the_bill_when_its_window_closes()
     {
@@ -38,7 +25,7 @@ public class SalesPurchaseScreenTests
         bill.Find("#itemSearch").Input("Kettle");
         bill.Find("#counterAddNewItem").MouseDown();
 
-        SaveNewItem(books, "Kettle");
+        ScreenSlipTests.SaveItem(books, "Kettle", 50m, "GST 5%"); // as the Item Master window saves it
         closed!();
 
         bill.WaitForAssertion(() => Assert.Contains("Kettle", bill.Find("#counterLines").TextContent));
@@ -55,7 +42,7 @@ public class SalesPurchaseScreenTests
         page.Find("#itemSearch").Input("Toaster");
         page.Find("#detailAddNewItem").MouseDown();
 
-        SaveNewItem(books, "Toaster");
+        ScreenSlipTests.SaveItem(books, "Toaster", 50m, "GST 5%"); // as the Item Master window saves it
         closed!();
 
         page.WaitForAssertion(() => Assert.Single(page.FindAll("[id^=saleQty-]")));
@@ -69,7 +56,7 @@ public class SalesPurchaseScreenTests
         await using var container = books.Services;
         var master = books.Get<MasterDataService>();
         Assert.True(master.SaveParty(new Party { Name = "Ravi Traders", PartyType = PartyType.Supplier, StateCode = "27", IsActive = true }).Success);
-        SaveNewItem(books, "Rice");
+        ScreenSlipTests.SaveItem(books, "Rice", 50m, "GST 5%");
 
         using var ui = ShellTests.Ui(books);
         var page = ui.Render<PurchaseEntry>(p => p.Add(c => c.Host, new BlazorHostBridge()));
@@ -86,7 +73,7 @@ public class SalesPurchaseScreenTests
 
         using var db = books.Db();
         var bill = Assert.Single(db.PurchaseInvoices.Include(p => p.PaymentParts));
-        Assert.Equal((3150m, 1000m), (bill.GrandTotal, bill.PaymentParts.Sum(p => p.Amount)));
+        Assert.Equal((4200m, 1000m), (bill.GrandTotal, bill.PaymentParts.Sum(p => p.Amount)));
     }
 
     [Fact]
@@ -95,7 +82,7 @@ public class SalesPurchaseScreenTests
         using var books = new TestBooks();
         var master = books.Get<MasterDataService>();
         Assert.True(master.SaveParty(new Party { Name = "Ravi Traders", PartyType = PartyType.Supplier, StateCode = "27", IsActive = true }).Success);
-        SaveNewItem(books, "Rice");
+        ScreenSlipTests.SaveItem(books, "Rice", 50m, "GST 5%");
 
         using var ui = ShellTests.Ui(books);
         var host = new BlazorHostBridge();

@@ -18,7 +18,7 @@ namespace Meltedex.Billing.Tests;
 [Collection("LicenseRuntime")]
 public class ScreenSlipTests
 {
-    private static int SaveItem(TestBooks books, string name, decimal rate, string slab, bool batches = false)
+    internal static int SaveItem(TestBooks books, string name, decimal rate, string slab, bool batches = false)
     {
         var master = books.Get<MasterDataService>();
         var item = new Item
