@@ -3,6 +3,7 @@ using Meltedex.Billing.Core;
 using Meltedex.Billing.Services;
 using Meltedex.Billing.UI;
 using Meltedex.Billing.UI.Blazor;
+using Meltedex.Billing.UI.Common;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Meltedex.Billing.Tests;
@@ -46,5 +47,42 @@ public class MessagingScreenTests
         var page = OpenHistory(books, ui, WhatsAppDocumentType.Payment);
 
         Assert.Equal("DOC-1Money paid · पैसा गया", page.Find("tbody td:nth-child(3)").TextContent);
+    }
+
+    [Fact]
+    public async Task A_sales_bill_sent_with_its_image_shows_its_box_ticked_and_unticking_it_sends_the_next_bill_as_message_only()
+    {
+        using var books = new TestBooks();
+        using var ui = ShellTests.Ui(books);
+        var page = ui.Render<WhatsAppSettings>(p => p.Add(x => x.Host, new BlazorHostBridge()));
+        AngleSharp.Dom.IElement SalesBox() => page.FindAll(".tm-row").Single(r => r.TextContent.Contains("Sales bill")).QuerySelector("[title='Attach PDF'] input")!;
+        var messaging = books.Get<WhatsAppMessagingService>();
+        WhatsAppAttachmentMode SavedMode() => messaging.GetSettings().Templates.Single(t => t.DocumentType == WhatsAppDocumentType.SalesInvoice).AttachmentMode;
+
+        Assert.True(SalesBox().HasAttribute("checked"));
+        Assert.Contains("Bill attached", page.Find(".preview-file").TextContent);
+
+        page.Find(".tm-switch input").Change(true);
+        SalesBox().Change(false);
+        page.Find(".transaction-bottom button").Click();
+        Assert.Equal(WhatsAppAttachmentMode.None, SavedMode());
+        Assert.Equal("Message only · केवल संदेश", page.Find(".tm-message-only").TextContent);
+
+        using (var db = books.Db())
+        {
+            db.Parties.Single(p => p.Name == Meltedex.Billing.Data.DbSeeder.WalkInCustomerName).Phone = "9876543210";
+            db.SaveChanges();
+        }
+        var sale = ShellTests.SaveCashSale(books, 100m);
+        await ActivatorUtilities.CreateInstance<TransactionMessageSender>(books.Services).SendAsync(WhatsAppDocumentType.SalesInvoice, sale.Id);
+        using (var db = books.Db())
+        {
+            var queued = db.WhatsAppOutboxMessages.Single(m => m.DocumentId == sale.Id);
+            Assert.Equal((WhatsAppAttachmentMode.None, (string?)null), (queued.AttachmentMode, queued.AttachmentPath));
+        }
+
+        SalesBox().Change(true);
+        page.Find(".transaction-bottom button").Click();
+        Assert.Equal(WhatsAppAttachmentMode.Pdf, SavedMode());
     }
 }

@@ -295,9 +295,9 @@ public class WhatsAppSettings : ComponentBase, IDisposable
             builder.AddAttribute(108, "title", "Attach PDF");
             builder.OpenElement(109, "input");
             builder.AddAttribute(110, "type", "checkbox");
-            // The PDF box is ticked only for SendConfiguredDocument; unticking it stores
-            // SendMessageOnly.
-            builder.AddAttribute(111, "checked", row.AttachmentMode == WhatsAppAttachmentMode.Pdf);
+            // The PDF box is ticked whenever the template sends a document; unticking it stores
+            // None.
+            builder.AddAttribute(111, "checked", row.AttachmentMode != WhatsAppAttachmentMode.None);
             builder.AddAttribute(112, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e => SetPdf(type, (bool)e.Value!)));
             builder.CloseElement();
             builder.AddMarkupContent(113, " ");
@@ -410,7 +410,7 @@ public class WhatsAppSettings : ComponentBase, IDisposable
         builder.CloseElement();
         // The attachment area follows the previewed template's attachment mode. The file name
         // shown is fixed text, not the real document.
-        if (preview.AttachmentMode == WhatsAppAttachmentMode.Pdf)
+        if (preview.AttachmentMode != WhatsAppAttachmentMode.None)
             builder.AddMarkupContent(156, "<div class=\"preview-file\"><span>PDF</span> <div><b>Invoice.pdf</b><small>Bill attached · बिल साथ में</small></div></div>");
         else
             builder.AddMarkupContent(157, "<div class=\"tm-message-only\">Message only · केवल संदेश</div>");
