@@ -9,9 +9,9 @@ namespace Meltedex.Billing.Tests;
 
 /// <summary>
 /// The foundation jobs: the firm and its years, users and rights, masters, numbering, the audit
-/// trail, backup and restore, the automatic protection, a firm file whose key is missing, factory
-/// reset, the books lock, bulk item entry, the item entry lists and the GST review, each through the
-/// container.
+/// trail, backup and restore, the automatic protection, Google Drive without its set-up or a
+/// sign-in, a firm file whose key is missing, factory reset, the books lock, bulk item entry, the
+/// item entry lists and the GST review, each through the container.
 /// </summary>
 [Collection("LicenseRuntime")]
 public sealed class FoundationTests
@@ -223,6 +223,32 @@ public sealed class FoundationTests
             Assert.StartsWith("RECOVERY_KEY_REQUIRED:", maintenance.RestoreFrom(foreign).Error);
         }
         Assert.Single(master.Items());
+    }
+
+    [Fact]
+    public async Task Google_Drive_backup_and_restore_without_its_set_up_file_or_a_sign_in_answer_with_what_to_do_and_touch_nothing()
+    {
+        using var books = new TestBooks();
+        var maintenance = books.Get<MaintenanceService>();
+        var backup = Path.Combine(books.Folder, "today.bak");
+        Assert.True(maintenance.BackupTo(backup).Success);
+
+        // The Tools cards Google Drive and Restore from Google Drive: no google_credentials.json beside the program.
+        var drive = books.Get<CloudBackupService>();
+        Assert.False(drive.IsConfigured);
+        Assert.Contains(CloudBackupService.SetupInstructions, (await drive.SignInAsync()).Error);
+        Assert.Contains(CloudBackupService.SetupInstructions, (await drive.UploadBackupAsync(backup)).Error);
+        Assert.Contains(CloudBackupService.SetupInstructions, (await drive.ListBackupsAsync(maintenance.DatabaseName())).Error);
+
+        // Set up but never signed in: the restore's list and download are refused before any call to Google.
+        File.WriteAllText(Path.Combine(books.Folder, "google_credentials.json"), "{}");
+        var unsigned = new CloudBackupService(Path.Combine(books.Folder, "google_credentials.json"), Path.Combine(books.Folder, "token"));
+        Assert.Equal("Sign in to Google Drive first.", (await unsigned.ListBackupsAsync(maintenance.DatabaseName())).Error);
+        var download = Path.Combine(books.Folder, "download");
+        Assert.False((await unsigned.DownloadBackupSetAsync(new CloudBackupEntry("id", Path.GetFileName(backup), DateTime.Now, 1),
+            maintenance.DatabaseName(), download)).Success);
+        Assert.False(Directory.Exists(download));
+        Assert.Null(await unsigned.LastCloudBackupAsync(maintenance.DatabaseName()));
     }
 
     [Fact]
