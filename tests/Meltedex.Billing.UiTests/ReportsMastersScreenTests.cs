@@ -66,4 +66,54 @@ public class ReportsMastersScreenTests
 
         page.WaitForAssertion(() => Assert.DoesNotContain("Rice", page.Markup));
     }
+
+    [Fact]
+    public void The_cash_book_opens_on_cash_with_the_cash_sale_and_the_money_in_hand()
+    {
+        using var books = new TestBooks();
+        var sale = ShellTests.SaveCashSale(books, 1000m);
+
+        using var ui = ShellTests.Ui(books);
+        // As AccountStatementBlazorForm.UseCashBookMode does for the sidebar's Cash Book.
+        var host = new BlazorHostBridge();
+        host.StartCashBook();
+        var page = ui.Render<Accounts>(p => p.Add(c => c.Host, host));
+
+        Assert.Equal("Cash", page.Find(".accname").TextContent);
+        Assert.Contains(sale.InvoiceNumber, page.Find(".acctbl").TextContent);
+        Assert.Contains("₹1,180 in hand", page.Find(".accsum").TextContent);
+    }
+
+    [Fact]
+    public void Filing_last_months_GST_through_the_wizard_makes_that_months_package_and_locks_the_books_to_its_end()
+    {
+        using var books = new TestBooks(firstYearAgo: 1);
+        var master = books.Get<MasterDataService>();
+        var sharma = new Party { Name = "Sharma Stationers", PartyType = PartyType.Customer, StateCode = "27", Gstin = "27AADCS0472N1Z2" };
+        Assert.True(master.SaveParty(sharma).Success);
+        var pen = new Item { ItemCode = "PEN", ItemName = "Pen", SaleRate = 100, PurchaseRate = 70, OpeningStockQty = 5, HsnCode = "9608",
+            PrimaryUnitId = master.Units().First(u => u.Symbol == "PCS").Id, TaxSlabId = master.TaxSlabs().First(t => t.Name == "GST 18%").Id };
+        Assert.True(master.SaveItem(pen).Success);
+        var month = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1).AddMonths(-1);
+        Assert.True(books.Get<InvoiceService>().CreateSalesInvoice(new SalesInvoiceRequest { PartyId = sharma.Id, IsCredit = true,
+            InvoiceDate = month.AddDays(9), Lines = { new InvoiceLineInput { ItemId = pen.Id, Quantity = 2, Rate = 100 } } }).Success);
+
+        using var ui = ShellTests.Ui(books);
+        // FileGstBlazorForm saves the package into Documents and answers whether it did; here it is taken as saved.
+        var host = new BlazorHostBridge();
+        SalesExportRequest? package = null;
+        host.ExportWithResult = request => { package = request; return true; };
+        var page = ui.Render<FileGstWizard>(p => p.Add(c => c.Host, host));
+        page.Find(".keys .primary").Click();
+        Assert.Contains("All clear", page.Markup);
+        page.Find(".keys .primary").Click();
+        page.Find("#gstFilingFiles").Click();
+        page.Find(".keys .primary").Click();
+        page.Find(".ackrow input").Change(true);
+        page.Find(".keys .primary").Click();
+
+        Assert.Equal(("gst-filing-package", month, month.AddMonths(1).AddDays(-1)), (package!.Filter, package.From, package.To));
+        Assert.Equal(month.AddMonths(1).AddDays(-1), books.Get<CompanyService>().GetCurrentCompany()!.BooksLockedUpto);
+        Assert.Contains("is locked", page.Markup);
+    }
 }
