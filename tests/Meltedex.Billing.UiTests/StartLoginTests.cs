@@ -1,16 +1,21 @@
 using Bunit;
+using Meltedex.Billing.Core;
+using Meltedex.Billing.Data;
+using Meltedex.Billing.Domain;
 using Meltedex.Billing.Services;
 using Meltedex.Billing.UI.Blazor;
 using Meltedex.Billing.UI.Forms;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Meltedex.Billing.Tests;
 
 /// <summary>
 /// The screens Program's start passes through, as the components their windows host: the welcome
-/// screen's choices (StartChoiceForm), the login (LoginBlazorForm) and the lock screen
-/// (LockScreenForm), each with the bridge or model its window hands it. The windows themselves
+/// screen's choices (StartChoiceForm), the first-run shop setup (CompanySetupBlazorForm), the login
+/// (LoginBlazorForm) and the lock screen (LockScreenForm), each with the bridge or model its window hands it. The windows themselves
 /// are not created; a test stops at the callback the window closes on.
 /// </summary>
 [Collection("LicenseRuntime")]
@@ -36,6 +41,47 @@ public class StartLoginTests
         page.FindAll("footer.sp-actions button").Single(b => b.TextContent == "Sign in to Meltedex Cloud").Click();
         page.Find(".sp-page").KeyDown(new KeyboardEventArgs { Key = "Escape" });
         Assert.Equal(new[] { StartChoice.OfflineTrial, StartChoice.CloudTrial, StartChoice.ActivationKey, StartChoice.Cloud, StartChoice.Exit }, picked);
+    }
+
+    [Fact]
+    public void On_a_new_PC_the_first_run_setup_saves_the_firm_its_year_and_owner_and_closes_as_complete()
+    {
+        // A firm file with no firm yet, as Program.EnsureCompany finds it before the login loop.
+        var folder = Path.Combine(Path.GetTempPath(), "meltedex-tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        LicenseRuntime.Update(new LicenseAccessStatus(LicenseAccessMode.Active, null, null, int.MaxValue, null));
+        var services = new ServiceCollection();
+        services.AddBillingServices($"Data Source={Path.Combine(folder, $"firm-{Path.GetFileName(folder)}.db")};Password={Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32))}", validateDatabase: false);
+        services.AddSingleton(new CloudCutoverLock(Path.Combine(folder, "cloud-cutover.lock.v1.json")));
+        using var firm = services.BuildServiceProvider();
+        using (var db = firm.GetRequiredService<IDbContextFactory<BillingDbContext>>().CreateDbContext()) { db.Database.Migrate(); DbSeeder.Seed(db); }
+
+        // As CompanySetupBlazorForm.StartFirstRun hosts it: the page with the window's bridge.
+        using var ui = new BunitContext();
+        ui.JSInterop.Mode = JSRuntimeMode.Loose;
+        ui.Services.AddFallbackServiceProvider(firm);
+        var host = new BlazorHostBridge();
+        var closedWith = new List<string>();
+        host.NavigateRequested += closedWith.Add;
+        var page = ui.Render<CompanySetup>(p => p.Add(c => c.Host, host));
+        page.Find("#companyName").Input("Sharma Stores");
+        page.Find("#companyState").Change("27");
+        page.Find("#companyScheme").Change(((int)GstScheme.Regular).ToString());
+        page.Find("#companyGstin").Input("27AAPFU0939F1ZV");
+        page.Find("#companyPrintA4").Change(true);
+        page.Find("#ownerName").Input("Suresh Sharma");
+        page.Find("#ownerUsername").Input("suresh");
+        page.Find("#ownerPassword").Input("Shop@2026pass");
+        page.Find("#ownerConfirm").Input("Shop@2026pass");
+        page.Find("#companySave").Click();
+
+        Assert.Equal(new[] { "company-setup-complete" }, closedWith);
+        var companies = firm.GetRequiredService<CompanyService>();
+        var saved = companies.GetCurrentCompany()!;
+        Assert.Equal(("Sharma Stores", "27", GstScheme.Regular, "27AAPFU0939F1ZV"), (saved.Name, saved.StateCode, saved.GstScheme, saved.Gstin));
+        var start = new DateTime(DateTime.Today.Month >= 4 ? DateTime.Today.Year : DateTime.Today.Year - 1, 4, 1);
+        Assert.Equal(start, companies.GetCurrentFinancialYear(saved.Id)!.StartDate);
+        Assert.True(firm.GetRequiredService<AuthService>().Login("suresh", "Shop@2026pass").Success);
     }
 
     [Fact]
