@@ -8,7 +8,8 @@ namespace Meltedex.Billing.Tests;
 
 /// <summary>
 /// The screens whose text UiLocalizer looks up by key, rendered from the firm's container with the
-/// bridge their windows hand them: each shows its English text, never a key such as Reports_GroupSales.
+/// bridge their windows hand them (the Ask panel as the palette dialog hosts it): each shows its
+/// English text, never a key such as Reports_GroupSales.
 /// </summary>
 [Collection("LicenseRuntime")]
 public class ScreenTextTests
@@ -39,5 +40,20 @@ public class ScreenTextTests
         }
         items.Find("#barcodeScanPieces").Click();
         NoKeys(items.Markup);
+    }
+
+    [Fact]
+    public void Each_question_the_ask_panel_lists_and_its_answer_are_named_in_words()
+    {
+        using var books = new TestBooks();
+        using var ui = ShellTests.Ui(books);
+        var ask = ui.Render<CommandSearch>(p => p.Add(c => c.Host, new CommandPaletteBridge()).Add(c => c.StartInAskMode, true));
+        ask.Find(".askbrowse").Click();
+        for (var i = 0; i < ask.FindAll(".askgrid .askquestion").Count; i++)
+        {
+            ask.FindAll(".askgrid .askquestion")[i].Click();
+            ask.Find(".askrun").Click();
+            Assert.DoesNotMatch(@"\b[A-Z][A-Za-z]+_[A-Z][A-Za-z0-9]+\b", ask.Find(".askgrid").TextContent + ask.Find("section.askanswer").TextContent);
+        }
     }
 }
