@@ -1,4 +1,5 @@
 using Bunit;
+using Meltedex.Billing.Core;
 using Meltedex.Billing.Domain;
 using Meltedex.Billing.Services;
 using Meltedex.Billing.UI.Blazor;
@@ -26,5 +27,30 @@ public class MoneyStockScreenTests
 
         Assert.Contains("1 item(s) retired", page.Find(".notify").TextContent);
         Assert.Empty(page.FindAll("tbody tr"));
+    }
+
+    [Fact]
+    public void This_year_in_the_stock_ledger_runs_from_the_firms_financial_year_start()
+    {
+        using var books = new TestBooks(firstYearAgo: 1);
+        var rice = ScreenSlipTests.SaveItem(books, "Rice", 60m, "GST 5%", batches: true);
+        var master = books.Get<MasterDataService>();
+        var supplier = new Party { Name = "Agro Traders", PartyType = PartyType.Supplier, StateCode = "27" };
+        Assert.True(master.SaveParty(supplier).Success);
+        var dates = new[] { books.Year.StartDate.AddDays(-1), books.Year.StartDate };
+        foreach (var (date, n) in dates.Select((d, n) => (d, n)))
+            Assert.True(books.Get<InvoiceService>().CreatePurchaseInvoice(new PurchaseInvoiceRequest { PartyId = supplier.Id,
+                InvoiceDate = date, SupplierInvoiceNumber = $"AT-{n}",
+                Lines = [new() { ItemId = rice, Quantity = 10, Rate = 50, BatchNumber = $"B{n}", BatchExpiry = DateTime.Today.AddYears(2) }] }).Success);
+
+        using var ui = ShellTests.Ui(books);
+        var page = ui.Render<StockLedger>(p => p.Add(s => s.Host, new BlazorHostBridge()));
+        page.Find("#itemSel").Focus();
+        page.Find("#itemSel").Input("Rice");
+        page.Find(".sugg .sg").MouseDown();
+        page.FindAll(".seg button").Single(b => b.TextContent == "This year").Click();
+
+        Assert.Contains("showing 1 of 2 movements", page.Find(".summary").TextContent);
+        Assert.Equal(dates[1].ToString("dd-MM-yyyy"), page.Find("tbody tr td").TextContent);
     }
 }

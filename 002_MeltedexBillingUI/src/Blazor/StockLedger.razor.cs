@@ -34,6 +34,7 @@ public class StockLedger : ComponentBase
     [Inject] private IJSRuntime JS { get; set; } = default!;
     [Inject] private StockService Stock { get; set; } = default!;
     [Inject] private MasterDataService Data { get; set; } = default!;
+    [Inject] private AppSession Session { get; set; } = default!;
     [Parameter] public BlazorHostBridge Host { get; set; } = default!;
 
     private List<Item> _items = new();
@@ -587,7 +588,7 @@ public class StockLedger : ComponentBase
             "today" => (now, now),
             "week" => (now.AddDays(-(int)now.DayOfWeek), now),
             "month" => (new DateTime(now.Year, now.Month, 1), now),
-            "year" => (new DateTime(now.Year, 1, 1), now),
+            "year" => (Session.CurrentFinancialYear?.StartDate.Date ?? new DateTime(now.Month >= 4 ? now.Year : now.Year - 1, 4, 1), now),
             _ => (firstDay, now >= firstDay ? now : firstDay),
         });
         Reshape();
