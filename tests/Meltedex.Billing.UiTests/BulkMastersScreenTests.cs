@@ -30,4 +30,22 @@ public class BulkMastersScreenTests
         Assert.Contains("Asha Stores Pune saved", page.Markup);
         Assert.Single(books.Get<MasterDataService>().Parties("Asha Stores Pune"));
     }
+
+    [Fact]
+    public void A_supplier_typed_into_the_bulk_party_sheet_is_saved_with_the_balance_owed_to_him()
+    {
+        using var books = new TestBooks();
+
+        using var ui = ShellTests.Ui(books);
+        var page = ui.Render<BulkPartyEntry>(p => p.Add(c => c.Host, new BlazorHostBridge()));
+        page.Find("input[data-row='0'][data-field='Name']").Input("Ramesh Traders");
+        page.Find("input[data-row='0'][data-field='PartyType']").Input("Supplier");
+        page.Find("input[data-row='0'][data-field='OpeningBalance']").Input("1500");
+        page.Find("#bulkPartySave").Click();
+
+        Assert.Contains("1 parties saved", page.Markup);
+        var ramesh = Assert.Single(books.Get<MasterDataService>().Parties("Ramesh Traders"));
+        Assert.Equal((PartyType.Supplier, "27", 1500m, BalanceType.Credit),
+            (ramesh.PartyType, ramesh.StateCode, ramesh.OpeningBalance, ramesh.OpeningBalanceType));
+    }
 }
