@@ -1,13 +1,16 @@
 using Bunit;
 using Meltedex.Billing.Services;
 using Meltedex.Billing.UI.Blazor;
+using Meltedex.Billing.UI.Common;
 using Microsoft.AspNetCore.Components.Forms;
 
 namespace Meltedex.Billing.Tests;
 
 /// <summary>
-/// Move from old software as MigrationChecklistBlazorForm hosts it for a firm with no cloud link:
-/// MoveData with the offline plan and import clients and a close callback.
+/// The settings screens as their windows host them: Move from old software as
+/// MigrationChecklistBlazorForm hosts it for a firm with no cloud link (MoveData with the offline
+/// plan and import clients and a close callback), and Application Preferences with the shell's
+/// Saved handler.
 /// </summary>
 [Collection("LicenseRuntime")]
 public class ToolsSettingsScreenTests
@@ -31,5 +34,30 @@ public class ToolsSettingsScreenTests
         page.WaitForElement(".mv-done-head");
         using var db = books.Db();
         Assert.Equal(1500m, db.SalesInvoices.Single(s => s.IsOpeningDocument).GrandTotal);
+    }
+
+    [Fact]
+    public void Preferences_chosen_and_saved_are_kept_for_the_signed_in_login_and_the_shell_is_told()
+    {
+        using var books = new TestBooks(configure: ShellTests.RegisterForms);
+        var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DalrovioBilling", "ui-preferences.json");
+        var before = File.Exists(file) ? File.ReadAllText(file) : null;
+        try
+        {
+            using var ui = ShellTests.Ui(books);
+            var saved = 0;
+            var page = ui.Render<ApplicationPreferences>(p => p.Add(a => a.Saved, () => saved++));
+            page.Find("#prefEssentials").Change(true);
+            page.Find("#prefSidebarCompact").Change(true);
+            page.Find("#saveApplicationPreferences").Click();
+
+            var kept = SidebarPreferenceStore.Load("owner");
+            Assert.Equal((NavigationFeatureMode.Essentials, SidebarDisplayMode.Compact, 1), (kept.FeatureMode, kept.Mode, saved));
+            Assert.Contains("Preferences saved for this login.", page.Find("[role=status]").TextContent);
+        }
+        finally
+        {
+            if (before is null) File.Delete(file); else File.WriteAllText(file, before);
+        }
     }
 }
