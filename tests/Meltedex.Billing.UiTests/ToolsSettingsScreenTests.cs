@@ -1,16 +1,21 @@
+using System.Text.Json;
 using Bunit;
+using Meltedex.Billing.Contracts;
+using Meltedex.Billing.Data;
 using Meltedex.Billing.Services;
 using Meltedex.Billing.UI.Blazor;
 using Meltedex.Billing.UI.Common;
 using Microsoft.AspNetCore.Components.Forms;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Meltedex.Billing.Tests;
 
 /// <summary>
 /// The settings screens as their windows host them: Move from old software as
 /// MigrationChecklistBlazorForm hosts it for a firm with no cloud link (MoveData with the offline
-/// plan and import clients and a close callback), and Application Preferences with the shell's
-/// Saved handler.
+/// plan and import clients and a close callback), Application Preferences with the shell's Saved
+/// handler, and Plans &amp; Pricing with the window's renewal and cloud account requests.
 /// </summary>
 [Collection("LicenseRuntime")]
 public class ToolsSettingsScreenTests
@@ -58,6 +63,48 @@ public class ToolsSettingsScreenTests
         finally
         {
             if (before is null) File.Delete(file); else File.WriteAllText(file, before);
+        }
+    }
+
+    [Fact]
+    public void Plans_and_pricing_prices_an_extra_PC_from_the_saved_catalogue_and_hands_Enter_activation_key_to_the_window()
+    {
+        var cache = Path.Combine(Path.GetTempPath(), "meltedex-tests", Guid.NewGuid().ToString("N") + "-plans.json");
+        var shipped = SubscriptionPlanService.ShippingFallback;
+        Directory.CreateDirectory(Path.GetDirectoryName(cache)!);
+        File.WriteAllText(cache, JsonSerializer.Serialize(shipped with
+        {
+            CatalogVersion = "cloud-7",
+            Plans = shipped.Plans.Select(p => p.Code != "desktop-cloud" ? p : p with
+            {
+                Prices = [new("annual", 600_000, false)],
+                DevicePrices = [new("desktop", "annual", 600_000, 400_000, true)],
+            }).ToList(),
+        }, new JsonSerializerOptions(JsonSerializerDefaults.Web)));
+        var origin = CloudRig.ClosedOrigin();
+        using var books = new TestBooks(configure: s => s.AddSingleton(p => new SubscriptionPlanService(
+            p.GetRequiredService<IDbContextFactory<BillingDbContext>>(), null, p.GetRequiredService<IExecutionContext>(), cache, origin)));
+        try
+        {
+            using var ui = ShellTests.Ui(books);
+            var renewals = 0;
+            var page = ui.Render<PlansPricing>(p => p.Add(x => x.OnRenewLicenseRequested, () => renewals++)
+                .Add(x => x.OnCloudAccountRequested, () => { }));
+
+            // Once drawn, the page asks the cloud for fresher prices; with no answer it keeps the saved ones.
+            page.WaitForState(() => page.RenderCount > 1);
+            page.FindAll("#ppCalculator .pp-choice button").Single(b => b.TextContent == "Desktop + Cloud").Click();
+            page.Find("[aria-label='More PCs']").Click();
+            var quote = page.Find("#ppQuote").TextContent;
+            Assert.Contains("1 extra PC × ₹4,000", quote);
+            Assert.Contains("₹11,800", quote);
+
+            page.Find("#ppEnterKey").Click();
+            Assert.Equal(1, renewals);
+        }
+        finally
+        {
+            File.Delete(cache);
         }
     }
 }
