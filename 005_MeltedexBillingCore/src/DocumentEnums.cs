@@ -65,9 +65,9 @@ public enum InvoiceStatus
 public enum OrderStatus
 {
     Pending = 0,
-    PartiallyReceived = 1,
-    Converted = 2,
-    Cancelled = 3
+    Converted = 1,
+    Cancelled = 2,
+    PartiallyReceived = 3
 }
 
 /// <summary>

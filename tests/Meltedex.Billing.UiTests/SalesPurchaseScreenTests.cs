@@ -93,4 +93,25 @@ public class SalesPurchaseScreenTests
         Assert.Equal(("Rice", "40"), (page.Find("input[data-row='0'][data-field='ItemReference']").GetAttribute("value"),
             page.Find("input[data-row='0'][data-field='Quantity']").GetAttribute("value")));
     }
+
+    [Fact]
+    public void The_purchase_order_list_narrowed_to_cancelled_shows_the_cancelled_order()
+    {
+        using var books = new TestBooks();
+        var supplier = new Party { Name = "Nashik Farms", PartyType = PartyType.Supplier, StateCode = "27", IsActive = true };
+        Assert.True(books.Get<MasterDataService>().SaveParty(supplier).Success);
+        var orders = books.Get<PurchaseOrderService>();
+        var order = orders.Create(new PurchaseOrderRequest
+        {
+            PartyId = supplier.Id,
+            Lines = { new InvoiceLineInput { ItemId = ScreenSlipTests.SaveItem(books, "Onion", 40m, "GST 5%"), Quantity = 100, Rate = 25m } },
+        });
+        Assert.True(orders.Cancel(order.Value!.Id).Success);
+
+        using var ui = ShellTests.Ui(books);
+        var page = ui.Render<PurchaseOrderList>(p => p.Add(c => c.Host, new BlazorHostBridge()));
+        page.Find("#poListStatus").Change(page.FindAll("#poListStatus option").Single(o => o.TextContent == "Cancelled").GetAttribute("value"));
+
+        Assert.Contains("Cancelled · रद्द", Assert.Single(page.FindAll("tbody tr")).TextContent);
+    }
 }
