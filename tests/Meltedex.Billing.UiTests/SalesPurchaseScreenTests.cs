@@ -95,6 +95,26 @@ public class SalesPurchaseScreenTests
     }
 
     [Fact]
+    public void A_purchase_order_created_from_what_to_order_is_reported_with_its_number()
+    {
+        using var books = new TestBooks();
+        var supplier = new Party { Name = "Agro Traders", PartyType = PartyType.Supplier, StateCode = "27", IsActive = true };
+        Assert.True(books.Get<MasterDataService>().SaveParty(supplier).Success);
+        var master = books.Get<MasterDataService>();
+        Assert.True(master.SaveItem(new Item { ItemCode = "RICE", ItemName = "Rice", SaleRate = 60, PurchaseRate = 50, OpeningStockQty = 2, ReorderLevel = 10,
+            PrimaryUnitId = master.Units().First(u => u.Symbol == "PCS").Id, TaxSlabId = master.TaxSlabs().First(t => t.Name == "GST 5%").Id }).Success);
+
+        using var ui = ShellTests.Ui(books);
+        var page = ui.Render<PurchasePlan>(p => p.Add(c => c.Host, new BlazorHostBridge()));
+        page.Find("tbody input[type=checkbox]").Change(true);
+        page.Find("#orderListCreatePo").Click();
+        page.Find("#planSupplier").Change(supplier.Id.ToString());
+        page.Find("button.save").Click();
+
+        Assert.Contains("Purchase order PO0001 created for Agro Traders", page.Markup);
+    }
+
+    [Fact]
     public void The_purchase_order_list_narrowed_to_cancelled_shows_the_cancelled_order()
     {
         using var books = new TestBooks();

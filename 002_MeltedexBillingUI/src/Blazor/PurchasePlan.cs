@@ -605,10 +605,11 @@ public class PurchasePlan : ComponentBase, IDisposable
         // again.
         if (!result.Success) { _notify = result.Error; return; }
 
-        _notify = $"✓ Purchase order {result.Value!.OrderNumber} created for {supplierName} · {lines.Count} item(s). Receive it from Purchase Orders.";
-        // Ticks are cleared before the reload, so ordered items are not left selected.
+        // Ticks are cleared before the reload, so ordered items are not left selected; the notice
+        // is set after it, since a successful load clears the message.
         _selected.Clear();
-        Load();   // what just went on order is no longer owed
+        Load();
+        _notify = $"✓ Purchase order {result.Value!.OrderNumber} created for {supplierName} · {lines.Count} item(s). Receive it from Purchase Orders.";
     }
 
     private void ExportExcel()
