@@ -93,4 +93,45 @@ public class SalesPurchaseScreenTests
         Assert.Equal(("Rice", "40"), (page.Find("input[data-row='0'][data-field='ItemReference']").GetAttribute("value"),
             page.Find("input[data-row='0'][data-field='Quantity']").GetAttribute("value")));
     }
+
+    [Fact]
+    public void A_purchase_order_created_from_what_to_order_is_reported_with_its_number()
+    {
+        using var books = new TestBooks();
+        var supplier = new Party { Name = "Agro Traders", PartyType = PartyType.Supplier, StateCode = "27", IsActive = true };
+        Assert.True(books.Get<MasterDataService>().SaveParty(supplier).Success);
+        var master = books.Get<MasterDataService>();
+        Assert.True(master.SaveItem(new Item { ItemCode = "RICE", ItemName = "Rice", SaleRate = 60, PurchaseRate = 50, OpeningStockQty = 2, ReorderLevel = 10,
+            PrimaryUnitId = master.Units().First(u => u.Symbol == "PCS").Id, TaxSlabId = master.TaxSlabs().First(t => t.Name == "GST 5%").Id }).Success);
+
+        using var ui = ShellTests.Ui(books);
+        var page = ui.Render<PurchasePlan>(p => p.Add(c => c.Host, new BlazorHostBridge()));
+        page.Find("tbody input[type=checkbox]").Change(true);
+        page.Find("#orderListCreatePo").Click();
+        page.Find("#planSupplier").Change(supplier.Id.ToString());
+        page.Find("button.save").Click();
+
+        Assert.Contains("Purchase order PO0001 created for Agro Traders", page.Markup);
+    }
+
+    [Fact]
+    public void The_purchase_order_list_narrowed_to_cancelled_shows_the_cancelled_order()
+    {
+        using var books = new TestBooks();
+        var supplier = new Party { Name = "Nashik Farms", PartyType = PartyType.Supplier, StateCode = "27", IsActive = true };
+        Assert.True(books.Get<MasterDataService>().SaveParty(supplier).Success);
+        var orders = books.Get<PurchaseOrderService>();
+        var order = orders.Create(new PurchaseOrderRequest
+        {
+            PartyId = supplier.Id,
+            Lines = { new InvoiceLineInput { ItemId = ScreenSlipTests.SaveItem(books, "Onion", 40m, "GST 5%"), Quantity = 100, Rate = 25m } },
+        });
+        Assert.True(orders.Cancel(order.Value!.Id).Success);
+
+        using var ui = ShellTests.Ui(books);
+        var page = ui.Render<PurchaseOrderList>(p => p.Add(c => c.Host, new BlazorHostBridge()));
+        page.Find("#poListStatus").Change(page.FindAll("#poListStatus option").Single(o => o.TextContent == "Cancelled").GetAttribute("value"));
+
+        Assert.Contains("Cancelled · रद्द", Assert.Single(page.FindAll("tbody tr")).TextContent);
+    }
 }
