@@ -85,6 +85,35 @@ public class ReportsMastersScreenTests
     }
 
     [Fact]
+    public void A_sale_picked_in_the_day_book_is_handed_to_its_window_to_open_print_and_export()
+    {
+        using var books = new TestBooks();
+        var sale = ShellTests.SaveCashSale(books, 1000m);
+
+        using var ui = ShellTests.Ui(books);
+        var host = new BlazorHostBridge();
+        (string Key, DocumentTarget Target)? opened = null;
+        int? printed = null;
+        SalesExportRequest? exported = null;
+        host.OpenRecordRequested += (key, target) => opened = (key, target);
+        host.PrintA4Requested += id => printed = id;
+        host.ExportRequested += request => exported = request;
+        var page = ui.Render<DayBook>(p => p.Add(d => d.Host, host));
+        page.Find("#dayBookKind").Change(nameof(DayBookFilter.Sales));
+        page.WaitForAssertion(() => page.FindAll(".dbrow").Single(r => r.TextContent.Contains(sale.InvoiceNumber)).Click());
+        page.Find("#dayBookOpen").Click();
+        page.Find("#dayBookPrint").Click();
+        page.Find("#dayBookExcel").Click();
+
+        // What DayBookBlazorForm does with each: MainForm's DrillDown opens the sales list on the
+        // bill, PrintA4 reads the sale by the id, and the export reads the filter back.
+        Assert.Equal(("sales", DocumentKind.SalesInvoice, sale.Id), (opened!.Value.Key, opened.Value.Target.Kind, opened.Value.Target.Id));
+        Assert.Equal(sale.InvoiceNumber, books.Get<InvoiceService>().GetSalesInvoice(printed!.Value)?.InvoiceNumber);
+        Assert.Equal((DateTime.Today, DateTime.Today, DayBookFilter.Sales),
+            (exported!.From, exported.To, Enum.Parse<DayBookFilter>(exported.Filter)));
+    }
+
+    [Fact]
     public void Filing_last_months_GST_through_the_wizard_makes_that_months_package_and_locks_the_books_to_its_end()
     {
         using var books = new TestBooks(firstYearAgo: 1);
