@@ -114,6 +114,34 @@ public class ReportsMastersScreenTests
     }
 
     [Fact]
+    public void The_trial_balance_collapses_and_expands_a_group_from_the_keys_and_exports_as_on_its_date()
+    {
+        using var books = new TestBooks();
+        ShellTests.SaveCashSale(books, 1000m);
+
+        using var ui = ShellTests.Ui(books);
+        var host = new BlazorHostBridge();
+        SalesExportRequest? exported = null;
+        host.ExportRequested += request => exported = request;
+        var page = ui.Render<TrialBalance>(p => p.Add(t => t.Host, host));
+        var groups = page.FindAll("tr.grp").Count;
+        Assert.Contains("✓ Balanced", page.Find(".grand").TextContent);
+
+        page.FindAll(".filters button").Single(b => b.TextContent == "Collapse all").Click();
+        Assert.Equal(groups, page.FindAll("tbody tr").Count);
+        page.Find(".tbapp").KeyDown("ArrowRight");
+        var opened = page.FindAll("tbody tr").Count - groups;
+        Assert.True(opened > 0);
+        page.Find(".tbapp").KeyDown("ArrowDown");
+        page.Find(".tbapp").KeyDown("ArrowLeft");
+        page.Find(".tbapp").KeyDown("ArrowLeft");
+        Assert.Equal(groups, page.FindAll("tbody tr").Count);
+        page.Find("#trialBalanceExcel").Click();
+
+        Assert.Equal(DateTime.Today, exported!.To);
+    }
+
+    [Fact]
     public void Filing_last_months_GST_through_the_wizard_makes_that_months_package_and_locks_the_books_to_its_end()
     {
         using var books = new TestBooks(firstYearAgo: 1);
