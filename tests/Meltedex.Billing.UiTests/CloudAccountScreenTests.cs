@@ -39,4 +39,27 @@ public class CloudAccountScreenTests
         Assert.Empty(page.FindAll("#cloudOpeningCard"));
         Assert.Equal(CloudOnboardingStage.Active, pc.Books.Get<CloudOnboardingService>().Status().Stage);
     }
+
+    [Fact]
+    public async Task Removing_another_PC_from_the_list_cuts_it_off_at_the_cloud_and_moves_it_to_the_old_devices()
+    {
+        using var pc = new CloudRig();
+        await using var cloud = await pc.StartCloudAsync();
+        Assert.True((await CloudRig.LinkAsync(pc.Books.Services, cloud)).Success);
+        using (var other = pc.CopyToAnotherPc())
+            Assert.True((await CloudRig.LinkAsync(other, cloud)).Success);
+        using var ui = ShellTests.Ui(pc.Books);
+        ui.Services.AddSingleton(pc.Books.Get<ICloudStaffAdminClient>());
+        var page = ui.Render<CloudAccount>();
+        page.WaitForAssertion(() => Assert.Equal("2 of 3 places used", page.Find("#cloudDevicesChip").TextContent));
+
+        await page.FindAll("#cloudDevicesList button").Single(b => b.TextContent == "Remove…").ClickAsync(new());
+        await page.Find("#cloudDevicesConfirmRemove").ClickAsync(new());
+
+        page.WaitForAssertion(() => Assert.Equal("1 of 3 places used", page.Find("#cloudDevicesChip").TextContent));
+        Assert.Equal("This PC", Assert.Single(page.FindAll("#cloudDevicesList li")).QuerySelector("b")!.TextContent);
+        await page.Find("#cloudDevicesOld").ClickAsync(new());
+        Assert.StartsWith("PC · Removed", page.FindAll("#cloudDevicesList li.gone .dim").Single().TextContent);
+        Assert.Equal("D102", Assert.Single(cloud.Book.Devices.Values, d => d.RevokedAtUtc is not null).Code);
+    }
 }
