@@ -62,4 +62,40 @@ public class CloudAccountScreenTests
         Assert.StartsWith("PC · Removed", page.FindAll("#cloudDevicesList li.gone .dim").Single().TextContent);
         Assert.Equal("D102", Assert.Single(cloud.Book.Devices.Values, d => d.RevokedAtUtc is not null).Code);
     }
+
+    [Fact]
+    public async Task A_staff_member_added_and_invited_on_the_screen_enrols_another_PC_and_loses_access_when_removed()
+    {
+        using var pc = new CloudRig();
+        await using var cloud = await pc.StartCloudAsync();
+        Assert.True((await CloudRig.LinkAsync(pc.Books.Services, cloud)).Success);
+        using var ui = ShellTests.Ui(pc.Books);
+        ui.Services.AddSingleton(pc.Books.Get<ICloudStaffAdminClient>());
+        var page = ui.Render<CloudAccount>();
+
+        page.WaitForElement("#cloudStaffAdd").Click();
+        page.Find("#cloudStaffAddName").Change("Counter One");
+        page.Find("#cloudStaffAddUser").Change("cashier1");
+        var password = page.Find("#cloudStaffAddPassword").GetAttribute("value")!;
+        await page.Find("#cloudStaffAddGo").ClickAsync(new());
+        page.WaitForAssertion(() => Assert.Equal("1 with access", page.Find("#cloudStaffCount").TextContent));
+        await page.FindAll("#cloudStaffList button").Single(b => b.TextContent == "Invite a new PC or phone").ClickAsync(new());
+        var code = page.WaitForElement("#cloudStaffInviteCode").TextContent;
+
+        // The new PC's staff set-up, with the code, sign-in and first password the owner handed over.
+        using (var other = pc.NewFirmFileOnAnotherPc())
+        {
+            var staff = other.GetRequiredService<DesktopCloudStaffService>();
+            var prepared = await staff.PrepareEnrollmentAsync(cloud.Address.ToString(), code, "cashier1", password, "Counter PC");
+            Assert.True(prepared.Success, prepared.Error);
+            var enrolled = await staff.CompleteEnrollmentAsync(cloud.Address.ToString(), prepared.Value!);
+            Assert.True(enrolled.Success, enrolled.Error);
+        }
+        Assert.Contains(cloud.Book.Devices.Values, d => d.DisplayName == "Counter PC");
+
+        await page.FindAll("#cloudStaffList button").Single(b => b.TextContent == "Remove access…").ClickAsync(new());
+        await page.Find("#cloudStaffConfirmRemove").ClickAsync(new());
+        page.WaitForAssertion(() => Assert.Equal("0 with access", page.Find("#cloudStaffCount").TextContent));
+        Assert.False(Assert.Single(cloud.Book.Staff.Values).IsActive);
+    }
 }
