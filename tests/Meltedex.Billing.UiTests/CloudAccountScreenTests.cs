@@ -98,4 +98,29 @@ public class CloudAccountScreenTests
         page.WaitForAssertion(() => Assert.Equal("0 with access", page.Find("#cloudStaffCount").TextContent));
         Assert.False(Assert.Single(cloud.Book.Staff.Values).IsActive);
     }
+
+    [Fact]
+    public async Task Signing_out_parks_sync_until_the_owner_signs_in_again_from_the_panel()
+    {
+        using var pc = new CloudRig();
+        await using var cloud = await pc.StartCloudAsync();
+        Assert.True((await CloudRig.LinkAsync(pc.Books.Services, cloud)).Success);
+        using var ui = ShellTests.Ui(pc.Books);
+        ui.Services.AddSingleton(pc.Books.Get<ICloudStaffAdminClient>());
+        var page = ui.Render<CloudAccount>();
+        page.WaitForElement("#cloudDevicesList");
+
+        await page.FindAll("#cloudAccountRow button").Single(b => b.TextContent == "Sign out of cloud").ClickAsync(new());
+        Assert.Equal("Signed out", page.Find(".statepill").TextContent);
+        Assert.Contains("paused until you sign in", page.Find("#cloudSyncCard").TextContent);
+        Assert.Empty(cloud.Book.Sessions);
+
+        page.Find("#cloudPrimaryAction input[type=text]").Input(CloudRig.OwnerLogin);
+        page.Find("#cloudPrimaryAction input[type=password]").Input(CloudRig.OwnerPassword);
+        await page.FindAll("#cloudPrimaryAction button").Single(b => b.TextContent == "Sign in").ClickAsync(new());
+
+        page.WaitForAssertion(() => Assert.Equal("Owner", page.Find("#cloudOverview .cell:nth-child(2) small").TextContent));
+        Assert.NotNull(page.Find("#cloudSyncNow"));
+        Assert.Equal(CloudConnectionState.LinkedSessionReady, pc.Books.Get<CloudAccountService>().Status().State);
+    }
 }
