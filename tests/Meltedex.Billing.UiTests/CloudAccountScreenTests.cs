@@ -123,4 +123,32 @@ public class CloudAccountScreenTests
         Assert.NotNull(page.Find("#cloudSyncNow"));
         Assert.Equal(CloudConnectionState.LinkedSessionReady, pc.Books.Get<CloudAccountService>().Status().State);
     }
+
+    [Fact]
+    public async Task A_forgotten_cloud_password_is_reset_with_the_texted_code_and_the_new_one_signs_in()
+    {
+        using var pc = new CloudRig();
+        await using var cloud = await pc.StartCloudAsync();
+        using var ui = ShellTests.Ui(pc.Books);
+        ui.Services.AddSingleton(pc.Books.Get<ICloudStaffAdminClient>());
+        var page = ui.Render<CloudAccount>();
+        page.Find("#cloudAddressChange").Click();
+        page.Find("#cloudAddress").Change(cloud.Address.ToString());
+
+        page.Find("#cloudForgotPassword").Click();
+        page.Find("#cloudResetPhone").Change(CloudRig.OwnerLogin);
+        await page.Find("#cloudResetRequest").ClickAsync(new());
+        var code = Assert.Single(cloud.Book.ResetCodes.Values);
+        page.Find("#cloudResetCode").Change(code);
+        page.Find("#cloudResetPassword").Change("Fresh@2026pass");
+        page.Find("#cloudResetConfirmation").Change("Fresh@2026pass");
+        await page.Find("#cloudResetConfirm").ClickAsync(new());
+
+        Assert.Equal("Cloud password changed. Sign in with the new password.", page.Find(".message").TextContent);
+        Assert.Empty(page.FindAll(".resetdialog"));
+        page.Find("#cloudAccount").Input(CloudRig.OwnerLogin);
+        page.Find("#cloudPassword").Input("Fresh@2026pass");
+        await page.Find("#cloudSignIn").ClickAsync(new());
+        page.WaitForElement(".warncard");
+    }
 }
