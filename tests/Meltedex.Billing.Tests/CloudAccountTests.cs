@@ -68,6 +68,26 @@ public class CloudAccountTests
     }
 
     [Fact]
+    public async Task An_offline_lease_a_day_from_its_end_is_renewed_by_the_cloud_for_its_full_length()
+    {
+        using var pc = new CloudRig();
+        await using var cloud = await pc.StartCloudAsync();
+        Assert.True((await CloudRig.LinkAsync(pc.Books.Services, cloud)).Success);
+        using (var db = pc.Books.Db())
+        {
+            Assert.Single(db.CloudDeviceRegistrations).OfflineLeaseExpiresAtUtc = DateTime.UtcNow.AddDays(1);
+            db.SaveChanges();
+        }
+
+        var renewed = await pc.Books.Get<CloudDeviceLeaseRenewal>().RenewIfDueAsync(default);
+
+        Assert.Equal(CloudLeaseRenewalOutcome.Renewed, renewed);
+        using (var db = pc.Books.Db())
+            Assert.Equal(Assert.Single(cloud.Book.Devices.Values).LeaseExpiresAtUtc.UtcDateTime,
+                Assert.Single(db.CloudDeviceRegistrations).OfflineLeaseExpiresAtUtc!.Value, TimeSpan.FromSeconds(1));
+    }
+
+    [Fact]
     public void A_link_is_refused_with_nothing_changed_when_the_cloud_answers_for_another_firm_or_this_PC_keeps_another_firms_books()
     {
         using var rig = new CloudRig();
