@@ -85,6 +85,63 @@ public class ReportsMastersScreenTests
     }
 
     [Fact]
+    public void A_sale_picked_in_the_day_book_is_handed_to_its_window_to_open_print_and_export()
+    {
+        using var books = new TestBooks();
+        var sale = ShellTests.SaveCashSale(books, 1000m);
+
+        using var ui = ShellTests.Ui(books);
+        var host = new BlazorHostBridge();
+        (string Key, DocumentTarget Target)? opened = null;
+        int? printed = null;
+        SalesExportRequest? exported = null;
+        host.OpenRecordRequested += (key, target) => opened = (key, target);
+        host.PrintA4Requested += id => printed = id;
+        host.ExportRequested += request => exported = request;
+        var page = ui.Render<DayBook>(p => p.Add(d => d.Host, host));
+        page.Find("#dayBookKind").Change(nameof(DayBookFilter.Sales));
+        page.WaitForAssertion(() => page.FindAll(".dbrow").Single(r => r.TextContent.Contains(sale.InvoiceNumber)).Click());
+        page.Find("#dayBookOpen").Click();
+        page.Find("#dayBookPrint").Click();
+        page.Find("#dayBookExcel").Click();
+
+        // What DayBookBlazorForm does with each: MainForm's DrillDown opens the sales list on the
+        // bill, PrintA4 reads the sale by the id, and the export reads the filter back.
+        Assert.Equal(("sales", DocumentKind.SalesInvoice, sale.Id), (opened!.Value.Key, opened.Value.Target.Kind, opened.Value.Target.Id));
+        Assert.Equal(sale.InvoiceNumber, books.Get<InvoiceService>().GetSalesInvoice(printed!.Value)?.InvoiceNumber);
+        Assert.Equal((DateTime.Today, DateTime.Today, DayBookFilter.Sales),
+            (exported!.From, exported.To, Enum.Parse<DayBookFilter>(exported.Filter)));
+    }
+
+    [Fact]
+    public void The_trial_balance_collapses_and_expands_a_group_from_the_keys_and_exports_as_on_its_date()
+    {
+        using var books = new TestBooks();
+        ShellTests.SaveCashSale(books, 1000m);
+
+        using var ui = ShellTests.Ui(books);
+        var host = new BlazorHostBridge();
+        SalesExportRequest? exported = null;
+        host.ExportRequested += request => exported = request;
+        var page = ui.Render<TrialBalance>(p => p.Add(t => t.Host, host));
+        var groups = page.FindAll("tr.grp").Count;
+        Assert.Contains("✓ Balanced", page.Find(".grand").TextContent);
+
+        page.FindAll(".filters button").Single(b => b.TextContent == "Collapse all").Click();
+        Assert.Equal(groups, page.FindAll("tbody tr").Count);
+        page.Find(".tbapp").KeyDown("ArrowRight");
+        var opened = page.FindAll("tbody tr").Count - groups;
+        Assert.True(opened > 0);
+        page.Find(".tbapp").KeyDown("ArrowDown");
+        page.Find(".tbapp").KeyDown("ArrowLeft");
+        page.Find(".tbapp").KeyDown("ArrowLeft");
+        Assert.Equal(groups, page.FindAll("tbody tr").Count);
+        page.Find("#trialBalanceExcel").Click();
+
+        Assert.Equal(DateTime.Today, exported!.To);
+    }
+
+    [Fact]
     public void Filing_last_months_GST_through_the_wizard_makes_that_months_package_and_locks_the_books_to_its_end()
     {
         using var books = new TestBooks(firstYearAgo: 1);
