@@ -372,15 +372,38 @@
     }
   };
 
-  let coachCard = null, coachTarget = null;
+  // The card tells the window (MainForm) of its Back, Next and Stop, and of the step done on the
+  // page: the click, change or value its completion names, watched until the card goes.
+  let coachCard = null, coachTarget = null, coachWatch = null;
+  const coachPost = type => window.chrome?.webview?.postMessage('dalrovio:coach:' + type);
   window.dalrovioCoachHide = () => {
+    coachWatch?.abort();
+    coachWatch = null;
     coachCard?.remove();
     coachCard = null;
     if (coachTarget) coachTarget.style.outline = '';
     coachTarget = null;
   };
+  const coachDone = (step, el, watch) => {
+    const done = () => { if (!watch.signal.aborted) { watch.abort(); coachPost('action'); } };
+    if (step.completion === 'Click' || step.completion === 'Change') {
+      el.addEventListener(step.completion.toLowerCase(), done, { signal: watch.signal });
+      return;
+    }
+    const start = el.value, count = () => find(step.completionTarget)?.childElementCount ?? 0, before = count();
+    const met = {
+      PositiveNumber: () => Number(el.value) > 0,
+      TargetValueChange: () => el.value !== start,
+      TargetCountIncrease: () => count() > before,
+      SelectedRecord: () => !!el.value && el.value !== start
+    }[step.completion];
+    if (!met) return;
+    const timer = setInterval(() => { if (met()) done(); }, 250);
+    watch.signal.addEventListener('abort', () => clearInterval(timer));
+  };
   window.dalrovioCoachShow = step => {
     window.dalrovioCoachHide();
+    const watch = coachWatch = new AbortController();
     coachCard = document.createElement('aside');
     coachCard.setAttribute('role', 'status');
     coachCard.style.cssText = 'position:fixed;right:16px;bottom:16px;z-index:100;max-width:360px;padding:12px 16px;'
@@ -390,12 +413,24 @@
     line('div', `${step.nowLabel} ${step.stepNo}/${step.stepCount}`);
     line('p', step.text);
     line('small', step.hint);
+    const buttons = coachCard.appendChild(document.createElement('div'));
+    const button = (label, type) => {
+      const b = buttons.appendChild(document.createElement('button'));
+      b.type = 'button';
+      b.textContent = label;
+      b.onclick = () => coachPost(type);
+    };
+    if (step.stepNo > 1) button(step.backLabel, 'back');
+    if (step.allowNext) button(step.final ? step.doneLabel : step.nextLabel, 'next');
+    button(step.stopLabel, 'stop');
     document.body.appendChild(coachCard);
-    if (step.selector) later(() => find(step.selector), el => {
+    // A screen opened for this step may still be rendering its target: wait up to some seconds.
+    if (step.selector) later(() => watch.signal.aborted ? null : find(step.selector), el => {
       coachTarget = el;
       el.style.outline = '3px solid #f5a25c';
       el.scrollIntoView({ block: 'nearest' });
-    });
+      coachDone(step, el, watch);
+    }, 600);
   };
 
   // ---- Caption translation ----

@@ -5,7 +5,8 @@
  * localisation and sidebar mode. RefreshNavigationPreference reloads the user's sidebar
  * preference, which ApplyShellTextSize and ApplyShellAccent read to rescale native controls and
  * retint the sidebar and its page. HookGlobalSearch routes web messages from a screen's WebViews
- * to the tools search, the quote and compare-prices relays, or the quick launcher. The close
+ * to the guided tour, the tools search, the quote and compare-prices relays, or the quick
+ * launcher, and hands a running tour's step to the screen's page once it has loaded. The close
  * handlers ask before losing an unsaved entry, then stop timers and detach event handlers.
  */
 using Microsoft.AspNetCore.Components.WebView.WindowsForms;
@@ -51,8 +52,16 @@ public partial class MainForm : Form
                         // A message that is not valid JSON throws JsonException, which the catch
                         // below swallows, and the message is dropped.
                         using var doc = System.Text.Json.JsonDocument.Parse(e.WebMessageAsJson);
-                        // Plain string messages belong to the page's own channels (Blazor, page
-                        // script), so only an object message is acted on here.
+                        // The guided-tour card's Back, Next and Stop, and the step it saw done.
+                        switch (doc.RootElement.ValueKind == System.Text.Json.JsonValueKind.String ? doc.RootElement.GetString() : null)
+                        {
+                            case "dalrovio:coach:action": CoachScreenAction(); return;
+                            case "dalrovio:coach:back": CoachBack(); return;
+                            case "dalrovio:coach:next": CoachNext(); return;
+                            case "dalrovio:coach:stop": _coach.Stop(); return;
+                        }
+                        // Other plain string messages belong to the page's own channels (Blazor,
+                        // page script), so only an object message is acted on here.
                         if (doc.RootElement.ValueKind != System.Text.Json.JsonValueKind.Object) return;
                         // Only a "type" property equal to "toolsearch:open" opens the tools
                         // search; any other value goes on to the relays.
@@ -83,6 +92,8 @@ public partial class MainForm : Form
             // now if it exists, otherwise when CoreWebView2InitializationCompleted fires.
             if (host.WebView.CoreWebView2 is not null) Wire();
             else host.WebView.CoreWebView2InitializationCompleted += (_, _) => Wire();
+            // A tour step that began before this screen opened reaches it once its page has loaded.
+            host.WebView.NavigationCompleted += (_, _) => { if (_coach.Current is { } step) PushCoachToHost(host, step); };
         }
     }
 
