@@ -32,6 +32,27 @@ public class BulkMastersScreenTests
     }
 
     [Fact]
+    public void A_dosage_form_picked_for_a_new_medicine_is_saved_with_it_and_still_shown_after_the_save()
+    {
+        using var books = new TestBooks(businessType: BusinessType.Pharmacy);
+
+        using var ui = ShellTests.Ui(books);
+        var page = ui.Render<ItemMaster>(p => p.Add(c => c.Host, new BlazorHostBridge()));
+        page.Find("#itemNew").Click();
+        page.Find("#itemName").Input("Paracetamol 500");
+        page.Find("#itemDosageForm").Change("Syrup · सिरप");
+        page.Find("#itemTax").Change(books.Get<MasterDataService>().TaxSlabs().First(t => t.Name == "GST 12%").Id.ToString());
+        page.Find("#itemPurchaseRate").Input("20");
+        page.Find("#itemSaleRate").Input("30");
+        page.Find(".itemacts .primary").Click();
+
+        Assert.Contains("Paracetamol 500 saved", page.Find(".notify").TextContent);
+        Assert.Equal("Syrup · सिरप", page.Find("#itemDosageForm").GetAttribute("value"));
+        using var db = books.Db();
+        Assert.Equal("Syrup · सिरप", Assert.Single(db.Items).DosageForm);
+    }
+
+    [Fact]
     public void A_supplier_typed_into_the_bulk_party_sheet_is_saved_with_the_balance_owed_to_him()
     {
         using var books = new TestBooks();
