@@ -1,9 +1,13 @@
 using Bunit;
+using System.Reflection;
+using Meltedex.Billing.Contracts;
 using Meltedex.Billing.Core;
 using Meltedex.Billing.Data;
 using Meltedex.Billing.Domain;
 using Meltedex.Billing.Services;
+using Meltedex.Billing.UI;
 using Meltedex.Billing.UI.Blazor;
+using Meltedex.Billing.UI.Common;
 using Meltedex.Billing.UI.Forms;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
@@ -164,5 +168,106 @@ public class StartLoginTests
         await page.Find("#lockPin").InputAsync(new ChangeEventArgs { Value = "4826" });
         Assert.Equal(1, unlocked);
         Assert.True(books.Get<AppSession>().SignedInWithPin);
+    }
+
+    [Fact]
+    public async Task A_staff_member_sets_up_a_new_PC_with_the_owners_invite_and_Program_finishes_it_as_their_linked_PC()
+    {
+        using var pc = new CloudRig();
+        var sale = ShellTests.SaveCashSale(pc.Books, 1000m);
+        // The cloud holds the firm's books as the snapshot archive the snapshot writer makes of them.
+        var archive = Path.Combine(pc.Books.Folder, "books.ndjson");
+        await using var cloud = await pc.StartCloudAsync(archive);
+        await using (var file = File.Create(archive))
+        await using (var books = pc.Books.Db())
+            await CloudFirmSnapshotWriter.WriteAsync(books, cloud.Book.FirmId, cloud.Book.Events.Count, DateTimeOffset.UtcNow, file);
+        // The owner adds the cashier with a first password and makes an invite, as Cloud Account's staff card does.
+        Assert.True((await CloudRig.LinkAsync(pc.Books.Services, cloud)).Success);
+        var admin = pc.Books.Get<ICloudStaffAdminClient>();
+        Assert.True((await admin.AddAsync(new CloudAddStaffRequest("cashier1", "Counter One", "Cashier", "Temp#pass22"), default)).Success);
+        var invite = await admin.CreateInviteAsync(Assert.Single((await admin.ListAsync(default)).Value!).UserId, default);
+        Assert.True(invite.Success, invite.Error);
+
+        // On a new PC, CloudActivationForm's "Set up with a staff invite" in its order: enrol with the
+        // invite, sign in, choose an own password for the one the owner gave, sign in with it.
+        using var other = pc.NewFirmFileOnAnotherPc();
+        var address = cloud.Address.ToString();
+        var staff = other.GetRequiredService<DesktopCloudStaffService>();
+        var prepared = await staff.PrepareEnrollmentAsync(address, invite.Value!.Code, "cashier1", "Temp#pass22", Environment.MachineName);
+        Assert.True(prepared.Success, prepared.Error);
+        var enrolled = await staff.CompleteEnrollmentAsync(address, prepared.Value!);
+        Assert.True(enrolled.Success, enrolled.Error);
+        var first = await staff.SignInAsync(address, enrolled.Value!.FirmId, "cashier1", "Temp#pass22");
+        Assert.True(first.Success, first.Error);
+        Assert.True((await staff.ChangePasswordAsync(address, first.Value!.PasswordChangeProof!, "Temp#pass22", "Mine#own2026")).Success);
+        var signedIn = (await staff.SignInAsync(address, enrolled.Value.FirmId, "cashier1", "Mine#own2026")).Value!;
+        Assert.False(signedIn.PasswordChangeRequired);
+        var identity = other.GetRequiredService<IDeviceIdentityProvider>();
+        var credentials = other.GetRequiredService<IDeviceCredentialProvider>();
+        var activation = new CloudActivationService(identity, credentials, other.GetRequiredService<DesktopEntitlementKeeper>());
+        var step = await activation.PrepareFromStaffEnrollmentAsync(address, signedIn, "cashier1", enrolled.Value.Registration);
+        // The stand-in's account has no paid plan, so the plan check refuses the desktop; the pending
+        // activation is made from the cloud's own answers instead, as that step makes it.
+        Assert.Equal("This shop's Meltedex Cloud plan does not include the desktop app. Nothing was changed on this PC.", step.Error);
+        var client = CloudHttpClientFactory.Create(address, CloudHttpClientFactory.InteractiveTimeout).Value!;
+        var profile = (await client.DesktopFirmAsync(signedIn.Tokens.AccessToken, signedIn.DeviceId, default)).Value!.Data!;
+        var pending = new PendingCloudActivation(CloudFirmLinkService.NormalizeOrigin(address)!, signedIn.Firm,
+            DesktopCloudStaffService.AccountIdentifierFor("cashier1"), signedIn.Tokens, signedIn.DeviceId,
+            credentials.GetOrCreate(signedIn.FirmId, signedIn.DeviceId).Credential, enrolled.Value.Registration, profile)
+        { FromCloudCopy = profile.OpeningState != "AwaitingOpening" };
+
+        // Program.Main with the pending activation: the copy into the new file, the seed, the firm
+        // opened, no owner login to apply, so the file's default admin signs in, and after that first
+        // login the link finished and the staff password step asked for.
+        var handoff = typeof(Program).Assembly.GetType("Meltedex.Billing.UI.Common.CloudActivationSession")!.GetProperty("Pending")!;
+        object? Run(string method, params object[] args) =>
+            typeof(Program).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, args);
+        var before = Program.Services;
+        Program.UseServices(other);
+        handoff.SetValue(null, pending);
+        var authority = other.GetRequiredService<CloudDesktopAuthority>();
+        LicenseGate.FirmAuthority = authority.Apply;
+        try
+        {
+            var factory = other.GetRequiredService<IDbContextFactory<BillingDbContext>>();
+            var copied = (Result<CloudFirmSnapshotImport>)Run("CopyFirmFromCloud", pending, factory)!;
+            Assert.True(copied.Success, copied.Error);
+            using (var db = factory.CreateDbContext()) DbSeeder.Seed(db);
+            var companies = other.GetRequiredService<CompanyService>();
+            var session = other.GetRequiredService<AppSession>();
+            session.CurrentCompany = companies.GetCurrentCompany();
+            session.CurrentFinancialYear = companies.GetCurrentFinancialYear(session.CurrentCompany!.Id);
+            var auth = other.GetRequiredService<AuthService>();
+            Assert.False(auth.HasAnyUser());
+            auth.EnsureDefaultAdmin();
+            session.CurrentUser = auth.Login("admin", "admin").Value;
+
+            Assert.True((bool)Run("CompleteCloudActivation", pending)!);
+            Assert.True((bool)Run("OfferPendingStaffPassword")!);
+
+            Assert.Null(handoff.GetValue(null));
+            var link = other.GetRequiredService<CloudFirmLinkService>().Current()!;
+            Assert.Equal((cloud.Book.FirmId, session.CurrentCompany.Id), (link.CloudFirmId, link.LinkedCompanyId));
+            Assert.Equal("staff:cashier1", other.GetRequiredService<CloudSessionManager>().AccountIdentifier(link.CloudOrigin, link.CloudFirmId, signedIn.DeviceId));
+            Assert.Equal(Environment.MachineName, cloud.Book.Devices[signedIn.DeviceId].DisplayName);
+            // The cloud's word rules this PC's licence: its unpaid account leaves the books read-only.
+            Assert.Equal(LicenseAccessMode.ReadOnlyGrace, LicenseRuntime.Current.Mode);
+            using (var copy = CloudRig.Db(other))
+            {
+                var bill = Assert.Single(copy.SalesInvoices);
+                Assert.Equal((sale.InvoiceNumber, sale.GrandTotal), (bill.InvoiceNumber, bill.GrandTotal));
+            }
+            // The staff member signs in on this PC with their own password; the owner's first one is spent.
+            Assert.False((await staff.SignInAsync(link.CloudOrigin, link.CloudFirmId, "cashier1", "Temp#pass22")).Success);
+            var again = await staff.SignInAsync(link.CloudOrigin, link.CloudFirmId, "cashier1", "Mine#own2026");
+            Assert.True(again.Success, again.Error);
+            Assert.Equal(("Cashier", false), (again.Value!.Firm.Role, again.Value.PasswordChangeRequired));
+        }
+        finally
+        {
+            LicenseGate.FirmAuthority = null;
+            handoff.SetValue(null, null);
+            typeof(Program).GetProperty(nameof(Program.Services))!.SetValue(null, before);
+        }
     }
 }
