@@ -2,6 +2,7 @@ using Bunit;
 using Meltedex.Billing.Core;
 using Meltedex.Billing.Domain;
 using Meltedex.Billing.Services;
+using Meltedex.Billing.Services.LocalAi;
 using Meltedex.Billing.UI.Blazor;
 using Microsoft.EntityFrameworkCore;
 
@@ -74,6 +75,38 @@ public class SalesPurchaseScreenTests
         using var db = books.Db();
         var bill = Assert.Single(db.PurchaseInvoices.Include(p => p.PaymentParts));
         Assert.Equal((4200m, 1000m), (bill.GrandTotal, bill.PaymentParts.Sum(p => p.Amount)));
+    }
+
+    [Fact]
+    public async Task The_bill_inbox_says_why_it_keeps_a_used_bill_file_the_purchase_holds_no_copy_of()
+    {
+        using var books = new TestBooks();
+        await using var container = books.Services;
+        var inbox = books.Get<PurchaseBillInboxService>();
+        var file = Path.Combine(books.Folder, "supplier-bill.pdf");
+        File.WriteAllBytes(file, "%PDF-1.4\n%bill\n%%EOF\n"u8.ToArray());
+        var firm = Meltedex.Billing.Services.DocumentStorage.FirmRoot(CompanyRegistry.DatabaseOf(books.ConnectionString));
+        try
+        {
+            // A bill read, used in a purchase and marked so, its file never attached to it.
+            var entry = await inbox.ImportFileAsync(file);
+            await inbox.SetStatusAsync(entry.Id, PurchaseBillInboxStatus.Reading);
+            await inbox.SetStatusAsync(entry.Id, PurchaseBillInboxStatus.Ready);
+            await inbox.MarkAppliedAsync(entry.Id, "PUR0001", 1);
+
+            using var ui = ShellTests.Ui(books);
+            var page = ui.Render<PurchaseEntry>(p => p.Add(c => c.Host, new BlazorHostBridge()));
+            page.Find(".aiinbox").Click();
+            page.WaitForAssertion(() => page.Find(".aiinboxitem"));
+            page.Find(".aiinboxitem .aiinboxactions button").Click();
+
+            page.WaitForAssertion(() => Assert.Equal("Could not delete: the purchase must have its own attached copy first.",
+                page.Find(".aiinboxdialog .aierror").TextContent));
+        }
+        finally
+        {
+            try { Directory.Delete(firm, recursive: true); } catch (IOException) { }
+        }
     }
 
     [Fact]

@@ -363,11 +363,11 @@ public partial class PurchaseEntry
         try
         {
             // A false result means deletion was refused. The list is refreshed either way unless
-            // an exception is thrown.
+            // an exception is thrown, before the refusal is shown, since the refresh clears it.
             var deleted = await Retention.DeleteSourceNowAsync(id);
+            await RefreshAiInbox();
             if (!deleted)
                 _aiInboxError = "Could not delete: the purchase must have its own attached copy first.";
-            await RefreshAiInbox();
         }
         catch (Exception ex)
         {
