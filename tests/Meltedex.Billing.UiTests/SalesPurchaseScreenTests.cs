@@ -78,6 +78,24 @@ public class SalesPurchaseScreenTests
     }
 
     [Fact]
+    public async Task A_supplier_bill_attached_then_taken_off_leaves_the_purchase_window_nothing_unsaved()
+    {
+        using var books = new TestBooks();
+        await using var container = books.Services;
+        var file = Path.Combine(books.Folder, "supplier-bill.pdf");
+        File.WriteAllBytes(file, "%PDF-1.4\n%bill\n%%EOF\n"u8.ToArray());
+
+        using var ui = ShellTests.Ui(books);
+        var host = new BlazorHostBridge { PickPurchaseBills = () => [file] };
+        var page = ui.Render<PurchaseEntry>(p => p.Add(c => c.Host, host));
+        page.Find(".attachbtn").Click();
+        Assert.True(host.HasUnsavedChanges);
+        page.Find(".attached .cx").Click();
+
+        Assert.False(host.HasUnsavedChanges);
+    }
+
+    [Fact]
     public async Task The_bill_inbox_says_why_it_keeps_a_used_bill_file_the_purchase_holds_no_copy_of()
     {
         using var books = new TestBooks();

@@ -1574,7 +1574,7 @@ public partial class PurchaseEntry : ComponentBase, IDisposable
                 builder.AddAttribute(758, "title", "Remove");
                 // Remove only takes the path out of the pending list; nothing is attached until
                 // Save.
-                builder.AddAttribute(759, "onclick", Handle<MouseEventArgs>(() => { _pendingDocs.Remove(doc); }));
+                builder.AddAttribute(759, "onclick", Handle<MouseEventArgs>(() => { _pendingDocs.Remove(doc); SyncDirty(); }));
                 builder.AddMarkupContent(760, "✕");
                 builder.CloseElement();
                 builder.CloseElement();
