@@ -180,7 +180,7 @@ public sealed class StandInTests
     public async Task A_supplier_bill_image_is_read_by_the_local_model_stand_in_into_a_draft_for_review()
     {
         var pack = Path.Combine(Path.GetTempPath(), "meltedex-tests", Guid.NewGuid().ToString("N"));
-        InstallLlamaServer(pack);
+        LlamaRig.Install(pack);
         var books = new TestBooks(configure: services =>
         {
             services.AddSingleton(new LocalAiInstallationLayout(pack));
@@ -191,7 +191,7 @@ public sealed class StandInTests
         try
         {
             var bill = Path.Combine(pack, "supplier-bill.png");
-            File.WriteAllBytes(bill, PageWithText("""
+            File.WriteAllBytes(bill, LlamaRig.PageWithText("""
                 Sold By: Sharma Traders
                 GSTIN: 27ABCDE1234F1Z5
                 Bill To: Test Traders
@@ -285,46 +285,6 @@ public sealed class StandInTests
             CloudRig.Untrust(certificate);
             try { Directory.Delete(folder, recursive: true); } catch (IOException) { }
         }
-    }
-
-    /// <summary>
-    /// Puts the llama-server stand-in where the AI pack keeps the CPU engine, under the name the
-    /// launch plan starts.
-    /// </summary>
-    private static void InstallLlamaServer(string pack)
-    {
-        var runtime = Path.Combine(pack, "runtime", "cpu");
-        Directory.CreateDirectory(runtime);
-        var built = AppContext.BaseDirectory;
-        foreach (var file in new[] { "llama-server.dll", "llama-server.runtimeconfig.json", "llama-server.deps.json" })
-            File.Copy(Path.Combine(built, file), Path.Combine(runtime, file));
-        var host = Path.Combine(built, OperatingSystem.IsWindows() ? "llama-server.exe" : "llama-server");
-        File.Copy(host, Path.Combine(runtime, "llama-server.exe"));
-    }
-
-    /// <summary>A one-pixel PNG page carrying its printed text as a text chunk, as a scanner's text layer does.</summary>
-    private static byte[] PageWithText(string text)
-    {
-        static byte[] Chunk(string type, byte[] data)
-        {
-            var body = System.Text.Encoding.ASCII.GetBytes(type).Concat(data).ToArray();
-            var crc = 0xFFFFFFFFu;
-            foreach (var b in body)
-            {
-                crc ^= b;
-                for (var k = 0; k < 8; k++) crc = (crc >> 1) ^ (0xEDB88320u & (uint)-(int)(crc & 1));
-            }
-            static byte[] BigEndian(uint v) => [(byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v];
-            return [.. BigEndian((uint)data.Length), .. body, .. BigEndian(~crc)];
-        }
-        using var pixels = new MemoryStream();
-        using (var zlib = new System.IO.Compression.ZLibStream(pixels, System.IO.Compression.CompressionLevel.Optimal))
-            zlib.Write([0, 255, 255, 255]);
-        return [137, 80, 78, 71, 13, 10, 26, 10,
-            .. Chunk("IHDR", [0, 0, 0, 1, 0, 0, 0, 1, 8, 2, 0, 0, 0]),
-            .. Chunk("tEXt", [.. "Description"u8, 0, .. System.Text.Encoding.Latin1.GetBytes(text)]),
-            .. Chunk("IDAT", pixels.ToArray()),
-            .. Chunk("IEND", [])];
     }
 
     private static int NewItem(TestBooks books, string name)

@@ -5,6 +5,7 @@ using Meltedex.Billing.Services;
 using Meltedex.Billing.Services.LocalAi;
 using Meltedex.Billing.UI.Blazor;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Meltedex.Billing.Tests;
 
@@ -75,6 +76,73 @@ public class SalesPurchaseScreenTests
         using var db = books.Db();
         var bill = Assert.Single(db.PurchaseInvoices.Include(p => p.PaymentParts));
         Assert.Equal((4200m, 1000m), (bill.GrandTotal, bill.PaymentParts.Sum(p => p.Amount)));
+    }
+
+    [Fact]
+    public async Task A_supplier_bill_read_by_the_local_model_stand_in_is_checked_used_and_saved_with_its_file()
+    {
+        var pack = Path.Combine(Path.GetTempPath(), "meltedex-tests", Guid.NewGuid().ToString("N"));
+        LlamaRig.Install(pack);
+        var books = new TestBooks(configure: services =>
+        {
+            services.AddSingleton(new LocalAiInstallationLayout(pack));
+            services.AddSingleton<ILocalAiBackendCache>(new FileLocalAiBackendCache(Path.Combine(pack, "backend.json")));
+        });
+        var firm = Meltedex.Billing.Services.DocumentStorage.FirmRoot(CompanyRegistry.DatabaseOf(books.ConnectionString));
+        try
+        {
+            Assert.True(books.Get<MasterDataService>().SaveParty(new Party { Name = "Sharma Traders", Gstin = "27ABCDE1234F1Z5",
+                PartyType = PartyType.Supplier, StateCode = "27", IsActive = true }).Success);
+            ScreenSlipTests.SaveItem(books, "Sugar 1kg", 50m, "GST 5%");
+            ScreenSlipTests.SaveItem(books, "Tea 250g", 150m, "GST 5%");
+            var bill = Path.Combine(pack, "supplier-bill.png");
+            File.WriteAllBytes(bill, LlamaRig.PageWithText($"""
+                Sold By: Sharma Traders
+                GSTIN: 27ABCDE1234F1Z5
+                Bill To: Test Traders
+                GSTIN: 27AAPFU0939F1ZV
+                Invoice No: ST/101
+                Invoice Date: {DateTime.Today:dd-MM-yyyy}
+                Sr  Description  HSN  Qty  Rate  Amount
+                1  Sugar 1kg  1701  10  42.00  420.00
+                2  Tea 250g  0902  5  120.00  600.00
+                Taxable Value: 1,020.00
+                CGST @ 2.5%: 25.50
+                SGST @ 2.5%: 25.50
+                Grand Total: 1,071.00
+                """));
+
+            using var ui = ShellTests.Ui(books);
+            var page = ui.Render<PurchaseEntry>(p => p.Add(c => c.Host, new BlazorHostBridge { PickPurchaseBills = () => [bill] }));
+            page.FindAll(".aihbtn")[0].Click();
+            page.WaitForAssertion(() => Assert.Contains("“supplier-bill.png”", page.Find(".ainote").TextContent), TimeSpan.FromSeconds(60));
+            page.Find(".aiinbox").Click();
+            page.WaitForElement(".aiinboxitem .primary").Click();
+            // The review is checked once the bill's page shows beside it.
+            page.WaitForElement(".aireview .aisourcecanvas img");
+            page.FindAll(".aiconfirm button")[0].Click();
+            page.FindAll(".aiconfirm button")[1].Click();
+            page.Find(".aireview .apply").Click();
+            page.WaitForAssertion(() => Assert.Empty(page.FindAll(".aireview")));
+            page.Find("#purchaseSave").Click();
+
+            using var db = books.Db();
+            var saved = Assert.Single(db.PurchaseInvoices);
+            Assert.Equal(("ST/101", 1071m), (saved.SupplierInvoiceNumber, saved.GrandTotal));
+            Assert.Single(books.Get<DocumentService>().ForPurchase(saved.Id));
+            page.WaitForAssertion(() => Assert.Equal(PurchaseBillInboxStatus.Applied,
+                Assert.Single(books.Get<PurchaseBillInboxService>().ListAsync().GetAwaiter().GetResult()).Status));
+        }
+        finally
+        {
+            // The runtime manager stops the model server; it only disposes asynchronously.
+            await books.Services.DisposeAsync();
+            books.Dispose();
+            foreach (var folder in new[] { pack, firm })
+            {
+                try { Directory.Delete(folder, recursive: true); } catch (IOException) { }
+            }
+        }
     }
 
     [Fact]
