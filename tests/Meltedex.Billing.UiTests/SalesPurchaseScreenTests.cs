@@ -34,6 +34,35 @@ public class SalesPurchaseScreenTests
     }
 
     [Fact]
+    public void A_phone_picked_by_its_serial_on_the_counter_bill_leaves_stock_and_the_other_stays()
+    {
+        using var books = new TestBooks();
+        var master = books.Get<MasterDataService>();
+        Assert.True(master.SaveParty(new Party { Name = "Mobile Hub", PartyType = PartyType.Supplier, StateCode = "27", IsActive = true }).Success);
+        Assert.True(master.SaveParty(new Party { Name = "Asha Stores", PartyType = PartyType.Customer, StateCode = "27", IsActive = true }).Success);
+        var phone = new Item { ItemCode = "PHX", ItemName = "Phone X", SaleRate = 12000, PurchaseRate = 9000, SerialTracking = SerialTracking.Serial,
+            PrimaryUnitId = master.Units().First(u => u.Symbol == "PCS").Id, TaxSlabId = master.TaxSlabs().First(t => t.Name == "GST 18%").Id };
+        Assert.True(master.SaveItem(phone).Success);
+        Assert.True(books.Get<InvoiceService>().CreatePurchaseInvoice(new PurchaseInvoiceRequest { PartyId = master.Parties("Mobile Hub").Single().Id,
+            SupplierInvoiceNumber = "MH-1", Lines = [new() { ItemId = phone.Id, Quantity = 2, Rate = 9000, Serials = [new("SN100001"), new("SN100002")] }] }).Success);
+
+        using var ui = ShellTests.Ui(books);
+        var bill = ui.Render<CounterBill>(p => p.Add(c => c.Host, new BlazorHostBridge()));
+        bill.Find("#counterParty").Focus();
+        bill.Find("#counterParty").Input("Asha");
+        bill.FindAll(".sugg .sg").Single(s => s.TextContent.Contains("Asha Stores")).MouseDown();
+        bill.Find("#itemSearch").Focus();
+        bill.Find("#itemSearch").Input("Phone");
+        bill.Find("#counterItemSuggestion-0").MouseDown();
+        bill.FindAll("aside.snp .snp-row").Single(r => r.TextContent.Contains("SN100002")).Click();
+        bill.Find("#serialDone").Click();
+        bill.Find("#counterSave").Click();
+
+        Assert.Equal(SerialStatus.Sold, Assert.Single(books.Get<SerialService>().Find("SN100002")).Status);
+        Assert.Equal("SN100001", Assert.Single(books.Get<SerialService>().InStock(phone.Id)).Number);
+    }
+
+    [Fact]
     public void An_item_added_from_the_sale_search_shows_on_the_bill_when_its_window_closes()
     {
         using var books = new TestBooks();
