@@ -1,8 +1,11 @@
+using System.Linq.Expressions;
 using Bunit;
+using ClosedXML.Excel;
 using Meltedex.Billing.Core;
 using Meltedex.Billing.Domain;
 using Meltedex.Billing.Services;
 using Meltedex.Billing.Services.LocalAi;
+using Meltedex.Billing.UI;
 using Meltedex.Billing.UI.Blazor;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -77,6 +80,51 @@ public class SalesPurchaseScreenTests
         closed!();
 
         page.WaitForAssertion(() => Assert.Single(page.FindAll("[id^=saleQty-]")));
+    }
+
+    [Fact]
+    public void The_sales_list_excel_lists_a_cancelled_bill_at_zero_and_a_part_returned_one_with_its_return()
+    {
+        using var books = new TestBooks();
+        var before = Program.Services;
+        Program.UseServices(books.Services);
+        try
+        {
+            Assert.True(books.Get<MasterDataService>().SaveParty(new Party { Name = "Asha Stores", PartyType = PartyType.Customer, StateCode = "27" }).Success);
+            var asha = books.Get<MasterDataService>().Parties("Asha").Single().Id;
+            var rice = ScreenSlipTests.SaveItem(books, "Rice", 100m, "GST 5%");
+            var invoices = books.Get<InvoiceService>();
+            var sold = invoices.CreateSalesInvoice(new SalesInvoiceRequest { PartyId = asha, IsCredit = true, Lines = { new() { ItemId = rice, Quantity = 2, Rate = 100 } } });
+            var wrong = invoices.CreateSalesInvoice(new SalesInvoiceRequest { PartyId = asha, IsCredit = true, Lines = { new() { ItemId = rice, Quantity = 1, Rate = 100 } } });
+            Assert.True(invoices.CancelSalesInvoice(wrong.Value!.Id, "wrong party").Success);
+            Assert.True(books.Get<CreditNoteService>().Create(new CreditNoteRequest { PartyId = asha, AgainstSalesInvoiceId = sold.Value!.Id,
+                RefundMode = RefundMode.Refund, Lines = { new() { ItemId = rice, Quantity = 1, Rate = 100 } } }).Success);
+
+            using var ui = ShellTests.Ui(books);
+            var host = new BlazorHostBridge();
+            var file = Path.Combine(books.Folder, "sales.xlsx");
+            // Written where the window's save dialog would put it, from the request the page sends.
+            host.ExportRequested += r => SaveSheet(file, "SalesList", r.From, r.To, r.Text, SalesListScope.All);
+            var list = ui.Render<SalesList>(p => p.Add(c => c.Host, host));
+            list.FindAll("button").Single(b => b.TextContent.Contains("Excel")).Click();
+
+            using var workbook = new XLWorkbook(file);
+            var rows = workbook.Worksheet("Sales List").RowsUsed().Select(r => r.Cells(2, 10).Select(c => c.Value.ToString()).ToArray()).ToList();
+            Assert.Contains(rows, r => r is ["INV0002", "Asha Stores", "", "Within state", "0", "0", "0", "", "Cancelled"]);
+            Assert.Contains(rows, r => r is ["INV0001", "Asha Stores", "", "Within state", "200", "10", "210", "105", "Part returned"]);
+        }
+        finally { typeof(Program).GetProperty(nameof(Program.Services))!.SetValue(null, before); }
+    }
+
+    /// <summary>One of the report sheets written into a workbook at path, as the window's export writes it.</summary>
+    private static void SaveSheet(string path, string sheet, params object?[] args)
+    {
+        var build = typeof(Program).Assembly.GetType("Meltedex.Billing.UI.Forms.Reports.ReportSheets")!.GetMethod(sheet)!;
+        var excel = typeof(Program).Assembly.GetType("Meltedex.Billing.UI.Common.ExcelReport")!;
+        var report = Expression.Parameter(excel);
+        var parameters = build.GetParameters();
+        var call = Expression.Call(build, [report, .. args.Select((a, i) => Expression.Constant(a, parameters[i + 1].ParameterType))]);
+        excel.GetMethod("SaveTo")!.Invoke(null, [path, Expression.Lambda(typeof(Action<>).MakeGenericType(excel), call, report).Compile(), null]);
     }
 
     [Fact]
