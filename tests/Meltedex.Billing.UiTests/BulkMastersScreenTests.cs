@@ -64,7 +64,7 @@ public class BulkMastersScreenTests
         page.Find("input[data-row='0'][data-field='OpeningBalance']").Input("1500");
         page.Find("#bulkPartySave").Click();
 
-        Assert.Contains("1 parties saved", page.Markup);
+        page.WaitForAssertion(() => Assert.Contains("1 parties saved", page.Markup));
         var ramesh = Assert.Single(books.Get<MasterDataService>().Parties("Ramesh Traders"));
         Assert.Equal((PartyType.Supplier, "27", 1500m, BalanceType.Credit),
             (ramesh.PartyType, ramesh.StateCode, ramesh.OpeningBalance, ramesh.OpeningBalanceType));
