@@ -103,7 +103,8 @@ namespace Meltedex.Billing.Services
                 VoucherType.SalesInvoice, VoucherType.CreditNote, VoucherType.DebitNote,
                 VoucherType.Quotation, VoucherType.Purchase, VoucherType.Payment,
                 VoucherType.Receipt, VoucherType.Journal, VoucherType.TaxInvoice,
-                VoucherType.BillOfSupply, VoucherType.RetailReceipt, VoucherType.ProformaInvoice
+                VoucherType.BillOfSupply, VoucherType.RetailReceipt, VoucherType.ProformaInvoice,
+                VoucherType.Order, VoucherType.DeliveryChallan, VoucherType.PurchaseOrder
             };
             // The 1 to 32 limit counts every entry, including ones that are skipped later.
             if (response.DocumentSeries == null ||

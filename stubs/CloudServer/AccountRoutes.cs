@@ -17,6 +17,7 @@ internal static class AccountRoutes
     [
         "SalesInvoice", "CreditNote", "DebitNote", "Quotation", "Purchase", "Payment", "Receipt",
         "Journal", "TaxInvoice", "BillOfSupply", "RetailReceipt", "ProformaInvoice",
+        "Order", "DeliveryChallan", "PurchaseOrder",
     ];
 
     public static void Map(WebApplication app)
