@@ -406,12 +406,11 @@ public partial class MasterDataService
                 OpeningBalanceType = party.OpeningBalanceType,
                 CreatedAt = DateTime.Now,
             };
-            // The ledger is saved first so its generated Id exists to set on the party; the
-            // opening balance lives on this ledger.
+            // The ledger is saved in the same save as its party, so the cloud hears of the ledger
+            // with the party that owns it; the opening balance lives on this ledger.
             db.Ledgers.Add(ledger);
-            db.SaveChanges();
 
-            party.LedgerId = ledger.Id;
+            party.Ledger = ledger;
             party.CreatedAt = DateTime.Now;
             party.IsSystem = false;
             db.Parties.Add(party);
