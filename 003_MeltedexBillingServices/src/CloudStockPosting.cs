@@ -61,11 +61,12 @@ public sealed class CloudStockPosting : ICloudStockPosting
         var link = db.CloudFirmLinks.AsNoTracking()
             .SingleOrDefault(x => x.LinkState == CloudFirmLinkState.Linked);
         if (link is null) return Result.Fail("This firm is not linked to the cloud.");
-        // Both aggregates must already carry their cloud names when a
-        // correction is recorded in an operational firm — the bootstrap
-        // gate names everything before finish — so every successful local
-        // correction yields exactly one cloud command.
-        if (itemSyncId == Guid.Empty || batchSyncId is null || batchSyncId == Guid.Empty)
+        // The item, and its batch when the correction names one, must already
+        // carry their cloud names when a correction is recorded in an
+        // operational firm — the bootstrap gate names everything before
+        // finish — so every successful local correction yields exactly one
+        // cloud command.
+        if (itemSyncId == Guid.Empty || batchSyncId == Guid.Empty)
             return Result.Fail("The item or batch has no cloud identity yet.");
 
         // This early length check gives a specific message. Validate later also rejects a blank

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Meltedex.Billing.Contracts;
 using Meltedex.Billing.Core;
+using Meltedex.Billing.Data;
 using Meltedex.Billing.Domain;
 using Meltedex.Billing.Services;
 using Microsoft.EntityFrameworkCore;
@@ -153,6 +154,304 @@ public class CloudSyncTests
         var review = Assert.Single(db.AuditLogs, x => x.Action == CloudLateLockedEntry.AuditAction);
         Assert.Equal("M201/0002", review.Reference);
         Assert.Contains($"books locked through {lockedThrough:dd-MM-yyyy}", review.Detail);
+    }
+
+    [Fact]
+    public async Task A_receipt_and_a_payment_against_bills_and_their_cancellation_reach_the_other_PC_once()
+    {
+        using var first = new CloudRig();
+        var pen = Shop.Item(first.Books, "Pen", openQty: 50);
+        var customer = Shop.Party(first.Books, "Asha Stores", PartyType.Customer);
+        var supplier = Shop.Party(first.Books, "Mehta Wholesale", PartyType.Supplier);
+        var cash = Shop.Ledger(first.Books, "Cash");
+        var (cloud, second) = await TwoPcsAsync(first);
+        await using var _ = cloud;
+        using var __ = second;
+        var sale = Shop.Sale(first.Books, customer, null, (pen, 10, 100));
+        var bill = Shop.Purchase(first.Books, supplier, null, "MW-1", (pen, 10, 100));
+        var vouchers = first.Books.Get<VoucherService>();
+        var receipt = vouchers.CreateReceipt(new ReceiptVoucher { VoucherDate = DateTime.Today, AgainstLedgerId = customer.LedgerId,
+            BankCashLedgerId = cash, PaymentMode = PaymentMode.Cash, Amount = 500, RefNumber = "R-1" }, againstInvoiceId: sale.Id);
+        Assert.True(receipt.Success, receipt.Error);
+        var payment = vouchers.CreatePayment(new PaymentVoucher { VoucherDate = DateTime.Today, AgainstLedgerId = supplier.LedgerId,
+            BankCashLedgerId = cash, PaymentMode = PaymentMode.Cash, Amount = 300 }, againstInvoiceId: bill.Id);
+        Assert.True(payment.Success, payment.Error);
+
+        await PushAndPullAsync(first, second);
+
+        var settlements = second.GetRequiredService<SettlementService>();
+        Assert.Equal((680m, 880m), (settlements.ReceivableOfLedger(customer.LedgerId), settlements.PayableOfLedger(supplier.LedgerId)));
+        using (var db = CloudRig.Db(second))
+        {
+            var copy = db.ReceiptVouchers.Single(x => x.CloudDocumentSyncId == receipt.Value!.CloudDocumentSyncId);
+            Assert.Equal((receipt.Value!.VoucherNumber, 500m, customer.LedgerId, cash, "R-1", InvoiceStatus.Active),
+                (copy.VoucherNumber, copy.Amount, copy.AgainstLedgerId, copy.BankCashLedgerId, copy.RefNumber, copy.Status));
+            var paid = db.PaymentVouchers.Single(x => x.CloudDocumentSyncId == payment.Value!.CloudDocumentSyncId);
+            Assert.Equal((payment.Value!.VoucherNumber, 300m, InvoiceStatus.Active), (paid.VoucherNumber, paid.Amount, paid.Status));
+        }
+        SameBooks(first, second);
+
+        Assert.True(vouchers.CancelReceipt(receipt.Value!.Id, "bounced").Success);
+        Assert.True(vouchers.CancelPayment(payment.Value!.Id).Success);
+        await PushAndPullAsync(first, second);
+        await RedeliverAsync(second);
+
+        Assert.Equal((1180m, 1180m), (settlements.ReceivableOfLedger(customer.LedgerId), settlements.PayableOfLedger(supplier.LedgerId)));
+        using (var db = CloudRig.Db(second))
+        {
+            Assert.Equal(InvoiceStatus.Cancelled, db.ReceiptVouchers.Single().Status);
+            Assert.Equal(InvoiceStatus.Cancelled, db.PaymentVouchers.Single().Status);
+        }
+        SameBooks(first, second);
+    }
+
+    [Fact]
+    public async Task A_journal_and_its_cancellation_reach_the_other_PC_once()
+    {
+        using var first = new CloudRig();
+        var customer = Shop.Party(first.Books, "Asha Stores", PartyType.Customer);
+        var cash = Shop.Ledger(first.Books, "Cash");
+        var (cloud, second) = await TwoPcsAsync(first);
+        await using var _ = cloud;
+        using var __ = second;
+        var vouchers = first.Books.Get<VoucherService>();
+        var journal = vouchers.CreateJournal(new JournalVoucher { VoucherDate = DateTime.Today, Narration = "Cash discount", Lines =
+            [new() { LedgerId = customer.LedgerId, DebitAmount = 50 }, new() { LedgerId = cash, CreditAmount = 30 }, new() { LedgerId = cash, CreditAmount = 20 }] });
+        Assert.True(journal.Success, journal.Error);
+
+        await PushAndPullAsync(first, second);
+
+        using (var db = CloudRig.Db(second))
+        {
+            var copy = db.JournalVouchers.Include(x => x.Lines).Single(x => x.CloudDocumentSyncId == journal.Value!.CloudDocumentSyncId);
+            Assert.Equal((journal.Value!.VoucherNumber, "Cash discount", InvoiceStatus.Active), (copy.VoucherNumber, copy.Narration, copy.Status));
+            Assert.Equal([(customer.LedgerId, 50m, 0m), (cash, 0m, 30m), (cash, 0m, 20m)],
+                copy.Lines.OrderBy(l => l.Id).Select(l => (l.LedgerId, l.DebitAmount, l.CreditAmount)));
+        }
+        SameBooks(first, second);
+
+        Assert.True(vouchers.CancelJournal(journal.Value!.Id).Success);
+        await PushAndPullAsync(first, second);
+        await RedeliverAsync(second);
+
+        using (var db = CloudRig.Db(second))
+            Assert.Equal(InvoiceStatus.Cancelled, db.JournalVouchers.Single().Status);
+        SameBooks(first, second);
+    }
+
+    [Fact]
+    public async Task An_expense_its_payment_and_their_cancellation_reach_the_other_PC_once()
+    {
+        using var first = new CloudRig();
+        var expenses = first.Books.Get<ExpenseService>();
+        var repairs = expenses.CreateExpenseLedger("Repairs", direct: false).Value!.Id;
+        var supplier = Shop.Party(first.Books, "Cool Air Services", PartyType.Supplier, gstin: "27AADCS0472N1Z2");
+        var cash = Shop.Ledger(first.Books, "Cash");
+        var (cloud, second) = await TwoPcsAsync(first);
+        await using var _ = cloud;
+        using var __ = second;
+        var entry = expenses.Create(new ExpenseCreateRequest { ExpenseLedgerId = repairs, PartyId = supplier.Id, SupplierBillNumber = "CA-1",
+            TotalAmount = 1180, ClaimInputTax = true, GstRate = 18 });
+        Assert.True(entry.Success, entry.Error);
+        var paid = expenses.Pay(new ExpensePaymentRequest { ExpenseEntryId = entry.Value!.Id, Amount = 1180,
+            PaidFromLedgerId = cash, PaymentMode = PaymentMode.Cash });
+        Assert.True(paid.Success, paid.Error);
+
+        await PushAndPullAsync(first, second);
+
+        using (var db = CloudRig.Db(second))
+        {
+            var copy = db.ExpenseEntries.Single(x => x.CloudDocumentSyncId == entry.Value.CloudDocumentSyncId);
+            Assert.Equal((entry.Value.ExpenseNumber, supplier.Id, "CA-1", 1000m, 90m, 90m, 1180m, InvoiceStatus.Active),
+                (copy.ExpenseNumber, copy.PartyId, copy.SupplierBillNumber, copy.TaxableAmount, copy.CgstAmount, copy.SgstAmount, copy.TotalAmount, copy.Status));
+            var payment = db.ExpensePayments.Single(x => x.CloudDocumentSyncId == paid.Value!.CloudDocumentSyncId);
+            Assert.Equal((copy.Id, 1180m, cash), (payment.ExpenseEntryId, payment.Amount, payment.PaidFromLedgerId));
+        }
+        SameBooks(first, second);
+
+        Assert.True(expenses.CancelPayment(paid.Value!.Id, "wrong month").Success);
+        Assert.True(expenses.Cancel(entry.Value.Id, "wrong month").Success);
+        await PushAndPullAsync(first, second);
+        await RedeliverAsync(second);
+
+        using (var db = CloudRig.Db(second))
+            Assert.Equal(InvoiceStatus.Cancelled, db.ExpenseEntries.Single().Status);
+        Assert.Equal(0m, second.GetRequiredService<ExpenseService>().PostedTotal(DateTime.Today, DateTime.Today));
+        SameBooks(first, second);
+    }
+
+    [Fact]
+    public async Task A_stock_adjustment_reaches_the_other_PC_once()
+    {
+        using var first = new CloudRig();
+        var pen = Shop.Item(first.Books, "Pen", openQty: 50);
+        var (cloud, second) = await TwoPcsAsync(first);
+        await using var _ = cloud;
+        using var __ = second;
+        var adjusted = first.Books.Get<StockService>().Adjust(pen, -2, "Broken in transit", StockAdjustmentReason.Breakage);
+        Assert.True(adjusted.Success, adjusted.Error);
+
+        await PushAndPullAsync(first, second);
+        await RedeliverAsync(second);
+
+        using (var db = CloudRig.Db(second))
+        {
+            var sent = first.Books.Db().StockTransactions.Single(x => x.Id == adjusted.Value);
+            var copy = db.StockTransactions.Single(x => x.CloudDocumentSyncId == sent.CloudDocumentSyncId);
+            Assert.Equal((pen, 0m, 2m, sent.ValueOut, sent.ReferenceNumber), (copy.ItemId, copy.QtyIn, copy.QtyOut, copy.ValueOut, copy.ReferenceNumber));
+            Assert.Equal(48m, db.Items.Single(x => x.Id == pen).CurrentStockQty);
+        }
+        SameBooks(first, second);
+    }
+
+    [Fact]
+    public async Task A_physical_stock_count_reaches_the_other_PC_once()
+    {
+        using var first = new CloudRig();
+        var pen = Shop.Item(first.Books, "Pen", openQty: 50);
+        var ink = Shop.Item(first.Books, "Ink", openQty: 10);
+        var (cloud, second) = await TwoPcsAsync(first);
+        await using var _ = cloud;
+        using var __ = second;
+        var count = first.Books.Get<StockCountService>().Reconcile([
+            new StockCountRowInput { ItemReference = "Pen", RowNumber = 1, CountedQuantity = 47, QuantityDisplayFactor = 1, Reason = StockAdjustmentReason.PhysicalCount },
+            new StockCountRowInput { ItemReference = "Ink", RowNumber = 2, CountedQuantity = 12, QuantityDisplayFactor = 1, Reason = StockAdjustmentReason.PhysicalCount }]);
+        Assert.True(count.Success, string.Join("; ", count.Errors.Select(e => e.Message)));
+
+        await PushAndPullAsync(first, second);
+        await RedeliverAsync(second);
+
+        using (var db = CloudRig.Db(second))
+            Assert.Equal((47m, 12m), (db.Items.Single(x => x.Id == pen).CurrentStockQty, db.Items.Single(x => x.Id == ink).CurrentStockQty));
+        SameBooks(first, second);
+    }
+
+    [Fact]
+    public async Task Opening_stock_posted_after_going_live_reaches_the_other_PC_once()
+    {
+        using var first = new CloudRig();
+        var pen = Shop.Item(first.Books, "Pen", purchase: 0, shape: i => i.ItemCode = "PEN1");
+        var (cloud, second) = await TwoPcsAsync(first);
+        await using var _ = cloud;
+        using var __ = second;
+        var opening = first.Books.Get<StockCountService>().PostOpeningStock([new StockCountRowInput { ItemReference = "PEN1", RowNumber = 1,
+            CountedQuantity = 40, QuantityDisplayFactor = 1, CostPerDisplayUnit = 25, MrpPerDisplayUnit = 40 }], first.Books.Year.StartDate);
+        Assert.True(opening.Success, string.Join("; ", opening.Errors.Select(e => e.Message)));
+
+        await PushAndPullAsync(first, second);
+        await RedeliverAsync(second);
+
+        using (var db = CloudRig.Db(second))
+        {
+            var item = db.Items.Single(x => x.Id == pen);
+            Assert.Equal((40m, 40m, 1000m, 25m), (item.CurrentStockQty, item.OpeningStockQty, item.OpeningStockValue, item.PurchaseRate));
+        }
+        SameBooks(first, second);
+    }
+
+    [Fact]
+    public async Task Opening_balances_set_after_going_live_reach_the_other_PC_once()
+    {
+        using var first = new CloudRig();
+        var customer = Shop.Party(first.Books, "Asha Stores", PartyType.Customer);
+        var supplier = Shop.Party(first.Books, "Mehta Wholesale", PartyType.Supplier);
+        var (cloud, second) = await TwoPcsAsync(first);
+        await using var _ = cloud;
+        using var __ = second;
+        var saved = first.Books.Get<OpeningBalanceImportService>().Save(DateOnly.FromDateTime(first.Books.Year.StartDate),
+            [new LedgerOpeningInput(customer.LedgerId, 700, BalanceType.Debit), new LedgerOpeningInput(supplier.LedgerId, 450.50m, BalanceType.Credit)]);
+        Assert.Equal(2, saved.Value);
+
+        await PushAndPullAsync(first, second);
+        await RedeliverAsync(second);
+
+        using (var db = CloudRig.Db(second))
+        {
+            Assert.Equal((700m, BalanceType.Debit, 700m), db.Parties.Where(x => x.Id == customer.Id)
+                .Select(x => ValueTuple.Create(x.Ledger!.OpeningBalance, x.Ledger.OpeningBalanceType, x.OpeningBalance)).Single());
+            Assert.Equal((450.50m, BalanceType.Credit, BalanceType.Credit), db.Parties.Where(x => x.Id == supplier.Id)
+                .Select(x => ValueTuple.Create(x.Ledger!.OpeningBalance, x.Ledger.OpeningBalanceType, x.OpeningBalanceType)).Single());
+        }
+        SameBooks(first, second);
+    }
+
+    [Fact]
+    public async Task Opening_bills_entered_after_going_live_reach_the_other_PC_once()
+    {
+        using var first = new CloudRig();
+        var customer = Shop.Party(first.Books, "Asha Stores", PartyType.Customer);
+        var supplier = Shop.Party(first.Books, "Mehta Wholesale", PartyType.Supplier);
+        var (cloud, second) = await TwoPcsAsync(first);
+        await using var _ = cloud;
+        using var __ = second;
+        var start = DateOnly.FromDateTime(first.Books.Year.StartDate);
+        var saved = first.Books.Get<OpeningDocumentImportService>().Save(start, [
+            new OpeningDocumentInput(customer.Id, 1, "OLD-7", start.AddDays(-20), start.AddDays(10), 1500),
+            new OpeningDocumentInput(supplier.Id, 2, "MW-88", start.AddDays(-5), start.AddDays(25), 820.40m)]);
+        Assert.Equal(2, saved.Value);
+
+        await PushAndPullAsync(first, second);
+        await RedeliverAsync(second);
+
+        using (var db = CloudRig.Db(second))
+        {
+            var sale = db.SalesInvoices.Single(x => x.InvoiceNumber == "OLD-7");
+            Assert.Equal((true, customer.Id, 1500m, 30, start.AddDays(-20).ToDateTime(TimeOnly.MinValue), InvoiceStatus.Active),
+                (sale.IsOpeningDocument, sale.PartyId, sale.GrandTotal, sale.CreditDays, sale.InvoiceDate, sale.Status));
+            var bill = db.PurchaseInvoices.Single(x => x.InvoiceNumber == "MW-88");
+            Assert.Equal((true, supplier.Id, 820.40m, 30), (bill.IsOpeningDocument, bill.PartyId, bill.GrandTotal, bill.CreditDays));
+        }
+        var settlements = second.GetRequiredService<SettlementService>();
+        Assert.Equal((1500m, 820.40m), (settlements.ReceivableOfLedger(customer.LedgerId), settlements.PayableOfLedger(supplier.LedgerId)));
+        SameBooks(first, second);
+    }
+
+    /// The cloud stand-in with <paramref name="first"/>'s books live on it (their masters made
+    /// before), and a copy of the books on another PC linked to it too.
+    static async Task<(CloudServer.CloudStandIn, ServiceProvider)> TwoPcsAsync(CloudRig first)
+    {
+        var cloud = await first.StartCloudAsync();
+        await first.GoLiveAsync(cloud);
+        var second = first.CopyToAnotherPc();
+        Assert.True((await CloudRig.LinkAsync(second, cloud)).Success);
+        return (cloud, second);
+    }
+
+    /// The first PC's sync pushes what it saved and the other PC's sync pulls it in.
+    static async Task PushAndPullAsync(CloudRig first, IServiceProvider second)
+    {
+        var pushed = await first.Books.Get<CloudSyncBackgroundRunner>().SyncNowAsync();
+        Assert.Equal((0, 0), (pushed.Outbound.Failed, pushed.Outbound.Retrying));
+        var pulled = await second.GetRequiredService<CloudSyncBackgroundRunner>().SyncNowAsync();
+        Assert.Equal((CloudApiFailure.None, (string?)null), (pulled.InboundFailure, pulled.InboundErrorCode));
+        Assert.NotEqual(0, pulled.InboundApplied);
+    }
+
+    /// The other PC's pull starts over from the beginning of the feed, as after a lost cursor: every
+    /// change is delivered a second time.
+    static async Task RedeliverAsync(IServiceProvider second)
+    {
+        using (var db = CloudRig.Db(second))
+            db.CloudPullCursors.ExecuteUpdate(s => s.SetProperty(x => x.LastAppliedSequence, 0L));
+        var again = await second.GetRequiredService<CloudSyncBackgroundRunner>().SyncNowAsync();
+        Assert.Equal((0, (string?)null), (again.InboundApplied, again.InboundErrorCode));
+    }
+
+    /// Both PCs' books agree: every ledger's balance, every item's stock and stock value, and the
+    /// stock movements, by name.
+    static void SameBooks(CloudRig first, IServiceProvider second)
+    {
+        static List<string> Books(BillingDbContext db) =>
+        [
+            .. db.LedgerTransactions.Select(t => new { t.Ledger!.Name, t.DebitAmount, t.CreditAmount }).AsEnumerable()
+                .GroupBy(t => t.Name).Select(g => $"{g.Key}: {g.Sum(t => t.DebitAmount - t.CreditAmount)}").Order(),
+            .. db.Items.AsEnumerable().Select(i => $"{i.ItemName}: {i.CurrentStockQty} at {i.OpeningStockValue}").Order(),
+            .. db.StockTransactions.Select(t => new { t.Item!.ItemName, t.TransactionType, t.QtyIn, t.QtyOut, t.ValueIn, t.ValueOut }).AsEnumerable()
+                .Select(t => $"{t.ItemName} {t.TransactionType} +{t.QtyIn} -{t.QtyOut} +{t.ValueIn} -{t.ValueOut}").Order(),
+        ];
+        using var one = first.Books.Db();
+        using var other = CloudRig.Db(second);
+        Assert.Equal(Books(one), Books(other));
     }
 }
 
