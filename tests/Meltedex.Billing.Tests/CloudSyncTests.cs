@@ -406,6 +406,88 @@ public class CloudSyncTests
         SameBooks(first, second);
     }
 
+    [Fact]
+    public async Task A_file_attached_to_an_expense_reaches_the_other_PC_once_and_opens_there()
+    {
+        using var first = new CloudRig();
+        var expenses = first.Books.Get<ExpenseService>();
+        var rent = expenses.CreateExpenseLedger("Shop Rent", direct: false).Value!.Id;
+        var (cloud, second) = await TwoPcsAsync(first);
+        await using var _ = cloud;
+        using var __ = second;
+        var entry = expenses.Create(new ExpenseCreateRequest { ExpenseLedgerId = rent, TotalAmount = 900,
+            PaidFromLedgerId = Shop.Ledger(first.Books, "Cash"), PaymentMode = PaymentMode.Cash, PaidNowAmount = 900 });
+        Assert.True(entry.Success, entry.Error);
+        var file = Path.Combine(first.Folder, "rent receipt.pdf");
+        File.WriteAllBytes(file, [.. "%PDF-1.4\n"u8, .. System.Security.Cryptography.RandomNumberGenerator.GetBytes(300)]);
+        var attached = first.Books.Get<DocumentService>().AddToExpense(entry.Value!.Id, file, "April rent");
+        Assert.True(attached.Success, attached.Error);
+
+        // A pass uploads the file after its push; the file's announcement goes with the next push.
+        await first.Books.Get<CloudSyncBackgroundRunner>().SyncNowAsync();
+        using (var db = first.Books.Db())
+            Assert.Equal(CloudAttachmentState.UploadedPendingAnnouncement, db.DocumentAttachments.Single().CloudState);
+        await PushAndPullAsync(first, second);
+        await RedeliverAsync(second);
+
+        int copyId;
+        using (var db = CloudRig.Db(second))
+        {
+            var copy = db.DocumentAttachments.Single();
+            var owner = db.ExpenseEntries.Single(x => x.CloudDocumentSyncId == entry.Value.CloudDocumentSyncId);
+            Assert.Equal(("Expense", owner.Id, "rent receipt.pdf", "application/pdf", attached.Value!.SizeBytes, attached.Value.Sha256, "April rent"),
+                (copy.EntityType, copy.EntityId, copy.OriginalFileName, copy.ContentType, copy.SizeBytes, copy.Sha256, copy.Note));
+            copyId = copy.Id;
+        }
+        var opened = await second.GetRequiredService<CloudAttachmentFiles>().ResolveAsync(copyId);
+        Assert.True(opened.Success, opened.Error);
+        Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(opened.Value!));
+    }
+
+    [Fact]
+    public async Task The_firm_profile_changed_on_one_PC_reaches_the_other_PC_once()
+    {
+        using var first = new CloudRig();
+        var (cloud, second) = await TwoPcsAsync(first);
+        await using var _ = cloud;
+        using var __ = second;
+        var companies = first.Books.Get<CompanyService>();
+        var company = companies.GetCurrentCompany()!;
+        company.Address = "14 Station Road";
+        company.City = "Pune";
+        company.Phone = "9822012345";
+        company.InvoiceTerms = "Goods once sold are not taken back.";
+        Assert.True(companies.UpdateCompany(company).Success);
+
+        await PushAndPullAsync(first, second);
+        await RedeliverAsync(second);
+
+        var copy = second.GetRequiredService<CompanyService>().GetCurrentCompany()!;
+        Assert.Equal(("14 Station Road", "Pune", "9822012345", "Goods once sold are not taken back.", companies.GetCurrentCompany()!.ProfileRevision),
+            (copy.Address, copy.City, copy.Phone, copy.InvoiceTerms, copy.ProfileRevision));
+        Assert.Equal("14 Station Road", cloud.Book.Profile!.Address);
+    }
+
+    [Fact]
+    public async Task Closing_the_year_on_a_cloud_firm_goes_to_the_cloud_and_its_refusal_is_told()
+    {
+        using var first = new CloudRig();
+        await using var cloud = await first.StartCloudAsync();
+        await first.GoLiveAsync(cloud);
+
+        // The books are closed by the cloud, not on this PC.
+        Assert.False(first.Books.Get<YearEndService>().CloseYear().Success);
+        var yearEnd = first.Books.Get<CloudYearEndClient>();
+        var status = await yearEnd.StatusAsync(CancellationToken.None);
+        Assert.True(status.Success, status.Error);
+        var closed = await yearEnd.CloseAsync(status.Value!.FinancialYearSyncId!.Value, CancellationToken.None);
+
+        Assert.Equal("That financial year has not ended yet.", closed.Error);
+        Assert.DoesNotContain(cloud.Book.Events, e => e.CommandType == "year-end.close.v1");
+        using var db = first.Books.Db();
+        Assert.False(db.FinancialYears.Single(x => x.IsCurrent).IsLocked);
+    }
+
     /// The cloud stand-in with <paramref name="first"/>'s books live on it (their masters made
     /// before), and a copy of the books on another PC linked to it too.
     static async Task<(CloudServer.CloudStandIn, ServiceProvider)> TwoPcsAsync(CloudRig first)
