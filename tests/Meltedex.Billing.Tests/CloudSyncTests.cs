@@ -488,6 +488,73 @@ public class CloudSyncTests
         Assert.False(db.FinancialYears.Single(x => x.IsCurrent).IsLocked);
     }
 
+    [Fact]
+    public async Task GST_credit_reviews_the_cloud_makes_are_confirmed_rejected_and_corrected_on_one_PC_and_reach_the_other_once()
+    {
+        using var first = new CloudRig();
+        var pen = Shop.Item(first.Books, "Pen");
+        var supplier = Shop.Party(first.Books, "Mehta Wholesale", PartyType.Supplier, gstin: "27AADCS0472N1Z2");
+        var (cloud, second) = await TwoPcsAsync(first);
+        await using var _ = cloud;
+        using var __ = second;
+        Shop.Purchase(first.Books, supplier, null, "MW-1", (pen, 10, 100));
+        var stock = first.Books.Get<StockService>();
+        var broken = stock.Adjust(pen, -2, "Broken in transit", StockAdjustmentReason.Breakage).Value;
+        var lost = stock.Adjust(pen, -1, "Lost", StockAdjustmentReason.Breakage).Value;
+        await PushAndPullAsync(first, second);
+
+        // The cloud works out each removal's GST credit and sends the review to every device.
+        using (var db = first.Books.Db())
+            foreach (var (movement, quantity) in new[] { (broken, 2m), (lost, 1m) })
+            {
+                var row = db.StockTransactions.Single(x => x.Id == movement);
+                var tax = new DecimalText(9m * quantity);
+                var snapshot = new ItcReversalSnapshotV1(row.CloudDocumentSyncId!.Value, first.Books.Get<IDeviceIdentityProvider>().GetOrCreate().DeviceId,
+                    db.Items.Single(x => x.Id == pen).SyncId, null, DateOnly.FromDateTime(row.TransactionDate), first.Books.Company.Gstin!,
+                    (int)StockAdjustmentReason.Breakage, (int)ItcAvailedStatus.FullyAvailed, false, new DecimalText(quantity),
+                    new DecimalText(100m * quantity), tax, tax, new DecimalText(0m), new DecimalText(0m),
+                    [new ItcReversalAllocationSnapshotV1((int)ItcReversalSourceType.PurchaseLine, false, new DecimalText(quantity),
+                        new DecimalText(100m * quantity), tax, tax, new DecimalText(0m), new DecimalText(0m))]);
+                CloudSends(cloud, CloudMasterBootstrapService.OperationIdFor("itc-reversal.snapshot.v1", snapshot.AdjustmentSyncId, ""),
+                    snapshot.DeviceId, "itc-reversal.snapshot.v1", "ItcReversal", snapshot.AdjustmentSyncId.ToString("N"),
+                    JsonSerializer.Serialize(snapshot, new JsonSerializerOptions(JsonSerializerDefaults.Web)));
+            }
+        await PushAndPullAsync(first, second, pushed: false);
+        var itc = first.Books.Get<ItcReversalService>();
+        var pending = itc.List(ItcReversalStatus.Pending);
+        Assert.Equal(2, pending.Count);
+        var (brokenEntry, lostEntry) = (pending.Single(x => x.Quantity == 2).Id, pending.Single(x => x.Quantity == 1).Id);
+
+        var period = DateTime.Today.ToString("yyyy-MM", System.Globalization.CultureInfo.InvariantCulture);
+        Assert.Equal(1, itc.ConfirmForReturn([brokenEntry], period).Value);
+        Assert.True(itc.Reject(lostEntry, "Found in the back room").Success);
+        await PushAndPullAsync(first, second);
+
+        using (var db = CloudRig.Db(second))
+        {
+            var entries = db.ItcReversals.OrderByDescending(x => x.Quantity).ToList();
+            Assert.Equal([(ItcReversalStatus.Posted, 18m, 18m, period), (ItcReversalStatus.Rejected, 9m, 9m, (string?)null)],
+                entries.Select(x => (x.Status, x.CgstAmount, x.SgstAmount, x.ReturnPeriod)));
+            Assert.Equal("Found in the back room", entries[1].RejectionReason);
+        }
+        SameBooks(first, second);
+
+        Assert.True(itc.Reverse(brokenEntry, "Counted wrong").Success);
+        await PushAndPullAsync(first, second);
+        await RedeliverAsync(second);
+
+        Assert.Equal(ItcReversalStatus.Reversed, itc.Find(brokenEntry)!.Status);
+        using (var one = first.Books.Db())
+        using (var other = CloudRig.Db(second))
+        {
+            static List<string> Reviews(BillingDbContext db) =>
+                [.. db.ItcReversals.AsEnumerable().Select(x => $"{x.Quantity:0.##} {x.Status} {x.CgstAmount:0.##} {x.SgstAmount:0.##} {x.ReturnPeriod}").Order()];
+            Assert.Equal([$"1 Rejected 9 9 ", $"2 Posted -18 -18 {period}", $"2 Reversed 18 18 {period}"], Reviews(other));
+            Assert.Equal(Reviews(one), Reviews(other));
+        }
+        SameBooks(first, second);
+    }
+
     /// The cloud stand-in with <paramref name="first"/>'s books live on it (their masters made
     /// before), and a copy of the books on another PC linked to it too.
     static async Task<(CloudServer.CloudStandIn, ServiceProvider)> TwoPcsAsync(CloudRig first)
@@ -500,13 +567,24 @@ public class CloudSyncTests
     }
 
     /// The first PC's sync pushes what it saved and the other PC's sync pulls it in.
-    static async Task PushAndPullAsync(CloudRig first, IServiceProvider second)
+    static async Task PushAndPullAsync(CloudRig first, IServiceProvider second, bool pushed = true)
     {
-        var pushed = await first.Books.Get<CloudSyncBackgroundRunner>().SyncNowAsync();
-        Assert.Equal((0, 0), (pushed.Outbound.Failed, pushed.Outbound.Retrying));
+        var push = await first.Books.Get<CloudSyncBackgroundRunner>().SyncNowAsync();
+        Assert.Equal((0, 0, (string?)null), (push.Outbound.Failed, push.Outbound.Retrying, push.InboundErrorCode));
+        Assert.Equal(pushed, push.Outbound.Sent > 0);
         var pulled = await second.GetRequiredService<CloudSyncBackgroundRunner>().SyncNowAsync();
         Assert.Equal((CloudApiFailure.None, (string?)null), (pulled.InboundFailure, pulled.InboundErrorCode));
         Assert.NotEqual(0, pulled.InboundApplied);
+    }
+
+    /// The cloud adds a change of its own making to the feed, as it does after the command it answers.
+    static void CloudSends(CloudServer.CloudStandIn cloud, Guid operation, Guid device, string type, string aggregateType, string aggregateId, string payload)
+    {
+        var normalized = JsonSerializer.Serialize(JsonDocument.Parse(payload).RootElement);
+        lock (cloud.Book.Gate)
+            cloud.Book.Events.Add(new SyncChangeEventResponse(cloud.Book.Events.Count + 1, operation, device, type, aggregateType, aggregateId,
+                DateTimeOffset.UtcNow, Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(normalized))),
+                JsonDocument.Parse(normalized).RootElement));
     }
 
     /// The other PC's pull starts over from the beginning of the feed, as after a lost cursor: every
