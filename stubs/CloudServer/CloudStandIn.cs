@@ -6,6 +6,7 @@
  */
 using System.Net;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using Meltedex.Billing.Contracts;
 using Meltedex.Billing.Contracts.Json;
@@ -42,6 +43,8 @@ public sealed record CloudStandInOptions
     public string? SnapshotPath { get; init; }
     /// <summary>Where the certificate (DER) is written.</summary>
     public string? CertificatePath { get; init; }
+    /// <summary>The certificate to answer with, instead of one made at start.</summary>
+    public X509Certificate2? Certificate { get; init; }
     /// <summary>0 takes a free port.</summary>
     public int Port { get; init; }
 }
@@ -66,7 +69,7 @@ public sealed class CloudStandIn : IAsyncDisposable
     public static async Task<CloudStandIn> StartAsync(CloudStandInOptions options, CancellationToken cancellationToken = default)
     {
         var book = new CloudBook(options);
-        var certificate = LoopbackCertificate.Create("Meltedex Cloud stand-in", options.CertificatePath);
+        var certificate = options.Certificate ?? LoopbackCertificate.Create("Meltedex Cloud stand-in", options.CertificatePath);
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, options.Port, l => l.UseHttps(certificate)));

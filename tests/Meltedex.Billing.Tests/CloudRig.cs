@@ -16,8 +16,8 @@ namespace Meltedex.Billing.Tests;
 /// credential) held in memory, and the device identity and plan snapshot files in a temp folder.
 /// Link plays the cloud's side of a sign-in: it hands CloudLinkService.FinishLink the tokens and
 /// device registration a cloud would send, as Program does after activation. StartCloudAsync runs
-/// the cloud stand-in instead, its certificate trusted (TrustAsync) until the rig is disposed, for
-/// LinkAsync and GoLiveAsync; CopyToAnotherPc and NewFirmFileOnAnotherPc open these books' file, or
+/// the cloud stand-in instead, with the run's one trusted certificate (TrustAsync), for LinkAsync
+/// and GoLiveAsync; CopyToAnotherPc and NewFirmFileOnAnotherPc open these books' file, or
 /// a new one, on another PC with its own stores.
 internal sealed class CloudRig : IDisposable
 {
@@ -26,7 +26,21 @@ internal sealed class CloudRig : IDisposable
     public Guid FirmId { get; } = Guid.NewGuid();
     public Guid AssignmentId { get; } = Guid.NewGuid();
 
-    readonly List<X509Certificate2> _trusted = [];
+    /// One certificate serves every cloud stand-in of a test run, trusted once and removed when the
+    /// run ends. Its name is the run's own: a chain is built from the root certificate found by
+    /// name, so another run's certificate of the same name, in the store at the same time, would
+    /// leave this one untrusted.
+    static readonly Lazy<Task<X509Certificate2>> StandInCertificate = new(async () =>
+    {
+        var name = "Meltedex Cloud stand-in " + Guid.NewGuid().ToString("N");
+        var path = Path.Combine(Path.GetTempPath(), "meltedex-tests", name + ".cer");
+        // The cloud stand-in's own maker (the licence stand-in holds one of the same name).
+        var certificate = (X509Certificate2)typeof(CloudStandIn).Assembly.GetType("CloudServer.LoopbackCertificate")!
+            .GetMethod("Create")!.Invoke(null, [name, path])!;
+        var trusted = await TrustAsync(path);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Untrust(trusted);
+        return certificate;
+    });
 
     public CloudRig(Action<IServiceCollection>? configure = null)
     {
@@ -51,18 +65,13 @@ internal sealed class CloudRig : IDisposable
     public const string OwnerLogin = "9876543210", OwnerPassword = "Stand-in@2026";
 
     /// The cloud stand-in on this machine for this firm's year (serving <paramref name="snapshotPath"/>
-    /// as the firm's snapshot, if given), its certificate trusted until the rig is disposed.
-    public async Task<CloudStandIn> StartCloudAsync(string? snapshotPath = null)
-    {
-        var certificate = Path.Combine(Folder, "cloud.cer");
-        var cloud = await CloudStandIn.StartAsync(new CloudStandInOptions
+    /// as the firm's snapshot, if given), answering with the run's trusted certificate.
+    public async Task<CloudStandIn> StartCloudAsync(string? snapshotPath = null) =>
+        await CloudStandIn.StartAsync(new CloudStandInOptions
         {
-            OwnerLogin = OwnerLogin, OwnerPassword = OwnerPassword, CertificatePath = certificate,
+            OwnerLogin = OwnerLogin, OwnerPassword = OwnerPassword, Certificate = await StandInCertificate.Value,
             YearStart = DateOnly.FromDateTime(Books.Year.StartDate), SnapshotPath = snapshotPath,
         });
-        _trusted.Add(await TrustAsync(certificate));
-        return cloud;
-    }
 
     /// Adds a stand-in's certificate to the current user's root store and waits until it is
     /// trusted, as a client's connection will check it: the store is read from a cache refreshed
@@ -222,7 +231,6 @@ internal sealed class CloudRig : IDisposable
     public void Dispose()
     {
         Books.Dispose();
-        _trusted.ForEach(Untrust);
         try { Directory.Delete(Folder, recursive: true); } catch (IOException) { }
     }
 
