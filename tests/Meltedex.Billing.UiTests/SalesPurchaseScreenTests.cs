@@ -197,6 +197,8 @@ public class SalesPurchaseScreenTests
             page.WaitForElement(".aiinboxitem .primary").Click();
             // The review is checked once the bill's page shows beside it.
             page.WaitForElement(".aireview .aisourcecanvas img");
+            // A line's tick is given once its item is matched.
+            page.WaitForAssertion(() => Assert.All(page.FindAll(".aiconfirm button"), b => Assert.False(b.HasAttribute("disabled"))));
             page.FindAll(".aiconfirm button")[0].Click();
             page.FindAll(".aiconfirm button")[1].Click();
             page.Find(".aireview .apply").Click();
