@@ -462,11 +462,8 @@ public class CloudSyncTests
         public static async Task<TwoPcs> StartAsync(Action<TestBooks>? masters = null)
         {
             var pcs = new TwoPcs();
-            pcs.Cloud = await pcs.Here.StartCloudAsync();
             masters?.Invoke(pcs.Here.Books);
-            await pcs.Here.GoLiveAsync(pcs.Cloud);
-            pcs.There = pcs.Here.CopyToAnotherPc();
-            Assert.True((await CloudRig.LinkAsync(pcs.There, pcs.Cloud)).Success);
+            (pcs.Cloud, pcs.There) = await TwoPcsAsync(pcs.Here);
             return pcs;
         }
 
@@ -498,13 +495,7 @@ public class CloudSyncTests
         }
 
         /// The other PC reads the whole feed again from the start and posts nothing new.
-        public async Task RedeliverAsync()
-        {
-            using (var db = CloudRig.Db(There))
-                db.CloudPullCursors.ExecuteUpdate(s => s.SetProperty(x => x.LastAppliedSequence, 0L));
-            var again = await There.GetRequiredService<CloudSyncBackgroundRunner>().SyncNowAsync();
-            Assert.Equal((0, (string?)null), (again.InboundApplied, again.InboundErrorCode));
-        }
+        public Task RedeliverAsync() => CloudSyncTests.RedeliverAsync(There);
 
         public async ValueTask DisposeAsync()
         {
