@@ -23,10 +23,10 @@ namespace Meltedex.Billing.Data.MigrationsSqlite
         ];
 
         // SQLite has no native GUID type or gen_random_uuid(): build a version-4
-        // UUID from randomblob. Guid values are TEXT-encoded, so canonical
-        // lower-case text matches what the provider reads back.
+        // UUID from randomblob. Guid values are TEXT-encoded, so upper-case
+        // text matches what the provider binds and reads back.
         private const string NewGuid =
-            "lower(\r\n" +
+            "upper(\r\n" +
             "    hex(randomblob(4)) || '-' ||\r\n" +
             "    hex(randomblob(2)) || '-4' ||\r\n" +
             "    substr(hex(randomblob(2)), 2) || '-' ||\r\n" +
