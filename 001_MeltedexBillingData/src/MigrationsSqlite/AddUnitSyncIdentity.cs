@@ -15,9 +15,9 @@ namespace Meltedex.Billing.Data.MigrationsSqlite
     {
         // SQLite has no native GUID type or newid(): build a version-4 UUID from
         // randomblob, same approach as AddMasterSyncIdentity. Guid columns are
-        // TEXT-encoded, so canonical lower text.
+        // TEXT-encoded, so canonical upper text, matching how the provider binds Guid values.
         private const string NewGuid =
-            "lower(\r\n" +
+            "upper(\r\n" +
             "    hex(randomblob(4)) || '-' ||\r\n" +
             "    hex(randomblob(2)) || '-4' ||\r\n" +
             "    substr(hex(randomblob(2)), 2) || '-' ||\r\n" +
