@@ -392,8 +392,9 @@ public class Accounts : ComponentBase
     /// <summary>The cards: to collect, to pay, cash, bank, expenses and GST.</summary>
     private void RenderOverview(RenderTreeBuilder builder)
     {
-        // Relies on Reload having filled _snapshot before the first render.
-        var s = _snapshot!.Overview;
+        // When Reload could not fill _snapshot, only the notice is shown.
+        if (_snapshot is null) return;
+        var s = _snapshot.Overview;
         // Words is called here only for its warn flag, which decides whether the cash card shows
         // the below-zero layout. Its text is not used.
         AccountsService.Words(AccountKind.Cash, s.Cash, out var cashWarn, out _);
@@ -1103,7 +1104,7 @@ public class Accounts : ComponentBase
             EditAccount(found.LedgerId);
             // The drawer does not exist yet, so focusing its opening input is left to
             // OnAfterRenderAsync.
-            _focusOpening = true; // After the first paint.
+            _focusOpening = _edit != null && (!AccountsService.IsForThisYear(_edit.Kind) || _edit.Opening != 0m); // After the first paint.
             return;
         }
         if (Host?.InitialLedgerId is { } ledgerId)
