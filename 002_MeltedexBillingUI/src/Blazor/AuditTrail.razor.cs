@@ -43,6 +43,7 @@ public partial class AuditTrail : ComponentBase, IDisposable
     private int _total;
     private bool _capped;
     private string? _notify;
+    private string? _optionsNotify;
     /// <summary>
     /// Limits how many rows are fetched. The total comes from CountSearch, so the summary can read
     /// "2000 of 3500".
@@ -120,6 +121,7 @@ public partial class AuditTrail : ComponentBase, IDisposable
         {
             // Clears the old rows so results from the previous valid window are not left under the
             // error.
+            _natural = new List<AuditLog>();
             _rows = new List<AuditLog>();
             _total = 0;
             _capped = false;
@@ -132,13 +134,15 @@ public partial class AuditTrail : ComponentBase, IDisposable
             // Search and CountSearch get the same filter object, so the total counts exactly the
             // rows being paged.
             var filter = CurrentFilter();
-            _natural = Audit.Search(filter, Cap);
+            var natural = Audit.Search(filter, Cap);
+            var total = Audit.CountSearch(filter);
+            _natural = natural;
             ReSort();
-            _total = Audit.CountSearch(filter);
+            _total = total;
             // Example: Search returns 2000 and the count is 3500, so _capped is true. If the total
             // is exactly 2000, every row is shown and _capped stays false.
             _capped = _rows.Count >= Cap && _total > _rows.Count;
-            _notify = null;
+            _notify = _optionsNotify;
         }
         catch (Exception ex)
         {
@@ -168,8 +172,8 @@ public partial class AuditTrail : ComponentBase, IDisposable
     {
         // An inverted window leaves the last options in place. Load reports the error itself.
         if (_from > _to) return;
-        try { _options = Audit.FilterOptions(_from, _to); }
-        catch (Exception ex) { _notify = UiErrorReporter.ReportReadOnly(ex, "Could not load audit filters"); }
+        try { _options = Audit.FilterOptions(_from, _to); _optionsNotify = null; }
+        catch (Exception ex) { _notify = _optionsNotify = UiErrorReporter.ReportReadOnly(ex, "Could not load audit filters"); }
     }
 
     /// <summary>
