@@ -1153,6 +1153,7 @@ public class BulkItemEntry : ComponentBase, IAsyncDisposable
         {
             _message = "You do not have permission to add items. · नया माल जोड़ने की अनुमति नहीं है।";
             _messageOk = false;
+            StateHasChanged();
             return;
         }
         // Keeps each filled row with its index, so error row numbers still point to the right grid
@@ -1164,6 +1165,7 @@ public class BulkItemEntry : ComponentBase, IAsyncDisposable
         {
             _message = "Enter at least one item. · कम से कम एक माल लिखें।";
             _messageOk = false;
+            StateHasChanged();
             return;
         }
 
