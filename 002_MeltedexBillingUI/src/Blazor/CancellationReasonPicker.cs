@@ -108,20 +108,24 @@ public class CancellationReasonPicker : ComponentBase
         builder.OpenElement(41, "button");
         builder.AddAttribute(42, "data-modal-close");
         builder.AddAttribute(43, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Cancel));
-        builder.AddMarkupContent(44, "<kbd>Esc</kbd> Keep · रहने दें");
+        builder.AddAttribute(44, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, OnReasonKey));
+        builder.AddEventStopPropagationAttribute(45, "onkeydown", true);
+        builder.AddMarkupContent(46, "<kbd>Esc</kbd> Keep · रहने दें");
         builder.CloseElement();
-        builder.OpenElement(46, "button");
-        builder.AddAttribute(47, "class", "danger");
-        builder.AddAttribute(48, "data-modal-default");
-        builder.AddAttribute(49, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Confirm));
-        builder.AddMarkupContent(50, "Cancel entry · एंट्री रद्द करें <kbd>Enter</kbd>");
+        builder.OpenElement(47, "button");
+        builder.AddAttribute(48, "class", "danger");
+        builder.AddAttribute(49, "data-modal-default");
+        builder.AddAttribute(50, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Confirm));
+        builder.AddAttribute(51, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, OnReasonKey));
+        builder.AddEventStopPropagationAttribute(52, "onkeydown", true);
+        builder.AddMarkupContent(53, "Cancel entry · एंट्री रद्द करें <kbd>Enter</kbd>");
         builder.CloseElement();
         builder.CloseElement();
 
         builder.CloseElement();
         builder.CloseElement();
 
-        builder.AddMarkupContent(53, """
+        builder.AddMarkupContent(54, """
             <style>
             .cancel-card{width:min(520px,100%);display:flex;flex-direction:column;gap:14px;padding:22px;background:var(--panel);color:var(--text);border:1px solid var(--line);border-radius:16px;box-shadow:0 24px 80px #0008;outline:none}
             .cancel-card h2{margin:0;font-size:21px}.cancel-card .effect{margin:0;padding:10px 12px;border-radius:9px;background:var(--soft);color:var(--dim);line-height:1.45}
