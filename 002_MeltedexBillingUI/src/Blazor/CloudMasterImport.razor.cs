@@ -501,9 +501,9 @@ public class CloudMasterImport : ComponentBase
     {
         if (_busy || _review is null) return;
         var summary = _review.Summary;
-        // The same test as MatchesUnchecked. Editable columns that carry a target must be ticked
-        // before any save, while a file with no mapped editable columns needs no tick.
-        if (summary.Columns.Any(c => summary.EditableSourceColumns.Contains(c.SourceColumn) && c.Target is not null) && !_confirmedMatches) { _message = "Check the column matches before adding."; return; }
+        // The same test as MatchesUnchecked. When the matches page is shown, editable columns that
+        // carry a target must be ticked before any save. Otherwise no tick is needed.
+        if (_showColumnMatches && summary.Columns.Any(c => summary.EditableSourceColumns.Contains(c.SourceColumn) && c.Target is not null) && !_confirmedMatches) { _message = "Check the column matches before adding."; return; }
         _busy = true; _message = null;
         var completed = false;
         try
@@ -586,10 +586,10 @@ public class CloudMasterImport : ComponentBase
 
     /// <summary>
     /// Gates both the "Check rows" button and the hint above it. It stays true until the tick is
-    /// set, but only when some editable column has a target.
+    /// set, but only when the matches page is shown and some editable column has a target.
     /// </summary>
     private bool MatchesUnchecked(CloudImportSummary summary)
-        => !_confirmedMatches && summary.Columns.Any(c => summary.EditableSourceColumns.Contains(c.SourceColumn) && c.Target is not null);
+        => _showColumnMatches && !_confirmedMatches && summary.Columns.Any(c => summary.EditableSourceColumns.Contains(c.SourceColumn) && c.Target is not null);
 
     private void Close() => Host?.CloseModalScreen?.Invoke();
 
