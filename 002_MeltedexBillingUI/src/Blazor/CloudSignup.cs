@@ -1175,6 +1175,7 @@ public class CloudSignup : ComponentBase, IDisposable
         var before = Client.Step;
         _busy = true;
         _message = null;
+        _error = false;
         StateHasChanged();
         try
         {
@@ -1266,7 +1267,21 @@ public class CloudSignup : ComponentBase, IDisposable
                 return;
             }
 
-            var outcome = await Client.CheckStatusAsync();
+            NativeSignupOutcome outcome;
+            try
+            {
+                outcome = await Client.CheckStatusAsync();
+            }
+            catch (Exception ex)
+            {
+                if (run != _pollRun) return;
+                Report(UiErrorReporter.ReportReadOnly(
+                    ex,
+                    "Sign-up could not continue"), true);
+                _slow = true;
+                await InvokeAsync(StateHasChanged);
+                return;
+            }
             if (run != _pollRun || outcome.Stale)
             {
                 return;
