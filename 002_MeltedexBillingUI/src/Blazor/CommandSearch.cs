@@ -1653,7 +1653,9 @@ public class CommandSearch : ComponentBase
         if (_focusOptions)
         {
             _focusOptions = false;
-            await JS.InvokeVoidAsync("dalrovioAskFocusOption");
+            // A confirmation has no option list; its Run button takes the focus instead.
+            if (_ask is { Kind: "confirm" }) await JS.InvokeVoidAsync("dalrovioFocus", ".askpair .askprimary");
+            else await JS.InvokeVoidAsync("dalrovioAskFocusOption");
         }
         else if (_focusInput)
         {
@@ -1847,10 +1849,11 @@ public class CommandSearch : ComponentBase
     // puts the caret back in the box so the next question is one keystroke away.
     private void AfterAnswer()
     {
-        // Options get focus when there is something to pick: a clarification with choices, a card
-        // waiting for a record, more than one document hit, or a stock guide asking for an item or
-        // batch. A single hit, an answer or an error sends focus back to the box.
-        var buttons = _ask is { Kind: "clarify", Choices.Count: > 0 }
+        // Options get focus when there is something to pick: a confirmation waiting to run, a
+        // clarification with choices, a card waiting for a record, more than one document hit, or
+        // a stock guide asking for an item or batch. A single hit, an answer or an error sends
+        // focus back to the box.
+        var buttons = _ask is { Kind: "confirm" } || _ask is { Kind: "clarify", Choices.Count: > 0 }
             || _ask?.Cards?.Any(c => c.Status == AskStepStatus.NeedsChoice) == true
             || _lookup?.Hits.Count > 1 || _stockGuide?.Status is StockGuideMatchStatus.ConfirmItem or StockGuideMatchStatus.ConfirmBatch;
         if (buttons) _focusOptions = true;
