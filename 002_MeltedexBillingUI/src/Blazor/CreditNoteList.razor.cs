@@ -190,13 +190,14 @@ public class CreditNoteList : ComponentBase, IDisposable
             var q = string.IsNullOrWhiteSpace(_query) ? null : _query.Trim();
             // A blank or whitespace-only search is sent as null, so the service filters by period
             // alone; otherwise the trimmed text is sent.
-            _rows = Notes.Search(_from, _to, q, Cap)
+            var rows = Notes.Search(_from, _to, q, Cap)
                 .Select(n => new Row(n.Id, n.Number, n.Date, n.Party,
                     n.AgainstBill, n.Amount, n.Status, n.Reason))
                 .ToList();
             // Uses the same period and search but no Cap. This count is what the "Showing x of y"
             // line and the cap warning compare against.
             _total = Notes.CountSearch(_from, _to, q);
+            _rows = rows;
             // Capped only when the cap was reached and more matches exist. For example, 2000 rows
             // loaded with 2350 matching is capped, while exactly 2000 matching is not.
             _capped = _rows.Count >= Cap && _total > _rows.Count;
@@ -471,11 +472,14 @@ public class CreditNoteList : ComponentBase, IDisposable
             builder.OpenElement(80, "button");
             builder.AddAttribute(81, "type", "button");
             builder.AddAttribute(82, "class", "idlink");
-            // Stops the click from bubbling to the row's own onclick, so opening a return through
-            // the number link runs only this handler.
+            // Stops the click and the double-click from bubbling to the row's own handlers, so
+            // opening a return through the number link runs only this handler, and only for the
+            // first click of a double-click.
             builder.AddEventStopPropagationAttribute(83, "onclick", true);
-            builder.AddAttribute(84, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () =>
+            builder.AddEventStopPropagationAttribute(130, "ondblclick", true);
+            builder.AddAttribute(84, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, (MouseEventArgs e) =>
             {
+                if (e.Detail > 1) return;
                 _cur = idx;
                 ViewRow(idx);
             }));
