@@ -471,7 +471,7 @@ public partial class DetailedSale
             // Maps item id to serial number; if two in-stock records share an item, the last one
             // wins.
             _serialHits[item.Id] = story.Number;
-            implants.Add(item);
+            if (!implants.Any(i => i.Id == item.Id)) implants.Add(item);
         }
         // Serial host items come first and are not repeated: found [A, B, C] with a hit on B gives
         // [B, A, C].
