@@ -1421,8 +1421,8 @@ public class ExpenseEntry : ComponentBase
     }
 
     /// <summary>
-    /// Reloads ledgers and suppliers and resets both paid-from choices to the default. Because
-    /// PickType and SaveExpenseType call this, creating a type also resets the chosen account.
+    /// Reloads ledgers and suppliers and resets both paid-from choices to the default. PickType and
+    /// SaveExpenseType put the chosen paid-from account back afterwards.
     /// </summary>
     private void LoadLookups()
     {
@@ -1785,9 +1785,11 @@ public class ExpenseEntry : ComponentBase
         {
             var created = Expenses.CreateExpenseLedger(preset.Name, preset.Direct);
             if (!created.Success) { _notify = created.Error; return; }
-            // The reload brings the new ledger into the option list; it also resets the default
-            // paid-from account.
+            // The reload brings the new ledger into the option list; the chosen paid-from account
+            // is kept so it still matches the payment mode.
+            int paidFrom = _paidFromId;
             LoadLookups();
+            _paidFromId = paidFrom;
             _expenseLedgerId = created.Value.Id;
             _typeQuery = created.Value.Name;
         }
@@ -1885,7 +1887,10 @@ public class ExpenseEntry : ComponentBase
     {
         var created = Expenses.CreateExpenseLedger(_newType, _directType);
         if (!created.Success) { _notify = created.Error; return; }
+        // The chosen paid-from account is kept so it still matches the payment mode.
+        int paidFrom = _paidFromId;
         LoadLookups();
+        _paidFromId = paidFrom;
         _expenseLedgerId = created.Value.Id;
         _typeQuery = created.Value.Name;
         _addingType = false; _newType = ""; _notify = null;
@@ -1984,11 +1989,11 @@ public class ExpenseEntry : ComponentBase
             string ok = "✓ " + result.Value.ExpenseNumber + " saved · " + Money(result.Value.TotalAmount) +
                         (result.Value.TotalAmount - result.Value.PaidNowAmount > 0.005m ? " · Due " + Money(result.Value.TotalAmount - result.Value.PaidNowAmount) : "");
             string? notify = attachFailures.Count > 0 ? "Expense saved, but some files failed:\n" + string.Join("\n", attachFailures) : null;
-            // NewEntry clears _notify, so both messages are built first and set again afterwards.
+            // NewEntry and LoadRows clear _notify, so both messages are built first and set again afterwards.
             NewEntry();
-            _ok = ok;
-            _notify = notify;
             LoadRows();
+            _ok = ok;
+            _notify = notify ?? _notify;
         }
         catch (Exception ex) { _notify = UiErrorReporter.Report(ex, "Could not save expense"); }
         finally { _saving = false; }
