@@ -175,7 +175,13 @@ public class GstSummary : ComponentBase
 			_net = Reports.Gstr3B(_from, _to);
 			_notify = null;
 		}
-		catch (Exception ex) { _notify = UiErrorReporter.Report(ex, "Could not load the GST summary"); }
+		catch (Exception ex)
+		{
+			_rows = new List<GstSummaryRow>();
+			_composition = new List<CompositionSummaryRow>();
+			_net = null;
+			_notify = UiErrorReporter.Report(ex, "Could not load the GST summary");
+		}
 	}
 
 	/// <summary>
