@@ -2202,14 +2202,14 @@ public class HomeDashboard : ComponentBase, IDisposable
     /// Only a success reloads the stored print progress. A failure puts the host's message in the
     /// notice bar.
     /// </summary>
-    private void OnTestPrintCompleted(PrinterTestKind kind, bool success, string? message)
+    private void OnTestPrintCompleted(PrinterTestKind kind, bool success, string? message) => InvokeAsync(() =>
     {
         _printBusy = false;
         if (success)
             _printProgress = FirstDayPrintPreferenceStore.Load(_databaseName);
         _notify = success ? null : message;
-        InvokeAsync(StateHasChanged);
-    }
+        StateHasChanged();
+    });
 
     /// <summary>
     /// These two classes drive each step's styling and pair with the "next" class from NextClass.
