@@ -146,7 +146,7 @@ public class HtmlShortcutBar : ComponentBase
             row.AddAttribute(24, "class", "keyarrow");
             row.AddAttribute(25, "aria-label", "More print options");
             // Only one menu can be open at a time, because _openMenu holds a single DomId.
-            row.AddAttribute(26, "aria-expanded", _openMenu == item.DomId);
+            row.AddAttribute(26, "aria-expanded", _openMenu == item.DomId ? "true" : "false");
             row.AddAttribute(27, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => ToggleMenu(item)));
             row.AddMarkupContent(28, "▾");
             row.CloseElement();
@@ -162,7 +162,7 @@ public class HtmlShortcutBar : ComponentBase
                     row.OpenElement(33, "button");
                     row.AddAttribute(34, "type", "button");
                     row.AddAttribute(35, "role", "menuitem");
-                    row.AddAttribute(36, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => InvokeMenu(chosen)));
+                    row.AddAttribute(36, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => item.Enabled() && !(item.Primary && Coach.Busy()) ? InvokeMenu(chosen) : Task.CompletedTask));
                     row.AddContent(37, option.Label);
                     row.CloseElement();
                 }
