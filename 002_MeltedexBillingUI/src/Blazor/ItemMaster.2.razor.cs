@@ -36,7 +36,7 @@ public partial class ItemMaster : ComponentBase, IDisposable
     // "Item with same key has already been added", which took every
     // screen that lists units down with it.
     private IEnumerable<UnitOfMeasure> UnitChoices => _units
-        .GroupBy(u => (u.Symbol.Trim().ToUpperInvariant(), u.Name.Trim().ToUpperInvariant()))
+        .GroupBy(u => (u.Symbol.Trim().ToUpperInvariant(), (u.Name ?? string.Empty).Trim().ToUpperInvariant()))
         .Select(g => g.FirstOrDefault(u => u.Id == _editing?.PrimaryUnitId) ?? g.OrderBy(u => u.Id).First());
     // Who sees what -- and what gets to be changed.
     private bool IsPharma          => Session.IsPharma;
