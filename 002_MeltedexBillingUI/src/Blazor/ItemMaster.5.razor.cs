@@ -318,6 +318,8 @@ public partial class ItemMaster
             CurrentStockQty = i.CurrentStockQty * f,
             IsActive = i.IsActive, TrackBatches = i.TrackBatches,
             RowVersion = i.RowVersion,
+            VariantGroupId = i.VariantGroupId,
+            VariantAttributes = i.VariantAttributes,
             SerialTracking = i.SerialTracking,
             WarrantyMonths = i.WarrantyMonths,
             AskSecondImei = i.AskSecondImei,
