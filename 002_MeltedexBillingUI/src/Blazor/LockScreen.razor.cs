@@ -384,6 +384,8 @@ public class LockScreen : ComponentBase, IDisposable
                 break;
         }
         StateHasChanged();
+        // Yielding lets the new input render before FocusInput looks it up by id.
+        await Task.Yield();
         // Focus follows the mode as it now stands, so after a fall-back it targets the password
         // field.
         await FocusInput();
