@@ -977,8 +977,10 @@ public class MoneyIn : ComponentBase, IDisposable
         // or counting as a user choice, so the form is not marked unsaved.
         if (_partyId == 0 && _partyMatches.Count > 0)
         {
+            var notice = _notify;
             SelectParty(_partyMatches[0], openEntry: false);
             _entryOpen = false;
+            _notify ??= notice;
         }
     }
 
