@@ -1291,6 +1291,8 @@ public class OrderEntry : ComponentBase
         _editingId = order.Id;
         _editingNumber = order.OrderNumber;
         _kind = order.Kind;
+        try { _parties = Data.Parties(null, ConsigneeFilter); }
+        catch (Exception ex) { _notify = UiErrorReporter.Report(ex, "Could not reload the party list"); }
         // A record without a stored reason shows as Job in the reason box.
         _challanReason = order.ChallanReason ?? DeliveryChallanReason.JobWork;
         _vehicle = order.VehicleNumber;
@@ -1529,7 +1531,7 @@ public class OrderEntry : ComponentBase
     /// Zero shows as an empty cell instead of "0". Other values drop trailing zeros, so 2.50 shows
     /// as 2.5.
     /// </summary>
-    private static string Num(decimal d) => d == 0 ? "" : d.ToString("0.##");
+    private static string Num(decimal d) => d == 0 ? "" : d.ToString("0.############################");
 
     /// <summary>
     /// Any text that does not parse, including an empty box, becomes zero.
