@@ -592,8 +592,13 @@ public class Outstanding : ComponentBase, IDisposable
     {
         // The search text, sort and highlight carry over to the new view, and Load re-filters with
         // them.
+        var previous = _view;
         _view = view;
         Load();
+        if (_notify != null)
+        {
+            _view = previous;
+        }
     }
 
     private RenderFragment AgeBadge(OutstandingRow r) => builder =>
