@@ -93,7 +93,7 @@ public class PackUnitSelector : ComponentBase
         builder.OpenElement(0, "button");
         builder.AddAttribute(1, "type", "button");
         builder.AddAttribute(2, "class", on ? "on" : "");
-        builder.AddAttribute(3, "aria-pressed", on);
+        builder.AddAttribute(3, "aria-pressed", on ? "true" : "false");
         builder.AddAttribute(4, "title", (loose ? "Sell in loose " : "Sell in full ") + unit);
         builder.AddAttribute(5, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Choose(loose)));
         builder.AddContent(6, unit);
