@@ -282,20 +282,23 @@ public class PartyFields : ComponentBase
     /// handler runs.
     /// </summary>
     private EventCallback<ChangeEventArgs> Changed(Action<ChangeEventArgs> apply) =>
-        EventCallback.Factory.Create<ChangeEventArgs>(this, e => Edit(() => apply(e)));
+        EventCallback.Factory.Create<ChangeEventArgs>(this, e =>
+        {
+            Edit(() => apply(e));
+            return OnChanged.InvokeAsync();
+        });
 
     // The ids this component owns, prefixed so that several instances on one
     // page cannot collide.
     private string Id(string field) => IdPrefix + field;
 
     /// <summary>
-    /// The model is written first, then OnChanged is started without being awaited, so the handler
-    /// returns before the parent's callback finishes.
+    /// The model is written first; Changed then returns OnChanged's task, so the handler completes
+    /// only after the parent's callback finishes.
     /// </summary>
     private void Edit(Action apply)
     {
         apply();
-        _ = OnChanged.InvokeAsync();
     }
 
     /// <summary>
