@@ -75,8 +75,7 @@ public partial class PartyMaster : ComponentBase
         // the list's cursor (OpenCurrent).
 
         if (Host?.InitialPartyId is { } wanted &&
-            Data.Parties(null, null, 2000) is var all &&            // wide enough to find it by id
-            all.FirstOrDefault(p => p.Id == wanted) is { } target)
+            Data.GetParty(wanted) is { } target)                    // read directly by id
         {
             // Filtering by the target's name and reloading puts it in _list, so the cursor can
             // point at it and OpenCurrent can open it; if the name search does not return that id,
