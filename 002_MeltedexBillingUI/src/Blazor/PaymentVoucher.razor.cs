@@ -330,7 +330,7 @@ public class PaymentVoucher : ComponentBase
     /// </summary>
     private bool HasUnsavedChanges => _payeeChosenByUser || _amount > 0 || _mode != PayMode.Cash
         || !string.IsNullOrWhiteSpace(_ref) || !string.IsNullOrWhiteSpace(_narration)
-        || _proofFile != null || _allocDirty || _splitMode;
+        || _proofFile != null || (_allocDirty && _bills.Count > 0) || _splitMode;
 
     /// <summary>
     /// Blazor diffs the tree by the literal sequence number given at each call site, so each number
