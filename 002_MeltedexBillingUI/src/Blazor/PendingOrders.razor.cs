@@ -92,6 +92,7 @@ public class PendingOrders : ComponentBase, IDisposable
     /// </summary>
     private string? _confirm;
     private string? _pending;      // "convert" | "accept" | "cancel"
+    private SalesOrder? _pendingOrder;
     /// <summary>
     /// Text for the status chip. The chip shows it only while a row is selected; otherwise it shows
     /// the select prompt.
@@ -205,10 +206,10 @@ public class PendingOrders : ComponentBase, IDisposable
     private static decimal OrderValue(SalesOrder o) => o.Items.Sum(i => i.Quantity * i.Rate);
 
     /// <summary>
-    /// Clears both fields together so a dismissed dialog leaves no action that RunPending could
+    /// Clears the pending fields together so a dismissed dialog leaves no action that RunPending could
     /// later run.
     /// </summary>
-    private void ClearConfirm() { _confirm = null; _pending = null; }
+    private void ClearConfirm() { _confirm = null; _pending = null; _pendingOrder = null; }
 
     private void OpenView()
     {
@@ -801,6 +802,7 @@ public class PendingOrders : ComponentBase, IDisposable
         // Without a selected row no dialog opens; the chip shows the prompt instead.
         if (o == null) { _statusMsg = "Select a row first · पहले चुनें"; return; }
         _pending = action;
+        _pendingOrder = o;
         // Recording _pending and _confirm together opens the dialog with the right question. An
         // expired quotation gets a stronger question before it can be accepted. The default arm
         // covers "cancel".
@@ -822,11 +824,12 @@ public class PendingOrders : ComponentBase, IDisposable
         // The action is saved before the fields are cleared, so the dialog closes on every path,
         // including a refusal or an exception.
         var act = _pending;
+        var o = _pendingOrder;
         _confirm = null;
         _pending = null;
-        // Selected is read again, at the moment Yes is clicked. OnKey ignores everything but
-        // Escape while the dialog is open, so the keyboard cannot move the cursor in between.
-        var o = Selected;
+        _pendingOrder = null;
+        // The record is the one captured by Ask, so a reload while the dialog is open cannot
+        // change which record the action runs on.
         if (o == null || act == null) return;
         try
         {
