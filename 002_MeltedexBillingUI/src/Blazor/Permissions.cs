@@ -32,6 +32,7 @@ public class Permissions : ComponentBase
     /// Stays 0 when no roles load; then no role matches and IsAdmin is false.
     /// </summary>
     private int _roleId;          // combo value = Role.Id — the data key
+    private int _roleSelectKey;
     /// <summary>
     /// Set by any checkbox change and cleared only by LoadRole or a successful Save; it gates the
     /// role-switch confirm and the Unsaved chip.
@@ -78,7 +79,7 @@ public class Permissions : ComponentBase
     /// Clearing _notify drops a stale error on the first new edit; the bridge call is skipped when
     /// Host is null.
     /// </summary>
-    private void MarkDirty() { _dirty = true; _notify = null; Host?.SetDirty(true); }
+    private void MarkDirty() { _dirty = true; _notify = null; _okMsg = null; Host?.SetDirty(true); }
 
     protected override void BuildRenderTree(RenderTreeBuilder b)
     {
@@ -111,6 +112,7 @@ public class Permissions : ComponentBase
         b.AddAttribute(18, "class", "fbox");
         b.AddMarkupContent(19, "<span class=\"lbl\">Role</span>");
         b.OpenElement(20, "select");
+        b.SetKey(_roleSelectKey);
         b.AddAttribute(21, "id", "permissionRole");
         // Shows _roleId but is not two-way bound; ChangeRole decides whether the new value is
         // taken.
@@ -279,6 +281,7 @@ public class Permissions : ComponentBase
         _rows.Clear();
         _dirty = false;
         _notify = null;
+        _okMsg = null;
         Host?.SetDirty(false);    // a mid-page switch must not strand Back's "unsaved" gate
         try
         {
@@ -313,7 +316,7 @@ public class Permissions : ComponentBase
         if (next == _roleId) return;
         if (_dirty && !await JS.InvokeAsync<bool>("confirm",
                 new object[] { "Discard unsaved permission changes and open another role?\nबिना सेव किए बदलाव हटाकर दूसरी भूमिका खोलें?" }))
-        { StateHasChanged(); return; }   // re-render — Blazor already applied the new value to the select
+        { _roleSelectKey++; StateHasChanged(); return; }   // re-render — Blazor already applied the new value to the select
         _roleId = next;
         LoadRole();
     }
