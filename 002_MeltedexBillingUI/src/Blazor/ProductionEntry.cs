@@ -315,7 +315,7 @@ public class ProductionEntry : ComponentBase
             var index = i;
             b.OpenElement(101, "tr");
             b.AddAttribute(102, "class", index == _cur ? "cur" : "");
-            b.AddAttribute(103, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { _cur = index; }));
+            b.AddAttribute(103, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { if (index < _inputs.Count) _cur = index; }));
 
             b.OpenElement(104, "td");
             b.AddAttribute(105, "class", "l");
@@ -620,7 +620,7 @@ public class ProductionEntry : ComponentBase
     /// Zero renders as an empty string so inputs show their placeholder. 1.5 shows as 1.5 and 2.000
     /// shows as 2.
     /// </summary>
-    private static string Num(decimal d) => d == 0 ? "" : d.ToString("0.##");
+    private static string Num(decimal d) => d == 0 ? "" : d.ToString("0.###");
     /// <summary>
     /// Uses Indian digit grouping, so 123456.5 becomes ₹1,23,456.50.
     /// </summary>
