@@ -634,7 +634,7 @@ public partial class PurchaseEntry
             // because its supplier is already set.
             await _root.FocusAsync();
             // Land on the right surface after the first render.
-            _focusAfterRender = _correctingId is null ? "supplierSel" : "itemSearch";
+            _focusAfterRender ??= _correctingId is null ? "supplierSel" : "itemSearch";
 
             // The inbox count is refreshed only when the bill reader is installed.
             if (BillReader.ReaderInstalled) RefreshAiInboxCount();
