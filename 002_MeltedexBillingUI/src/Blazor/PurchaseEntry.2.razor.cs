@@ -1307,7 +1307,7 @@ public partial class PurchaseEntry : ComponentBase, IDisposable
         builder.AddComponentParameter(579, "IsCredit", _credit);
         builder.AddComponentParameter(580, "IsSplit", _splitMode);
         builder.AddComponentParameter(581, "SplitPartCount", _paymentParts.Count);
-        builder.AddComponentParameter(582, "SplitDetail", "SplitSummary");
+        builder.AddComponentParameter(582, "SplitDetail", SplitSummary);
         builder.AddComponentParameter(583, "UsesUpi", UsesUpi);
         builder.AddComponentParameter(584, "UpiBanks", (IReadOnlyList<UpiBank>)_upiBanks);
         // UpiBankShown fills the panel's bank choice.
