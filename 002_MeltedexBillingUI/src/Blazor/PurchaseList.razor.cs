@@ -225,6 +225,7 @@ public partial class PurchaseList : ComponentBase, IDisposable
             _rows = [];
             _total = 0;
             _capped = false;
+            _natural = [];
             _documentCounts = [];
             _replacementNumbers = [];
             _statusMsg = "Check the date range · तारीख़ जाँचें";
@@ -417,12 +418,14 @@ public partial class PurchaseList : ComponentBase, IDisposable
     {
         if (_paying || _payBill is null) return;
 
-        // Tries the invariant format first, so "1,234.50" reads as 1234.50, and falls back to the
-        // machine's culture for locally typed amounts.
-        if (!decimal.TryParse(_payAmount, System.Globalization.NumberStyles.Number,
+        // Tries plain invariant digits first, then the machine's culture for locally typed amounts,
+        // then the invariant format with grouping, so "1,234.50" reads as 1234.50.
+        if (!decimal.TryParse(_payAmount, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands,
                 System.Globalization.CultureInfo.InvariantCulture, out var amount)
             && !decimal.TryParse(_payAmount, System.Globalization.NumberStyles.Number,
-                System.Globalization.CultureInfo.CurrentCulture, out amount))
+                System.Globalization.CultureInfo.CurrentCulture, out amount)
+            && !decimal.TryParse(_payAmount, System.Globalization.NumberStyles.Number,
+                System.Globalization.CultureInfo.InvariantCulture, out amount))
         { _payError = "Enter a valid amount · सही रकम भरें।"; return; }
         if (amount <= 0) { _payError = "Amount must be more than zero · रकम शून्य से अधिक रखें।"; return; }
 
