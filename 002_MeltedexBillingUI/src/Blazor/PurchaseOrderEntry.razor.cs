@@ -1076,10 +1076,10 @@ public class PurchaseOrderEntry : ComponentBase
     // ── field format / parse ──
     private static string Money(decimal d) => $"₹{d.ToString("N2", System.Globalization.CultureInfo.GetCultureInfo("en-IN"))}";
     /// <summary>
-    /// Zero shows as an empty box so fresh fields look blank; other values show at most two
-    /// decimals, so 2.50 shows as 2.5 and 1.2345 as 1.23.
+    /// Zero shows as an empty box so fresh fields look blank; other values show at most four
+    /// decimals, so 2.50 shows as 2.5 and 1.2345 as 1.2345.
     /// </summary>
-    private static string Num(decimal d) => d == 0 ? "" : d.ToString("0.##");
+    private static string Num(decimal d) => d == 0 ? "" : d.ToString("0.####");
     /// <summary>
     /// Parses with the current culture; empty or unparsable input yields 0.
     /// </summary>
