@@ -833,7 +833,7 @@ public class SerialPanel : ComponentBase, IDisposable
         Pieces.RemoveAt(index);
 
         // Indexes above the removed one shift down, or a later phone is missing its second IMEI.
-        _awaitingSecond = null;
+        if (_awaitingSecond is { } wait) _awaitingSecond = wait == index ? null : (int?)(wait > index ? wait - 1 : wait);
         // Example: with {0, 2, 4} and index 2 removed, 2 is dropped and 4 becomes 3, giving {0,
         // 3}.
         var removed = _noSecond.Where(i => i != index).Select(i => i > index ? i - 1 : i).ToList();
