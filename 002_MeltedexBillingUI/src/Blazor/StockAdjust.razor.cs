@@ -930,6 +930,7 @@ public class StockAdjust : ComponentBase
         // Every quantity text and the delta are reset because they were relative to the previous
         // item; the reason text is kept.
         _delta = 0m; _countText = ""; _deltaText = "";
+        _foundPieces = new(); _removePieces = new();
         _packCountText = "";
         _looseCountText = "";
         _notify = null;
