@@ -1208,9 +1208,9 @@ public class StockCountEntry : ComponentBase, IAsyncDisposable
             foreach (var (row, _) in meaningful)
             {
                 if (!TryDecimal(row.Counted, out var counted)) continue;
-                // Opening stock replaces the figure, yet the review shows 0 as "Previous", so
-                // every nonzero opening quantity appears as an increase.
-                var current = _mode == StockEntryMode.OpeningStock ? 0m : row.SystemValue;
+                // Opening stock replaces the figure, so the review shows the stock in the app now
+                // as "Previous" and the change the save will make.
+                var current = row.SystemValue;
                 // Count rows without a known system quantity are left out of the review.
                 if (_mode != StockEntryMode.OpeningStock && !row.SystemKnown) continue;
                 var difference = counted - current;
