@@ -74,6 +74,8 @@ public class StockLedger : ComponentBase
     /// Index into _matches of the highlighted suggestion, or -1 when there are no matches.
     /// </summary>
     private int _pick;
+    // Set when Escape closed the suggestion list, so the root handler leaves the screen open.
+    private bool _escHandled;
     private string? _itemName, _unit;
     /// <summary>
     /// Kept so QtyText can decide between pack text and plain quantity-with-unit formatting.
@@ -495,7 +497,7 @@ public class StockLedger : ComponentBase
             case "ArrowDown": _pick = Math.Min(_matches.Count - 1, _pick + 1); break;
             case "ArrowUp": _pick = Math.Max(0, _pick - 1); break;
             case "Enter": if (_pick >= 0) Choose(_matches[_pick]); break;
-            case "Escape": _pickerOpen = false; break;
+            case "Escape": _pickerOpen = false; _escHandled = true; break;
         }
     }
 
@@ -624,7 +626,7 @@ public class StockLedger : ComponentBase
     /// </summary>
     private async Task OnKey(KeyboardEventArgs e)
     {
-        if (e.Key == "Escape") { Host.RequestNavigate("close"); return; }
+        if (e.Key == "Escape") { if (_escHandled) { _escHandled = false; return; } Host.RequestNavigate("close"); return; }
         if (e.CtrlKey && e.Key is "e" or "E") { ExportExcel(); return; }
         if (e.CtrlKey && e.Key is "f" or "F") await JS.InvokeVoidAsync("dalrovioFocus", "itemSel");
     }
