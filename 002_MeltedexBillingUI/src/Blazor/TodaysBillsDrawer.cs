@@ -460,6 +460,7 @@ public class TodaysBillsDrawer : ComponentBase
         // A remembered bill that no longer matches gives FindIndex −1, clamped to 0, so the top
         // row is selected. With no rows, _sel becomes 0 and LoadDetail finds nothing.
         _sel = keep is { } id ? Math.Max(0, _rows.FindIndex(r => r.Id == id)) : 0;
+        if (_sel >= _rows.Count || _rows[_sel].Id != keep) _more = false;
         LoadDetail();
     }
 
