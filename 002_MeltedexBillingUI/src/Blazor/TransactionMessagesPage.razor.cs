@@ -621,7 +621,11 @@ public class WhatsAppSettings : ComponentBase, IDisposable
     /// Replaces the shared status. When bound as a click or F5 handler, the component re-renders
     /// after it completes.
     /// </summary>
-    private async Task RefreshStatus() => _status = await Messaging.ConnectionStatusAsync();
+    private async Task RefreshStatus()
+    {
+        try { _status = await Messaging.ConnectionStatusAsync(); }
+        catch (Exception ex) { _noticeError = true; _notice = UiErrorReporter.ReportReadOnly(ex, "Could not check WhatsApp status"); }
+    }
     private async Task Logout()
     {
         // Uses the browser's confirm dialog. Cancelling returns without calling the service or
