@@ -315,7 +315,7 @@ public class TrialBalance : ComponentBase
         _leafCount = rows.Count;
         // Null or empty group keys are gathered under "(Ungrouped)", and groups are ordered by
         // this display name.
-        _groups = rows.GroupBy(r => r.Group)
+        _groups = rows.GroupBy(r => r.Group ?? "")
             .Select(gr => new Group(string.IsNullOrEmpty(gr.Key) ? "(Ungrouped)" : gr.Key,
                                     gr.ToList(), gr.Sum(x => x.Debit), gr.Sum(x => x.Credit)))
             .OrderBy(g => g.Name).ToList();
