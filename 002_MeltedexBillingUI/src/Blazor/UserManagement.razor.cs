@@ -890,7 +890,7 @@ public class UserManagement : ComponentBase
         // A never-linked shop does nothing and shows no note. A linked shop that is not signed in
         // gets a note and no network call.
         if (!_cloudLinked) return;
-        if (!_cloudReady) { _cloudNote = "Sign in on Cloud Account to see the people who use the phone app."; return; }
+        if (!_cloudReady) { _cloudNote = "Sign in on Cloud Account to see the people who use the phone app."; StateHasChanged(); return; }
         _cloudNote = "Loading people who use the phone app…";
         // Renders the loading note before the awaits below, which can take a while.
         StateHasChanged();
@@ -900,7 +900,13 @@ public class UserManagement : ComponentBase
             // MayManage is read only when the call succeeded. A failed check counts as no right,
             // and the list is emptied without a note.
             _cloudManage = access.Success && access.Value!.MayManage;
-            if (!_cloudManage) { _cloudNote = null; _cloud = new(); return; }
+            if (!_cloudManage)
+            {
+                _cloudNote = null; _cloud = new();
+                if (_cloudOpen is not null) { _cloudOpen = null; _view = View.Local; }
+                StateHasChanged();
+                return;
+            }
 
             var places = await Devices.ListAsync(CancellationToken.None);
             // A failed device read clears _places, so the seats pill disappears instead of showing
