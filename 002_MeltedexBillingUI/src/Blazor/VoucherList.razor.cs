@@ -344,7 +344,7 @@ public partial class VoucherList : ComponentBase
     {
         // Sends the same trimmed query and kind that Load uses, so the export matches the filters;
         // the column sort is not passed.
-        Host!.RequestExport(new SalesExportRequest(
+        Host?.RequestExport(new SalesExportRequest(
             _from, _to,
             string.IsNullOrWhiteSpace(_query) ? null : _query.Trim(),
             _kind));
