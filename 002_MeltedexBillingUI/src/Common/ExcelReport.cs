@@ -404,9 +404,10 @@ internal sealed class ExcelReport
             none.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
             r++;
         }
-        else
+        else if (!ws.AutoFilter.IsEnabled)
         {
-            // The filter spans the header to the last data row only, so the total row is never
+            // A sheet holds one autofilter, so it stays on the first table that has rows. The
+            // filter spans the header to the last data row only, so the total row is never
             // filtered away.
             ws.Range(header, 1, last, columns.Count).SetAutoFilter();
         }
