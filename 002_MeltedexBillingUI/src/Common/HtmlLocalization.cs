@@ -178,7 +178,7 @@ public static class HtmlLocalization
   const originals=new WeakMap(), requested=new Set();
   const nodes=()=>{const a=[],w=document.createTreeWalker(document.body,NodeFilter.SHOW_TEXT);let n;
     while((n=w.nextNode())){const p=n.parentElement;if(!p||p.closest('script,style'))continue;
-      const v=(originals.get(n)??n.nodeValue??'').trim();if(v){originals.set(n,n.nodeValue??'');a.push([n,v]);}}return a;};
+      const v=(originals.get(n)??n.nodeValue??'').trim();if(v){if(!originals.has(n))originals.set(n,n.nodeValue??'');a.push([n,v]);}}return a;};
   window.dalrovioStaticApply=map=>{for(const [n,v] of nodes()){if(map[v]==null)continue;
     const raw=originals.get(n)??n.nodeValue??'',lead=raw.match(/^\s*/)?.[0]??'',tail=raw.match(/\s*$/)?.[0]??'';
     n.nodeValue=lead+map[v]+tail;}};
