@@ -15,16 +15,18 @@ namespace Meltedex.Billing.UI.Common;
 public sealed class LocalizationMessageFilter : IMessageFilter
 {
     private const int WmShowWindow = 0x00000018;
+    private const int WmPaint = 0x0000000F;
 
     public bool PreFilterMessage(ref System.Windows.Forms.Message message)
     {
-        // A zero WParam means the window is being hidden, so only real shows pass. Returning false
+        // The show message is sent rather than queued, so the first queued paint of a visible
+        // window marks the show; repeat paints are a no-op in Attach. Returning false
         // always lets the message go on to normal dispatch.
-        if (message.Msg != WmShowWindow || message.WParam == IntPtr.Zero)
+        if (message.Msg != WmPaint)
             return false;
 
-        var control = System.Windows.Forms.Control.FromHandle(message.HWnd);
-        if (control is Form form && !form.IsDisposed)
+        var control = System.Windows.Forms.Control.FromChildHandle(message.HWnd);
+        if (control?.FindForm() is Form form && !form.IsDisposed)
         {
             // Posting the attach runs it after the show message finishes, rather than inside the
             // filter.
