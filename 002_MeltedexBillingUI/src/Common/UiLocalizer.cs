@@ -490,16 +490,21 @@ public static class UiLocalizer
         if (!Reported.TryAdd(fingerprint, 0)) return;
         lock (ReportLock)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(MissingReportPath)!);
-            // The header is written only when the file is new; later runs append below it.
-            var writeHeader = !File.Exists(MissingReportPath);
-            // Each call opens and closes the file, appending UTF-8 text that begins with a
-            // byte-order mark.
-            using var writer = new StreamWriter(MissingReportPath, append: true, new UTF8Encoding(true));
-            if (writeHeader) writer.WriteLine("Language,Key,Screen,English,Hindi fallback,Your translation");
-            // The last column is left empty for the user to fill in; every other field is quoted
-            // by Csv.
-            writer.WriteLine(string.Join(',', [Csv(CurrentLanguageCode), Csv(key), Csv(screen), Csv(english), Csv(hindi), ""]));
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(MissingReportPath)!);
+                // The header is written only when the file is new; later runs append below it.
+                var writeHeader = !File.Exists(MissingReportPath);
+                // Each call opens and closes the file, appending UTF-8 text that begins with a
+                // byte-order mark.
+                using var writer = new StreamWriter(MissingReportPath, append: true, new UTF8Encoding(true));
+                if (writeHeader) writer.WriteLine("Language,Key,Screen,English,Hindi fallback,Your translation");
+                // The last column is left empty for the user to fill in; every other field is quoted
+                // by Csv.
+                writer.WriteLine(string.Join(',', [Csv(CurrentLanguageCode), Csv(key), Csv(screen), Csv(english), Csv(hindi), ""]));
+            }
+            // A report file held open elsewhere leaves the row unwritten, so a later call tries it again.
+            catch (IOException) { Reported.TryRemove(fingerprint, out _); }
         }
     }
 
