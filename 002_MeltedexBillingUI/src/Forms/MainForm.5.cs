@@ -74,6 +74,7 @@ public partial class MainForm : Form
                         }
                         // Quote and compare-prices relays.
                         var quote = await BlazorRouteRelay.TryHandleQuoteMessageAsync(Sp, form, e);
+                        if (quote) return;
                         // The compare-prices relay is tried only when the quote relay did not take
                         // the message; when it handles it, the screen is reflowed and the launcher
                         // is skipped.
@@ -238,11 +239,11 @@ public partial class MainForm : Form
             _shellBaseFontSizes[control] = baseSize;
         }
         var target = baseSize * scale;
+        foreach (Control child in control.Controls) ScaleNativeTree(child, scale);
         // The 0.05 pt tolerance avoids building a new Font when the control is already at the
         // target size.
         if (Math.Abs(control.Font.SizeInPoints - target) > 0.05f)
             control.Font = new Font(control.Font.FontFamily, target, control.Font.Style, GraphicsUnit.Point);
-        foreach (Control child in control.Controls) ScaleNativeTree(child, scale);
     }
 
     private static string GlobalSearchCaption() => "🔍  Ctrl+K Search";
