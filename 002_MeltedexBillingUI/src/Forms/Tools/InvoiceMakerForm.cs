@@ -183,7 +183,7 @@ public class InvoiceMakerForm : Form
                 ? thermal : settings.SafeThermalTemplateId;
             // A width that is absent, not an integer, or outside 40–110 mm becomes 58 mm, not the
             // previously saved width. For example, 80 is kept and 120 becomes 58.
-            settings.ThermalPaperWidthMm = root.TryGetProperty("thermalWidth", out var width) && width.TryGetInt32(out int widthMm) && widthMm is >= 40 and <= 110 ? widthMm : 58;
+            settings.ThermalPaperWidthMm = root.TryGetProperty("thermalWidth", out var width) && width.ValueKind == JsonValueKind.Number && width.TryGetInt32(out int widthMm) && widthMm is >= 40 and <= 110 ? widthMm : 58;
             string? json = settings.ToJson();
             Result saved = _company.SaveInvoiceTemplateJson(company.Id, json);
             if (!saved.Success) { UiKit.Error("Could not save the template:\n" + saved.Error, "Problem"); return; }
@@ -206,10 +206,10 @@ public class InvoiceMakerForm : Form
     /// </summary>
     private async Task ExportPdfAsync(JsonElement message, bool shareAfter)
     {
-        bool thermal = message.TryGetProperty("format", out var format) && string.Equals(format.GetString(), "thermal", StringComparison.OrdinalIgnoreCase);
+        bool thermal = message.TryGetProperty("format", out var format) && format.ValueKind == JsonValueKind.String && string.Equals(format.GetString(), "thermal", StringComparison.OrdinalIgnoreCase);
         // Same 40–110 mm rule and 58 mm fallback as SaveSettings, read from this message rather
         // than from the saved settings.
-        int widthMm = message.TryGetProperty("thermalWidth", out var width) && width.TryGetInt32(out int parsedWidthMm) && parsedWidthMm is >= 40 and <= 110 ? parsedWidthMm : 58;
+        int widthMm = message.TryGetProperty("thermalWidth", out var width) && width.ValueKind == JsonValueKind.Number && width.TryGetInt32(out int parsedWidthMm) && parsedWidthMm is >= 40 and <= 110 ? parsedWidthMm : 58;
         string target;
         if (shareAfter)
         {
@@ -248,7 +248,11 @@ public class InvoiceMakerForm : Form
             else { settings.PageWidth = 8.27; settings.PageHeight = 11.69; }
             settings.MarginTop = settings.MarginBottom = 0;
             settings.MarginLeft = settings.MarginRight = 0;
-            await _web.CoreWebView2.PrintToPdfAsync(target, settings);
+            if (!await _web.CoreWebView2.PrintToPdfAsync(target, settings))
+            {
+                UiKit.Error("Could not create the invoice PDF.", "Invoice Studio · बिल स्टूडियो");
+                return;
+            }
             if (shareAfter)
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = Path.GetDirectoryName(target)!, UseShellExecute = true });
             else
