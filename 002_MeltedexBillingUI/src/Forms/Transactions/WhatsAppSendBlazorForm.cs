@@ -45,6 +45,7 @@ public sealed class WhatsAppSendBlazorForm : Form
     {
         // Clears the previous web view so a second LoadSales replaces it instead of stacking
         // views.
+        foreach (var control in Controls.Cast<Control>().ToArray()) control.Dispose();
         Controls.Clear();
         var setting = _messaging.GetSettings().Templates.FirstOrDefault(x => x.DocumentType == WhatsAppDocumentType.SalesInvoice)
                       ?? WhatsAppMessageSettings.DefaultTemplates().First(x => x.DocumentType == WhatsAppDocumentType.SalesInvoice);
@@ -52,6 +53,8 @@ public sealed class WhatsAppSendBlazorForm : Form
         // rather than -200.
         var body = WhatsAppMessagingService.RenderTemplate(setting.Body, new(company.Name, invoice.Party?.Name ?? "Customer", "Sales invoice", invoice.InvoiceNumber, invoice.InvoiceDate,
             invoice.GrandTotal, invoice.PaidNowAmount, Math.Max(0, invoice.GrandTotal - invoice.PaidNowAmount)));
+        try { if (!string.IsNullOrWhiteSpace(_temporaryPdfPath)) File.Delete(_temporaryPdfPath); } catch { }
+        _temporaryPdfPath = null;
         // A PDF is built only when the template asks for one and preparePdf is true. If building
         // it fails, the path is null and the message has no attachment.
         string? filePath = setting.AttachmentMode == WhatsAppAttachmentMode.Pdf && preparePdf ? TryGeneratePdf(invoice, company) : null;
