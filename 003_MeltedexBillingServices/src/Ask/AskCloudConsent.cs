@@ -69,7 +69,8 @@ public sealed class FileAskCloudConsentStore : IAskCloudConsent
     public void Revoke(Guid cloudFirmId)
     {
         try { System.IO.File.Delete(FileOf(cloudFirmId)); }
-        catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException) { }
+        // With no folder there is no record, so there is nothing left to take back.
+        catch (System.IO.DirectoryNotFoundException) { }
     }
 
     private sealed record Record(DateTime GrantedAtUtc, string GrantedBy, string Disclosure);
