@@ -179,7 +179,7 @@ public sealed partial class AskExecutor
                     ? r => r.Key.LastDate?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? ""
                     : dimension.IsTime
                         ? r => r.Key.Keys[name]
-                        : r => r.Key.Labels![name];
+                        : r => r.Key.Labels!.GetValueOrDefault(name) ?? r.Key.Keys[name];
             ordered = desc
                 ? rows.OrderByDescending(key, StringComparer.OrdinalIgnoreCase)
                 : rows.OrderBy(key, StringComparer.OrdinalIgnoreCase);
