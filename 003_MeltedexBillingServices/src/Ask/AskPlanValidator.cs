@@ -314,9 +314,9 @@ namespace Meltedex.Billing.Services.Ask
             // while a comma that ends a clause is kept.
             string stripped = Regex.Replace(question, @"(?<=\d),(?=\d)", "");
             // The lookbehind rejects a preceding digit or dot, and the lookahead rejects a
-            // following digit. With value "100.50" and a question holding "100.507", the trailing
+            // following digit or decimal part. With value "100.50" and a question holding "100.507", the trailing
             // 7 blocks the match.
-            return Regex.IsMatch(stripped, @"(?<![\d.])" + Regex.Escape(squashed) + @"(?![\d])", RegexOptions.CultureInvariant);
+            return Regex.IsMatch(stripped, @"(?<![\d.])" + Regex.Escape(squashed) + @"(?![\d]|\.\d)", RegexOptions.CultureInvariant);
         }
 
         /// <summary>Qualifier words the plan engine recognises.</summary>
