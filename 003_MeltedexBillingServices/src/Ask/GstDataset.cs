@@ -134,7 +134,9 @@ public sealed class GstDataset : AskDataset<GstRow>
                     && l.PurchaseInvoice.InvoiceDate >= from && l.PurchaseInvoice.InvoiceDate < end, ct)
             + await db.DebitNoteItems.LongCountAsync(l
                 => l.DebitNote.Status == InvoiceStatus.Active && l.DebitNote.IsInputTaxCreditEligible
-                    && l.DebitNote.NoteDate >= from && l.DebitNote.NoteDate < end, ct);
+                    && l.DebitNote.NoteDate >= from && l.DebitNote.NoteDate < end, ct)
+            + await db.ExpenseEntries.LongCountAsync(e
+                => e.Status == InvoiceStatus.Active && e.ClaimInputTax && e.ExpenseDate >= from && e.ExpenseDate < end, ct);
         // Reversals are counted across every return period, because Rows filters them by month
         // only after loading.
         var reversals = await db.ItcReversals.LongCountAsync(r
