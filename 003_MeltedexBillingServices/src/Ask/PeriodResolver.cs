@@ -130,6 +130,7 @@ public static class PeriodResolver
                     var date = new DateTime(y, m, d);
                     // A yearless date that lies ahead is read as last year's: on 10 Jul 2024, "20
                     // Dec" becomes 20 Dec 2023.
+                    if (period.Year == null && date > today && d > DateTime.DaysInMonth(y - 1, m)) return AskPeriodResult.Fail("invalid_date");
                     if (period.Year == null && date > today) date = date.AddYears(-1);
                     if (date > today) return AskPeriodResult.Fail("future_period");
                     from = to = date; unit = "day"; break;
