@@ -82,7 +82,7 @@ public static partial class RulesInterpreter
             {
                 int startDay = int.Parse(range.Groups[1].Value, CultureInfo.InvariantCulture);
                 int endDay = int.Parse(range.Groups[3].Value, CultureInfo.InvariantCulture);
-                if (startDay > DateTime.DaysInMonth(q.Today.Year, ra) || endDay > DateTime.DaysInMonth(q.Today.Year, rb))
+                if (startDay < 1 || endDay < 1 || startDay > DateTime.DaysInMonth(q.Today.Year, ra) || endDay > DateTime.DaysInMonth(q.Today.Year, rb))
                     return (new(Token: null, Error: "invalid_date"), null);
                 var from = new DateTime(q.Today.Year, ra, startDay);
                 var to = new DateTime(q.Today.Year, rb, endDay);
@@ -108,10 +108,10 @@ public static partial class RulesInterpreter
                 {
                     if (dated > DateTime.DaysInMonth(q.Today.Year, month))
                         return (new(Token: null, Error: "invalid_date"), null);
-                    Take(i, new("date", Day: dated, Month: month));
+                    Take(q.Words.Take(i).Sum(w => w.Length + 1), new("date", Day: dated, Month: month));
                     Spend(i > 0 && int.TryParse(q.Words[i - 1], out _) ? i - 1 : i, 2);
                 }
-                else { Take(i, new("month", Month: month)); Spend(i, 1); }
+                else { Take(q.Words.Take(i).Sum(w => w.Length + 1), new("month", Month: month)); Spend(i, 1); }
             }
 
             // "last 30 days": the word before the number decides.
