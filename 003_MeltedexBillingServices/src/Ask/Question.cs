@@ -154,6 +154,8 @@ public static partial class RulesInterpreter
             var lowered = Regex.Replace(raw.ToLowerInvariant(), @"<[^>]*>", " ");
             // Removes a trailing 's or ’s, so a possessive reads as the bare name.
             lowered = Regex.Replace(lowered, @"[’']s\b", "");
+            // Digit-group commas are dropped, so "1,000" and "1,00,000" each read as one number.
+            lowered = Regex.Replace(lowered, @"(?<=\d),(?=\d{2,3}\b)", "");
             // A word is letters optionally followed by digits, or a number with an optional
             // decimal part; everything else separates words. "INV-0042" becomes "inv" and "0042".
             Words = Regex.Matches(lowered, @"[a-z]+[0-9]*|\d+(?:\.\d+)?")
@@ -360,12 +362,14 @@ public static partial class RulesInterpreter
             // Splits the raw text the same way with case kept, so the Nth raw match lines up with
             // the Nth word. The slice from the first to the last matched token keeps the original
             // spacing and capitals.
-            var matches = Regex.Matches(Regex.Replace(Raw, @"[’']s\b", ""), @"[A-Za-z]+[0-9]*|\d+(?:\.\d+)?");
+            var cleaned = Regex.Replace(Regex.Replace(Regex.Replace(Raw, @"<[^>]*>", " "), @"[’']s\b", "", RegexOptions.IgnoreCase),
+                @"(?<=\d),(?=\d{2,3}\b)", "");
+            var matches = Regex.Matches(cleaned, @"[A-Za-z]+[0-9]*|\d+(?:\.\d+)?");
             // When the raw matches run out, the lowercase words are used instead.
             if (start + length > matches.Count) return string.Join(' ', Words.Skip(start).Take(length));
             var first = matches[start];
             var last = matches[start + length - 1];
-            return Regex.Replace(Raw, @"[’']s\b", "")[first.Index..(last.Index + last.Length)];
+            return cleaned[first.Index..(last.Index + last.Length)];
         }
 
         // ----- document numbers: "bill no 7", "DBN-0042" -----
