@@ -141,7 +141,7 @@ namespace Meltedex.Billing.Services
 	        /// This is the fallback for a number written before the word, e.g. "A-17 challan".
 	        /// </summary>
 	        private static readonly Regex BeforeChallan = new(
-	            @"\b([A-Za-z0-9][A-Za-z0-9/\-]{1,24})\s+(?:challan|chalan|dc)\b",
+	            @"\b((?=[A-Za-z/\-]*\d)[A-Za-z0-9][A-Za-z0-9/\-]{1,24})\s+(?:challan|chalan|dc)\b",
 	            RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
 	        /// <summary>
@@ -294,11 +294,11 @@ namespace Meltedex.Billing.Services
 	                remaining = remaining.Replace(sb.Value, " ", StringComparison.OrdinalIgnoreCase);
 	            }
 
-	            // The period is matched on the whole question, and only its phrase is removed; in
-	            // the Custom case nothing is removed.
+	            // The period is matched on the whole question, and only its phrase is removed,
+	            // including in the Custom case.
 	            var period = MatchPeriod(lower, out var periodPhrase);
 	            if (periodPhrase is not null)
-	                remaining = remaining.Replace(periodPhrase, " ", StringComparison.OrdinalIgnoreCase);
+	                remaining = Regex.Replace(remaining, @"\b" + Regex.Escape(periodPhrase) + @"\b", " ", RegexOptions.IgnoreCase);
 
 	            // The amount is searched only in the working copy; e.g. "PUR 1500" yields
 	            // DocumentNumber "PUR1500" and no amount.
@@ -369,7 +369,7 @@ namespace Meltedex.Billing.Services
 	        }
 
 	        /// <summary>
-	        /// Uses a plain substring test, so a phrase inside a longer word also matches.
+	        /// Matches a phrase only as whole words, so a phrase inside a longer word does not match.
 	        /// </summary>
 	        private static RelativePeriod MatchPeriod(string lower, out string? phrase)
 	        {
@@ -377,12 +377,12 @@ namespace Meltedex.Billing.Services
 	            {
 	                foreach (var candidate in phrases)
 	                {
-	                    if (!lower.Contains(candidate, StringComparison.Ordinal))
+	                    if (!Regex.IsMatch(lower, @"\b" + Regex.Escape(candidate) + @"\b"))
 	                        continue;
 
 	                    if (period == RelativePeriod.Custom)
 	                    {
-	                        phrase = null;
+	                        phrase = candidate;
 	                        return RelativePeriod.None;
 	                    }
 
