@@ -279,7 +279,7 @@ public sealed class BulkPurchaseService {
                 || posting.GstScheme == GstScheme.Regular;
             // Only existing items get price revisions. New items already carry the sheet's prices.
             foreach (var entry in resolved) {
-                if (entry.Row.NewItem is not null) continue;
+                if (newItems.Contains(entry.Item)) continue;
                 // Sheet prices are per pack and the item master stores per-unit prices. For
                 // example, a selling price of 120 for a pack of 10 gives 12 per unit.
                 decimal divisor = entry.Item.UnitsPerPack > 0 ? entry.Item.UnitsPerPack : 1;
