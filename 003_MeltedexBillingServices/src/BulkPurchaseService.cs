@@ -85,12 +85,14 @@ public sealed class BulkPartyService
                 .Select(p => new ProductSuggestion(p.Name, IsSaved: true))
                 .ToList();
             var records = new List<(BulkPartyInput Input, Party Party)>();
+            var rowPosition = 0;
 
             foreach (var input in request.Rows)
             {
-                // A row without a positive RowNumber is labelled one more than the number of rows
-                // accepted so far; for example, after two accepted rows it becomes 3.
-                var rowNumber = input.RowNumber > 0 ? input.RowNumber : records.Count + 1;
+                rowPosition++;
+                // A row without a positive RowNumber is labelled with its position in the sheet;
+                // for example, the third row becomes 3.
+                var rowNumber = input.RowNumber > 0 ? input.RowNumber : rowPosition;
                 var name = Clean(input.Name) ?? "";
                 var state = Clean(input.StateCode) ?? "";
                 var gstin = Clean(input.Gstin)?.ToUpperInvariant();
