@@ -131,7 +131,7 @@ public static class BusinessProfiles
         var name = (itemName ?? "").Trim().ToLowerInvariant();
         // Matching is by substring, so a keyword also hits inside a longer word, and the first
         // keyword group that matches decides the result.
-        bool Has(params string[] words) => words.Any(name.Contains);
+        bool Has(params string[] words) => words.Any($" {name} ".Contains);
 
         // Unit: explicit weight/volume markers win, then general length/count cues,
         // then the type's most common unit.
@@ -200,7 +200,7 @@ public static class BusinessProfiles
             // similar products are sold as whole PCS, while liquids go in BTL.
             var unit = Has("tablet", " tab ") ? "TAB"
                 : Has("capsule", " cap ") ? "CAP"
-                : Has("syrup", "suspension", "drops", "tonic", "solution") ? "BTL"
+                : Has("syrup", "suspension", "drop", "tonic", "solution") ? "BTL"
                 : Has("cream", "ointment", "gel", "lotion", "spray", "powder") ? "PCS"
                 : "TAB";
 
