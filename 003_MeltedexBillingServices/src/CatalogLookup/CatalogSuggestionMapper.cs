@@ -19,7 +19,7 @@ public static class CatalogSuggestionMapper
         var pack = PackConversionParser.Parse(item.PackLabel);
         var domain = new DomainSuggestionEngine(hsnCatalog).Suggest(item.ItemName, null);
         // An HSN code is offered only when exactly one domain matches; otherwise it stays null.
-        string? hsn = domain.Count == 1 ? domain[0].SuggestedHsnCodes.SingleOrDefault() : null;
+        string? hsn = domain.Count == 1 && domain[0].SuggestedHsnCodes.Count == 1 ? domain[0].SuggestedHsnCodes[0] : null;
         // The suggestion key joins source and source id with a colon; the attribution falls back
         // to the source name.
         return new CatalogueSuggestion(
