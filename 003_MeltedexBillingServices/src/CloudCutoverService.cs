@@ -322,7 +322,7 @@ public sealed class CloudCutoverService
                 {
                     // After the first identity failure, later pages are still read by the walk but
                     // are neither queued nor saved.
-                    if (identityFailure is not null) return;
+                    if (identityFailure is { Success: false }) return;
                     // Pages are numbered consecutively from 1, so the last number seen is also the
                     // page count reported on Complete.
                     documentPages = pageNumber;
