@@ -246,8 +246,8 @@ namespace Meltedex.Billing.Services
                         // a new one with that pair even under a different key.
                         if (device.DocumentSeries.Any(x => x.FinancialYearId == leaseYear.Id &&
                             x.SeriesType == type &&
-                            (x.SeriesKey == contract.SeriesKey ||
-                                (x.Prefix == contract.Prefix && x.Suffix == contract.Suffix))))
+                            (x.SeriesKey == entity.SeriesKey ||
+                                (x.Prefix == entity.Prefix && x.Suffix == entity.Suffix))))
                         {
                             return Result.Fail("The cloud number series conflicts with an existing assignment.");
                         }
@@ -262,9 +262,9 @@ namespace Meltedex.Billing.Services
                         // activity and audit fields may change.
                         if (existing.FinancialYearId != leaseYear.Id ||
                             existing.SeriesType != type ||
-                            existing.SeriesKey != contract.SeriesKey ||
-                            existing.Prefix != contract.Prefix ||
-                            existing.Suffix != contract.Suffix ||
+                            existing.SeriesKey != entity.SeriesKey ||
+                            existing.Prefix != entity.Prefix ||
+                            existing.Suffix != entity.Suffix ||
                             existing.PadWidth != contract.PadWidth)
                         {
                             return Result.Fail("The cloud number-series definition conflicts with local history.");
