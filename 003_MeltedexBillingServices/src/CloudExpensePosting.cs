@@ -212,12 +212,11 @@ public sealed class CloudExpensePosting : ICloudExpensePosting
                 (int)p.PaymentMode, new DecimalText(p.Amount)));
         }
         Guid docAssignment = Guid.Empty;
-        // Accepts either a Receipt or an Expense series for the year; Guid.Empty is sent when
-        // neither is active.
+        // Uses the active Expense series for the year; Guid.Empty is sent when none is
+        // active.
         OfflineDocumentSeries? series = db.OfflineDocumentSeries.AsNoTracking()
             .FirstOrDefault(x => x.FinancialYearId == year.Id
-                && (x.SeriesType == VoucherType.Receipt
-                    || x.SeriesType == VoucherType.Expense)
+                && x.SeriesType == VoucherType.Expense
                 && x.IsActive);
         if (series is not null) { docAssignment = series.AssignmentId; }
         // Named arguments pair each value with its command field; the date again keeps only its
