@@ -474,7 +474,7 @@ public sealed class CloudInboundCommandApplier
             // party delta carries. It is reached through the party's Ledger navigation rather than
             // added to Ledgers directly.
             Adopt(db, ledger, payload.LedgerSyncId, 1);
-            row = new Party { Ledger = ledger, CreatedAt = _clock.UtcNow };
+            row = new Party { Ledger = ledger, IsSystem = payload.IsSystem, CreatedAt = _clock.UtcNow };
             db.Parties.Add(row); Adopt(db, row, payload.SyncId, payload.Revision);
         }
         else
