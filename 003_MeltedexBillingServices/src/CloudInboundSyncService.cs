@@ -668,6 +668,10 @@ public sealed class CloudInboundSyncService
             {
                 result = new CloudInboundApplyResult(CloudInboundApplyOutcome.DependencyMissing, "inbound.store-failed");
             }
+            catch (Exception exception) when (exception is not OperationCanceledException)
+            {
+                result = new CloudInboundApplyResult(CloudInboundApplyOutcome.Rejected, "inbound.apply-failed");
+            }
 
             // Rolling back discards whatever the applier wrote before the decision failed.
             if (!result.Success)
