@@ -164,7 +164,9 @@ public sealed partial class CloudMasterBootstrapService
                 OperationIdFor(commandType, syncId, json), deviceId,
                 commandType, AggregateTypeFor(commandType), aggregateId, json);
             Result<CloudSyncOutboxMessage> queued = _outbox.EnqueueInCurrentTransaction(db, command);
-            if (!queued.Success) continue;
+            // A refused row stops the stage and leaves it unfinished, so the rows from it on are
+            // neither skipped nor reported as done.
+            if (!queued.Success) { more = true; break; }
             // The cursor moves only past rows the outbox accepted.
             if (queued.Value!.Id != 0) existing++; else enqueued++;
             lastId = localId;
@@ -181,10 +183,12 @@ public sealed partial class CloudMasterBootstrapService
     {
         // These are inner joins, so an item whose unit or tax slab row isn't found yields no
         // record.
-        var records = (from item in db.Items.AsNoTracking().Where(x => x.Id > fromId).OrderBy(x => x.Id).Take(take)
+        var records = (from item in db.Items.AsNoTracking().Where(x => x.Id > fromId)
                        join unit in db.Units.AsNoTracking() on item.PrimaryUnitId equals unit.Id
                        join slab in db.TaxSlabs.AsNoTracking() on item.TaxSlabId equals slab.Id
+                       orderby item.Id
                        select new { item, unit, slab })
+            .Take(take)
             .ToList();
         var ids = records.Select(x => x.item.Id).ToList();
         // Looking up an item with no tiers in an ILookup returns an empty sequence, not an error.
