@@ -236,6 +236,18 @@ public sealed class CloudMasterDeltaWriteHook : IMasterDeltaWriteHook
             deviceId, "firm-profile.set.v1", "FirmProfile", cloudFirmId.ToString("D"), payload));
         if (!command.Success) throw new InvalidOperationException(command.Error);
         var c = command.Value!;
+        // A message for this revision may already be tracked from an earlier attempt in this
+        // context, or stored; an identical one is a harmless repeat and adds nothing.
+        var pending = db.ChangeTracker.Entries<CloudSyncOutboxMessage>().Select(x => x.Entity)
+            .FirstOrDefault(x => x.OperationId == c.OperationId)
+            ?? db.CloudSyncOutboxMessages.SingleOrDefault(x => x.OperationId == c.OperationId);
+        if (pending is not null)
+        {
+            if (pending.PayloadSha256 != c.PayloadSha256 || pending.CommandType != c.CommandType)
+                throw new InvalidOperationException(
+                    "A firm profile revision is already attached to different cloud content.");
+            return;
+        }
 
         db.CloudSyncOutboxMessages.Add(new CloudSyncOutboxMessage
         {
@@ -273,7 +285,7 @@ public sealed class CloudMasterDeltaWriteHook : IMasterDeltaWriteHook
         UnitOfMeasure => ["Name", "Symbol"],
         FinancialYear => ["Label", "StartDate", "EndDate", "IsCurrent", "IsLocked"],
         Party => ["Name", "PartyType", "StateCode", "Gstin", "Phone", "Email", "Address",
-            "CreditLimit", "CreditDays", "IsWholesale", "IsActive"],
+            "CreditLimit", "CreditDays", "IsWholesale", "IsActive", "City"],
         Ledger => ["Name", "LedgerGroupId", "IsPartyLedger", "IsBankCash", "IsActive"],
         // Header metadata only; current stock never rides an item delta.
         Item => ["ItemCode", "ItemName", "PrimaryUnitId", "TaxSlabId", "HsnCode", "IsService",
