@@ -949,7 +949,7 @@ public class CompanyService
             var editedBoundary = newStart < currentStart ? newStart : currentStart;
             var editedStart = newStart > currentStart ? newStart.AddDays(-1) : currentStart.AddDays(-1);
             if (editedStart >= editedBoundary &&
-                HasAccountingDocumentBetween(db, editedBoundary, editedStart))
+                HasAccountingDocumentBetween(db, editedBoundary, editedStart.AddDays(1).AddTicks(-1)))
             {
                 return Result.Fail(
                     $"Documents already exist between {editedBoundary:dd-MM-yyyy} and {editedStart:dd-MM-yyyy}. " +
