@@ -99,5 +99,5 @@ public static class CorrectionPayment
     /// <summary>A readable line listing the payment parts by mode and amount.</summary>
     public static string Describe(IEnumerable<PaymentPartInput> parts) =>
         string.Join(" + ", parts.Where(p => p.Amount > 0.005m)
-            .Select(p => $"{(p.PaymentMode == PaymentMode.Upi ? "UPI" : p.PaymentMode == PaymentMode.Card ? "Card" : "Cash")} ₹{p.Amount:N2}"));
+            .Select(p => $"{(p.PaymentMode == PaymentMode.Upi ? "UPI" : p.PaymentMode == PaymentMode.Card ? "Card" : p.PaymentMode.ToString())} ₹{p.Amount:N2}"));
 }
