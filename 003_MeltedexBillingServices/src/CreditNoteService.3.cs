@@ -34,6 +34,11 @@ public partial class CreditNoteService
             decimal settled = db.InvoiceSettlements
                 .Where(x => x.InvoiceType == VoucherType.SalesInvoice && x.InvoiceId == invoice.Id)
                 .Select(x => x.Amount).ToList().Sum();
+            settled += db.ChangeTracker.Entries<InvoiceSettlement>()
+                .Where(e => e.State == EntityState.Added
+                            && e.Entity.InvoiceType == VoucherType.SalesInvoice
+                            && e.Entity.InvoiceId == invoice.Id)
+                .Sum(e => e.Entity.Amount);
             // For example, a 1000 total with 200 paid at sale and 300 already settled leaves 500
             // open.
             decimal open = invoice.GrandTotal - invoice.PaidNowAmount - settled;
