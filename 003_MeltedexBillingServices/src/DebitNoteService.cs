@@ -362,6 +362,7 @@ public class DebitNoteService
             AmountInWords = Core.AmountInWords.ToRupees(command.GrandTotal.Value),
             CreatedAt = DateTime.Now, CreatedBy = "Cloud sync",
         };
+        var taken = new Dictionary<int, decimal>(); // per item, across all lines of this return
         foreach (var wire in command.Lines)
         {
             // Positions are 1-based, so a bill with 3 lines accepts 1 to 3. Anything past the end
@@ -406,7 +407,8 @@ public class DebitNoteService
                 return RefuseLine("The original line has already been returned.", CloudPostingRefusal.BatchInsufficient);
             // Goods already sold on cannot be sent back, so both the item's stock and the batch
             // must still hold the quantity. Services skip the check.
-            if (!item.IsService && (item.CurrentStockQty < take ||
+            var takenQty = taken[item.Id] = taken.GetValueOrDefault(item.Id) + take;
+            if (!item.IsService && (item.CurrentStockQty < takenQty ||
                                     (batch != null && batch.Quantity < take)))
                 return RefuseLine("The returned stock is no longer available.", CloudPostingRefusal.BatchInsufficient);
             // The factor is floored at 1 so a zero factor still divides safely. Taking 12 with a
