@@ -70,7 +70,7 @@ public sealed partial class DocumentLocator
             return new DocumentLookup(Array.Empty<DocumentHit>(), filter, null, "DocumentSearch_NotPermitted");
 
         // With no kind named, GetValueOrDefault yields the enum's default value and the key
-        // follows from that, even when hits of several kinds come back.
+        // follows from that; when hits come back, the key follows the kind of the best-ranked hit.
         var navigationKey = NavigationKeyOf(filter.Kind.GetValueOrDefault());
 
         try
@@ -87,7 +87,7 @@ public sealed partial class DocumentLocator
                 // to Take here. With Take 8 and three kinds, up to 96 candidates shrink to 8.
                 var hits = rung.Take(filter.Take).ToList();
                 if (hits.Count > 0)
-                    return new DocumentLookup(hits, filter, navigationKey, null);
+                    return new DocumentLookup(hits, filter, filter.Kind is null ? NavigationKeyOf(hits[0].Kind) : navigationKey, null);
             }
 
             // No hits with a null reason means the search ran and found nothing, as opposed to the
