@@ -322,7 +322,8 @@ public static class DocumentStorage
         {
             return exact;
         }
-        if (!IsRollingSnapshot(backupPath))
+        if (!IsRollingSnapshot(backupPath)
+            || Path.GetFileName(backupPath).Contains("_Checkpoint_", StringComparison.OrdinalIgnoreCase))
         {
             return null;
         }
