@@ -213,6 +213,10 @@ namespace Meltedex.Billing.Services
             // reverses the ledger a second time.
             if (expense.Status == InvoiceStatus.Cancelled)
                 return new CloudSettlementReplayOutcome(CloudPostingRefusal.None, null, expense.Id);
+            // Posted payments must be cancelled before the expense itself is reversed.
+            if (expense.Payments.Any(p => p.Status == InvoiceStatus.Active))
+                return CloudSettlementReplayOutcome.Refuse(
+                    CloudPostingRefusal.MasterUnknown, "Payment cancels for this expense have not arrived here yet.");
             ReverseLedger(db, VoucherType.Expense, expense.Id, expense.ExpenseNumber,
                 expense.FinancialYearId, command.CancelledOn?.ToDateTime(TimeOnly.MinValue) ?? appliedOn);
             expense.Status = InvoiceStatus.Cancelled;
@@ -244,6 +248,9 @@ namespace Meltedex.Billing.Services
             if (expense?.Party is null)
                 return CloudSettlementReplayOutcome.Refuse(
                     CloudPostingRefusal.MasterUnknown, "Target expense has not arrived here yet.");
+            if (expense.Status == InvoiceStatus.Cancelled)
+                return CloudSettlementReplayOutcome.Refuse(
+                    CloudPostingRefusal.Malformed, "Target expense is cancelled.");
             var paymentOn = command.PaymentDate.ToDateTime(TimeOnly.MinValue);
             // Unlike the expense replay, the year is chosen by which stored year's start and end
             // dates, compared by date only, contain the payment date. The year ranges are read
