@@ -471,6 +471,8 @@ namespace Meltedex.Billing.Services
             // this keeps the supplier ledger from holding payments against a cancelled bill.
             if (expense.Payments.Any(x => x.Status == InvoiceStatus.Active))
                 return Result.Fail("Cancel its later payments first, then cancel this expense.\nपहले बाद के भुगतान रद्द करें, फिर खर्च रद्द करें।");
+            if (cloud.Value && expense.CloudDocumentSyncId is null)
+                return Result.Fail("This expense predates cloud synchronization and cannot be cancelled in cloud mode.");
             var cancelledOn = DateTime.Today;
             ReverseLedger(db, VoucherType.Expense, expense.Id, expense.ExpenseNumber,
                 expense.FinancialYearId, cancelledOn);
