@@ -130,8 +130,9 @@ public static class FinancialYearRollover
         // today must be strictly after its end date.
         if (current.Count != 1 || today.Date <= current[0].EndDate.Date)
             return (null, null);
-        // Following ignores locked years, so only an unlocked year at the next start date counts
-        // here as already present.
-        return (current[0], Following(years, current[0]));
+        // Following ignores locked years, so any year at the next start date, locked or not,
+        // counts here as already present.
+        return (current[0], Following(years, current[0])
+            ?? years.FirstOrDefault(x => x.Id != current[0].Id && x.StartDate.Date == current[0].EndDate.Date.AddDays(1)));
     }
 }
