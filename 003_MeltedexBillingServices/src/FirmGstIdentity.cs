@@ -31,12 +31,16 @@ namespace Meltedex.Billing.Services
                 identity = company.Gstin;
                 return true;
             }
-            // These are periods of the same scheme that started on or before the document's day,
-            // with a period's own GSTIN falling back to the company's. Duplicates are compared
-            // without regard to case, so two periods giving the same number in different case
-            // still count as one.
-            List<string> identities = [.. company.GstSchemePeriods
+            // These are the latest-starting periods of the same scheme that started on or before
+            // the document's day, with a period's own GSTIN falling back to the company's. Duplicates
+            // are compared without regard to case, so two periods giving the same number in different
+            // case still count as one.
+            var started = company.GstSchemePeriods
                 .Where(p => p.GstScheme == scheme && p.EffectiveFrom.Date <= documentDate.Date)
+                .ToList();
+            DateTime latest = started.Select(p => p.EffectiveFrom.Date).DefaultIfEmpty().Max();
+            List<string> identities = [.. started
+                .Where(p => p.EffectiveFrom.Date == latest)
                 .Select(p => p.Gstin ?? company.Gstin)
                 .Distinct(StringComparer.OrdinalIgnoreCase)];
             if (identities.Count != 1) return false;
