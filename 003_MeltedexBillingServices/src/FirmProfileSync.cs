@@ -204,7 +204,7 @@ public static class FirmProfileSync
                 PreserveExistingLedgerLinks(c.PaymentAccountsJson, p.PaymentAccountsJson)) ?? string.Empty };
         // Uses record value equality with GstHistory blanked on both sides, because
         // FirmGstHistorySync compares the history separately.
-        if (local with { GstHistory = null } != wanted with { GstHistory = null }) return false;
+        if (local with { GstHistory = null } != wanted with { GstHistory = null, Name = p.Name.Trim() }) return false;
         return p.GstHistory is null || FirmGstHistorySync.Matches(c, p.GstHistory);
     }
 }
