@@ -269,7 +269,7 @@ public class GstFilingService
                         l.CreditNote.NoteDate >= from.Date && l.CreditNote.NoteDate <= to.Date)
             .AsEnumerable()
             .Where(l => !ValidHsn(l.HsnCode))
-            .Select(l => l.Item.ItemName);
+            .Select(l => l.Item?.ItemName ?? "?");
         // Item names are made distinct across sales and credit note lines. The message lists the
         // first four and adds an ellipsis when there are more.
         var allHsn = hsnItems.Concat(cnLines).Distinct().ToList();
