@@ -25,6 +25,7 @@ public partial class InvoiceService
         // line carries over to later lines of the same bill.
         var bad = new Dictionary<int, decimal>();
         var pending = new List<PendingSalesLine>();
+        var requestedQty = new Dictionary<int, decimal>();
         foreach (var line in req.Lines)
         {
             // First throws if the item id is not in the database, so an unknown item ends the plan
@@ -47,10 +48,12 @@ public partial class InvoiceService
             var packCheck = PackUnitService.ValidateInput(item, line);
             if (!packCheck.Success) return Result<SalePlan>.Fail(packCheck.Error);
 
-            // This compares the whole requested quantity against the item's total stock, before
-            // any batch split.
-            if (!item.IsService && !AllowNegativeStock && item.CurrentStockQty < line.Quantity)
-                return Result<SalePlan>.Fail($"Insufficient stock for {item.ItemName} (have {item.CurrentStockQty}, need {line.Quantity}).");
+            // This compares the whole quantity requested so far on this bill for the item against
+            // the item's total stock, before any batch split.
+            var billQty = requestedQty.GetValueOrDefault(item.Id) + line.Quantity;
+            requestedQty[item.Id] = billQty;
+            if (!item.IsService && !AllowNegativeStock && item.CurrentStockQty < billQty)
+                return Result<SalePlan>.Fail($"Insufficient stock for {item.ItemName} (have {item.CurrentStockQty}, need {billQty}).");
 
             // The default is one unbatched portion for the whole quantity; batch-tracked goods
             // replace it with the FEFO slices.
