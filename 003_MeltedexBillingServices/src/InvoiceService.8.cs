@@ -89,7 +89,7 @@ public partial class InvoiceService
         var inv = new PurchaseInvoice
         {
             InvoiceDate = req.InvoiceDate,
-            SupplierInvoiceNumber = req.SupplierInvoiceNumber,
+            SupplierInvoiceNumber = req.SupplierInvoiceNumber?.Trim(),
             SupplierInvoiceDate = req.SupplierInvoiceDate,
             // Our inward no. — distinct from the supplier's own bill no. above.
             DeliveryChallanNumber = string.IsNullOrWhiteSpace(req.DeliveryChallanNumber)
