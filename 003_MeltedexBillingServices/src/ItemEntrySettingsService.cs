@@ -358,8 +358,8 @@ public sealed class ItemEntrySettingsService
         // 100 for other fields.
         var max = field switch
         {
-            ItemEntryField.Unit => 10,
-            ItemEntryField.PackName => 30,
+            _ when field.Equals(ItemEntryField.Unit, StringComparison.OrdinalIgnoreCase) => 10,
+            _ when field.Equals(ItemEntryField.PackName, StringComparison.OrdinalIgnoreCase) => 30,
             _ => 100
         };
         return clean.Length > max
