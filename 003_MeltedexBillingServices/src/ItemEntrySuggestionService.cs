@@ -21,6 +21,7 @@ public static class ItemEntrySuggestionService
             .Select(x => new RankedProductSuggestion(x.Name, x.IsSaved, 0, null)).ToList() : ProductSuggestionEngine.Search(savedIndex, queryText, take);
         var local = ranked.Where(x => x.IsSaved).ToList();
         var names = local.Select(x => x.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        if (local.Count >= take) return local;
         foreach (var catalogueItem in catalogue.Search(businessType, queryText, take))
         {
             if (!names.Add(catalogueItem.DisplayName)) continue;
