@@ -258,6 +258,14 @@ namespace Meltedex.Billing.Services.LocalAi
             if (ContainsAny(text, " today ", " aaj ", " aj "))
                 return (true, today, today);
 
+            switch (parsed.Period?.Trim().ToLowerInvariant())
+            {
+                case "today": return (true, today, today);
+                case "yesterday": return (true, yesterday, yesterday);
+                case "this_month": return (true, monthStart, today);
+                case "last_month": return (true, lastMonthStart, lastMonthEnd);
+            }
+
             // A custom range is used only when the model says custom and the text itself names a
             // month or a numeric date. Otherwise the range is null, for example "sales" answered
             // by the model as custom.
