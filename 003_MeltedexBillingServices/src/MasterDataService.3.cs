@@ -137,11 +137,11 @@ public partial class MasterDataService
             var unitSymSet = choices.Units.Select(x => x.Value).ToHashSet(StringComparer.OrdinalIgnoreCase);
             var packNameSet = choices.PackNames.Select(x => x.Value).ToHashSet(StringComparer.OrdinalIgnoreCase);
 
-            foreach (var row in list)
+            foreach (var (row, rowIndex) in list.Select((r, i) => (r, i)))
             {
-                // Falls back to one more than the number of rows prepared so far when the row
-                // carries no number.
-                var n = row.RowNumber > 0 ? row.RowNumber : prepared.Count + 1;
+                // Falls back to the row's one-based position in the sheet when the row carries no
+                // number.
+                var n = row.RowNumber > 0 ? row.RowNumber : rowIndex + 1;
                 var name = row.ItemName.Trim();
                 var canonicalName = CanonicalItemName(name);
                 var sym = row.UnitSymbol.Trim().ToUpperInvariant();
