@@ -216,7 +216,7 @@ public partial class MasterDataService
         // service is active.
         var queueCloudOpening = item.Id == 0 && item.OpeningStockQty != 0 && _cloudOpening.IsActive(db);
         using IDbContextTransaction? transaction =
-            queueCloudOpening || variantSourceId.HasValue || trackingConversion != null || piecesFound != null
+            queueCloudOpening || (item.Id == 0 && item.OpeningStockQty != 0) || variantSourceId.HasValue || trackingConversion != null || piecesFound != null
                 ? db.Database.BeginTransaction(trackingConversion == null && piecesFound == null
                     ? IsolationLevel.ReadCommitted
                     : IsolationLevel.Serializable)
