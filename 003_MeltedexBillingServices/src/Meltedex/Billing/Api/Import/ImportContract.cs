@@ -25,7 +25,8 @@ public sealed record ImportDryRunResult(
     /// and no issues remain. For example, 10 data rows with 8 valid, 2 skipped and no issues gives
     /// true, while 8 valid and 1 skipped gives false.
     /// </summary>
-    public bool ValidForImport => ValidRows > 0 && DataRows == ValidRows + SkippedRows && Issues.Count == 0;
+    public bool ValidForImport => pageValidForImport ?? (ValidRows > 0 && DataRows == ValidRows + SkippedRows && Issues.Count == 0);
+    private bool? pageValidForImport;
     public int SkippedRows { get; init; }
     public int TotalAttentionRows { get; init; }
     public IReadOnlyList<ImportPreviewRow> AttentionRows { get; init; } = [];
@@ -65,6 +66,7 @@ public sealed record ImportDryRunResult(
         return this with
         {
             AttentionRows = rows,
+            pageValidForImport = ValidForImport,
             Issues = Issues.Where(x => rowNumbers.Contains(x.Row)).ToArray(),
             TokenProfiles = [],
             AppliedTokenDecisions = [],
