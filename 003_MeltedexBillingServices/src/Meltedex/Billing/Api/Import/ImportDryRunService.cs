@@ -301,7 +301,7 @@ public static partial class ImportDryRunService
                 // Numeric values are rewritten in invariant form, so "Rs. 1,250" is stored as
                 // "1250" and the later decimal.TryParse calls with NumberStyles.Number read it
                 // back. Negative values fail here.
-                if (ImportTokenRules.IsNumeric(target)) { if (!TryNumeric(value, out var numeric, out _) || numeric < 0) { Add(new(row.Item1, target, NumberMessage, "invalid_nonnegative_number")); ok = false; continue; } value = numeric.ToString(CultureInfo.InvariantCulture); }
+                if (ImportTokenRules.IsNumeric(target)) { if (!TryNumeric(value, out var numeric, out _) || numeric < 0) { values[target] = value; Add(new(row.Item1, target, NumberMessage, "invalid_nonnegative_number")); ok = false; continue; } value = numeric.ToString(CultureInfo.InvariantCulture); }
                 // An empty party type is reported but still stored, and the loop moves on to the
                 // next cell.
                 if (target == "party.type" && value.Length == 0) { Add(new(row.Item1, target, "Party type needs a value.", null)); ok = false; }
