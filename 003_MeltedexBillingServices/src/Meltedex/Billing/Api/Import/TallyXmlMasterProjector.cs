@@ -119,7 +119,7 @@ public static class TallyXmlMasterProjector
         var opening = Quantity(Text(item, "OPENINGBALANCE"), unit);
         // For example, with BASEUNITS "Nos", "0 Nos" becomes "0" and passes. "12 Pcs" is returned
         // unchanged because the units differ, so it throws.
-        if (opening != "0") throw new ImportFileException("stock_snapshot_unavailable", "This XML has opening quantities, not current stock. Use a current-stock item export.");
+        if (!decimal.TryParse(opening, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var openingValue) || openingValue != 0m) throw new ImportFileException("stock_snapshot_unavailable", "This XML has opening quantities, not current stock. Use a current-stock item export.");
         // A sale price is "" when there is no rate or when there are several distinct rates. Only
         // the purchase price defaults to "0".
         var sale = Rate(item, "STANDARDPRICELIST.LIST", unit);
