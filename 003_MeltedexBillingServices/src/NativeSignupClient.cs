@@ -262,7 +262,7 @@ namespace Meltedex.Billing.Services
         {
             // The body's error wins, then the reply's error code, then the transport failure: a
             // failed reply with no code and a Timeout failure gives "network".
-            var error = reply.Value?.Error ?? (reply.Success ? null : reply.ErrorCode ?? Transport(reply.Failure));
+            var error = reply.Value?.Error ?? (reply.Success && reply.Value != null ? null : reply.ErrorCode ?? Transport(reply.Failure));
             if (error != null)
             {
                 // verification_required means Cloud has dropped the session, so
