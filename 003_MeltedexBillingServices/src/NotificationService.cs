@@ -531,7 +531,7 @@ public class NotificationService
 
         // Offer backups to the user's own Google Drive until they have signed in
         // - from then on it is silent, automatic, and costs the business no rupees.
-        if (_cloud.IsConfigured && !_cloud.IsSignedIn && MaintenanceService.GetOneDriveBackupFolder() != null)
+        if (_cloud.IsConfigured && !_cloud.IsSignedIn && MaintenanceService.GetOneDriveBackupFolder() == null)
         {
             items.Add(new ActionItem(ActionSeverity.Info, "☁ Connect Google Drive backup — like WhatsApp backup · गूगल ड्राइव जोड़ें", "tools", "Dashboard_ActionDrive"));
         }
