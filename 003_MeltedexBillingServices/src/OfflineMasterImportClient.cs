@@ -172,6 +172,8 @@ public sealed class OfflineMasterImportClient : IMasterImportClient
         await found.Gate.WaitAsync(ct);
         try
         {
+            if (!_reviews.TryGetValue(save.SessionToken, out var current) || !ReferenceEquals(current, found))
+                return Result<CloudImportSaved>.Fail("Choose the file again.");
             // Edits, skips and matching fixes build up in the session across calls. A later edit
             // to the same row and field overwrites the earlier one.
             foreach (var edit in save.Edits) found.Edits[(edit.Row, edit.Field)] = edit.Value;
