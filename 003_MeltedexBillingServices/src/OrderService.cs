@@ -444,7 +444,8 @@ public class OrderService
             if (synchronizedCounter)
             {
                 order.SyncRevision = expectedRevision + 1;
-                var change = _cloudOrders.EnqueueSnapshot(db, order, _session.CurrentFinancialYear, expectedRevision);
+                var year = db.FinancialYears.First(x => x.Id == order.FinancialYearId);
+                var change = _cloudOrders.EnqueueSnapshot(db, order, year, expectedRevision);
                 if (!change.Success) return Result<SalesInvoice>.Fail(change.Error);
             }
             db.SaveChanges(); tx.Commit();
