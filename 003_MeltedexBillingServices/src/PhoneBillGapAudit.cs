@@ -60,7 +60,7 @@ public static class PhoneBillGapAudit
     {
         // The device filter runs after the first ToList, so every sales-invoice series row is
         // loaded and the set lookup happens in memory, not in SQL.
-        var series = db.OfflineDocumentSeries.AsNoTracking()
+        var allSeries = db.OfflineDocumentSeries.AsNoTracking()
             .Where(x => x.SeriesType == VoucherType.SalesInvoice)
             .Select(x => new
             {
@@ -73,7 +73,8 @@ public static class PhoneBillGapAudit
                 DeviceId = x.CloudDeviceRegistration.DeviceId,
                 DeviceCode = x.CloudDeviceRegistration.DeviceCode,
             })
-            .ToList()
+            .ToList();
+        var series = allSeries
             .Where(x => phoneDeviceIds.Contains(x.DeviceId))
             .ToList();
 
@@ -96,6 +97,14 @@ public static class PhoneBillGapAudit
                 .Select(x => x.InvoiceNumber)
                 .ToList();
 
+            // Series in the same year whose prefix extends this one; a number written in one of
+            // their own formats is theirs, not ours.
+            var longer = allSeries
+                .Where(x => x.FinancialYearId == first.FinancialYearId
+                            && x.Prefix.Length > first.Prefix.Length
+                            && x.Prefix.StartsWith(first.Prefix, StringComparison.Ordinal))
+                .ToList();
+
             // The comparison is ordinal, so a rebuilt number must match a recorded string exactly,
             // including its zero padding.
             var recorded = db.MobileDocumentNumberExceptions.AsNoTracking()
@@ -111,7 +120,9 @@ public static class PhoneBillGapAudit
             foreach (var number in received)
             {
                 // The counts are a set, so a number held twice is counted once.
-                if (TryCount(number, first.Prefix, first.Suffix, out var count))
+                if (TryCount(number, first.Prefix, first.Suffix, out var count)
+                    && !longer.Any(x => TryCount(number, x.Prefix, x.Suffix, out var other)
+                                        && number == x.Prefix + other.ToString().PadLeft(x.PadWidth, '0') + x.Suffix))
                 {
                     counts.Add(count);
                 }
