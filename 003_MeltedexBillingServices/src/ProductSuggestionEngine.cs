@@ -7,6 +7,7 @@
  */
 using System.Text;
 using System.Globalization;
+using System.Text.RegularExpressions;
 
 namespace Meltedex.Billing.Services;
 
@@ -60,8 +61,8 @@ public static class ProductSuggestionEngine
     {
         // FormD splits accents into combining marks that the loop then drops, so "Crème" folds to
         // "creme", and any other character that is not a letter or digit becomes a space. The unit
-        // replacements are plain substring replacements, longest spelling first: replacing
-        // "liters" before "milliliters" would leave "millil".
+        // replacements apply only where the spelling is not part of a longer word, longest
+        // spelling first, so "milliliters" is never read as "liters".
         string folded = value.ToLowerInvariant().Normalize(NormalizationForm.FormD);
         var sb = new StringBuilder(folded.Length);
         foreach (char c in folded)
@@ -73,13 +74,16 @@ public static class ProductSuggestionEngine
         // Catalogues write the same size several ways — "litre", "litres", "ml",
         // "milliliter" — and it is cruel to make the cashier remember which.
         return string.Join(' ', sb.ToString().Split(' ', StringSplitOptions.RemoveEmptyEntries))
-            .Replace("kilograms", "kg").Replace("kilogram", "kg")
-            .Replace("grams", "g").Replace("gram", "g")
-            .Replace("millilitres", "ml").Replace("millilitre", "ml")
-            .Replace("milliliters", "ml").Replace("milliliter", "ml")
-            .Replace("litres", "l").Replace("litre", "l")
-            .Replace("liters", "l").Replace("liter", "l");
+            .ReplaceUnit("kilograms", "kg").ReplaceUnit("kilogram", "kg")
+            .ReplaceUnit("grams", "g").ReplaceUnit("gram", "g")
+            .ReplaceUnit("millilitres", "ml").ReplaceUnit("millilitre", "ml")
+            .ReplaceUnit("milliliters", "ml").ReplaceUnit("milliliter", "ml")
+            .ReplaceUnit("litres", "l").ReplaceUnit("litre", "l")
+            .ReplaceUnit("liters", "l").ReplaceUnit("liter", "l");
     }
+
+    private static string ReplaceUnit(this string value, string unit, string abbreviation) =>
+        Regex.Replace(value, $@"(?<!\p{{L}}){unit}(?!\p{{L}})", abbreviation);
 
     private static int Score(string name, string query, string[] queryTokens)
     {
