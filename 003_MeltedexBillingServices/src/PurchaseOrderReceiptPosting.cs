@@ -37,7 +37,7 @@ internal static class PurchaseOrderReceiptPosting
         // An id of zero or less gets the same message as a missing order, without querying.
         if (receipt.PurchaseOrderId <= 0)
             return Result<ApplyOutcome>.Fail("Purchase order not found.");
-        if (receipt.ReceivedByItemId.Any(x => x.Value < 0))
+        if (receipt.ReceivedByItemId?.Any(x => x.Value < 0) == true)
             return Result<ApplyOutcome>.Fail("Received quantity cannot be negative.");
 
         // Items and Receipts are loaded eagerly because the repeat check, the distribution and the
@@ -77,7 +77,7 @@ internal static class PurchaseOrderReceiptPosting
                 // Counts only positive quantities for items on the order, the same amounts the
                 // loop below adds to appliedQuantity, so a faithful retry matches the stored
                 // receipt.
-                decimal recordedQuantity = TotalKnownQuantity(po.Items, receipt.ReceivedByItemId);
+                decimal recordedQuantity = TotalKnownQuantity(po.Items, receipt.ReceivedByItemId ?? new Dictionary<int, decimal>());
                 if (Math.Abs(previous.Quantity - recordedQuantity) > QuantityTolerance)
                     return Result<ApplyOutcome>.Fail("This purchase bill is already attached to the order with different quantities.");
 
@@ -94,7 +94,7 @@ internal static class PurchaseOrderReceiptPosting
             return Result<ApplyOutcome>.Fail("This purchase order is already fully received.");
 
         decimal appliedQuantity = 0m;
-        foreach (var entry in receipt.ReceivedByItemId.Where(x => x.Value > 0))
+        foreach (var entry in (receipt.ReceivedByItemId ?? new Dictionary<int, decimal>()).Where(x => x.Value > 0))
         {
             // A product may be ordered on several lines; pour the delivered
             // quantity across its lines in order rather than losing the rest.
