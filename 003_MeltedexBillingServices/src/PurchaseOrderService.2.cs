@@ -579,11 +579,13 @@ public class PurchaseOrderService
             SupplierInvoiceNumber = string.IsNullOrWhiteSpace(supplierInvoiceNumber) ? null : supplierInvoiceNumber.Trim(),
             PurchaseOrderReceipt = new PurchaseOrderReceiptInput(
                 orderId,
-                pending.Value.ToDictionary(p => p.ItemId, p => p.PendingQuantity)),
+                pending.Value.GroupBy(p => p.ItemId).ToDictionary(g => g.Key, g => g.Sum(p => p.PendingQuantity))),
         };
         foreach (var p in pending.Value)
         {
-            var line = order.Items.First(i => i.ItemId == p.ItemId);
+            // An item ordered on several lines is billed line by line at each line's own rate.
+            var line = order.Items.First(i => i.ItemId == p.ItemId && i.Rate == p.Rate
+                && i.Quantity == p.OrderedQuantity && i.ReceivedQuantity == p.ReceivedQuantity);
             // Example: a pending quantity of 24 base units on a line packed 12 per display unit
             // gives a display quantity of 2. A factor of 0 is treated as 1.
             var unitsPer = Math.Max(1, line.BaseUnitsPerDisplayUnit);
