@@ -399,7 +399,11 @@ internal static class StockGuideBatchMatcher
         return marker < 0 || marker == words.Length - 1
             ? ""
             : string.Join(' ', words.Skip(marker + 1).Take(3).TakeWhile(token =>
-                token is not ("stock" or "inventory" or "quantity" or "qty" or "update" or "change" or "correct" or "count")));
+                token is not ("stock" or "inventory" or "quantity" or "qty" or "balance" or "update" or "change" or "correct"
+                    or "correction" or "fix" or "reconcile" or "count" or "counting" or "adjust" or "adjustment" or "set"
+                    or "edit" or "modify" or "increase" or "decrease" or "reduce" or "badal" or "badlo" or "badalna"
+                    or "badhao" or "badhana" or "ghatao" or "ghatana" or "milao" or "sahi" or "thik" or "theek" or "ginti"
+                    or "ka" or "ki" or "ke" or "ko" or "hai" or "karna" or "karni" or "karo" or "kare" or "please")));
     }
 
     /// <summary>
