@@ -69,7 +69,8 @@ public sealed class WindowsAuthenticodeSigner : IAuthenticodeSigner
             return null;
         try
         {
-            using X509Certificate2 certificate = new(X509Certificate.CreateFromSignedFile(path));
+            using X509Certificate signed = X509Certificate.CreateFromSignedFile(path);
+            using X509Certificate2 certificate = new(signed);
             // This is the subject's simple name, not the issuer's; the installer compares this
             // string to its expected publisher.
             return certificate.GetNameInfo(X509NameType.SimpleName, forIssuer: false);
