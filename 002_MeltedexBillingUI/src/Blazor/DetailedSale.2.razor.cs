@@ -1125,7 +1125,7 @@ public partial class DetailedSale : ComponentBase, IAsyncDisposable
                 __builder.AddComponentParameter(587, "IsSplit", _splitMode);
                 __builder.AddComponentParameter(588, "CreditDisabled", SelectedParty?.IsSystem ?? false);
                 __builder.AddComponentParameter(589, "SplitPartCount", _paymentParts.Count);
-                __builder.AddComponentParameter(590, "SplitDetail", "SplitSummary");
+                __builder.AddComponentParameter(590, "SplitDetail", SplitSummary);
                 __builder.AddComponentParameter(591, "UsesUpi", UsesUpi && _acctChoice.Accounts.Count < 2);
                 __builder.AddComponentParameter(592, "UpiInto", UpiInto);
                 __builder.AddComponentParameter(593, "OnModeSelected", EventCallback.Factory.Create<PaymentMode>(this, SelectPaymentMode));
