@@ -1100,17 +1100,20 @@ public class SalesList : ComponentBase, IDisposable
 
     /// <summary>
     /// Validation runs before _collecting is set, so every early return leaves the flag clear. The
-    /// amount is parsed with invariant rules first and then the current culture, so "1,250.50" and
-    /// a locally formatted amount both work. On success the sheet closes and Reload pulls the new
-    /// outstanding; on a failed result or an exception the sheet stays open with the message.
+    /// amount is parsed as plain invariant digits first, then with the current culture, then with
+    /// invariant grouping, so "1,250.50" and a locally formatted amount both work. On success the
+    /// sheet closes and Reload pulls the new outstanding; on a failed result or an exception the
+    /// sheet stays open with the message.
     /// </summary>
     private void DoCollect()
     {
         if (_collecting || _collectBill == null) return;
-        if (!decimal.TryParse(_collectAmount, System.Globalization.NumberStyles.Number,
+        if (!decimal.TryParse(_collectAmount, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands,
                               System.Globalization.CultureInfo.InvariantCulture, out var amount)
             && !decimal.TryParse(_collectAmount, System.Globalization.NumberStyles.Number,
-                                 System.Globalization.CultureInfo.CurrentCulture, out amount))
+                                 System.Globalization.CultureInfo.CurrentCulture, out amount)
+            && !decimal.TryParse(_collectAmount, System.Globalization.NumberStyles.Number,
+                                 System.Globalization.CultureInfo.InvariantCulture, out amount))
         { _collectError = "Enter a valid amount · सही रकम भरें।"; return; }
         if (amount <= 0) { _collectError = "Amount must be more than zero · रकम शून्य से अधिक रखें।"; return; }
 
