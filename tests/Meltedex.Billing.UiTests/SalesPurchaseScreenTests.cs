@@ -156,6 +156,31 @@ public class SalesPurchaseScreenTests
     }
 
     [Fact]
+    public void A_supplier_payment_typed_with_a_decimal_comma_on_the_purchase_list_is_saved_as_typed()
+    {
+        using var books = new TestBooks();
+        var master = books.Get<MasterDataService>();
+        Assert.True(master.SaveParty(new Party { Name = "Ravi Traders", PartyType = PartyType.Supplier, StateCode = "27", IsActive = true }).Success);
+        Assert.True(books.Get<InvoiceService>().CreatePurchaseInvoice(new PurchaseInvoiceRequest { PartyId = master.Parties("Ravi Traders").Single().Id,
+            SupplierInvoiceNumber = "RT-1", Lines = [new() { ItemId = ScreenSlipTests.SaveItem(books, "Rice", 50m, "GST 5%"), Quantity = 100, Rate = 40 }] }).Success);
+
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = System.Globalization.CultureInfo.GetCultureInfo("de-DE");
+        try
+        {
+            using var ui = ShellTests.Ui(books);
+            var list = ui.Render<PurchaseList>(p => p.Add(c => c.Host, new BlazorHostBridge()));
+            list.Find("#purchasePay").Click();
+            list.Find("#payAmount").Input("10,50");
+            list.Find(".paypanel .go").Click();
+        }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+
+        using var db = books.Db();
+        Assert.Equal(10.50m, Assert.Single(db.PaymentVouchers).Amount);
+    }
+
+    [Fact]
     public async Task A_supplier_bill_read_by_the_local_model_stand_in_is_checked_used_and_saved_with_its_file()
     {
         var pack = Path.Combine(Path.GetTempPath(), "meltedex-tests", Guid.NewGuid().ToString("N"));
