@@ -30,6 +30,33 @@ public class MoneyStockScreenTests
     }
 
     [Fact]
+    public async Task A_piece_found_in_stock_adjust_is_saved_only_against_the_item_picked_last()
+    {
+        using var books = new TestBooks();
+        var master = books.Get<MasterDataService>();
+        var phones = new[] { "Phone A", "Phone B" }.Select(name => new Item { ItemCode = name.Replace(" ", ""), ItemName = name, SaleRate = 12000, PurchaseRate = 9000,
+            SerialTracking = SerialTracking.Serial, PrimaryUnitId = master.Units().First(u => u.Symbol == "PCS").Id,
+            TaxSlabId = master.TaxSlabs().First(t => t.Name == "GST 18%").Id }).ToList();
+        Assert.All(phones, phone => Assert.True(master.SaveItem(phone).Success));
+
+        using var ui = ShellTests.Ui(books);
+        var page = ui.Render<StockAdjust>(p => p.Add(s => s.Host, new BlazorHostBridge()));
+        foreach (var (phone, number) in phones.Zip(new[] { "SN100001", "SN100002" }))
+        {
+            page.Find("#itemSearch").Input(phone.ItemName);
+            page.FindAll(".sugg .sg").Single(s => s.TextContent.Contains(phone.ItemName)).MouseDown();
+            page.Find("#stockFoundPieces").Click();
+            var panel = page.FindComponent<SerialPanel>();
+            await panel.InvokeAsync(() => panel.Instance.Scanned(number));
+            page.Find("#serialDone").Click();
+        }
+        page.FindAll(".rchip")[0].Click();
+        page.FindAll(".keys button").Single(b => b.TextContent.Contains("Save")).Click();
+
+        Assert.Equal("SN100002", Assert.Single(books.Get<SerialService>().InStock(phones[1].Id)).Number);
+    }
+
+    [Fact]
     public void This_year_in_the_stock_ledger_runs_from_the_firms_financial_year_start()
     {
         using var books = new TestBooks(firstYearAgo: 1);
