@@ -57,6 +57,22 @@ public class MoneyStockScreenTests
     }
 
     [Fact]
+    public async Task A_phone_scanned_in_after_an_earlier_one_is_removed_still_takes_its_imei_2()
+    {
+        using var books = new TestBooks();
+        using var ui = ShellTests.Ui(books);
+        var pieces = new List<SerialPieceInput>();
+        var panel = ui.Render<SerialPanel>(p => p.Add(s => s.Mode, SerialPanel.SerialPanelMode.Inward).Add(s => s.Pieces, pieces));
+        foreach (var imei in new[] { "356938035643809", "356938035643817", "356938035643825" })
+            await panel.InvokeAsync(() => panel.Instance.Scanned(imei));
+        // The newest phone is drawn first, so the first phone's row is the last one.
+        panel.FindAll("#serialList .snp-act")[^1].Click();
+        await panel.InvokeAsync(() => panel.Instance.Scanned("356938035643833"));
+
+        Assert.Equal(("356938035643825", "356938035643833"), (Assert.Single(pieces).Number, pieces[0].Number2));
+    }
+
+    [Fact]
     public void This_year_in_the_stock_ledger_runs_from_the_firms_financial_year_start()
     {
         using var books = new TestBooks(firstYearAgo: 1);
