@@ -96,4 +96,23 @@ public class MoneyStockScreenTests
         Assert.Contains("showing 1 of 2 movements", page.Find(".summary").TextContent);
         Assert.Equal(dates[1].ToString("dd-MM-yyyy"), page.Find("tbody tr td").TextContent);
     }
+
+    [Fact]
+    public void Escape_in_the_stock_ledger_item_list_closes_the_list_and_leaves_the_screen_open()
+    {
+        using var books = new TestBooks();
+        ScreenSlipTests.SaveItem(books, "Rice", 60m, "GST 5%");
+
+        using var ui = ShellTests.Ui(books);
+        var host = new BlazorHostBridge();
+        var asked = new List<string>();
+        host.NavigateRequested += asked.Add;
+        var page = ui.Render<StockLedger>(p => p.Add(s => s.Host, host));
+        page.Find("#itemSel").Focus();
+        page.Find("#itemSel").Input("Rice");
+        page.Find("#itemSel").KeyDown("Escape");
+
+        Assert.Empty(page.FindAll(".sugg"));
+        Assert.Empty(asked);
+    }
 }
