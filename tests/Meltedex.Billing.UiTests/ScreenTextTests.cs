@@ -1,6 +1,7 @@
 using System.Text.RegularExpressions;
 using Bunit;
 using Meltedex.Billing.UI.Blazor;
+using Meltedex.Billing.UI.Common;
 using Meltedex.Billing.UI.Forms.Reports;
 using Microsoft.AspNetCore.Components.Web;
 
@@ -40,6 +41,19 @@ public class ScreenTextTests
         }
         items.Find("#barcodeScanPieces").Click();
         NoKeys(items.Markup);
+    }
+
+    [Fact]
+    public void Text_shows_while_the_missing_translations_report_is_open_elsewhere_and_its_row_is_written_once_it_is_closed()
+    {
+        // A first miss makes the report with its header; the sheet program then holds it.
+        UiLocalizer.ReviewUserText("Unlisted caption " + Guid.NewGuid().ToString("N"));
+        var text = "Unlisted caption " + Guid.NewGuid().ToString("N");
+        using (new FileStream(UiLocalizer.MissingReportPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Assert.Equal(text, UiLocalizer.ReviewUserText(text));
+
+        Assert.Equal(text, UiLocalizer.ReviewUserText(text));
+        Assert.Contains(text, File.ReadAllText(UiLocalizer.MissingReportPath));
     }
 
     [Fact]
