@@ -55,6 +55,23 @@ public class CloudSyncTests
     }
 
     [Fact]
+    public void The_opening_checkpoint_queues_every_open_bill_whatever_the_number_of_pages()
+    {
+        using var rig = new CloudRig();
+        var pen = Shop.Item(rig.Books, "Pen", openQty: 10);
+        var asha = Shop.Party(rig.Books, "Asha Stores", PartyType.Customer);
+        Shop.Sale(rig.Books, asha, null, (pen, 1, 150));
+        Shop.Sale(rig.Books, asha, null, (pen, 2, 150));
+        Assert.True(rig.Link(CloudRig.ClosedOrigin()).Success);
+
+        var plan = rig.Books.Get<CloudCutoverService>().Enqueue(pageRows: 1);
+
+        Assert.True(plan.Success, plan.Error);
+        using var db = rig.Books.Db();
+        Assert.Equal(2, db.CloudSyncOutboxMessages.Count(x => x.CommandType == "cutover.document.page"));
+    }
+
+    [Fact]
     public async Task A_push_with_the_cloud_unreachable_keeps_the_command_pending_with_the_failure_and_retries_it_later()
     {
         using var rig = CloudRig.Live();
