@@ -218,6 +218,12 @@ public class CloudSyncTests
         Assert.True(masters.SaveParty(party).Success);
         Assert.Equal(1, await pcs.SyncAsync());
         pcs.AssertSame(Masters);
+        // So does a change of the city alone.
+        var edited = masters.GetParty(party.Id)!;
+        edited.City = "Hubballi";
+        Assert.True(masters.SaveParty(edited).Success);
+        Assert.Equal(1, await pcs.SyncAsync());
+        pcs.AssertSame(Masters);
         await pcs.RedeliverAsync();
     }
 
