@@ -124,10 +124,12 @@ public sealed class BulkPurchaseService {
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
             var sheetBarcodes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
+            int rowPosition = 0;
             foreach (var row in request.Rows) {
+                rowPosition++;
                 // Uses the caller's row number when positive. Otherwise it falls back to the
-                // number of rows accepted so far plus one.
-                int rowNo = row.RowNumber > 0 ? row.RowNumber : resolved.Count + 1;
+                // row's position in the sheet, so the third row becomes 3.
+                int rowNo = row.RowNumber > 0 ? row.RowNumber : rowPosition;
                 string reference = row.ItemReference.Trim();
                 if (reference.Length == 0) {
                     errors.Add(new BulkPurchaseRowError(rowNo, nameof(row.ItemReference), "Item name is required. · माल का नाम जरूरी है।"));
