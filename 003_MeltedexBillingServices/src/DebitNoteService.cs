@@ -537,6 +537,11 @@ public class DebitNoteService
             decimal creditSettled = db.InvoiceSettlements
                 .Where(x => x.InvoiceType == VoucherType.Purchase && x.InvoiceId == invoice.Id)
                 .Select(x => x.Amount).ToList().Sum();
+            creditSettled += db.ChangeTracker.Entries<InvoiceSettlement>()
+                .Where(e => e.State == EntityState.Added
+                            && e.Entity.InvoiceType == VoucherType.Purchase
+                            && e.Entity.InvoiceId == invoice.Id)
+                .Sum(e => e.Entity.Amount);
             // For a bill of 1180 with 180 paid at purchase time and 500 settled, outstanding is
             // 500.
             decimal outstanding = invoice.GrandTotal - invoice.PaidNowAmount - creditSettled;
