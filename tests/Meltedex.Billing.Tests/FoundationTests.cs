@@ -74,6 +74,22 @@ public sealed class FoundationTests
     }
 
     [Fact]
+    public void A_closed_following_year_is_not_opened_a_second_time_at_the_rollover()
+    {
+        using var books = new TestBooks(configure: s => s.AddSingleton<IBusinessClock>(new ShiftedClock(TimeSpan.FromDays(366))));
+        var start = books.Year.EndDate.AddDays(1);
+        using (var db = books.Db())
+        {
+            db.FinancialYears.Add(new FinancialYear { CompanyId = books.Company.Id, Label = FinancialYearRollover.LabelFor(start),
+                StartDate = start, EndDate = start.AddYears(1).AddDays(-1), IsLocked = true, CreatedAt = DateTime.Now });
+            db.SaveChanges();
+        }
+        books.Get<CompanyService>().RollOverFinancialYear(books.Company.Id);
+        using (var db = books.Db())
+            Assert.Single(db.FinancialYears.Where(y => y.StartDate == start));
+    }
+
+    [Fact]
     public void Users_sign_in_by_password_and_quick_pin_and_a_role_gets_the_rights_saved()
     {
         using var books = new TestBooks();
@@ -363,6 +379,36 @@ public sealed class FoundationTests
             Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
             foreach (var file in Directory.GetFiles(folder, maintenance.DatabaseName() + "_*")) File.Delete(file);
             Directory.Delete(outside, recursive: true);
+        }
+    }
+
+    [Fact]
+    public void Restoring_a_checkpoint_keeps_the_bill_files_added_since_the_daily_backup()
+    {
+        using var books = new TestBooks();
+        var maintenance = books.Get<MaintenanceService>();
+        var name = maintenance.DatabaseName();
+        // The default backup folder is per user; only this firm's own names are written and removed there.
+        var folder = MaintenanceService.GetDefaultBackupFolder();
+        var root = DocumentStorage.FirmRoot(name);
+        try
+        {
+            Directory.CreateDirectory(root);
+            File.WriteAllText(Path.Combine(root, "early.pdf"), "early");
+            Assert.True(maintenance.AutoBackup().Success);
+            File.WriteAllText(Path.Combine(root, "later.pdf"), "later");
+            Assert.True(maintenance.CheckpointBackup(3).Success);
+            var checkpoint = Assert.Single(Directory.GetFiles(folder, name + "_Checkpoint_*.bak"));
+
+            var restored = maintenance.RestoreFrom(checkpoint, safetyCopyFolder: Path.Combine(books.Folder, "safety"));
+            Assert.True(restored.Success, restored.Error);
+            Assert.True(File.Exists(Path.Combine(root, "later.pdf")));
+        }
+        finally
+        {
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            foreach (var file in Directory.GetFiles(folder, name + "_*")) File.Delete(file);
+            if (Directory.Exists(root)) Directory.Delete(root, recursive: true);
         }
     }
 
