@@ -439,6 +439,23 @@ public sealed class SalesPurchaseTests
     }
 
     [Fact]
+    public void A_purchase_order_naming_an_item_on_two_lines_is_billed_at_each_line_rate()
+    {
+        using var books = new TestBooks();
+        var orders = books.Get<PurchaseOrderService>();
+        var supplier = NewParty(books, "Pune Grains", PartyType.Supplier);
+        var item = SavedItem(books, "RICE", 40m);
+        var order = orders.Create(new PurchaseOrderRequest { PartyId = supplier.Id, Lines = { Line(item, 10, 25m), Line(item, 5, 30m) } });
+        Assert.True(order.Success, order.Error);
+
+        var bill = orders.ConvertToBill(order.Value!.Id, supplierInvoiceNumber: "PG-1");
+        Assert.True(bill.Success, bill.Error);
+        Assert.Equal(400m, bill.Value!.TotalTaxable);
+        Assert.Equal(15m, Stock(books, item.Id));
+        Assert.Equal(OrderStatus.Converted, orders.Get(order.Value.Id)!.Status);
+    }
+
+    [Fact]
     public void Bill_lists_and_searches_find_what_was_saved()
     {
         using var books = new TestBooks();
