@@ -152,6 +152,9 @@ public sealed class AiImportMessagingTests
         var rice = Assert.Single(books.Get<MasterDataService>().Items("Basmati"));
         Assert.Equal((450m, 400m, "1006"), (rice.SaleRate, rice.PurchaseRate, rice.HsnCode));
 
+        // Tally writes a zero stock with decimals too; that is still a zero-stock file.
+        Assert.NotEmpty(TallyXmlMasterProjector.Project(
+            Encoding.UTF8.GetBytes(TallyItems.Replace("<OPENINGBALANCE>0 Nos", "<OPENINGBALANCE>0.00 Nos")), "items"));
         var vouchers = Encoding.UTF8.GetBytes(TallyItems.Replace("</REQUESTDATA>", "<TALLYMESSAGE><VOUCHER/></TALLYMESSAGE></REQUESTDATA>"));
         Assert.Equal("transactions_separate",
             Assert.Throws<ImportFileException>(() => TallyXmlMasterProjector.Project(vouchers, "items")).Code);
