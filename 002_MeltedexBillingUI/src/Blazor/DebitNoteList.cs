@@ -291,11 +291,13 @@ namespace Meltedex.Billing.UI.Blazor
                 builder.OpenElement(125, "button");
                 builder.AddAttribute(126, "type", "button");
                 builder.AddAttribute(127, "class", "idlink");
-                // Stops the click from bubbling to the row's own onclick, since this handler
-                // already sets _cur.
+                // Stops the click and the double-click from bubbling to the row's own handlers,
+                // since this handler already sets _cur and opens the note on the first click.
                 builder.AddEventStopPropagationAttribute(128, "onclick", true);
-                builder.AddAttribute(129, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () =>
+                builder.AddEventStopPropagationAttribute(175, "ondblclick", true);
+                builder.AddAttribute(129, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, (MouseEventArgs e) =>
                 {
+                    if (e.Detail > 1) return;
                     _cur = idx;
                     ViewRow(idx);
                 }));
@@ -544,10 +546,11 @@ namespace Meltedex.Billing.UI.Blazor
                 // A blank or whitespace query is sent as null; any other query is trimmed before
                 // it is sent.
                 var q = string.IsNullOrWhiteSpace(_query) ? null : _query.Trim();
-                _rows = Notes.Search(_from, _to, q, Cap)
+                var rows = Notes.Search(_from, _to, q, Cap)
                              .Select(n => new Row(n.Id, n.Number, n.Date, n.Party, n.AgainstBill, n.Amount, n.Status, n.Reason))
                              .ToList();
                 _total = Notes.CountSearch(_from, _to, q);
+                _rows = rows;
                 // Example: Cap 2,000, 2,000 rows loaded, total 2,500 gives true; 1,200 loaded of
                 // 1,200 gives false.
                 _capped = _rows.Count >= Cap && _total > _rows.Count;
