@@ -379,11 +379,13 @@ public class SalesList : ComponentBase, IDisposable
             builder.OpenElement(157, "button");
             builder.AddAttribute(158, "type", "button");
             builder.AddAttribute(159, "class", "idlink");
-            // Stops the link's click from reaching the row's onclick; this handler sets _cur
-            // itself before opening the bill.
+            // Stops the link's click and double-click from reaching the row's handlers; this
+            // handler sets _cur itself before opening the bill, on the first click only.
             builder.AddEventStopPropagationAttribute(160, "onclick", true);
-            builder.AddAttribute(161, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () =>
+            builder.AddEventStopPropagationAttribute(342, "ondblclick", true);
+            builder.AddAttribute(161, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, (MouseEventArgs e) =>
             {
+                if (e.Detail > 1) return;
                 _cur = idx;
                 ViewRow(idx);
             }));
