@@ -667,12 +667,12 @@ public class BulkPartyEntry : ComponentBase, IAsyncDisposable
     public async Task SaveAll()
     {
         if (_saving) return;
-        if (!Session.Can("Parties", PermissionAction.Create)) { _message = "You cannot add parties. · पार्टी जोड़ने की अनुमति नहीं है।"; _messageOk = false; return; }
+        if (!Session.Can("Parties", PermissionAction.Create)) { _message = "You cannot add parties. · पार्टी जोड़ने की अनुमति नहीं है।"; _messageOk = false; StateHasChanged(); return; }
         ClearErrors();
         // Keeps each row's index in the full sheet, empty rows included, so row numbers in the
         // request and in server errors match what the user sees.
         var used = _rows.Select((r, i) => (row: r, number: i)).Where(x => x.row.HasData).ToList();
-        if (used.Count == 0) { _message = "Enter at least one party. · कम से कम एक पार्टी लिखें।"; _messageOk = false; return; }
+        if (used.Count == 0) { _message = "Enter at least one party. · कम से कम एक पार्टी लिखें।"; _messageOk = false; StateHasChanged(); return; }
         var request = BuildRequest(used);
         CountErrors();
         // Hidden columns that contain errors are shown so that every highlighted cell can be seen.
