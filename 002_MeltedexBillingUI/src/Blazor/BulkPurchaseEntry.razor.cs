@@ -1593,7 +1593,7 @@ public class BulkPurchaseEntry : ComponentBase, IAsyncDisposable
     {
         if (_saving) return;
         if (!Session.Can("PurchaseInvoice", PermissionAction.Create))
-        { _message = "You cannot create purchase bills. · खरीद बिल बनाने की अनुमति नहीं है।"; _messageOk = false; return; }
+        { _message = "You cannot create purchase bills. · खरीद बिल बनाने की अनुमति नहीं है।"; _messageOk = false; StateHasChanged(); return; }
         // Errors from the previous attempt are cleared before any check.
         ClearErrors();
         if (Supplier is null)
@@ -1601,12 +1601,12 @@ public class BulkPurchaseEntry : ComponentBase, IAsyncDisposable
             _message = string.IsNullOrWhiteSpace(_supplierQuery)
                 ? "Choose a supplier first. · पहले सप्लायर चुनें।"
                 : $"Supplier ‘{_supplierQuery.Trim()}’ does not exist. Choose a match or use + Add supplier.";
-            _messageOk = false; return;
+            _messageOk = false; StateHasChanged(); return;
         }
         // Numbers count all rows, blanks included, so row 7 in the grid is row 7 in the request
         // even when rows above it are empty.
         var rows = _rows.Select((r, i) => (Row: r, Number: i + 1)).Where(x => x.Row.HasData).ToList();
-        if (rows.Count == 0) { _message = "Add at least one item. · कम से कम एक माल लिखें।"; _messageOk = false; return; }
+        if (rows.Count == 0) { _message = "Add at least one item. · कम से कम एक माल लिखें।"; _messageOk = false; StateHasChanged(); return; }
         var request = new BulkPurchaseRequest
         {
             PartyId = _supplierId,
