@@ -73,6 +73,24 @@ public class MoneyStockScreenTests
     }
 
     [Fact]
+    public void An_expense_paid_by_UPI_keeps_UPI_Collection_as_its_account_when_a_common_type_is_picked_after()
+    {
+        using var books = new TestBooks();
+        using var ui = ShellTests.Ui(books);
+        var page = ui.Render<UI.Blazor.ExpenseEntry>(p => p.Add(e => e.Host, new BlazorHostBridge()));
+        page.Find("#expenseMode-upi").Click();
+        page.Find("#expenseType").Click();
+        page.FindAll(".sugg .sg").First(s => s.TextContent.Contains("common type")).MouseDown();
+        page.Find("#expenseAmount").Input("500");
+        page.Find("#expenseSave").Click();
+
+        using var db = books.Db();
+        var expense = db.ExpenseEntries.Single();
+        Assert.Equal(("UPI Collection · यूपीआई", PaymentMode.Upi),
+            (db.Ledgers.Single(l => l.Id == expense.PaidFromLedgerId).Name, expense.PaymentMode));
+    }
+
+    [Fact]
     public void This_year_in_the_stock_ledger_runs_from_the_firms_financial_year_start()
     {
         using var books = new TestBooks(firstYearAgo: 1);
