@@ -81,7 +81,10 @@ public sealed class StartTests
             var company = Assert.Single(upgraded.Companies.AsNoTracking());
             Assert.Equal("Old Traders", company.Name);
             Assert.Equal(start, company.GstSchemeEffectiveFrom);
-            Assert.Equal("2025-26", Assert.Single(upgraded.FinancialYears.AsNoTracking()).Label);
+            var year = Assert.Single(upgraded.FinancialYears.AsNoTracking());
+            Assert.Equal("2025-26", year.Label);
+            // The identity the upgrade gave the year finds it again, as cloud sync looks it up.
+            Assert.True(upgraded.FinancialYears.Any(f => f.SyncId == year.SyncId));
             Assert.Contains(upgraded.Units, u => u.Symbol == "PCS");
         }
         finally
