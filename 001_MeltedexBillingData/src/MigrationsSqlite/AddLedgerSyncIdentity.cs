@@ -24,12 +24,13 @@ namespace Meltedex.Billing.Data.MigrationsSqlite
     [Migration("20260830090000_AddLedgerSyncIdentity")]
     public class AddLedgerSyncIdentity : Migration
     {
-        /// <summary>SQLite recipe for a random v4 UUID in lower-case canonical form. SQLite has no
-        /// <c>NEWID()</c> / <c>gen_random_uuid()</c>; this expression builds a v4 UUID from the
-        /// engine's own <c>randomblob</c> and <c>random</c> functions.</summary>
+        /// <summary>SQLite recipe for a random v4 UUID in upper-case canonical form, as the provider
+        /// binds Guid values. SQLite has no <c>NEWID()</c> / <c>gen_random_uuid()</c>; this
+        /// expression builds a v4 UUID from the engine's own <c>randomblob</c> and <c>random</c>
+        /// functions.</summary>
         private const string NewGuid =
             """
-            lower(
+            upper(
                 hex(randomblob(4)) || '-' ||
                 hex(randomblob(2)) || '-4' ||
                 substr(hex(randomblob(2)), 2) || '-' ||
