@@ -15,10 +15,11 @@ namespace Meltedex.Billing.Data.MigrationsSqlite
     public class AddItemCategorySyncIdentity : Migration
     {
         /// <summary>
-        /// SQLite expression that yields lowercase text shaped as a version-4 UUID: 8-4-4-4-12 hex
-        /// digits, a fixed '4' version digit, and a variant digit taken from '89ab'.
+        /// SQLite expression that yields upper-case text, as the provider binds Guid values, shaped
+        /// as a version-4 UUID: 8-4-4-4-12 hex digits, a fixed '4' version digit, and a variant
+        /// digit taken from '89ab'.
         /// </summary>
-        const string NewGuid = "lower(\r\n    hex(randomblob(4)) || '-' ||\r\n    hex(randomblob(2)) || '-4' ||\r\n    substr(hex(randomblob(2)), 2) || '-' ||\r\n    substr('89ab', abs(random()) % 4 + 1, 1) ||\r\n    substr(hex(randomblob(2)), 2) || '-' ||\r\n    hex(randomblob(6))\r\n)";
+        const string NewGuid = "upper(\r\n    hex(randomblob(4)) || '-' ||\r\n    hex(randomblob(2)) || '-4' ||\r\n    substr(hex(randomblob(2)), 2) || '-' ||\r\n    substr('89ab', abs(random()) % 4 + 1, 1) ||\r\n    substr(hex(randomblob(2)), 2) || '-' ||\r\n    hex(randomblob(6))\r\n)";
 
         protected override void Up(MigrationBuilder migrationBuilder)
         {
@@ -30,7 +31,7 @@ namespace Meltedex.Billing.Data.MigrationsSqlite
 
             // The expression is evaluated once per row, so each category gets its own value. For
             // example, if abs(random()) is 7, then 7 % 4 + 1 = 4, which picks 'b'.
-            migrationBuilder.Sql("UPDATE \"ItemCategories\" SET \"SyncId\" = lower(\r\n    hex(randomblob(4)) || '-' ||\r\n    hex(randomblob(2)) || '-4' ||\r\n    substr(hex(randomblob(2)), 2) || '-' ||\r\n    substr('89ab', abs(random()) % 4 + 1, 1) ||\r\n    substr(hex(randomblob(2)), 2) || '-' ||\r\n    hex(randomblob(6))\r\n);", suppressTransaction: false);
+            migrationBuilder.Sql("UPDATE \"ItemCategories\" SET \"SyncId\" = upper(\r\n    hex(randomblob(4)) || '-' ||\r\n    hex(randomblob(2)) || '-4' ||\r\n    substr(hex(randomblob(2)), 2) || '-' ||\r\n    substr('89ab', abs(random()) % 4 + 1, 1) ||\r\n    substr(hex(randomblob(2)), 2) || '-' ||\r\n    hex(randomblob(6))\r\n);", suppressTransaction: false);
             migrationBuilder.CreateIndex("IX_ItemCategories_SyncId", "ItemCategories", "SyncId", unique: true);
             // This index is not unique, because all existing rows start at sequence 1.
             migrationBuilder.CreateIndex("IX_ItemCategories_SyncChangeSequence", "ItemCategories", "SyncChangeSequence");
