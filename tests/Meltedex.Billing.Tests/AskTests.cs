@@ -86,6 +86,19 @@ public sealed class AskTests
     }
 
     [Fact]
+    public async Task Sales_above_an_amount_written_with_a_grouping_comma_count_only_the_bills_above_it()
+    {
+        using var books = new TestBooks();
+        var (ramesh, _) = Shop(books);
+        var big = CreditSale(books, ramesh.Id, books.Get<MasterDataService>().Items("RICE1").Single().Id, 12);
+
+        var step = Step(await Ask(books, "sales this month above 1,000"));
+
+        Assert.Equal(("sales", AskStepStatus.Ok), (step.Dataset, step.Status));
+        Assert.Equal((big.GrandTotal, 1m), (step.Totals!["netAmount"], step.Totals["billCount"]));
+    }
+
+    [Fact]
     public async Task What_a_party_owes_is_its_balance_after_money_received()
     {
         using var books = new TestBooks();
