@@ -710,7 +710,7 @@ public partial class PurchaseEntry : ComponentBase, IDisposable
             builder.OpenElement(250, "tr");
             // aria-expanded mirrors which row is the current, expanded one.
             builder.AddAttribute(251, "class", "purchase-line " + (li == _cur ? "cur" : ""));
-            builder.AddAttribute(252, "aria-expanded", li == _cur);
+            builder.AddAttribute(252, "aria-expanded", li == _cur ? "true" : "false");
             // Clicking anywhere on the row makes it current, which expands its detail row on the
             // next render.
             builder.AddAttribute(253, "onclick", Handle<MouseEventArgs>(() => { _cur = li; }));
@@ -2225,7 +2225,7 @@ public partial class PurchaseEntry : ComponentBase, IDisposable
                 builder.AddAttribute(1079, "type", "button");
                 // Neither button is pressed while Included is null, i.e. until the user decides.
                 builder.AddAttribute(1080, "class", line.Included == true ? "on" : "");
-                builder.AddAttribute(1081, "aria-pressed", line.Included == true);
+                builder.AddAttribute(1081, "aria-pressed", line.Included == true ? "true" : "false");
                 builder.AddAttribute(1082, "onclick", Handle<MouseEventArgs>(() => DecideRepeat(line, true)));
                 builder.AddEventStopPropagationAttribute(1083, "onclick", true);
                 builder.AddContent(1084, "Keep");
@@ -2234,7 +2234,7 @@ public partial class PurchaseEntry : ComponentBase, IDisposable
                 builder.OpenElement(1086, "button");
                 builder.AddAttribute(1087, "type", "button");
                 builder.AddAttribute(1088, "class", line.Included == false ? "on" : "");
-                builder.AddAttribute(1089, "aria-pressed", line.Included == false);
+                builder.AddAttribute(1089, "aria-pressed", line.Included == false ? "true" : "false");
                 builder.AddAttribute(1090, "onclick", Handle<MouseEventArgs>(() => DecideRepeat(line, false)));
                 builder.AddEventStopPropagationAttribute(1091, "onclick", true);
                 builder.AddContent(1092, "Leave out");
@@ -2540,7 +2540,7 @@ public partial class PurchaseEntry : ComponentBase, IDisposable
             // so an unmatched row can never be ticked.
             builder.AddAttribute(1246, "disabled", line.ItemId == 0 || AiLineHasEditableRed(validation, index));
             builder.AddAttribute(1247, "title", AiConfirmTitle(line, validation, index));
-            builder.AddAttribute(1248, "aria-pressed", line.Confirmed);
+            builder.AddAttribute(1248, "aria-pressed", line.Confirmed ? "true" : "false");
             builder.AddAttribute(1249, "aria-label", line.Confirmed ? "Marked as verified; click to undo" : "Click to mark as verified");
             // Stopping the click keeps the row from also switching the evidence shown.
             builder.AddAttribute(1250, "onclick", Handle<MouseEventArgs>(() => ToggleLineConfirm(line)));
