@@ -845,7 +845,7 @@ public class MoneyIn : ComponentBase, IDisposable
                     builder.AddAttribute(385, "type", "button");
                     builder.AddAttribute(386, "class", "micontextbill");
                     builder.AddAttribute(387, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ToggleBill(b.Row)));
-                    builder.AddAttribute(388, "aria-expanded", expanded);
+                    builder.AddAttribute(388, "aria-expanded", expanded ? "true" : "false");
                     builder.OpenElement(389, "span");
                     builder.OpenElement(390, "strong");
                     builder.AddContent(391, b.Row.Number);
