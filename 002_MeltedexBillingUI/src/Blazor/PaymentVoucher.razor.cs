@@ -1091,7 +1091,7 @@ public class PaymentVoucher : ComponentBase
                     builder.AddAttribute(402, "type", "button");
                     builder.AddAttribute(403, "class", "micontextbill");
                     builder.AddAttribute(404, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ToggleBill(bill.Row)));
-                    builder.AddAttribute(405, "aria-expanded", expanded);
+                    builder.AddAttribute(405, "aria-expanded", expanded ? "true" : "false");
                     builder.OpenElement(406, "span");
                     builder.OpenElement(407, "strong");
                     builder.AddContent(408, bill.Row.Number);
