@@ -319,7 +319,7 @@ public class ExpenseEntry : ComponentBase
         // The toggle only sets a CSS class. The styles show the toggle and overlay the list only
         // below 900 px width.
         b.AddAttribute(5, "onclick", Click(() => _listOpen = !_listOpen));
-        b.AddAttribute(6, "aria-expanded", _listOpen);
+        b.AddAttribute(6, "aria-expanded", _listOpen ? "true" : "false");
         b.AddContent(7, "☰ List");
         b.CloseElement();
         b.AddMarkupContent(8, "<h1>Expenses <span class=\"hi\">खर्च</span></h1>");
