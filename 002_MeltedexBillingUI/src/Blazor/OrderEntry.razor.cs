@@ -656,7 +656,7 @@ public class OrderEntry : ComponentBase
             var li = index;
             builder.OpenElement(260, "tr");
             builder.AddAttribute(261, "class", li == _cur ? "cur" : "");
-            builder.AddAttribute(262, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { _cur = li; }));
+            builder.AddAttribute(262, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { if (li < _lines.Count) _cur = li; }));
 
             builder.OpenElement(263, "td");
             builder.AddAttribute(264, "class", "l");
