@@ -570,7 +570,7 @@ public class CounterBill : ComponentBase, IAsyncDisposable
             __builder.AddAttribute(172, "class", i == _cur ? "cur" : "");
             // A click anywhere on the row makes it current. The current row shows the pack
             // selector, the batch line and the rack; other rows show a compact summary.
-            __builder.AddAttribute(173, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { _cur = i; }));
+            __builder.AddAttribute(173, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { if (i < _lines.Count) _cur = i; }));
 
             __builder.OpenElement(174, "td");
             __builder.AddAttribute(175, "class", "l");
