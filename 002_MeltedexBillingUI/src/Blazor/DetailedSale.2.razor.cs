@@ -547,7 +547,7 @@ public partial class DetailedSale : ComponentBase, IAsyncDisposable
             var ln = _lines[ri]; var li = ri;
             __builder.OpenElement(280, "tr");
             __builder.AddAttribute(281, "class", li == _cur ? "cur" : "");
-            __builder.AddAttribute(282, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => _cur = li));
+            __builder.AddAttribute(282, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { if (li < _lines.Count) _cur = li; }));
             __builder.OpenElement(283, "td");
             __builder.AddAttribute(284, "class", "l");
             __builder.OpenElement(285, "span");
