@@ -509,7 +509,7 @@ public class PurchaseOrderEntry : ComponentBase
             builder.OpenElement(206, "tr");
             builder.AddAttribute(207, "class", row == _cur ? "cur" : "");
             // Clicking a row makes it current, so F8 and Delete act on it.
-            builder.AddAttribute(208, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { _cur = row; }));
+            builder.AddAttribute(208, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { if (row < _lines.Count) _cur = row; }));
 
             builder.OpenElement(209, "td");
             builder.AddAttribute(210, "class", "l");
