@@ -159,7 +159,7 @@ public class JournalEntry : ComponentBase
             int ri = i;
             b.OpenElement(52, "tr");
             b.AddAttribute(53, "class", ri == _cur ? "cur" : "");
-            b.AddAttribute(54, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => _cur = ri));
+            b.AddAttribute(54, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { if (ri < _rows.Count) _cur = ri; }));
 
             b.OpenElement(55, "td");
             b.AddAttribute(56, "class", "l");
