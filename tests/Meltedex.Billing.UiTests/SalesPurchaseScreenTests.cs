@@ -128,6 +128,31 @@ public class SalesPurchaseScreenTests
     }
 
     [Fact]
+    public void Cancelling_a_pending_order_cancels_the_one_asked_about_when_an_older_order_arrives_meanwhile()
+    {
+        using var books = new TestBooks();
+        Assert.True(books.Get<MasterDataService>().SaveParty(new Party { Name = "Asha Stores", PartyType = PartyType.Customer, StateCode = "27" }).Success);
+        var asha = books.Get<MasterDataService>().Parties("Asha").Single().Id;
+        var rice = ScreenSlipTests.SaveItem(books, "Rice", 100m, "GST 5%");
+        var orders = books.Get<OrderService>();
+        SalesOrder Order(DateTime date) => orders.Create(new SalesOrderRequest { PartyId = asha, OrderDate = date,
+            Lines = { new() { ItemId = rice, Quantity = 1, Rate = 100 } } }).Value!;
+        Order(DateTime.Today);
+
+        using var ui = ShellTests.Ui(books);
+        var host = new BlazorHostBridge();
+        var page = ui.Render<PendingOrders>(p => p.Add(c => c.Host, host));
+        page.Find("tbody tr").Click();
+        page.FindAll("button").Single(b => b.TextContent.Contains("Cancel")).Click();
+        var older = Order(DateTime.Today.AddDays(-1)); // saved from the order window while the question is open
+        host.RaiseReload();
+        page.WaitForAssertion(() => Assert.Equal(2, page.FindAll("tbody tr").Count));
+        page.Find(".dlg .go").Click();
+
+        Assert.Equal(new[] { older.Id }, orders.OpenOrders().Select(o => o.Id));
+    }
+
+    [Fact]
     public async Task A_purchase_paid_part_now_saves_on_the_first_bill_of_a_newly_opened_screen()
     {
         using var books = new TestBooks();
