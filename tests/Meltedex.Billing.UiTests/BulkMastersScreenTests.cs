@@ -53,6 +53,19 @@ public class BulkMastersScreenTests
     }
 
     [Fact]
+    public void A_unit_stored_without_a_name_is_still_offered_in_the_new_item_form()
+    {
+        using var books = new TestBooks();
+        using (var db = books.Db()) { db.Units.Single(u => u.Symbol == "PCS").Name = null; db.SaveChanges(); }
+
+        using var ui = ShellTests.Ui(books);
+        var page = ui.Render<ItemMaster>(p => p.Add(c => c.Host, new BlazorHostBridge()));
+        page.Find("#itemNew").Click();
+
+        Assert.Contains(page.FindAll("#itemUnit option"), o => o.TextContent.StartsWith("PCS"));
+    }
+
+    [Fact]
     public void A_supplier_typed_into_the_bulk_party_sheet_is_saved_with_the_balance_owed_to_him()
     {
         using var books = new TestBooks();
