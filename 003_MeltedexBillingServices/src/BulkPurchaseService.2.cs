@@ -124,10 +124,12 @@ public sealed class BulkPurchaseService {
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
             var sheetBarcodes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
+            int rowPosition = 0;
             foreach (var row in request.Rows) {
+                rowPosition++;
                 // Uses the caller's row number when positive. Otherwise it falls back to the
-                // number of rows accepted so far plus one.
-                int rowNo = row.RowNumber > 0 ? row.RowNumber : resolved.Count + 1;
+                // row's position in the sheet, so the third row becomes 3.
+                int rowNo = row.RowNumber > 0 ? row.RowNumber : rowPosition;
                 string reference = row.ItemReference.Trim();
                 if (reference.Length == 0) {
                     errors.Add(new BulkPurchaseRowError(rowNo, nameof(row.ItemReference), "Item name is required. · माल का नाम जरूरी है।"));
@@ -279,7 +281,7 @@ public sealed class BulkPurchaseService {
                 || posting.GstScheme == GstScheme.Regular;
             // Only existing items get price revisions. New items already carry the sheet's prices.
             foreach (var entry in resolved) {
-                if (entry.Row.NewItem is not null) continue;
+                if (newItems.Contains(entry.Item)) continue;
                 // Sheet prices are per pack and the item master stores per-unit prices. For
                 // example, a selling price of 120 for a pack of 10 gives 12 per unit.
                 decimal divisor = entry.Item.UnitsPerPack > 0 ? entry.Item.UnitsPerPack : 1;

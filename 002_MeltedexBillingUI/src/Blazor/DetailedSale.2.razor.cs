@@ -547,7 +547,7 @@ public partial class DetailedSale : ComponentBase, IAsyncDisposable
             var ln = _lines[ri]; var li = ri;
             __builder.OpenElement(280, "tr");
             __builder.AddAttribute(281, "class", li == _cur ? "cur" : "");
-            __builder.AddAttribute(282, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => _cur = li));
+            __builder.AddAttribute(282, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { if (li < _lines.Count) _cur = li; }));
             __builder.OpenElement(283, "td");
             __builder.AddAttribute(284, "class", "l");
             __builder.OpenElement(285, "span");
@@ -1125,7 +1125,7 @@ public partial class DetailedSale : ComponentBase, IAsyncDisposable
                 __builder.AddComponentParameter(587, "IsSplit", _splitMode);
                 __builder.AddComponentParameter(588, "CreditDisabled", SelectedParty?.IsSystem ?? false);
                 __builder.AddComponentParameter(589, "SplitPartCount", _paymentParts.Count);
-                __builder.AddComponentParameter(590, "SplitDetail", "SplitSummary");
+                __builder.AddComponentParameter(590, "SplitDetail", SplitSummary);
                 __builder.AddComponentParameter(591, "UsesUpi", UsesUpi && _acctChoice.Accounts.Count < 2);
                 __builder.AddComponentParameter(592, "UpiInto", UpiInto);
                 __builder.AddComponentParameter(593, "OnModeSelected", EventCallback.Factory.Create<PaymentMode>(this, SelectPaymentMode));

@@ -330,7 +330,7 @@ public class PaymentVoucher : ComponentBase
     /// </summary>
     private bool HasUnsavedChanges => _payeeChosenByUser || _amount > 0 || _mode != PayMode.Cash
         || !string.IsNullOrWhiteSpace(_ref) || !string.IsNullOrWhiteSpace(_narration)
-        || _proofFile != null || _allocDirty || _splitMode;
+        || _proofFile != null || (_allocDirty && _bills.Count > 0) || _splitMode;
 
     /// <summary>
     /// Blazor diffs the tree by the literal sequence number given at each call site, so each number
@@ -1091,7 +1091,7 @@ public class PaymentVoucher : ComponentBase
                     builder.AddAttribute(402, "type", "button");
                     builder.AddAttribute(403, "class", "micontextbill");
                     builder.AddAttribute(404, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ToggleBill(bill.Row)));
-                    builder.AddAttribute(405, "aria-expanded", expanded);
+                    builder.AddAttribute(405, "aria-expanded", expanded ? "true" : "false");
                     builder.OpenElement(406, "span");
                     builder.OpenElement(407, "strong");
                     builder.AddContent(408, bill.Row.Number);

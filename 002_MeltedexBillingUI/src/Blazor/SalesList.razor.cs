@@ -379,11 +379,13 @@ public class SalesList : ComponentBase, IDisposable
             builder.OpenElement(157, "button");
             builder.AddAttribute(158, "type", "button");
             builder.AddAttribute(159, "class", "idlink");
-            // Stops the link's click from reaching the row's onclick; this handler sets _cur
-            // itself before opening the bill.
+            // Stops the link's click and double-click from reaching the row's handlers; this
+            // handler sets _cur itself before opening the bill, on the first click only.
             builder.AddEventStopPropagationAttribute(160, "onclick", true);
-            builder.AddAttribute(161, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () =>
+            builder.AddEventStopPropagationAttribute(342, "ondblclick", true);
+            builder.AddAttribute(161, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, (MouseEventArgs e) =>
             {
+                if (e.Detail > 1) return;
                 _cur = idx;
                 ViewRow(idx);
             }));
@@ -1100,17 +1102,20 @@ public class SalesList : ComponentBase, IDisposable
 
     /// <summary>
     /// Validation runs before _collecting is set, so every early return leaves the flag clear. The
-    /// amount is parsed with invariant rules first and then the current culture, so "1,250.50" and
-    /// a locally formatted amount both work. On success the sheet closes and Reload pulls the new
-    /// outstanding; on a failed result or an exception the sheet stays open with the message.
+    /// amount is parsed as plain invariant digits first, then with the current culture, then with
+    /// invariant grouping, so "1,250.50" and a locally formatted amount both work. On success the
+    /// sheet closes and Reload pulls the new outstanding; on a failed result or an exception the
+    /// sheet stays open with the message.
     /// </summary>
     private void DoCollect()
     {
         if (_collecting || _collectBill == null) return;
-        if (!decimal.TryParse(_collectAmount, System.Globalization.NumberStyles.Number,
+        if (!decimal.TryParse(_collectAmount, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands,
                               System.Globalization.CultureInfo.InvariantCulture, out var amount)
             && !decimal.TryParse(_collectAmount, System.Globalization.NumberStyles.Number,
-                                 System.Globalization.CultureInfo.CurrentCulture, out amount))
+                                 System.Globalization.CultureInfo.CurrentCulture, out amount)
+            && !decimal.TryParse(_collectAmount, System.Globalization.NumberStyles.Number,
+                                 System.Globalization.CultureInfo.InvariantCulture, out amount))
         { _collectError = "Enter a valid amount · सही रकम भरें।"; return; }
         if (amount <= 0) { _collectError = "Amount must be more than zero · रकम शून्य से अधिक रखें।"; return; }
 
