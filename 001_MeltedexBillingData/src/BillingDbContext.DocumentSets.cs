@@ -1,5 +1,5 @@
 /*
- * The sets of the document, register and messaging tables that BillingDbContext.2.cs maps and the
+ * The sets of the document, register and messaging tables that BillingDbContext.ModelConfiguration.cs maps and the
  * services query: returns to suppliers, expenses and their payments, orders and their receipts,
  * production, attachments, the ITC reversal register, GSTR-2B imports, WhatsApp consent and
  * outbox, and the audit log.
