@@ -80,7 +80,7 @@ public static class DbSeeder
     }
 
     /// <summary>
-    /// Migration for the mandatory selling price (#154): items created before this release have
+    /// Migration for the mandatory selling price: items created before this release have
     /// SaleRate = 0. Fill those rows with the effective list price (highest batch MRP, else
     /// max(latest purchase, current rate)) so billing doesn't immediately refuse them. Runs once —
     /// afterwards every item carries its own price.
@@ -114,10 +114,10 @@ public static class DbSeeder
         db.SaveChanges();
     }
 
-    // ---- Sync identity backfill (#157) -------------------------------------------------------
+    // ---- Sync identity backfill --------------------------------------------------------------
 
     /// <summary>
-    /// Migration for the cloud-sync feature (#157): rows that existed before this release carry the
+    /// Migration for the cloud-sync feature: rows that existed before this release carry the
     /// default <c>Guid.Empty</c> SyncId. Fill each such row exactly once on startup with its own
     /// generated id — afterwards every row keeps that id for its whole life. Idempotent by the
     /// <c>SyncId == Guid.Empty</c> filter: a row that already has an id is never touched.
@@ -274,8 +274,7 @@ public static class DbSeeder
         if (db.CloudChangeSequences.Any(x => x.SingletonKey == 1)) return;
         // NextSequence starts at 2: the migration backfills existing rows with LocalSeq 1, so
         // generation must come from 2 on — a fresh row generated as 1 would be invisible to a
-        // cloud client whose resume cursor is the backfilled value
-        // (limitation recorded on issue #157).
+        // cloud client whose resume cursor is the backfilled value.
         db.CloudChangeSequences.Add(new CloudChangeSequence { SingletonKey = 1, NextSequence = 2, CreatedAt = DateTime.UtcNow });
         db.SaveChanges();
     }
@@ -313,7 +312,7 @@ public static class DbSeeder
         // Saved before the party is built so that ledger.Id holds the generated key used as the
         // party's LedgerId.
         db.SaveChanges();
-        // No State in India is code "00" — blank it so the new business-state default (#149) applies.
+        // No State in India is code "00" — blank it so the new business-state default applies.
         db.Parties.Add(new Party
         {
             Name = WalkInCustomerName,
@@ -326,7 +325,7 @@ public static class DbSeeder
         db.SaveChanges();
     }
 
-    /// <summary>The "BatchExpiry" privilege added with the Batch &amp; Expiry report (#128 SSB-5). Grant
+    /// <summary>The "BatchExpiry" privilege added with the Batch &amp; Expiry report. Grant
     /// View + Edit (Edit backs the per-batch sample price) to the built-in Admin role, so a company file
     /// that already exists — and so seeded before this privilege — picks it up automatically instead of
     /// the report silently hiding from everyone including Admin. Biller / Viewer are left as they are
@@ -352,7 +351,7 @@ public static class DbSeeder
         db.SaveChanges();
     }
 
-    /// <summary>The "PreviousYear" privilege added with the completed-year report (#184). Grant View +
+    /// <summary>The "PreviousYear" privilege added with the completed-year report. Grant View +
     /// Create to the built-in Admin role only — so a company file seeded before this privilege picks it
     /// up instead of the gate hiding from everyone. Biller / Viewer are left as they are. Idempotent: a
     /// role with any PreviousYear row is skipped, so an admin's own choice is never overridden.</summary>
@@ -374,7 +373,7 @@ public static class DbSeeder
         db.SaveChanges();
     }
 
-    /// <summary>#231: grant the AccountsReports read module (the Books of Accounts) to Admin plus
+    /// <summary>Grant the AccountsReports read module (the Books of Accounts) to Admin plus
     /// every role holding Reports.View, except the stock Biller/Viewer system presets.</summary>
     public static IReadOnlyList<string>? GrantAccountsReports(BillingDbContext db)
     {
@@ -394,7 +393,7 @@ public static class DbSeeder
         return receivers.Select(r => r.Name).ToList();
     }
 
-    /// <summary>#231 review (2026-07-29): the roles the one-time AccountsReports seed would add View
+    /// <summary>The roles the one-time AccountsReports seed would add View
     /// to — so the caller can WARN before the silent grant. null = already seeded (no grant).</summary>
     public static IReadOnlyList<string>? AccountsReportsGrantPlan(BillingDbContext db)
     {
@@ -433,7 +432,7 @@ public static class DbSeeder
         return (roles, receivers);
     }
 
-    /// <summary>The "CloudAccount" privilege added with the sign-out path (#157). Grant View + Edit to
+    /// <summary>The "CloudAccount" privilege added with the sign-out path. Grant View + Edit to
     /// the built-in Admin role only (Biller / Viewer are left as they are — sign-out is an
     /// account-management action, not a billing one), so a company file seeded before this privilege
     /// picks it up instead of the admin button silently hiding from everyone. Idempotent: a role that
