@@ -12,8 +12,8 @@
 namespace Meltedex.Billing.Contracts;
 
 /// <summary>
-/// Phase S — one posted voucher's full detail, downloaded on demand
-/// (item 41: NOT in the full-sync pull). The app reconstructs the immutable
+/// One posted voucher's full detail, downloaded on demand
+/// (NOT in the full-sync pull). The app reconstructs the immutable
 /// print model and renders through the SAME A4 / thermal canvas as the
 /// desktop — never a separate mobile design.
 ///
@@ -55,7 +55,7 @@ public sealed record MobileDocumentDetail(
     MobilePurchaseReturnSeed PurchaseReturnSeed = null,
     string FirmGstinSnapshot = null,
     int? GstSchemeSnapshot = null,
-    // Ledger-print contract (item 59): the numbers-only build ships
+    // Ledger-print contract: the numbers-only build ships
     // PrintPayloadVersion = 0 and a null PaymentAccount.
     int PrintPayloadVersion = 0,
     string BillingAddress = null,
@@ -66,7 +66,7 @@ public sealed record MobileDocumentDetail(
     string CorrectionHeadline = null,
     string CorrectionSentence = null,
     string ReplacedByNumber = null,
-    // Item 62: SaleFromLand/Stock delivery notes ride the SALES contract.
+    // SaleFromLand/Stock delivery notes ride the SALES contract.
     bool IsSystemParty = false)
 {
     /// <summary>
@@ -137,9 +137,9 @@ public sealed record MobileDocumentDetail(
 }
 
 /// <summary>
-/// Phase S (item 42) — downloaded on demand with the detail, never stored on
+/// Downloaded on demand with the detail, never stored on
 /// the document card. Carries the ORIGINAL references, NOT an editable copy:
-/// a posted invoice is never editable (E32) — the allocated selection panel
+/// a posted invoice is never editable — the allocated selection panel
 /// is display + reverse only.
 /// </summary>
 public sealed record MobileSalesCorrectionSeed(
@@ -153,7 +153,7 @@ public sealed record MobileSalesCorrectionSeed(
     IReadOnlyList<MobileCorrectionDenomination> Denominations);
 
 /// <summary>
-/// Phase S (item 53) — the purchase selection panel + the counted denomination
+/// The purchase selection panel + the counted denomination
 /// standing context.
 /// </summary>
 public sealed record MobilePurchaseCorrectionSeed(
@@ -163,7 +163,7 @@ public sealed record MobilePurchaseCorrectionSeed(
     IReadOnlyList<MobileCorrectionDenomination> Denominations);
 
 /// <summary>
-/// Phase S (item 46) — the expiring-first return panel: every returnable batch
+/// The expiring-first return panel: every returnable batch
 /// of the original sale plus the counted denomination standing context.
 /// </summary>
 public sealed record MobileSalesReturnSeed(
@@ -176,7 +176,7 @@ public sealed record MobileSalesReturnSeed(
     IReadOnlyList<MobileCorrectionDenomination> Denominations);
 
 /// <summary>
-/// Phase S (item 53) — the purchase-return selection panel.
+/// The purchase-return selection panel.
 /// </summary>
 public sealed record MobilePurchaseReturnSeed(
     Guid OriginalDocumentSyncId,
