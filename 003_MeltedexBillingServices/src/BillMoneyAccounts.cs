@@ -13,19 +13,19 @@ using Meltedex.Billing.Domain;
 
 namespace Meltedex.Billing.Services;
 
-/// <summary>Which ledger takes the money on a bill. The operator may name one per bill (WB-263); absent
+/// <summary>Which ledger takes the money on a bill. The operator may name one per bill; absent
 /// that, a UPI bill credits the cashier's printed account, so a bill stamped for "North" no longer lands in
 /// "Main". Three callers resolve this question — sales, purchase and on-open validation — and all three must
 /// agree, or validation refuses against a master the post would not use.</summary>
 internal static class BillMoneyAccounts
 {
-    /// <summary>Main never stands in silently when the operator has not named a different bank (F-44).</summary>
+    /// <summary>Main never stands in silently when the operator has not named a different bank.</summary>
     public const string ChooseBankMessage = "Choose a bank account for the UPI payment.";
 
     /// <summary>The savable account a sale's UPI payment settles, on the server's word.
     /// <param name="chosen">The operator's pick for this bill, if any.</param>
     /// <param name="printedSnapshotJson">Frozen onto the bill the first time it settles; a later choice
-    /// replaces it (F-72).</param>
+    /// replaces it.</param>
     /// <param name="accountsJson">The current list — where the printed name now points.</param></summary>
     public static Result<int?> ForSale(BillingDbContext db, int? chosen, string printedSnapshotJson, string accountsJson)
     {
@@ -35,7 +35,7 @@ internal static class BillMoneyAccounts
             return Chosen(db, chosen.Value);
         var printed = PaymentAccounts.FromSnapshot(printedSnapshotJson);
         // A missing snapshot or a blank id gives Ok(null), meaning no named bank.
-        if (printed is null || string.IsNullOrWhiteSpace(printed.Id))  // F-65a: a bill with none stamped keeps Main
+        if (printed is null || string.IsNullOrWhiteSpace(printed.Id))  // A bill with none stamped keeps Main
             return Result<int?>.Ok(null);
         // Matching by the snapshot's id, not its name, follows the account into the current list;
         // if it has since been removed, current is null and the result is Ok(null).
@@ -49,11 +49,11 @@ internal static class BillMoneyAccounts
         if (chosen.HasValue)
             return Chosen(db, chosen.Value);
         // If the parsed list gives no default, account is null and the result is Ok(null).
-        var account = PaymentAccounts.Default(PaymentAccounts.Parse(accountsJson));  // F-73b: the default, not the first in the file
+        var account = PaymentAccounts.Default(PaymentAccounts.Parse(accountsJson));  // The default, not the first in the file
         return Result<int?>.Ok(Linked(db, account?.LedgerSyncId));
     }
 
-    /// <summary>The account a kept UPI payment already settled to (F-146): the part's own ledger, else the
+    /// <summary>The account a kept UPI payment already settled to: the part's own ledger, else the
     /// UPI collection account; null when the bill has no UPI part.</summary>
     public static int? KeptUpiAccount(BillingDbContext db, int? salesInvoiceId = null, int? purchaseInvoiceId = null)
     {
@@ -92,7 +92,7 @@ internal static class BillMoneyAccounts
     public static int? ForPart(PaymentMode mode, int? upiBank) => mode == PaymentMode.Upi ? upiBank : null;
 
     /// <summary>Local account id -> its friend-sync id, for stamping settlements across a device boundary.
-    /// A key that cannot be traced means there is no map at all to give the other device (F-73c).</summary>
+    /// A key that cannot be traced means there is no map at all to give the other device.</summary>
     public static IReadOnlyDictionary<int, Guid>? SyncIds(
         BillingDbContext db, IEnumerable<InvoicePaymentPart> parts)
     {
@@ -115,7 +115,7 @@ internal static class BillMoneyAccounts
 
     /// <summary>Friend-sync id -> local account id on the receiving device. Fails when the named account
     /// has not arrived, so the caller can refuse to guess and leave the bill unsold — the same shape as
-    /// WB-260a's missing-ACCODE refusal.</summary>
+    /// the missing-ACCODE refusal.</summary>
     public static (CloudPostingRefusal Refusal, string? Message, int? LedgerId) Resolve(
         BillingDbContext db, Guid? ledgerSyncId)
     {
@@ -143,7 +143,7 @@ internal static class BillMoneyAccounts
         // All conditions must hold: a customer ledger, or a bank/cash ledger outside the Bank
         // Accounts group, fails with the choose-bank message.
         if (ledger is null || !ledger.IsBankCash || ledger.IsPartyLedger || ledger.LedgerGroup?.Name != "Bank Accounts")
-            return Result<int?>.Fail(ChooseBankMessage);  // F-69: a client-supplied id must name a bank account, not a customer ledger
+            return Result<int?>.Fail(ChooseBankMessage);  // A client-supplied id must name a bank account, not a customer ledger
         // A system bank ledger comes back as null, the same result as naming no bank.
         return Result<int?>.Ok(ledger.IsSystem ? null : ledger.Id);
     }
@@ -171,7 +171,7 @@ internal static class BillMoneyAccounts
 /// <summary>A named bank a UPI payment can settle to. "IsDefault" marks the one a bill pre-selects.</summary>
 public sealed record UpiBank(int LedgerId, string Name, bool IsDefault);
 
-/// <summary>What the editor is offered for a bill's UPI payment (F-64).
+/// <summary>What the editor is offered for a bill's UPI payment.
 /// NeedsSwitchOn drives the grayed notice.</summary>
 public sealed record BillAccountChoice(
     IReadOnlyList<PaymentAccount> Accounts, bool Offered, bool NeedsSwitchOn)

@@ -2,7 +2,7 @@ namespace Meltedex.Billing.Services;
 
 /// <summary>The desktop's view of the cloud lease: which tier applies and how long it runs.
 /// <c>FullAccessUntilUtc</c> is the cloud-stamped deadline reads report;
-/// <c>ReadOnlyUntilUtc</c> is the end of the read-only grace window (§6.6).</summary>
+/// <c>ReadOnlyUntilUtc</c> is the end of the read-only grace window.</summary>
 public sealed record CloudDesktopAccess(
     CloudDesktopAccessState State,
     CloudDesktopAccessSource Source,

@@ -13,12 +13,12 @@ using Meltedex.Billing.Data;
 
 namespace Meltedex.Billing.Services;
 
-/// <summary>The desktop's OWN observation of its cloud lease (§6.6): full, read-only
+/// <summary>The desktop's OWN observation of its cloud lease: full, read-only
 /// or expired. Derived each evaluation from the signed entitlement or the lease
 /// stamps the desktop already mirrors; no background task.</summary>
 public sealed class CloudDesktopAuthority
 {
-    /// <summary>The one-reason read-only message (§6.6) — the exact sentence every
+    /// <summary>The one-reason read-only message — the exact sentence every
     /// read-only surface shows, so one calm reason, never four alerts.</summary>
     public const string ReadOnlyMessage =
         "Cannot save changes. Connect to the internet and open Cloud Account to check access. Your saved data is safe.";
@@ -81,7 +81,7 @@ public sealed class CloudDesktopAuthority
             now = DateTime.SpecifyKind(lastContact, DateTimeKind.Utc);
         }
 
-        // The signed, origin-bound desktop entitlement (cloud §6.2) takes precedence
+        // The signed, origin-bound desktop entitlement takes precedence
         // over the mirrored lease stamps.
         Guid deviceId;
         string credential;
@@ -204,7 +204,7 @@ public sealed class CloudDesktopAuthority
         return Compose(licence, Current(), _clock.UtcNow);
     }
 
-    /// <summary>Fold the cloud lease into a decorated license status (§6.6): Full
+    /// <summary>Fold the cloud lease into a decorated license status: Full
     /// within the lease carries its remaining days; otherwise the state becomes
     /// read-only with the days left until ReadOnlyUntilUtc and the one message. A
     /// desktop that has not onlined refuses mutation but keeps reading.</summary>

@@ -37,7 +37,7 @@ public interface ICloudPurchaseSync
 }
 
 /// <summary>
-/// Shared-transaction bridge for CL-5a purchase-bill writes. It must be
+/// Shared-transaction bridge for purchase-bill writes. It must be
 /// called by the purchase service after the financial save so ledger, stock
 /// and numbering commit or roll back together with the cloud command. No
 /// row is written when the firm is not currently cloud-enabled.

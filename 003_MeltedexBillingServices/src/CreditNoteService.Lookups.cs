@@ -114,15 +114,14 @@ public partial class CreditNoteService
         var n = db.CreditNotes.Include(n => n.Party).Include(n => n.Items).ThenInclude(l => l.Item)
                   .FirstOrDefault(n => n.Id == id);
         // Serial-tracked return lines sell specific serials, so their
-        // remarks/warranty show on the saved bill the way a tax bill's do
-        // (2026-07-14).
+        // remarks/warranty show on the saved bill the way a tax bill's do.
         if (n != null)
             SerialService.AttachPrinted(db, n.Items, SerialMovementKind.SalesReturn,
                 l => l.Id, l => l.Item, (l, pieces) => l.PendingSerials = pieces);
         return n;
     }
 
-    // ---------------- search / date-range (engine only — UI wording deferred to client Q12) ----------------
+    // ---------------- search / date-range (engine only — UI wording deferred to the client) ----------------
     /// <summary>
     /// Most recent (capped), newest first.
     /// </summary>
@@ -139,7 +138,7 @@ public partial class CreditNoteService
     // ToLower.Contains rather than EF's string.Contains: SQLite's LIKE is
     // ASCII-only, so a bill named with an "É" or accent silently missed —
     // which is how the client's CN_000001 was searchable and a Sleep Balm one
-    // wasn't (2026-07-29).
+    // wasn't.
     private static IQueryable<Voucher> SearchQuery(BillingDbContext db,
         DateTime from, DateTime to, string? text)
     {
@@ -159,7 +158,7 @@ public partial class CreditNoteService
 
     /// <summary>How many notes the filter matches, ignoring the take cap —
     /// so the grid can say "showing 100 of 350" instead of letting a capped
-    /// result read as the whole answer (2026-07-29).</summary>
+    /// result read as the whole answer.</summary>
     public int CountSearch(DateTime from, DateTime to, string? text)
     {
         using var db = _factory.CreateDbContext();
@@ -167,7 +166,7 @@ public partial class CreditNoteService
         return SearchQuery(db, from, to, text).Count();
     }
 
-    /// <summary>Debit/credit note search by date range + free text — engine only, UI wording is a client question (Q12).</summary>
+    /// <summary>Debit/credit note search by date range + free text — engine only, UI wording is a client question.</summary>
     public List<CreditNoteRow> Search(DateTime from, DateTime to, string? text, int take = 2000)
     {
         using var db = _factory.CreateDbContext();
@@ -176,7 +175,7 @@ public partial class CreditNoteService
         var notes = SearchQuery(db, from, to, text).OrderByDescending(n => n.Id).Take(take).ToList();
         // The grid shows the bill each note was raised against. Resolve the
         // numbers once here rather than lazy-loading a navigation per row on
-        // every repaint (2026-07-30).
+        // every repaint.
         var billIds = notes.Where(n => n.AgainstSalesInvoiceId != null)
             .Select(n => n.AgainstSalesInvoiceId!.Value).Distinct().ToList();
         // One query fetches the numbers of every referenced bill. If no note has a bill, the list

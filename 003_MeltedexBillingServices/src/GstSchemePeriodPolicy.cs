@@ -207,7 +207,7 @@ public static class GstSchemePeriodPolicy
     /// </summary>
     /// <param name="GstScheme">The firm's GST scheme in force, which governs tax and return buckets.</param>
     /// <param name="CompositionCategory">
-    /// The composition category by trade (item 9). Stored independently of the scheme so the
+    /// The composition category by trade. Stored independently of the scheme so the
     /// calm-period CMP → REGULAR daily derivation cannot wipe a deliberate trader setting.
     /// It is emitted alongside a CMP scheme and ignored for REGULAR, which carries no bucket.
     /// </param>

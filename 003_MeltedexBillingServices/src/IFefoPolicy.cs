@@ -2,7 +2,7 @@ using Meltedex.Billing.Domain;
 
 namespace Meltedex.Billing.Services;
 
-/// <summary>How many units of one stock item can be sold right now (F04-#322).</summary>
+/// <summary>How many units of one stock item can be sold right now.</summary>
 public sealed record SellableStock(decimal OnShelf, decimal Sellable, decimal Expired)
 {
     /// <summary>Some of the on-shelf stock cannot be sold — it is past expiry.</summary>

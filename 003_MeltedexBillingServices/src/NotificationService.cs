@@ -469,7 +469,7 @@ public class NotificationService
         var clockWarning = _maintenance.ClockWarning(_session.CurrentFinancialYear);
         if (clockWarning is not null)
         {
-            // No navigation - there is nothing in the app to fix a clock.
+            // No navigation - there is nothing in the app to fix a clock.
             items.Add(new ActionItem(ActionSeverity.Danger, "⏰ Computer date looks wrong — fix the Windows clock · कंप्यूटर की तारीख जाँचें", "none", "Dashboard_ActionClock"));
         }
 

@@ -20,7 +20,7 @@ using Meltedex.Billing.Domain;
 
 namespace Meltedex.Billing.Services;
 
-/// <summary>Ledgers, balances, stock movement, GST summary, day book, vehicle trip summary (BRD §16).</summary>
+/// <summary>Ledgers, balances, stock movement, GST summary, day book, vehicle trip summary.</summary>
 public partial class ReportService
 {
     /// <summary>
@@ -113,7 +113,7 @@ public partial class ReportService
             OpeningQuantity = i.OpeningBalance, Balance = i.OpeningBalance + (movements.TryGetValue(i.Id, out var m) ? m : 0), ReorderLevel = i.ReorderLevel }).ToList();
     }
 
-    /// <summary>GSTR-1 (outward supplies) for a month in the portal's JSON layout: B2B, B2CL, B2CS, CDNR and HSN summary (BRD §12.13, §16).</summary>
+    /// <summary>GSTR-1 (outward supplies) for a month in the portal's JSON layout: B2B, B2CL, B2CS, CDNR and HSN summary.</summary>
     public async Task<string> GetGstr1Async(int year, int month, string financialYear)
     {
         // The month runs from the 1st to its last day. For February 2024, AddMonths and
@@ -211,7 +211,7 @@ public partial class ReportService
         return JsonSerializer.Serialize(new { b2b, b2cl, b2cs, cdnr, hsn });
     }
 
-    /// <summary>Composition dealer scheme summary — turnover split by composition category with the flat levy (BRD §13).</summary>
+    /// <summary>Composition dealer scheme summary — turnover split by composition category with the flat levy.</summary>
     public async Task<List<CompositionSummaryRow>> GetCompositionSummaryAsync(DateTime from, DateTime to)
     {
         // Composition turnover and levy per category for an inclusive date range. Each credit note
@@ -281,7 +281,7 @@ public partial class ReportService
     }
 
     /// <summary>GSTR-2A — the purchase (inward-supply) side of the month: every accepted purchase invoice / debit note,
-    /// grouped the same way GSTR-1 groups supplies. Normally populated by uploading the portal's GSTR-2A JSON (BRD §16).</summary>
+    /// grouped the same way GSTR-1 groups supplies. Normally populated by uploading the portal's GSTR-2A JSON.</summary>
     public async Task<Gstr2aMonth> GetGstr2aAsync(int year, int month, string financialYear)
     {
         // Built from the purchase register and debit notes of the month rather than from sales.

@@ -10,7 +10,7 @@ using System.Collections.Generic;
 namespace Meltedex.Billing.Services
 {
     /// <summary>
-    /// UX-003 immutable aggregate of the running SO draft — replaces the
+    /// Immutable aggregate of the running SO draft — replaces the
     /// six `_decimal` fields + four ad-hoc tax fields the page used to
     /// keep in flat state. Every consumer (BoundingRectangle, TaxBreakup,
     /// QuantityRow, plus the Submit/Edit validators) reads from one
@@ -19,7 +19,7 @@ namespace Meltedex.Billing.Services
     /// drift between this projection and the back-end stays
     /// caught-by-rounding-tolerance, not by silent miscompute.
     ///
-    /// UX-110/UX-110b: per-line unit-bridge values (`DisplayQuantity`,
+    /// Per-line unit-bridge values (`DisplayQuantity`,
     /// `DisplayRate`, `DisplayMrp`, `DisplayUnit`) flow through to the
     /// page's `LineItem` wrapper so the grid can render in the picked
     /// unit.

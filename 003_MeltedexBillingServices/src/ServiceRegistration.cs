@@ -172,7 +172,7 @@ public static class ServiceRegistration
         // Replaced in the desktop host by the cloud write hook registered after the inbound
         // replication scope.
         services.TryAdd(new ServiceDescriptor(typeof(IMasterDeltaWriteHook), typeof(NoMasterDeltaWriteHook), lifetime));
-        // Local device–licence check-in (Commercial Foundation, Phase 2): off until a
+        // Local device–licence check-in: off until a
         // cloud service and device registration are configured; never blocks work while
         // the lease holds.
         services.TryAdd(new ServiceDescriptor(typeof(IBillingWriteAuthorization), typeof(LicenceBillingWriteAuthorization), lifetime));
@@ -208,8 +208,7 @@ public static class ServiceRegistration
         services.AddSingleton<CloudSessionManager>();
         services.AddSingleton<CurrentSubscriptionReader>();
         // Audit rows written on a signed-in staff device are stamped server-side to THIS
-        // desktop device plus the signed-in staff principal (Cloud, Licensing and Audit
-        // Phase 2).
+        // desktop device plus the signed-in staff principal.
         services.AddSingleton<IAuditActor, DesktopCloudStaffAuditActor>();
         services.AddSingleton<CloudTrialNoticeService>();
         services.AddSingleton<CloudLeaseNoticeService>();
@@ -242,7 +241,7 @@ public static class ServiceRegistration
         // last.
         services.AddSingleton<ICloudSalesOrderSync, CloudSalesOrderSync>();
         services.AddSingleton<ICloudPurchaseOrderSync, CloudPurchaseOrderSync>();
-        // Mixed-mode cloud-recipe capture (MIXED_MODE_SHARED_MASTER_DATABASE_DECISION.md):
+        // Mixed-mode cloud-recipe capture:
         // after a successful offline master save, pull the master recipe row into the
         // local Changes outbox so the operator still sees the eventual cloud state and the
         // sync path can reconcile it against a row Web already holls. Inert in standalone
@@ -303,7 +302,7 @@ public static class ServiceRegistration
         services.AddSingleton<ICloudChangePullTransport, DesktopCloudChangePullTransport>();
         // Typed document artifacts (Simple Invoice BIM). The producer registers the
         // invoice-specific renderer and the retire-invoice-pdf.sh comand; the applier itself
-        // stays domain-generic (DESKTOP_CLOUD_SYNC_DECISION.md, "Remote Document Artifacts").
+        // stays domain-generic.
         services.AddSingleton<CloudInboundCommandApplier>(provider => new CloudInboundCommandApplier(
             () => provider.GetRequiredService<InvoiceService>(),
             provider.GetRequiredService<IBusinessClock>(),
@@ -322,7 +321,7 @@ public static class ServiceRegistration
         // lambda returns the same instance on every call.
         services.AddSingleton<CloudInboundSyncService>();
 
-        // "Ask DALROVIO" local-AI adapter (CLAUDE.md Sec.3.2 / ASK_DALROVIO_LOCAL_FIRST_IMPLEMENTATION.md).
+        // "Ask DALROVIO" local-AI adapter.
         // Registered as an extension rather than in AddBillingBusinessServices so the seam stays
         // optional: the console host deliberately does not reference this namespace at all, and the
         // adapter is constructed with no model configured until a host supplies one.
@@ -347,8 +346,8 @@ public static class ServiceRegistration
         // In-form Ask Meltedex still consumes the shared purchase-entry extraction schema. This local
         // validator remains available for bounded review scaffolding and cloud-reader coverage.
         services.AddSingleton<PurchaseBillExtractionValidator>();
-        // Desktop's real catalogue-lookup actors behind the Ask DALROVIO seams (CATALOG_LOOKUP_LOCAL_
-        // EXTRACTOR_AND_BROWSER_RUNNER_DECISION.md): the WebView2 browser + built-in PDF pipeline,
+        // Desktop's real catalogue-lookup actors behind the Ask DALROVIO seams:
+        // the WebView2 browser + built-in PDF pipeline,
         // and the per-firm marketplace routing memory that owns the kill switch. Only registered
         // together with PurchaseBillBackgroundReader, so stripping Ask DALROVIO out of a host leaves
         // the catalogue seam on NullCatalogueReferenceResolver instead of dangling unused actors.
@@ -365,7 +364,7 @@ public static class ServiceRegistration
                 provider.GetRequiredService<CloudFirmLinkService>(),
                 provider.GetRequiredService<ICloudSyncCredentialSource>(),
                 provider.GetRequiredService<AppSession>()));
-        // Ask Meltedex. Desktop is an EXPLICIT cloud host (DESKTOP_CLOUD_SYNC_DECISION.md): the coach
+        // Ask Meltedex. Desktop is an EXPLICIT cloud host: the coach
         // uses the cloud marketplace, and only when staff is signed in AND connected AND policy
         // allows. The Marketing site and the console are standalone and keep the no-op defaults.
         services.AddSingleton(new CloudPurchaseBillOptions { Enabled = true });
@@ -374,15 +373,14 @@ public static class ServiceRegistration
         services.AddSingleton<CloudPurchaseBillReader>();
         // Purchase-bill inbox + background fallback. Registered here, not in
         // AddBillingBusinessServices(), so standalone and Console never reference the LocalAi
-        // namespace (CLAUDE.md Sec.3.2): the seam stays optional and a host can strip it.
+        // namespace: the seam stays optional and a host can strip it.
         services.AddSingleton<PurchaseBillInboxService>();
         // The inbox, extraction, background reader and retention services are singletons, so
         // queued bills and reader state are shared across the whole application.
         services.AddSingleton<PurchaseBillExtractionService>();
         services.AddSingleton<PurchaseBillBackgroundReader>();
         services.AddSingleton<PurchaseBillRetentionService>();
-        // The core LLM pack (AI_CORE_LLM_ARTIFACT_DOWNLOAD_INSTALL_UPDATE_DECISION.md, gated on
-        // Q-0060): staged, digest-verified, version-gated installs of the local reader model,
+        // The core LLM pack: staged, digest-verified, version-gated installs of the local reader model,
         // the selected inference engine and the device build profile. Nothing publishes a manifest,
         // so the installed status floor stays `missing/staged`.
         services.AddSingleton<LocalAiArtifactVerifier>();
@@ -393,8 +391,7 @@ public static class ServiceRegistration
         services.AddSingleton(new LocalAiInstallationLayout(LocalAiArtifactManifest.DefaultRoot()));
         services.AddSingleton<LocalAiPackStatusService>();
         services.AddSingleton<LocalAiRuntimeDiagnostics>();
-        // r4 (AI_CORE_FIRST_TIME_HARDWARE_DETECTION_ENGINE_RECOMMENDATION_DOWNLOAD_DECISION.md):
-        // the engine-pack lifecycle that turns a verified installed pack into a server that can
+        // The engine-pack lifecycle that turns a verified installed pack into a server that can
         // answer. The backend cache activates (and only ever demotes) the device's build profile;
         // the manager supervises the llama.cpp server the pack published - or returns a hardware-
         // absent diagnostic, without probing and without launching, when it published none.
@@ -425,7 +422,7 @@ public static class ServiceRegistration
         // Desktop has no cloud target wired by default: `PixelReceipt` and `CloudBackupService` are null.
         // The headless Console host overrides both with its own defaults (Console/Console/Program.cs).
         // The server stamps (packageId, dbSetId) on ingest; the client pairs its backup with the
-        // company it operates (BACKUP_PORTABILITY_AND_TAMPER_EVIDENCE.md Sec.3.3).
+        // company it operates.
         services.AddSingleton(new CloudBackupService());
         // The backup service instance above is created eagerly with no arguments, and protection
         // is registered beside it as a lazily built singleton.

@@ -21,8 +21,8 @@ namespace Meltedex.Billing.Services;
 /// sales bill (or purchase bill) a receipt (or a payment) is paying off.
 ///
 /// SpineService.PostReceipt / PostPayment already post the money, the
-/// ledger lines, and the **advance-or-settlement split** in one transaction
-/// (ADR-0014): settlement was "part of balance not already held as advance".
+/// ledger lines, and the **advance-or-settlement split** in one transaction:
+/// settlement was "part of balance not already held as advance".
 /// This service takes that *within-party* settlement money (`PartyAmount`)
 /// and records which **bills** it paid off:
 ///
@@ -306,8 +306,8 @@ public class SettlementService
     /// <summary>
     /// Settle a sales invoice's open balance using the value of a saved,
     /// un-applied Credit Note (sales return) — the other side of the
-    /// receipt path above (ADR-0040). No new ledger entry: posting the
-    /// credit note already cleared party funds (item-4); this only ticks
+    /// receipt path above. No new ledger entry: posting the
+    /// credit note already cleared party funds; this only ticks
     /// bills. `preferInvoiceId` (set when the Credit Note is being saved
     /// from an invoice-level Apply Note button) tries that exact bill
     /// first so what the user just saw happens first; any leftover
@@ -351,7 +351,7 @@ public class SettlementService
     /// Purchase-return analog of AllocateCreditNote above: settles a
     /// purchase bill's open balance with the value of a saved Debit Note —
     /// or, at save-time, with money the user is about to actually hand
-    /// back (import-refund path, ADR-0041); the caller decides which, this
+    /// back (import-refund path); the caller decides which, this
     /// only ticks bills. `preferInvoiceId` tries that exact bill first
     /// then falls through oldest-first, same as the sales side.
     /// </summary>
@@ -441,7 +441,7 @@ public class SettlementService
     }
 
     /// <summary>
-    /// F10 (ADR-0057) — the WHICH-BILL half of the linkage chip: the live
+    /// The WHICH-BILL half of the linkage chip: the live
     /// InvoiceSettlement rows that tie `invoiceType`'s bill `invoiceId` to
     /// money-side vouchers, resolved to a display kind + number + date.
     /// Only voucher kinds are resolved (Receipt/Payment/SalesReturn/
@@ -452,7 +452,7 @@ public class SettlementService
     /// guessing (its only caller renders "no money linked" instead).
     ///
     /// Uses just this ledger's own settlement rows (no party-wide
-    /// totals), so a single bill chosen from the facet (F7) drills to
+    /// totals), so a single bill chosen from the facet drills to
     /// exactly THAT bill's links instead of a party-level blend.
     /// </summary>
     public List<LinkedMoney> MoneyLinkedTo(VoucherType invoiceType, int invoiceId)
@@ -512,7 +512,7 @@ public class SettlementService
 
     /// <summary>
     /// One link rendered for UI display. A sweetener atop the decided
-    /// full-data F7 (billing-app/HANDOFF.md Binding UX decision #4: "Hover
+    /// full-data linkage chip ("Hover
     /// tooltip on linked Receipt reference: '₹11,000 received on 05 Feb
     /// against this bill'") — the value object the pre-existing
     /// <see cref="MoneyLinkedTo(VoucherType, int)"/> had no direct home for.
@@ -520,7 +520,7 @@ public class SettlementService
     public sealed record LinkedMoney(string Kind, string Number, DateTime Date, decimal Amount);
 
     /// <summary>
-    /// "₹X received on 05 Feb against this bill; …" — the F7 chip tooltip's
+    /// "₹X received on 05 Feb against this bill; …" — the linkage chip tooltip's
     /// body — from MoneyLinkedTo's value. Empty input returns an empty
     /// string; the caller (SpineForm.BillLinkageChip) only offers the chip
     /// when there IS linked money, so this never renders an empty tooltip
@@ -563,7 +563,7 @@ public class SettlementService
     /// rather than read out of the cached <see cref="OutstandingRow"/>,
     /// for surfaces like the Receipts-and-returns widgets' linked-bill
     /// warning that need the number to be the current truth as of the
-    /// moment it's read, not as of the last Refresh (ADR-0054).
+    /// moment it's read, not as of the last Refresh.
     /// 0 when the bill is settled in full, already paid at posting, no
     /// longer finalized, or not found.
     /// </summary>
@@ -594,7 +594,7 @@ public class SettlementService
     /// Every finalized, unsettled sales invoice across all parties — the
     /// "Outstanding to Collect" view — with its received-vs-outstanding
     /// split and how long it's been late (DueDate = InvoiceDate +
-    /// CreditDays, ADR-0032's per-invoice override already applied by the
+    /// CreditDays, the per-invoice override already applied by the
     /// caller's persistence path; this only reads the stored value).
     /// Ordered oldest-first, the same bill ordering OpenSalesOf uses.
     /// </summary>
@@ -628,8 +628,8 @@ public class SettlementService
     /// unsettled purchase bills across all parties, for the tileballs'
     /// `Outstanding BILLS` count, Reports > Outstanding Invoices
     /// (`GetOutstandingPurchaseInvoices`), and the Transaction History
-    /// screen's on-account/settlement/purchase-invoice reference buttons
-    /// (ADR-0056 item 4). DueDate here is InvoiceDate + the bill's own
+    /// screen's on-account/settlement/purchase-invoice reference buttons.
+    /// DueDate here is InvoiceDate + the bill's own
     /// CreditDays, falling back to Party.CreditDays when the bill has none.
     /// </summary>
     public List<OutstandingRow> OutstandingPurchases()
@@ -655,8 +655,8 @@ public class SettlementService
 
     /// <summary>
     /// Open sales invoices for one party only — the Missing Confirmations
-    /// widget's "why the same old check shows up" list (dashboard-
-    /// initiative.md item 2): it needs the oldest open invoice, not the
+    /// widget's "why the same old check shows up" list:
+    /// it needs the oldest open invoice, not the
     /// whole open book. Same received-vs-outstanding/late shape as
     /// <see cref="OutstandingSales"/>, filtered to one PartyId, ordered
     /// oldest invoice date first — FIFO allocation order, the same order
@@ -688,8 +688,8 @@ public class SettlementService
     /// <summary>
     /// Purchase-side analog of <see cref="OutstandingOfParty"/> — open
     /// purchase invoices for one party only, for the customer detail
-    /// window's Purchase Invoice grid (ADR-0056 item 4, partymanagement-
-    /// backlog.md's customer-pane-redesign). DueDate here is InvoiceDate +
+    /// window's Purchase Invoice grid.
+    /// DueDate here is InvoiceDate +
     /// the bill's own CreditDays, falling back to Party.CreditDays, the
     /// same rule as <see cref="OutstandingPurchases"/>.
     /// </summary>
@@ -743,11 +743,11 @@ public class SettlementService
     /// resolved from a drag; this wrapper lets the same per-party view run
     /// off a ledger node instead, which the chart has no Party-shaped
     /// concept for). Resolves the ledger to its linked party (Party.
-    /// LedgerId — the optional party<->ledger link, ADR-0015) and reuses
+    /// LedgerId — the optional party<->ledger link) and reuses
     /// <see cref="OutstandingOfParty"/>. A ledger with no linked party
     /// (every tax head, bank account, most ledgers) yields an empty list —
     /// same "honest empty rather than zeros" convention as every other
-    /// widget here (ADR-0054).
+    /// widget here.
     /// </summary>
     public List<OutstandingRow> OutstandingSalesOfLedger(int ledgerId)
     {
