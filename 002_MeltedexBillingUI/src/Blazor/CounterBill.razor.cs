@@ -187,8 +187,8 @@ public class CounterBill : ComponentBase, IAsyncDisposable
     /// </summary>
     private decimal DefaultOpd => IsPharma ? Session.CurrentCompany?.DefaultOpdFee ?? 0m : 0m;
 
-    /// <summary>Flat consultation/dispensary charge added on a pharmacy bill
-    /// (issue #39). It is billed as its own line through the OPD fee item.
+    /// <summary>Flat consultation/dispensary charge added on a pharmacy bill.
+    /// It is billed as its own line through the OPD fee item.
     /// Pharmacy only.</summary>
     private decimal _opdFee;
     /// <summary>
@@ -261,7 +261,7 @@ public class CounterBill : ComponentBase, IAsyncDisposable
     /// </summary>
     private IReadOnlyDictionary<int, ItemCostHint> _costs = new Dictionary<int, ItemCostHint>();
 
-    /// <summary>Pharma sellable headroom per batched item (#50): expired stock is
+    /// <summary>Pharma sellable headroom per batched item: expired stock is
     /// excluded, so a bill can't look deliverable while Save refuses for lack of
     /// in-date stock. Non-batch items have no entry — the system stock shows.</summary>
     private IReadOnlyDictionary<int, SellableStock> _availability = new Dictionary<int, SellableStock>();
@@ -1410,7 +1410,7 @@ public class CounterBill : ComponentBase, IAsyncDisposable
     }
 
     // ------------------------------------------------------------------
-    // Serial-tracked stock (#128). A sale needs to know WHICH phone or
+    // Serial-tracked stock. A sale needs to know WHICH phone or
     // piece leaves, so the line picks it from real stock — by scanning
     // its number straight off the box, or from the picker on the line.
     // ------------------------------------------------------------------
@@ -2149,7 +2149,7 @@ public class CounterBill : ComponentBase, IAsyncDisposable
         {
             // FEFO splits one entered line across batches when the first batch alone
             // can't cover it. The real bill can then carry a few hundredths of a rupee
-            // more than _grand (#67). Adopt the preview's own total for the summary
+            // more than _grand. Adopt the preview's own total for the summary
             // shown here — Save re-prices and reproduces the same figure, so the
             // amount the bill commits to is already the amount on screen.
             var needsBatchPreview = active.Any(l => l.Item.TrackBatches);
@@ -2211,7 +2211,7 @@ public class CounterBill : ComponentBase, IAsyncDisposable
     /// </summary>
     private void RefreshHints(List<Line> active)
     {
-        // + balance due (issue #7): how this bill sits against the customer's
+        // + balance due: how this bill sits against the customer's
         // account, appended forward from the balance they walked in with.
         var party = SelectedParty;
         _balanceLine = party == null || party.IsSystem || BalanceDue <= 0.005m
@@ -2347,7 +2347,7 @@ public class CounterBill : ComponentBase, IAsyncDisposable
             if (IsSerialItem(l.Item)) input.Serials = l.Serials.Select(n => new SerialPieceInput(n)).ToList();
             return input;
         }).ToList();
-        // OPD/consultation charge (#39): a flat line through the OPD fee item.
+        // OPD/consultation charge: a flat line through the OPD fee item.
         if (IsPharma && _opdFee > 0.005m)
         {
             _opdItemId ??= Data.OpdFeeItemId();
@@ -2391,7 +2391,7 @@ public class CounterBill : ComponentBase, IAsyncDisposable
                 { _mrpOverrideMsg = result.Error; _pendingSaleReq = req; _pendingAfterSave = afterSave; _showMrpOverride = true; return; }
                 if (OfferExpiryFix(req)) return;
                 _notify = result.Error;
-                FocusMrpLine(result.Error); // #111: name the line, don't just put the banner on
+                FocusMrpLine(result.Error); // Name the line, don't just put the banner on
                 return;
             }
             FinishSale(result.Value!, afterSave);
@@ -2401,7 +2401,7 @@ public class CounterBill : ComponentBase, IAsyncDisposable
     }
 
     /// <summary>If the save failure is an expired batch the bill would have to
-    /// go out from, open the correction dialog instead of dead-ending (#275).
+    /// go out from, open the correction dialog instead of dead-ending.
     /// Only for users who may edit batch expiry.</summary>
     private bool OfferExpiryFix(SalesInvoiceRequest req)
     {
@@ -2482,7 +2482,7 @@ public class CounterBill : ComponentBase, IAsyncDisposable
         finally { _pendingSaleReq = null; }
     }
 
-    /// <summary>#111: select the line that couldn't be billed safely instead
+    /// <summary>Select the line that couldn't be billed safely instead
     /// of leaving the clerk to hunt for it. Only the named phrase matches, so
     /// an unrelated error (PIN, settlement day, stock) stays exactly where
     /// it was.</summary>
@@ -2901,7 +2901,7 @@ public class CounterBill : ComponentBase, IAsyncDisposable
     /// </summary>
     private string DisplayStock(Item item)
     {
-        // Pharma (#50): show the sellable split, so a single-batch item with
+        // Pharma: show the sellable split, so a single-batch item with
         // expired stock can't show "Stock 12" while the save refuses it.
         if (item.TrackBatches && _availability.TryGetValue(item.Id, out var sa))
         {

@@ -410,7 +410,7 @@ public partial class DetailedSale
         _focusAfterRender = "itemSearch";
     }
 
-    // ── Serial tracking on the sale (SAL-008) ──
+    // ── Serial tracking on the sale ──
 
     private static bool IsSerialItem(Item item)
         => item.SerialTracking != SerialTracking.None && !item.IsService;
@@ -537,7 +537,7 @@ public partial class DetailedSale
         _serialLine = index;
     }
 
-    /// <summary>One piece equals one unit (SAL-008): the picked pieces set the line's quantity.</summary>
+    /// <summary>One piece equals one unit: the picked pieces set the line's quantity.</summary>
     private void SerialQtyFollows(Line ln)
     {
         // Quantity is the count of picked pieces: three pieces give 3.
@@ -574,7 +574,7 @@ public partial class DetailedSale
         return ln.Item.SerialTracking == SerialTracking.Imei ? "▥ Pick the phone" : "▥ Pick the piece";
     }
 
-    /// <summary>Serial line whose pick doesn't match its Qty — nothing is entered twice (SAL-008): the
+    /// <summary>Serial line whose pick doesn't match its Qty — nothing is entered twice: the
     /// piece picks own Qty now, so a mismatch means the picking went wrong, not that the quantity did.</summary>
     private int UnpickedSerialLine() => _lines.FindIndex(
         l => IsSerialItem(l.Item) && l.Qty > 0 && l.Serials.Count != l.Qty);

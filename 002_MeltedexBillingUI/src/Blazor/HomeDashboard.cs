@@ -1683,7 +1683,7 @@ public class HomeDashboard : ComponentBase, IDisposable
     private string Today => DateTime.Today.ToString("dddd, dd MMM yyyy");
     private string TodayShort => DateTime.Today.ToString("dd MMM");
 
-    // Bilingual through the shared localizer (ADR-0036).
+    // Bilingual through the shared localizer.
     private static string L(string key) => UiLocalizer.Bilingual(key, "Dashboard");
     /// <summary>
     /// LE returns the English text only and is used where bilingual text would not fit, such as
@@ -1692,9 +1692,9 @@ public class HomeDashboard : ComponentBase, IDisposable
     private static string LE(string key) => UiLocalizer.EnglishOnly(key);
     private static string LF(string key, params object[] args) => UiLocalizer.BilingualFormat(key, "Dashboard", args);
 
-    // Action-queue messages are keys rather than pre-bilingual strings (ADR-0041).
+    // Action-queue messages are keys rather than pre-bilingual strings.
     // The cloud-lease ones embed a raw date/count, so they use the English-only
-    // form (ADR-0036, Approach 2) rather than a Devanagari line that could never
+    // form rather than a Devanagari line that could never
     // be translated faithfully.
     private static (string English, string? Hindi) ActionParts(ActionItem action)
     {
@@ -1862,7 +1862,7 @@ public class HomeDashboard : ComponentBase, IDisposable
         _ => "unknown",
     };
 
-    // Three independent protections for the same counter-PC database (ADR-0035 §7).
+    // Three independent protections for the same counter-PC database.
     private string OneDriveBackupText => _oneDriveBackup is { } onedrive
         ? $"Copy ready for OneDrive sync {BackupTime(onedrive.Time)}"
         : "No synced-folder copy found";
@@ -2008,7 +2008,7 @@ public class HomeDashboard : ComponentBase, IDisposable
         {
             try { _cloudCopy = CloudCopy.Current(); } catch { _cloudCopy = null; }
             // Failed-count used to feed the action queue via SyncStatus.
-            // SyncFailureNotifications now surfaces failures directly (ADR-0041) —
+            // SyncFailureNotifications now surfaces failures directly —
             // re-read it here rather than leaving it out of the feed until relaunch.
             try { _actions = Notify.Actions(); } catch { _actions = new(); }
             RefreshPlanExpiry();
@@ -2134,7 +2134,7 @@ public class HomeDashboard : ComponentBase, IDisposable
         var seenKey = $"newyear-{notice.Label}-seen";
         // Always today, never whichever new year happens to be overdue: the
         // notice is recomputed every load only for as long as *someone* keeps
-        // dismissing it (ADR-0057), so dating the key when it was first written
+        // dismissing it, so dating the key when it was first written
         // would leave every later year's banner muted from its first day.
         var dayKey = $"newyear-{notice.Label}-day-{DateTime.Today:yyyyMMdd}";
 
@@ -2146,7 +2146,7 @@ public class HomeDashboard : ComponentBase, IDisposable
         {
             // Already saw it in an older build (before the per-day re-prompt).
             // Step (a) only: reload home is the user's new arrival context, not
-            // necessarily their first settlement of this year; ADR-0057.
+            // necessarily their first settlement of this year.
             SetupChecklistPreferenceStore.SetFlag(_databaseName, doneKey, true);
             return;
         }
@@ -2167,7 +2167,7 @@ public class HomeDashboard : ComponentBase, IDisposable
         if (_newYearBanner is not null)
         {
             // Explicit close: permanent for this label, the calendar's one-shot
-            // fiscal notice pattern (ADR-0025) -- deliberately not re-prompted
+            // fiscal notice pattern -- deliberately not re-prompted
             // daily the way a notice that was seen but never settled could be.
             SetupChecklistPreferenceStore.SetFlag(
                 _databaseName, $"newyear-{_newYearBanner.Label}-done", true);
@@ -2542,7 +2542,7 @@ public class HomeDashboard : ComponentBase, IDisposable
     /// <summary>
     /// `calm`/`warn`/`danger` from the same status the grace banner uses, so the
     /// chip and the banner can never disagree -- and present while still healthy,
-    /// which the dented banner deliberately is not (Claude-Design-on-Blazor.md §4.3).
+    /// which the dented banner deliberately is not.
     /// Clicking through is already permitted while grace is unlocked (LicensesWindow),
     /// so this adds no new capability -- only a persistent way to get there.
     /// </summary>

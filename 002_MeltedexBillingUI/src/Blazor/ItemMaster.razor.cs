@@ -98,7 +98,7 @@ public partial class ItemMaster : ComponentBase, IDisposable
     private string? _focusInvalidField;
 
     // ── F5/F2 protocol — this workspace's part (the section controller owns discard-confirm /
-    //    select-anyway; ADR-0041's host/workspace-local architecture). ──
+    //    select-anyway; the host/workspace-local architecture). ──
     private bool _addingCategory;
     private string? _categoryError;
     /// <summary>
@@ -112,7 +112,7 @@ public partial class ItemMaster : ComponentBase, IDisposable
     private decimal _startPacks;      // whole packs and cases typed behind /
     private decimal _startLoose;      // loose (bagged/bottled) amount behind /
 
-    // This session's saved stock amount — what this page's Stock line is measuring (ADR-0041: each
+    // This session's saved stock amount — what this page's Stock line is measuring (each
     // section reports its own status). One current quantity only: the Qty and history controls belong
     // to
     // Stock adjustments. _savedItemRevision is the row-level conflict token matching the Save

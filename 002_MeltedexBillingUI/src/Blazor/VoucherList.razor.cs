@@ -18,7 +18,7 @@ namespace Meltedex.Billing.UI.Blazor;
 
 /// <summary>
 /// Voucher List – the All Vouchers browse over Receipts, Payments and Journals as one
-/// list. P23‑VchList, 2026‑07‑30.
+/// list.
 ///
 /// Where this sits differs from the Sales, Purchase and Expenses lists, and the
 /// difference is the point of it: those browses own ONE table and their record is

@@ -12,7 +12,7 @@ using Meltedex.Billing.Domain;
 namespace Meltedex.Billing.UI.Common;
 
 /// <summary>
-/// Invoice template (Phase 6). The studio's chosen template + look, stored as
+/// Invoice template. The studio's chosen template + look, stored as
 /// JSON in Company.InvoiceTemplateJson (no DB migration needed). One company, so
 /// one template for the whole firm — per the owner's spec.
 ///
