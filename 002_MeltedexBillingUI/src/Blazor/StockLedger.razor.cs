@@ -585,14 +585,14 @@ public class StockLedger : ComponentBase
         _period = key;
         var now = DateTime.Today;
         var firstDay = _all.Count > 0 ? _all[0].Date.Date : now;
-        (_from, _to) = ((DateTime, DateTime))(key switch
+        (_from, _to) = key switch
         {
             "today" => (now, now),
             "week" => (now.AddDays(-(int)now.DayOfWeek), now),
             "month" => (new DateTime(now.Year, now.Month, 1), now),
             "year" => (Session.CurrentFinancialYear?.StartDate.Date ?? new DateTime(now.Month >= 4 ? now.Year : now.Year - 1, 4, 1), now),
             _ => (firstDay, now >= firstDay ? now : firstDay),
-        });
+        };
         Reshape();
     }
 

@@ -114,5 +114,5 @@ internal sealed class CloudMasterImportBlazorForm : Form
     /// action runs directly.
     /// </summary>
     private T OnUi<T>(Func<T> action) =>
-        InvokeRequired ? (T)Invoke(action)! : action();
+        InvokeRequired ? Invoke(action)! : action();
 }

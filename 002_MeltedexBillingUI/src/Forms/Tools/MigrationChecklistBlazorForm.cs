@@ -64,5 +64,5 @@ public sealed class MigrationChecklistBlazorForm : Form
     /// <summary>
     /// Invoke blocks until the UI thread runs the delegate and returns its result.
     /// </summary>
-    private T OnUi<T>(Func<T> action) => InvokeRequired ? (T)Invoke(action) : action();
+    private T OnUi<T>(Func<T> action) => InvokeRequired ? Invoke(action) : action();
 }
