@@ -793,7 +793,7 @@ public class ReturnEntry : ComponentBase
         // quantity. In pack units the rate is the billed display rate, or rate × factor. MRP stays
         // as billed when factor equals the billed factor, else it is divided down: 120 ÷ 12 = 10.
         // LooseMode marks a pack item shown in base units.
-        var line = new ReturnLine
+        return new ReturnLine
         {
             Item = item, LineId = lineId, Name = item.ItemName,
             OriginalQty = qty, Remaining = remaining, Cap = cap, StockShort = stockShort,
@@ -807,7 +807,6 @@ public class ReturnEntry : ComponentBase
             Expired = batchExpiry is { } e && e.Date < DateTime.Today,
             Pieces = pieces,
         };
-        return line;
     }
 
     // Traceability chip: batch, expiry and MRP.

@@ -73,10 +73,9 @@ public abstract class MoneyFlowDataset : AskDataset<MoneyRow>
     {
         var end = DocumentRules.End(to);
         // Sums all four sources, including zero-amount bills that Rows later skips.
-        var count = await VoucherHeaders(db, from, end).LongCountAsync(ct)
+        return await VoucherHeaders(db, from, end).LongCountAsync(ct)
             + await VoucherParts(db, from, end).LongCountAsync(ct) + await BillParts(db, from, end).LongCountAsync(ct)
             + await BillsWithoutParts(db, from, end).LongCountAsync(ct);
-        return count;
     }
 
     /// <summary>
