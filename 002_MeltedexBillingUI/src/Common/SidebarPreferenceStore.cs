@@ -15,9 +15,9 @@ namespace Meltedex.Billing.UI.Common;
 
 public sealed class SidebarPreference
 {
-    public int Version { get; set; } = 6;
+    public int Version { get; set; } = SidebarPreferenceStore.CurrentVersion;
     public SidebarDisplayMode Mode { get; set; }
-    public int ExpandedWidth { get; set; } = 330;
+    public int ExpandedWidth { get; set; } = SidebarPreferenceStore.DefaultWidth;
     public string? ExpandedGroup { get; set; } = "sales";
     public NavigationFeatureMode FeatureMode { get; set; } = NavigationFeatureMode.AllFeatures;
     public ApplicationTextSize TextSize { get; set; }
