@@ -73,7 +73,7 @@ public sealed class OfflineMasterImportService(
         // The callback checks the plan again through the context it receives, because the plan
         // read above may have changed since. An Action cannot return a Result, so it throws
         // InvalidOperationException instead.
-        Result<int> result = parsed.Entity == "items"
+        return parsed.Entity == "items"
             ? SaveItems(parsed.ParsedRows, company.BusinessType, plan?.StartDate, plan is null ? null : writing =>
             {
                 var latest = writing.ImportMigrationPlans.AsNoTracking().SingleOrDefault(x => x.CompanyId == companyId);
@@ -98,7 +98,6 @@ public sealed class OfflineMasterImportService(
                 if (!stillOpen.Success) throw new InvalidOperationException(stillOpen.Error);
                 ImportMigrationPlanService.MarkSaved(writing, companyId, parsed.Entity, clock.UtcNow);
             });
-        return result;
     }
 
     private Result<int> SaveItems(IReadOnlyList<ImportPreviewRow> rows, BusinessType businessType, DateTime? openingDate,
