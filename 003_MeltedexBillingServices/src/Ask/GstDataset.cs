@@ -13,7 +13,6 @@ using Microsoft.EntityFrameworkCore;
 using Meltedex.Billing.Core;
 using Meltedex.Billing.Data;
 using Meltedex.Billing.Domain;
-using TaskValue = System.Threading.Tasks.Task<string?>;
 
 namespace Meltedex.Billing.Services.Ask;
 
@@ -94,7 +93,7 @@ public sealed class GstDataset : AskDataset<GstRow>
 
     /// <summary>Refuses the period unless the company was a Regular GST filer on at least one of its bounds or
     /// scheme boundaries inside it.</summary>
-    public override async TaskValue RefusalAsync(BillingDbContext db, AskResolvedPeriod period, CancellationToken ct)
+    public override async Task<string?> RefusalAsync(BillingDbContext db, AskResolvedPeriod period, CancellationToken ct)
     {
         // Reads only the first company row with its scheme periods. With no company the period is
         // never refused.
